@@ -1,0 +1,7 @@
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.SocialPlatforms;
+
+public class DummyAchievementManager : AchievementManager
+{
+}

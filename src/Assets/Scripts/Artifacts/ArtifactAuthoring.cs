@@ -1,0 +1,12 @@
+using System;
+using GameConfig;
+using Unity.Entities;
+using UnityEngine;
+
+public class ArtifactAuthoring : MonoBehaviour, IConvertGameObjectToEntity
+{
+    public void Convert(Entity entity, EntityManager dstManager, GameObjectConversionSystem conversionSystem)
+    {
+        dstManager.AddComponent<Artifact>(entity);
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AudioEventGUI : MonoBehaviour
+{
+	public bool showEvents = false;
+}

@@ -1,0 +1,9 @@
+using Unity.Entities;
+
+public struct ChangeGameSpeed : IComponentData
+{
+    public int NewGameSpeed;
+
+    public bool IsPaused;
+    public bool IsUserInput;
+}

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct CleanupWorkOrdersEvent : IComponentData
+{
+    public Entity MachineEntity;
+}

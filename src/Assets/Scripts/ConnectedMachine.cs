@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct ConnectedMachine : IBufferElementData
+{
+    public Entity Machine;
+}

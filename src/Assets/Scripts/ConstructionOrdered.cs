@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct ConstructionOrdered : IComponentData
+{
+    public Entity WorkOrder;
+}

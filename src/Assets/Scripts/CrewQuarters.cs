@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct CrewQuarters : IComponentData
+{
+    public int Capacity;
+}

@@ -1,0 +1,10 @@
+using Unity.Entities;
+
+public struct CustomerActionVisitSalesBooth : IComponentData
+{
+    public Entity Booth;
+    public float AnimationTime;
+    public int Position;
+    public int NumCustomers;
+    public bool BoothHasOperator;
+}

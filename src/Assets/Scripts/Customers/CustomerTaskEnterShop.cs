@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct CustomerTaskEnterShop : IComponentData
+{
+    public House.Entrance Entrance;
+}

@@ -1,0 +1,7 @@
+using Unity.Entities;
+
+public struct CustomerTaskPurchase : IComponentData
+{
+    public Entity Customer;
+    public Entity CashRegister;
+}

@@ -1,0 +1,4 @@
+public struct IngredientGroup : Unity.Entities.IComponentData
+{
+	public int GroupHash;
+}

@@ -1,0 +1,7 @@
+using System;
+using Unity.Entities;
+
+public struct MoonlightCitySpirit : IComponentData
+{
+	public Guid PotionId;
+}

@@ -1,0 +1,7 @@
+public enum PriceSegment
+{
+	None, // defaults to "Regular" in-game
+	Bulk,
+	Regular,
+	Premium
+}

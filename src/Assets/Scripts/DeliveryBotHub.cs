@@ -1,0 +1,11 @@
+using Unity.Entities;
+
+public struct DeliveryBotHub : IComponentData
+{
+    public int NumBots;
+
+    public struct ActiveBot : IBufferElementData
+    {
+        public Entity Bot;
+    }
+}

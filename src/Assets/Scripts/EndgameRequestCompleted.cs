@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct EndgameRequestCompleted : IComponentData
+{
+    public Entity Entity;
+}

@@ -1,0 +1,9 @@
+using Unity.Entities;
+
+public struct EquipmentInventoryRenderState : ISystemStateComponentData
+{
+    public int InputViewIndex;
+    public int OutputViewIndex;
+    public Entity InputInventory;
+    public Entity OutputInventory;
+}

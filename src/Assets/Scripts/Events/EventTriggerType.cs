@@ -1,0 +1,22 @@
+public enum EventTriggerType
+{
+    None = 0,
+    StartEvent = 1,
+    WizardAssemblyRequest1 = 2,
+    WizardAssemblyRequest2 = 3,
+    WizardAssemblyRequest3 = 4,
+    WizardAssemblyRequest4 = 5,
+    WizardAssemblyRequest5 = 6,
+    GlassManufacturingResearched = 7,
+    CatIsAvailable = 8,
+    BoneIsAvailable = 9,
+    BeastIsAvailable = 10,
+    SoulIsAvailable = 11,
+    BranchOutGoalFinished = 12,
+    CanBrewNecromancy = 13,
+    CanBrewSummoning = 14,
+    CanBrewConjuring = 15,
+    CanBrewMonsterRepellent = 16,
+    CanBrewSkeletonRepellent = 17,
+    CanBrewExorcism = 18,
+}

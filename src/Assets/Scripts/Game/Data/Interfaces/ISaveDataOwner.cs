@@ -1,0 +1,5 @@
+public interface ISaveDataOwner
+{
+	void WriteSaveData(SaveData data);
+	void ReadSaveData(SaveData data);
+}

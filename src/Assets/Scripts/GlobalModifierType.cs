@@ -1,0 +1,20 @@
+public enum GlobalModifierType
+{
+    None = 0,
+    WorkerHireAvailability = 1,
+    WorkerMood = 2,
+    RecipePotency = 3,
+    ResearchWorkloadDecrease = 4,
+    RoomRating = 5,
+    ArcanePower = 6,
+    MarketingActionSuccessChance = 7,
+    WorkerMoveSpeed = 8,
+    CustomerBudget = 9,
+    CustomerActionPoints = 10,
+    TemporaryLaunchMarketingSuccessChance = 11,
+    WorkerDeliveryMoveSpeed = 12,
+    WorkerStamina = 13,
+    ConstructionDiscount = 14,
+    Appeal = 15,
+    PurchaseCheckBonus = 16,
+}

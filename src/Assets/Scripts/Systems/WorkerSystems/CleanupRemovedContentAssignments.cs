@@ -1,0 +1,178 @@
+using System.Runtime.InteropServices;
+using Unity.Burst;
+using Unity.Entities;
+using Unity.Collections;
+using Unity.Collections.LowLevel.Unsafe;
+using Unity.Profiling;
+
+[UpdateInGroup(typeof(GameSimulationGroup))]
+[UpdateBefore(typeof(CleanupRemovedRoomContent))]
+public partial class CleanupRemovedContentAssignments : SystemBase
+{
+    private EntityQuery _query;
+    private EntityQuery _generatedQuery;
+    private ProfilerMarker _profilerMarker;
+
+    protected override void OnCreate()
+    {
+        RequireForUpdate(_query);
+    }
+
+    protected override unsafe void OnCreateForCompiler()
+    {
+        base.OnCreateForCompiler();
+        _generatedQuery = CodeGeneratedQuery_0(this);
+        _query = _generatedQuery;
+        ForEach_41421218.s_RunWithoutJobSystemDelegateFieldNoBurst = new Unity.Entities.InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate(ForEach_41421218.RunWithoutJobSystem);
+        ForEach_41421218.s_RunWithoutJobSystemDelegateFieldBurst = Unity.Entities.InternalCompilerInterface.BurstCompile(ForEach_41421218.s_RunWithoutJobSystemDelegateFieldNoBurst);
+        _profilerMarker = new ProfilerMarker("CleanupRemovedContentAssignments");
+    }
+
+    public static EntityQuery CodeGeneratedQuery_0(ComponentSystemBase componentSystem)
+    {
+        var _filter_0 = new EntityQueryDesc[] {
+        new EntityQueryDesc
+        {
+        All = new ComponentType[]{
+        ComponentType.ReadOnly<RoomContent>(),
+        ComponentType.ReadOnly<RoomContent.Removed>()}
+        }
+        };
+        return componentSystem.GetEntityQuery(_filter_0);
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct DisplayClass_OnUpdate
+    {
+        public WorkerAssignments.AssignmentData assignmentData;
+        public CleanupRemovedContentAssignments system;
+        public EntityCommandBuffer ecb;
+
+        internal void OriginalLambdaBody(Entity entity, in RoomContent content, in RoomContent.Removed removed)
+        {
+            LambdaForEachDescriptionConstructionMethods.ThrowCodeGenInvalidMethodCalledException();
+        }
+    }
+
+    [Unity.Burst.NoAliasAttribute]
+    [Unity.Burst.BurstCompileAttribute]
+    [Unity.Entities.DOTSCompilerGeneratedAttribute]
+    private partial struct ForEach_41421218 : IJobChunk
+    {
+        public WorkerAssignments.AssignmentData assignmentData;
+        public EntityCommandBuffer ecb;
+
+        [NoAlias]
+        private BufferFromEntity<Worker.Assignment> _BufferFromEntity_Assignment_0;
+
+        private LambdaParameterValueProviders _valueProviders;
+
+        [NativeDisableUnsafePtrRestriction]
+        private unsafe LambdaParameterValueProviders.Runtimes* _runtimes;
+
+        internal static Unity.Entities.InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldNoBurst;
+        internal static Unity.Entities.InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldBurst;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+        internal void OriginalLambdaBody(Entity entity, in RoomContent content, in RoomContent.Removed removed)
+        {
+            foreach (var entry in assignmentData.assignmentCache)
+            {
+                if (entry.Target == entity)
+                {
+                    var buffer = _BufferFromEntity_Assignment_0[entry.Worker];
+                    if (removed.MovedToRoom != Entity.Null)
+                    {
+                        if (!assignmentData.IsAllowed(entry.Worker, removed.MovedToRoom))
+                        {
+                            buffer.Add(new Worker.Assignment
+                            {
+                                Target = removed.MovedToRoom,
+                                IsRoom = true
+                            });
+                        }
+                    }
+                    else
+                    {
+                        for (int i = 0; i < buffer.Length; i++)
+                        {
+                            if (buffer[i].Target == entity)
+                            {
+                                buffer.RemoveAt(i);
+                                break;
+                            }
+                        }
+                    }
+                    ecb.RemoveComponent<WorkerAssignments.Cached>(entry.Worker);
+                }
+            }
+        }
+
+        public void ReadFromDisplayClass(ref DisplayClass_OnUpdate displayClass)
+        {
+            assignmentData = displayClass.assignmentData;
+            ecb = displayClass.ecb;
+        }
+
+        public void WriteToDisplayClass(ref DisplayClass_OnUpdate displayClass)
+        {
+            displayClass.assignmentData = assignmentData;
+            displayClass.ecb = ecb;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void IterateEntities(ref ArchetypeChunk chunk, [NoAlias] ref LambdaParameterValueProviders.Runtimes runtimes)
+        {
+            var entityCount = chunk.Count;
+            int i = 0;
+
+        while (i != entityCount)
+        {
+            OriginalLambdaBody(runtimes.runtime_entity.For(i), in runtimes.runtime_content.For(i), in runtimes.runtime_removed.For(i));
+            ++i;
+        }
+        }
+
+        public void ScheduleTimeInitialize(CleanupRemovedContentAssignments componentSystem, ref DisplayClass_OnUpdate displayClass)
+        {
+            _valueProviders.ScheduleTimeInitialize(componentSystem);
+            ReadFromDisplayClass(ref displayClass);
+            _BufferFromEntity_Assignment_0 = componentSystem.GetBufferFromEntity<Worker.Assignment>();
+        }
+
+        private struct LambdaParameterValueProviders
+        {
+            [Unity.Collections.ReadOnlyAttribute]
+            [NoAliasAttribute] private Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_Entity forParameter_entity;
+            [Unity.Collections.ReadOnlyAttribute]
+            [NoAliasAttribute] private Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_IComponentData<RoomContent> forParameter_content;
+            [Unity.Collections.ReadOnlyAttribute]
+            [NoAliasAttribute] private Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_IComponentData<RoomContent.Removed> forParameter_removed;
+
+            public void ScheduleTimeInitialize(CleanupRemovedContentAssignments componentSystem)
+            {
+                forParameter_entity.ScheduleTimeInitialize(componentSystem, true);
+                forParameter_content.ScheduleTimeInitialize(componentSystem, true);
+                forParameter_removed.ScheduleTimeInitialize(componentSystem, true);
+            }
+
+            public Runtimes PrepareToExecuteOnEntitiesInMethod(ref ArchetypeChunk chunk, int chunkBaseIndex, int firstEntityIndex)
+            {
+                Runtimes runtimes;
+                runtimes = default;
+                runtimes.runtime_entity = forParameter_entity.PrepareToExecuteOnEntitiesIn(ref chunk);
+                runtimes.runtime_content = forParameter_content.PrepareToExecuteOnEntitiesIn(ref chunk);
+                runtimes.runtime_removed = forParameter_removed.PrepareToExecuteOnEntitiesIn(ref chunk);
+                return runtimes;
+            }
+
+            [NoAliasAttribute]
+            public struct Runtimes
+            {
+                [NoAliasAttribute] public Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_Entity.Runtime runtime_entity;
+                [NoAliasAttribute] public Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_IComponentData<RoomContent>.Runtime runtime_content;
+                [NoAliasAttribute] public Unity.Entities.CodeGeneratedJobForEach.LambdaParameterValueProvider_IComponentData<RoomContent.Removed>.Runtime runtime_removed;
+            }
+        }
+    }
+}

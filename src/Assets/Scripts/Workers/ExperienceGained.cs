@@ -1,0 +1,7 @@
+using Unity.Entities;
+
+public struct ExperienceGained : IComponentData
+{
+    public Entity Worker;
+    public int Experience;
+}

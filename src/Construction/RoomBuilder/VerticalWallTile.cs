@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Tilemaps;
+
+[CreateAssetMenu]
+public class VerticalWallTile : TileBase
+{
+    public Dictionary<Vector3Int, WallTileData> tileMap;
+    public Sprite sprite;
+
+    public override void GetTileData(Vector3Int position, ITilemap tilemap, ref TileData tileData)
+    {
+        if (!tileMap.ContainsKey(position)) return;
+        tileData.transform = Matrix4x4.identity;
+        var data = tileMap[position];
+
+        if (data.roomIds.Count == 0)
+        {
+            Debug.LogError("GetTileData: no roomId for position " + position);
+            return;
+        }
+
+        var roomId = data.roomIds[^1];
+        tileData.sprite = data.verticalSprites[roomId];
+        tileData.color = Color.white;
+    }
+}

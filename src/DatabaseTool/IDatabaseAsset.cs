@@ -1,0 +1,10 @@
+using System;
+using Database;
+
+public interface IDatabaseAsset<T>
+	where T : IDatabaseItem
+{
+	StaticDataId Id { get; }
+
+	T Convert();
+}

@@ -1,0 +1,6 @@
+[System.Serializable]
+public class WorkerSkinParts
+{
+    public string[] Uniform;
+    public string[] Decor;
+}

@@ -1,0 +1,9 @@
+public enum NPCInteractionState
+{
+	None,
+	Starting,
+	Active,
+	Stopping,
+	Stopped,
+	Canceled
+}

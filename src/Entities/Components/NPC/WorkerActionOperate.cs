@@ -1,0 +1,17 @@
+using Unity.Entities;
+
+public struct WorkerActionOperate : IComponentData
+{
+	public Entity Machine; //machine the npc is using
+	public OperationState State;
+
+	public enum OperationState
+	{
+		None,
+		Starting,
+		Working,
+		Canceled,
+		Stopping,
+		Stopped
+	}
+}

@@ -1,0 +1,7 @@
+using Unity.Entities;
+
+public struct PortalPalletReceiver : IComponentData
+{
+	public int PortalId;
+	public bool ReceivedItemsThisFrame;
+}

@@ -1,0 +1,9 @@
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+
+public enum UIState
+{
+	None,
+	Construction,
+}

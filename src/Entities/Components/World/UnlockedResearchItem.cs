@@ -1,0 +1,8 @@
+using System;
+using Unity.Entities;
+using UnityEngine;
+
+public struct UnlockedResearchItem : IBufferElementData
+{
+    public Guid Id;
+}

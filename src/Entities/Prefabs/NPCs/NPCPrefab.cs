@@ -1,0 +1,8 @@
+public enum WholesalePriceTier
+{
+	VeryLow,
+	Low,
+	Normal,
+	High,
+	VeryHigh
+}

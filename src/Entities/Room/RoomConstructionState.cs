@@ -1,0 +1,12 @@
+/// <summary>
+/// Indicates the state of a room/tile during construction
+/// </summary>
+public enum RoomConstructionState
+{
+	None,
+	Valid,
+	Invalid,
+	Inaccessible,
+    Removed,
+    OutOfBounds
+}

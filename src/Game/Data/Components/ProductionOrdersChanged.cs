@@ -1,0 +1,7 @@
+using Unity.Collections;
+using Unity.Entities;
+
+public struct ProductionOrdersChanged : IComponentData
+{
+	public Entity Machine;
+}

@@ -1,0 +1,6 @@
+public enum NotificationPriority
+{
+	Normal,
+    Important,
+    High
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+[System.Serializable]
+public class GoalDescription
+{
+    public string Key;
+    public string Value;
+}

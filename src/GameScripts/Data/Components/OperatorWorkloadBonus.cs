@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct OperatorWorkloadBonus : IComponentData
+{
+	public int Value;
+}

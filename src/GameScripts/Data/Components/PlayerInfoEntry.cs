@@ -1,0 +1,7 @@
+using Unity.Collections;
+using Unity.Entities;
+
+public struct PlayerInfoEntry : IBufferElementData
+{
+	public Entity Player;
+}

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+public struct RequiredDLC : IComponentData
+{
+	public int DLC;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public interface IHoverTraitOwner
+{
+	void ShowHoverTrait(WorkerTrait trait, Vector3 position);
+	void HideHoverTrait();
+}

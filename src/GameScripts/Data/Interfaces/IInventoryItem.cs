@@ -1,0 +1,6 @@
+using System;
+
+public interface IInventoryItem
+{
+	Guid Id { get; }
+}

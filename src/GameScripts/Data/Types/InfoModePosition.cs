@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public enum InfoModePosition
+{
+	normal,
+	center,
+	centerX,
+	centerY,
+}

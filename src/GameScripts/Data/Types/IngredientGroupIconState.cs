@@ -1,0 +1,6 @@
+public enum IngredientGroupIconState
+{
+	Normal,
+	Hover,
+	OnClick
+}

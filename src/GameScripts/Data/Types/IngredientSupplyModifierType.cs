@@ -1,0 +1,6 @@
+public enum IngredientSupplyModifierType
+{
+	None,
+	Supply,
+	Price
+}

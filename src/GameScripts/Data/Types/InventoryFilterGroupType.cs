@@ -1,0 +1,12 @@
+public enum InventoryFilterGroupType
+{
+	none,
+	separator,
+	mixture,
+	potion,
+	raw,
+	processed,
+	all,
+	roomcontent,
+	adjacentcontent
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public enum NPCMovingState
+{
+	None,
+	Walking,
+	StairsIn,
+	StairsOut
+}

@@ -1,0 +1,10 @@
+public enum PotionCategory
+{
+	None,
+	Health,
+	HomeSupplies,
+	Sorcery,
+	Provisions,
+	Novelties,
+	Exquisites
+}

@@ -1,0 +1,15 @@
+public enum PotionFilterType
+{
+	None,
+	AnyPotion,
+	ProvisionsOrHealth,
+	MinionFilter,
+	AnyGrade_1_6_OrHigher,
+	SummoningConjuring,
+	RepellentsFiveOrHigher,
+	ProvisionsOrHealthGradeFive,
+	StrengthSpeed,
+	StrengthSummoningVitality,
+	SleepSlow,
+	SilentSpeed
+}

@@ -1,0 +1,7 @@
+public enum PotionIconState
+{
+	Normal,
+	Inactive,
+	Active,
+	Disabled
+}

@@ -1,0 +1,9 @@
+public enum Prizes
+{
+	TycoonPoints,
+	Fame,
+	CultFollowing,
+	Win,
+	Credits,
+	Other
+}

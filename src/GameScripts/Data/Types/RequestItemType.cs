@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public enum RequestItemType
+{
+	None,	
+	Ingredient,
+	Potion,
+	Artifact,
+	ArtifactFinish,
+	LoanPayment
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public enum RoomBuildState
+{
+    Preview,
+    Building,
+    Built
+}

@@ -1,0 +1,8 @@
+public enum SortOptions
+{
+	None,
+	NameAscending,
+	NameDescending,
+	DateAscending,
+	DateDescending
+}

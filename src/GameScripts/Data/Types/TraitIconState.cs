@@ -1,0 +1,6 @@
+public enum TraitIconState
+{
+	Normal,
+	Active,
+	Hover
+}

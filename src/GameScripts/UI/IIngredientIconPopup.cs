@@ -1,0 +1,9 @@
+using Database;
+using UnityEngine;
+
+public interface IIngredientIconPopup
+{
+	void Show(Ingredient ingredient, Vector3 position, Transform parent = null);
+	void Toggle(bool toggle);
+	void Hide();
+}

@@ -1,0 +1,7 @@
+public enum TutorialArrowDirections
+{
+	Up,
+	Down,
+	Left,
+	Right
+}

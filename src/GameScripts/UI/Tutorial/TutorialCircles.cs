@@ -1,0 +1,9 @@
+public enum TutorialCircles
+{
+	CircleSmall,
+	CircleMedium,
+	CircleBig,
+	CircleContinue,
+	CircleTargetHalf,
+	CircleTargetBig
+}

@@ -1,0 +1,7 @@
+public enum TutorialDisable
+{
+	DisableSelectable,
+	EnableSelectable,
+	DisableGameObject,
+	EnableGameObject
+}

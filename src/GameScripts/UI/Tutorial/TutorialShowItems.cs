@@ -1,0 +1,8 @@
+public enum TutorialShowItems
+{
+	Arrow,
+	Circle,
+	Dimming,
+	DimmingAlternate,
+	Square
+}

@@ -1,0 +1,16 @@
+public enum TutorialVideoPositions
+{
+	None,
+	TopLeft,
+	TopCenter,
+	TopRight,
+	BottomLeft,
+	BottomCenter,
+	BottomRight,
+	LeftTop,
+	LeftCenter,
+	LeftBottom,
+	RightTop,
+	RightCenter,
+	RightBottom
+}

@@ -1,0 +1,7 @@
+public class GoalStatus
+{
+    public Database.Goal.Status Status;
+    public int Progress;
+    public float Value;
+    public bool ProgressHalted;
+}

@@ -1,0 +1,4 @@
+public interface IBottleStyle
+{
+	string NameKey { get; }
+}

@@ -1,0 +1,46 @@
+using Unity.Entities;
+
+[UpdateInGroup(typeof(NPCSystemGroup))]
+[UpdateAfter(typeof(NPCTaskNextAction))]
+public class WorkerCancelBanish : SystemBase
+{
+    private EntityQuery _query;
+
+    protected override void OnCreate()
+    {
+        RequireForUpdate(_query);
+    }
+
+    protected override void OnUpdate()
+    {
+        var ecb = GameManager.BeginECBChunk();
+        var data = Inventory.LookupData.Create(this, true);
+        var warehouseInventories = GameManager.RoomManager.GetWarehouseInventories();
+        Entities
+            .WithName("WorkerCancelBanish")
+            .WithStoreEntityQueryInField(ref _query)
+            .WithAll<NPCTask.Cancel>()
+            .ForEach((Entity taskEntity, ref DynamicBuffer<NPC.Action> actions, ref WorkerTaskBanishMonster banish, in NPCTask task) =>
+            {
+                actions.Clear();
+                NPCTask.FinishTask(ecb, taskEntity, task.Owner);
+                ecb.RemoveComponent<NPCMoveModifier>(task.Owner);
+
+                // Move potion back to warehouse
+                var workerInventory = GetComponentDataFromEntity<NPC.State>(true)[task.Owner].Inventory;
+                var slots = data.slots[workerInventory];
+                if (slots.Length > 0)
+                {
+                    var sourceInventory = slots[0];
+                    var destInventory = Inventory.FindInventoryWithSpace(sourceInventory, warehouseInventories, data);
+                    if (destInventory != Entity.Null)                     
+                        Inventory.MoveItems(data.holders, data.slots, workerInventory, destInventory, sourceInventory, sourceInventory.StackCount);
+                }
+            })
+            .WithReadOnly(data)
+            .WithDisposeOnCompletion(warehouseInventories)
+            .ScheduleParallel();
+
+        GameManager.AddJobHandleForProducer(this.Dependency);
+    }
+}

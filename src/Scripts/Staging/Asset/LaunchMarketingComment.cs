@@ -1,0 +1,16 @@
+using Database;
+using Language.Lua;
+using OdinSerializer;
+using UnityEngine;
+using UnityEngine.Serialization;
+using Physiognomy;
+
+public class LaunchMarketingComment
+{
+    public PotionTag Tag;
+    public int TagWeight;
+    public int Importance;
+    public int MinRating;
+    public int MaxRating;
+    public string TextKey;
+}

@@ -1,0 +1,5 @@
+public interface ILedgerControl
+{
+	void UpdateElements();
+	void UpdateRoutine();
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public interface IHideable
+{
+	bool IsVisible { get; }
+
+	void Hide();
+}

@@ -1,0 +1,14 @@
+using System;
+
+public enum StorageTargetSelectionMode
+{
+	None,
+	Single,
+	AllSelected,
+	Ingredient,
+	RawIngredients,
+	ProcessedIngredients,
+	PotionCategory,
+	AllIngredients,
+	AllPotions
+}

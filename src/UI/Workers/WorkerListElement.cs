@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public enum WorkerListElementType
+{
+	current,
+	hire,
+	assign
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using DialogueSystem.Database;
+using DialogueSystem.Database.Components;
+using Language.Lua;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Profiling;
+using UnityEngine;
+
+[UpdateAfter(typeof(SpawnRandomEvents))]
+[UpdateInGroup(typeof(GameSimulationGroup))]
+public partial class CallEventUpdateFunctions : SystemBase
+{
+  private EntityQuery _query;
+
+  protected override void OnCreate()
+  {
+    _query = GetEntityQuery(ComponentType.ReadOnly<HourTickEvent>());
+    RequireSingletonForUpdate<Database.Initialized>();
+    RequireForUpdate(_query);
+  }
+
+  private List<DelayedScriptCall> _delayedScripts = new List<DelayedScriptCall>();
+
+  protected override void OnUpdate()
+  {
+    Entities
+      .WithName("CallEventUpdateFunctions")
+      .ForEach(
+        (Entity eventEntity, ref ActiveRandomEvent randomEvent) =>
+        {
+          Database.RandomEvent eventData = Database.GetItem<Database.RandomEvent>(randomEvent.Id);
+
+          if (!String.IsNullOrEmpty(eventData.HourUpdateFunc))
+          {
+            LuaFunction luaFunction = Lua.Environment.GetValue(eventData.HourUpdateFunc) as LuaFunction;
+            if (luaFunction == null)
+            {
+              Debug.LogError("Event update function " + eventData.HourUpdateFunc + " not found");
+              return;
+            }
+
+            LuaTable data = LuaCommands.GetRandomEventData(eventEntity, randomEvent);
+
+            _delayedScripts.Add(new DelayedScriptCall()
+            {
+              eventName = eventData.EventName,
+              functionName = eventData.HourUpdateFunc,
+              function = luaFunction,
+              eventData = data
+            });
+          }
+        })
+      .WithoutBurst()
+      .Run();
+  }
+
+  class DelayedScriptCall
+  {
+    public string eventName;
+    public string functionName;
+    public LuaFunction function;
+    public LuaTable eventData;
+  }
+}

@@ -1,0 +1,69 @@
+// Stand-in for Unity's asset objects (ScriptableObject, Sprite, Texture, Texture2D, Material): they hold values; nothing is drawn.
+using System;
+
+namespace UnityEngine
+{
+    public partial class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
+            instance.name = "";
+            instance.GetType().GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(instance, null);
+            instance.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(instance, null);
+            return instance;
+        }
+    }
+
+    public partial class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+    }
+
+    public partial class Texture2D : Texture
+    {
+        internal Texture2D()
+        {
+        }
+
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+    }
+
+    public partial class Sprite : Object
+    {
+        public Texture2D texture { get; internal set; }
+        public Rect rect { get; internal set; }
+        public Vector2 pivot { get; internal set; }
+        public float pixelsPerUnit { get; internal set; } = 100f;
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public partial class Material : Object
+    {
+        internal Material()
+        {
+        }
+
+        public Material(Material source)
+        {
+            if (source != null)
+            {
+                name = source.name;
+                color = source.color;
+            }
+        }
+
+        public Color color { get; set; } = Color.white;
+    }
+}

@@ -5,7 +5,7 @@ using DG.Tweening;
 using UnityEngine.EventSystems;
 using TMPro;
 using Unity.Entities;
-using Equipment;
+using static Equipment;
 using System;
 using Unity.Transforms;
 using PixelCrushers.DialogueSystem;

@@ -3,7 +3,7 @@ using TMPro;
 using Unity.Entities;
 using System.Collections.Generic;
 using Unity.Transforms;
-using Equipment;
+using static Equipment;
 using UnityEngine.UI;
 using DG.Tweening;
 using System;

@@ -14,7 +14,7 @@ using TMPro;
 
 using Spine;
 using Spine.Unity;
-using Database;
+using static Database;
 using Unity.Mathematics;
 
 /// <summary>

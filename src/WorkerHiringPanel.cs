@@ -13,7 +13,7 @@ using Unity.Collections;
 using TMPro;
 
 using System.Collections;
-using Database;
+using static Database;
 
 public class WorkerHiringPanel : MonoUIPanel, IHideable
 {

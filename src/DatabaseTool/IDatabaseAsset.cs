@@ -1,5 +1,5 @@
 using System;
-using Database;
+using static Database;
 
 public interface IDatabaseAsset<T>
 	where T : IDatabaseItem

@@ -1,4 +1,3 @@
-using DbTool;
 
 using Unity.Entities;
 using UnityEngine;

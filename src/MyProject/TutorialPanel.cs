@@ -1,5 +1,4 @@
 using BrunoMikoski.AnimationSequencer;
-using DbTool;
 using DG.Tweening;
 using System;
 using System.Collections;

@@ -9,7 +9,7 @@ using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine.Video;
 using Spine.Unity;
-using Database;
+using static Database;
 using System;
 
 public class TutorialManager : MonoBehaviour, ISaveDataOwner

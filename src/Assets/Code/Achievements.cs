@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Database;
+using static Database;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -3,7 +3,6 @@ using System.Collections;
 using Unity.Entities;
 using System;
 using PixelCrushers.DialogueSystem;
-using DataTable;
 
 public class GameManager : MonoBehaviour
 {

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Database;
+using static Database;
 
 [CreateAssetMenu(fileName = "New Recipe", menuName = "PT/Database/Recipe")]
 public class RecipeAsset : StaticDataAsset, IDatabaseAsset<PotionRecipe>

@@ -1,5 +1,5 @@
 using System;
-using Database;
+using static Database;
 using Unity.Entities;
 using UnityEngine;
 using Unity.Collections;

@@ -1,4 +1,4 @@
-using Equipment;
+using static Equipment;
 using Spine;
 using Spine.Unity;
 using Unity.Collections;

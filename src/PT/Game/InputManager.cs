@@ -1,5 +1,3 @@
-using GameEvents;
-using PT.Map;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -6,7 +6,7 @@ using Zallelia.Dbtool.Client;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using System.Linq;
-using Inventory;
+using static Inventory;
 using TMPro;
 using Unity.Collections;
 

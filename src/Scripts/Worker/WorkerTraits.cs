@@ -1,9 +1,9 @@
-using Database;
+using static Database;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
-using WorkManager;
+using static WorkManager;
 
 public class WorkerTraits
 {

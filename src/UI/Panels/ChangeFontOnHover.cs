@@ -1,4 +1,3 @@
-using Zallelia.Localization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

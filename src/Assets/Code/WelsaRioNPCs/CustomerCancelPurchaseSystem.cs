@@ -1,5 +1,5 @@
 using Customer;
-using RoomContent;
+using static RoomContent;
 using Unity.Entities;
 
 [UpdateAfter(typeof(CustomerActionPlanner))]

@@ -1,6 +1,5 @@
 using System.Linq;
 using BovineLabs.Event.Systems;
-using Data;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

@@ -1,5 +1,4 @@
 using System;
-using GameConfig;
 using Unity.Entities;
 using UnityEngine;
 

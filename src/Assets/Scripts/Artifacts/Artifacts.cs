@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Database;
+using static Database;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -2,8 +2,7 @@ using TMPro;
 using UnityEngine;
 using Unity.Entities;
 using Unity.Collections;
-using Database;
-using DrasaRel.Utilities;
+using static Database;
 
 public class LedgerWorkerHoverTrait : MonoBehaviour
 {

@@ -1,10 +1,10 @@
 using Unity.Entities;
 using Unity.Collections;
-using Database;
+using static Database;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using SoulMirror;
+using static SoulMirror;
 
 [System.Serializable]
 public class LedgerWorkerStats

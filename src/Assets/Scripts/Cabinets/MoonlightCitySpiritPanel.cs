@@ -1,5 +1,5 @@
 using System;
-using Equipment;
+using static Equipment;
 using TMPro;
 using Unity.Entities;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Equipment;
-using Inventory;
+using static Equipment;
+using static Inventory;
 using TMPro;
 using Unity.Entities;
 using UnityEngine;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AnimationSequencer;
-using PortraitAuthoring;
-using PotionCraftEngine.Util;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Database;
+using static Database;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Unity.Entities;

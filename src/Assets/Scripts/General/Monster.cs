@@ -4,7 +4,6 @@ using AK.Wwise;
 
 using BovineLabs.Event.Systems;
 
-using DialogueSystem;
 
 using PixelCrushers.DialogueSystem;
 

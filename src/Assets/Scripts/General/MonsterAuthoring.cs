@@ -2,7 +2,6 @@ using AK.Wwise;
 
 using BovineLabs.Event.Systems;
 
-using DialogueSystem;
 
 using Unity.Entities;
 

@@ -2,13 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Inventory;
+using static Inventory;
 using TMPro;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using Equipment;
+using static Equipment;
 using UnityEngine.AddressableAssets;
 
 public class ProductionSchematicListElement : MonoBehaviour

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Settings;
 using PixelCrushers.DialogueSystem;
 
 public class GameSetting

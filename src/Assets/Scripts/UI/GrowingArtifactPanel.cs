@@ -1,4 +1,4 @@
-using Database;
+using static Database;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using Localization;
 using Unity.Burst;
 
 [System.Serializable]

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using BovineLabs.Event.Systems;
-using Equipment;
+using static Equipment;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -20,7 +20,7 @@ using UnityEngine;
 
 using BovineLabs.Event;
 
-using Database;
+using static Database;
 using PixelCrushers.DialogueSystem;
 
 using OdinSerializer;

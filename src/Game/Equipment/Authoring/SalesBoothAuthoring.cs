@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using Zallelia.DBTool.Client;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -2,7 +2,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using Zallelia.DBTool.Client;
 
 [UpdateInGroup(typeof(EquipmentSystemGroup))]
 public class UpdateSalesBoothNeedsOperator : SystemBase

@@ -1,5 +1,5 @@
 using BovineLabs.Event.Systems;
-using Shop;
+using static Shop;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;

@@ -1,6 +1,6 @@
 using System;
-using Equipment;
-using Storage;
+using static Equipment;
+using static Storage;
 using Unity.Burst;
 using Unity.Burst.Intrinsics;
 using Unity.Collections;

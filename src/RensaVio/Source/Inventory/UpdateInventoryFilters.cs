@@ -1,5 +1,5 @@
 using System;
-using Equipment;
+using static Equipment;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;

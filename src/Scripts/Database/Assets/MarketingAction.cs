@@ -1,4 +1,4 @@
-using Shop;
+using static Shop;
 using UnityEngine;
 using Unity.Entities;
 using UnityEngine.AddressableAssets;

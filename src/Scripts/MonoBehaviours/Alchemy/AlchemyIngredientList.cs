@@ -5,7 +5,6 @@ using Zallelia.Dbtool;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Database = Zallelia.Dbtool.Client.Database;
 using Unity.Entities;
 using PixelCrushers.DialogueSystem;
 

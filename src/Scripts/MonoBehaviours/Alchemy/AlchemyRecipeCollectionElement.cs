@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Database = Zallelia.Dbtool.Client.Database;
 
 public class AlchemyRecipeCollectionElement : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using Unity.Entities;
 using Zallelia.Dbtool;
 using System.Collections.Generic;
-using Database = Zallelia.Dbtool.Client.Database;
 using System;
 using Unity.Transforms;
 using System.Linq;

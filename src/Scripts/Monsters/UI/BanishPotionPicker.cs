@@ -2,7 +2,6 @@ using UnityEngine;
 using Unity.Entities;
 using System.Collections.Generic;
 using System;
-using UI.MainMenu.Settings.Panels;
 using TMPro;
 using UnityEngine.AddressableAssets;
 

@@ -1,4 +1,3 @@
-using Empyrion;
 using Unity.Core;
 
 public class SerializeSaveJobData

@@ -1,7 +1,6 @@
 using System;
-using Database;
+using static Database;
 using UnityEngine;
-using Physiognomy;
 
 [CreateAssetMenu(menuName = "PT/Database/Launch Marketing Campaign", fileName = "New Launch Campaign")]
 public class LaunchCampaignAsset : StaticDataAsset, IDatabaseAsset<LaunchMarketingCampaign>

@@ -1,9 +1,8 @@
-using Database;
+using static Database;
 using Language.Lua;
 using OdinSerializer;
 using UnityEngine;
 using UnityEngine.Serialization;
-using Physiognomy;
 
 public class LaunchMarketingComment
 {

@@ -4,7 +4,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Equipment;
+using static Equipment;
 using UnityEngine;
 using Unity.Profiling;
 

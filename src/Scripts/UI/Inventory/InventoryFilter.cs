@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Unity.Entities;
 using UnityEngine;
-using Database = Inventory.Database;
 
 public class InventoryFilterData
 {

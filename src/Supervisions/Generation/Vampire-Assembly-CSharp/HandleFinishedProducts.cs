@@ -4,7 +4,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Entities.Serialization;
 using Unity.Jobs;
-using Equipment;
+using static Equipment;
 
 [UpdateInGroup(typeof(PlanningSystemGroup)), UpdateBefore(typeof(CycleProductionOrder)), UpdateAfter(typeof(CleanupWorkOrders))]
 public partial class HandleFinishedProducts : SystemBase

@@ -6,8 +6,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using Unity.Entities;
 using Unity.Transforms;
-using Inventory;
-using Equipment;
+using static Inventory;
+using static Equipment;
 
 public class EquipmentPanel : EntityUIPanel, IHideable
 {

@@ -3,7 +3,6 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
 using UnityEngine;
-using Inventory = FS_Inventory.Inventory;
 
 /// <summary>
 /// Stores information about a (conceptual) growing artifact.

@@ -1,6 +1,5 @@
 using System;
 using PixelCrushers;
-using Base;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;

@@ -8,7 +8,7 @@ using Unity.Transforms;
 using Unity.Profiling;
 using Debug = UnityEngine.Debug;
 using UnityEngine;
-using Equipment;
+using static Equipment;
 
 [UpdateInGroup(typeof(PlanningSystemGroup))]
 [UpdateAfter(typeof(CycleProductionOrder))]

@@ -7,7 +7,6 @@ using Unity.Jobs;
 using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.UI;
-using Assets.Scripts.GameScripts.PlayerActions;
 using System;
 using Random = Unity.Mathematics.Random;
 using UnityEngine.Localization;

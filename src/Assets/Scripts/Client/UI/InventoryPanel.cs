@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Inventory;
+using static Inventory;
 using TMPro;
 using Unity.Entities;
 using UnityEngine;

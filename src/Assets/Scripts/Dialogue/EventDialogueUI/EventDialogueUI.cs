@@ -1,5 +1,4 @@
-using Bovine.Extensions;
-using Database;
+using static Database;
 using Language.Lua;
 using PixelCrushers.DialogueSystem;
 using PixelCrushers.DialogueSystem.UnityGUI;

@@ -1,4 +1,3 @@
-using Bovine.Extensions;
 using Language.Lua;
 using PixelCrushers.DialogueSystem;
 using System;

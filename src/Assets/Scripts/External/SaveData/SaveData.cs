@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Empyrion;
-using Empyrion.Goals;
-using Empyrion.NotificationDialogue;
 using Unity.Collections;
 using Unity.Core;
 using Unity.Entities;

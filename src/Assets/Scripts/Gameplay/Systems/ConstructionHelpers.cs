@@ -1,5 +1,3 @@
-using DataConfigs;
-using Helper;
 using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Entities;
@@ -7,7 +5,6 @@ using Unity.Mathematics;
 using Unity.Profiling;
 using Unity.Transforms;
 using UnityEngine;
-using WorkOrderPlanner.Components;
 
 [Unity.Entities.UpdateInGroup(typeof(LateSimulationSystemGroup))]
 [Unity.Entities.UpdateBefore(typeof(EntityPrefabCommandBufferSystem))]

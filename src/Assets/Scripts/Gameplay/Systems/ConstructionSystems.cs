@@ -1,17 +1,10 @@
 using Unity.Entities;
 using Unity.Collections;
-using Data.Gameplay.Components;
 using UnityEngine;
-using Data.Items;
-using DataConfigs;
-using Helper;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
-using WorkOrderPlanner;
-using WorkOrderPlanner.Components;
-using OptimizedBuildingGridSystem;
-using DataConfigs.Gameplay;
+using static WorkOrderPlanner;
 using Unity.Profiling;
 using static Placeable;
 

@@ -1,9 +1,9 @@
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
-using Storage;
-using Inventory;
-using Equipment;
+using static Storage;
+using static Inventory;
+using static Equipment;
 
 [UpdateInGroup(typeof(EquipmentSystemGroup))]
 [UpdateAfter(typeof(UpdateProcessingMachines))]

@@ -1,7 +1,7 @@
 using Unity.Collections;
 using Unity.Entities;
-using Storage;
-using Inventory;
+using static Storage;
+using static Inventory;
 
 [UpdateInGroup(typeof(EarlySimulationGroup))]
 public class UpdatePortalPalletLinks : SystemBase

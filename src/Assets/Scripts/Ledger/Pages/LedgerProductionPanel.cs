@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Equipment;
+using static Equipment;
 using BovineLabs.Event.Systems;
 using Unity.Collections;
 using Unity.Entities;

@@ -4,7 +4,7 @@ using Unity.Mathematics;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using System.Diagnostics;
-using Database;
+using static Database;
 
 [UpdateInGroup(typeof(NPCSystemGroup))]
 [UpdateAfter(typeof(Customer.CustomerActionPlanner))]

@@ -1,4 +1,3 @@
-using Entities.Authoring.NPC;
 using Unity.Entities;
 using Unity.Transforms;
 using UnityEngine;

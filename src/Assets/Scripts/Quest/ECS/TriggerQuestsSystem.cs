@@ -1,7 +1,7 @@
 using System;
 using BovineLabs.Core;
 using BovineLabs.Event.Systems;
-using Database;
+using static Database;
 using Unity.Entities;
 using UnityEngine;
 using PixelCrushers.DialogueSystem;

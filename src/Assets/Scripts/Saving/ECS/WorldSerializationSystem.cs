@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Database;
-using Inventory;
+using static Database;
+using static Inventory;
 using BovineLabs.Core;
 using BovineLabs.Event.Systems;
 using PixelCrushers.DialogueSystem;

@@ -1,4 +1,3 @@
-using Static;
 using System;
 using Unity.Collections;
 using Unity.Entities;

@@ -11,7 +11,6 @@ using PixelCrushers.DialogueSystem;
 using Unity.Entities;
 
 using UnityEngine.Assertions;
-using Database = GalaxyCSharp.Database;
 
 public class LedgerFactionsPanel : MonoBehaviour, ILedgerPanel
 {

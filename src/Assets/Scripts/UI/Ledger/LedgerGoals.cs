@@ -9,7 +9,6 @@ using UnityEngine.Localization.Settings;
 using TMPro;
 using DG.Tweening;
 using Unity.Collections;
-using Database = GalaxyCSharp.Database;
 
 public class LedgerGoalsData
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Inventory;
+using static Inventory;
 using PixelCrushers;
 using PixelCrushers.DialogueSystem;
 using Unity.Collections;

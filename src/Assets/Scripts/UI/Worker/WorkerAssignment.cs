@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
-using Inventory;
+using static Inventory;
 using TMPro;
 using Unity.Collections;
 using Unity.Entities;

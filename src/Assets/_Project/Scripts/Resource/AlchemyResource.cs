@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Localization;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;
-using Potency;
-using Inventory;
+using static Inventory;
 
 /// <summary>
 /// A data form that is instantiated into an entity for a potion

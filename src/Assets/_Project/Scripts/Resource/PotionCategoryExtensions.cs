@@ -1,4 +1,3 @@
-using Localization;
 
 public static class PotionCategoryExtensions 
 {

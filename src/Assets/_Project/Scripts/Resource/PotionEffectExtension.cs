@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using Localization;
 using UnityEngine;
 
 public static class PotionEffectExtension 

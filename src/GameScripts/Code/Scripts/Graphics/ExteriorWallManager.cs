@@ -1,4 +1,3 @@
-using Ephemera.NBMiniMono;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Ephemera.NBMiniMono;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.U2D;

@@ -5,8 +5,6 @@ using UnityEngine;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
-using Kitchen;
-using Kitchen.Layouts;
 using Unity.Mathematics;
 
 [UpdateAfter(typeof(House.UpdateEntrances))]

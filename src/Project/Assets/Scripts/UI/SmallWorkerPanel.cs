@@ -1,5 +1,5 @@
 using System;
-using Database;
+using static Database;
 using Spine.Unity;
 using TMPro;
 using Unity.Entities;

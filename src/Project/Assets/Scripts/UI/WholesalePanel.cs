@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using BovineLabs.Event.Events.Base;
-using Database;
-using Inventory;
+using static Database;
+using static Inventory;
 using TMPro;
 using Unity.Collections;
 using Unity.Entities;

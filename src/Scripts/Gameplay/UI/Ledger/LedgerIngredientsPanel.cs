@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BovineLabs.Event.Systems;
-using Dbtool.Client;
 using TMPro;
-using Typeless;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using DC.ConvertersCore;
 using Unity.Entities;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using Inventory;
+using static Inventory;
 using Unity.Entities;
 using Unity.Entities.UniversalDelegates;
 using UnityEngine;

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
-using Inventory;
+using static Inventory;
 
 /// The code for the VIP customers pulling the trigger to throw a rather large party at the plot
 /// House.

@@ -1,4 +1,4 @@
-using Inventory;
+using static Inventory;
 using DG.Tweening;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DialogueSystem.Database;
-using DialogueSystem.Database.Components;
 using Language.Lua;
 using PixelCrushers.DialogueSystem;
 using Unity.Entities;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using BovineLabs.Event;
 using BovineLabs.Event.Systems;
-using DBDefinitions;
 using Spine;
 using Spine.Unity;
 using Unity.Burst;
@@ -14,7 +13,7 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Worker;
+using static Worker;
 using Skin = Spine.Skin;
 
 public class SpineAnimation

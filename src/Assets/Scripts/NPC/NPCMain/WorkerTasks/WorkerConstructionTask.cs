@@ -1,4 +1,3 @@
-using DC;
 using Unity.Entities;
 using UnityEngine;
 using Unity.Mathematics;

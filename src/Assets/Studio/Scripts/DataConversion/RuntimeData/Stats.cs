@@ -1,5 +1,5 @@
 using BovineLabs.Event.Systems;
-using Ledger;
+using static Ledger;
 using System;
 using System.Collections.Generic;
 using System.Linq;

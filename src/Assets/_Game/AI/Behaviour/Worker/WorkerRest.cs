@@ -4,7 +4,6 @@ using Unity.Burst.Intrinsics;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
-using NPC = Bubbles.AI.Requests.NPC;
 namespace Bubbles.AI.Behaviour.Worker {
 	/// <summary>
 	/// Creates a rest task for idle workers that are resting.

@@ -1,5 +1,3 @@
-using Code.Data;
-using Code.UI;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;

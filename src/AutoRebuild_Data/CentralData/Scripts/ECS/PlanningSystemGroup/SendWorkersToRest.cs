@@ -3,7 +3,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
-using Worker;
+using static Worker;
 
 [UpdateBefore(typeof(WorkManager.AssignOrders))]
 [UpdateInGroup(typeof(PlanningSystemGroup))]

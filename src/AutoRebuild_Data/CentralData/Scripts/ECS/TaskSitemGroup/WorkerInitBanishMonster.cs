@@ -2,7 +2,7 @@ using BovineLabs.Event.Systems;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
-using Worker;
+using static Worker;
 
 [UpdateAfter(typeof(NPCTaskNextAction))]
 [UpdateInGroup(typeof(NPCSystemGroup))]

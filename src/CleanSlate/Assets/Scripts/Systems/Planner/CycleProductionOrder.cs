@@ -7,7 +7,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Profiling;
 using UnityEngine.Profiling;
-using Equipment;
+using static Equipment;
 using BovineLabs.Event.Systems;
 using Unity.Transforms;
 

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Data.StateData;
-using Game.Building;
-using Game.Performance;
-using Stats;
+using static Stats;
 using TMPro;
 using Unity.Entities;
 using UnityEngine;

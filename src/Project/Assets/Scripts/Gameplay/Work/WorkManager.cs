@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BovineLabs.Event.Systems;
-using DataStructures;
 using Unity.Burst;
 using Unity.Jobs;
 using UnityEngine;
@@ -9,7 +8,6 @@ using Unity.Entities;
 using Unity.Collections;
 using Unity.Mathematics;
 using Unity.Transforms;
-using TigerForge;
 
 
 

@@ -1,6 +1,3 @@
-using Klocki.Core;
-using Klocki.Core.Grid;
-using Klocki.Resources.Scripts;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;

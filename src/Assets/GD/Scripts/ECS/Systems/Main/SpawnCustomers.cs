@@ -1,4 +1,3 @@
-using Base;
 using System;
 using PixelCrushers;
 using Unity.Collections;

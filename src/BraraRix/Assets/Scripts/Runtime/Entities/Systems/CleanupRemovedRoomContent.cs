@@ -1,6 +1,5 @@
 using System;
 using BovineLabs.Event.Systems;
-using BraraRix.Layout;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,8 +1,6 @@
 using Unity.Entities;
-using Kitchen;
 using Unity.Collections;
 using Unity.Mathematics;
-using InventorySystem;
 
 /// <summary>
 ///  Removes the room contents changed from entities. This needs to run after all systems that alter room contents.

@@ -1,4 +1,4 @@
-using Customer;
+using static Customer;
 using static RoomContent;
 using Unity.Entities;
 

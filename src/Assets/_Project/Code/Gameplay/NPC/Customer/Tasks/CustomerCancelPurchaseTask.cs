@@ -1,6 +1,6 @@
 using Unity.Entities;
 
-namespace Customer {
+using static Customer;
 #region Usings
 
 using Unity.Profiling;
@@ -185,5 +185,4 @@ public partial class CustomerCancelPurchaseTask : SystemBase
 
     }
 
-}
 }

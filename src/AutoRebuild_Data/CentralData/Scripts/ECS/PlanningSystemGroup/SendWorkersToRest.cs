@@ -30,10 +30,10 @@ public class SendWorkersToRest : SystemBase
 
     protected override void OnUpdate()
     {
-        var staminaRestThreshold = DataBase.Get.instance.staminaLimitResting;
+        var staminaRestThreshold = GameManager.Config.workers.minStamina;
         var totalCapacity = _crewQuartersQuery.CalculateEntityCount();
         var totalResting = 0;
-        var staminaLimit = RecruitmentRoll.GetRestStaminaLimitModifier();
+        var staminaLimit = GameManager.Config.workers.allowRestWhenStaminaLessThan;
 
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
         var assignmentData = WorkerAssignments.GetForRead(this);
@@ -41,10 +41,10 @@ public class SendWorkersToRest : SystemBase
         var crewQuarters = _crewQuartersQuery.ToComponentDataArray<CrewQuarters>(Allocator.TempJob);
 
         var gameTime = GetSingleton<GameTime>().Time;
-        var idleRestTime1 = SenateManager.GetIdleRestTime1();
-        var idleRestPct1 = SenateManager.GetIdleRestPct1();
-        var idleRestTime2 = SenateManager.GetIdleRestTime2();
-        var idleRestPct2 = SenateManager.GetIdleRestPct2();
+        var idleRestTime1 = GameManager.Config.workers.idleRestHours1 * GameManager.Config.time.secondsPerGameHour;
+        var idleRestPct1 = GameManager.Config.workers.idleRestStaminaPercentage1;
+        var idleRestTime2 = GameManager.Config.workers.idleRestHours2 * GameManager.Config.time.secondsPerGameHour;
+        var idleRestPct2 = GameManager.Config.workers.idleRestStaminaPercentage2;
 
 
         Entities

@@ -12,6 +12,7 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
+            [field: SerializeField]
             public string text { get; set; }
         }
 
@@ -20,8 +21,10 @@ namespace TMPro
         {
         }
 
+        [SerializeField]
         int _value;
 
+        [field: SerializeField]
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 

@@ -1,5 +1,6 @@
 // Stand-in for TextMeshPro's TMPro.TMP_InputField: the edited text and caret kept as values, with value-changed and submit events that call their listeners.
 using System;
+using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
@@ -17,6 +18,7 @@ namespace TMPro
         {
         }
 
+        [SerializeField]
         string _text = "";
         bool _focused;
         int _caretPosition;

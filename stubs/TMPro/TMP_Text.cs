@@ -11,6 +11,7 @@ namespace TMPro
     {
         static readonly Regex Tags = new Regex("<[^>]*>");
 
+        [SerializeField]
         string _text = "";
 
         public virtual string text
@@ -25,9 +26,13 @@ namespace TMPro
             }
         }
 
+        [field: SerializeField]
         public TMP_FontAsset font { get; set; }
+        [field: SerializeField]
         public float fontSize { get; set; } = 36f;
+        [field: SerializeField]
         public FontStyles fontStyle { get; set; }
+        [field: SerializeField]
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
         public void SetText(string sourceText) => text = sourceText;

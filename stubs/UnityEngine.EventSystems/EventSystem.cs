@@ -18,6 +18,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
+        [field: SerializeField]
         public bool sendNavigationEvents { get; set; } = true;
 
         protected override void OnEnable()

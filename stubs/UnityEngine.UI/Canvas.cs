@@ -10,9 +10,13 @@ namespace UnityEngine
 
     public sealed partial class Canvas : Behaviour
     {
+        [field: SerializeField]
         public RenderMode renderMode { get; set; }
+        [field: SerializeField]
         public Camera worldCamera { get; set; }
+        [field: SerializeField]
         public bool overrideSorting { get; set; }
+        [field: SerializeField]
         public int sortingOrder { get; set; }
 
         // Canvases are not drawn, so there is no pending geometry to bring up to date.
@@ -23,6 +27,7 @@ namespace UnityEngine
 
     public sealed partial class CanvasGroup : Behaviour
     {
+        [SerializeField]
         float _alpha = 1f;
 
         public float alpha

@@ -7,7 +7,9 @@ namespace UnityEngine.UI
     {
         Material _material;
 
+        [field: SerializeField]
         public virtual Color color { get; set; } = Color.white;
+        [field: SerializeField]
         public virtual bool raycastTarget { get; set; } = true;
 
         public virtual Material materialForRendering => _material ??= new Material(null) { name = "Default UI Material" };
@@ -19,9 +21,12 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
+        [SerializeField]
         float _fillAmount = 1f;
 
+        [field: SerializeField]
         public Sprite sprite { get; set; }
+        [field: SerializeField]
         public bool preserveAspect { get; set; }
 
         public float fillAmount

@@ -5,12 +5,15 @@ namespace UnityEngine.UI
 {
     public abstract partial class LayoutGroup : UIBehaviour
     {
+        [field: SerializeField]
         public RectOffset padding { get; set; } = new RectOffset();
+        [field: SerializeField]
         public TextAnchor childAlignment { get; set; }
     }
 
     public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
+        [field: SerializeField]
         public float spacing { get; set; }
     }
 
@@ -24,14 +27,19 @@ namespace UnityEngine.UI
 
     public partial class GridLayoutGroup : LayoutGroup
     {
+        [field: SerializeField]
         public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        [field: SerializeField]
         public Vector2 spacing { get; set; }
     }
 
     public partial class LayoutElement : UIBehaviour
     {
+        [field: SerializeField]
         public float minWidth { get; set; } = -1;
+        [field: SerializeField]
         public float preferredWidth { get; set; } = -1;
+        [field: SerializeField]
         public float preferredHeight { get; set; } = -1;
     }
 
@@ -44,6 +52,7 @@ namespace UnityEngine.UI
             PreferredSize
         }
 
+        [field: SerializeField]
         public FitMode verticalFit { get; set; }
     }
 

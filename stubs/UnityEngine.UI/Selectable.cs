@@ -16,10 +16,15 @@ namespace UnityEngine.UI
             Animation
         }
 
+        [field: SerializeField]
         public bool interactable { get; set; } = true;
+        [field: SerializeField]
         public Transition transition { get; set; } = Transition.ColorTint;
+        [field: SerializeField]
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        [field: SerializeField]
         public SpriteState spriteState { get; set; }
+        [field: SerializeField]
         public Graphic targetGraphic { get; set; }
         public Image image
         {
@@ -71,7 +76,9 @@ namespace UnityEngine.UI
         {
         }
 
+        [SerializeField]
         bool _isOn;
+        [SerializeField]
         ToggleGroup _group;
 
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
@@ -87,7 +94,8 @@ namespace UnityEngine.UI
             get => _group;
             set
             {
-                _group?.Toggles.Remove(this);
+                if (_group != null)
+                    _group.Toggles.Remove(this);
                 _group = value;
                 if (_group == null)
                     return;
@@ -98,6 +106,20 @@ namespace UnityEngine.UI
         }
 
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (_group != null && !_group.Toggles.Contains(this))
+                _group.Toggles.Add(this);
+        }
+
+        protected override void OnDisable()
+        {
+            if (_group != null)
+                _group.Toggles.Remove(this);
+            base.OnDisable();
+        }
 
         void Set(bool value, bool notify)
         {
@@ -119,6 +141,7 @@ namespace UnityEngine.UI
     {
         internal readonly List<Toggle> Toggles = new List<Toggle>();
 
+        [field: SerializeField]
         public bool allowSwitchOff { get; set; }
 
         internal void TurnOthersOff(Toggle on, bool notify)

@@ -12,9 +12,13 @@ namespace UnityEngine.UI
         {
         }
 
+        [SerializeField]
         float _minValue;
+        [SerializeField]
         float _maxValue = 1f;
+        [SerializeField]
         bool _wholeNumbers;
+        [SerializeField]
         float _value;
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
@@ -74,11 +78,16 @@ namespace UnityEngine.UI
 
     public partial class ScrollRect : UIBehaviour, IScrollHandler
     {
+        [SerializeField]
         Vector2 _normalizedPosition;
 
+        [field: SerializeField]
         public RectTransform content { get; set; }
+        [field: SerializeField]
         public RectTransform viewport { get; set; }
+        [field: SerializeField]
         public bool horizontal { get; set; } = true;
+        [field: SerializeField]
         public bool vertical { get; set; } = true;
 
         public Vector2 normalizedPosition
@@ -99,19 +108,18 @@ namespace UnityEngine.UI
             set => normalizedPosition = new Vector2(_normalizedPosition.x, value);
         }
 
-        // Moves by the wheel delta, in pixels of the part of the content that lies outside the view.
+        // Moves by the wheel delta, in pixels of the part of the content that lies outside the view; content that fits doesn't move.
         public virtual void OnScroll(PointerEventData data)
         {
             if (!IsActive())
                 return;
             var delta = data.scrollDelta;
-            var view = viewport != null ? viewport.rect.size : (transform as RectTransform)?.rect.size ?? Vector2.zero;
+            var view = viewport != null ? viewport.rect.size : transform is RectTransform own ? own.rect.size : Vector2.zero;
             var size = content != null ? content.rect.size : view;
-            var hidden = new Vector2(Math.Max(1f, size.x - view.x), Math.Max(1f, size.y - view.y));
-            if (horizontal)
-                horizontalNormalizedPosition -= delta.x / hidden.x;
-            if (vertical)
-                verticalNormalizedPosition += delta.y / hidden.y;
+            if (horizontal && size.x > view.x)
+                horizontalNormalizedPosition -= delta.x / (size.x - view.x);
+            if (vertical && size.y > view.y)
+                verticalNormalizedPosition += delta.y / (size.y - view.y);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.EventSystems handler interfaces: what a component implements to hear pointer and selection events.
+// Stand-in for Unity's UnityEngine.EventSystems handler interfaces: what a component implements to hear pointer and scroll events.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler

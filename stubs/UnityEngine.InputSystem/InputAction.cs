@@ -50,7 +50,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public InputActionType type { get; }
-        public InputActionMap actionMap { get; internal set; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(_bindings.ToArray());
         public bool enabled => _enabled;
         public InputActionPhase phase => _enabled ? InputActionPhase.Waiting : InputActionPhase.Disabled;
@@ -59,7 +58,7 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
 
-        public void AddBinding(string path) => _bindings.Add(new InputBinding { path = path, action = name });
+        public void AddBinding(string path) => _bindings.Add(new InputBinding { path = path });
 
         public void Enable() => _enabled = true;
 
@@ -80,7 +79,6 @@ namespace UnityEngine.InputSystem
     {
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string action { get; set; }
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
     }
 

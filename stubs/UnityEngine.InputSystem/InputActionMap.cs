@@ -15,13 +15,12 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name = null) => this.name = name;
 
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(_actions.ToArray());
         public bool enabled => _actions.Count > 0 && _actions.All(a => a.enabled);
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
         {
-            var action = new InputAction(name, type, binding) { actionMap = this };
+            var action = new InputAction(name, type, binding);
             _actions.Add(action);
             return action;
         }
@@ -85,7 +84,7 @@ namespace UnityEngine.InputSystem
 
         public InputActionMap AddActionMap(string name)
         {
-            var map = new InputActionMap(name) { asset = this };
+            var map = new InputActionMap(name);
             _maps.Add(map);
             return map;
         }

@@ -26,11 +26,7 @@ namespace UnityEngine.UI
         public SpriteState spriteState { get; set; }
         [field: SerializeField]
         public Graphic targetGraphic { get; set; }
-        public Image image
-        {
-            get => targetGraphic as Image;
-            set => targetGraphic = value;
-        }
+        public Image image => targetGraphic as Image;
     }
 
     [Serializable]

@@ -1,6 +1,4 @@
-// Stand-in for TextMeshPro's TMPro.TMP_Text and TextMeshProUGUI: text, font and style kept as values, SetText's {0}/{0:2} formatting, sizes as plain estimates; nothing is drawn.
-using System.Globalization;
-using System.Text;
+// Stand-in for TextMeshPro's TMPro.TMP_Text and TextMeshProUGUI: text, font and style kept as values, sizes as plain estimates; nothing is drawn.
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -36,30 +34,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
         public void SetText(string sourceText) => text = sourceText;
-
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0);
-
-        // Writes {n} as the n-th argument and {n:d} with d decimals, as TextMeshPro's SetText does.
-        static string Format(string source, params float[] args)
-        {
-            if (source == null)
-                return "";
-            var result = new StringBuilder();
-            for (var i = 0; i < source.Length; i++)
-            {
-                var close = source[i] == '{' ? source.IndexOf('}', i) : -1;
-                var parts = close > i ? source.Substring(i + 1, close - i - 1).Split(':') : null;
-                if (parts != null && int.TryParse(parts[0], out var index) && index >= 0 && index < args.Length)
-                {
-                    var decimals = parts.Length > 1 && int.TryParse(parts[1], out var d) ? d : -1;
-                    result.Append(decimals >= 0 ? args[index].ToString("F" + decimals, CultureInfo.InvariantCulture) : args[index].ToString(CultureInfo.InvariantCulture));
-                    i = close;
-                }
-                else
-                    result.Append(source[i]);
-            }
-            return result.ToString();
-        }
 
         // No mesh is built (nothing is drawn); the update is announced as TextMeshPro does.
         public void ForceMeshUpdate() => TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this);

@@ -1,0 +1,62 @@
+// Stand-in for DOTween's DG.Tweening.DOTween: makes tweens and sequences, keeps the live ones and steps them once a frame of the stand-in engine.
+using System.Collections.Generic;
+using DG.Tweening.Core;
+using UnityEngine;
+
+namespace DG.Tweening
+{
+    public static class DOTween
+    {
+        static readonly List<Tween> Active = new List<Tween>();
+        static bool _hooked;
+
+        internal static void Register(Tween tween)
+        {
+            if (!_hooked)
+            {
+                _hooked = true;
+                StandInEngine.UpdatePhase.Add(Update);
+            }
+            Active.Add(tween);
+        }
+
+        internal static void Unregister(Tween tween) => Active.Remove(tween);
+
+        static void Update()
+        {
+            foreach (var tween in Active.ToArray())
+                tween.Step();
+        }
+
+        public static Sequence Sequence() => new Sequence();
+
+        public static TweenerCore<T> To<T>(DOGetter<T> getter, DOSetter<T> setter, T endValue, float duration) =>
+            new TweenerCore<T>(getter, setter, endValue, duration);
+
+        // A punch shakes around the start value and ends back on it.
+        public static TweenerCore<Vector3> Punch(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 direction, float duration, int vibrato = 10, float elasticity = 1f) =>
+            new TweenerCore<Vector3>(getter, setter, getter(), duration, (start, end) => start);
+
+        public static int Kill(object targetOrId, bool complete = false)
+        {
+            int count = 0;
+            foreach (var tween in Active.ToArray())
+            {
+                if (tween.Owner != null || (!Equals(tween.target, targetOrId) && !Equals(tween.id, targetOrId)))
+                    continue;
+                tween.Kill(complete);
+                count++;
+            }
+            return count;
+        }
+
+        public static int KillAll(bool complete = false)
+        {
+            var all = Active.ToArray();
+            foreach (var tween in all)
+                if (tween.Owner == null)
+                    tween.Kill(complete);
+            return all.Length;
+        }
+    }
+}

@@ -41,6 +41,7 @@ namespace DG.Tweening
         internal bool Completed;
         internal bool Paused;
         internal bool Started;
+        internal bool AtEnd;
         internal TweenCallback onStart;
         internal TweenCallback onUpdate;
         internal TweenCallback onStepComplete;
@@ -85,6 +86,7 @@ namespace DG.Tweening
                 onStart?.Invoke();
             }
             ApplyEnd();
+            AtEnd = true;
             onUpdate?.Invoke();
             onStepComplete?.Invoke();
             Completed = true;
@@ -108,6 +110,7 @@ namespace DG.Tweening
             Started = true;
             onStart?.Invoke();
             ApplyEnd();
+            AtEnd = true;
             onUpdate?.Invoke();
             onStepComplete?.Invoke();
         }
@@ -120,7 +123,7 @@ namespace DG.Tweening
 
         public float Duration(bool includeLoops = true) => includeLoops && loops > 1 ? duration * loops : duration;
 
-        public float ElapsedDirectionalPercentage() => Completed ? 1f : 0f;
+        public float ElapsedDirectionalPercentage() => AtEnd ? 1f : 0f;
 
         public void Kill(bool complete = false)
         {
@@ -154,6 +157,7 @@ namespace DG.Tweening
                 return;
             ApplyStart();
             Completed = false;
+            AtEnd = false;
             Started = false;
             Paused = false;
             ApplyEnd();
@@ -165,6 +169,7 @@ namespace DG.Tweening
                 return;
             ApplyStart();
             Completed = false;
+            AtEnd = false;
             Paused = true;
         }
 

@@ -1,18 +1,28 @@
-// Stand-in for Spine-Unity's components (SkeletonDataAsset, SkeletonRenderer, SkeletonAnimation, SkeletonGraphic, BoundingBoxFollower): they hold a Skeleton and an AnimationState that their Update advances; nothing is drawn.
+// Stand-in for Spine-Unity's components (SkeletonDataAsset, which reads its skeleton data file, SkeletonRenderer, SkeletonAnimation, SkeletonGraphic, BoundingBoxFollower): they hold a Skeleton and an AnimationState that their Update advances; nothing is drawn.
 using UnityEngine;
 
 namespace Spine.Unity
 {
     public class SkeletonDataAsset : ScriptableObject
     {
+        public TextAsset skeletonJSON;
         public float defaultMix;
         SkeletonData _skeletonData;
 
-        // The data of this asset; with no art here it starts blank, named after the asset, and the game or a test may fill it.
+        // The data read from the asset's skeleton file; with no file (no art here) it is blank, named after the asset.
         public SkeletonData GetSkeletonData(bool quiet)
         {
             if (_skeletonData == null)
-                _skeletonData = new SkeletonData { Name = name };
+            {
+                if (skeletonJSON != null && !string.IsNullOrEmpty(skeletonJSON.text))
+                    _skeletonData = SkeletonJsonReader.Read(skeletonJSON.text, name);
+                else
+                {
+                    if (!quiet)
+                        Debug.LogWarning($"SkeletonDataAsset '{name}' has no skeleton data file: its skeleton is blank.");
+                    _skeletonData = new SkeletonData { Name = name };
+                }
+            }
             return _skeletonData;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for BrunoMikoski's AnimationSequencer AnimationSequencerController: Play runs its sequence as a DOTween stand-in sequence, which ends on the next frame and raises the start, progress and finished events; Kill stops it.
+// Stand-in for BrunoMikoski's AnimationSequencer AnimationSequencerController: Play runs its sequence as a DOTween stand-in sequence, which ends on the next frame and raises the progress and finished events; Kill stops it.
 using System;
 using System.Collections;
 using DG.Tweening;
@@ -9,13 +9,10 @@ namespace BrunoMikoski.AnimationSequencer
 {
     public class AnimationSequencerController : MonoBehaviour
     {
-        public UnityEvent OnStartEvent = new UnityEvent();
         public UnityEvent OnProgressEvent = new UnityEvent();
         public UnityEvent OnFinishedEvent = new UnityEvent();
 
         public Sequence PlayingSequence { get; private set; }
-
-        public bool IsPlaying => PlayingSequence != null && PlayingSequence.IsPlaying();
 
         public void Play() => Play(null);
 
@@ -24,9 +21,8 @@ namespace BrunoMikoski.AnimationSequencer
             PlayingSequence?.Kill();
             var sequence = DOTween.Sequence();
             PlayingSequence = sequence;
-            sequence.SetTarget(this)
-                .OnStart(() => OnStartEvent.Invoke())
-                .OnUpdate(() => OnProgressEvent.Invoke())
+            sequence.target = this;
+            sequence.OnUpdate(() => OnProgressEvent.Invoke())
                 .OnComplete(() =>
                 {
                     OnFinishedEvent.Invoke();
@@ -38,7 +34,7 @@ namespace BrunoMikoski.AnimationSequencer
         {
             Play();
             var sequence = PlayingSequence;
-            while (sequence.IsActive() && !sequence.IsComplete())
+            while (sequence.IsActive() && !sequence.Completed)
                 yield return null;
         }
 
@@ -49,11 +45,6 @@ namespace BrunoMikoski.AnimationSequencer
                 return;
             PlayingSequence.Kill(complete);
             PlayingSequence = null;
-        }
-
-        public void Complete()
-        {
-            PlayingSequence?.Complete();
         }
 
         public void ResetToInitialState()
@@ -68,7 +59,7 @@ namespace BrunoMikoski.AnimationSequencer
         public void SetProgress(float progress)
         {
             if (progress >= 1f)
-                Complete();
+                PlayingSequence?.Complete();
             else
                 PlayingSequence?.Rewind();
         }

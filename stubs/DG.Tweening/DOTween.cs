@@ -37,26 +37,17 @@ namespace DG.Tweening
         public static TweenerCore<Vector3> Punch(DOGetter<Vector3> getter, DOSetter<Vector3> setter, Vector3 direction, float duration, int vibrato = 10, float elasticity = 1f) =>
             new TweenerCore<Vector3>(getter, setter, getter(), duration, (start, end) => start);
 
-        public static int Kill(object targetOrId, bool complete = false)
+        internal static int Kill(object target, bool complete = false)
         {
             int count = 0;
             foreach (var tween in Active.ToArray())
             {
-                if (tween.Owner != null || (!Equals(tween.target, targetOrId) && !Equals(tween.id, targetOrId)))
+                if (tween.Owner != null || !Equals(tween.target, target))
                     continue;
                 tween.Kill(complete);
                 count++;
             }
             return count;
-        }
-
-        public static int KillAll(bool complete = false)
-        {
-            var all = Active.ToArray();
-            foreach (var tween in all)
-                if (tween.Owner == null)
-                    tween.Kill(complete);
-            return all.Length;
         }
     }
 }

@@ -6,7 +6,6 @@ namespace DG.Tweening
     public sealed class Sequence : Tween
     {
         readonly List<(float at, Tween tween, TweenCallback callback)> _items = new List<(float, Tween, TweenCallback)>();
-        float _lastStart;
 
         internal Sequence()
         {
@@ -28,33 +27,13 @@ namespace DG.Tweening
 
         public Sequence Append(Tween t)
         {
-            _lastStart = duration;
             Add(duration, t, null);
-            return this;
-        }
-
-        public Sequence Join(Tween t)
-        {
-            Add(_lastStart, t, null);
             return this;
         }
 
         public Sequence Insert(float atPosition, Tween t)
         {
             Add(atPosition, t, null);
-            return this;
-        }
-
-        public Sequence Prepend(Tween t)
-        {
-            float shift = t.delay + t.Duration();
-            for (int i = 0; i < _items.Count; i++)
-                _items[i] = (_items[i].at + shift, _items[i].tween, _items[i].callback);
-            duration += shift;
-            _lastStart = 0f;
-            t.Owner = this;
-            t.ApplyStart();
-            _items.Insert(0, (0f, t, null));
             return this;
         }
 
@@ -67,12 +46,6 @@ namespace DG.Tweening
         public Sequence AppendCallback(TweenCallback callback)
         {
             Add(duration, null, callback);
-            return this;
-        }
-
-        public Sequence InsertCallback(float atPosition, TweenCallback callback)
-        {
-            Add(atPosition, null, callback);
             return this;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for DOTween's DG.Tweening shortcut extensions (DOMove, DOScale, DOFade, DOColor, DOAnchorPos, DOPunch*, DOShake*, DOKill ...): each makes a tween of one value of its target.
+// Stand-in for DOTween's DG.Tweening shortcut extensions (DOMoveX, DOLocalMove, DOScale, DOFade, DOColor, DOAnchorPos, DOPunch*, DOShake*, DOKill ...): each makes a tween of one value of its target.
 using System;
 using System.Reflection;
 using DG.Tweening.Core;
@@ -35,9 +35,6 @@ namespace DG.Tweening
 
         // Transform
 
-        public static TweenerCore<Vector3> DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false) =>
-            On(target, new TweenerCore<Vector3>(() => target.position, v => target.position = v, endValue, duration));
-
         public static TweenerCore<float> DOMoveX(this Transform target, float endValue, float duration, bool snapping = false) =>
             On(target, new TweenerCore<float>(() => target.position.x, x => target.position = new Vector3(x, target.position.y, target.position.z), endValue, duration));
 
@@ -60,8 +57,6 @@ namespace DG.Tweening
             {
                 case RotateMode.LocalAxisAdd:
                     return On(target, new TweenerCore<Quaternion>(() => target.localRotation, q => target.localRotation = q, start * Quaternion.Euler(endValue), duration));
-                case RotateMode.WorldAxisAdd:
-                    return On(target, new TweenerCore<Quaternion>(() => target.rotation, q => target.rotation = q, Quaternion.Euler(endValue) * target.rotation, duration));
                 default:
                     return On(target, new TweenerCore<Quaternion>(() => target.rotation, q => target.rotation = q, Quaternion.Euler(endValue), duration));
             }
@@ -83,9 +78,6 @@ namespace DG.Tweening
         }
 
         // RectTransform
-
-        public static TweenerCore<Vector2> DOAnchorPos(this RectTransform target, Vector2 endValue, float duration, bool snapping = false) =>
-            On(target, new TweenerCore<Vector2>(() => target.anchoredPosition, v => target.anchoredPosition = v, endValue, duration));
 
         public static TweenerCore<float> DOAnchorPosX(this RectTransform target, float endValue, float duration, bool snapping = false) =>
             On(target, new TweenerCore<float>(() => target.anchoredPosition.x, x => target.anchoredPosition = new Vector2(x, target.anchoredPosition.y), endValue, duration));

@@ -26,10 +26,8 @@ namespace DG.Tweening
 
     public enum RotateMode
     {
-        Fast,
-        FastBeyond360,
-        WorldAxisAdd,
-        LocalAxisAdd
+        Fast = 0,
+        LocalAxisAdd = 3
     }
 
     public delegate void TweenCallback();
@@ -42,22 +40,16 @@ namespace DG.Tweening
         internal bool Paused;
         internal bool Started;
         internal bool AtEnd;
-        internal TweenCallback onStart;
         internal TweenCallback onUpdate;
-        internal TweenCallback onStepComplete;
         internal TweenCallback onComplete;
-        internal TweenCallback onKill;
 
-        public object id;
-        public object target;
-        public float duration;
-        public float delay;
-        public int loops = 1;
-        public LoopType loopType;
-        public Ease ease = Ease.OutQuad;
-        public bool isIndependentUpdate;
-        public bool autoKill = true;
-        public float timeScale = 1f;
+        internal object target;
+        internal float duration;
+        internal float delay;
+        internal int loops = 1;
+        internal LoopType loopType;
+        internal Ease ease = Ease.OutQuad;
+        internal bool autoKill = true;
 
         protected Tween()
         {
@@ -80,15 +72,10 @@ namespace DG.Tweening
         {
             if (Killed || Completed)
                 return;
-            if (!Started)
-            {
-                Started = true;
-                onStart?.Invoke();
-            }
+            Started = true;
             ApplyEnd();
             AtEnd = true;
             onUpdate?.Invoke();
-            onStepComplete?.Invoke();
             Completed = true;
             onComplete?.Invoke();
             if (autoKill)
@@ -108,20 +95,14 @@ namespace DG.Tweening
             if (Started)
                 return;
             Started = true;
-            onStart?.Invoke();
             ApplyEnd();
             AtEnd = true;
             onUpdate?.Invoke();
-            onStepComplete?.Invoke();
         }
 
         public bool IsActive() => !Killed;
 
-        public bool IsPlaying() => !Killed && !Completed && !Paused;
-
-        public bool IsComplete() => Completed;
-
-        public float Duration(bool includeLoops = true) => includeLoops && loops > 1 ? duration * loops : duration;
+        internal float Duration() => loops > 1 ? duration * loops : duration;
 
         public float ElapsedDirectionalPercentage() => AtEnd ? 1f : 0f;
 
@@ -136,10 +117,9 @@ namespace DG.Tweening
             Killed = true;
             DOTween.Unregister(this);
             KillContents();
-            onKill?.Invoke();
         }
 
-        public void Complete()
+        internal void Complete()
         {
             if (loops >= 0)
                 Finish();
@@ -147,23 +127,8 @@ namespace DG.Tweening
                 ApplyEnd();
         }
 
-        public void Play() => Paused = false;
-
-        public void Pause() => Paused = true;
-
-        public void Restart()
-        {
-            if (Killed)
-                return;
-            ApplyStart();
-            Completed = false;
-            AtEnd = false;
-            Started = false;
-            Paused = false;
-            ApplyEnd();
-        }
-
-        public void Rewind()
+        // Back to the start values, paused.
+        internal void Rewind()
         {
             if (Killed)
                 return;
@@ -220,40 +185,10 @@ namespace DG.Tweening
             return t;
         }
 
-        public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween
-        {
-            t.isIndependentUpdate = isIndependentUpdate;
-            return t;
-        }
-
-        public static T SetId<T>(this T t, object id) where T : Tween
-        {
-            t.id = id;
-            return t;
-        }
-
-        public static T SetTarget<T>(this T t, object target) where T : Tween
-        {
-            t.target = target;
-            return t;
-        }
-
-        public static T SetAutoKill<T>(this T t, bool autoKill = true) where T : Tween
-        {
-            t.autoKill = autoKill;
-            return t;
-        }
-
         public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween
         {
             if (isRelative && t is Tweener tweener)
                 tweener.MakeRelative();
-            return t;
-        }
-
-        public static T OnStart<T>(this T t, TweenCallback action) where T : Tween
-        {
-            t.onStart = action;
             return t;
         }
 
@@ -263,21 +198,9 @@ namespace DG.Tweening
             return t;
         }
 
-        public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween
-        {
-            t.onStepComplete = action;
-            return t;
-        }
-
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween
         {
             t.onComplete = action;
-            return t;
-        }
-
-        public static T OnKill<T>(this T t, TweenCallback action) where T : Tween
-        {
-            t.onKill = action;
             return t;
         }
     }

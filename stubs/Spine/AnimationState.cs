@@ -1,4 +1,4 @@
-// Stand-in for Spine's Spine.AnimationState and TrackEntry: tracks of queued animations advanced by Update, raising Start, Complete, End and Event; an animation missing from the data (no art here) plays as a blank one of no length.
+// Stand-in for Spine's Spine.AnimationState and TrackEntry: tracks of queued animations advanced by Update, raising Event, Complete and End; an animation missing from the data (no art here) plays as a blank one of no length.
 using System;
 
 namespace Spine
@@ -18,44 +18,23 @@ namespace Spine
         public bool Loop { get; set; }
         public float Delay { get; set; }
         public float TrackTime { get; set; }
-        public float TrackEnd { get; set; } = float.MaxValue;
-        public float AnimationStart { get; set; }
-        public float AnimationEnd { get; set; }
         public float TimeScale { get; set; } = 1f;
-        public float Alpha { get; set; } = 1f;
-        public float MixDuration { get; set; }
         public TrackEntry Next { get; internal set; }
-        public TrackEntry Previous { get; internal set; }
 
-        internal bool Started;
+        internal float TrackEnd = float.MaxValue;
+        internal float MixDuration;
         internal bool CompletedOnce;
 
-        public event AnimationState.TrackEntryDelegate Start;
-        public event AnimationState.TrackEntryDelegate Interrupt;
         public event AnimationState.TrackEntryDelegate End;
-        public event AnimationState.TrackEntryDelegate Dispose;
         public event AnimationState.TrackEntryDelegate Complete;
         public event AnimationState.TrackEntryEventDelegate Event;
 
-        public float AnimationTime
+        // When the entry has played its animation through once more (for a looping entry, the end of its current loop).
+        internal float TrackComplete
         {
             get
             {
-                float length = AnimationEnd - AnimationStart;
-                if (Loop)
-                    return length == 0 ? AnimationStart : AnimationStart + TrackTime % length;
-                return Math.Min(TrackTime + AnimationStart, AnimationEnd);
-            }
-        }
-
-        // True once the track time has reached the end of the animation (for a looping entry, its first loop).
-        public bool IsComplete => TrackTime >= AnimationEnd - AnimationStart;
-
-        public float TrackComplete
-        {
-            get
-            {
-                float duration = AnimationEnd - AnimationStart;
+                float duration = Animation.Duration;
                 if (duration != 0)
                 {
                     if (Loop)
@@ -67,10 +46,7 @@ namespace Spine
             }
         }
 
-        internal void OnStart() => Start?.Invoke(this);
-        internal void OnInterrupt() => Interrupt?.Invoke(this);
         internal void OnEnd() => End?.Invoke(this);
-        internal void OnDispose() => Dispose?.Invoke(this);
         internal void OnComplete() => Complete?.Invoke(this);
         internal void OnEvent(Event e) => Event?.Invoke(this, e);
 
@@ -85,14 +61,11 @@ namespace Spine
 
         static readonly Animation EmptyAnimation = new Animation("<empty>", 0);
 
+        readonly ExposedList<TrackEntry> Tracks = new ExposedList<TrackEntry>();
+
         public AnimationStateData Data { get; }
-        public ExposedList<TrackEntry> Tracks { get; } = new ExposedList<TrackEntry>();
         public float TimeScale { get; set; } = 1f;
 
-        public event TrackEntryDelegate Start;
-        public event TrackEntryDelegate Interrupt;
-        public event TrackEntryDelegate End;
-        public event TrackEntryDelegate Dispose;
         public event TrackEntryDelegate Complete;
         public event TrackEntryEventDelegate Event;
 
@@ -111,9 +84,9 @@ namespace Spine
                 throw new ArgumentNullException(nameof(animation));
             var current = GetCurrent(trackIndex);
             if (current != null)
-                DisposeNext(current);
+                current.Next = null;
             var entry = NewEntry(trackIndex, animation, loop);
-            SetCurrent(trackIndex, entry, true);
+            SetCurrent(trackIndex, entry);
             return entry;
         }
 
@@ -129,7 +102,7 @@ namespace Spine
             {
                 var first = NewEntry(trackIndex, animation, loop);
                 first.Delay = delay;
-                SetCurrent(trackIndex, first, true);
+                SetCurrent(trackIndex, first);
                 return first;
             }
             while (last.Next != null)
@@ -139,7 +112,6 @@ namespace Spine
             if (delay <= 0)
                 delay = Math.Max(delay + last.TrackComplete - entry.MixDuration, 0);
             entry.Delay = delay;
-            entry.Previous = last;
             last.Next = entry;
             return entry;
         }
@@ -152,31 +124,6 @@ namespace Spine
             return entry;
         }
 
-        public TrackEntry AddEmptyAnimation(int trackIndex, float mixDuration, float delay)
-        {
-            var entry = AddAnimation(trackIndex, EmptyAnimation, false, delay);
-            entry.MixDuration = mixDuration;
-            entry.TrackEnd = mixDuration;
-            return entry;
-        }
-
-        public void ClearTracks()
-        {
-            for (int i = 0; i < Tracks.Count; i++)
-                ClearTrack(i);
-            Tracks.Clear();
-        }
-
-        public void ClearTrack(int trackIndex)
-        {
-            var current = GetCurrent(trackIndex);
-            if (current == null)
-                return;
-            DisposeNext(current);
-            Tracks.Items[trackIndex] = null;
-            RaiseEnd(current);
-        }
-
         // Advances every track: raises the events and Complete of what was passed, and moves on to queued entries.
         public void Update(float delta)
         {
@@ -186,11 +133,6 @@ namespace Spine
                 var current = Tracks.Items[i];
                 if (current == null)
                     continue;
-                if (!current.Started)
-                {
-                    current.Started = true;
-                    RaiseStart(current);
-                }
                 float currentDelta = delta * current.TimeScale;
                 if (current.Delay > 0)
                 {
@@ -209,16 +151,15 @@ namespace Spine
                 {
                     float over = current.TrackTime - next.Delay;
                     next.Delay = 0;
-                    next.Previous = null;
                     current.Next = null;
-                    SetCurrent(i, next, true);
+                    SetCurrent(i, next);
                     next.TrackTime = over;
                     continue;
                 }
                 if (!current.Loop && current.TrackTime >= current.TrackEnd)
                 {
                     Tracks.Items[i] = null;
-                    RaiseEnd(current);
+                    current.OnEnd();
                 }
             }
         }
@@ -239,59 +180,23 @@ namespace Spine
             TrackIndex = trackIndex,
             Animation = animation,
             Loop = loop,
-            AnimationEnd = animation.Duration,
             MixDuration = Data.DefaultMix
         };
 
-        void SetCurrent(int index, TrackEntry entry, bool interrupt)
+        // Makes the entry the track's current one; the one it replaces ends.
+        void SetCurrent(int index, TrackEntry entry)
         {
             while (Tracks.Count <= index)
                 Tracks.Add(null);
             var from = Tracks.Items[index];
             Tracks.Items[index] = entry;
-            if (from != null)
-            {
-                if (interrupt)
-                {
-                    from.OnInterrupt();
-                    Interrupt?.Invoke(from);
-                }
-                RaiseEnd(from);
-            }
-            entry.Started = true;
-            RaiseStart(entry);
-        }
-
-        void DisposeNext(TrackEntry entry)
-        {
-            var next = entry.Next;
-            entry.Next = null;
-            while (next != null)
-            {
-                next.OnDispose();
-                Dispose?.Invoke(next);
-                next = next.Next;
-            }
-        }
-
-        void RaiseStart(TrackEntry entry)
-        {
-            entry.OnStart();
-            Start?.Invoke(entry);
-        }
-
-        void RaiseEnd(TrackEntry entry)
-        {
-            entry.OnEnd();
-            End?.Invoke(entry);
-            entry.OnDispose();
-            Dispose?.Invoke(entry);
+            from?.OnEnd();
         }
 
         // Raises the events keyed between the two track times, then Complete when an end of the animation was passed.
         void RaiseTimed(TrackEntry entry, float from, float to)
         {
-            float duration = entry.AnimationEnd - entry.AnimationStart;
+            float duration = entry.Animation.Duration;
             foreach (var e in entry.Animation.Events)
             {
                 float at = e.Time;

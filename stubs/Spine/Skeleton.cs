@@ -1,4 +1,4 @@
-// Stand-in for Spine's Spine.Skeleton, Bone and Slot: the posed instance of a SkeletonData with its skin, bones, slots, flip and color; nothing is drawn.
+// Stand-in for Spine's Spine.Skeleton, Bone and Slot: the posed instance of a SkeletonData with its skin, bones, slots, flip and alpha; nothing is drawn.
 using System;
 
 namespace Spine
@@ -8,11 +8,11 @@ namespace Spine
         public BoneData Data { get; }
         public Skeleton Skeleton { get; }
         public Bone Parent { get; }
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Rotation { get; set; }
-        public float ScaleX { get; set; }
-        public float ScaleY { get; set; }
+        internal float X;
+        internal float Y;
+        internal float Rotation;
+        internal float ScaleX;
+        internal float ScaleY;
 
         public Bone(BoneData data, Skeleton skeleton, Bone parent)
         {
@@ -22,7 +22,7 @@ namespace Spine
             SetToSetupPose();
         }
 
-        public void SetToSetupPose()
+        internal void SetToSetupPose()
         {
             X = Data.X;
             Y = Data.Y;
@@ -41,7 +41,7 @@ namespace Spine
             float py = Y + x * sin + y * cos;
             if (Parent != null)
                 return Parent.LocalToWorld(px, py);
-            return (Skeleton.X + px * Skeleton.ScaleX, Skeleton.Y + py * Skeleton.ScaleY);
+            return (px * Skeleton.ScaleX, py * Skeleton.ScaleY);
         }
 
         public float WorldX => LocalToWorld(0, 0).x;
@@ -56,10 +56,6 @@ namespace Spine
         public Bone Bone { get; }
         public Skeleton Skeleton => Bone.Skeleton;
         public Attachment Attachment { get; set; }
-        public float R { get; set; } = 1f;
-        public float G { get; set; } = 1f;
-        public float B { get; set; } = 1f;
-        public float A { get; set; } = 1f;
 
         public Slot(SlotData data, Bone bone)
         {
@@ -73,16 +69,11 @@ namespace Spine
     public class Skeleton
     {
         public SkeletonData Data { get; }
-        public ExposedList<Bone> Bones { get; } = new ExposedList<Bone>();
-        public ExposedList<Slot> Slots { get; } = new ExposedList<Slot>();
+        internal readonly ExposedList<Bone> Bones = new ExposedList<Bone>();
+        internal readonly ExposedList<Slot> Slots = new ExposedList<Slot>();
         public Skin Skin { get; private set; }
-        public float X { get; set; }
-        public float Y { get; set; }
         public float ScaleX { get; set; } = 1f;
         public float ScaleY { get; set; } = 1f;
-        public float R { get; set; } = 1f;
-        public float G { get; set; } = 1f;
-        public float B { get; set; } = 1f;
         public float A { get; set; } = 1f;
 
         public Skeleton(SkeletonData data)
@@ -95,11 +86,9 @@ namespace Spine
             SetSlotsToSetupPose();
         }
 
-        public Bone RootBone => Bones.Count > 0 ? Bones.Items[0] : null;
-
         public Bone FindBone(string boneName) => Bones.Find(b => b.Data.Name == boneName);
 
-        public Slot FindSlot(string slotName) => Slots.Find(s => s.Data.Name == slotName);
+        internal Slot FindSlot(string slotName) => Slots.Find(s => s.Data.Name == slotName);
 
         public int FindSlotIndex(string slotName) => FindSlot(slotName)?.Data.Index ?? -1;
 
@@ -140,30 +129,10 @@ namespace Spine
             return Skin?.GetAttachment(slotIndex, attachmentName) ?? Data.DefaultSkin?.GetAttachment(slotIndex, attachmentName);
         }
 
-        public void SetAttachment(string slotName, string attachmentName)
-        {
-            var slot = FindSlot(slotName);
-            if (slot != null)
-                slot.Attachment = GetAttachment(slot.Data.Index, attachmentName);
-        }
-
-        public void SetToSetupPose()
-        {
-            SetBonesToSetupPose();
-            SetSlotsToSetupPose();
-        }
-
-        public void SetBonesToSetupPose()
-        {
-            foreach (var bone in Bones)
-                bone.SetToSetupPose();
-        }
-
         public void SetSlotsToSetupPose()
         {
             foreach (var slot in Slots)
             {
-                slot.R = slot.G = slot.B = slot.A = 1f;
                 slot.Attachment = GetAttachment(slot.Data.Index, slot.Data.AttachmentName);
             }
         }

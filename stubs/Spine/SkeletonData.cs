@@ -11,16 +11,6 @@ namespace Spine
         public T[] Items = new T[4];
         public int Count;
 
-        public ExposedList()
-        {
-        }
-
-        public ExposedList(IEnumerable<T> items)
-        {
-            foreach (var item in items)
-                Add(item);
-        }
-
         public T this[int index]
         {
             get => index < Count ? Items[index] : throw new ArgumentOutOfRangeException(nameof(index));
@@ -37,12 +27,6 @@ namespace Spine
             if (Count == Items.Length)
                 Array.Resize(ref Items, Items.Length * 2);
             Items[Count++] = item;
-        }
-
-        public void Clear()
-        {
-            Array.Clear(Items, 0, Count);
-            Count = 0;
         }
 
         public int IndexOf(T item) => Array.IndexOf(Items, item, 0, Count);
@@ -136,7 +120,7 @@ namespace Spine
         public float Duration { get; set; }
 
         // Events the animation raises, by time.
-        public ExposedList<Event> Events { get; } = new ExposedList<Event>();
+        internal readonly ExposedList<Event> Events = new ExposedList<Event>();
 
         public Animation(string name, float duration)
         {
@@ -180,23 +164,14 @@ namespace Spine
         readonly Dictionary<(int slot, string name), Attachment> _attachments = new Dictionary<(int, string), Attachment>();
 
         public string Name { get; }
-        public ExposedList<BoneData> Bones { get; } = new ExposedList<BoneData>();
+        internal readonly ExposedList<BoneData> Bones = new ExposedList<BoneData>();
 
         public Skin(string name) => Name = name ?? throw new ArgumentNullException(nameof(name));
 
-        public void SetAttachment(int slotIndex, string name, Attachment attachment) => _attachments[(slotIndex, name)] = attachment;
+        internal void SetAttachment(int slotIndex, string name, Attachment attachment) => _attachments[(slotIndex, name)] = attachment;
 
         public Attachment GetAttachment(int slotIndex, string name) =>
             _attachments.TryGetValue((slotIndex, name), out var a) ? a : null;
-
-        public IEnumerable<(int slotIndex, string name, Attachment attachment)> Attachments
-        {
-            get
-            {
-                foreach (var pair in _attachments)
-                    yield return (pair.Key.slot, pair.Key.name, pair.Value);
-            }
-        }
 
         // Adds the other skin's bones and attachments (the same attachment objects) to this one.
         public void AddSkin(Skin skin)
@@ -220,22 +195,20 @@ namespace Spine
     {
         public string Name { get; set; }
         public string Hash { get; set; } = "";
-        public ExposedList<BoneData> Bones { get; } = new ExposedList<BoneData>();
-        public ExposedList<SlotData> Slots { get; } = new ExposedList<SlotData>();
+        internal readonly ExposedList<BoneData> Bones = new ExposedList<BoneData>();
+        internal readonly ExposedList<SlotData> Slots = new ExposedList<SlotData>();
+        internal readonly ExposedList<EventData> Events = new ExposedList<EventData>();
+        internal Skin DefaultSkin;
         public ExposedList<Skin> Skins { get; } = new ExposedList<Skin>();
-        public Skin DefaultSkin { get; set; }
-        public ExposedList<EventData> Events { get; } = new ExposedList<EventData>();
         public ExposedList<Animation> Animations { get; } = new ExposedList<Animation>();
 
-        public BoneData FindBone(string boneName) => Bones.Find(b => b.Name == boneName);
+        internal BoneData FindBone(string boneName) => Bones.Find(b => b.Name == boneName);
 
-        public SlotData FindSlot(string slotName) => Slots.Find(s => s.Name == slotName);
-
-        public int FindSlotIndex(string slotName) => FindSlot(slotName)?.Index ?? -1;
+        public int FindSlotIndex(string slotName) => Slots.Find(s => s.Name == slotName)?.Index ?? -1;
 
         public Skin FindSkin(string skinName) => Skins.Find(s => s.Name == skinName);
 
-        public EventData FindEvent(string eventDataName) => Events.Find(e => e.Name == eventDataName);
+        internal EventData FindEvent(string eventDataName) => Events.Find(e => e.Name == eventDataName);
 
         public Animation FindAnimation(string animationName) => Animations.Find(a => a.Name == animationName);
     }

@@ -25,20 +25,13 @@ namespace Spine.Unity
             }
             return _skeletonData;
         }
-
-        public void Clear() => _skeletonData = null;
     }
 
     public class SkeletonRenderer : MonoBehaviour
     {
         public SkeletonDataAsset skeletonDataAsset;
         public string initialSkinName;
-        public bool initialFlipX;
-        public bool initialFlipY;
         protected Skeleton skeleton;
-
-        public bool valid => skeleton != null;
-        public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
 
         public Skeleton Skeleton
         {
@@ -49,8 +42,6 @@ namespace Spine.Unity
             }
         }
 
-        public SkeletonData SkeletonData => Skeleton.Data;
-
         public virtual void Awake() => Initialize(false);
 
         public virtual void Initialize(bool overwrite, bool quiet = false)
@@ -58,7 +49,7 @@ namespace Spine.Unity
             if (skeleton != null && !overwrite)
                 return;
             var data = skeletonDataAsset != null ? skeletonDataAsset.GetSkeletonData(quiet) : new SkeletonData { Name = name };
-            skeleton = new Skeleton(data) { ScaleX = initialFlipX ? -1 : 1, ScaleY = initialFlipY ? -1 : 1 };
+            skeleton = new Skeleton(data);
             if (!string.IsNullOrEmpty(initialSkinName) && initialSkinName != "default")
                 skeleton.SetSkin(initialSkinName);
         }
@@ -112,8 +103,6 @@ namespace Spine.Unity
         Skeleton _skeleton;
         Spine.AnimationState _state;
 
-        public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
-
         public Skeleton Skeleton
         {
             get
@@ -163,8 +152,6 @@ namespace Spine.Unity
     // Follows a bounding-box slot of a skeleton; it only marks where the box is, with no collider here.
     public class BoundingBoxFollower : MonoBehaviour
     {
-        public SkeletonRenderer skeletonRenderer;
-        public string slotName;
     }
 
     public static class SkeletonExtensions

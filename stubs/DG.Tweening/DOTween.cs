@@ -1,4 +1,5 @@
 // Stand-in for DOTween's DG.Tweening.DOTween: makes tweens and sequences, keeps the live ones and steps them once a frame of the stand-in engine.
+using System;
 using System.Collections.Generic;
 using DG.Tweening.Core;
 using UnityEngine;
@@ -8,15 +9,12 @@ namespace DG.Tweening
     public static class DOTween
     {
         static readonly List<Tween> Active = new List<Tween>();
-        static bool _hooked;
+        static readonly Action StepAll = Update;
 
         internal static void Register(Tween tween)
         {
-            if (!_hooked)
-            {
-                _hooked = true;
-                StandInEngine.UpdatePhase.Add(Update);
-            }
+            if (!StandInEngine.UpdatePhase.Contains(StepAll))
+                StandInEngine.UpdatePhase.Add(StepAll);
             Active.Add(tween);
         }
 
@@ -25,7 +23,18 @@ namespace DG.Tweening
         static void Update()
         {
             foreach (var tween in Active.ToArray())
-                tween.Step();
+            {
+                try
+                {
+                    tween.Step();
+                }
+                catch (Exception e)
+                {
+                    // As in DOTween, a failing callback or target ends that tween only.
+                    Debug.LogException(e);
+                    tween.Kill();
+                }
+            }
         }
 
         public static Sequence Sequence() => new Sequence();

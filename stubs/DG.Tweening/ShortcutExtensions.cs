@@ -21,15 +21,22 @@ namespace DG.Tweening
         // The value a component shows under a property name (a UI graphic's color, a canvas group's alpha, a scroll view's position...).
         static PropertyInfo Property(object target, string name, Type type)
         {
-            var p = target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
-            if (p == null || p.PropertyType != type || !p.CanRead || !p.CanWrite)
-                throw new ArgumentException($"{target.GetType().Name} has no {type.Name} property '{name}' to tween");
-            return p;
+            // The most derived declaration wins, so that a property hidden with 'new' is still found once.
+            for (var t = target.GetType(); t != null; t = t.BaseType)
+            {
+                var p = t.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (p != null && p.PropertyType == type && p.CanRead && p.CanWrite)
+                    return p;
+            }
+            return null;
         }
+
+        static PropertyInfo Required(object target, string name, Type type) =>
+            Property(target, name, type) ?? throw new ArgumentException($"{target.GetType().Name} has no {type.Name} property '{name}' to tween");
 
         static TweenerCore<T> OnProperty<T>(object target, string name, T endValue, float duration)
         {
-            var p = Property(target, name, typeof(T));
+            var p = Required(target, name, typeof(T));
             return On(target, new TweenerCore<T>(() => (T)p.GetValue(target), v => p.SetValue(target, v), endValue, duration));
         }
 
@@ -101,9 +108,9 @@ namespace DG.Tweening
 
         public static TweenerCore<float> DOFade(this Component target, float endValue, float duration)
         {
-            if (target.GetType().GetProperty("alpha", BindingFlags.Instance | BindingFlags.Public)?.PropertyType == typeof(float))
+            if (Property(target, "alpha", typeof(float)) != null)
                 return OnProperty(target, "alpha", endValue, duration);
-            var p = Property(target, "color", typeof(Color));
+            var p = Required(target, "color", typeof(Color));
             return On(target, new TweenerCore<float>(() => ((Color)p.GetValue(target)).a, a =>
             {
                 var c = (Color)p.GetValue(target);

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -69,6 +70,7 @@ namespace OdinSerializer
                 args.ErrorContext.Handled = true;
             };
             settings.Converters.Add(new KeyedDictionaryConverter());
+            settings.Converters.Add(new FixedBufferConverter());
             return JsonSerializer.Create(settings);
         }
 
@@ -132,6 +134,48 @@ namespace OdinSerializer
                     contract.CreatorParameters.Clear();
                 }
                 return contract;
+            }
+        }
+
+        // Writes the whole of a fixed-size buffer field ('fixed byte bytes[62]') as its raw bytes: reflection alone sees only its first element.
+        sealed class FixedBufferConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) =>
+                objectType.IsValueType && objectType.IsDefined(typeof(UnsafeValueTypeAttribute), false) && objectType.IsDefined(typeof(CompilerGeneratedAttribute), false);
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                int size = Marshal.SizeOf(value.GetType());
+                var bytes = new byte[size];
+                var handle = Marshal.AllocHGlobal(size);
+                try
+                {
+                    Marshal.StructureToPtr(value, handle, false);
+                    Marshal.Copy(handle, bytes, 0, size);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(handle);
+                }
+                writer.WriteValue(bytes);
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                int size = Marshal.SizeOf(objectType);
+                var bytes = new byte[size];
+                var read = serializer.Deserialize<byte[]>(reader) ?? Array.Empty<byte>();
+                Array.Copy(read, bytes, Math.Min(read.Length, size));
+                var handle = Marshal.AllocHGlobal(size);
+                try
+                {
+                    Marshal.Copy(bytes, 0, handle, size);
+                    return Marshal.PtrToStructure(handle, objectType);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(handle);
+                }
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for DOTween's DG.Tweening shortcut extensions (DOMoveX, DOLocalMove, DOScale, DOFade, DOColor, DOAnchorPos, DOPunch*, DOShake*, DOKill ...): each makes a tween of one value of its target.
+// Stand-in for DOTween's DG.Tweening shortcut extensions (DOMoveX, DOLocalMove, DOScale, DOFade, DOColor, DOAnchorPosX/Y, DOSizeDelta, DOPunch*, DOShake*, DOKill ...): each makes a tween of one value of its target.
 using System;
 using System.Reflection;
 using DG.Tweening.Core;

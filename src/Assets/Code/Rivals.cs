@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BovineLabs.Event.Systems;
-using BovineLabs.Event.Tools;
 using Zallelia.Dbtool.Client;
 using static Database;
 using static Inventory;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using BovineLabs.Saving;
 using DG.Tweening;
 using PixelCrushers;
 using PixelCrushers.DialogueSystem;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System;
 using Unity.Transforms;
 using System.Linq;
-using BovineLabs.Saving;
 using Unity.Mathematics;
 using UnityEngine.AddressableAssets;
 

@@ -1,4 +1,3 @@
-using BovineLabs.Direct;
 using Unity.Entities;
 
 public struct WorkerTaskConstruct : IComponentData, INPCTask

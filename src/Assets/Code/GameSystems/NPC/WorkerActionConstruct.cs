@@ -1,4 +1,3 @@
-using BovineLabs.Common.Utility;
 using Unity.Assertions;
 using Unity.Collections;
 using Unity.Entities;

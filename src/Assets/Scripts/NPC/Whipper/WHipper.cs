@@ -1,4 +1,3 @@
-using BovineLabs.Event.Event;
 using Unity.Entities;
 using Unity.Mathematics;
 using UnityEngine;

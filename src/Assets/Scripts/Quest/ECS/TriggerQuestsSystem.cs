@@ -1,5 +1,4 @@
 using System;
-using BovineLabs.Core;
 using BovineLabs.Event.Systems;
 using static Database;
 using Unity.Entities;

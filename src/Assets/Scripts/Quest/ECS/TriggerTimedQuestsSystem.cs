@@ -1,4 +1,3 @@
-using BovineLabs.Core;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

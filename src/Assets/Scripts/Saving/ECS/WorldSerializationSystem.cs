@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using static Database;
 using static Inventory;
-using BovineLabs.Core;
 using BovineLabs.Event.Systems;
 using PixelCrushers.DialogueSystem;
 using Unity.Burst;

@@ -1,6 +1,5 @@
 using System;
 using Galaxy;
-using Galaxy.Data;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

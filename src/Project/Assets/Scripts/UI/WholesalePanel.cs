@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BovineLabs.Event.Events.Base;
 using static Database;
 using static Inventory;
 using TMPro;

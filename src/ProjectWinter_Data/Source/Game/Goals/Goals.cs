@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BovineLabs.Event.Containers;
 using BovineLabs.Event.Systems;
-using Coffee.UIEffects;
 using UnityEngine;
 using Unity.Entities;
 using Unity.Collections;

@@ -42,13 +42,27 @@ namespace Language.Lua
         public IEnumerable<KeyValuePair<LuaValue, LuaValue>> KeyValuePairs =>
             Table.Pairs.Select(p => new KeyValuePair<LuaValue, LuaValue>(FromDyn(p.Key), FromDyn(p.Value))).ToList();
 
+        // The entries other than the array part (keys 1..Length).
+        public Dictionary<LuaValue, LuaValue> Dict
+        {
+            get
+            {
+                var length = Length;
+                var dict = new Dictionary<LuaValue, LuaValue>();
+                foreach (var p in Table.Pairs)
+                    if (!(p.Key.Type == DataType.Number && p.Key.Number >= 1 && p.Key.Number <= length && p.Key.Number % 1 == 0))
+                        dict[FromDyn(p.Key)] = FromDyn(p.Value);
+                return dict;
+            }
+        }
+
         public LuaTable MetaTable
         {
             get => Table.MetaTable == null ? null : Of(Table.MetaTable);
             set => Table.MetaTable = value?.Table;
         }
 
-        public LuaValue GetValue(string name) => FromDyn(Table.Get(name));
+        public LuaValue GetValue(string name) => name == null ? LuaNil.Nil : FromDyn(Table.Get(name));
 
         public LuaValue GetValue(int index) => FromDyn(Table.Get(index));
 

@@ -130,13 +130,11 @@ namespace Language.Lua
         public override string ToString() => "function";
         internal override DynValue ToDynValue() => _function;
 
-        public LuaValue Invoke(LuaValue[] args)
+        public LuaValue Invoke(params LuaValue[] args)
         {
             var dynArgs = args == null ? Array.Empty<DynValue>() : args.Select(ToDyn).ToArray();
             return FromDyn(PixelCrushers.DialogueSystem.Lua.State.Call(_function, dynArgs));
         }
-
-        public LuaValue Invoke() => Invoke(null);
     }
 
     // A C# value handed to Lua; indexing it in Lua goes through its metatable's __index / __newindex.

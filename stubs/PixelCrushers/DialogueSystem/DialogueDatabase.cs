@@ -95,6 +95,8 @@ namespace PixelCrushers.DialogueSystem
             set => Field.SetValue(fields, "IsPlayer", value ? "True" : "False", FieldType.Boolean);
         }
 
+        public Sprite spritePortrait => GetPortraitSprite();
+
         // The portrait named by the "Pictures" field: a blank placeholder sprite of that name (no art is loaded).
         public Sprite GetPortraitSprite()
         {

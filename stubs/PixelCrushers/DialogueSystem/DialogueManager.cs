@@ -77,14 +77,17 @@ namespace PixelCrushers.DialogueSystem
                 if (instance == null)
                     instance = Object.FindObjectOfType<DialogueSystemController>();
                 if (instance == null)
+                {
                     instance = new GameObject("Dialogue Manager").AddComponent<DialogueSystemController>();
+                    instance.madeOnDemand = true;
+                }
                 return instance;
             }
         }
 
         public static bool HasInstance => instance != null || (instance = Object.FindObjectOfType<DialogueSystemController>()) != null;
 
-        public static DatabaseManager DatabaseManager => Instance.databaseManager;
+        public static DatabaseManager DatabaseManager => Instance.DatabaseManager;
         public static DialogueDatabase MasterDatabase => Instance.masterDatabase;
 
         public static IDialogueUI DialogueUI

@@ -17,12 +17,14 @@ namespace PixelCrushers.DialogueSystem
 
         DatabaseManager _databaseManager;
         IDialogueUI _dialogueUI;
+        IDialogueUI _activeUI;
         ConversationModel _model;
         List<GameObject> _receivers;
         Transform _actor;
         int _steps;
+        internal bool madeOnDemand;
 
-        public DatabaseManager databaseManager
+        public DatabaseManager DatabaseManager
         {
             get
             {
@@ -32,7 +34,7 @@ namespace PixelCrushers.DialogueSystem
             }
         }
 
-        public DialogueDatabase masterDatabase => databaseManager.MasterDatabase;
+        public DialogueDatabase masterDatabase => DatabaseManager.MasterDatabase;
 
         // The UI that shows lines and response menus; null runs conversations on their own, taking the first valid response.
         public IDialogueUI DialogueUI
@@ -57,8 +59,13 @@ namespace PixelCrushers.DialogueSystem
         {
             if (DialogueManager.instance != null && DialogueManager.instance != this)
             {
-                Destroy(gameObject);
-                return;
+                // A manager made on demand gives way to the scene's; otherwise the first one stays.
+                if (!DialogueManager.instance.madeOnDemand)
+                {
+                    Destroy(gameObject);
+                    return;
+                }
+                Destroy(DialogueManager.instance.gameObject);
             }
             DialogueManager.instance = this;
             if (_databaseManager == null)
@@ -88,11 +95,11 @@ namespace PixelCrushers.DialogueSystem
 
         public void SetLanguage(string language) => this.language = language ?? "";
 
-        public void AddDatabase(DialogueDatabase database) => databaseManager.Add(database);
+        public void AddDatabase(DialogueDatabase database) => DatabaseManager.Add(database);
 
-        public void RemoveDatabase(DialogueDatabase database) => databaseManager.Remove(database);
+        public void RemoveDatabase(DialogueDatabase database) => DatabaseManager.Remove(database);
 
-        public void ResetDatabase(DatabaseResetOptions databaseResetOptions) => databaseManager.Reset(databaseResetOptions);
+        public void ResetDatabase(DatabaseResetOptions databaseResetOptions) => DatabaseManager.Reset(databaseResetOptions);
 
         public void StartConversation(string title) => StartConversation(title, null, null, -1);
 
@@ -136,7 +143,7 @@ namespace PixelCrushers.DialogueSystem
             lastConversationStarted = title;
             DialogueLua.SetVariable("Actor", _model.actorInfo.Name);
             DialogueLua.SetVariable("Conversant", _model.conversantInfo.Name);
-            var dialogueUI = DialogueUI;
+            var dialogueUI = _activeUI = DialogueUI;
             if (dialogueUI != null)
             {
                 dialogueUI.SelectedResponseHandler += OnSelectedResponse;
@@ -144,13 +151,15 @@ namespace PixelCrushers.DialogueSystem
             }
             Send(_receivers, "OnConversationStart", actor != null ? actor : transform);
             _steps = 0;
-            Run(_model.GetState(first));
+            var model = _model;
+            if (isConversationActive && model != null)
+                Run(model, model.GetState(first));
         }
 
         // Goes from line to line: a player's choice waits on the UI (or takes the first valid response with no UI).
-        void Run(ConversationState state)
+        void Run(ConversationModel model, ConversationState state)
         {
-            while (isConversationActive)
+            while (isConversationActive && _model == model)
             {
                 if (state == null || ++_steps > MaxStepsWithoutChoice)
                 {
@@ -161,7 +170,7 @@ namespace PixelCrushers.DialogueSystem
                 }
                 currentConversationState = state;
                 Send(_receivers, "OnConversationLine", state.subtitle);
-                var dialogueUI = DialogueUI;
+                var dialogueUI = _activeUI;
                 var shown = dialogueUI != null && !string.IsNullOrEmpty(state.subtitle.formattedText.text);
                 if (shown)
                     dialogueUI.ShowSubtitle(state.subtitle);
@@ -173,12 +182,12 @@ namespace PixelCrushers.DialogueSystem
                         return;
                     }
                     var choice = state.pcResponses.FirstOrDefault(r => r.enabled);
-                    state = choice == null ? null : _model.GetState(choice.destinationEntry);
+                    state = choice == null ? null : model.GetState(choice.destinationEntry);
                     continue;
                 }
                 if (shown)
                     dialogueUI.HideSubtitle(state.subtitle);
-                state = state.HasNPCResponse ? _model.GetState(state.firstNPCResponse.destinationEntry) : null;
+                state = state.HasNPCResponse ? model.GetState(state.firstNPCResponse.destinationEntry) : null;
             }
         }
 
@@ -186,12 +195,13 @@ namespace PixelCrushers.DialogueSystem
         {
             if (!isConversationActive || e?.response == null || !e.response.enabled)
                 return;
-            var dialogueUI = DialogueUI;
+            var dialogueUI = _activeUI;
             dialogueUI?.HideResponses();
             if (currentConversationState != null)
                 dialogueUI?.HideSubtitle(currentConversationState.subtitle);
             _steps = 0;
-            Run(_model.GetState(e.response.destinationEntry));
+            var model = _model;
+            Run(model, model.GetState(e.response.destinationEntry));
         }
 
         // Weighs the current line's links again and shows the new response menu.
@@ -200,8 +210,8 @@ namespace PixelCrushers.DialogueSystem
             if (!isConversationActive || currentConversationState == null)
                 return;
             _model.UpdateResponses(currentConversationState);
-            if (currentConversationState.HasPCResponses && DialogueUI != null)
-                DialogueUI.ShowResponses(currentConversationState.subtitle, currentConversationState.pcResponses, responseTimeout);
+            if (currentConversationState.HasPCResponses && _activeUI != null)
+                _activeUI.ShowResponses(currentConversationState.subtitle, currentConversationState.pcResponses, responseTimeout);
         }
 
         public void StopConversation()
@@ -209,7 +219,7 @@ namespace PixelCrushers.DialogueSystem
             if (!isConversationActive)
                 return;
             isConversationActive = false;
-            var dialogueUI = DialogueUI;
+            var dialogueUI = _activeUI;
             if (dialogueUI != null)
             {
                 dialogueUI.SelectedResponseHandler -= OnSelectedResponse;
@@ -219,6 +229,7 @@ namespace PixelCrushers.DialogueSystem
             Send(_receivers, "OnConversationEnd", _actor != null ? _actor : transform);
             currentConversationState = null;
             _model = null;
+            _activeUI = null;
         }
 
         // Tells the quest's listeners: OnQuestStateChange to this object and the DialogueSystemEvents' questEvents.

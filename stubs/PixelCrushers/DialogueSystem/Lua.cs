@@ -22,7 +22,20 @@ namespace PixelCrushers.DialogueSystem
             {
                 if (_state == null)
                 {
+                    // MoonSharp takes the UnityEngine stand-ins for Unity and prints that it can't load scripts from
+                    // Unity's Resources; no script is loaded that way, so that line is kept off the console.
+                    var console = Console.Out;
+                    Console.SetOut(System.IO.TextWriter.Null);
+                    try
+                    {
+                        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Script).TypeHandle);
+                    }
+                    finally
+                    {
+                        Console.SetOut(console);
+                    }
                     _state = new Script(CoreModules.Preset_Complete);
+                    _state.Options.DebugPrint = message => Debug.Log(message);
                     DialogueLua.ClearTables();
                     QuestLog.RegisterLuaFunctions();
                 }
@@ -50,11 +63,10 @@ namespace PixelCrushers.DialogueSystem
             {
                 return new Result(LuaValue.FromDyn(State.DoString(luaCode)));
             }
-            catch (InterpreterException e)
+            catch (Exception e) when (!allowExceptions)
             {
-                if (allowExceptions)
-                    throw;
-                Debug.LogError("Dialogue System: Lua code '" + luaCode + "' threw exception '" + (e.DecoratedMessage ?? e.Message) + "'");
+                var message = e is InterpreterException ie ? ie.DecoratedMessage ?? ie.Message : e.ToString();
+                Debug.LogError("Dialogue System: Lua code '" + luaCode + "' threw exception '" + message + "'");
                 return noResult;
             }
         }
@@ -88,7 +100,7 @@ namespace PixelCrushers.DialogueSystem
                 }
                 catch (TargetInvocationException e)
                 {
-                    throw new ScriptRuntimeException(functionName + ": " + (e.InnerException ?? e).Message);
+                    throw new ScriptRuntimeException(functionName + ": " + (e.InnerException ?? e));
                 }
                 return method.ReturnType == typeof(void) ? DynValue.Nil : LuaValue.ToDyn(ToLuaValue(result));
             }, functionName);
@@ -118,7 +130,12 @@ namespace PixelCrushers.DialogueSystem
             if (type.IsEnum)
                 return value.Type == DataType.String ? Enum.Parse(type, value.String, true) : Enum.ToObject(type, (int)(value.CastToNumber() ?? 0));
             if (type.IsPrimitive || type == typeof(decimal))
-                return Convert.ChangeType(value.CastToNumber() ?? 0, type, CultureInfo.InvariantCulture);
+            {
+                var number = value.CastToNumber() ?? 0;
+                if (type != typeof(double) && type != typeof(float) && type != typeof(decimal))
+                    number = Math.Truncate(number);
+                return Convert.ChangeType(number, type, CultureInfo.InvariantCulture);
+            }
             return LuaValue.FromDyn(value).Value;
         }
 

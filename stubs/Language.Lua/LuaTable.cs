@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's Language.Lua.LuaTable: a view of a table in the MoonSharp state (the same table for the same view).
+// Stand-in for the Pixel Crushers Dialogue System's Language.Lua.LuaTable: a view of a table in the MoonSharp state (the same table for the same view).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -25,7 +25,6 @@ namespace Language.Lua
         internal static LuaTable Of(Table table) => Views.TryGetValue(table, out var view) ? view : new LuaTable(table);
 
         public override object Value => this;
-        public override string GetTypeCode() => "table";
         public override string ToString() => "table";
         internal override DynValue ToDynValue() => DynValue.NewTable(Table);
 
@@ -56,12 +55,6 @@ namespace Language.Lua
             }
         }
 
-        public LuaTable MetaTable
-        {
-            get => Table.MetaTable == null ? null : Of(Table.MetaTable);
-            set => Table.MetaTable = value?.Table;
-        }
-
         public LuaValue GetValue(string name) => name == null ? LuaNil.Nil : FromDyn(Table.Get(name));
 
         public LuaValue GetValue(int index) => FromDyn(Table.Get(index));
@@ -76,8 +69,6 @@ namespace Language.Lua
 
         // Appends at the end of the array part (Lua's table.insert).
         public void AddValue(LuaValue value) => Table.Set(Length + 1, ToDyn(value));
-
-        public void RemoveKey(LuaValue key) => Table.Remove(ToDyn(key));
 
         public void Register(string name, LuaFunc function) => Table.Set(name, Callback(name, function));
     }

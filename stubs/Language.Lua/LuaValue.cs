@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's Language.Lua values (LuaValue, LuaNil, LuaBoolean, LuaNumber, LuaString, LuaFunction, LuaUserdata): views of the MoonSharp state's values.
+// Stand-in for the Pixel Crushers Dialogue System's Language.Lua values (LuaValue, LuaNil, LuaBoolean, LuaNumber, LuaString, LuaFunction, LuaUserdata): views of the MoonSharp state's values.
 using System;
 using System.Linq;
 using MoonSharp.Interpreter;
@@ -12,7 +12,6 @@ namespace Language.Lua
     {
         public abstract object Value { get; }
 
-        public abstract string GetTypeCode();
 
         // Lua truth: only nil and false are false.
         public virtual bool GetBooleanValue() => true;
@@ -65,7 +64,6 @@ namespace Language.Lua
         }
 
         public override object Value => null;
-        public override string GetTypeCode() => "nil";
         public override bool GetBooleanValue() => false;
         public override string ToString() => "nil";
         internal override DynValue ToDynValue() => DynValue.Nil;
@@ -84,7 +82,6 @@ namespace Language.Lua
 
         public bool BoolValue => _value;
         public override object Value => _value;
-        public override string GetTypeCode() => "boolean";
         public override bool GetBooleanValue() => _value;
         public override string ToString() => _value ? "true" : "false";
         internal override DynValue ToDynValue() => DynValue.NewBoolean(_value);
@@ -96,7 +93,6 @@ namespace Language.Lua
 
         public double Number { get; set; }
         public override object Value => Number;
-        public override string GetTypeCode() => "number";
         public override string ToString() => Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
         internal override DynValue ToDynValue() => DynValue.NewNumber(Number);
         public override bool Equals(object obj) => obj is LuaNumber n && n.Number.Equals(Number);
@@ -109,7 +105,6 @@ namespace Language.Lua
 
         public string Text { get; set; }
         public override object Value => Text;
-        public override string GetTypeCode() => "string";
         public override string ToString() => Text;
         internal override DynValue ToDynValue() => DynValue.NewString(Text);
         public override bool Equals(object obj) => obj is LuaString s && s.Text == Text;
@@ -123,10 +118,7 @@ namespace Language.Lua
 
         internal LuaFunction(DynValue function) => _function = function;
 
-        public LuaFunction(LuaFunc function) => _function = Callback(function.Method.Name, function);
-
         public override object Value => _function;
-        public override string GetTypeCode() => "function";
         public override string ToString() => "function";
         internal override DynValue ToDynValue() => _function;
 
@@ -154,7 +146,6 @@ namespace Language.Lua
 
         public LuaTable MetaTable { get; set; }
         public override object Value => _value;
-        public override string GetTypeCode() => "userdata";
         public override string ToString() => "userdata";
         internal override DynValue ToDynValue() => UserData.Create(this, Descriptor.Instance);
 

@@ -15,7 +15,6 @@ namespace PixelCrushers
         }
 
         public PanelState panelState { get; protected set; } = PanelState.Uninitialized;
-        public bool isOpen => panelState == PanelState.Open || panelState == PanelState.Opening;
 
         public virtual void Open()
         {

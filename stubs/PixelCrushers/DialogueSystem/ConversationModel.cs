@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's conversation pieces (ConversationModel, ConversationState, Subtitle, Response, FormattedText, CharacterInfo): entries prepared, their Lua run and their links weighed.
+// Stand-in for the Pixel Crushers Dialogue System's conversation pieces (ConversationModel, ConversationState, Subtitle, Response, FormattedText, CharacterInfo): entries prepared, their Lua run and their links weighed.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -88,7 +88,6 @@ namespace PixelCrushers.DialogueSystem
             this.pcResponses = pcResponses;
         }
 
-        public bool hasAnyResponses => HasNPCResponse || HasPCResponses;
         public bool HasNPCResponse => npcResponses != null && npcResponses.Length > 0;
         public bool HasPCResponses => pcResponses != null && pcResponses.Length > 0;
         public Response firstNPCResponse => HasNPCResponse ? npcResponses[0] : null;
@@ -122,7 +121,6 @@ namespace PixelCrushers.DialogueSystem
         public Conversation conversation { get; }
         public CharacterInfo actorInfo { get; }
         public CharacterInfo conversantInfo { get; }
-        public bool hasValidEntry => conversation?.GetFirstDialogueEntry() != null;
 
         CharacterInfo Info(Actor actor, int id)
         {
@@ -156,8 +154,6 @@ namespace PixelCrushers.DialogueSystem
             UpdateResponses(state);
             return state;
         }
-
-        public ConversationState GetState(DialogueEntry entry, bool includeLinks) => GetState(entry);
 
         // Weighs the state's links again: the lines whose conditions hold, split into the player's and the others'.
         public void UpdateResponses(ConversationState state)

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's DialogueDatabase and its assets (Asset, Actor, Item, Variable, Conversation, DialogueEntry, Link, Field, Template): plain data.
+// Stand-in for the Pixel Crushers Dialogue System's DialogueDatabase and its assets (Asset, Actor, Item, Variable, Conversation, DialogueEntry, Link, Field, Template): plain data.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,8 +38,6 @@ namespace PixelCrushers.DialogueSystem
 
         public static Field Lookup(List<Field> fields, string title) => fields?.Find(f => f.title == title);
 
-        public static bool FieldExists(List<Field> fields, string title) => Lookup(fields, title) != null;
-
         public static string LookupValue(List<Field> fields, string title) => Lookup(fields, title)?.value;
 
         public static int LookupInt(List<Field> fields, string title) =>
@@ -77,11 +75,7 @@ namespace PixelCrushers.DialogueSystem
             set => Field.SetValue(fields, "Name", value);
         }
 
-        public bool FieldExists(string title) => Field.FieldExists(fields, title);
         public string LookupValue(string title) => Field.LookupValue(fields, title);
-        public int LookupInt(string title) => Field.LookupInt(fields, title);
-        public float LookupFloat(string title) => Field.LookupFloat(fields, title);
-        public bool LookupBool(string title) => Field.LookupBool(fields, title);
     }
 
     [Serializable]
@@ -91,7 +85,7 @@ namespace PixelCrushers.DialogueSystem
 
         public bool IsPlayer
         {
-            get => LookupBool("IsPlayer");
+            get => Field.LookupBool(fields, "IsPlayer");
             set => Field.SetValue(fields, "IsPlayer", value ? "True" : "False", FieldType.Boolean);
         }
 
@@ -118,21 +112,15 @@ namespace PixelCrushers.DialogueSystem
     {
         public bool IsItem
         {
-            get => LookupBool("Is Item");
+            get => Field.LookupBool(fields, "Is Item");
             set => Field.SetValue(fields, "Is Item", value ? "True" : "False", FieldType.Boolean);
         }
     }
 
+    // A variable; its "Initial Value" field holds the value it starts with.
     [Serializable]
     public class Variable : Asset
     {
-        public string InitialValue
-        {
-            get => LookupValue("Initial Value");
-            set => Field.SetValue(fields, "Initial Value", value);
-        }
-
-        public FieldType Type => Field.Lookup(fields, "Initial Value")?.type ?? FieldType.Text;
     }
 
     [Serializable]
@@ -235,13 +223,13 @@ namespace PixelCrushers.DialogueSystem
 
         public int ActorID
         {
-            get => LookupInt("Actor");
+            get => Field.LookupInt(fields, "Actor");
             set => Field.SetValue(fields, "Actor", value.ToString(CultureInfo.InvariantCulture), FieldType.Number);
         }
 
         public int ConversantID
         {
-            get => LookupInt("Conversant");
+            get => Field.LookupInt(fields, "Conversant");
             set => Field.SetValue(fields, "Conversant", value.ToString(CultureInfo.InvariantCulture), FieldType.Number);
         }
 
@@ -262,32 +250,24 @@ namespace PixelCrushers.DialogueSystem
 
         public Actor GetActor(string actorName) => actors.Find(a => a.Name == actorName);
 
-        public Item GetItem(int id) => items.Find(i => i.id == id);
-
-        public Item GetItem(string itemName) => items.Find(i => i.Name == itemName);
-
-        public Item GetQuest(string questName) => GetItem(questName);
-
-        public Variable GetVariable(string variableName) => variables.Find(v => v.Name == variableName);
-
         public Conversation GetConversation(int conversationID) => conversations.Find(c => c.id == conversationID);
 
         public Conversation GetConversation(string conversationTitle) => conversations.Find(c => c.Title == conversationTitle);
 
-        public DialogueEntry GetDialogueEntry(Link link) => GetConversation(link.destinationConversationID)?.GetDialogueEntry(link.destinationDialogueID);
+        internal DialogueEntry GetDialogueEntry(Link link) => GetConversation(link.destinationConversationID)?.GetDialogueEntry(link.destinationDialogueID);
 
         // Adds the other database's records that this one doesn't hold yet (matched by id).
-        public void Add(DialogueDatabase other)
+        internal void Add(DialogueDatabase other)
         {
             if (other == null || other == this)
                 return;
             actors.AddRange(other.actors.Where(a => GetActor(a.id) == null));
-            items.AddRange(other.items.Where(i => GetItem(i.id) == null));
+            items.AddRange(other.items.Where(i => items.All(x => x.id != i.id)));
             variables.AddRange(other.variables.Where(v => variables.All(x => x.id != v.id)));
             conversations.AddRange(other.conversations.Where(c => GetConversation(c.id) == null));
         }
 
-        public void Clear()
+        internal void Clear()
         {
             actors.Clear();
             items.Clear();

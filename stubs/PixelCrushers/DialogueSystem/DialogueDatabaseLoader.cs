@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's database asset: reads a DialogueDatabase from the game's data folder, Data/Dialogue/<name>.json.
+// Stand-in for the Pixel Crushers Dialogue System's database asset: reads a DialogueDatabase from the game's data folder, Data/Dialogue/<name>.json.
 // Format (every key optional):
 // { "actors":    [{ "id": 1, "name": "Player", "isPlayer": true, "fields": { "Faction": "Guild", "Tier": 2 } }],
 //   "items":     [{ "id": 1, "name": "Banker/LoanWarning", "state": "unassigned", "isItem": false, "fields": { "Amount": 0 } }],

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's DialogueLua: the Actor, Item (= Quest), Variable and Conversation tables kept in the Lua state.
+// Stand-in for the Pixel Crushers Dialogue System's DialogueLua: the Actor, Item (= Quest), Variable and Conversation tables kept in the Lua state.
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -42,17 +42,14 @@ namespace PixelCrushers.DialogueSystem
             return row;
         }
 
-        public static Lua.Result GetTableField(string tableName, string element, string field) =>
+        internal static Lua.Result GetTableField(string tableName, string element, string field) =>
             new Lua.Result(Element(tableName, element, false)?.GetValue(StringToTableIndex(field)) ?? LuaNil.Nil);
 
         // Sets a field, adding the element when missing.
-        public static void SetTableField(string tableName, string element, string field, object value) =>
+        internal static void SetTableField(string tableName, string element, string field, object value) =>
             Element(tableName, element, true).SetNameValue(StringToTableIndex(field), Lua.ToLuaValue(value));
 
         public static Lua.Result GetVariable(string variable) => new Lua.Result(Table("Variable").GetValue(StringToTableIndex(variable)));
-
-        public static Lua.Result GetVariable(string variable, object defaultValue) =>
-            DoesVariableExist(variable) ? GetVariable(variable) : new Lua.Result(Lua.ToLuaValue(defaultValue));
 
         public static void SetVariable(string variable, object value) => Table("Variable").SetNameValue(StringToTableIndex(variable), Lua.ToLuaValue(value));
 

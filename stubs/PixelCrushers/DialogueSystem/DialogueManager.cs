@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's DialogueManager, DatabaseManager, DatabaseResetOptions and DialogueDebug: the static door to the one Dialogue Manager.
+// Stand-in for the Pixel Crushers Dialogue System's DialogueManager, DatabaseManager, DatabaseResetOptions and DialogueDebug: the static door to the one Dialogue Manager.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -15,7 +15,6 @@ namespace PixelCrushers.DialogueSystem
     {
         public static bool logInfo { get; set; }
         public static bool logWarnings { get; set; } = true;
-        public static bool logErrors { get; set; } = true;
     }
 
     // The loaded databases: the default (initial) one, the others added, and the master that merges them.
@@ -32,7 +31,6 @@ namespace PixelCrushers.DialogueSystem
 
         public DialogueDatabase DefaultDatabase { get; }
         public DialogueDatabase MasterDatabase { get; }
-        public IReadOnlyList<DialogueDatabase> LoadedDatabases => _loaded;
 
         // Adds a database to the master and its records to the Lua tables.
         public void Add(DialogueDatabase database)
@@ -42,13 +40,6 @@ namespace PixelCrushers.DialogueSystem
             _loaded.Add(database);
             MasterDatabase.Add(database);
             DialogueLua.AddDatabase(database);
-        }
-
-        public void Remove(DialogueDatabase database)
-        {
-            if (database == null || database == DefaultDatabase || !_loaded.Remove(database))
-                return;
-            Reset(DatabaseResetOptions.KeepAllLoaded);
         }
 
         // Refills the master and the Lua tables from the default database (RevertToDefault) or from all loaded ones.
@@ -104,13 +95,6 @@ namespace PixelCrushers.DialogueSystem
 
         public static void StartConversation(string title) => Instance.StartConversation(title);
 
-        public static void StartConversation(string title, Transform actor) => Instance.StartConversation(title, actor);
-
-        public static void StartConversation(string title, Transform actor, Transform conversant) => Instance.StartConversation(title, actor, conversant);
-
-        public static void StartConversation(string title, Transform actor, Transform conversant, int initialDialogueEntryID) =>
-            Instance.StartConversation(title, actor, conversant, initialDialogueEntryID);
-
         public static void StopConversation()
         {
             if (HasInstance)
@@ -126,10 +110,6 @@ namespace PixelCrushers.DialogueSystem
         public static void ResetDatabase(DatabaseResetOptions databaseResetOptions) => Instance.ResetDatabase(databaseResetOptions);
 
         public static void AddDatabase(DialogueDatabase database) => Instance.AddDatabase(database);
-
-        public static void RemoveDatabase(DialogueDatabase database) => Instance.RemoveDatabase(database);
-
-        public static void SetLanguage(string language) => Instance.SetLanguage(language);
 
         public static void SendUpdateTracker()
         {

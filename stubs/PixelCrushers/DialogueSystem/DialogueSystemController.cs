@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's DialogueSystemController (the Dialogue Manager object): loads the database into Lua and runs conversations with no window.
+// Stand-in for the Pixel Crushers Dialogue System's DialogueSystemController (the Dialogue Manager object): loads the database into Lua and runs conversations with no window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -97,15 +97,9 @@ namespace PixelCrushers.DialogueSystem
 
         public void AddDatabase(DialogueDatabase database) => DatabaseManager.Add(database);
 
-        public void RemoveDatabase(DialogueDatabase database) => DatabaseManager.Remove(database);
-
         public void ResetDatabase(DatabaseResetOptions databaseResetOptions) => DatabaseManager.Reset(databaseResetOptions);
 
         public void StartConversation(string title) => StartConversation(title, null, null, -1);
-
-        public void StartConversation(string title, Transform actor) => StartConversation(title, actor, null, -1);
-
-        public void StartConversation(string title, Transform actor, Transform conversant) => StartConversation(title, actor, conversant, -1);
 
         // Starts a conversation by title: OnConversationStart goes to the participants, then the lines follow their links.
         public void StartConversation(string title, Transform actor, Transform conversant, int initialDialogueEntryID)

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's DialogueSystemEvents: UnityEvents that the Dialogue Manager raises (quest state changes).
+// Stand-in for the Pixel Crushers Dialogue System's DialogueSystemEvents: UnityEvents that the Dialogue Manager raises (quest state changes).
 using System;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's dialogue UI contract (IDialogueUI, AbstractDialogueUI, AbstractDialogueUIControls): the UI keeps what it is asked to show; nothing is drawn.
+// Stand-in for the Pixel Crushers Dialogue System's dialogue UI contract (IDialogueUI, AbstractDialogueUI, AbstractDialogueUIControls): the UI keeps what it is asked to show; nothing is drawn.
 using System;
 using UnityEngine;
 

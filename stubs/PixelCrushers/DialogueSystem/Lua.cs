@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's Lua (Run, IsTrue, Environment, RegisterFunction, Result, LuaTableWrapper): one MoonSharp state for the game.
+// Stand-in for the Pixel Crushers Dialogue System's Lua (Run, IsTrue, Environment, RegisterFunction, Result, LuaTableWrapper): one MoonSharp state for the game.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -177,10 +177,6 @@ namespace PixelCrushers.DialogueSystem
             public bool IsNumber => luaValue is LuaNumber;
             public bool IsBool => luaValue is LuaBoolean;
             public bool IsTable => luaValue is LuaTable;
-            public bool isString => IsString;
-            public bool isNumber => IsNumber;
-            public bool isBool => IsBool;
-            public bool isTable => IsTable;
 
             // nil reads as "".
             public string AsString => HasReturnValue ? luaValue.ToString() : "";
@@ -226,11 +222,8 @@ namespace PixelCrushers.DialogueSystem
             // A table result; any other value reads as a new empty table.
             public LuaTableWrapper AsTable => new LuaTableWrapper(luaValue as LuaTable ?? new LuaTable());
 
-            public string asString => AsString;
             public bool asBool => AsBool;
-            public float asFloat => AsFloat;
             public int asInt => AsInt;
-            public LuaTableWrapper asTable => AsTable;
 
             public override string ToString() => AsString;
         }
@@ -243,7 +236,6 @@ namespace PixelCrushers.DialogueSystem
 
         public LuaTable luaTable { get; }
 
-        public bool isValid => luaTable != null;
         public int Count => luaTable.Count;
 
         public IEnumerable<object> Keys => luaTable.Keys.Select(ToObject).ToList();

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's PersistentDataManager: the Lua tables saved as a Lua chunk and restored by running it.
+// Stand-in for the Pixel Crushers Dialogue System's PersistentDataManager: the Lua tables saved as a Lua chunk and restored by running it.
 using System.Globalization;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's QuestLog and QuestState: quest states kept as Item[quest].State strings in the Lua state.
+// Stand-in for the Pixel Crushers Dialogue System's QuestLog and QuestState: quest states kept as Item[quest].State strings in the Lua state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,8 +51,6 @@ namespace PixelCrushers.DialogueSystem
 
         public static QuestState GetQuestState(string questName) => StringToState(DialogueLua.GetQuestField(questName, "State").AsString);
 
-        public static string CurrentQuestState(string questName) => StateToString(GetQuestState(questName));
-
         public static void SetQuestState(string questName, QuestState state) => SetQuestState(questName, StateToString(state));
 
         public static void SetQuestState(string questName, string state)
@@ -70,19 +68,6 @@ namespace PixelCrushers.DialogueSystem
 
         public static bool IsQuestActive(string questName) => GetQuestState(questName) == QuestState.Active;
         public static bool IsQuestSuccessful(string questName) => GetQuestState(questName) == QuestState.Success;
-        public static bool IsQuestFailed(string questName) => GetQuestState(questName) == QuestState.Failure;
-        public static bool IsQuestAbandoned(string questName) => GetQuestState(questName) == QuestState.Abandoned;
-        public static bool IsQuestUnassigned(string questName) => GetQuestState(questName) == QuestState.Unassigned;
-        public static bool IsQuestDone(string questName) => (GetQuestState(questName) & (QuestState.Success | QuestState.Failure)) != 0;
-        public static bool IsQuestInStateMask(string questName, QuestState stateMask) => (GetQuestState(questName) & stateMask) != 0;
-
-        public static string GetQuestTitle(string questName)
-        {
-            var title = DialogueLua.GetQuestField(questName, "Display Name").AsString;
-            return string.IsNullOrEmpty(title) ? questName : title;
-        }
-
-        public static string GetQuestDescription(string questName) => DialogueLua.GetQuestField(questName, "Description").AsString;
 
         public static QuestState GetQuestEntryState(string questName, int entryNumber) =>
             StringToState(DialogueLua.GetQuestField(questName, "Entry " + entryNumber + " State").AsString);
@@ -93,11 +78,7 @@ namespace PixelCrushers.DialogueSystem
             DialogueManager.SendUpdateTracker();
         }
 
-        public static string[] GetAllQuests() => GetAllQuests(QuestState.Active, true, null);
-
         public static string[] GetAllQuests(QuestState flags) => GetAllQuests(flags, true, null);
-
-        public static string[] GetAllQuests(QuestState flags, bool sortByName) => GetAllQuests(flags, sortByName, null);
 
         // The names of the quests (rows of the Item table that are not items) in one of the flags' states, and in the group when given.
         public static string[] GetAllQuests(QuestState flags, bool sortByName, string group)
@@ -120,20 +101,13 @@ namespace PixelCrushers.DialogueSystem
             return quests.ToArray();
         }
 
-        // The Lua functions conversations call: CurrentQuestState(quest), SetQuestState(quest, state) and the entry variants.
+        // The Lua functions conversations call: CurrentQuestState(quest) and SetQuestState(quest, state).
         internal static void RegisterLuaFunctions()
         {
-            Lua.Environment.Register("CurrentQuestState", args => new LuaString(CurrentQuestState(Arg(args, 0))));
+            Lua.Environment.Register("CurrentQuestState", args => new LuaString(StateToString(GetQuestState(Arg(args, 0)))));
             Lua.Environment.Register("SetQuestState", args =>
             {
                 SetQuestState(Arg(args, 0), Arg(args, 1));
-                return LuaNil.Nil;
-            });
-            Lua.Environment.Register("CurrentQuestEntryState", args =>
-                new LuaString(StateToString(GetQuestEntryState(Arg(args, 0), (int)((args.ElementAtOrDefault(1) as LuaNumber)?.Number ?? 0)))));
-            Lua.Environment.Register("SetQuestEntryState", args =>
-            {
-                SetQuestEntryState(Arg(args, 0), (int)((args.ElementAtOrDefault(1) as LuaNumber)?.Number ?? 0), StringToState(Arg(args, 2)));
                 return LuaNil.Nil;
             });
         }

@@ -1,4 +1,4 @@
-// Stand-in for the Dialogue System's standard UI (StandardDialogueUI, StandardUIDialogueControls, StandardUISubtitlePanel, StandardUIMenuPanel, StandardUIResponseButton): panels and buttons keep their state; nothing is drawn.
+// Stand-in for the Pixel Crushers Dialogue System's standard UI (StandardDialogueUI, StandardUIDialogueControls, StandardUISubtitlePanel, StandardUIMenuPanel, StandardUIResponseButton): panels and buttons keep their state; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -84,7 +84,7 @@ namespace PixelCrushers.DialogueSystem.UnityGUI
             Close();
         }
 
-        public void ClearResponseButtons()
+        protected void ClearResponseButtons()
         {
             foreach (var button in instantiatedButtons)
                 if (button != null)

@@ -208,22 +208,25 @@ namespace PixelCrushers.DialogueSystem
                 _activeUI.ShowResponses(currentConversationState.subtitle, currentConversationState.pcResponses, responseTimeout);
         }
 
+        // Ends the conversation: the UI closes, then OnConversationEnd goes to the participants (who may start another).
         public void StopConversation()
         {
             if (!isConversationActive)
                 return;
             isConversationActive = false;
             var dialogueUI = _activeUI;
+            var receivers = _receivers;
+            var actor = _actor != null ? _actor : transform;
+            currentConversationState = null;
+            _model = null;
+            _activeUI = null;
             if (dialogueUI != null)
             {
                 dialogueUI.SelectedResponseHandler -= OnSelectedResponse;
                 dialogueUI.HideResponses();
                 dialogueUI.Close();
             }
-            Send(_receivers, "OnConversationEnd", _actor != null ? _actor : transform);
-            currentConversationState = null;
-            _model = null;
-            _activeUI = null;
+            Send(receivers, "OnConversationEnd", actor);
         }
 
         // Tells the quest's listeners: OnQuestStateChange to this object and the DialogueSystemEvents' questEvents.

@@ -79,7 +79,8 @@ namespace PixelCrushers.DialogueSystem
         public static bool IsTrue(string luaCondition, bool debug, bool allowExceptions) =>
             string.IsNullOrWhiteSpace(luaCondition) || Run("return " + luaCondition, debug, allowExceptions).luaValue.GetBooleanValue();
 
-        // Makes a C# method callable from Lua under the given name; Lua arguments are converted to the parameters' types.
+        // Makes a C# method callable from Lua under the given name; Lua arguments are converted to the parameters' types
+        // (a method taking one LuaValue[] gets them all as LuaValues).
         public static void RegisterFunction(string functionName, object target, MethodInfo method)
         {
             if (method == null)
@@ -88,11 +89,15 @@ namespace PixelCrushers.DialogueSystem
                 return;
             }
             var parameters = method.GetParameters();
+            var takesArgArray = parameters.Length == 1 && parameters[0].ParameterType == typeof(LuaValue[]);
             State.Globals[functionName] = DynValue.NewCallback((context, args) =>
             {
                 var values = new object[parameters.Length];
-                for (int i = 0; i < parameters.Length; i++)
-                    values[i] = i < args.Count ? FromLua(args[i], parameters[i].ParameterType) : parameters[i].HasDefaultValue ? parameters[i].DefaultValue : Default(parameters[i].ParameterType);
+                if (takesArgArray)
+                    values[0] = args.GetArray().Select(LuaValue.FromDyn).ToArray();
+                else
+                    for (int i = 0; i < parameters.Length; i++)
+                        values[i] = i < args.Count ? FromLua(args[i], parameters[i].ParameterType) : parameters[i].HasDefaultValue ? parameters[i].DefaultValue : Default(parameters[i].ParameterType);
                 object result;
                 try
                 {

@@ -23,7 +23,7 @@ namespace PixelCrushers.DialogueSystem
 
         public static bool Exists(string name) => File.Exists(Path.Combine(Folder, name + ".json"));
 
-        // Loads Data/Dialogue/<name>.json; a missing file logs an error and gives null.
+        // Loads Data/Dialogue/<name>.json; a missing or unreadable file logs an error and gives null.
         public static DialogueDatabase Load(string name)
         {
             var path = Path.Combine(Folder, name + ".json");
@@ -32,9 +32,17 @@ namespace PixelCrushers.DialogueSystem
                 Debug.LogError("Dialogue System: no dialogue database at " + path);
                 return null;
             }
-            var database = FromJson(File.ReadAllText(path));
-            database.name = name;
-            return database;
+            try
+            {
+                var database = FromJson(File.ReadAllText(path));
+                database.name = name;
+                return database;
+            }
+            catch (Exception e)
+            {
+                Debug.LogError("Dialogue System: can't read " + path + ": " + e.Message);
+                return null;
+            }
         }
 
         public static DialogueDatabase FromJson(string json)

@@ -85,6 +85,8 @@ namespace PixelCrushers.DialogueSystem
                 database = DialogueDatabaseLoader.Load(initialDatabaseName);
             if (database == null)
             {
+                if (DialogueDebug.logWarnings)
+                    Debug.LogWarning("Dialogue System: no dialogue database Data/Dialogue/" + initialDatabaseName + ".json; starting with an empty one.");
                 database = ScriptableObject.CreateInstance<DialogueDatabase>();
                 database.name = initialDatabaseName;
             }

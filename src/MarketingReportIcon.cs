@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using PixelCrushers.DialogueSystem;
-using PixelCrushers.DialogueSystem.Lua;
 
 public class MarketingReportIcon : LetterIcon
 {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
-using PixelCrushers;
+using DialogueSystem = PixelCrushers.DialogueSystem;
 
     // This class is a save container to allow JSON saving of data
     // JSON only holds values of serializable type

@@ -1,0 +1,77 @@
+// Stand-in for Unity's Localization LocalizedString: a table entry reference that gives its text in the selected locale,
+// and tells its StringChanged listeners when the text is refreshed or the locale changes.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Localization.Settings;
+using UnityEngine.Localization.Tables;
+
+namespace UnityEngine.Localization
+{
+    [Serializable]
+    public class LocalizedString
+    {
+        public delegate void ChangeHandler(string value);
+
+        [SerializeField] TableReference m_TableReference;
+        [SerializeField] TableEntryReference m_TableEntryReference;
+        ChangeHandler _changed;
+
+        public TableReference TableReference
+        {
+            get => m_TableReference;
+            set
+            {
+                m_TableReference = value;
+                RefreshString();
+            }
+        }
+
+        public TableEntryReference TableEntryReference
+        {
+            get => m_TableEntryReference;
+            set
+            {
+                m_TableEntryReference = value;
+                RefreshString();
+            }
+        }
+
+        public IList<object> Arguments { get; set; }
+
+        public string GetLocalizedString() =>
+            LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference, Arguments);
+
+        public string GetLocalizedString(params object[] arguments) =>
+            LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference, arguments);
+
+        // A new listener is told the current text at once, as Unity does.
+        public event ChangeHandler StringChanged
+        {
+            add
+            {
+                if (_changed == null)
+                    LocalizationSettings.SelectedLocaleChanged += OnSelectedLocaleChanged;
+                _changed += value;
+                value?.Invoke(GetLocalizedString());
+            }
+            remove
+            {
+                _changed -= value;
+                if (_changed == null)
+                    LocalizationSettings.SelectedLocaleChanged -= OnSelectedLocaleChanged;
+            }
+        }
+
+        void OnSelectedLocaleChanged(Locale locale) => RefreshString();
+
+        public bool RefreshString()
+        {
+            if (_changed == null)
+                return false;
+            _changed(GetLocalizedString());
+            return true;
+        }
+
+        public override string ToString() => $"{m_TableReference}/{m_TableEntryReference}";
+    }
+}

@@ -26,6 +26,8 @@ namespace UnityEngine.AddressableAssets
         static string _dataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
         static List<IResourceLocator> _locators;
         static readonly HashSet<GameObject> Instances = new HashSet<GameObject>();
+        // The live operations by their result, so that releasing a result releases its operation, as Unity does.
+        static readonly Dictionary<object, List<OperationState>> Holders = new Dictionary<object, List<OperationState>>(ReferenceEqualityComparer.Instance);
 
         // The game's data folder (the stand-in's setting): Addressables/catalog.json and the asset files are under it.
         public static string DataFolder
@@ -71,13 +73,32 @@ namespace UnityEngine.AddressableAssets
 
         static AsyncOperationHandle<T> Run<T>(string name, Func<T> work)
         {
+            OperationState state;
             try
             {
-                return new AsyncOperationHandle<T>(OperationState.Succeeded(work(), name));
+                state = OperationState.Succeeded(work(), name);
             }
             catch (Exception e)
             {
                 return new AsyncOperationHandle<T>(OperationState.Failed(e, name));
+            }
+            if (state.Result != null && !typeof(T).IsValueType)
+            {
+                if (!Holders.TryGetValue(state.Result, out var holders))
+                    Holders[state.Result] = holders = new List<OperationState>();
+                holders.Add(state);
+            }
+            return new AsyncOperationHandle<T>(state);
+        }
+
+        static void Forget(OperationState state)
+        {
+            state.Released = true;
+            if (state.Result != null && Holders.TryGetValue(state.Result, out var holders))
+            {
+                holders.Remove(state);
+                if (holders.Count == 0)
+                    Holders.Remove(state.Result);
             }
         }
 
@@ -122,6 +143,7 @@ namespace UnityEngine.AddressableAssets
         internal static Object LoadReference(string key, Type type)
         {
             var handle = LoadAs<Object>(key, type);
+            Forget(handle.State);
             return handle.Status == AsyncOperationStatus.Succeeded ? handle.Result : null;
         }
 
@@ -195,7 +217,7 @@ namespace UnityEngine.AddressableAssets
             });
 
         public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(AsyncOperationHandle<SceneInstance> handle, bool autoReleaseHandle = true) =>
-            Run($"UnloadSceneAsync({handle.DebugName})", () =>
+            Run("UnloadSceneAsync", () =>
             {
                 if (!handle.IsValid() || handle.Status != AsyncOperationStatus.Succeeded)
                     throw new ArgumentException("Addressables: UnloadSceneAsync was given a handle of no loaded scene");
@@ -210,23 +232,31 @@ namespace UnityEngine.AddressableAssets
         {
             if (instance == null || !Instances.Remove(instance))
                 return false;
+            if (Holders.TryGetValue(instance, out var holders))
+                foreach (var state in holders.ToList())
+                    Forget(state);
             Object.Destroy(instance);
             return true;
         }
 
         public static void Release<TObject>(TObject obj)
         {
-            if (obj is GameObject instance)
+            if (obj is GameObject instance && Instances.Contains(instance))
                 ReleaseInstance(instance);
+            else if (obj != null && Holders.TryGetValue(obj, out var holders))
+                Forget(holders[0]);
+            else
+                Debug.LogError($"Addressables.Release: '{obj}' was not loaded by Addressables, so nothing is released");
         }
 
         public static void Release(AsyncOperationHandle handle)
         {
             if (!handle.IsValid())
-                return;
-            handle.State.Released = true;
-            if (handle.Result is GameObject instance)
+                Debug.LogError("Addressables.Release: the handle is not valid (never loaded or already released)");
+            else if (handle.State.Result is GameObject instance && Instances.Contains(instance))
                 ReleaseInstance(instance);
+            else
+                Forget(handle.State);
         }
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);

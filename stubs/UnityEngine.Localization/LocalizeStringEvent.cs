@@ -37,8 +37,6 @@ namespace UnityEngine.Localization.Components
             set => m_UpdateString = value;
         }
 
-        public void RefreshString() => m_StringReference?.RefreshString();
-
         protected virtual void OnEnable() => Listen();
 
         protected virtual void OnDisable() => Unlisten();

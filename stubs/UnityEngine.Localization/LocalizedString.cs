@@ -1,7 +1,6 @@
 // Stand-in for Unity's Localization LocalizedString: a table entry reference that gives its text in the selected locale,
 // and tells its StringChanged listeners when the text is refreshed or the locale changes.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;
 
@@ -36,13 +35,8 @@ namespace UnityEngine.Localization
             }
         }
 
-        public IList<object> Arguments { get; set; }
-
         public string GetLocalizedString() =>
-            LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference, Arguments);
-
-        public string GetLocalizedString(params object[] arguments) =>
-            LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference, arguments);
+            LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference);
 
         // A new listener is told the current text at once, as Unity does.
         public event ChangeHandler StringChanged

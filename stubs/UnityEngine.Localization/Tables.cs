@@ -50,10 +50,6 @@ namespace UnityEngine.Localization.Tables
         public static implicit operator TableEntryReference(string key) => new TableEntryReference(key);
         public static implicit operator TableEntryReference(long keyId) => new TableEntryReference(keyId);
 
-        // The key of the entry: its name, or the name that the table's shared data gives its id.
-        public string ResolveKeyName(SharedTableData sharedData) =>
-            Key != "" || KeyId == 0 ? Key : sharedData?.GetEntry(KeyId)?.Key;
-
         public bool Equals(TableEntryReference other) => Key == other.Key && KeyId == other.KeyId;
         public override bool Equals(object obj) => obj is TableEntryReference other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(Key, KeyId);
@@ -89,7 +85,6 @@ namespace UnityEngine.Localization.Tables
         public List<SharedTableEntry> Entries => _entries;
 
         public SharedTableEntry GetEntry(string key) => _entries.FirstOrDefault(e => e.Key == key);
-        public SharedTableEntry GetEntry(long id) => _entries.FirstOrDefault(e => e.Id == id);
 
         internal SharedTableEntry AddKey(string key)
         {
@@ -102,7 +97,6 @@ namespace UnityEngine.Localization.Tables
 
     public class StringTableEntry
     {
-        public StringTable Table { get; internal set; }
         public string Key { get; internal set; }
         public long KeyId { get; internal set; }
         public string Value { get; set; }
@@ -130,6 +124,6 @@ namespace UnityEngine.Localization.Tables
             entryReference.Key != "" ? GetEntry(entryReference.Key) : GetEntry(entryReference.KeyId);
 
         internal void Add(SharedTableData.SharedTableEntry shared, string value) =>
-            _entries[shared.Id] = new StringTableEntry { Table = this, Key = shared.Key, KeyId = shared.Id, Value = value };
+            _entries[shared.Id] = new StringTableEntry { Key = shared.Key, KeyId = shared.Id, Value = value };
     }
 }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
@@ -33,7 +32,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
     }
 
-    public struct AsyncOperationHandle : IEnumerator, IEquatable<AsyncOperationHandle>
+    public struct AsyncOperationHandle : IEnumerator
     {
         internal readonly OperationState State;
 
@@ -41,17 +40,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsDone => State != null;
         public AsyncOperationStatus Status => State?.Status ?? AsyncOperationStatus.None;
-        public object Result => State?.Result;
-        public Exception OperationException => State?.Exception;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => State?.DebugName;
-        public Task<object> Task => System.Threading.Tasks.Task.FromResult(Result);
 
         public bool IsValid() => State != null && !State.Released;
-
-        public object WaitForCompletion() => Result;
-
-        public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(State);
 
         public event Action<AsyncOperationHandle> Completed
         {
@@ -62,13 +52,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => !IsDone;
         void IEnumerator.Reset() { }
-
-        public bool Equals(AsyncOperationHandle other) => ReferenceEquals(State, other.State);
-        public override bool Equals(object obj) => obj is AsyncOperationHandle h && Equals(h);
-        public override int GetHashCode() => State?.GetHashCode() ?? 0;
     }
 
-    public struct AsyncOperationHandle<TObject> : IEnumerator, IEquatable<AsyncOperationHandle<TObject>>
+    public struct AsyncOperationHandle<TObject> : IEnumerator
     {
         internal readonly OperationState State;
 
@@ -78,9 +64,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => State?.Status ?? AsyncOperationStatus.None;
         public TObject Result => State?.Result is TObject result ? result : default;
         public Exception OperationException => State?.Exception;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public string DebugName => State?.DebugName;
-        public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
 
         public bool IsValid() => State != null && !State.Released;
 
@@ -92,20 +75,10 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             remove { }
         }
 
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add { if (State != null) value?.Invoke(this); }
-            remove { }
-        }
-
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.State);
 
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => !IsDone;
         void IEnumerator.Reset() { }
-
-        public bool Equals(AsyncOperationHandle<TObject> other) => ReferenceEquals(State, other.State);
-        public override bool Equals(object obj) => obj is AsyncOperationHandle<TObject> h && Equals(h);
-        public override int GetHashCode() => State?.GetHashCode() ?? 0;
     }
 }

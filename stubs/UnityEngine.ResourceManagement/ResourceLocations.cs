@@ -20,7 +20,7 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
         }
 
         public string InternalId { get; }
-        public string PrimaryKey { get; set; }
+        public string PrimaryKey { get; }
         public Type ResourceType { get; }
 
         public override string ToString() => InternalId;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's Addressables: loads, instantiates and releases the assets of the game's data folder
-// (Data/Addressables/catalog.json); every operation is complete when its handle is handed out.
+// Stand-in for Unity's Addressables: loads, instantiates and releases the assets of the game's data folder (Data/Addressables/catalog.json); every operation is complete when its handle is handed out.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's Addressables asset providers: builds the assets of the data folder (ScriptableObjects and prefabs from
-// JSON, TextAssets from text files, blank placeholders for art) and keeps each loaded asset for later loads.
+// Stand-in for Unity's Addressables asset providers: builds the assets of the data folder (ScriptableObjects and prefabs from JSON, TextAssets from text files, blank placeholders for art) and keeps each loaded asset for later loads.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's LocalizationSettings, its locales and its string database: the locales and string tables of the data
-// folder (Data/Localization/locales.json and <Table>.<localeCode>.json), the selected locale and its change event.
+// Stand-in for Unity's LocalizationSettings, its locales and its string database: the locales and string tables of the data folder (Data/Localization/locales.json and <Table>.<localeCode>.json), the selected locale and its change event.
 using System;
 using System.Collections.Generic;
 using System.IO;

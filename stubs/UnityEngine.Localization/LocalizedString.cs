@@ -1,5 +1,4 @@
-// Stand-in for Unity's Localization LocalizedString: a table entry reference that gives its text in the selected locale,
-// and tells its StringChanged listeners when the text is refreshed or the locale changes.
+// Stand-in for Unity's Localization LocalizedString: a table entry reference that gives its text in the selected locale, and tells its StringChanged listeners when the text is refreshed or the locale changes.
 using System;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's Localization Smart String formatting, for the plain forms: {0}, {0:N0}, {name} and {name.member}
-// (an argument's dictionary key, property or field); a placeholder that no argument answers is left as written.
+// Stand-in for Unity's Localization Smart String formatting, for the plain forms: {0}, {0:N0}, {name} and {name.member} (an argument's dictionary key, property or field); a placeholder that no argument answers is left as written.
 using System;
 using System.Collections;
 using System.Collections.Generic;

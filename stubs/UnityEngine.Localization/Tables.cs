@@ -1,5 +1,4 @@
-// Stand-in for Unity's Localization tables (TableReference, TableEntryReference, StringTable, StringTableEntry, SharedTableData):
-// the strings of one table in one locale, read from the data folder, with their shared keys.
+// Stand-in for Unity's Localization tables (TableReference, TableEntryReference, StringTable, StringTableEntry, SharedTableData): the strings of one table in one locale, read from the data folder, with their shared keys.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -34,6 +34,8 @@ namespace UnityEngine.Localization
             }
         }
 
+        public bool IsEmpty => m_TableReference.TableCollectionName == "" || (m_TableEntryReference.Key == "" && m_TableEntryReference.KeyId == 0);
+
         public string GetLocalizedString() =>
             LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference);
 

@@ -40,6 +40,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsDone => State != null;
         public AsyncOperationStatus Status => State?.Status ?? AsyncOperationStatus.None;
+        public object Result => State?.Result;
 
         public bool IsValid() => State != null && !State.Released;
 

@@ -153,9 +153,6 @@ namespace UnityEngine.AddressableAssets
                 return (TObject)(object)LoadAt(location, type);
             });
 
-        public static AsyncOperationHandle<IResourceLocator> InitializeAsync() =>
-            Run("InitializeAsync", () => Locators[0]);
-
         public static AsyncOperationHandle<IResourceLocator> LoadContentCatalogAsync(string catalogPath, string providerSuffix = null) =>
             Run($"LoadContentCatalogAsync({catalogPath})", () =>
             {

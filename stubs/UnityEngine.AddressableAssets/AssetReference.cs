@@ -26,8 +26,6 @@ namespace UnityEngine.AddressableAssets
                 m_AssetGUID = guid ?? "";
         }
 
-        public virtual string AssetGUID => m_AssetGUID;
-
         public virtual string SubObjectName
         {
             get => m_SubObjectName;

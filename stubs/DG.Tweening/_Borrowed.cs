@@ -1,4 +1,4 @@
-// Stand-ins borrowed from other helpers' areas until their own land: the smallest forms of Unity.Jobs.JobHandle (jobs run at once, so a handle is always done) and UnityEngine.TextAsset (an asset that holds a text).
+// Stand-ins borrowed from other helpers' areas until their own land: the smallest forms of Unity.Jobs.JobHandle (jobs run at once, so a handle is always done).
 namespace Unity.Jobs
 {
     public partial struct JobHandle
@@ -6,12 +6,3 @@ namespace Unity.Jobs
     }
 }
 
-namespace UnityEngine
-{
-    public partial class TextAsset : Object
-    {
-        public TextAsset(string text) => this.text = text;
-
-        public string text { get; }
-    }
-}

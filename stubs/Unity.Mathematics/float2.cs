@@ -1,0 +1,32 @@
+// Stand-in for Unity.Mathematics' float2: a two-float value with component-wise math and Vector2 conversions.
+using System;
+
+namespace Unity.Mathematics
+{
+    [Serializable]
+    public struct float2 : IEquatable<float2>
+    {
+        public float x;
+        public float y;
+
+        public float2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public static readonly float2 zero = default;
+
+        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
+        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
+        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
+
+        public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
+        public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);
+
+        public bool Equals(float2 other) => x == other.x && y == other.y;
+        public override bool Equals(object obj) => obj is float2 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override string ToString() => $"float2({x}f, {y}f)";
+    }
+}

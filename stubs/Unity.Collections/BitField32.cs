@@ -8,7 +8,7 @@ namespace Unity.Collections
     {
         public uint Value;
 
-        public BitField32(uint initialValue = 0u) => Value = initialValue;
+        public BitField32(uint initialValue) => Value = initialValue;
 
         public void Clear() => Value = 0u;
 

@@ -10,7 +10,7 @@ namespace Unity.Collections
         ushort length;
         fixed byte buffer[62];
 
-        public int Capacity => 62 / sizeof(T);
+        int Capacity => 62 / sizeof(T);
 
         public int Length
         {
@@ -19,11 +19,11 @@ namespace Unity.Collections
             {
                 if (value < 0 || value > Capacity)
                     throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList64 of capacity {Capacity}.");
+                for (int i = length; i < value; i++)
+                    Set(i, default);
                 length = (ushort)value;
             }
         }
-
-        public bool IsEmpty => length == 0;
 
         public T this[int index]
         {
@@ -33,27 +33,27 @@ namespace Unity.Collections
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
-            set
-            {
-                CheckIndex(index);
-                fixed (byte* p = buffer)
-                    ((T*)p)[index] = value;
-            }
+        }
+
+        void Set(int index, T value)
+        {
+            fixed (byte* p = buffer)
+                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
             if (length >= Capacity)
                 throw new IndexOutOfRangeException($"A FixedList64 of capacity {Capacity} is full.");
+            Set(length, item);
             length++;
-            this[length - 1] = item;
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        public int IndexOf(T item)
+        int IndexOf(T item)
         {
             var comparer = EqualityComparer<T>.Default;
             for (int i = 0; i < length; i++)
@@ -64,11 +64,11 @@ namespace Unity.Collections
 
         public bool Contains(T item) => IndexOf(item) >= 0;
 
-        public void RemoveAt(int index)
+        void RemoveAt(int index)
         {
             CheckIndex(index);
             for (int i = index; i < length - 1; i++)
-                this[i] = this[i + 1];
+                Set(i, this[i + 1]);
             length--;
         }
 
@@ -86,6 +86,24 @@ namespace Unity.Collections
             if ((uint)index >= length)
                 throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList64 of length {length}.");
         }
+
+        public Enumerator GetEnumerator() => new Enumerator(this);
+
+        public struct Enumerator
+        {
+            readonly FixedList64<T> list;
+            int index;
+
+            public Enumerator(FixedList64<T> list)
+            {
+                this.list = list;
+                index = -1;
+            }
+
+            public T Current => list[index];
+
+            public bool MoveNext() => ++index < list.Length;
+        }
     }
 
     [Serializable]
@@ -94,7 +112,7 @@ namespace Unity.Collections
         ushort length;
         fixed byte buffer[126];
 
-        public int Capacity => 126 / sizeof(T);
+        int Capacity => 126 / sizeof(T);
 
         public int Length
         {
@@ -103,11 +121,11 @@ namespace Unity.Collections
             {
                 if (value < 0 || value > Capacity)
                     throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList128 of capacity {Capacity}.");
+                for (int i = length; i < value; i++)
+                    Set(i, default);
                 length = (ushort)value;
             }
         }
-
-        public bool IsEmpty => length == 0;
 
         public T this[int index]
         {
@@ -117,27 +135,27 @@ namespace Unity.Collections
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
-            set
-            {
-                CheckIndex(index);
-                fixed (byte* p = buffer)
-                    ((T*)p)[index] = value;
-            }
+        }
+
+        void Set(int index, T value)
+        {
+            fixed (byte* p = buffer)
+                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
             if (length >= Capacity)
                 throw new IndexOutOfRangeException($"A FixedList128 of capacity {Capacity} is full.");
+            Set(length, item);
             length++;
-            this[length - 1] = item;
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        public int IndexOf(T item)
+        int IndexOf(T item)
         {
             var comparer = EqualityComparer<T>.Default;
             for (int i = 0; i < length; i++)
@@ -148,11 +166,11 @@ namespace Unity.Collections
 
         public bool Contains(T item) => IndexOf(item) >= 0;
 
-        public void RemoveAt(int index)
+        void RemoveAt(int index)
         {
             CheckIndex(index);
             for (int i = index; i < length - 1; i++)
-                this[i] = this[i + 1];
+                Set(i, this[i + 1]);
             length--;
         }
 
@@ -170,6 +188,24 @@ namespace Unity.Collections
             if ((uint)index >= length)
                 throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList128 of length {length}.");
         }
+
+        public Enumerator GetEnumerator() => new Enumerator(this);
+
+        public struct Enumerator
+        {
+            readonly FixedList128<T> list;
+            int index;
+
+            public Enumerator(FixedList128<T> list)
+            {
+                this.list = list;
+                index = -1;
+            }
+
+            public T Current => list[index];
+
+            public bool MoveNext() => ++index < list.Length;
+        }
     }
 
     [Serializable]
@@ -178,7 +214,7 @@ namespace Unity.Collections
         ushort length;
         fixed byte buffer[510];
 
-        public int Capacity => 510 / sizeof(T);
+        int Capacity => 510 / sizeof(T);
 
         public int Length
         {
@@ -187,11 +223,11 @@ namespace Unity.Collections
             {
                 if (value < 0 || value > Capacity)
                     throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList512 of capacity {Capacity}.");
+                for (int i = length; i < value; i++)
+                    Set(i, default);
                 length = (ushort)value;
             }
         }
-
-        public bool IsEmpty => length == 0;
 
         public T this[int index]
         {
@@ -201,27 +237,27 @@ namespace Unity.Collections
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
-            set
-            {
-                CheckIndex(index);
-                fixed (byte* p = buffer)
-                    ((T*)p)[index] = value;
-            }
+        }
+
+        void Set(int index, T value)
+        {
+            fixed (byte* p = buffer)
+                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
             if (length >= Capacity)
                 throw new IndexOutOfRangeException($"A FixedList512 of capacity {Capacity} is full.");
+            Set(length, item);
             length++;
-            this[length - 1] = item;
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        public int IndexOf(T item)
+        int IndexOf(T item)
         {
             var comparer = EqualityComparer<T>.Default;
             for (int i = 0; i < length; i++)
@@ -232,11 +268,11 @@ namespace Unity.Collections
 
         public bool Contains(T item) => IndexOf(item) >= 0;
 
-        public void RemoveAt(int index)
+        void RemoveAt(int index)
         {
             CheckIndex(index);
             for (int i = index; i < length - 1; i++)
-                this[i] = this[i + 1];
+                Set(i, this[i + 1]);
             length--;
         }
 
@@ -253,6 +289,24 @@ namespace Unity.Collections
         {
             if ((uint)index >= length)
                 throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList512 of length {length}.");
+        }
+
+        public Enumerator GetEnumerator() => new Enumerator(this);
+
+        public struct Enumerator
+        {
+            readonly FixedList512<T> list;
+            int index;
+
+            public Enumerator(FixedList512<T> list)
+            {
+                this.list = list;
+                index = -1;
+            }
+
+            public T Current => list[index];
+
+            public bool MoveNext() => ++index < list.Length;
         }
     }
 }

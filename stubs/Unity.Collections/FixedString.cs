@@ -32,6 +32,16 @@ namespace Unity.Collections
             return true;
         }
 
+        // byte order of UTF-8 is code point order; a shorter prefix sorts first
+        public static int Compare(byte* a, int lengthA, byte* b, int lengthB)
+        {
+            int n = Math.Min(lengthA, lengthB);
+            for (int i = 0; i < n; i++)
+                if (a[i] != b[i])
+                    return a[i] < b[i] ? -1 : 1;
+            return lengthA.CompareTo(lengthB);
+        }
+
         public static int Hash(byte* src, int length)
         {
             uint h = 2166136261u;
@@ -45,10 +55,10 @@ namespace Unity.Collections
     [Serializable]
     public unsafe struct FixedString64 : IEquatable<FixedString64>
     {
-        public const int UTF8MaxLengthInBytes = 62;
+        const int UTF8MaxLengthInBytes = 62;
 
-        ushort utf8LengthInBytes;
-        fixed byte bytes[62];
+        internal ushort utf8LengthInBytes;
+        internal fixed byte bytes[62];
 
         public FixedString64(string source)
         {
@@ -86,12 +96,12 @@ namespace Unity.Collections
     }
 
     [Serializable]
-    public unsafe struct FixedString128 : IEquatable<FixedString128>
+    public unsafe struct FixedString128 : IEquatable<FixedString128>, IComparable<FixedString128>
     {
-        public const int UTF8MaxLengthInBytes = 126;
+        const int UTF8MaxLengthInBytes = 126;
 
-        ushort utf8LengthInBytes;
-        fixed byte bytes[126];
+        internal ushort utf8LengthInBytes;
+        internal fixed byte bytes[126];
 
         public FixedString128(string source)
         {
@@ -126,15 +136,21 @@ namespace Unity.Collections
             fixed (byte* p = bytes)
                 return FixedStringUtf8.Read(p, utf8LengthInBytes);
         }
+
+        public int CompareTo(FixedString128 other)
+        {
+            fixed (byte* a = bytes)
+                return FixedStringUtf8.Compare(a, utf8LengthInBytes, other.bytes, other.utf8LengthInBytes);
+        }
     }
 
     [Serializable]
     public unsafe struct FixedString512 : IEquatable<FixedString512>
     {
-        public const int UTF8MaxLengthInBytes = 510;
+        const int UTF8MaxLengthInBytes = 510;
 
-        ushort utf8LengthInBytes;
-        fixed byte bytes[510];
+        internal ushort utf8LengthInBytes;
+        internal fixed byte bytes[510];
 
         public FixedString512(string source)
         {
@@ -146,6 +162,16 @@ namespace Unity.Collections
         public bool IsEmpty => utf8LengthInBytes == 0;
 
         public static implicit operator FixedString512(string source) => new FixedString512(source);
+
+        public static implicit operator FixedString512(FixedString128 source)
+        {
+            var result = new FixedString512();
+            byte* src = source.bytes;
+            for (int i = 0; i < source.utf8LengthInBytes; i++)
+                result.bytes[i] = src[i];
+            result.utf8LengthInBytes = source.utf8LengthInBytes;
+            return result;
+        }
 
         public static bool operator ==(FixedString512 a, FixedString512 b) => a.Equals(b);
         public static bool operator !=(FixedString512 a, FixedString512 b) => !a.Equals(b);

@@ -10,6 +10,12 @@ namespace Unity.Mathematics
 
         public Random(uint seed)
         {
+            state = 0;
+            InitState(seed);
+        }
+
+        public void InitState(uint seed)
+        {
             state = seed == 0 ? 0x6E624EB7u : seed;
             NextState();
         }

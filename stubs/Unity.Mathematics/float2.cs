@@ -17,9 +17,15 @@ namespace Unity.Mathematics
 
         public static readonly float2 zero = default;
 
-        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
-        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
-        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
+        public float this[int index]
+        {
+            get
+            {
+                if ((uint)index > 1)
+                    throw new IndexOutOfRangeException($"Index {index} is out of range of a float2.");
+                return index == 0 ? x : y;
+            }
+        }
 
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
         public static implicit operator UnityEngine.Vector2(float2 v) => new UnityEngine.Vector2(v.x, v.y);

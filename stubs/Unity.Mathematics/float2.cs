@@ -1,4 +1,4 @@
-// Stand-in for Unity.Mathematics' float2: a two-float value with component-wise math and Vector2 conversions.
+// Stand-in for Unity.Mathematics' float2: a two-float value, read by index, converting to and from Vector2.
 using System;
 
 namespace Unity.Mathematics

@@ -1,4 +1,4 @@
-// Stand-in for Unity's asset objects (ScriptableObject, Sprite, Texture, Texture2D, Material): they hold values; nothing is drawn.
+// Stand-in for Unity's asset objects (ScriptableObject, Sprite, Texture, Texture2D, Material with its properties): they hold values; nothing is drawn.
 using System;
 
 namespace UnityEngine
@@ -61,9 +61,15 @@ namespace UnityEngine
             {
                 name = source.name;
                 color = source.color;
+                foreach (var pair in source.Properties)
+                    Properties[pair.Key] = pair.Value;
             }
         }
 
+        internal readonly System.Collections.Generic.Dictionary<int, object> Properties = new System.Collections.Generic.Dictionary<int, object>();
+
         public Color color { get; set; } = Color.white;
+
+        public void SetInt(string name, int value) => Properties[Shader.PropertyToID(name)] = value;
     }
 }

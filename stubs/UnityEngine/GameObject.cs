@@ -11,6 +11,9 @@ namespace UnityEngine
         internal readonly List<Component> ComponentList = new List<Component>();
         bool _activeSelf = true;
 
+        // The scene a root object belongs to (children go with their root).
+        internal int SceneHandle;
+
         public GameObject() : this("New Game Object")
         {
         }
@@ -28,6 +31,7 @@ namespace UnityEngine
         internal GameObject(string name, bool live)
         {
             this.name = name;
+            SceneHandle = SceneManagement.SceneManager.ActiveHandle;
             All.Add(this);
             AddComponentSilently(typeof(Transform));
         }

@@ -63,8 +63,12 @@ namespace UnityEngine
             _destroyed = true;
         }
 
+        // Moves the object's root into the scene that no scene load unloads.
         public static void DontDestroyOnLoad(Object target)
         {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null)
+                go.transform.root.gameObject.SceneHandle = SceneManagement.SceneManager.DontDestroyOnLoadHandle;
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);

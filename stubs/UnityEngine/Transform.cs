@@ -67,6 +67,8 @@ namespace UnityEngine
                 return;
             var pos = position;
             var rot = rotation;
+            if (p == null && _parent != null)
+                gameObject.SceneHandle = _parent.root.gameObject.SceneHandle;
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);

@@ -1,0 +1,121 @@
+// Stand-in for Unity's 2D physics (Collider2D family, Rigidbody2D, contacts, raycasts): bodies and shapes hold their values;
+// no simulation runs, so nothing touches and queries find nothing.
+using System;
+
+namespace UnityEngine
+{
+    public enum RigidbodyType2D
+    {
+        Dynamic = 0,
+        Kinematic = 1,
+        Static = 2
+    }
+
+    public enum ForceMode2D
+    {
+        Force = 0,
+        Impulse = 1
+    }
+
+    public partial class Collider2D : Behaviour
+    {
+        public Vector2 offset { get; set; }
+        public bool isTrigger { get; set; }
+
+        // The shape's outline in the collider's local space, before the offset.
+        internal virtual Vector2[] Outline() => new[] { Vector2.zero };
+
+        // The world-space box around the shape's outline.
+        public Bounds bounds
+        {
+            get
+            {
+                var points = Outline();
+                var first = transform.TransformPoint(points[0] + offset);
+                var b = new Bounds(first, Vector3.zero);
+                foreach (var p in points)
+                    b.Encapsulate(transform.TransformPoint(p + offset));
+                return b;
+            }
+        }
+
+        // No simulation runs, so no contacts exist.
+        public int GetContacts(ContactPoint2D[] contacts) => 0;
+    }
+
+    public partial class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+
+        internal override Vector2[] Outline()
+        {
+            var h = size / 2f;
+            return new[] { new Vector2(-h.x, -h.y), new Vector2(-h.x, h.y), new Vector2(h.x, h.y), new Vector2(h.x, -h.y) };
+        }
+    }
+
+    public partial class CircleCollider2D : Collider2D
+    {
+        public float radius { get; set; } = 0.5f;
+
+        internal override Vector2[] Outline() =>
+            new[] { new Vector2(-radius, -radius), new Vector2(-radius, radius), new Vector2(radius, radius), new Vector2(radius, -radius) };
+    }
+
+    public partial class PolygonCollider2D : Collider2D
+    {
+        public Vector2[] points { get; set; } = new Vector2[0];
+
+        internal override Vector2[] Outline() => points.Length > 0 ? points : base.Outline();
+    }
+
+    public partial class EdgeCollider2D : Collider2D
+    {
+        Vector2[] _points = { Vector2.zero, Vector2.zero };
+
+        public Vector2[] points
+        {
+            get => (Vector2[])_points.Clone();
+            set => _points = value == null ? new Vector2[0] : (Vector2[])value.Clone();
+        }
+
+        public int pointCount => _points.Length;
+
+        internal override Vector2[] Outline() => _points.Length > 0 ? _points : base.Outline();
+    }
+
+    public sealed partial class Rigidbody2D : Component
+    {
+        public RigidbodyType2D bodyType { get; set; }
+        public float mass { get; set; } = 1f;
+        public Vector2 velocity { get; set; }
+
+        // Without a simulation, an impulse changes the velocity at once and a force is spread over one fixed step.
+        public void AddForce(Vector2 force, ForceMode2D mode)
+        {
+            if (bodyType != RigidbodyType2D.Dynamic || mass <= 0f)
+                return;
+            var dv = force / mass;
+            velocity += mode == ForceMode2D.Impulse ? dv : dv * Time.fixedDeltaTime;
+        }
+    }
+
+    public partial struct ContactPoint2D
+    {
+        public Collider2D collider { get; internal set; }
+        public Rigidbody2D rigidbody { get; internal set; }
+    }
+
+    public partial struct RaycastHit2D
+    {
+        public Collider2D collider { get; internal set; }
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    public static partial class Physics2D
+    {
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;
+
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => Array.Empty<RaycastHit2D>();
+    }
+}

@@ -1,0 +1,148 @@
+// Stand-in for Unity's UnityEngine renderers and render targets (Renderer, SpriteRenderer, MaterialPropertyBlock, Shader ids,
+// RenderTexture, GL, Graphics): they keep their values and draw nothing.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum TextureFormat
+    {
+        ARGB32 = 5,
+        RGBA32 = 4
+    }
+
+    public partial class Texture2D
+    {
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height)
+        {
+            format = textureFormat;
+        }
+
+        public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
+
+        // Nothing is drawn, so there are no pixels to read or upload.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+        }
+
+        public void Apply()
+        {
+        }
+    }
+
+    public partial class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+
+        public RenderTexture(int width, int height, int depth)
+        {
+            this.width = width;
+            this.height = height;
+        }
+
+        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
+
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (active == temp)
+                active = null;
+        }
+    }
+
+    public static partial class GL
+    {
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
+        {
+        }
+    }
+
+    public static partial class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest, Material mat)
+        {
+        }
+    }
+
+    public static partial class Shader
+    {
+        static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+
+        // The same name always gets the same id.
+        public static int PropertyToID(string name)
+        {
+            lock (Ids)
+            {
+                if (!Ids.TryGetValue(name, out var id))
+                    Ids[name] = id = Ids.Count + 1;
+                return id;
+            }
+        }
+    }
+
+    public sealed partial class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
+
+        public void SetFloat(string name, float value) => Properties[Shader.PropertyToID(name)] = value;
+
+        public void SetTexture(string name, Texture value) => Properties[Shader.PropertyToID(name)] = value;
+
+        public float GetFloat(string name) => Properties.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
+    }
+
+    public partial class Renderer : Component
+    {
+        readonly Dictionary<int, object> _block = new Dictionary<int, object>();
+
+        public bool enabled { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public Material material { get; set; }
+
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Material sharedMaterial
+        {
+            get => material;
+            set => material = value;
+        }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            _block.Clear();
+            foreach (var pair in properties.Properties)
+                _block[pair.Key] = pair.Value;
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            dest.Properties.Clear();
+            foreach (var pair in _block)
+                dest.Properties[pair.Key] = pair.Value;
+        }
+    }
+
+    public partial class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public Vector2 size { get; set; }
+
+        // The sprite's rectangle in world units, placed by its pivot and the object's transform.
+        public override Bounds bounds
+        {
+            get
+            {
+                if (sprite == null)
+                    return base.bounds;
+                var ppu = sprite.pixelsPerUnit;
+                var r = sprite.rect;
+                var min = new Vector3(-sprite.pivot.x / ppu, -sprite.pivot.y / ppu, 0);
+                var max = min + new Vector3(r.width / ppu, r.height / ppu, 0);
+                var b = new Bounds(transform.TransformPoint(min), Vector3.zero);
+                b.Encapsulate(transform.TransformPoint(max));
+                return b;
+            }
+        }
+    }
+}

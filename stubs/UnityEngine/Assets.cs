@@ -36,6 +36,12 @@ namespace UnityEngine
         }
     }
 
+    public enum SpriteMeshType
+    {
+        FullRect = 0,
+        Tight = 1
+    }
+
     public partial class Sprite : Object
     {
         public Texture2D texture { get; internal set; }
@@ -43,10 +49,19 @@ namespace UnityEngine
         public Vector2 pivot { get; internal set; }
         public float pixelsPerUnit { get; internal set; } = 100f;
 
+        // Sprites are not trimmed or packed here, so the sprite's area of its texture is its rect.
+        public Rect textureRect => rect;
+        public Vector2 textureRectOffset => textureRect.position - rect.position;
+
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
+        // The pivot is given as a fraction of the rect and kept in pixels, as Sprite.pivot reports it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+
+        // No mesh is built, so the extrusion and mesh type only come along.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
+            Create(texture, rect, pivot, pixelsPerUnit);
     }
 
     public partial class Material : Object

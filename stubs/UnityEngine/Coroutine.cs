@@ -31,6 +31,8 @@ namespace UnityEngine
         {
             Done = true;
             _owner.Coroutines.Remove(this);
+            if (_owner.Coroutines.Count == 0)
+                StandInEngine.CoroutineOwners.Remove(_owner);
         }
 
         bool Waiting()

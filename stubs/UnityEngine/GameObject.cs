@@ -64,6 +64,12 @@ namespace UnityEngine
                 return;
             var wasActive = activeInHierarchy;
             _activeSelf = value;
+            HierarchyActivityChanged(wasActive);
+        }
+
+        // Runs OnEnable/OnDisable (and a first Awake) down the hierarchy when its active state in the hierarchy flipped.
+        internal void HierarchyActivityChanged(bool wasActive)
+        {
             var isActive = activeInHierarchy;
             if (wasActive == isActive)
                 return;
@@ -95,12 +101,39 @@ namespace UnityEngine
             }
         }
 
-        internal Component AddComponentSilently(Type type)
+        // Adds the component without running its Awake/OnEnable and without its required components.
+        internal Component AddComponentRaw(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type))
+                return ReplaceTransform(type);
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
-            component.name = name;
             ComponentList.Add(component);
+            return component;
+        }
+
+        // An object has one transform: adding a RectTransform takes the plain one's place in the hierarchy.
+        Transform ReplaceTransform(Type type)
+        {
+            var old = ComponentList.Count > 0 ? (Transform)ComponentList[0] : null;
+            if (old != null && type.IsInstanceOfType(old))
+                return old;
+            var t = (Transform)Activator.CreateInstance(type, true);
+            t.gameObject = this;
+            if (old == null)
+            {
+                ComponentList.Add(t);
+                return t;
+            }
+            t.TakeOver(old);
+            ComponentList[0] = t;
+            old._destroyed = true;
+            return t;
+        }
+
+        internal Component AddComponentSilently(Type type)
+        {
+            var component = AddComponentRaw(type);
             foreach (RequireComponent require in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
                     if (needed != null && GetComponent(needed) == null)
@@ -227,9 +260,10 @@ namespace UnityEngine
                 return;
             foreach (Transform child in transform.Cast<Transform>().ToList())
                 child.gameObject.DestroyNow();
-            foreach (var c in ComponentList.ToList())
+            foreach (var c in ComponentList.Skip(1).Reverse().ToList())
                 c.DestroyNow();
-            transform.SetParent(null, false);
+            transform.Detach();
+            transform._destroyed = true;
             base.DestroyNow();
             All.Remove(this);
         }

@@ -16,7 +16,10 @@ namespace UnityEngine
             if (original is GameObject go)
                 result = CopyHierarchy(go, parent, map);
             else if (original is Component c)
-                result = map[c] = CopyHierarchy(c.gameObject, parent, map).ComponentList[c.gameObject.ComponentList.IndexOf(c)];
+            {
+                CopyHierarchy(c.gameObject, parent, map);
+                result = map[c];
+            }
             else
             {
                 result = (Object)Activator.CreateInstance(original.GetType(), true);
@@ -39,6 +42,7 @@ namespace UnityEngine
         static GameObject CopyHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(map.Count == 0 ? source.name + "(Clone)" : source.name, false);
+            copy.AddComponentRaw(source.transform.GetType());
             map[source] = copy;
             copy.tag = source.tag;
             copy.layer = source.layer;
@@ -48,7 +52,7 @@ namespace UnityEngine
             copy.transform.SetParent(parent, false);
             foreach (var c in source.ComponentList)
                 if (!(c is Transform))
-                    map[c] = copy.AddComponentSilently(c.GetType());
+                    map[c] = copy.AddComponentRaw(c.GetType());
             foreach (Transform child in source.transform)
                 CopyHierarchy(child.gameObject, copy.transform, map);
             return copy;

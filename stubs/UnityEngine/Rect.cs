@@ -22,10 +22,38 @@ namespace UnityEngine
         public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
+        // Moving one edge keeps the opposite edge where it is.
+        public float xMin
+        {
+            get => x;
+            set
+            {
+                width = x + width - value;
+                x = value;
+            }
+        }
+
+        public float yMin
+        {
+            get => y;
+            set
+            {
+                height = y + height - value;
+                y = value;
+            }
+        }
+
+        public float xMax
+        {
+            get => x + width;
+            set => width = value - x;
+        }
+
+        public float yMax
+        {
+            get => y + height;
+            set => height = value - y;
+        }
         public Vector2 position => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);
         public Vector2 center => new Vector2(x + width / 2, y + height / 2);

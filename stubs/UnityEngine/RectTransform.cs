@@ -9,6 +9,18 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
 
+        internal override void CopyValues(Transform source)
+        {
+            base.CopyValues(source);
+            if (source is RectTransform r)
+            {
+                anchorMin = r.anchorMin;
+                anchorMax = r.anchorMax;
+                pivot = r.pivot;
+                sizeDelta = r.sizeDelta;
+            }
+        }
+
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
 
         // The point in the parent's space that the anchored position is measured from.

@@ -26,6 +26,8 @@ namespace UnityEngine
         }
 
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        // Behaviours with running coroutines: a disabled component's coroutines go on while its object is active.
+        internal static readonly List<MonoBehaviour> CoroutineOwners = new List<MonoBehaviour>();
         internal static readonly List<PendingInvoke> Invokes = new List<PendingInvoke>();
         internal static readonly List<Object> LooseObjects = new List<Object>();
         static readonly List<(Object target, float due)> PendingDestroys = new List<(Object, float)>();
@@ -124,10 +126,14 @@ namespace UnityEngine
 
         static void StepCoroutines(bool endOfFrame)
         {
-            foreach (var b in Behaviours.ToArray())
-            foreach (var c in b.Coroutines.ToArray())
-                if (endOfFrame == c.WaitsForEndOfFrame)
-                    c.Step(endOfFrame);
+            foreach (var b in CoroutineOwners.ToArray())
+            {
+                if (!b || !b.gameObject.activeInHierarchy)
+                    continue;
+                foreach (var c in b.Coroutines.ToArray())
+                    if (endOfFrame == c.WaitsForEndOfFrame)
+                        c.Step(endOfFrame);
+            }
         }
 
         static void RunInvokes()

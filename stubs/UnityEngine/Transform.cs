@@ -52,11 +52,33 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
-        internal void CopyValues(Transform source)
+        internal virtual void CopyValues(Transform source)
         {
             localPosition = source.localPosition;
             localRotation = source.localRotation;
             localScale = source.localScale;
+        }
+
+        // Takes the place of another transform of the same object: its values, its parent slot and its children.
+        internal void TakeOver(Transform old)
+        {
+            CopyValues(old);
+            _parent = old._parent;
+            if (_parent != null)
+                _parent._children[_parent._children.IndexOf(old)] = this;
+            foreach (var child in old._children)
+            {
+                child._parent = this;
+                _children.Add(child);
+            }
+            old._children.Clear();
+            old._parent = null;
+        }
+
+        internal void Detach()
+        {
+            _parent?._children.Remove(this);
+            _parent = null;
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -67,6 +89,7 @@ namespace UnityEngine
                 return;
             var pos = position;
             var rot = rotation;
+            var wasActive = gameObject.activeInHierarchy;
             if (p == null && _parent != null)
                 gameObject.SceneHandle = _parent.root.gameObject.SceneHandle;
             _parent?._children.Remove(this);
@@ -77,6 +100,7 @@ namespace UnityEngine
                 position = pos;
                 rotation = rot;
             }
+            gameObject.HierarchyActivityChanged(wasActive);
         }
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)

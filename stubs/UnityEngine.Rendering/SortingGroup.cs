@@ -3,15 +3,7 @@ namespace UnityEngine.Rendering
 {
     public enum CompareFunction
     {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
+        NotEqual = 6
     }
 
     public sealed partial class SortingGroup : Behaviour

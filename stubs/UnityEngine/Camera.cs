@@ -29,18 +29,17 @@ namespace UnityEngine
                 .Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
 
         public float orthographicSize { get; set; } = 5f;
-        public bool orthographic { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight;
+        int PixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        int PixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public float aspect => PixelHeight == 0 ? 1f : (float)PixelWidth / PixelHeight;
 
         // Screen pixels to the camera's local plane: the view spans 2*orthographicSize high and aspect times that wide.
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
-            float lx = (position.x / pixelWidth * 2f - 1f) * orthographicSize * aspect;
-            float ly = (position.y / pixelHeight * 2f - 1f) * orthographicSize;
+            float lx = (position.x / PixelWidth * 2f - 1f) * orthographicSize * aspect;
+            float ly = (position.y / PixelHeight * 2f - 1f) * orthographicSize;
             var t = transform;
             return t.position + t.rotation * new Vector3(lx, ly, position.z);
         }
@@ -49,8 +48,8 @@ namespace UnityEngine
         {
             var t = transform;
             var local = Quaternion.Inverse(t.rotation) * (position - t.position);
-            float sx = (local.x / (orthographicSize * aspect) + 1f) * 0.5f * pixelWidth;
-            float sy = (local.y / orthographicSize + 1f) * 0.5f * pixelHeight;
+            float sx = (local.x / (orthographicSize * aspect) + 1f) * 0.5f * PixelWidth;
+            float sy = (local.y / orthographicSize + 1f) * 0.5f * PixelHeight;
             return new Vector3(sx, sy, local.z);
         }
 

@@ -16,8 +16,6 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode
     {
         Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
     }
 
@@ -27,7 +25,6 @@ namespace UnityEngine
         {
             public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
-            public float constantMin { get; set; }
             public float constantMax { get; set; }
         }
 
@@ -52,7 +49,7 @@ namespace UnityEngine
         }
 
         float _simulationSpeed = 1f;
-        MinMaxCurve _startLifetime = new MinMaxCurve { mode = ParticleSystemCurveMode.Constant, constant = 5f, constantMin = 5f, constantMax = 5f };
+        MinMaxCurve _startLifetime = new MinMaxCurve { mode = ParticleSystemCurveMode.Constant, constant = 5f, constantMax = 5f };
 
         public MainModule main => new MainModule(this);
         public bool isPlaying { get; private set; }

@@ -7,20 +7,17 @@ namespace UnityEngine
     public enum RigidbodyType2D
     {
         Dynamic = 0,
-        Kinematic = 1,
-        Static = 2
+        Kinematic = 1
     }
 
     public enum ForceMode2D
     {
-        Force = 0,
         Impulse = 1
     }
 
     public partial class Collider2D : Behaviour
     {
         public Vector2 offset { get; set; }
-        public bool isTrigger { get; set; }
 
         // The shape's outline in the collider's local space, before the offset.
         internal virtual Vector2[] Outline() => new[] { Vector2.zero };
@@ -90,13 +87,12 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public Vector2 velocity { get; set; }
 
-        // Without a simulation, an impulse changes the velocity at once and a force is spread over one fixed step.
+        // Without a simulation, an impulse changes the velocity at once.
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
             if (bodyType != RigidbodyType2D.Dynamic || mass <= 0f)
                 return;
-            var dv = force / mass;
-            velocity += mode == ForceMode2D.Impulse ? dv : dv * Time.fixedDeltaTime;
+            velocity += force / mass;
         }
     }
 

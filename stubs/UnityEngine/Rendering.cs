@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine renderers and render targets (Renderer, SpriteRenderer, MaterialPropertyBlock, Shader ids,
+// Stand-in for Unity's UnityEngine renderers and render targets (Renderer, SpriteRenderer, MaterialPropertyBlock, Shader ids, Texture2D,
 // RenderTexture, GL, Graphics): they keep their values and draw nothing.
 using System.Collections.Generic;
 
@@ -6,18 +6,15 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        ARGB32 = 5,
-        RGBA32 = 4
+        ARGB32 = 5
     }
 
     public partial class Texture2D
     {
+        // Nothing is drawn, so the pixel format and mipmaps only come along.
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height)
         {
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
 
         // Nothing is drawn, so there are no pixels to read or upload.
         public void ReadPixels(Rect source, int destX, int destY)
@@ -96,14 +93,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public Material material { get; set; }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Material sharedMaterial
-        {
-            get => material;
-            set => material = value;
-        }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -125,7 +116,6 @@ namespace UnityEngine
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
-        public bool flipY { get; set; }
         public Vector2 size { get; set; }
 
         // The sprite's rectangle in world units, placed by its pivot and the object's transform.

@@ -24,14 +24,15 @@ namespace UnityEngine.UIElements
         {
         }
 
+        VisualElement _parent;
+
         public string name { get; set; }
-        public VisualElement parent { get; private set; }
         internal IReadOnlyList<VisualElement> Children => _children;
 
         public void Add(VisualElement child)
         {
-            child.parent?._children.Remove(child);
-            child.parent = this;
+            child._parent?._children.Remove(child);
+            child._parent = this;
             _children.Add(child);
         }
 

@@ -14,7 +14,7 @@ namespace UnityEngine
         LinuxEditor = 16
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "PotionShopStandIn");
         public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");

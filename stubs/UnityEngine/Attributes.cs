@@ -13,7 +13,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    public partial class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
 
@@ -25,49 +25,49 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
+    public sealed partial class SerializeField : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeReference : Attribute
+    public sealed partial class SerializeReference : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
+    public sealed partial class HideInInspector : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute
+    public sealed partial class DisallowMultipleComponent : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteInEditMode : Attribute
+    public sealed partial class ExecuteInEditMode : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlways : Attribute
+    public sealed partial class ExecuteAlways : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
-    public sealed class DefaultExecutionOrder : Attribute
+    public sealed partial class DefaultExecutionOrder : Attribute
     {
         public int order { get; }
 
         public DefaultExecutionOrder(int order) => this.order = order;
     }
 
-    public abstract class PropertyAttribute : Attribute
+    public abstract partial class PropertyAttribute : Attribute
     {
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : PropertyAttribute
+    public partial class HeaderAttribute : PropertyAttribute
     {
         public readonly string header;
 
@@ -75,7 +75,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class TooltipAttribute : PropertyAttribute
+    public partial class TooltipAttribute : PropertyAttribute
     {
         public readonly string tooltip;
 
@@ -83,7 +83,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : PropertyAttribute
+    public sealed partial class RangeAttribute : PropertyAttribute
     {
         public readonly float min;
         public readonly float max;
@@ -96,7 +96,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class SpaceAttribute : PropertyAttribute
+    public partial class SpaceAttribute : PropertyAttribute
     {
         public readonly float height;
 
@@ -104,7 +104,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public class TextAreaAttribute : PropertyAttribute
+    public partial class TextAreaAttribute : PropertyAttribute
     {
         public readonly int minLines;
         public readonly int maxLines;
@@ -117,7 +117,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class CreateAssetMenuAttribute : Attribute
+    public sealed partial class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
         public string fileName { get; set; }

@@ -106,6 +106,8 @@ namespace UnityEngine
             }
         }
 
+        internal void SetEnabledFlag(bool value) => _enabled = value;
+
         public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine
             {
                 result = (Object)Activator.CreateInstance(original.GetType(), true);
                 map[original] = result;
-                CopyFields(original, result, map);
+                CopyFields(original, result, map, 0);
                 StandInEngine.LooseObjects.Add(result);
                 result.name = original.name + "(Clone)";
                 return result;
@@ -32,7 +32,7 @@ namespace UnityEngine
 
             foreach (var pair in map)
                 if (pair.Key is Component from)
-                    CopyFields(from, pair.Value, map);
+                    CopyFields(from, pair.Value, map, 0);
             foreach (var pair in map)
                 if (pair.Value is GameObject copy && copy.activeInHierarchy)
                     copy.RunAwakeAndEnable();
@@ -58,9 +58,12 @@ namespace UnityEngine
             return copy;
         }
 
-        static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        // Unity nests serialized plain classes only this deep.
+        const int MaxDepth = 10;
+
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
         {
-            for (var type = from.GetType(); type != null && type != typeof(Component) && type != typeof(Object); type = type.BaseType)
+            for (var type = from.GetType(); type != null && type != typeof(Component) && type != typeof(Object) && type != typeof(object); type = type.BaseType)
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -68,30 +71,50 @@ namespace UnityEngine
                         continue;
                     if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
                         continue;
-                    field.SetValue(to, Remap(field.GetValue(from), map));
+                    field.SetValue(to, Remap(field.GetValue(from), map, depth));
                 }
             }
+            if (from is Behaviour b)
+                ((Behaviour)to).SetEnabledFlag(b.enabled);
         }
 
-        static object Remap(object value, Dictionary<Object, Object> map)
+        // Objects of the copied hierarchy are pointed at their copies; arrays, lists and [Serializable] plain classes
+        // and structs are copied, as Unity's serialization copies them; anything else is shared.
+        static object Remap(object value, Dictionary<Object, Object> map, int depth)
         {
+            if (value == null || value is string || depth > MaxDepth)
+                return value;
             if (value is Object o)
                 return map.TryGetValue(o, out var mapped) ? mapped : o;
-            if (value is Array array && !array.GetType().GetElementType().IsValueType)
+            var type = value.GetType();
+            if (value is Array array)
             {
                 var copy = (Array)array.Clone();
-                for (int i = 0; i < copy.Length; i++)
-                    copy.SetValue(Remap(copy.GetValue(i), map), i);
+                if (!type.GetElementType().IsPrimitive && !type.GetElementType().IsEnum)
+                    for (int i = 0; i < copy.Length; i++)
+                        copy.SetValue(Remap(copy.GetValue(i), map, depth + 1), i);
                 return copy;
             }
-            if (value is IList list && value.GetType().IsGenericType && !(value is Array))
+            if (value is IList list && type.IsGenericType)
             {
-                var copy = (IList)Activator.CreateInstance(value.GetType());
+                var copy = (IList)Activator.CreateInstance(type);
                 foreach (var item in list)
-                    copy.Add(Remap(item, map));
+                    copy.Add(Remap(item, map, depth + 1));
                 return copy;
             }
-            return value;
+            if (type.IsPrimitive || type.IsEnum || type.GetCustomAttribute<SerializableAttribute>() == null || typeof(Delegate).IsAssignableFrom(type))
+                return value;
+            if (type.IsValueType)
+            {
+                var boxed = value;
+                CopyFields(value, boxed, map, depth + 1);
+                return boxed;
+            }
+            var instance = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true)
+                : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+            CopyFields(value, instance, map, depth + 1);
+            return instance;
         }
     }
 }

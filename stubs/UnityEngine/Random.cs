@@ -6,7 +6,7 @@ namespace UnityEngine
     public static partial class Random
     {
         [Serializable]
-        public struct State
+        public partial struct State
         {
             internal uint s0, s1, s2, s3;
         }

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class StandInEngine
+    public static partial class StandInEngine
     {
         internal sealed class PendingInvoke
         {

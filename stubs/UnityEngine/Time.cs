@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityEngine.Time: advances a fixed step each frame of StandInEngine.
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static double timeAsDouble => time;

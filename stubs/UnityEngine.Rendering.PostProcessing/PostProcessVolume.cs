@@ -10,7 +10,13 @@ namespace UnityEngine.Rendering.PostProcessing
         PostProcessProfile _profile;
         bool _instantiated;
 
-        public float weight { get; set; } = 1f;
+        [SerializeField] float m_Weight = 1f;
+
+        public float weight
+        {
+            get => m_Weight;
+            set => m_Weight = value;
+        }
 
         public PostProcessProfile profile
         {
@@ -30,7 +36,13 @@ namespace UnityEngine.Rendering.PostProcessing
             }
         }
 
-        public PostProcessProfile sharedProfile { get; set; }
+        [SerializeField] PostProcessProfile m_SharedProfile;
+
+        public PostProcessProfile sharedProfile
+        {
+            get => m_SharedProfile;
+            set => m_SharedProfile = value;
+        }
 
         public bool HasInstantiatedProfile() => _instantiated && _profile != null;
     }

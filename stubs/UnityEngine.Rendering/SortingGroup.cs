@@ -8,7 +8,20 @@ namespace UnityEngine.Rendering
 
     public sealed partial class SortingGroup : Behaviour
     {
-        public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
+        [SerializeField] int m_SortingOrder;
+
+        public int sortingOrder
+        {
+            get => m_SortingOrder;
+            set => m_SortingOrder = value;
+        }
+
+        [SerializeField] string m_SortingLayerName = "Default";
+
+        public string sortingLayerName
+        {
+            get => m_SortingLayerName;
+            set => m_SortingLayerName = value;
+        }
     }
 }

@@ -13,7 +13,13 @@ namespace UnityEngine.Video
         readonly Dictionary<ushort, bool> _audioTracks = new Dictionary<ushort, bool>();
         readonly Dictionary<ushort, AudioSource> _audioTargets = new Dictionary<ushort, AudioSource>();
 
-        public VideoClip clip { get; set; }
+        [SerializeField] VideoClip m_Clip;
+
+        public VideoClip clip
+        {
+            get => m_Clip;
+            set => m_Clip = value;
+        }
         public ushort controlledAudioTrackCount { get; set; }
         public bool isPrepared { get; private set; }
 

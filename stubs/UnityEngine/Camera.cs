@@ -28,7 +28,13 @@ namespace UnityEngine
             GameObject.All.Where(g => g && g.activeInHierarchy && g.CompareTag("MainCamera"))
                 .Select(g => g.GetComponent<Camera>()).FirstOrDefault(c => c != null && c.enabled);
 
-        public float orthographicSize { get; set; } = 5f;
+        [SerializeField] float m_OrthographicSize = 5f;
+
+        public float orthographicSize
+        {
+            get => m_OrthographicSize;
+            set => m_OrthographicSize = value;
+        }
         public RenderTexture targetTexture { get; set; }
 
         int PixelWidth => targetTexture != null ? targetTexture.width : Screen.width;

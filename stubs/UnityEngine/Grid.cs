@@ -3,6 +3,12 @@ namespace UnityEngine
 {
     public sealed partial class Grid : Behaviour
     {
-        public Vector3 cellSize { get; set; } = new Vector3(1, 1, 0);
+        [SerializeField] Vector3 m_CellSize = new Vector3(1, 1, 0);
+
+        public Vector3 cellSize
+        {
+            get => m_CellSize;
+            set => m_CellSize = value;
+        }
     }
 }

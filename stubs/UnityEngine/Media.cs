@@ -4,8 +4,21 @@ namespace UnityEngine
 {
     public sealed partial class AudioSource : Behaviour
     {
-        public bool playOnAwake { get; set; } = true;
-        public float volume { get; set; } = 1f;
+        [SerializeField] bool m_PlayOnAwake = true;
+
+        public bool playOnAwake
+        {
+            get => m_PlayOnAwake;
+            set => m_PlayOnAwake = value;
+        }
+
+        [SerializeField] float m_Volume = 1f;
+
+        public float volume
+        {
+            get => m_Volume;
+            set => m_Volume = value;
+        }
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = true;

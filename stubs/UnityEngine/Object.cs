@@ -137,7 +137,12 @@ namespace UnityEngine
         {
             if (IsNull(original))
                 throw new ArgumentException("The Object you want to instantiate is null.");
-            return ObjectCopier.Copy(original, parent);
+            var copy = ObjectCopier.Copy(original, parent);
+            var from = original is GameObject g ? g.transform : (original as Component)?.transform;
+            var to = copy is GameObject cg ? cg.transform : (copy as Component)?.transform;
+            if (instantiateInWorldSpace && parent != null && from != null && to != null)
+                to.SetPositionAndRotation(from.position, from.rotation);
+            return copy;
         }
     }
 

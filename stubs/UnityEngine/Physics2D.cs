@@ -17,7 +17,13 @@ namespace UnityEngine
 
     public partial class Collider2D : Behaviour
     {
-        public Vector2 offset { get; set; }
+        [SerializeField] Vector2 m_Offset;
+
+        public Vector2 offset
+        {
+            get => m_Offset;
+            set => m_Offset = value;
+        }
 
         // The shape's outline in the collider's local space, before the offset.
         internal virtual Vector2[] Outline() => new[] { Vector2.zero };
@@ -42,7 +48,13 @@ namespace UnityEngine
 
     public partial class BoxCollider2D : Collider2D
     {
-        public Vector2 size { get; set; } = Vector2.one;
+        [SerializeField] Vector2 m_Size = Vector2.one;
+
+        public Vector2 size
+        {
+            get => m_Size;
+            set => m_Size = value;
+        }
 
         internal override Vector2[] Outline()
         {
@@ -53,7 +65,13 @@ namespace UnityEngine
 
     public partial class CircleCollider2D : Collider2D
     {
-        public float radius { get; set; } = 0.5f;
+        [SerializeField] float m_Radius = 0.5f;
+
+        public float radius
+        {
+            get => m_Radius;
+            set => m_Radius = value;
+        }
 
         internal override Vector2[] Outline() =>
             new[] { new Vector2(-radius, -radius), new Vector2(-radius, radius), new Vector2(radius, radius), new Vector2(radius, -radius) };
@@ -61,30 +79,49 @@ namespace UnityEngine
 
     public partial class PolygonCollider2D : Collider2D
     {
-        public Vector2[] points { get; set; } = new Vector2[0];
+        [SerializeField] Vector2[] m_Points = new Vector2[0];
+
+        public Vector2[] points
+        {
+            get => m_Points;
+            set => m_Points = value;
+        }
 
         internal override Vector2[] Outline() => points.Length > 0 ? points : base.Outline();
     }
 
     public partial class EdgeCollider2D : Collider2D
     {
-        Vector2[] _points = { Vector2.zero, Vector2.zero };
+        [SerializeField] Vector2[] m_Points = { Vector2.zero, Vector2.zero };
 
         public Vector2[] points
         {
-            get => (Vector2[])_points.Clone();
-            set => _points = value == null ? new Vector2[0] : (Vector2[])value.Clone();
+            get => (Vector2[])m_Points.Clone();
+            set => m_Points = value == null ? new Vector2[0] : (Vector2[])value.Clone();
         }
 
-        public int pointCount => _points.Length;
+        public int pointCount => m_Points.Length;
 
-        internal override Vector2[] Outline() => _points.Length > 0 ? _points : base.Outline();
+        internal override Vector2[] Outline() => m_Points.Length > 0 ? m_Points : base.Outline();
     }
 
     public sealed partial class Rigidbody2D : Component
     {
-        public RigidbodyType2D bodyType { get; set; }
-        public float mass { get; set; } = 1f;
+        [SerializeField] RigidbodyType2D m_BodyType;
+
+        public RigidbodyType2D bodyType
+        {
+            get => m_BodyType;
+            set => m_BodyType = value;
+        }
+
+        [SerializeField] float m_Mass = 1f;
+
+        public float mass
+        {
+            get => m_Mass;
+            set => m_Mass = value;
+        }
         public Vector2 velocity { get; set; }
 
         // Without a simulation, an impulse changes the velocity at once.

@@ -4,10 +4,37 @@ namespace UnityEngine
 {
     public partial class RectTransform : Transform
     {
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
+        [SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
+
+        public Vector2 anchorMin
+        {
+            get => m_AnchorMin;
+            set => m_AnchorMin = value;
+        }
+
+        [SerializeField] Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
+
+        public Vector2 anchorMax
+        {
+            get => m_AnchorMax;
+            set => m_AnchorMax = value;
+        }
+
+        [SerializeField] Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
+
+        public Vector2 pivot
+        {
+            get => m_Pivot;
+            set => m_Pivot = value;
+        }
+
+        [SerializeField] Vector2 m_SizeDelta = new Vector2(100, 100);
+
+        public Vector2 sizeDelta
+        {
+            get => m_SizeDelta;
+            set => m_SizeDelta = value;
+        }
 
         internal override void CopyValues(Transform source)
         {

@@ -90,9 +90,29 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> _block = new Dictionary<int, object>();
 
-        public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
+        [SerializeField] bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set => m_Enabled = value;
+        }
+
+        [SerializeField] int m_SortingOrder;
+
+        public int sortingOrder
+        {
+            get => m_SortingOrder;
+            set => m_SortingOrder = value;
+        }
+
+        [SerializeField] string m_SortingLayerName = "Default";
+
+        public string sortingLayerName
+        {
+            get => m_SortingLayerName;
+            set => m_SortingLayerName = value;
+        }
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -113,10 +133,37 @@ namespace UnityEngine
 
     public partial class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public Vector2 size { get; set; }
+        [SerializeField] Sprite m_Sprite;
+
+        public Sprite sprite
+        {
+            get => m_Sprite;
+            set => m_Sprite = value;
+        }
+
+        [SerializeField] Color m_Color = Color.white;
+
+        public Color color
+        {
+            get => m_Color;
+            set => m_Color = value;
+        }
+
+        [SerializeField] bool m_FlipX;
+
+        public bool flipX
+        {
+            get => m_FlipX;
+            set => m_FlipX = value;
+        }
+
+        [SerializeField] Vector2 m_Size;
+
+        public Vector2 size
+        {
+            get => m_Size;
+            set => m_Size = value;
+        }
 
         // The sprite's rectangle in world units, placed by its pivot and the object's transform.
         public override Bounds bounds

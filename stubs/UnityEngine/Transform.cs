@@ -9,9 +9,29 @@ namespace UnityEngine
         readonly List<Transform> _children = new List<Transform>();
         Transform _parent;
 
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        [SerializeField] Vector3 m_LocalPosition;
+
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
+        }
+
+        [SerializeField] Quaternion m_LocalRotation = Quaternion.identity;
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set => m_LocalRotation = value;
+        }
+
+        [SerializeField] Vector3 m_LocalScale = Vector3.one;
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set => m_LocalScale = value;
+        }
 
         public Transform parent
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's post-processing stack (PostProcessVolume, PostProcessProfile): a volume keeps its weight and profile; nothing is drawn.
+// Stand-in for Unity's UnityEngine.Rendering.PostProcessing.PostProcessVolume and PostProcessProfile: a volume keeps its weight and profile; nothing is drawn.
 namespace UnityEngine.Rendering.PostProcessing
 {
     public sealed partial class PostProcessProfile : ScriptableObject

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.SceneManagement (Scene, SceneManager, LoadSceneMode): scenes are named sets of root objects;
-// loading makes an empty scene at once (there are no scene files) and raises sceneLoaded, unloading destroys the scene's objects.
+// Stand-in for Unity's UnityEngine.SceneManagement (Scene, SceneManager, LoadSceneMode): scenes own root objects; loads complete at once and raise sceneLoaded.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.Tilemaps (Tilemap, TileBase, TileData, ITilemap): cells keep their tiles, transforms and the
-// tile data the tiles fill in on refresh; cell and world positions are mapped by the grid's cell size. Nothing is drawn.
+// Stand-in for Unity's UnityEngine.Tilemaps (Tilemap, TileBase, TileData, ITilemap): cells keep tiles, matrices and refreshed tile data; cells map to world by the grid.
 using System.Collections.Generic;
 
 namespace UnityEngine.Tilemaps

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.UIElements (VisualElement, Label, UxmlFactory, events, Q): a tree of named elements that keeps
-// its event callbacks and is searched by name and type. No panel lays it out or draws it.
+// Stand-in for Unity's UnityEngine.UIElements (VisualElement, Label, UxmlFactory, events, Q): a tree of named elements with its callbacks; nothing lays out or draws.
 using System;
 using System.Collections.Generic;
 

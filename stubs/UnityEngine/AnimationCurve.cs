@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.AnimationCurve and Keyframe: a curve of keys, serialized as Unity writes it
-// (m_Curve of time, value, inSlope, outSlope), evaluated by Hermite interpolation.
+// Stand-in for Unity's UnityEngine.AnimationCurve and Keyframe: keys serialized as Unity writes them (m_Curve: time, value, inSlope, outSlope), evaluated by Hermite interpolation.
 using System;
 
 namespace UnityEngine

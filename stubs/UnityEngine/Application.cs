@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Application: paths in folders the player or a test sets, quitting ends the frame loop.
+// Stand-in for Unity's UnityEngine.Application: paths the player or a test sets; Quit asks wantsToQuit, sends OnApplicationQuit and ends the frame loop.
 using System;
 using System.IO;
 
@@ -45,6 +45,8 @@ namespace UnityEngine
                 foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
                     if (!handler())
                         return;
+            foreach (var b in StandInEngine.Behaviours.ToArray())
+                b.Send("OnApplicationQuit");
             quitting?.Invoke();
             StandInEngine.QuitRequested = true;
         }

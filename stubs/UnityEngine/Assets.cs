@@ -1,4 +1,4 @@
-// Stand-in for Unity's asset objects (ScriptableObject, Sprite, Texture, Texture2D, Material with its properties): they hold values; nothing is drawn.
+// Stand-in for Unity's UnityEngine.ScriptableObject, Sprite, Texture, Texture2D and Material: assets that hold their values; nothing is drawn.
 using System;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for Unity's script attributes (serialization, inspector, asset menu, runtime initialization): markers the stand-in reads or ignores.
+// Stand-in for Unity's UnityEngine script attributes (SerializeField, Header, Tooltip, Range, CreateAssetMenu, RuntimeInitializeOnLoadMethod, ...): markers the stand-in reads or ignores.
 using System;
 
 namespace UnityEngine

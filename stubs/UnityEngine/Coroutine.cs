@@ -1,4 +1,4 @@
-// Stand-in for Unity's coroutines and yield instructions: a stack of enumerators stepped by StandInEngine's frames.
+// Stand-in for Unity's UnityEngine.Coroutine, yield instructions and AsyncOperation: a stack of enumerators stepped by StandInEngine's frames.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's legacy UnityEngine.Input and KeyCode: a device with nothing pressed and the mouse where it was last put.
+// Stand-in for Unity's UnityEngine.Input (legacy) and KeyCode: a device with nothing pressed and the mouse where it was last put.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.JsonUtility: hands on to Newtonsoft.Json, reading and writing the fields Unity serializes
-// (public or [SerializeField], not static, readonly or [NonSerialized]) and no properties.
+// Stand-in for Unity's UnityEngine.JsonUtility: hands on to Newtonsoft.Json over the fields Unity serializes (public or [SerializeField]), no properties.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

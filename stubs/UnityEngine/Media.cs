@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.AudioSource, ParticleSystem (main module, MinMaxCurve) and Animator: they keep their
-// settings and play state; nothing sounds, moves or is drawn.
+// Stand-in for Unity's UnityEngine.AudioSource, ParticleSystem and Animator: they keep their settings and play state; nothing sounds or moves.
 namespace UnityEngine
 {
     public sealed partial class AudioSource : Behaviour

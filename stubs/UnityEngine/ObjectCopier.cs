@@ -1,5 +1,4 @@
-// Stand-in for Unity's object cloning: Instantiate copies a GameObject, its children and components (public and
-// [SerializeField] fields), and points references inside the copy at the copied objects.
+// Stand-in for Unity's UnityEngine.Object cloning (Instantiate): copies an object, its children and serialized fields, pointing references inside the copy at the copies.
 using System;
 using System.Collections;
 using System.Collections.Generic;

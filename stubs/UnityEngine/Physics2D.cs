@@ -1,5 +1,4 @@
-// Stand-in for Unity's 2D physics (Collider2D family, Rigidbody2D, contacts, raycasts): bodies and shapes hold their values;
-// no simulation runs, so nothing touches and queries find nothing.
+// Stand-in for Unity's UnityEngine 2D physics (Collider2D family, Rigidbody2D, Physics2D): shapes and bodies hold their values; nothing simulates, queries find nothing.
 using System;
 
 namespace UnityEngine

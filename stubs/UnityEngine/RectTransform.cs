@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine.RectTransform and RectTransformUtility: anchors, pivot, size and offsets kept as values;
-// the rect, anchored position and corners are computed from them and the parent's rect by plain math. No layout runs.
+// Stand-in for Unity's UnityEngine.RectTransform and RectTransformUtility: anchors, pivot and size kept; rect, offsets, corners and screen points by plain math.
 namespace UnityEngine
 {
     public partial class RectTransform : Transform

@@ -1,5 +1,4 @@
-// Stand-in for Unity's UnityEngine renderers and render targets (Renderer, SpriteRenderer, MaterialPropertyBlock, Shader ids, Texture2D,
-// RenderTexture, GL, Graphics): they keep their values and draw nothing.
+// Stand-in for Unity's UnityEngine.Renderer, SpriteRenderer, MaterialPropertyBlock, Shader, RenderTexture, GL and Graphics: they keep values and draw nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,5 +1,4 @@
-// Stand-in for the Unity player's frame loop: runs Start/Update/LateUpdate, coroutines, Invoke, the ECS worlds added
-// to the player loop and end-of-frame destruction, advancing Time by a fixed step a frame. Nothing is drawn.
+// Stand-in for the Unity player's frame loop (UnityEngine.StandInEngine): Start/Update/LateUpdate, coroutines, Invoke, ECS phases and end-of-frame Destroy, a fixed time step a frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's vector and rotation values (Vector2, Vector3, Quaternion): real math and equality.
+// Stand-in for Unity's UnityEngine.Vector2, Vector3 and Quaternion: real math and equality.
 using System;
 
 namespace UnityEngine

@@ -15,6 +15,9 @@ namespace UnityEngine
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         object _waitingFor;
         float _resumeAt;
+        int _steppedFrame;
+        bool _steppedOnce;
+        readonly List<Coroutine> _waiters = new List<Coroutine>();
         internal readonly IEnumerator Routine;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -53,10 +56,15 @@ namespace UnityEngine
         }
 
         // Runs the coroutine until it yields something that waits; endOfFrame says whether this is the end-of-frame pass.
+        // A coroutine resumes at most once a frame in the update pass: one started or stepped this frame waits for the next.
         internal void Step(bool endOfFrame = false)
         {
             if (Done || (WaitsForEndOfFrame && !endOfFrame) || (!WaitsForEndOfFrame && _waitingFor != null && Waiting()))
                 return;
+            if (!endOfFrame && _steppedFrame == Time.frameCount && _steppedOnce)
+                return;
+            _steppedFrame = Time.frameCount;
+            _steppedOnce = true;
             _waitingFor = null;
             while (_stack.Count > 0)
             {
@@ -92,13 +100,20 @@ namespace UnityEngine
                 if (current is Coroutine || current is AsyncOperation)
                 {
                     if (Waiting())
+                    {
+                        (current as Coroutine)?._waiters.Add(this);
                         return;
+                    }
                     _waitingFor = null;
                     continue;
                 }
                 return;
             }
             Stop();
+            // Whoever waited on this coroutine goes on in the same frame, as in Unity.
+            foreach (var waiter in _waiters.ToArray())
+                waiter.Step();
+            _waiters.Clear();
         }
     }
 

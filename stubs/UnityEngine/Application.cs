@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Application: paths in folders the player or a test sets, quitting ends the frame loop.
+// Stand-in for Unity's UnityEngine.Application: paths the player or a test sets; Quit asks wantsToQuit, sends OnApplicationQuit and ends the frame loop.
 using System;
 using System.IO;
 
@@ -14,7 +14,7 @@ namespace UnityEngine
         LinuxEditor = 16
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "PotionShopStandIn");
         public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
@@ -45,6 +45,8 @@ namespace UnityEngine
                 foreach (Func<bool> handler in wantsToQuit.GetInvocationList())
                     if (!handler())
                         return;
+            foreach (var b in StandInEngine.Behaviours.ToArray())
+                b.Send("OnApplicationQuit");
             quitting?.Invoke();
             StandInEngine.QuitRequested = true;
         }

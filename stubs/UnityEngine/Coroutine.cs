@@ -1,20 +1,23 @@
-// Stand-in for Unity's coroutines and yield instructions: a stack of enumerators stepped by StandInEngine's frames.
+// Stand-in for Unity's UnityEngine.Coroutine, yield instructions and AsyncOperation: a stack of enumerators stepped by StandInEngine's frames.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
+    public partial class YieldInstruction
     {
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed partial class Coroutine : YieldInstruction
     {
         readonly MonoBehaviour _owner;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         object _waitingFor;
         float _resumeAt;
+        int _steppedFrame;
+        bool _steppedOnce;
+        readonly List<Coroutine> _waiters = new List<Coroutine>();
         internal readonly IEnumerator Routine;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -31,6 +34,8 @@ namespace UnityEngine
         {
             Done = true;
             _owner.Coroutines.Remove(this);
+            if (_owner.Coroutines.Count == 0)
+                StandInEngine.CoroutineOwners.Remove(_owner);
         }
 
         bool Waiting()
@@ -51,10 +56,15 @@ namespace UnityEngine
         }
 
         // Runs the coroutine until it yields something that waits; endOfFrame says whether this is the end-of-frame pass.
+        // A coroutine resumes at most once a frame in the update pass: one started or stepped this frame waits for the next.
         internal void Step(bool endOfFrame = false)
         {
             if (Done || (WaitsForEndOfFrame && !endOfFrame) || (!WaitsForEndOfFrame && _waitingFor != null && Waiting()))
                 return;
+            if (!endOfFrame && _steppedFrame == Time.frameCount && _steppedOnce)
+                return;
+            _steppedFrame = Time.frameCount;
+            _steppedOnce = true;
             _waitingFor = null;
             while (_stack.Count > 0)
             {
@@ -90,32 +100,39 @@ namespace UnityEngine
                 if (current is Coroutine || current is AsyncOperation)
                 {
                     if (Waiting())
+                    {
+                        (current as Coroutine)?._waiters.Add(this);
                         return;
+                    }
                     _waitingFor = null;
                     continue;
                 }
                 return;
             }
             Stop();
+            // Whoever waited on this coroutine goes on in the same frame, as in Unity.
+            foreach (var waiter in _waiters.ToArray())
+                waiter.Step();
+            _waiters.Clear();
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float Seconds;
 
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed partial class WaitForEndOfFrame : YieldInstruction
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
+    public sealed partial class WaitForFixedUpdate : YieldInstruction
     {
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
 
@@ -128,7 +145,7 @@ namespace UnityEngine
         }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         public float waitTime { get; set; }
         readonly float _until;
@@ -142,7 +159,7 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < _until;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
+    public sealed partial class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> _predicate;
 
@@ -151,7 +168,7 @@ namespace UnityEngine
         public override bool keepWaiting => !_predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
+    public sealed partial class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> _predicate;
 
@@ -160,7 +177,7 @@ namespace UnityEngine
         public override bool keepWaiting => _predicate();
     }
 
-    public class AsyncOperation : YieldInstruction
+    public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;

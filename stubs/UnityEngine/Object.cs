@@ -63,8 +63,12 @@ namespace UnityEngine
             _destroyed = true;
         }
 
+        // Moves the object's root into the scene that no scene load unloads.
         public static void DontDestroyOnLoad(Object target)
         {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null)
+                go.transform.root.gameObject.SceneHandle = SceneManagement.SceneManager.DontDestroyOnLoadHandle;
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
@@ -133,7 +137,12 @@ namespace UnityEngine
         {
             if (IsNull(original))
                 throw new ArgumentException("The Object you want to instantiate is null.");
-            return ObjectCopier.Copy(original, parent);
+            var copy = ObjectCopier.Copy(original, parent);
+            var from = original is GameObject g ? g.transform : (original as Component)?.transform;
+            var to = copy is GameObject cg ? cg.transform : (copy as Component)?.transform;
+            if (instantiateInWorldSpace && parent != null && from != null && to != null)
+                to.SetPositionAndRotation(from.position, from.rotation);
+            return copy;
         }
     }
 

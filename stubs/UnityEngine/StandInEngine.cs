@@ -1,5 +1,4 @@
-// Stand-in for the Unity player's frame loop: runs Start/Update/LateUpdate, coroutines, Invoke, the ECS worlds added
-// to the player loop and end-of-frame destruction, advancing Time by a fixed step a frame. Nothing is drawn.
+// Stand-in for the Unity player's frame loop (UnityEngine.StandInEngine): Start/Update/LateUpdate, coroutines, Invoke, ECS phases and end-of-frame Destroy, a fixed time step a frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class StandInEngine
+    public static partial class StandInEngine
     {
         internal sealed class PendingInvoke
         {
@@ -26,6 +25,8 @@ namespace UnityEngine
         }
 
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
+        // Behaviours with running coroutines: a disabled component's coroutines go on while its object is active.
+        internal static readonly List<MonoBehaviour> CoroutineOwners = new List<MonoBehaviour>();
         internal static readonly List<PendingInvoke> Invokes = new List<PendingInvoke>();
         internal static readonly List<Object> LooseObjects = new List<Object>();
         static readonly List<(Object target, float due)> PendingDestroys = new List<(Object, float)>();
@@ -124,10 +125,14 @@ namespace UnityEngine
 
         static void StepCoroutines(bool endOfFrame)
         {
-            foreach (var b in Behaviours.ToArray())
-            foreach (var c in b.Coroutines.ToArray())
-                if (endOfFrame == c.WaitsForEndOfFrame)
-                    c.Step(endOfFrame);
+            foreach (var b in CoroutineOwners.ToArray())
+            {
+                if (!b || !b.gameObject.activeInHierarchy)
+                    continue;
+                foreach (var c in b.Coroutines.ToArray())
+                    if (endOfFrame == c.WaitsForEndOfFrame)
+                        c.Step(endOfFrame);
+            }
         }
 
         static void RunInvokes()

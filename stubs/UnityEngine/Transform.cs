@@ -9,9 +9,29 @@ namespace UnityEngine
         readonly List<Transform> _children = new List<Transform>();
         Transform _parent;
 
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        [SerializeField] Vector3 m_LocalPosition;
+
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set => m_LocalPosition = value;
+        }
+
+        [SerializeField] Quaternion m_LocalRotation = Quaternion.identity;
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set => m_LocalRotation = value;
+        }
+
+        [SerializeField] Vector3 m_LocalScale = Vector3.one;
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set => m_LocalScale = value;
+        }
 
         public Transform parent
         {
@@ -52,11 +72,33 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
-        internal void CopyValues(Transform source)
+        internal virtual void CopyValues(Transform source)
         {
             localPosition = source.localPosition;
             localRotation = source.localRotation;
             localScale = source.localScale;
+        }
+
+        // Takes the place of another transform of the same object: its values, its parent slot and its children.
+        internal void TakeOver(Transform old)
+        {
+            CopyValues(old);
+            _parent = old._parent;
+            if (_parent != null)
+                _parent._children[_parent._children.IndexOf(old)] = this;
+            foreach (var child in old._children)
+            {
+                child._parent = this;
+                _children.Add(child);
+            }
+            old._children.Clear();
+            old._parent = null;
+        }
+
+        internal void Detach()
+        {
+            _parent?._children.Remove(this);
+            _parent = null;
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -67,6 +109,9 @@ namespace UnityEngine
                 return;
             var pos = position;
             var rot = rotation;
+            var wasActive = gameObject.activeInHierarchy;
+            if (p == null && _parent != null)
+                gameObject.SceneHandle = _parent.root.gameObject.SceneHandle;
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
@@ -75,6 +120,7 @@ namespace UnityEngine
                 position = pos;
                 rotation = rot;
             }
+            gameObject.HierarchyActivityChanged(wasActive);
         }
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)

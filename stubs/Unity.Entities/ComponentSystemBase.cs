@@ -54,8 +54,8 @@ namespace Unity.Entities
         {
         }
 
-        // Whether the system has work this frame; the query rules live beside the EntityManager.
-        public virtual bool ShouldRunSystem() => true;
+        // Whether the system has work this frame: see the query rules in SystemQueries.cs.
+        public virtual bool ShouldRunSystem() => QueriesAllowUpdate();
 
         public void Update()
         {
@@ -74,7 +74,15 @@ namespace Unity.Entities
                 _running = true;
                 OnStartRunning();
             }
-            UpdateInternal();
+            BeforeOnUpdate();
+            try
+            {
+                UpdateInternal();
+            }
+            finally
+            {
+                AfterOnUpdate();
+            }
         }
 
         internal abstract void UpdateInternal();

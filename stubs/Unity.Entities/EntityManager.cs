@@ -1,10 +1,532 @@
-// Stand-in for Unity.Entities' EntityManager: the world's entity storage.
+// Stand-in for Unity.Entities' EntityManager: the world's entities, their archetypes and components; structural changes and component access.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Unity.Collections;
+
 namespace Unity.Entities
 {
+    // The entities that share one set of component types; a chunk in the stand-in is a whole archetype.
+    internal sealed class ArchetypeData
+    {
+        public int Id;
+        public int[] Types;
+        public HashSet<int> TypeSet;
+        public readonly List<Entity> Entities = new List<Entity>();
+        public bool IsPrefab;
+        public bool IsDisabled;
+        public bool OnlySystemState;
+    }
+
     public partial class EntityManager
     {
-        internal EntityManager(World world) => World = world;
+        static readonly List<EntityManager> Managers = new List<EntityManager>();
+
+        internal readonly int Id;
+        internal uint GlobalSystemVersion = 1;
+
+        int[] _versions = new int[64];
+        int[] _archetypeOf = Enumerable.Repeat(-1, 64).ToArray();
+        int[] _rowOf = new int[64];
+        bool[] _cleanupPending = new bool[64];
+        int _nextIndex;
+        readonly Stack<int> _freeIndices = new Stack<int>();
+        internal readonly List<ArchetypeData> Archetypes = new List<ArchetypeData>();
+        readonly Dictionary<string, ArchetypeData> _archetypeByKey = new Dictionary<string, ArchetypeData>();
+        IComponentStore[] _stores = new IComponentStore[64];
+        readonly Dictionary<int, string> _names = new Dictionary<int, string>();
+        EntityQuery _universalQuery;
+
+        internal EntityManager(World world)
+        {
+            World = world;
+            lock (Managers)
+            {
+                Id = Managers.Count;
+                Managers.Add(this);
+            }
+            ArchetypeFor(new int[0]);
+        }
+
+        internal static EntityManager FromId(int id) => Managers[id];
 
         public World World { get; }
+
+        public EntityQuery UniversalQuery => _universalQuery ??= CreateEntityQuery(new EntityQueryDesc
+        {
+            Options = EntityQueryOptions.IncludePrefab | EntityQueryOptions.IncludeDisabled
+        });
+
+        // ---- storage ----
+
+        internal IComponentStore Store(int typeIndex)
+        {
+            if (typeIndex >= _stores.Length)
+                Array.Resize(ref _stores, Math.Max(typeIndex + 1, _stores.Length * 2));
+            return _stores[typeIndex] ??= TypeManager.Info(typeIndex).NewStore();
+        }
+
+        internal ComponentStore<T> ValueStore<T>() => (ComponentStore<T>)Store(TypeManager.GetTypeIndex<T>());
+
+        internal ComponentStore<GrowList<T>> BufferStore<T>() where T : struct => (ComponentStore<GrowList<T>>)Store(TypeManager.GetTypeIndex<T>());
+
+        internal ArchetypeData ArchetypeFor(IEnumerable<int> types)
+        {
+            var sorted = types.Distinct().OrderBy(t => t).ToArray();
+            var key = string.Join(",", sorted);
+            if (_archetypeByKey.TryGetValue(key, out var archetype))
+                return archetype;
+            archetype = new ArchetypeData
+            {
+                Id = Archetypes.Count,
+                Types = sorted,
+                TypeSet = new HashSet<int>(sorted),
+                IsPrefab = sorted.Contains(TypeManager.GetTypeIndex<Prefab>()),
+                IsDisabled = sorted.Contains(TypeManager.GetTypeIndex<Disabled>()),
+                OnlySystemState = sorted.Length > 0 && sorted.All(t => TypeManager.Info(t).IsSystemState)
+            };
+            Archetypes.Add(archetype);
+            _archetypeByKey[key] = archetype;
+            return archetype;
+        }
+
+        internal ArchetypeData ArchetypeOf(Entity entity)
+        {
+            AssertExists(entity);
+            return Archetypes[_archetypeOf[entity.Index]];
+        }
+
+        public bool Exists(Entity entity) =>
+            entity.Index >= 0 && entity.Index < _nextIndex && _archetypeOf[entity.Index] >= 0 && _versions[entity.Index] == entity.Version;
+
+        void AssertExists(Entity entity)
+        {
+            if (!Exists(entity))
+                throw new ArgumentException($"{entity} does not exist in {World?.Name}.");
+        }
+
+        Entity Allocate(ArchetypeData archetype)
+        {
+            int index;
+            if (_freeIndices.Count > 0)
+                index = _freeIndices.Pop();
+            else
+            {
+                index = _nextIndex++;
+                if (index >= _versions.Length)
+                {
+                    int size = _versions.Length * 2;
+                    Array.Resize(ref _versions, size);
+                    Array.Resize(ref _rowOf, size);
+                    Array.Resize(ref _cleanupPending, size);
+                    int old = _archetypeOf.Length;
+                    Array.Resize(ref _archetypeOf, size);
+                    for (int i = old; i < size; i++)
+                        _archetypeOf[i] = -1;
+                }
+            }
+            var entity = new Entity { Index = index, Version = ++_versions[index] };
+            _cleanupPending[index] = false;
+            foreach (var type in archetype.Types)
+                Store(type).AddDefault(index, GlobalSystemVersion);
+            Place(entity, archetype);
+            return entity;
+        }
+
+        void Place(Entity entity, ArchetypeData archetype)
+        {
+            int old = _archetypeOf[entity.Index];
+            if (old >= 0)
+            {
+                var list = Archetypes[old].Entities;
+                int row = _rowOf[entity.Index];
+                var last = list[list.Count - 1];
+                list[row] = last;
+                _rowOf[last.Index] = row;
+                list.RemoveAt(list.Count - 1);
+            }
+            if (archetype == null)
+            {
+                _archetypeOf[entity.Index] = -1;
+                return;
+            }
+            _archetypeOf[entity.Index] = archetype.Id;
+            _rowOf[entity.Index] = archetype.Entities.Count;
+            archetype.Entities.Add(entity);
+        }
+
+        internal void AddTypes(Entity entity, IEnumerable<int> types)
+        {
+            var archetype = ArchetypeOf(entity);
+            var added = types.Where(t => !archetype.TypeSet.Contains(t)).ToList();
+            if (added.Count == 0)
+                return;
+            foreach (var type in added)
+                Store(type).AddDefault(entity.Index, GlobalSystemVersion);
+            Place(entity, ArchetypeFor(archetype.Types.Concat(added)));
+        }
+
+        internal bool RemoveTypes(Entity entity, IEnumerable<int> types)
+        {
+            if (!Exists(entity))
+                return false;
+            var archetype = ArchetypeOf(entity);
+            var removed = types.Where(archetype.TypeSet.Contains).ToList();
+            if (removed.Count == 0)
+                return false;
+            foreach (var type in removed)
+                Store(type).Remove(entity.Index);
+            var next = ArchetypeFor(archetype.Types.Except(removed));
+            // An entity destroyed while it held system-state components goes once the last of them is removed.
+            if (_cleanupPending[entity.Index] && !next.Types.Any(t => TypeManager.Info(t).IsSystemState))
+            {
+                Free(entity, next);
+                return true;
+            }
+            Place(entity, next);
+            return true;
+        }
+
+        void Free(Entity entity, ArchetypeData current)
+        {
+            foreach (var type in current.Types)
+                Store(type).Remove(entity.Index);
+            Place(entity, null);
+            _versions[entity.Index]++;
+            _cleanupPending[entity.Index] = false;
+            _names.Remove(entity.Index);
+            _freeIndices.Push(entity.Index);
+        }
+
+        // ---- entities ----
+
+        public Entity CreateEntity() => Allocate(Archetypes[0]);
+
+        public Entity CreateEntity(params ComponentType[] types) => Allocate(ArchetypeFor(types.Select(t => t.TypeIndex)));
+
+        public Entity CreateEntity(EntityArchetype archetype) => Allocate(archetype.Data ?? Archetypes[0]);
+
+        public void CreateEntity(EntityArchetype archetype, NativeArray<Entity> entities)
+        {
+            for (int i = 0; i < entities.Length; i++)
+                entities[i] = CreateEntity(archetype);
+        }
+
+        public NativeArray<Entity> CreateEntity(EntityArchetype archetype, int entityCount, Allocator allocator)
+        {
+            var entities = new NativeArray<Entity>(entityCount, allocator);
+            CreateEntity(archetype, entities);
+            return entities;
+        }
+
+        public EntityArchetype CreateArchetype(params ComponentType[] types) =>
+            new EntityArchetype { _manager = Id, _archetype = ArchetypeFor(types.Select(t => t.TypeIndex)).Id + 1 };
+
+        public void DestroyEntity(Entity entity)
+        {
+            if (!Exists(entity))
+                return;
+            if (HasComponent<LinkedEntityGroup>(entity))
+            {
+                foreach (var linked in GetBuffer<LinkedEntityGroup>(entity).ToArray())
+                    if (linked.Value != entity)
+                        DestroyOne(linked.Value);
+            }
+            DestroyOne(entity);
+        }
+
+        void DestroyOne(Entity entity)
+        {
+            if (!Exists(entity))
+                return;
+            var archetype = ArchetypeOf(entity);
+            var kept = archetype.Types.Where(t => TypeManager.Info(t).IsSystemState).ToList();
+            if (kept.Count == 0)
+            {
+                Free(entity, archetype);
+                return;
+            }
+            RemoveTypes(entity, archetype.Types.Except(kept));
+            _cleanupPending[entity.Index] = true;
+        }
+
+        public void DestroyEntity(NativeArray<Entity> entities)
+        {
+            foreach (var entity in entities.ToArray())
+                DestroyEntity(entity);
+        }
+
+        public void DestroyEntity(EntityQuery query)
+        {
+            foreach (var entity in query.MatchingEntities())
+                DestroyEntity(entity);
+        }
+
+        // Copies an entity, or its whole LinkedEntityGroup, with references inside the group pointing at the copies.
+        public Entity Instantiate(Entity source)
+        {
+            AssertExists(source);
+            var group = HasComponent<LinkedEntityGroup>(source)
+                ? GetBuffer<LinkedEntityGroup>(source).ToArray().Select(l => l.Value).Where(Exists).ToList()
+                : new List<Entity>();
+            if (!group.Contains(source))
+                group.Insert(0, source);
+            var map = new Dictionary<Entity, Entity>();
+            int prefab = TypeManager.GetTypeIndex<Prefab>();
+            foreach (var original in group)
+                map[original] = Allocate(ArchetypeFor(ArchetypeOf(original).Types.Where(t => t != prefab)));
+            Func<Entity, Entity> remap = e => map.TryGetValue(e, out var copy) ? copy : e;
+            foreach (var original in group)
+            {
+                foreach (var type in ArchetypeOf(original).Types.Where(t => t != prefab))
+                    Store(type).CopyTo(original.Index, Store(type), map[original].Index, GlobalSystemVersion, remap);
+            }
+            return map[source];
+        }
+
+        public void Instantiate(Entity source, NativeArray<Entity> outputEntities)
+        {
+            for (int i = 0; i < outputEntities.Length; i++)
+                outputEntities[i] = Instantiate(source);
+        }
+
+        public NativeArray<Entity> Instantiate(Entity source, int instanceCount, Allocator allocator)
+        {
+            var entities = new NativeArray<Entity>(instanceCount, allocator);
+            Instantiate(source, entities);
+            return entities;
+        }
+
+        // Moves every entity (or those of a query) of another world here; references among them are rewritten.
+        public void MoveEntitiesFrom(EntityManager source) => MoveEntitiesFrom(source, source.UniversalQuery);
+
+        public void MoveEntitiesFrom(EntityManager source, EntityQuery filter)
+        {
+            var moved = filter.MatchingEntities();
+            var map = new Dictionary<Entity, Entity>();
+            foreach (var entity in moved)
+                map[entity] = Allocate(ArchetypeFor(source.ArchetypeOf(entity).Types));
+            Func<Entity, Entity> remap = e => map.TryGetValue(e, out var copy) ? copy : e;
+            foreach (var entity in moved)
+            {
+                foreach (var type in source.ArchetypeOf(entity).Types)
+                    source.Store(type).CopyTo(entity.Index, Store(type), map[entity].Index, GlobalSystemVersion, remap);
+                if (source._names.TryGetValue(entity.Index, out var name))
+                    _names[map[entity].Index] = name;
+            }
+            foreach (var entity in moved)
+                source.Free(entity, source.ArchetypeOf(entity));
+        }
+
+        public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp) => UniversalQuery.ToEntityArray(allocator);
+
+        public void SetName(Entity entity, string name) => _names[entity.Index] = name;
+
+        public string GetName(Entity entity) => Exists(entity) && _names.TryGetValue(entity.Index, out var name) ? name : "";
+
+        public bool GetEnabled(Entity entity) => !HasComponent<Disabled>(entity);
+
+        // Disabling adds the Disabled tag to the entity and to its LinkedEntityGroup; queries then skip them.
+        public void SetEnabled(Entity entity, bool enabled)
+        {
+            var group = HasComponent<LinkedEntityGroup>(entity)
+                ? GetBuffer<LinkedEntityGroup>(entity).ToArray().Select(l => l.Value).ToList()
+                : new List<Entity> { entity };
+            foreach (var member in group.Where(Exists))
+            {
+                if (enabled)
+                    RemoveComponent<Disabled>(member);
+                else
+                    AddComponent<Disabled>(member);
+            }
+        }
+
+        public NativeArray<ComponentType> GetComponentTypes(Entity entity, Allocator allocator = Allocator.Temp) =>
+            new NativeArray<ComponentType>(ArchetypeOf(entity).Types.Select(t => new ComponentType { TypeIndex = t }).ToArray(), allocator);
+
+        public void CompleteAllJobs()
+        {
+        }
+
+        // ---- components ----
+
+        public bool HasComponent<T>(Entity entity) => HasComponent(entity, ComponentType.ReadWrite<T>());
+
+        public bool HasComponent(Entity entity, ComponentType type) => Exists(entity) && ArchetypeOf(entity).TypeSet.Contains(type.TypeIndex);
+
+        public bool AddComponent<T>(Entity entity) => AddComponent(entity, ComponentType.ReadWrite<T>());
+
+        public bool AddComponent(Entity entity, ComponentType type)
+        {
+            if (HasComponent(entity, type))
+                return false;
+            AddTypes(entity, new[] { type.TypeIndex });
+            return true;
+        }
+
+        public void AddComponent<T>(NativeArray<Entity> entities)
+        {
+            foreach (var entity in entities.ToArray())
+                AddComponent<T>(entity);
+        }
+
+        public void AddComponent<T>(EntityQuery query) => AddComponent(query, ComponentType.ReadWrite<T>());
+
+        public void AddComponent(EntityQuery query, ComponentType type)
+        {
+            foreach (var entity in query.MatchingEntities())
+                AddComponent(entity, type);
+        }
+
+        public void AddComponents(Entity entity, ComponentTypes types) => AddTypes(entity, types.Types.Select(t => t.TypeIndex));
+
+        public bool AddComponentData<T>(Entity entity, T componentData) where T : IComponentData
+        {
+            bool added = AddComponent<T>(entity);
+            ValueStore<T>().Set(entity.Index, componentData, GlobalSystemVersion);
+            return added;
+        }
+
+        public T GetComponentData<T>(Entity entity) where T : IComponentData
+        {
+            AssertExists(entity);
+            return ValueStore<T>().Get(entity.Index);
+        }
+
+        public void SetComponentData<T>(Entity entity, T componentData) where T : IComponentData
+        {
+            if (!HasComponent<T>(entity))
+                throw new ArgumentException($"{entity} does not have a component of type {typeof(T).Name}.");
+            ValueStore<T>().Set(entity.Index, componentData, GlobalSystemVersion);
+        }
+
+        public T GetComponentObject<T>(Entity entity)
+        {
+            AssertExists(entity);
+            return ValueStore<T>().Get(entity.Index);
+        }
+
+        public void AddComponentObject(Entity entity, object componentData)
+        {
+            int type = TypeManager.GetTypeIndex(componentData.GetType());
+            AddTypes(entity, new[] { type });
+            Store(type).SetBoxed(entity.Index, componentData, GlobalSystemVersion);
+        }
+
+        public void SetComponentObject(Entity entity, ComponentType type, object componentData)
+        {
+            AddTypes(entity, new[] { type.TypeIndex });
+            Store(type.TypeIndex).SetBoxed(entity.Index, componentData, GlobalSystemVersion);
+        }
+
+        public bool RemoveComponent<T>(Entity entity) => RemoveComponent(entity, ComponentType.ReadWrite<T>());
+
+        public bool RemoveComponent(Entity entity, ComponentType type) => RemoveTypes(entity, new[] { type.TypeIndex });
+
+        public void RemoveComponent(Entity entity, ComponentTypes types) => RemoveTypes(entity, types.Types.Select(t => t.TypeIndex));
+
+        public void RemoveComponent<T>(NativeArray<Entity> entities)
+        {
+            foreach (var entity in entities.ToArray())
+                RemoveComponent<T>(entity);
+        }
+
+        public void RemoveComponent<T>(EntityQuery query) => RemoveComponent(query, ComponentType.ReadWrite<T>());
+
+        public void RemoveComponent(EntityQuery query, ComponentType type)
+        {
+            foreach (var entity in query.MatchingEntities())
+                RemoveComponent(entity, type);
+        }
+
+        public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct, IBufferElementData
+        {
+            AddComponent<T>(entity);
+            var list = BufferStore<T>().Get(entity.Index);
+            list.Resize(0);
+            return new DynamicBuffer<T>(list);
+        }
+
+        public DynamicBuffer<T> GetBuffer<T>(Entity entity, bool isReadOnly = false) where T : struct, IBufferElementData
+        {
+            AssertExists(entity);
+            var store = BufferStore<T>();
+            if (!store.Has(entity.Index))
+                throw new ArgumentException($"{entity} does not have a buffer of type {typeof(T).Name}.");
+            return new DynamicBuffer<T>(isReadOnly ? store.Get(entity.Index) : store.Ref(entity.Index, GlobalSystemVersion));
+        }
+
+        public bool HasChunkComponent<T>(Entity entity) => false;
+
+        // ---- queries ----
+
+        public EntityQuery CreateEntityQuery(params ComponentType[] requiredComponents) =>
+            new EntityQuery(this, null, new[] { EntityQueryDesc.FromTypes(requiredComponents) });
+
+        public EntityQuery CreateEntityQuery(params EntityQueryDesc[] queriesDesc) => new EntityQuery(this, null, queriesDesc);
+    }
+
+    public struct EntityArchetype : IEquatable<EntityArchetype>
+    {
+        internal int _manager;
+        internal int _archetype;
+
+        internal ArchetypeData Data => _archetype == 0 ? null : EntityManager.FromId(_manager).Archetypes[_archetype - 1];
+
+        public bool Valid => _archetype != 0;
+
+        public bool Equals(EntityArchetype other) => _manager == other._manager && _archetype == other._archetype;
+        public override bool Equals(object obj) => obj is EntityArchetype other && Equals(other);
+        public override int GetHashCode() => _manager * 31 + _archetype;
+        public static bool operator ==(EntityArchetype a, EntityArchetype b) => a.Equals(b);
+        public static bool operator !=(EntityArchetype a, EntityArchetype b) => !a.Equals(b);
+    }
+
+    public struct ComponentTypes
+    {
+        internal readonly ComponentType[] Types;
+
+        public ComponentTypes(params ComponentType[] types) => Types = types;
+
+        public ComponentTypes(ComponentType a) : this(new[] { a })
+        {
+        }
+
+        public ComponentTypes(ComponentType a, ComponentType b) : this(new[] { a, b })
+        {
+        }
+
+        public ComponentTypes(ComponentType a, ComponentType b, ComponentType c) : this(new[] { a, b, c })
+        {
+        }
+
+        public int Length => Types?.Length ?? 0;
+        public ComponentType GetComponentType(int index) => Types[index];
+    }
+
+    // Tags that queries skip unless asked for: a prefab to instantiate, and a disabled entity.
+    public struct Prefab : IComponentData
+    {
+    }
+
+    public struct Disabled : IComponentData
+    {
+    }
+
+    // The entities that are instantiated and destroyed together with the entity that holds this buffer.
+    [InternalBufferCapacity(0)]
+    public struct LinkedEntityGroup : IBufferElementData
+    {
+        public Entity Value;
+
+        public static implicit operator LinkedEntityGroup(Entity entity) => new LinkedEntityGroup { Value = entity };
+    }
+
+    [AttributeUsage(AttributeTargets.Struct)]
+    public sealed class InternalBufferCapacityAttribute : Attribute
+    {
+        public InternalBufferCapacityAttribute(int capacity) => Capacity = capacity;
+
+        public int Capacity { get; }
     }
 }

@@ -1,0 +1,44 @@
+// Stand-in for Unity.Collections' container attributes and INativeDisposable: markers that the job safety checks read; nothing to check here.
+using System;
+using Unity.Jobs;
+
+namespace Unity.Collections
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
+    public sealed class ReadOnlyAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
+    public sealed class WriteOnlyAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class DeallocateOnJobCompletionAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableParallelForRestrictionAttribute : Attribute
+    {
+    }
+
+    public interface INativeDisposable : IDisposable
+    {
+        JobHandle Dispose(JobHandle inputDeps);
+    }
+}
+
+namespace Unity.Collections.LowLevel.Unsafe
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableUnsafePtrRestrictionAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute
+    {
+    }
+}

@@ -37,6 +37,11 @@ namespace Unity.Entities
         readonly Dictionary<int, string> _names = new Dictionary<int, string>();
         EntityQuery _universalQuery;
 
+        // An EntityManager of no world (as a cleared field holds).
+        public EntityManager() : this(null)
+        {
+        }
+
         internal EntityManager(World world)
         {
             World = world;
@@ -113,17 +118,7 @@ namespace Unity.Entities
             else
             {
                 index = _nextIndex++;
-                if (index >= _versions.Length)
-                {
-                    int size = _versions.Length * 2;
-                    Array.Resize(ref _versions, size);
-                    Array.Resize(ref _rowOf, size);
-                    Array.Resize(ref _cleanupPending, size);
-                    int old = _archetypeOf.Length;
-                    Array.Resize(ref _archetypeOf, size);
-                    for (int i = old; i < size; i++)
-                        _archetypeOf[i] = -1;
-                }
+                Grow(index);
             }
             var entity = new Entity { Index = index, Version = ++_versions[index] };
             _cleanupPending[index] = false;
@@ -131,6 +126,20 @@ namespace Unity.Entities
                 Store(type).AddDefault(index, GlobalSystemVersion);
             Place(entity, archetype);
             return entity;
+        }
+
+        void Grow(int index)
+        {
+            if (index < _versions.Length)
+                return;
+            int size = Math.Max(index + 1, _versions.Length * 2);
+            Array.Resize(ref _versions, size);
+            Array.Resize(ref _rowOf, size);
+            Array.Resize(ref _cleanupPending, size);
+            int old = _archetypeOf.Length;
+            Array.Resize(ref _archetypeOf, size);
+            for (int i = old; i < size; i++)
+                _archetypeOf[i] = -1;
         }
 
         void Place(Entity entity, ArchetypeData archetype)
@@ -318,6 +327,41 @@ namespace Unity.Entities
                 source.Free(entity, source.ArchetypeOf(entity));
         }
 
+        // Makes this world's entities an exact copy of another's, the same entities (index and version) included.
+        public void CopyAndReplaceEntitiesFrom(EntityManager source)
+        {
+            foreach (var entity in UniversalQuery.MatchingEntities())
+                Free(entity, ArchetypeOf(entity));
+            var entities = source.UniversalQuery.MatchingEntities();
+            _freeIndices.Clear();
+            while (_nextIndex < source._nextIndex)
+                Grow(_nextIndex++);
+            var present = new HashSet<int>(entities.Select(e => e.Index));
+            for (int i = 0; i < _nextIndex; i++)
+            {
+                if (i < source._nextIndex)
+                    _versions[i] = source._versions[i];
+                if (!present.Contains(i))
+                    _freeIndices.Push(i);
+            }
+            foreach (var entity in entities)
+            {
+                var archetype = ArchetypeFor(source.ArchetypeOf(entity).Types);
+                Place(entity, archetype);
+                _cleanupPending[entity.Index] = source._cleanupPending[entity.Index];
+                foreach (var type in archetype.Types)
+                    source.Store(type).CopyTo(entity.Index, Store(type), entity.Index, GlobalSystemVersion, null);
+                if (source._names.TryGetValue(entity.Index, out var name))
+                    _names[entity.Index] = name;
+            }
+        }
+
+        public ExclusiveEntityTransaction BeginExclusiveEntityTransaction() => new ExclusiveEntityTransaction(this);
+
+        public void EndExclusiveEntityTransaction()
+        {
+        }
+
         public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp) => UniversalQuery.ToEntityArray(allocator);
 
         public void SetName(Entity entity, string name) => _names[entity.Index] = name;
@@ -447,7 +491,9 @@ namespace Unity.Entities
             return new DynamicBuffer<T>(list);
         }
 
-        public DynamicBuffer<T> GetBuffer<T>(Entity entity, bool isReadOnly = false) where T : struct, IBufferElementData
+        public DynamicBuffer<T> GetBuffer<T>(Entity entity) where T : struct, IBufferElementData => GetBuffer<T>(entity, false);
+
+        internal DynamicBuffer<T> GetBuffer<T>(Entity entity, bool isReadOnly) where T : struct, IBufferElementData
         {
             AssertExists(entity);
             var store = BufferStore<T>();
@@ -455,8 +501,6 @@ namespace Unity.Entities
                 throw new ArgumentException($"{entity} does not have a buffer of type {typeof(T).Name}.");
             return new DynamicBuffer<T>(isReadOnly ? store.Get(entity.Index) : store.Ref(entity.Index, GlobalSystemVersion));
         }
-
-        public bool HasChunkComponent<T>(Entity entity) => false;
 
         // ---- queries ----
 
@@ -528,5 +572,23 @@ namespace Unity.Entities
         public InternalBufferCapacityAttribute(int capacity) => Capacity = capacity;
 
         public int Capacity { get; }
+    }
+
+    // Structural changes on a world that is being filled off the main loop (here: the same calls on its EntityManager).
+    public struct ExclusiveEntityTransaction
+    {
+        readonly EntityManager _manager;
+
+        internal ExclusiveEntityTransaction(EntityManager manager) => _manager = manager;
+
+        public EntityManager EntityManager => _manager;
+
+        public Entity CreateEntity() => _manager.CreateEntity();
+
+        public void AddComponent(Entity entity, ComponentType componentType) => _manager.AddComponent(entity, componentType);
+
+        public void SetComponentData<T>(Entity entity, T componentData) where T : struct, IComponentData => _manager.SetComponentData(entity, componentData);
+
+        public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct, IBufferElementData => _manager.AddBuffer<T>(entity);
     }
 }

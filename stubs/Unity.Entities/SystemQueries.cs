@@ -7,21 +7,6 @@ using Unity.Collections;
 using Unity.Core;
 using Unity.Jobs;
 
-namespace Unity.Core
-{
-    public readonly struct TimeData
-    {
-        public readonly double ElapsedTime;
-        public readonly float DeltaTime;
-
-        public TimeData(double elapsedTime, float deltaTime)
-        {
-            ElapsedTime = elapsedTime;
-            DeltaTime = deltaTime;
-        }
-    }
-}
-
 namespace Unity.Entities
 {
     public partial class World

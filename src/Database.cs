@@ -8,6 +8,10 @@ using System.Text;
 
 public partial class Database
 {
+    public struct Initialized : IComponentData
+    {
+    }
+
     #region "Database Definitions"
 
     public class DatabaseStorage : IComponentData

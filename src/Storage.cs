@@ -6,6 +6,14 @@ using UnityEngine;
 
 public partial class Storage
 {
+    public struct Closed : IComponentData
+    {
+    }
+
+    public struct OpenToCustomers : IComponentData
+    {
+    }
+
     public static void SetStockpiling(System.Guid productId, bool isOn)
     {
         EntityManager em         = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
@@ -494,6 +502,10 @@ public partial class Storage
     
     public partial struct Pallet : Unity.Entities.IComponentData
     {
+        public struct Initialized : IComponentData
+        {
+        }
+
         public int Width;
         public int MaxSlots;
         public int FixedMaxSlots;

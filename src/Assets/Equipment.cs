@@ -27,6 +27,26 @@ using Random = Unity.Mathematics.Random;
 /// </summary>
 public partial class Equipment
 {
+    public struct Bottler : IComponentData
+    {
+    }
+
+    public struct CanHaveOperator : IComponentData
+    {
+    }
+
+    public struct Cooker : IComponentData
+    {
+    }
+
+    public struct Disabled : IComponentData
+    {
+    }
+
+    public struct WaitingForInput : IComponentData
+    {
+    }
+
     //============================
     //public methods
     //============================

@@ -16,6 +16,34 @@ using BovineLabs.Event.Systems;
 
 public partial class Inventory
 {
+	public struct BottlerInput : IComponentData
+	{
+	}
+
+	public struct Initialized : IComponentData
+	{
+	}
+
+	public struct InventoryRequestCompleted : IComponentData
+	{
+	}
+
+	public struct MachineOutputInventory : IComponentData
+	{
+	}
+
+	public struct Restockable : IComponentData
+	{
+	}
+
+	public struct UpdateAutomaticFilter : IComponentData
+	{
+	}
+
+	public struct WarehouseInventory : IComponentData
+	{
+	}
+
 	// InitializeInventorySystem sets this at startup
 	public static InventoryDatabase Database;
 

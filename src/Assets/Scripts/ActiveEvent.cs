@@ -29,6 +29,14 @@ public struct ActiveEventElementTrigger : IBufferElementData
 
 public struct ActiveRandomEvent : IComponentData
 {
+    public struct InCooldown : IComponentData
+    {
+    }
+
+    public struct UpdateTriggers : IComponentData
+    {
+    }
+
     public Guid Id;
     public float StartTime;
     public float Duration;

@@ -6,6 +6,10 @@ using UnityEngine;
 
 public struct RoomContent : IComponentData
 {
+	public struct Added : IComponentData
+	{
+	}
+
 	public Entity Room;
 	public BoundsInt Bounds;
 	public Bounds WorldBounds;

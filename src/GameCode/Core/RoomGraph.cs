@@ -8,6 +8,10 @@ using UnityEngine;
 [UpdateBefore(typeof(NPCSystemGroup))]
 public partial class RoomGraph : SystemBase
 {
+    public struct State : ISystemStateComponentData
+    {
+    }
+
     public EntityQuery roomQuery;
     public EntityQuery existingRoomsQuery;
     public EntityQuery notRemovedRoomsQuery;

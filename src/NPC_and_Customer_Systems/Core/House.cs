@@ -10,6 +10,10 @@ using UnityEngine.AddressableAssets;
 
 public partial struct House : IComponentData
 {
+    public struct RoomsUpdated : IComponentData
+    {
+    }
+
     public static readonly float RoomWidth = 1.0f;
     public static readonly float FloorHeight = 1.6f;
 

@@ -2,6 +2,22 @@ using Unity.Entities;
 
 public partial struct NPCTask : IComponentData
 {
+    public struct Active : IComponentData
+    {
+    }
+
+    public struct Idle : IComponentData
+    {
+    }
+
+    public struct Initialized : IComponentData
+    {
+    }
+
+    public struct NeedsCleanup : IComponentData
+    {
+    }
+
     public Entity Owner;
     public Entity WorkOrder;
 

@@ -10,6 +10,14 @@ using Random = UnityEngine.Random;
 
 public partial class Wholesales
 {
+	public struct AvailableContracts : IComponentData
+	{
+	}
+
+	public struct OrderAdded : IComponentData
+	{
+	}
+
 	public static void MakeOrder(WholesaleOrder order)
 	{
 		var contracts = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<AvailableContracts>());

@@ -7,6 +7,10 @@ using UnityEngine.Rendering;
 
 public struct AnimationState : IComponentData
 {
+    public struct KeepTimescale : IComponentData
+    {
+    }
+
     [DontCreateProperty]
     public AnimationUpdateFlags Flags;
     

@@ -54,7 +54,7 @@ public class PotionVaporizerPanel : EntityUIPanel, IHideable
             var entityPrefab = manager.GetComponentData<EntityPrefab>(Entity);
             title.text = Localize.GetText(entityPrefab.PrefabName + "/Name");
 
-            var stockedPotions = manager.GetBuffer<Inventory.InventoryUnit>(inventory);
+            var stockedPotions = manager.GetBuffer<InventoryUnit>(inventory);
             
             if (stockedPotions.Length == 0)
             {
@@ -123,12 +123,12 @@ public class PotionVaporizerPanel : EntityUIPanel, IHideable
         var inventories = manager.GetBuffer<Inventory.InventoryEntities>(Entity);
         var inventory = inventories[0].Value;
         var inventoryHolder = manager.GetComponentData<Inventory.InventoryHolder>(inventory);
-        var inventoryUnits = manager.GetBuffer<Inventory.InventoryUnit>(inventory);
+        var inventoryUnits = manager.GetBuffer<InventoryUnit>(inventory);
         inventoryUnits.Clear();
 
         if (_selectedPotionId != Guid.Empty)
         {
-            var unit = Inventory.InventoryUnit.MakeItem(_selectedPotionId, 0, InventoryItemType.Potion);
+            var unit = InventoryUnit.MakeItem(_selectedPotionId, 0, InventoryItemType.Potion);
             unit.MaxStack = 0;
             inventoryUnits.Add(unit);
         }

@@ -827,6 +827,10 @@ public class LaunchMarketingCommentAsset
 
 public partial struct GameEvent : IComponentData
 {
+    public struct UntilEndOfFrame : IComponentData
+    {
+    }
+
     public static Entity Create<T>(EntityCommandBuffer ecb, T data, bool lateUpdate=false) where T: struct, IComponentData
     {
         Entity evt = ecb.CreateEntity();

@@ -243,7 +243,7 @@ public class ProductionListElement : MonoBehaviour, ISelectionElement, IPointerE
         
         var ingredientData = new LedgerIngredientData();
         var itemData = Database.GetItem<Database.Ingredient>(Id);
-        ingredientData.ingredient = new Equipment.Ingredient( Id, Array.Empty<IngredientProcessResult>());
+        ingredientData.ingredient = new Ingredient( Id, Array.Empty<IngredientProcessResult>());
         ingredientData.ingredientName = itemData.LocalizedName;
         var ingredientGroup = Database.GetItem<Database.IngredientGroup>(itemData.GroupId);
         ingredientData.ingredientGroup = ingredientGroup.LocalizedName;
@@ -303,7 +303,7 @@ public class ProductionListElement : MonoBehaviour, ISelectionElement, IPointerE
         
         //Orders
         var ordersData = new List<LedgerIngredientAmount>();
-        var house = GameManager.Singletons.GetEntity<Equipment.House>();
+        var house = GameManager.Singletons.GetEntity<House>();
         var wholesaleOrders = manager.GetBuffer<WholesaleOrder>(house);
         foreach (var order in wholesaleOrders)
         {

@@ -7,6 +7,10 @@ using UnityEngine;
 
 public struct DeliveryBot : IComponentData
 {
+    public struct Available : IComponentData
+    {
+    }
+
     public Entity Hub;
     public float MovementRate;
 

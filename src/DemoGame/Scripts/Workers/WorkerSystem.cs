@@ -12,6 +12,14 @@ using UnityEngine.Profiling;
 
 public partial class Worker
 {
+    public struct MoodBreak : IComponentData
+    {
+    }
+
+    public struct Resting : IComponentData
+    {
+    }
+
     public struct State : IComponentData
     {
         public int Level; // current level

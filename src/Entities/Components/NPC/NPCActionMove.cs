@@ -4,6 +4,10 @@ using UnityEngine;
 
 public struct NPCActionMove : IComponentData
 {
+	public struct Initialized : IComponentData
+	{
+	}
+
 	public Entity Target;
 	public Entity PreviousRoom; //allows updating the workers list for rooms
 	public int CurrentPathIndex;

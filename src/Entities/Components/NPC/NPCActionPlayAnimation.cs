@@ -5,6 +5,10 @@ using UnityEngine;
 
 public struct NPCActionPlayAnimation : IComponentData
 {
+	public struct Finished : IComponentData
+	{
+	}
+
 	public AnimationState State;
 	public FixedString64 StartAnimationName;
 	public FixedString64 AnimationName;

@@ -2,6 +2,14 @@ using Unity.Entities;
 
 public struct WorkerActionOperate : IComponentData
 {
+	public struct Finished : IComponentData
+	{
+	}
+
+	public struct Started : IComponentData
+	{
+	}
+
 	public Entity Machine; //machine the npc is using
 	public OperationState State;
 

@@ -3,6 +3,10 @@ using Unity.Entities;
 
 public struct MultiPhaseEquipment : IComponentData
 {
+	public struct Operating : IComponentData
+	{
+	}
+
 	public bool CanSplitWork;
 	public Guid ItemId;
 	public int Phase;

@@ -3,6 +3,14 @@ using Unity.Mathematics;
 
 public struct WorkerActionRest : IComponentData
 {
+	public struct Finished : IComponentData
+	{
+	}
+
+	public struct Started : IComponentData
+	{
+	}
+
 	public Entity Room; //Room being used to rest
 	public float RecoveryRate;
 	public RestState State;

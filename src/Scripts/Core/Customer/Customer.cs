@@ -15,6 +15,10 @@ using Random = UnityEngine.Random;
 
 public class Customer
 {
+    public struct HasMoodBubble : IComponentData
+    {
+    }
+
     [Flags]
     public enum Mood
     {

@@ -10,6 +10,10 @@ using UnityEngine;
 /// </summary>
 public partial struct GrowingArtifact : IComponentData
 {
+    public struct Finished : IComponentData
+    {
+    }
+
     public Guid AllowedBaseRecipeId;
     public FixedList64<float> GrowthStages;
     public bool StateChanged;

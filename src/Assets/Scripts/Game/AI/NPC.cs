@@ -11,6 +11,10 @@ using Debug = UnityEngine.Debug;
 
 public partial class NPC
 {
+	public struct AvailableForTasking : IComponentData
+	{
+	}
+
 	public struct State : IComponentData
 	{
 		[DontCreateProperty]

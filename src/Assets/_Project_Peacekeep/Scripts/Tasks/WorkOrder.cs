@@ -2,6 +2,10 @@ using Unity.Entities;
 
 public struct WorkOrder : IComponentData
 {
+    public struct Cancel : IComponentData
+    {
+    }
+
     public float Timestamp;
     public float Priority;
     public OrderType Type;

@@ -9,7 +9,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
 using UnityEngine.U2D;
-using ConfirmDialogResult = ConfirmDialog.ConfirmDialogResult;
 
 
 public class WholesalePanel : MonoUIPanel, IHideable

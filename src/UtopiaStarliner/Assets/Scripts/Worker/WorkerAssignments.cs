@@ -7,6 +7,14 @@ using Unity.Entities;
 [UpdateBefore(typeof(PlanningSystemGroup))]
 public partial class WorkerAssignments : SystemBase
 {
+    public struct Cached : IComponentData
+    {
+    }
+
+    public struct Initialized : IComponentData
+    {
+    }
+
     private EntityQuery _query;
     public EntityQuery roomContentQuery;
 

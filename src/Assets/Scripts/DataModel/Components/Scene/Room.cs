@@ -12,6 +12,18 @@ using EntityEventCollection =
 
 public struct Room : IComponentData
 {
+    public struct Added : IComponentData
+    {
+    }
+
+    public struct Moved : IComponentData
+    {
+    }
+
+    public struct Removed : IComponentData
+    {
+    }
+
     public struct AssignedWorker : IBufferElementData
     {
         public Entity Worker;

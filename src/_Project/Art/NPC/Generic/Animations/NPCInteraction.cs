@@ -3,6 +3,10 @@ using Unity.Entities;
 
 public struct NPCInteraction : IComponentData
 {
+  public struct Finish : IComponentData
+  {
+  }
+
   public Entity                   Target;
   public NPCInteractionState      State;
   public bool                     PlayIdleAfterStopping;

@@ -6,6 +6,10 @@ using UnityEngine;
 
 public partial struct SoulMirror : IComponentData
 {
+    public struct Clone : IComponentData
+    {
+    }
+
     public Entity OriginalWorker;
     public Entity ClonedWorker;
     public FixedString64 ClonedWorkerName;

@@ -61,7 +61,7 @@ public partial class CustomerCancelPurchaseTask : SystemBase
         public Unity.Entities.EntityCommandBuffer ecb;
         [Unity.Burst.NoAliasAttribute]
         [Unity.Collections.ReadOnlyAttribute]
-        private Unity.Entities.ComponentDataFromEntity<Customer.CustomerActionPurchase> _ComponentDataFromEntity_CustomerActionPurchase_0;
+        private Unity.Entities.ComponentDataFromEntity<CustomerActionPurchase> _ComponentDataFromEntity_CustomerActionPurchase_0;
         [Unity.Burst.NoAliasAttribute]
         [Unity.Collections.ReadOnlyAttribute]
         private Unity.Entities.ComponentDataFromEntity<Shop.CashRegister> _ComponentDataFromEntity_CashRegister_1;
@@ -130,7 +130,7 @@ public partial class CustomerCancelPurchaseTask : SystemBase
         {
             _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
-            _ComponentDataFromEntity_CustomerActionPurchase_0 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<Customer.CustomerActionPurchase>(true);
+            _ComponentDataFromEntity_CustomerActionPurchase_0 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<CustomerActionPurchase>(true);
             _ComponentDataFromEntity_CashRegister_1 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<Shop.CashRegister>(true);
             _BufferFromEntity_CustomerQueueEntry_2 = ((ComponentSystemBase)componentSystem).GetBufferFromEntity<Shop.CustomerQueueEntry>(false);
         }

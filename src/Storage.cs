@@ -3,6 +3,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 public partial class Storage
 {

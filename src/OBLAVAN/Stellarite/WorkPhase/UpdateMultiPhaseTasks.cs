@@ -3,6 +3,7 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Profiling;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(EquipmentSystemGroup))]
 public partial class UpdateMultiPhaseTasks : SystemBase

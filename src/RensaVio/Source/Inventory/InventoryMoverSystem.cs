@@ -9,6 +9,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Profiling;
 using UnityEngine;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(GameSimulationGroup))]
 public partial class InventoryMoverSystem : SystemBase

@@ -8,6 +8,7 @@ using Unity.Mathematics;
 using Unity.Profiling;
 using Unity.Properties;
 using Debug = UnityEngine.Debug;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 public partial class NPC
 {

@@ -7,6 +7,7 @@ using Unity.Entities;
 using Unity.Jobs;
 using Unity.Mathematics;
 using Unity.Transforms;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(NPCSystemGroup))]
 [UpdateAfter(typeof(NPCTaskNextAction))]

@@ -4,6 +4,7 @@ using Unity.Entities;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Profiling;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(GameSimulationGroup))]
 [UpdateBefore(typeof(CleanupRemovedRoomContent))]

@@ -10,6 +10,7 @@ using UnityEngine.Profiling;
 using static Equipment;
 using BovineLabs.Event.Systems;
 using Unity.Transforms;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(PlanningSystemGroup))]
 [UpdateAfter(typeof(CleanupWorkOrders))]

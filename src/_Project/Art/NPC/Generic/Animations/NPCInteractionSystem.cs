@@ -4,6 +4,7 @@ using Unity.Burst;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Entities;
 using Unity.Profiling;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup( typeof( NPCSystemGroup ) )]
 [UpdateAfter( typeof( NPCTaskNextAction ) )]

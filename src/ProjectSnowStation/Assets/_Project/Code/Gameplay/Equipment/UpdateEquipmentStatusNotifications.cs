@@ -4,6 +4,7 @@ using Unity.Mathematics;
 using Unity.Profiling;
 using Unity.Transforms;
 using UnityEngine;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 
 [UpdateInGroup(typeof(UIUpdateGroup))]
 [UpdateBefore(typeof(NotificationSystem))]

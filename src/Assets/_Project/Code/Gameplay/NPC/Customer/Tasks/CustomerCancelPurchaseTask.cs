@@ -10,6 +10,7 @@ using static NPC;
 
 using CustomerQueueEntry = Shop.CustomerQueueEntry;
 using CashRegister = Shop.CashRegister;
+using CodeGeneratedJobForEach = Unity.Entities.CodeGeneratedJobForEach;
 #endregion
 
 

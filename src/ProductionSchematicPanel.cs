@@ -61,7 +61,7 @@ public class ProductionSchematicPanel : MonoBehaviour, IHideable, IPointerEnterH
             using var cookerSearchQuery = _manager.CreateEntityQuery(new EntityQueryDesc
             {
                 All = new[] { ComponentType.ReadOnly<Cooker>() },
-                None = new[] { ComponentType.ReadOnly<Disabled>(), ComponentType.ReadOnly<PlannedForConstruction>(), ComponentType.ReadOnly<UnderConstruction>() }
+                None = new[] { ComponentType.ReadOnly<Equipment.Disabled>(), ComponentType.ReadOnly<PlannedForConstruction>(), ComponentType.ReadOnly<UnderConstruction>() }
             });
 
             using var cookerEntities = cookerSearchQuery.ToEntityArray(Allocator.TempJob);

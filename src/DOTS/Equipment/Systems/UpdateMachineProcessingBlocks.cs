@@ -90,7 +90,7 @@ public class UpdateMachineProcessingBlocks : SystemBase
 	protected override void OnUpdate()
 	{
 		var moodModifiers = WorkerUpdateMood.GetModifiers();
-		var ecb = EndSimECBSystem.CreateCommandBuffer();
+		var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
 		var traitData = WorkerTraits.TraitData;
 		
 		var underConstructionFromEntity = GetComponentDataFromEntity<UnderConstruction>(true);

@@ -17,6 +17,7 @@ using Unity.Jobs;
 using Unity.Transforms;
 
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 using BovineLabs.Event;
 

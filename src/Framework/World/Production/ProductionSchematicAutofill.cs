@@ -20,7 +20,7 @@ public partial class ProductionSchematicAutofill : SystemBase
 
     protected override void OnUpdate()
     {
-        EntityCommandBuffer ecb = CommandBufferSystem.CreateCommandBuffer();
+        EntityCommandBuffer ecb = World.GetOrCreateSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
 
         Entities
             .WithName("Autofill_Schematics")

@@ -1,6 +1,7 @@
 using Spine.Unity;
 using Unity.Mathematics;
 using UnityEngine;
+using Random = UnityEngine.Random;
 
 public class Fish : MonoBehaviour
 {

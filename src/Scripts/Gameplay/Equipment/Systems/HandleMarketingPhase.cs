@@ -16,9 +16,9 @@ public class HandleMarketingPhase : SystemBase
     
     protected override void OnUpdate()
     {
-        var ecb = GetEntityCommandBuffer();
+        var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
         Guid emptyGuid = Guid.Empty;
-        var phaseBuffer = GetSingleton<WorkPhaseContainer>().Statuses;
+        var phaseBuffer = GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
         
         Entities
             .ForEach((Entity entity, 

@@ -13,8 +13,8 @@ public class StartMarketingTasks : SystemBase
     
     protected override void OnUpdate()
     {
-        var ecb = GetEntityCommandBuffer();
-        var phaseBuffer = GetSingleton<WorkPhaseContainer>().Statuses;
+        var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
+        var phaseBuffer = GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
         float time = GetSingleton<GameTime>().TimeSeconds;
         Entities
             .WithNone<MultiPhaseEquipment.Operating, PlannedForConstruction, UnderConstruction>() 

@@ -17,7 +17,7 @@ public class WorkerInitMoodBreak : SystemBase {
 
     protected override void OnUpdate() {
 
-        EntityCommandBuffer ecb = CreateCommandBuffer();
+        EntityCommandBuffer ecb = World.GetOrCreateSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         float minDuration = DataManager.BALANCING.NPC.WorkerDuration.Min;
         float maxDuration = DataManager.BALANCING.NPC.WorkerDuration.Max;
         Random random = new Random((uint)(UnityEngine.Time.timeSinceLevelLoad * 100 + 12334));

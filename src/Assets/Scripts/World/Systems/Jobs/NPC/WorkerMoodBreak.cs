@@ -10,7 +10,7 @@ using Unity.Profiling;
 public class WorkerMoodBreak : SystemBase {
     protected override void OnUpdate() {
         float deltaTime = Time.DeltaTime;
-        EntityCommandBuffer ecb = CreateCommandBuffer();
+        EntityCommandBuffer ecb = World.GetOrCreateSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         float resetMood = GetSingleton<GameTime>().NormalizedTimeOfDay;
 
         Entities

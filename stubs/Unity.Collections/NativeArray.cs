@@ -54,39 +54,6 @@ namespace Unity.Collections
 
         public void CopyFrom(NativeArray<T> array) => CopyFrom(array.ToArray());
 
-        public void CopyTo(T[] array)
-        {
-            for (int i = 0; i < Length; i++)
-                array[i] = Slots.At(i);
-        }
-
-        public void CopyTo(NativeArray<T> array) => array.CopyFrom(ToArray());
-
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst) => dst.CopyFrom(src);
-
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) => Copy(src, 0, dst, 0, length);
-
-        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
-        {
-            var values = new T[length];
-            for (int i = 0; i < length; i++)
-                values[i] = src[srcIndex + i];
-            for (int i = 0; i < length; i++)
-                dst[dstIndex + i] = values[i];
-        }
-
-        public static void Copy(T[] src, NativeArray<T> dst) => dst.CopyFrom(src);
-
-        public static void Copy(NativeArray<T> src, T[] dst) => src.CopyTo(dst);
-
-        public NativeArray<T> GetSubArray(int start, int length) => new NativeArray<T>(new SliceSlots<T>(Slots, start, length));
-
-        public NativeArray<U> Reinterpret<U>() where U : struct => new NativeArray<U>(new CastSlots<T, U>(Slots));
-
-        public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : struct => Reinterpret<U>();
-
-        public ReadOnly AsReadOnly() => new ReadOnly(this);
-
         public Enumerator GetEnumerator() => new Enumerator(this);
 
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
@@ -118,20 +85,6 @@ namespace Unity.Collections
             public void Dispose()
             {
             }
-        }
-
-        public struct ReadOnly : IEnumerable<T>
-        {
-            readonly NativeArray<T> _array;
-
-            internal ReadOnly(NativeArray<T> array) => _array = array;
-
-            public int Length => _array.Length;
-            public T this[int index] => _array[index];
-            public T[] ToArray() => _array.ToArray();
-            public Enumerator GetEnumerator() => new Enumerator(_array);
-            IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
     }
 
@@ -190,8 +143,5 @@ namespace Unity.Collections
 
         public static void Sort<T, U>(this NativeList<T> list, U comparer) where T : struct where U : IComparer<T> =>
             SortSlots(list._list, comparer);
-
-        public static void Sort<T>(this NativeSlice<T> slice) where T : struct, IComparable<T> =>
-            SortSlots(slice._slots, Comparer<T>.Default);
     }
 }

@@ -14,12 +14,6 @@ namespace Unity.Collections
 
         public TKey Key => _key;
         public TValue Value => _value;
-
-        public void Deconstruct(out TKey key, out TValue value)
-        {
-            key = _key;
-            value = _value;
-        }
     }
 
     public struct NativeKeyValueArrays<TKey, TValue> : IDisposable where TKey : struct where TValue : struct
@@ -51,12 +45,6 @@ namespace Unity.Collections
 
         public bool IsCreated => _map != null;
         public bool IsEmpty => _map == null || _map.Count == 0;
-        public int Capacity
-        {
-            get => Math.Max(Map.EnsureCapacity(0), Map.Count);
-            set => Map.EnsureCapacity(value);
-        }
-
         public int Count() => Map.Count;
 
         public TValue this[TKey key]
@@ -87,8 +75,6 @@ namespace Unity.Collections
             Values = GetValueArray(allocator)
         };
 
-        public ParallelWriter AsParallelWriter() => new ParallelWriter(this);
-
         public void Dispose()
         {
         }
@@ -99,19 +85,6 @@ namespace Unity.Collections
             Map.ToList().Select(p => new KeyValue<TKey, TValue> { _key = p.Key, _value = p.Value }).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public struct ParallelWriter
-        {
-            readonly NativeHashMap<TKey, TValue> _map;
-
-            internal ParallelWriter(NativeHashMap<TKey, TValue> map) => _map = map;
-
-            public bool TryAdd(TKey key, TValue value)
-            {
-                lock (_map._map)
-                    return _map.TryAdd(key, value);
-            }
-        }
     }
 
     public struct NativeMultiHashMapIterator<TKey> where TKey : struct
@@ -133,12 +106,6 @@ namespace Unity.Collections
 
         public bool IsCreated => _map != null;
         public bool IsEmpty => _map == null || _map.Count == 0;
-        public int Capacity
-        {
-            get => Math.Max(Map.EnsureCapacity(0), Count());
-            set => Map.EnsureCapacity(value);
-        }
-
         public int Count() => Map.Values.Sum(v => v.Count);
 
         public void Add(TKey key, TValue value)
@@ -156,17 +123,7 @@ namespace Unity.Collections
             return values.Count;
         }
 
-        public void Remove<TValueEq>(TKey key, TValueEq value) where TValueEq : struct, IEquatable<TValueEq>
-        {
-            if (!Map.TryGetValue(key, out var values))
-                return;
-            values.RemoveAll(v => v is TValueEq eq && eq.Equals(value));
-            if (values.Count == 0)
-                Map.Remove(key);
-        }
-
         public bool ContainsKey(TKey key) => Map.ContainsKey(key);
-        public int CountValuesForKey(TKey key) => Map.TryGetValue(key, out var values) ? values.Count : 0;
         public void Clear() => Map.Clear();
 
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeMultiHashMapIterator<TKey> it)
@@ -195,16 +152,11 @@ namespace Unity.Collections
         public NativeArray<TValue> GetValueArray(Allocator allocator) =>
             new NativeArray<TValue>(Map.SelectMany(p => p.Value).ToArray(), allocator);
 
-        public (NativeArray<TKey>, int) GetUniqueKeyArray(Allocator allocator) =>
-            (new NativeArray<TKey>(Map.Keys.ToArray(), allocator), Map.Count);
-
         public NativeKeyValueArrays<TKey, TValue> GetKeyValueArrays(Allocator allocator) => new NativeKeyValueArrays<TKey, TValue>
         {
             Keys = GetKeyArray(allocator),
             Values = GetValueArray(allocator)
         };
-
-        public ParallelWriter AsParallelWriter() => new ParallelWriter(this);
 
         public void Dispose()
         {
@@ -236,19 +188,6 @@ namespace Unity.Collections
 
             public void Dispose()
             {
-            }
-        }
-
-        public struct ParallelWriter
-        {
-            readonly NativeMultiHashMap<TKey, TValue> _map;
-
-            internal ParallelWriter(NativeMultiHashMap<TKey, TValue> map) => _map = map;
-
-            public void Add(TKey key, TValue value)
-            {
-                lock (_map._map)
-                    _map.Add(key, value);
             }
         }
     }

@@ -38,11 +38,7 @@ namespace Unity.Collections
             set => List.At(index) = value;
         }
 
-        public ref T ElementAt(int index) => ref List.At(index);
-
         public void Add(T value) => List.Add(value);
-
-        public void AddNoResize(T value) => List.Add(value);
 
         public void AddRange(NativeArray<T> array)
         {
@@ -50,27 +46,15 @@ namespace Unity.Collections
                 List.Add(value);
         }
 
-        public void AddRangeNoResize(NativeList<T> list) => AddRange(list.AsArray());
-
         public void Insert(int index, T value) => List.Insert(index, value);
 
         public void RemoveAt(int index) => List.RemoveRange(index, 1);
 
         public void RemoveRange(int index, int count) => List.RemoveRange(index, count);
 
-        public void RemoveAtSwapBack(int index) => List.RemoveAtSwapBack(index);
-
         public void Clear() => List.Resize(0);
 
-        public void Resize(int length, NativeArrayOptions options) => List.Resize(length);
-
-        public void ResizeUninitialized(int length) => List.Resize(length);
-
-        public void SetCapacity(int capacity) => List.Capacity = capacity;
-
         public NativeArray<T> AsArray() => new NativeArray<T>(new SliceSlots<T>(List, 0, List.Count));
-
-        public NativeArray<T> AsDeferredJobArray() => AsArray();
 
         public NativeArray<T> ToArray(Allocator allocator) => new NativeArray<T>(List.ToArray(), allocator);
 
@@ -81,8 +65,6 @@ namespace Unity.Collections
             List.Resize(0);
             AddRange(array);
         }
-
-        public ParallelWriter AsParallelWriter() => new ParallelWriter(this);
 
         public void Dispose()
         {
@@ -97,18 +79,5 @@ namespace Unity.Collections
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public struct ParallelWriter
-        {
-            readonly NativeList<T> _list;
-
-            internal ParallelWriter(NativeList<T> list) => _list = list;
-
-            public void AddNoResize(T value)
-            {
-                lock (_list._list)
-                    _list.Add(value);
-            }
-        }
     }
 }

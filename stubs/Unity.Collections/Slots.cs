@@ -136,27 +136,6 @@ namespace Unity.Collections
         }
     }
 
-    // The same bytes seen as elements of another type.
-    internal sealed class CastSlots<TFrom, TTo> : Slots<TTo>
-    {
-        readonly Slots<TFrom> _source;
-
-        public CastSlots(Slots<TFrom> source) => _source = source;
-
-        public override int Length => (int)((long)_source.Length * Unsafe.SizeOf<TFrom>() / Unsafe.SizeOf<TTo>());
-
-        public override ref TTo At(int index)
-        {
-            if ((uint)index >= (uint)Length)
-                throw new IndexOutOfRangeException($"Index {index} is out of range of '{Length}' Length.");
-            if (Unsafe.SizeOf<TFrom>() == Unsafe.SizeOf<TTo>())
-                return ref Unsafe.As<TFrom, TTo>(ref _source.At(index));
-            long offset = (long)index * Unsafe.SizeOf<TTo>();
-            int element = (int)(offset / Unsafe.SizeOf<TFrom>());
-            return ref Unsafe.As<TFrom, TTo>(ref Unsafe.AddByteOffset(ref _source.At(element), (IntPtr)(offset % Unsafe.SizeOf<TFrom>())));
-        }
-    }
-
     // A growable list seen as elements of another type of the same size (DynamicBuffer.Reinterpret).
     internal sealed class ReinterpretedSlots<TFrom, TTo> : ResizableSlots<TTo>
     {

@@ -18,13 +18,6 @@ namespace Unity.Entities
 
         public bool Exists(Entity entity) => HasComponent(entity);
 
-        public bool TryGetComponent(Entity entity, out T componentData)
-        {
-            bool has = HasComponent(entity);
-            componentData = has ? this[entity] : default;
-            return has;
-        }
-
         public T this[Entity entity]
         {
             get => _manager.GetComponentData<T>(entity);
@@ -49,13 +42,6 @@ namespace Unity.Entities
         }
 
         public bool HasComponent(Entity entity) => _manager.HasComponent<T>(entity);
-
-        public bool TryGetBuffer(Entity entity, out DynamicBuffer<T> bufferData)
-        {
-            bool has = HasComponent(entity);
-            bufferData = has ? this[entity] : default;
-            return has;
-        }
 
         public DynamicBuffer<T> this[Entity entity] => _manager.GetBuffer<T>(entity, _isReadOnly);
     }

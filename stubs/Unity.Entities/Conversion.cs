@@ -31,8 +31,6 @@ namespace Unity.Entities
             return go != null && _primary.TryGetValue(go, out var entity) ? entity : Entity.Null;
         }
 
-        public bool HasPrimaryEntity(UnityEngine.Object uobject) => GetPrimaryEntity(uobject) != Entity.Null;
-
         static IEnumerable<GameObject> Hierarchy(GameObject root)
         {
             yield return root;
@@ -58,7 +56,6 @@ namespace Unity.Entities
                 foreach (var go in members)
                 {
                     var entity = DstEntityManager.CreateEntity();
-                    DstEntityManager.SetName(entity, go.name);
                     if (isPrefab)
                         DstEntityManager.AddComponent<Prefab>(entity);
                     _primary[go] = entity;

@@ -19,7 +19,6 @@ namespace Unity.Entities
             public readonly List<Action<EntityManager, Func<Entity, Entity>>> Commands = new List<Action<EntityManager, Func<Entity, Entity>>>();
             public PlaybackPolicy Policy;
             public int Deferred;
-            public readonly Dictionary<int, Entity> PrefabOf = new Dictionary<int, Entity>();
             public bool PlayedBack;
         }
 
@@ -60,26 +59,6 @@ namespace Unity.Entities
             return placeholder;
         }
 
-        public Entity CreateEntity(EntityArchetype archetype)
-        {
-            var placeholder = Placeholder();
-            Record((em, map) =>
-            {
-                var made = map(placeholder);
-                em.AddTypes(made, archetype.Data?.Types ?? new int[0]);
-            });
-            return placeholder;
-        }
-
-        public Entity Instantiate(Entity prefab)
-        {
-            var placeholder = Placeholder();
-            lock (Data)
-                Data.PrefabOf[placeholder.Index] = prefab;
-            Record((em, map) => map(placeholder));
-            return placeholder;
-        }
-
         public void DestroyEntity(Entity entity) => Record((em, map) => em.DestroyEntity(map(entity)));
 
         public void AddComponent<T>(Entity entity) => Record((em, map) => em.AddComponent<T>(map(entity)));
@@ -88,8 +67,6 @@ namespace Unity.Entities
             Record((em, map) => em.AddComponentData(map(entity), EntityRemapping.Remap(component, map)));
 
         public void AddComponent(Entity entity, ComponentType componentType) => Record((em, map) => em.AddComponent(map(entity), componentType));
-
-        public void AddComponent(Entity entity, ComponentTypes componentTypes) => Record((em, map) => em.AddComponents(map(entity), componentTypes));
 
         public void AddComponent<T>(EntityQuery query) => Record((em, map) => em.AddComponent<T>(query));
 
@@ -107,18 +84,6 @@ namespace Unity.Entities
         {
             var contents = new GrowList<T>(8);
             Record((em, map) => CopyBuffer(em.AddBuffer<T>(map(entity)), contents, map));
-            return new DynamicBuffer<T>(contents);
-        }
-
-        public DynamicBuffer<T> SetBuffer<T>(Entity entity) where T : struct, IBufferElementData
-        {
-            var contents = new GrowList<T>(8);
-            Record((em, map) =>
-            {
-                var buffer = em.GetBuffer<T>(map(entity));
-                buffer.Clear();
-                CopyBuffer(buffer, contents, map);
-            });
             return new DynamicBuffer<T>(contents);
         }
 
@@ -151,7 +116,7 @@ namespace Unity.Entities
                     return e;
                 if (made.TryGetValue(e.Index, out var real))
                     return real;
-                real = data.PrefabOf.TryGetValue(e.Index, out var prefab) ? entityManager.Instantiate(map(prefab)) : entityManager.CreateEntity();
+                real = entityManager.CreateEntity();
                 made[e.Index] = real;
                 return real;
             };
@@ -166,6 +131,15 @@ namespace Unity.Entities
                     UnityEngine.Debug.LogException(e);
                 }
             }
+        }
+
+        // The jobs it waits for are done already: the buffer plays back at once, into the default world.
+        public JobHandle CreateJobHandleForPlayback(JobHandle dependency)
+        {
+            var world = World.DefaultGameObjectInjectionWorld;
+            if (world != null && world.IsCreated)
+                Playback(world.EntityManager);
+            return dependency;
         }
 
         public void Dispose()

@@ -34,7 +34,6 @@ namespace Unity.Entities
         internal readonly List<ArchetypeData> Archetypes = new List<ArchetypeData>();
         readonly Dictionary<string, ArchetypeData> _archetypeByKey = new Dictionary<string, ArchetypeData>();
         IComponentStore[] _stores = new IComponentStore[64];
-        readonly Dictionary<int, string> _names = new Dictionary<int, string>();
         EntityQuery _universalQuery;
 
         // An EntityManager of no world (as a cleared field holds).
@@ -203,7 +202,6 @@ namespace Unity.Entities
             Place(entity, null);
             _versions[entity.Index]++;
             _cleanupPending[entity.Index] = false;
-            _names.Remove(entity.Index);
             _freeIndices.Push(entity.Index);
         }
 
@@ -212,24 +210,6 @@ namespace Unity.Entities
         public Entity CreateEntity() => Allocate(Archetypes[0]);
 
         public Entity CreateEntity(params ComponentType[] types) => Allocate(ArchetypeFor(types.Select(t => t.TypeIndex)));
-
-        public Entity CreateEntity(EntityArchetype archetype) => Allocate(archetype.Data ?? Archetypes[0]);
-
-        public void CreateEntity(EntityArchetype archetype, NativeArray<Entity> entities)
-        {
-            for (int i = 0; i < entities.Length; i++)
-                entities[i] = CreateEntity(archetype);
-        }
-
-        public NativeArray<Entity> CreateEntity(EntityArchetype archetype, int entityCount, Allocator allocator)
-        {
-            var entities = new NativeArray<Entity>(entityCount, allocator);
-            CreateEntity(archetype, entities);
-            return entities;
-        }
-
-        public EntityArchetype CreateArchetype(params ComponentType[] types) =>
-            new EntityArchetype { _manager = Id, _archetype = ArchetypeFor(types.Select(t => t.TypeIndex)).Id + 1 };
 
         public void DestroyEntity(Entity entity)
         {
@@ -293,19 +273,6 @@ namespace Unity.Entities
             return map[source];
         }
 
-        public void Instantiate(Entity source, NativeArray<Entity> outputEntities)
-        {
-            for (int i = 0; i < outputEntities.Length; i++)
-                outputEntities[i] = Instantiate(source);
-        }
-
-        public NativeArray<Entity> Instantiate(Entity source, int instanceCount, Allocator allocator)
-        {
-            var entities = new NativeArray<Entity>(instanceCount, allocator);
-            Instantiate(source, entities);
-            return entities;
-        }
-
         // Moves every entity (or those of a query) of another world here; references among them are rewritten.
         public void MoveEntitiesFrom(EntityManager source) => MoveEntitiesFrom(source, source.UniversalQuery);
 
@@ -320,8 +287,6 @@ namespace Unity.Entities
             {
                 foreach (var type in source.ArchetypeOf(entity).Types)
                     source.Store(type).CopyTo(entity.Index, Store(type), map[entity].Index, GlobalSystemVersion, remap);
-                if (source._names.TryGetValue(entity.Index, out var name))
-                    _names[map[entity].Index] = name;
             }
             foreach (var entity in moved)
                 source.Free(entity, source.ArchetypeOf(entity));
@@ -351,38 +316,31 @@ namespace Unity.Entities
                 _cleanupPending[entity.Index] = source._cleanupPending[entity.Index];
                 foreach (var type in archetype.Types)
                     source.Store(type).CopyTo(entity.Index, Store(type), entity.Index, GlobalSystemVersion, null);
-                if (source._names.TryGetValue(entity.Index, out var name))
-                    _names[entity.Index] = name;
             }
+        }
+
+        // Copies the given entities of another world here, references among them pointing at the copies.
+        public void CopyEntitiesFrom(EntityManager srcEntityManager, NativeArray<Entity> srcEntities, NativeArray<Entity> outputEntities = default)
+        {
+            var sources = srcEntities.ToArray().Where(srcEntityManager.Exists).Distinct().ToList();
+            var map = new Dictionary<Entity, Entity>();
+            foreach (var entity in sources)
+                map[entity] = Allocate(ArchetypeFor(srcEntityManager.ArchetypeOf(entity).Types));
+            Func<Entity, Entity> remap = e => map.TryGetValue(e, out var copy) ? copy : e;
+            foreach (var entity in sources)
+            {
+                foreach (var type in srcEntityManager.ArchetypeOf(entity).Types)
+                    srcEntityManager.Store(type).CopyTo(entity.Index, Store(type), map[entity].Index, GlobalSystemVersion, remap);
+            }
+            if (outputEntities.IsCreated)
+                for (int i = 0; i < outputEntities.Length && i < srcEntities.Length; i++)
+                    outputEntities[i] = remap(srcEntities[i]);
         }
 
         public ExclusiveEntityTransaction BeginExclusiveEntityTransaction() => new ExclusiveEntityTransaction(this);
 
         public void EndExclusiveEntityTransaction()
         {
-        }
-
-        public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp) => UniversalQuery.ToEntityArray(allocator);
-
-        public void SetName(Entity entity, string name) => _names[entity.Index] = name;
-
-        public string GetName(Entity entity) => Exists(entity) && _names.TryGetValue(entity.Index, out var name) ? name : "";
-
-        public bool GetEnabled(Entity entity) => !HasComponent<Disabled>(entity);
-
-        // Disabling adds the Disabled tag to the entity and to its LinkedEntityGroup; queries then skip them.
-        public void SetEnabled(Entity entity, bool enabled)
-        {
-            var group = HasComponent<LinkedEntityGroup>(entity)
-                ? GetBuffer<LinkedEntityGroup>(entity).ToArray().Select(l => l.Value).ToList()
-                : new List<Entity> { entity };
-            foreach (var member in group.Where(Exists))
-            {
-                if (enabled)
-                    RemoveComponent<Disabled>(member);
-                else
-                    AddComponent<Disabled>(member);
-            }
         }
 
         public NativeArray<ComponentType> GetComponentTypes(Entity entity, Allocator allocator = Allocator.Temp) =>
@@ -422,8 +380,6 @@ namespace Unity.Entities
                 AddComponent(entity, type);
         }
 
-        public void AddComponents(Entity entity, ComponentTypes types) => AddTypes(entity, types.Types.Select(t => t.TypeIndex));
-
         public bool AddComponentData<T>(Entity entity, T componentData) where T : IComponentData
         {
             bool added = AddComponent<T>(entity);
@@ -444,30 +400,9 @@ namespace Unity.Entities
             ValueStore<T>().Set(entity.Index, componentData, GlobalSystemVersion);
         }
 
-        public T GetComponentObject<T>(Entity entity)
-        {
-            AssertExists(entity);
-            return ValueStore<T>().Get(entity.Index);
-        }
-
-        public void AddComponentObject(Entity entity, object componentData)
-        {
-            int type = TypeManager.GetTypeIndex(componentData.GetType());
-            AddTypes(entity, new[] { type });
-            Store(type).SetBoxed(entity.Index, componentData, GlobalSystemVersion);
-        }
-
-        public void SetComponentObject(Entity entity, ComponentType type, object componentData)
-        {
-            AddTypes(entity, new[] { type.TypeIndex });
-            Store(type.TypeIndex).SetBoxed(entity.Index, componentData, GlobalSystemVersion);
-        }
-
         public bool RemoveComponent<T>(Entity entity) => RemoveComponent(entity, ComponentType.ReadWrite<T>());
 
         public bool RemoveComponent(Entity entity, ComponentType type) => RemoveTypes(entity, new[] { type.TypeIndex });
-
-        public void RemoveComponent(Entity entity, ComponentTypes types) => RemoveTypes(entity, types.Types.Select(t => t.TypeIndex));
 
         public void RemoveComponent<T>(NativeArray<Entity> entities)
         {
@@ -510,44 +445,6 @@ namespace Unity.Entities
         public EntityQuery CreateEntityQuery(params EntityQueryDesc[] queriesDesc) => new EntityQuery(this, null, queriesDesc);
     }
 
-    public struct EntityArchetype : IEquatable<EntityArchetype>
-    {
-        internal int _manager;
-        internal int _archetype;
-
-        internal ArchetypeData Data => _archetype == 0 ? null : EntityManager.FromId(_manager).Archetypes[_archetype - 1];
-
-        public bool Valid => _archetype != 0;
-
-        public bool Equals(EntityArchetype other) => _manager == other._manager && _archetype == other._archetype;
-        public override bool Equals(object obj) => obj is EntityArchetype other && Equals(other);
-        public override int GetHashCode() => _manager * 31 + _archetype;
-        public static bool operator ==(EntityArchetype a, EntityArchetype b) => a.Equals(b);
-        public static bool operator !=(EntityArchetype a, EntityArchetype b) => !a.Equals(b);
-    }
-
-    public struct ComponentTypes
-    {
-        internal readonly ComponentType[] Types;
-
-        public ComponentTypes(params ComponentType[] types) => Types = types;
-
-        public ComponentTypes(ComponentType a) : this(new[] { a })
-        {
-        }
-
-        public ComponentTypes(ComponentType a, ComponentType b) : this(new[] { a, b })
-        {
-        }
-
-        public ComponentTypes(ComponentType a, ComponentType b, ComponentType c) : this(new[] { a, b, c })
-        {
-        }
-
-        public int Length => Types?.Length ?? 0;
-        public ComponentType GetComponentType(int index) => Types[index];
-    }
-
     // Tags that queries skip unless asked for: a prefab to instantiate, and a disabled entity.
     public struct Prefab : IComponentData
     {
@@ -558,20 +455,11 @@ namespace Unity.Entities
     }
 
     // The entities that are instantiated and destroyed together with the entity that holds this buffer.
-    [InternalBufferCapacity(0)]
     public struct LinkedEntityGroup : IBufferElementData
     {
         public Entity Value;
 
         public static implicit operator LinkedEntityGroup(Entity entity) => new LinkedEntityGroup { Value = entity };
-    }
-
-    [AttributeUsage(AttributeTargets.Struct)]
-    public sealed class InternalBufferCapacityAttribute : Attribute
-    {
-        public InternalBufferCapacityAttribute(int capacity) => Capacity = capacity;
-
-        public int Capacity { get; }
     }
 
     // Structural changes on a world that is being filled off the main loop (here: the same calls on its EntityManager).

@@ -115,14 +115,9 @@ namespace Unity.Entities
             return result;
         }
 
-        internal IEnumerable<ArchetypeData> MatchingChunks() =>
-            MatchingArchetypes().Where(a => a.Entities.Count > 0 && (_changeFilter.Length == 0 || a.Entities.Any(PassesFilter))).ToList();
-
         public int CalculateEntityCount() => MatchingEntities().Count;
 
         public int CalculateEntityCountWithoutFiltering() => MatchingArchetypes().Sum(a => a.Entities.Count);
-
-        public int CalculateChunkCount() => MatchingChunks().Count();
 
         public bool IsEmpty => CalculateEntityCount() == 0;
 
@@ -130,22 +125,10 @@ namespace Unity.Entities
 
         public NativeArray<Entity> ToEntityArray(Allocator allocator) => new NativeArray<Entity>(MatchingEntities().ToArray(), allocator);
 
-        public NativeArray<Entity> ToEntityArray(Allocator allocator, out JobHandle jobhandle)
-        {
-            jobhandle = default;
-            return ToEntityArray(allocator);
-        }
-
         public NativeArray<T> ToComponentDataArray<T>(Allocator allocator) where T : struct, IComponentData
         {
             var store = Manager.ValueStore<T>();
             return new NativeArray<T>(MatchingEntities().Select(e => store.Get(e.Index)).ToArray(), allocator);
-        }
-
-        public NativeArray<T> ToComponentDataArray<T>(Allocator allocator, out JobHandle jobhandle) where T : struct, IComponentData
-        {
-            jobhandle = default;
-            return ToComponentDataArray<T>(allocator);
         }
 
         public T[] ToComponentDataArray<T>() where T : class, IComponentData
@@ -165,9 +148,6 @@ namespace Unity.Entities
                 store.Set(entities[i].Index, componentDataArray[i], Manager.GlobalSystemVersion);
         }
 
-        public NativeArray<ArchetypeChunk> CreateArchetypeChunkArray(Allocator allocator) =>
-            new NativeArray<ArchetypeChunk>(MatchingChunks().Select(a => new ArchetypeChunk(Manager, a)).ToArray(), allocator);
-
         public Entity GetSingletonEntity()
         {
             var entities = MatchingEntities();
@@ -185,14 +165,9 @@ namespace Unity.Entities
 
         public void SetChangedVersionFilter(ComponentType[] componentType) => _changeFilter = componentType.Select(t => t.TypeIndex).ToArray();
 
-        public void AddChangedVersionFilter(ComponentType componentType) =>
-            _changeFilter = _changeFilter.Append(componentType.TypeIndex).Distinct().ToArray();
-
         public void ResetFilter() => _changeFilter = new int[0];
 
         public EntityQueryMask GetEntityQueryMask() => new EntityQueryMask(this);
-
-        public EntityQueryDesc GetEntityQueryDesc() => Descs?.FirstOrDefault();
 
         public void Dispose()
         {

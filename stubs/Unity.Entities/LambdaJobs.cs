@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities' Entities.ForEach and Job.WithCode: builds the query from the lambda's parameters and the With* calls, then runs the lambda at once for each matching entity, writing ref components back.
+// Stand-in for Unity.Entities' Entities.ForEach: builds the query from the lambda's parameters and the With* calls, then runs the lambda at once for each matching entity, writing ref components back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,8 +11,6 @@ namespace Unity.Entities
     public abstract partial class SystemBase
     {
         protected internal ForEachLambdaJobDescription Entities => new ForEachLambdaJobDescription(this);
-
-        protected internal LambdaSingleJobDescription Job => new LambdaSingleJobDescription();
     }
 
     // How each parameter of a ForEach lambda gets its value.
@@ -127,12 +125,6 @@ namespace Unity.Entities
         public ForEachLambdaJobDescription WithNone<T1, T2, T3, T4, T5>() => WithNone<T1, T2, T3, T4>().WithNone<T5>();
         public ForEachLambdaJobDescription WithChangeFilter<T1>() => Add(_changeFilter, ComponentType.ReadOnly<T1>());
         public ForEachLambdaJobDescription WithChangeFilter<T1, T2>() => WithChangeFilter<T1>().WithChangeFilter<T2>();
-
-        public ForEachLambdaJobDescription WithEntityQueryOptions(EntityQueryOptions options)
-        {
-            _options |= options;
-            return this;
-        }
 
         // The jobs run at once on this thread: there is no job safety or Burst to configure.
         public ForEachLambdaJobDescription WithReadOnly<T>(T capturedVariable) => this;
@@ -258,6 +250,8 @@ namespace Unity.Entities
 
         public void ScheduleParallel() => Run();
 
+        public void ScheduleSingle() => Run();
+
         public JobHandle ScheduleParallel(JobHandle dependsOn)
         {
             Run();
@@ -265,31 +259,4 @@ namespace Unity.Entities
         }
     }
 
-    public sealed class LambdaSingleJobDescription
-    {
-        Action _code;
-
-        public LambdaSingleJobDescription WithCode(Action code)
-        {
-            _code = code;
-            return this;
-        }
-
-        public LambdaSingleJobDescription WithName(string name) => this;
-        public LambdaSingleJobDescription WithoutBurst() => this;
-        public LambdaSingleJobDescription WithBurst() => this;
-        public LambdaSingleJobDescription WithReadOnly<T>(T capturedVariable) => this;
-        public LambdaSingleJobDescription WithDisposeOnCompletion<T>(T capturedVariable) => this;
-        public LambdaSingleJobDescription WithStructuralChanges() => this;
-
-        public void Run() => _code?.Invoke();
-
-        public void Schedule() => Run();
-
-        public JobHandle Schedule(JobHandle dependsOn)
-        {
-            Run();
-            return dependsOn;
-        }
-    }
 }

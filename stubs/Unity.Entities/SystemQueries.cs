@@ -41,11 +41,10 @@ namespace Unity.Entities
     {
         readonly List<EntityQuery> _queries = new List<EntityQuery>();
         readonly List<EntityQuery> _requiredQueries = new List<EntityQuery>();
+        bool? _alwaysUpdate;
 
         public uint LastSystemVersion { get; private set; }
-        public uint GlobalSystemVersion => EntityManager.GlobalSystemVersion;
         public TimeData Time => World.Time;
-        public EntityQuery[] EntityQueries => _queries.ToArray();
 
         internal void BeforeOnUpdate() => EntityManager.GlobalSystemVersion++;
 
@@ -58,7 +57,8 @@ namespace Unity.Entities
         // A system runs if it always updates, else if every required query matches, else if it has no queries or one of them matches.
         bool QueriesAllowUpdate()
         {
-            if (GetType().GetCustomAttribute<AlwaysUpdateSystemAttribute>(true) != null)
+            _alwaysUpdate ??= GetType().GetCustomAttribute<AlwaysUpdateSystemAttribute>(true) != null;
+            if (_alwaysUpdate.Value)
                 return true;
             if (_requiredQueries.Count > 0)
                 return _requiredQueries.All(q => !q.IsEmptyIgnoreFilter);
@@ -81,10 +81,10 @@ namespace Unity.Entities
                 _queries.Add(query);
         }
 
-        protected internal EntityQuery GetEntityQuery(params ComponentType[] componentTypes) =>
+        public EntityQuery GetEntityQuery(params ComponentType[] componentTypes) =>
             GetEntityQueryInternal(new[] { EntityQueryDesc.FromTypes(componentTypes) });
 
-        protected internal EntityQuery GetEntityQuery(params EntityQueryDesc[] queryDesc) => GetEntityQueryInternal(queryDesc);
+        public EntityQuery GetEntityQuery(params EntityQueryDesc[] queryDesc) => GetEntityQueryInternal(queryDesc);
 
         public void RequireForUpdate(EntityQuery query)
         {
@@ -96,27 +96,13 @@ namespace Unity.Entities
 
         EntityQuery SingletonQuery<T>() => GetEntityQuery(ComponentType.ReadOnly<T>());
 
-        public T GetSingleton<T>() where T : struct, IComponentData => SingletonQuery<T>().GetSingleton<T>();
+        public T GetSingleton<T>() where T : IComponentData => SingletonQuery<T>().GetSingleton<T>();
 
-        public void SetSingleton<T>(T value) where T : struct, IComponentData => SingletonQuery<T>().SetSingleton(value);
+        public void SetSingleton<T>(T value) where T : IComponentData => SingletonQuery<T>().SetSingleton(value);
 
         public bool HasSingleton<T>() => SingletonQuery<T>().CalculateEntityCount() == 1;
 
         public Entity GetSingletonEntity<T>() => SingletonQuery<T>().GetSingletonEntity();
-
-        public bool TryGetSingleton<T>(out T value) where T : struct, IComponentData
-        {
-            bool has = HasSingleton<T>();
-            value = has ? GetSingleton<T>() : default;
-            return has;
-        }
-
-        public bool TryGetSingletonEntity<T>(out Entity value)
-        {
-            bool has = HasSingleton<T>();
-            value = has ? GetSingletonEntity<T>() : Entity.Null;
-            return has;
-        }
 
         public DynamicBuffer<T> GetSingletonBuffer<T>() where T : struct, IBufferElementData =>
             EntityManager.GetBuffer<T>(GetSingletonEntity<T>());

@@ -93,14 +93,11 @@ namespace Unity.Entities
 
         public bool IsBuffer => TypeManager.Info(TypeIndex).IsBuffer;
         public bool IsZeroSized => TypeManager.Info(TypeIndex).IsZeroSized;
-        public bool IsSystemStateComponent => TypeManager.Info(TypeIndex).IsSystemState;
 
         public static ComponentType ReadWrite<T>() => new ComponentType { TypeIndex = TypeManager.GetTypeIndex<T>() };
         public static ComponentType ReadOnly<T>() => new ComponentType { TypeIndex = TypeManager.GetTypeIndex<T>(), AccessModeType = AccessMode.ReadOnly };
         public static ComponentType Exclude<T>() => new ComponentType { TypeIndex = TypeManager.GetTypeIndex<T>(), AccessModeType = AccessMode.Exclude };
-        public static ComponentType ReadWrite(Type type) => new ComponentType(type);
         public static ComponentType ReadOnly(Type type) => new ComponentType(type, AccessMode.ReadOnly);
-        public static ComponentType Exclude(Type type) => new ComponentType(type, AccessMode.Exclude);
 
         public static implicit operator ComponentType(Type type) => new ComponentType(type);
 

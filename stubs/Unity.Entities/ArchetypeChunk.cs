@@ -1,4 +1,4 @@
-// Stand-in for Unity.Entities' ArchetypeChunk and IJobChunk: a chunk is one archetype's entities, named by a world and archetype number.
+// Stand-in for Unity.Entities' ArchetypeChunk and IJobChunk: a chunk is one archetype's entities (a world and archetype number); chunk jobs run at once over a query's chunks.
 using System;
 using Unity.Collections;
 using Unity.Jobs;
@@ -33,4 +33,28 @@ namespace Unity.Entities
         void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex);
     }
 
+    public static class JobChunkExtensions
+    {
+        public static void Run<T>(this T jobData, EntityQuery query) where T : struct, IJobChunk
+        {
+            int chunkIndex = 0, firstEntityIndex = 0;
+            foreach (var chunk in query.CreateArchetypeChunkArray(Allocator.Temp))
+            {
+                jobData.Execute(chunk, chunkIndex++, firstEntityIndex);
+                firstEntityIndex += chunk.Count;
+            }
+        }
+
+        public static JobHandle Schedule<T>(this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
+        {
+            Run(jobData, query);
+            return dependsOn;
+        }
+
+        public static JobHandle ScheduleParallel<T>(this T jobData, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobChunk
+        {
+            Run(jobData, query);
+            return dependsOn;
+        }
+    }
 }

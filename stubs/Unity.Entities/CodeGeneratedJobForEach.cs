@@ -1,6 +1,5 @@
 // Stand-in for Unity.Entities' support of the code generated for Entities.ForEach: InternalCompilerInterface, the lambda parameter providers and their runtimes (numbers into the world's storage, so that they stay unmanaged).
 using System;
-using Unity.Collections;
 
 namespace Unity.Entities
 {
@@ -45,14 +44,9 @@ namespace Unity.Entities.CodeGeneratedJobForEach
 
     public struct LambdaParameterValueProvider_IComponentData<T> where T : struct, IComponentData
     {
-        int _typeIndex;
         bool _isReadOnly;
 
-        public void ScheduleTimeInitialize(ComponentSystemBase jobComponentSystem, bool isReadOnly)
-        {
-            _typeIndex = TypeManager.GetTypeIndex<T>();
-            _isReadOnly = isReadOnly;
-        }
+        public void ScheduleTimeInitialize(ComponentSystemBase jobComponentSystem, bool isReadOnly) => _isReadOnly = isReadOnly;
 
         public Runtime PrepareToExecuteOnEntitiesIn(ref ArchetypeChunk chunk) =>
             new Runtime { _chunk = chunk, _isReadOnly = _isReadOnly };

@@ -115,6 +115,11 @@ namespace Unity.Entities
             return result;
         }
 
+        public NativeArray<ArchetypeChunk> CreateArchetypeChunkArray(Allocator allocator) =>
+            new NativeArray<ArchetypeChunk>(MatchingArchetypes()
+                .Where(a => a.Entities.Count > 0 && (_changeFilter.Length == 0 || a.Entities.Any(PassesFilter)))
+                .Select(a => new ArchetypeChunk(Manager, a)).ToArray(), allocator);
+
         public int CalculateEntityCount() => MatchingEntities().Count;
 
         public int CalculateEntityCountWithoutFiltering() => MatchingArchetypes().Sum(a => a.Entities.Count);

@@ -9,21 +9,6 @@ namespace Unity.Collections
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
-    public sealed class WriteOnlyAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class DeallocateOnJobCompletionAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class NativeDisableParallelForRestrictionAttribute : Attribute
-    {
-    }
-
     public interface INativeDisposable : IDisposable
     {
         JobHandle Dispose(JobHandle inputDeps);
@@ -34,11 +19,6 @@ namespace Unity.Collections.LowLevel.Unsafe
 {
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class NativeDisableUnsafePtrRestrictionAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute
     {
     }
 }

@@ -66,7 +66,7 @@ namespace Unity.Entities
                 return new Parameter
                 {
                     Kind = Kind.Buffer,
-                    ReadOnly = !byRef,
+                    ReadOnly = isIn,
                     TypeIndex = TypeManager.GetTypeIndex(element),
                     GetBuffer = (Func<EntityManager, Entity, bool, object>)get.Invoke(null, null)
                 };
@@ -75,7 +75,7 @@ namespace Unity.Entities
             {
                 Kind = type.IsValueType ? Kind.Component : Kind.ManagedComponent,
                 WritesBack = byRef && type.IsValueType,
-                ReadOnly = !byRef,
+                ReadOnly = type.IsValueType ? !byRef : isIn,
                 TypeIndex = TypeManager.GetTypeIndex(type)
             };
         }

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Jobs' JobHandle, and IJob: every job runs at once on the calling thread, so a handle is always complete.
+// Stand-in for Unity.Jobs' JobHandle and IJob: every job runs at once on the calling thread, so a handle is always complete.
 namespace Unity.Jobs
 {
     public struct JobHandle

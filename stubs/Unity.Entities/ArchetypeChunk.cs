@@ -38,7 +38,7 @@ namespace Unity.Entities
         public static void Run<T>(this T jobData, EntityQuery query) where T : struct, IJobChunk
         {
             int chunkIndex = 0, firstEntityIndex = 0;
-            foreach (var chunk in query.CreateArchetypeChunkArray(Allocator.Temp).ToArray())
+            foreach (var chunk in query.CreateArchetypeChunkArray(Allocator.Temp))
             {
                 jobData.Execute(chunk, chunkIndex++, firstEntityIndex);
                 firstEntityIndex += chunk.Count;

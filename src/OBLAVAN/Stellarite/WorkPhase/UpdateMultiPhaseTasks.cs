@@ -37,7 +37,7 @@ public partial class UpdateMultiPhaseTasks : SystemBase
             }});
     }
 
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         __query     = GetQuery(this);

@@ -24,7 +24,7 @@ public partial class InventoryMoverSystem : SystemBase
     private EntityQuery _palletQuery;
     private ProfilerMarker _cleanupPalletsMarker;
 
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         this._palletQuery = GetPalletQuery(this);

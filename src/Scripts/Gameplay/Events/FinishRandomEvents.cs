@@ -20,7 +20,7 @@ public partial class FinishRandomEvents : SystemBase
     [ReadOnly]
     private EntityQuery _SingletonEntityQuery_GameTime_125;
 
-    protected internal override unsafe void OnCreateForCompiler()
+    protected override unsafe void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         _activeEventsQuery = CreateActiveEventsQuery(this);

@@ -447,7 +447,7 @@ public class SpawnRandomEvents : SystemBase
 
     private EntityQuery _SingletonEntityQuery_GameState_124;
 
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         _SingletonEntityQuery_HourTickEvent_121 = GetEntityQuery(new EntityQueryDesc {All = new ComponentType[]{ComponentType.ReadOnly<HourTickEvent>()}});

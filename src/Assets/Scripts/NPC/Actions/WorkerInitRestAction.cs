@@ -44,7 +44,7 @@ public partial class WorkerInitRestAction : SystemBase {
         return query;
     }
 
-    protected internal override void OnCreateForCompiler() {
+    protected override void OnCreateForCompiler() {
         base.OnCreateForCompiler();
         _query = GetEntityQuery(this);
         Job_Run_0.s_RunWithoutJobSystemDelegateFieldNoBurst =

@@ -193,7 +193,7 @@ public partial class CycleProductionOrder : SystemBase
         }
     }
 
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         _productionQuery = CreateProductionQuery(this);

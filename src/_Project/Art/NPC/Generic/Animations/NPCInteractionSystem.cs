@@ -26,7 +26,7 @@ public partial class NPCInteractionSystem : SystemBase
     private ProfilerMarker __profilerMarker_1;
 #endregion
 
-protected internal override void OnCreateForCompiler()
+protected override void OnCreateForCompiler()
 {
     base.OnCreateForCompiler();
 #region OnCreate_NPCInteractionSystem_0_GetQueryMethod_0

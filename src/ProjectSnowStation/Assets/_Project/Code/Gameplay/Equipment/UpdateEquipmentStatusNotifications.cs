@@ -425,7 +425,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
         return bitfield;
     }
 
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         entityQuery1 = __query_1880400147_0(this);

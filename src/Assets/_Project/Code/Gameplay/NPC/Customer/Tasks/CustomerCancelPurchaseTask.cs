@@ -26,7 +26,7 @@ public partial class CustomerCancelPurchaseTask : SystemBase
 
     private EntityQuery _lambdaQuery;
     private ProfilerMarker _profilerMarker;
-    protected internal override void OnCreateForCompiler()
+    protected override void OnCreateForCompiler()
     {
         base.OnCreateForCompiler();
         _lambdaQuery = CreateEntityQueryForLambdaRef0(this);

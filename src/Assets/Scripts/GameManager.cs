@@ -800,7 +800,7 @@ public class GameManager : MonoBehaviour
             {
                 PlayerInfo.AddPlayer(info.actorName, info.shortActorName, info.houseNameKey, info.potionNameGroup, info.marketSegments, info.AIUpdateFunc);
                 Rivals.AddRival();
-                Rivals.AdvancePhase(index);
+                Rivals.AdvancePhase(index, 0);
                 index++;
                 
             }

@@ -114,6 +114,16 @@ namespace Unity.Collections
 
         public static implicit operator FixedString128(string source) => new FixedString128(source);
 
+        public static implicit operator FixedString128(FixedString64 source)
+        {
+            var result = new FixedString128();
+            byte* src = source.bytes;
+            for (int i = 0; i < source.utf8LengthInBytes; i++)
+                result.bytes[i] = src[i];
+            result.utf8LengthInBytes = source.utf8LengthInBytes;
+            return result;
+        }
+
         public static bool operator ==(FixedString128 a, FixedString128 b) => a.Equals(b);
         public static bool operator !=(FixedString128 a, FixedString128 b) => !a.Equals(b);
 

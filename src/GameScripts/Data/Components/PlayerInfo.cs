@@ -8,7 +8,7 @@ public struct PlayerInfo : IComponentData
 	public int PlayerIndex;
 	public FixedString64 ActorName;
 	public FixedString64 ShortActorName;
-	public FixedString128 HouseNameKey;
+	public FixedString64 HouseNameKey;
 	public int PotionNameGroup;
 	public int DevelopmentPhase;
 	public FixedString128 UpdateFunc;

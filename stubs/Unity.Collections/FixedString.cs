@@ -71,6 +71,8 @@ namespace Unity.Collections
 
         public static implicit operator FixedString64(string source) => new FixedString64(source);
 
+        public void Clear() => utf8LengthInBytes = 0;
+
         public static bool operator ==(FixedString64 a, FixedString64 b) => a.Equals(b);
         public static bool operator !=(FixedString64 a, FixedString64 b) => !a.Equals(b);
 

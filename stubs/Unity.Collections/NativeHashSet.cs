@@ -22,6 +22,7 @@ namespace Unity.Collections
         public bool Remove(T item) => Set.Remove(item);
         public bool Contains(T item) => Set.Contains(item);
         public void Clear() => Set.Clear();
+        public void ExceptWith(NativeHashSet<T> other) => Set.ExceptWith(other.Set);
 
         public NativeArray<T> ToNativeArray(Allocator allocator) => new NativeArray<T>(Set.ToArray(), allocator);
 

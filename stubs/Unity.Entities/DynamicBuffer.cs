@@ -83,7 +83,20 @@ namespace Unity.Entities
         public DynamicBuffer<U> Reinterpret<U>() where U : struct =>
             typeof(U) == typeof(T) ? new DynamicBuffer<U>((Slots<U>)(object)Slots) : new DynamicBuffer<U>(new ReinterpretedSlots<T, U>(List));
 
-        public NativeArray<T>.Enumerator GetEnumerator() => new NativeArray<T>.Enumerator(AsNativeArray());
+        public Enumerator GetEnumerator() => new Enumerator(AsNativeArray());
+
+        public struct Enumerator : IEnumerator<T>
+        {
+            NativeArray<T>.Enumerator _inner;
+
+            public Enumerator(NativeArray<T> array) => _inner = new NativeArray<T>.Enumerator(array);
+
+            public T Current => _inner.Current;
+            object IEnumerator.Current => Current;
+            public bool MoveNext() => _inner.MoveNext();
+            public void Reset() => _inner.Reset();
+            public void Dispose() => _inner.Dispose();
+        }
 
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
 

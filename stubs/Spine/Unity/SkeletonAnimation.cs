@@ -157,5 +157,8 @@ namespace Spine.Unity
     public static class SkeletonExtensions
     {
         public static Vector2 GetSkeletonSpacePosition(this Bone bone) => new Vector2(bone.WorldX, bone.WorldY);
+
+        public static Vector3 GetWorldPosition(this Bone bone, Transform spineGameObjectTransform) =>
+            spineGameObjectTransform.TransformPoint(new Vector3(bone.WorldX, bone.WorldY));
     }
 }

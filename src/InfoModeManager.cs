@@ -60,14 +60,14 @@ public class InfoModeManager : MonoBehaviour
 		{
 			if (!_infoModeBlocked)
 			{
-				GameManager.Input.OverrideEsc(overrideValue: true);
+				GameManager.Input.OverrideEsc(value: true);
 				GameManager.Input.Actions.MainView.PauseMenu.performed += OnInfoModeToggle;
 				StartCoroutine(InfoModeToggleDelay());
 			}
 		}
 		else
 		{
-			GameManager.Input.OverrideEsc(overrideValue: false);
+			GameManager.Input.OverrideEsc(value: false);
 			GameManager.Input.Actions.MainView.PauseMenu.performed -= OnInfoModeToggle;
 			InfoModeToggle(value: false);
 		}

@@ -213,7 +213,7 @@ public class ProductionSchematicPanel : MonoBehaviour, IHideable, IPointerEnterH
                 // If the machine is set to null and it's not because you selected not linked, set to closest machine
                 if (entry.Machine == Entity.Null && !entry.NotLinked)
                 {
-                    entry.Machine = ProductionSchematic.FindClosestProcessor(position, entry.Ingredient);
+                    entry.Machine = ProductionSchematic.FindClosestProcessor(position, entry.Ingredient, Entity.Null);
                     _schematicEntries[i] = entry;
                 }
 
@@ -308,7 +308,7 @@ public class ProductionSchematicPanel : MonoBehaviour, IHideable, IPointerEnterH
 
             if (entry.NotLinked)
             {
-                entry.Machine = ProductionSchematic.FindClosestProcessor(position, entry.Ingredient);
+                entry.Machine = ProductionSchematic.FindClosestProcessor(position, entry.Ingredient, Entity.Null);
                 entry.NotLinked = false;
                 _schematicEntries[i] = entry;
 
@@ -387,7 +387,7 @@ public class ProductionSchematicPanel : MonoBehaviour, IHideable, IPointerEnterH
         {
             World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().Resume();
             GameManager.UIManager.BlockTimeControl = false;
-            GameManager.Tutorial.SetBarkGraphicState("TB_03.7");
+            GameManager.Tutorial.SetBarkGraphicState("TB_03.7", 0);
             _isVisible = false;
             GameManager.UIManager.BlockEntityPanels = false;
             GameManager.UIManager.constructionButtons.SetEnabled(true);
@@ -399,7 +399,7 @@ public class ProductionSchematicPanel : MonoBehaviour, IHideable, IPointerEnterH
 
     Entity GetMachine(InventoryUnit ingredient)
     {
-        return ProductionSchematic.FindClosestProcessor(new Translation(), ingredient);
+        return ProductionSchematic.FindClosestProcessor(new Translation(), ingredient, Entity.Null);
     }
 
     public struct MachineEntry

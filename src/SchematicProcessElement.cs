@@ -92,7 +92,7 @@ public class SchematicProcessElement : MonoBehaviour
         var entity = _machines[_selectedIndex].Entity;
         if (entity == Entity.Null)
         {
-            machineName.text = Localize.GetText("UI/ProductionSchematic/NotLinked");
+            this.machineName.text = Localize.GetText("UI/ProductionSchematic/NotLinked");
             machineNameButton.interactable = false;
             return;
         }

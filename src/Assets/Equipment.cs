@@ -139,7 +139,7 @@ public partial class Equipment
 
         foreach (var item in slots)
         {
-            AddItems(inventory, item);
+            AddItems(inventory, item, item.StackCount);
         }
     }
 
@@ -541,7 +541,7 @@ public partial class Equipment
                                     {
                                         var r = result;
                                         r.SerialNumber = serial++;
-                                        sum += AddItems(inventoryHolderFromEntity, slotsFromEntity, machine.OutputInventory, r);
+                                        sum += AddItems(inventoryHolderFromEntity, slotsFromEntity, machine.OutputInventory, r, 1);
                                     }
 
                                     // assume that all potions produced are going to inventory
@@ -801,7 +801,7 @@ public partial class Equipment
                                 Amount = 1
                             });
 
-                            RemoveItems(inventoryHolderFromEntity, slotsFromEntity, machine.InputInventory, slots[firstIngredientIndex]);
+                            RemoveItems(inventoryHolderFromEntity, slotsFromEntity, machine.InputInventory, slots[firstIngredientIndex], 1);
 
                             //currently processing
                             GameEvent.Create(ecb, new StartProcessingEvent()
@@ -830,7 +830,7 @@ public partial class Equipment
                             if (HasComponent<Bottler>(entity) && firstIngredient.ItemType == InventoryItemType.Mixture)
                             {
                                 Debug.Log($"START BOTTLER {firstIngredient.ResultItemId}");
-                                firstIngredient = InventoryUnit.MakeItem(firstIngredient.ResultItemId, type: InventoryItemType.Potion);
+                                firstIngredient = InventoryUnit.MakeItem(firstIngredient.ResultItemId, itemType: InventoryItemType.Potion);
                             }
                             else
                             {

@@ -39,8 +39,9 @@ public class CustomerFindCashRegister : SystemBase {
         var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
         
         var random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(int.MinValue, int.MaxValue));
-        var pathFinder = new PathFinder(ref PhysicsWorldHelper.PhysicsWorld, random);
-        var deliveryData = new NPCDeliverItems.DeliveryData(GetComponentDataFromEntity<Translation>(true), GetComponentDataFromEntity<NPCFollower.Component>(true), GetComponentDataFromEntity<VehicleEntrance>(true));
+        var pathFinder = World.GetExistingSystem<RoomGraph>().PathFinder;
+        var deliveryData = new NPCDeliverItems.DeliveryData();
+        World.GetExistingSystem<NPCDeliverItems>().GetDeliveryData(ref deliveryData);
         
         Entities
             .WithName("Customer_Purchase_Init")

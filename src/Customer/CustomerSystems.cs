@@ -24,7 +24,7 @@ public class CustomerExitShop : SystemBase
         var lateEcb = new EntityCommandBuffer(Allocator.TempJob);
 
         var house = GetSingletonEntity<House>();
-        var pathFinder = GetSingleton<PathFinder>();
+        var pathFinder = World.GetExistingSystem<RoomGraph>().PathFinder;
 
         Entities
             .WithName("Customer_Exit_Shop_Initialize")

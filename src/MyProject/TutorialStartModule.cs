@@ -17,7 +17,7 @@ public class TutorialStartModule : MonoBehaviour
     {
         if (!string.IsNullOrEmpty(id))
         {
-            GameManager.Tutorial.ToggleList();
+            GameManager.Tutorial.ToggleList(false);
             GameManager.Tutorial.ActivateModule(id, true);
         AudioManager.PlayAudio("ui_click_option_button_generic");
         }

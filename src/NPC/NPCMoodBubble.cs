@@ -42,7 +42,7 @@ public class NPCMoodBubble : MonoBehaviour
         if (icon.sprite == null)
             icon.sprite = registry.GetNotificationIcon(iconName.ToString());
         if (icon.sprite == null)
-            icon.sprite = registry.GetTraitIconByName(iconName.ToString(), trueSizeElseAuto: true);
+            icon.sprite = registry.GetTraitIconByName(iconName.ToString(), small: true);
         
         _startTime = GameManager.Singletons.Get<GameTime>().Time;
     }

@@ -134,7 +134,7 @@ public class WorkerAssignmentPanelDetails : MonoBehaviour, IHoverTraitOwner
 	{
 		if (GameManager.WorkerAssignmentManager.HasChanges())
 		{
-			GameManager.UIManager.ShowModalDimmer(enableMask: true, hideButtons: false);
+			GameManager.UIManager.ShowModalDimmer(true);
 			GameManager.SaveManager.EnableSaveLoad = false;
 			GameManager.UIManager.ShowConfirmDialog(_worker.name, Localize.FormatText("WorkerAssignment/ConfirmChanges", _worker.name), Localize.GetText("Menu/Apply"), Localize.GetText("UI/Cancel"), delegate(ConfirmDialogResult result)
 			{
@@ -152,7 +152,7 @@ public class WorkerAssignmentPanelDetails : MonoBehaviour, IHoverTraitOwner
 
 	private void OnConfirmDialogDone(ConfirmDialogResult result, int direction)
 	{
-		GameManager.UIManager.ShowModalDimmer(enableMask: false, hideButtons: false);
+		GameManager.UIManager.ShowModalDimmer(false);
 		GameManager.SaveManager.EnableSaveLoad = true;
 		if (result != ConfirmDialogResult.Cancel)
 		{

@@ -72,7 +72,7 @@ public struct Ingredient : Unity.Entities.IComponentData, IEquatable<Ingredient>
         using var effectsList = new NativeList<PotionEffect>(4, Allocator.Persistent);
         for (var i = 0; i < effects.Length; i++) {
             if (effects[i] == PotionEffect.None) continue;
-            effectsList.Add(ref effects[i]);
+            effectsList.Add(effects[i]);
         }
         return effectsList.ToArray();
     }

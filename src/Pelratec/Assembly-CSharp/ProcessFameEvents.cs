@@ -202,7 +202,7 @@ public class UpdateFame : SystemBase
 		}
 		if (flag)
 		{
-			GameEvent.Create<ClientGroupsUpdated>();
+			GameEvent.Create<ClientGroupsUpdated>(new ClientGroupsUpdated());
 		}
 		nativeHashMap.Dispose();
 		nativeHashMap2.Dispose();

@@ -182,7 +182,7 @@ public class QuestDeliveryPicker
 
         _modalDimmerActive = GameManager.UIManager.modalDialogCanvas.gameObject.activeSelf;
         if (!_modalDimmerActive) {
-            GameManager.UIManager.ShowModalDimmer();
+            GameManager.UIManager.ShowModalDimmer(true);
             GameManager.SaveManager.EnableSaveLoad = false;
         }
 

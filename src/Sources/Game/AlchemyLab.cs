@@ -337,10 +337,10 @@ public struct AlchemyLab : IComponentData
 
         protected override void OnUpdate()
         {
-            var workOrders = GetSingletonBuffer<WorkOrderList>();
-            var storageTargets = GetSingletonBuffer<StorageTargets>();
-            var gameTime = GetSingletonBuffer<GameTime>();
-            var data = new CycleProductionOrder.ProductionData(storageTargets, gameTime, workOrders);
+            var workOrders = GetBuffer<WorkOrderEntry>(GetSingletonEntity<WorkOrderList>());
+            var storageTargets = GetBuffer<StorageTarget>(GetSingletonEntity<StorageTargets>());
+            var gameTime = GetSingleton<GameTime>();
+            var data = World.GetExistingSystem<CycleProductionOrder>().GetProductionData();
             var emptyGuid = Guid.Empty;
             var inventoryDatabase = Inventory.Database.GetDatabaseForJob(Allocator.TempJob);
             var ecb = new EntityCommandBuffer(Allocator.TempJob);

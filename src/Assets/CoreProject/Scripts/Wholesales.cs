@@ -463,7 +463,7 @@ public partial class Wholesales
 			while (delivered < amount && storage != Entity.Null)
 			{
 				item.SerialNumber = gameState.SerialNumber++;
-				delivered += Inventory.AddItems(storage, item);
+				delivered += Inventory.AddItems(storage, item, 1);
 				storage = Inventory.FindInventoryWithSpace(item, storages, data);
 			}
 

@@ -181,7 +181,7 @@ public class FameSummaryPanel : MonoUIPanel, IHideable
 		// Department size fame
 		string departmentText = "";
 		
-		var departments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity());
+		var departments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity(0));
 		int departmentSize = 0;
 		
 		int departmentIndex = Departments.FindDepartmentIndex(_category, departments);
@@ -339,7 +339,7 @@ public class FameSummaryPanel : MonoUIPanel, IHideable
 
 		foreach (var segment in _marketBuffer)
 		{
-			if (segment.Segment.Category == custGroup.PotionCategories[0] && segment.Player == GameState.GetPlayerEntity())
+			if (segment.Segment.Category == custGroup.PotionCategories[0] && segment.Player == GameState.GetPlayerEntity(0))
 			{
 				string text = Localize.FormatText("FameSummary/MarketLeader", segment.Segment.GetLocalizedName());
 				string value = $"+{(int)GameManager.Config.fame.segmentLeaderFameBonus}{Localize.GetPercentSign()}";

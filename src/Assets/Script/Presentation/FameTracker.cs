@@ -71,7 +71,7 @@ public class FameTracker : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 			}
 		}
 		
-		var departments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity());
+		var departments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity(0));
 		int departmentSize = 0;
 		
 		int departmentIndex = Departments.FindDepartmentIndex(potionCategory, departments);

@@ -186,7 +186,7 @@ public struct LaboratoryKit : IComponentData
                         GameEvent.Create(ecb, new ResearchUnlockedEvent { Id = equipment.ItemId });
                         equipment.ItemId    = emptyGuid;
                         
-                        WorkPhaseManager.RemoveWork( phaseBuffer, phaseReady.ItemId );
+                        WorkPhaseManager.RemoveWork( phaseBuffer, phaseReady.ItemId, entity );
                         ecb.RemoveComponent<Equipment.NeedsOperator>(entity);
                         ecb.RemoveComponent<MultiPhaseEquipment.Operating>(entity);
                     }

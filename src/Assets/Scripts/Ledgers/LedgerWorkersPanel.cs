@@ -666,7 +666,7 @@ public class LedgerWorkersPanel : MonoBehaviour, ILedgerPanel, ISaveDataOwner
         if (!state.HasEnoughCredits((int)stats.values.wage))
         {
             GameTimeSystem timeSystem = World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>();
-            timeSystem.PauseGame();
+            timeSystem.PauseGame(true);
 
             GameManager.UIManager.ShowConfirmDialog(stats.name, Localize.FormatText("UI/OutOfMoney"), Localize.GetText("UI/Ok"), null,
             (ConfirmDialogResult result) =>
@@ -679,7 +679,7 @@ public class LedgerWorkersPanel : MonoBehaviour, ILedgerPanel, ISaveDataOwner
         else if (state.GetTycoonPoints() < stats.values.tycoonPoints)
         {
             GameTimeSystem timeSystem = World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>();
-            timeSystem.PauseGame();
+            timeSystem.PauseGame(true);
             GameManager.UIManager.ShowConfirmDialog(stats.name, Localize.FormatText("Ledger/NotEnough") + " <sprite name=\"TycoonPoint\">",
                 Localize.GetText("UI/Ok"), null,
                 (ConfirmDialogResult result) =>
@@ -690,7 +690,7 @@ public class LedgerWorkersPanel : MonoBehaviour, ILedgerPanel, ISaveDataOwner
 
         else
         {
-            World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame();
+            World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(true);
 
             GameManager.UIManager.ShowConfirmDialog(Localize.FormatText("Ledger/HireWorker", stats.name),
                 Localize.FormatText("Ledger/HireWorkerDetails", Mathf.RoundToInt(stats.values.wage), stats.values.tycoonPoints),

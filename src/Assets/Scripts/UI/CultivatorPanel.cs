@@ -163,7 +163,7 @@ public class CultivatorPanel : EntityUIPanel, IHideable
         EntityManager manager = World.DefaultGameObjectInjectionWorld.EntityManager;
 
         Equipment.RequiredSkill requirement = manager.GetComponentData<Equipment.RequiredSkill>(Entity);
-        GameManager.UIManager.assignWorkerPanel.Show(Entity, requirement.Skill, requirement.MinimumLevel);
+        GameManager.UIManager.assignWorkerPanel.Show(Entity, requirement.Skill, requirement.MinimumLevel, null);
 
         Hide();
     }
@@ -193,7 +193,7 @@ public class CultivatorPanel : EntityUIPanel, IHideable
         _selectionPanel.AddElement(listElementPrefab, new CultivatorIngredientListElement.ElementData() { ingredientId = ingredientId });
         _selectionPanel.AddDivider(2, "");
 
-        var element = _selectionPanel.AddElement(chooseItemPrefab);
+        var element = _selectionPanel.AddElement(chooseItemPrefab, null);
 
         _selectionPanel.Show();
 

@@ -27,7 +27,7 @@ public class HoverProfitPanel : MonoBehaviour, IHideable
         if (content.Count == 0)
         {
             RevenuesProfitListElement element = Instantiate(profitListElementPrefab, Vector3.zero, Quaternion.identity, transform).GetComponent<RevenuesProfitListElement>();
-            element.Initialize(Localize.GetText("Ledger/Nothing"));
+            element.Initialize(Localize.GetText("Ledger/Nothing"), false);
             _elements.Add(element.gameObject);
         }
         else

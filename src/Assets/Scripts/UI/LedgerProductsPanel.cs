@@ -528,7 +528,7 @@ public class LedgerProductsPanel : MonoBehaviour, ILedgerPanel
         int targetNumber = StorageTarget.GetTarget(itemSelected);
 
         // disable buttons
-        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame();
+        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(true);
         GameManager.UIManager.SetModalDialogMode(true);
 
         // show 

@@ -197,14 +197,14 @@ public class MainMenuPanel : MonoBehaviour
         
         yield return GameManager.Instance.StartEntities();
         
-        GameManager.SaveManager.RunAfterLoadActions();
+        GameManager.SaveManager.RunAfterLoadActions(null);
         
         // Disable game time
         GameTimeSystem timeSystem = World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>();
         timeSystem.ResetTime();
         timeSystem.PauseGame(true);
         
-        GameManager.UIManager.ShowLoadingSpinner();
+        GameManager.UIManager.ShowLoadingSpinner(true);
 
         // Use the scene variant of the selected graphics theme
         string theme = (string)GameManager.Settings.GetValue("Video/Graphics Theme");

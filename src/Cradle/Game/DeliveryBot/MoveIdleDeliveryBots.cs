@@ -19,7 +19,7 @@ public partial class MoveIdleDeliveryBots : SystemBase
 
     protected override void OnUpdate()
     {
-        float gameTime = GetSingleton<GameTime>();
+        float gameTime = GetSingleton<GameTime>().Time;
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
 
         Entities

@@ -514,7 +514,8 @@ public partial class Worker
         }
 
         em.AddBuffer<Inventory.InventoryEntities>(worker);
-        (state.Inventory, var inventoryHolder) = Inventory.CreateInventory(worker, false, "Worker Inventory");
+        var (inventoryEntity, inventoryHolder) = Inventory.CreateInventory(worker, false, "Worker Inventory");
+        state.Inventory = inventoryEntity;
         var inventories = em.GetBuffer<Inventory.InventoryEntities>(worker);
         inventories.Add(new Inventory.InventoryEntities
         {
@@ -627,7 +628,8 @@ public partial class Worker
 
         // Add `Entity` of `Inventory` object to `Worker` component and register the `Inventory` into NPC's inventories.
         em.AddBuffer<Inventory.InventoryEntities>(worker);
-        (state.Inventory, var inventoryHolder) = Inventory.CreateInventory(worker, false, name + " Inventory");
+        var (inventoryEntity, inventoryHolder) = Inventory.CreateInventory(worker, false, name + " Inventory");
+        state.Inventory = inventoryEntity;
         var inventories = em.GetBuffer<Inventory.InventoryEntities>(worker);
         inventories.Add(new Inventory.InventoryEntities
         {

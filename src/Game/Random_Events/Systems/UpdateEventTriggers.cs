@@ -77,7 +77,7 @@ partial class UpdateEventTriggers
             {
                 if (triggers[i].WasTriggered)
                 {
-                    terminalElementIds.Add(ref i);
+                    terminalElementIds.Add(i);
                 }
             }
 

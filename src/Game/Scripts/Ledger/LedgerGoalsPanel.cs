@@ -46,8 +46,8 @@ public class LedgerGoalsPanel : MonoBehaviour, ILedgerPanel
 
         GetGoals();
         ChangeManager();
-        GameManager.Tutorial.SetBarkGraphicState("TB_15B.2");
-        GameManager.Tutorial.SetBarkGraphicState("TB_15B.3");
+        GameManager.Tutorial.SetBarkGraphicState("TB_15B.2", 0);
+        GameManager.Tutorial.SetBarkGraphicState("TB_15B.3", 0);
         GameManager.Tutorial.ActivateTutorial("TB_15B.2");
     }
 
@@ -147,20 +147,20 @@ public class LedgerGoalsPanel : MonoBehaviour, ILedgerPanel
 
         for (int i = 0; i < maximumGoals; i++)
         {
-            var goal = GetGoalData(GameManager.Config.goals.fameGoals[i], i, _goalsFame);
+            var goal = GetGoalData((GoalAsset)GameManager.Config.goals.fameGoals[i], i, _goalsFame);
             _goalsFame.Add(goal);
         }
 
         for (int i = 0; i < maximumGoals; i++)
         {
-            var goal = GetGoalData(GameManager.Config.goals.serviceGoals[i], i, _goalsFame);
+            var goal = GetGoalData((GoalAsset)GameManager.Config.goals.serviceGoals[i], i, _goalsFame);
             _goalsService.Add(goal);
         }
 
         for (int i = 0; i < maximumGoals; i++)
         {
-            var goal = GetGoalData(GameManager.Config.goals.knowledgeGoals[i], i, _goalsKnowledge);
-            _goalsKnowledge.Add(GetGoalData(GameManager.Config.goals.knowledgeGoals[i], i, _goalsKnowledge));
+            var goal = GetGoalData((GoalAsset)GameManager.Config.goals.knowledgeGoals[i], i, _goalsKnowledge);
+            _goalsKnowledge.Add(GetGoalData((GoalAsset)GameManager.Config.goals.knowledgeGoals[i], i, _goalsKnowledge));
         }
     }
 

@@ -59,6 +59,13 @@ public static class Localize
         return _table;
     }
 
+    // The table of another locale, by its code ("en"); null when that locale is not available.
+    public static StringTable GetTable(string localeCode)
+    {
+        var locale = LocalizationSettings.AvailableLocales.GetLocale(localeCode);
+        return locale != null ? LocalizationSettings.StringDatabase.GetTable(TableName, locale) : null;
+    }
+
     public static string GetLoadedTableCode()
     {
         return _table != null ? _table.LocaleIdentifier.Code : "";

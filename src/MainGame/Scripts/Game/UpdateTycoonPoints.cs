@@ -95,7 +95,7 @@ public class UpdateTycoonPoints : SystemBase
 		workers.Dispose();
 
 		var playerSegmentLeaders = entityManager.GetBuffer<MarketSegmentLeader>(_marketLeaderQuery.GetSingletonEntity());
-		var playerEntity = GameState.GetPlayerEntity();
+		var playerEntity = GameState.GetPlayerEntity(0);
 
 		foreach (var segmentLeaderBuffer in playerSegmentLeaders)
 		{

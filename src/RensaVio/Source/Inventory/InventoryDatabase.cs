@@ -62,6 +62,26 @@ public class InventoryDatabase
         return entry;
     }
 
+    // A unit by its id (as text) or by its registered name; id is Guid.Empty when none matches.
+    public InventoryDatabaseEntry GetUnit(string idOrName, out Guid id)
+    {
+        var database = GetDatabase();
+        if (Guid.TryParse(idOrName, out id) && database.TryGetValue(id, out var byId))
+            return byId;
+
+        foreach (var pair in database)
+        {
+            if (pair.Value.name.ToString() == idOrName)
+            {
+                id = pair.Key;
+                return pair.Value;
+            }
+        }
+
+        id = Guid.Empty;
+        return default;
+    }
+
     public void Reload()
     {
         var inventorySystem = World.DefaultGameObjectInjectionWorld.GetExistingSystem<Inventory.InitializeInventorySystem>();

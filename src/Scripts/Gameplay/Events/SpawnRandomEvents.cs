@@ -364,23 +364,23 @@ public class SpawnRandomEvents : SystemBase
         if (eventIndex < 0 || eventIndex >= data.availableEvents.Count)
             return Guid.Empty;
 
-        var randomEvent = data.availableEvents[eventIndex];
+        var spawnedEvent = data.availableEvents[eventIndex];
         
-        Debug.Log($"  -> spawned: {randomEvent.Name} {randomEvent.Id}");
+        Debug.Log($"  -> spawned: {spawnedEvent.Name} {spawnedEvent.Id}");
             
-        data.activeEventIds.Add(randomEvent.Id);
-        data.weightModifiers.Remove(randomEvent.Id);
+        data.activeEventIds.Add(spawnedEvent.Id);
+        data.weightModifiers.Remove(spawnedEvent.Id);
 
         if (weightModifierData.Length > 0)
         {
             for (var i = weightModifierData.Length - 1; i >= 0; i--)
             {
-                if (weightModifierData[i].EventId == randomEvent.Id)
+                if (weightModifierData[i].EventId == spawnedEvent.Id)
                     weightModifierData.RemoveAt(i);
             }
         }
 
-        foreach (var tag in randomEvent.Tags)
+        foreach (var tag in spawnedEvent.Tags)
         {
             data.activeEventsPerTag.TryGetValue(tag, out var num);
             data.activeEventsPerTag[tag] = num + 1;
@@ -388,7 +388,7 @@ public class SpawnRandomEvents : SystemBase
             Debug.Log($"    update tag: {tag} {num + 1}");
         }
         
-        return randomEvent.Id;
+        return spawnedEvent.Id;
     }
 
     public bool CheckMaxAndRequiredTags(SpawnData data, RandomEvent eventData)

@@ -87,7 +87,7 @@ public class IngredientProcessingPage : MonoBehaviour
             }
         }
 
-        ingredientIcon.EnableIngredientTooltips();
+        ingredientIcon.EnableIngredientTooltips(true);
 
         UpdateView();
         UpdateDragData();
@@ -161,7 +161,7 @@ public class IngredientProcessingPage : MonoBehaviour
 
         HideLockedProcesses();
 
-        var effects = _ingredient.GetEffects();
+        var effects = _ingredient.GetEffects(false);
 
         bool canFerment = Array.IndexOf(effects, PotionEffect.Impurity) != -1;
         bool canExtract = Array.IndexOf(effects, PotionEffect.Stimulant) != -1;

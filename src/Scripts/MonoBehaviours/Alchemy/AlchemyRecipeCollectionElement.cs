@@ -72,7 +72,7 @@ public class AlchemyRecipeCollectionElement : MonoBehaviour, IPointerEnterHandle
         }
 
         _popup = Addressables.InstantiateAsync(popupPrefab).WaitForCompletion();
-        _popup.transform.SetParent(transform.root, false);
+        _popup.transform.SetParent(this.transform.root, false);
 
         for (var i = 0; i < _products.Count; ++i)
         {

@@ -28,7 +28,7 @@ public class WorkerSpooked : SystemBase
                     var stamina = staminaRef[task.Owner];
                     stamina.CurrentStamina = 0;
                     ecb.SetComponent(task.Owner, stamina);
-                    NPC.CreateTask<WorkerTaskRest>(ecb, task.Owner);
+                    NPC.CreateTask<WorkerTaskRest>(ecb, task.Owner, Entity.Null, new WorkerTaskRest());
                 }
             }).Schedule();
 

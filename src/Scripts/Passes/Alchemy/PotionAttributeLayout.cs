@@ -87,7 +87,7 @@ public class PotionAttributeLayout : MonoBehaviour
                 if (Rival != Entity.Null)
                 {
                     var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
-                    int rivalAppeal = (int)Potion.CalculateTotalAppeal(Rival);
+                    int rivalAppeal = (int)Potion.CalculateTotalAppeal(Rival, Entity.Null);
                     var rivalName = manager.GetComponentData<Potion>(Rival).Name;
                     bubble.SetTooltip(Localize.FormatText("PotionAttribute/Rivals_Rivaled/Tooltip", rivalName, rivalAppeal));
                 }
@@ -106,7 +106,7 @@ public class PotionAttributeLayout : MonoBehaviour
                         {
                             var rival = potions[i];
                             rivalName = rival.Name.ToString();
-                            rivalAppeal = (int)Potion.CalculateTotalAppeal(potionEntities[i]);
+                            rivalAppeal = (int)Potion.CalculateTotalAppeal(potionEntities[i], Entity.Null);
                             break;
                         }
                     }

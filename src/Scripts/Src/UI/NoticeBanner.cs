@@ -159,7 +159,7 @@ public class NoticeBanner : MonoBehaviour
             instance.transform.SetParent(transform, false);
             ((RectTransform) instance.transform).anchoredPosition = new Vector2(0, y);
                 
-            instance.GetComponent<PanelFader>().Show();
+            instance.GetComponent<PanelFader>().Show(true);
             instance.transform.DOScaleX(1f, 0.3f).From(0f).SetEase(Ease.OutBack);
 
             _addons.Add(instance);

@@ -201,7 +201,7 @@ public class ObjectSelector : MonoBehaviour
     {
         if (element.animation != null)
         {
-            element.animation.skeleton.SetColor(highlight ? highlightColor : Color.white);
+            element.animation.Skeleton.SetColor(highlight ? highlightColor : Color.white);
         }
         else if (element.trigger != null && element.trigger.gameObject != null)
         {

@@ -360,7 +360,7 @@ internal partial struct LambdaJobChunk_ActiveOp : IJobChunk
 						Profile = customerState.Profile,
 						Price = price,
 						CashRegister = registerEntity
-					}, flush: false);
+					}, lateUpdate: false);
 
 					recordBuf.Add(new CustomerRecord{
 						Timestamp = gameTime.Time,

@@ -136,7 +136,7 @@ public partial class ReportMarketingResults : SystemBase
                     TextKey = text,
                     LocalizedKey0 = localizedKey1,
                     LocalizedKey1 = localizedKey0
-                }, isBlocking: true);
+                }, lateUpdate: true);
 
                 campaign.State = MarketingCampaign.CampaignState.ActiveReported;
 

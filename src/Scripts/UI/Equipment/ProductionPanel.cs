@@ -97,8 +97,8 @@ public class ProductionPanel : MonoBehaviour, IHideable
 
 		RectTransform rectTransform = transform.GetComponent<RectTransform>();
 		if (rectTransform != null) {
-			GameManager.Tutorial.Graphics.AddGraphicRect("TB_03B.1", "productionPanel", rectTransform, withHighlight:false);
-			GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "productionPanel", rectTransform, withHighlight:false);
+			GameManager.Tutorial.Graphics.AddGraphicRect("TB_03B.1", "productionPanel", rectTransform);
+			GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "productionPanel", rectTransform);
 		}
 	}
 
@@ -202,14 +202,14 @@ public class ProductionPanel : MonoBehaviour, IHideable
 			}
 		}
 
-		var button = _panel.AddElement(chooseItemPrefab) as ProductionListElement;
+		var button = _panel.AddElement(chooseItemPrefab, null) as ProductionListElement;
 		if (_itemType == ItemType.Potion) {
 			button.productName.text = Localize.GetText("CabinetPanel/ChoosePotion");
 			var rectTransform = button.GetComponent<RectTransform>();
 			if (rectTransform != null) {
-				GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "choosepotion", rectTransform, withHighlight:false);
-				GameManager.Tutorial.Graphics.AddGraphicRect("TB_03B.1", "choosepotion", rectTransform, withHighlight:false);
-				GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "choosepotion", rectTransform, withHighlight:false);
+				GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "choosepotion", rectTransform);
+				GameManager.Tutorial.Graphics.AddGraphicRect("TB_03B.1", "choosepotion", rectTransform);
+				GameManager.Tutorial.Graphics.AddGraphicRect("TB_01.9", "choosepotion", rectTransform);
 			}
 		}
 		else if (_itemType == ItemType.Ingredient) {

@@ -1314,7 +1314,7 @@ public class ProductCreationView : MonoBehaviour
         GameManager.UIManager.ShowConfirmDialog(
             Localize.GetText("UI/ProductUpdated"),
             sb.ToString(),
-            Localize.GetText("UI/Ok"));
+            Localize.GetText("UI/Ok"), null, null);
     }
 
     public void OnConfirmFinish(ConfirmDialogResult result)

@@ -503,7 +503,7 @@ public class EquipmentPanel : EntityUIPanel, IHideable
     {
         var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var data = entityManager.GetComponentData<Equipment.RequiredSkill>(Entity);
-        GameManager.UIManager.assignWorkerPanel.Show(Entity, data.Skill, data.MinimumLevel);
+        GameManager.UIManager.assignWorkerPanel.Show(Entity, data.Skill, data.MinimumLevel, null);
         Hide();
     }
 

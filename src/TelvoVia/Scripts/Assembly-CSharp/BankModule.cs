@@ -226,7 +226,7 @@ public class BankModule : MonoBehaviour, ISaveDataOwner
 			{
 				TextKey = "Ledger/LoanPaidDaily",
 				Value1 = num
-			}, disableRoom: true);
+			}, lateUpdate: true);
 			DialogueLua.SetVariable("LoanPaymentsMissed", 0);
 			PixelCrushers.DialogueSystem.QuestLog.SetQuestState("Banker/LoanWarning", "unassigned");
 		}

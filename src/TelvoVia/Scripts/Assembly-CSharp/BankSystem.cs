@@ -41,7 +41,7 @@ public class BankSystem : SystemBase
 				{
 					TextKey = "Ledger/LoanPaidDaily",
 					Value1 = num
-				}, disableRoom: true);
+				}, lateUpdate: true);
 				GameManager.UIManager.bankModule.DailyInstallmentsPaid();
 			}
 			else
@@ -54,7 +54,7 @@ public class BankSystem : SystemBase
 					TextKey = "Notification/FailedToPayLoan",
 					Value1 = GameManager.UIManager.bankModule.DailyAmount(),
 					Priority = NotificationPriority.High
-				}, disableRoom: true);
+				}, lateUpdate: true);
 			}
 		}
 	}

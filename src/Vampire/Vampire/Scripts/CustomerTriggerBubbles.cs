@@ -207,7 +207,7 @@ public partial class CustomerTriggerBubbles : SystemBase
                     //NPC Leaves without any gestures
                     state.ExitWithoutGestures = true;
                     this.ecb.SetComponent(task.Owner, state);
-                    NPC.CreateTask<NPCTaskPlayAnimation>(this.ecb, task.Owner, format: new NPCTaskPlayAnimation(){AnimationName = "Out Of Stock"});
+                    NPC.CreateTask<NPCTaskPlayAnimation>(this.ecb, task.Owner, Entity.Null, new NPCTaskPlayAnimation(){AnimationName = "Out Of Stock"});
                     GameManager.Tutorial.CustomerActivated(task.Owner, "OutOfStock");
                     var mood = state.Mood & (Customer.Mood.Shock | Customer.Mood.Manic | Customer.Mood.Panic);
                     state.Mood = mood | Customer.Mood.Sad | Customer.Mood.DidNotEnter | Customer.Mood.NoKeyPotionFound;
@@ -242,7 +242,7 @@ public partial class CustomerTriggerBubbles : SystemBase
                         //NPC Leaves without any gestures
                         state.ExitWithoutGestures = true;
                         this.ecb.SetComponent(task.Owner, state);
-                        NPC.CreateTask<NPCTaskPlayAnimation>(this.ecb, task.Owner, format: new NPCTaskPlayAnimation(){AnimationName = "Too Crowded"});
+                        NPC.CreateTask<NPCTaskPlayAnimation>(this.ecb, task.Owner, Entity.Null, new NPCTaskPlayAnimation(){AnimationName = "Too Crowded"});
                         state.Mood = Customer.Mood.Sad | Customer.Mood.DidNotEnter | Customer.Mood.TooLongQueue;
                         this.ecb.SetComponent(task.Owner, state);
                         

@@ -36,7 +36,7 @@ public partial class ProcessEquipmentStatusChanges : SystemBase
                         equipmentStatus.Items.Add(change.Item);
                         equipmentStatus.ForceNotificationUpdate = true;
 
-                        GetComponentDataFromEntity<EquipmentStatus>()[change.Equipment] = equipmentStatus;
+                        SetComponent(change.Equipment, equipmentStatus);
 
                         addedIngredient = true;
                     }
@@ -75,7 +75,7 @@ public partial class ProcessEquipmentStatusChanges : SystemBase
 
                 equipmentStatus.Item = change.Item;
 
-                GetComponentDataFromEntity<EquipmentStatus>()[change.Equipment] = equipmentStatus;
+                SetComponent(change.Equipment, equipmentStatus);
                 
             }).Schedule();
     }

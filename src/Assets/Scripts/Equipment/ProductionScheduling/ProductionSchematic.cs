@@ -7,7 +7,6 @@ using static RoomContent;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
-using Unity.Events;
 using Unity.Mathematics;
 using Unity.Transforms;
 

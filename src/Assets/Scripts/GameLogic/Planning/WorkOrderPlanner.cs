@@ -112,7 +112,7 @@ public partial class WorkOrderPlanner
                             {
                                 RemoveNotification = true,
                                 UserId = order.NotificationUserId
-                            }, destroy: true);
+                            }, lateUpdate: true);
 
                             // Clear the machine's status, if it has one.
                             var em = GetComponentDataFromEntity<EquipmentStatus>(true);

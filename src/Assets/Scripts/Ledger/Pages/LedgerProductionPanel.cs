@@ -468,7 +468,7 @@ public class LedgerProductionPanel : MonoBehaviour, ILedgerPanel
         int storageTarget = StorageTarget.GetTarget(storageTargetItem);
         _selectedIndex = index;
         _selectedMachine = machineEntity;
-        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(highPriority: true);
+        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(true);
         GameManager.UIManager.SetModalDialogMode(true);
         var dialog = Addressables.InstantiateAsync("UI/StorageTargetDialog").WaitForCompletion().GetComponent<StorageTargetDialog>();
         dialog.SetSelectedItems(null, storageTargetItem);

@@ -45,7 +45,7 @@ public struct Cultivator : IComponentData
                 WorkPhaseManager.AssignWork(machine, Guid.Empty, false);
 
                 // Return artifact to inventory
-                Artifacts.AddToInventory(cultivator.ArtifactId, 1);
+                Artifacts.AddToInventory(cultivator.ArtifactId, 1, 0);
                 cultivator.ArtifactId = Guid.Empty;
                 
                 // Update cultivator
@@ -56,7 +56,7 @@ public struct Cultivator : IComponentData
                 // Return current artifact to inventory
                 if (cultivator.ArtifactId != Guid.Empty)
                 {
-                    Artifacts.AddToInventory(cultivator.ArtifactId, 1);
+                    Artifacts.AddToInventory(cultivator.ArtifactId, 1, 0);
                 }
 
                 // Remove artifact from inventory
@@ -280,7 +280,7 @@ public struct Cultivator : IComponentData
         {
             var ingredientGroupCache = Database.IngredientGroupCache;
 
-            var statData = new RecalculateRoomStats.LookupData(this);
+            var statData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var random = World.GetExistingSystem<RandomSystem>().GetUniqueRandom();
 
             var cropSizeBonusChance = GetSingleton<GameState>().baseHarvestCropSizeBonusChance;
@@ -551,7 +551,7 @@ public struct Cultivator : IComponentData
 
                 if(plantingList[i].ArtifactId != Guid.Empty)
                 {
-                    Artifacts.AddToInventory(plantingList[i].ArtifactId, 1);
+                    Artifacts.AddToInventory(plantingList[i].ArtifactId, 1, 0);
                 }
             }
 

@@ -194,7 +194,7 @@ public class AlchemyView : MonoBehaviour
         }
         else
         {
-            GameManager.Tutorial.ActivateModule("TM_02D", blocking: false);
+            GameManager.Tutorial.ActivateModule("TM_02D", force: false);
         }
 
         GameManager.Tutorial.SetBarkGraphicState("TB_02F.1", 1);
@@ -814,7 +814,7 @@ public class AlchemyView : MonoBehaviour
         for (int i = _cauldronIcons.Count - 1; i >= 0; i--)
         {
             IngredientIcon icon = _cauldronIcons[i].icon.GetComponent<IngredientIcon>();
-            PotionEffect[] effects = icon.Ingredient.GetEffects();
+            PotionEffect[] effects = icon.Ingredient.GetEffects(false);
             var activeIconIndexes = icon.GetActiveIconIndexes();
             foreach (var index in activeIconIndexes)
             {

@@ -136,7 +136,7 @@ public class ConstructionButtonPanel : MonoBehaviour
 
     public void OnRoomButton()
     {
-        if (GameManager.ConstructionManager.roomBuilder.State != RoomBuilder.State.Idle)
+        if (GameManager.ConstructionManager.roomBuilder.State != RoomBuilder.BuildState.None)
             GameManager.ConstructionManager.roomBuilder.CancelBuild(false);
 
         if (GameManager.ConstructionManager.roomContentBuilder.IsBuilding)

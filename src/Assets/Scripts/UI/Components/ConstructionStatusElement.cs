@@ -27,7 +27,7 @@ public class ConstructionStatusElement : MonoBehaviour
 
     public void OnDeleteButton()
     {
-        if(GameManager.ConstructionManager.roomBuilder.State == RoomBuilder.State.Idle && !GameManager.ConstructionManager.roomContentBuilder.IsBuilding)
+        if(GameManager.ConstructionManager.roomBuilder.State == RoomBuilder.BuildState.None && !GameManager.ConstructionManager.roomContentBuilder.IsBuilding)
         {
             OnDeleteItem?.Invoke(RoomId, Content);
         }

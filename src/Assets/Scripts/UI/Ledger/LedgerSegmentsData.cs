@@ -70,12 +70,12 @@ public class LedgerSegmentsData
                     List<float> bAverage = new List<float>();
                     for(int i = 0; i < aPotions.Count; i++)
                     {
-                        float value = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(aPotions[i].id).entity);
+                        float value = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(aPotions[i].id).entity, Entity.Null);
                         aAverage.Add(value);
                     }
                     for(int i = 0; i < bPotions.Count; i++)
                     {
-                        float value = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(bPotions[i].id).entity);
+                        float value = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(bPotions[i].id).entity, Entity.Null);
                         bAverage.Add(value);
                     }
                     if(aAverage.Count == 0)

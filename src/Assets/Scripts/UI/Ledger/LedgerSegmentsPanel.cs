@@ -136,7 +136,7 @@ public class LedgerSegmentsPanel : MonoBehaviour, ILedgerPanel
             data.description = recipeItem.LocalizedName;
             data.grade = potion.Grade;
             data.potency = potion.Potency;
-            data.appeal = Potion.CalculateTotalAppeal(entity);
+            data.appeal = Potion.CalculateTotalAppeal(entity, Entity.Null);
             data.toxicity = potion.Toxicity;
             data.attributes = GameManager.UIManager.ledgerPanel.productsPanel.GetPotionAttributes(entityManager, entity);
 
@@ -152,7 +152,7 @@ public class LedgerSegmentsPanel : MonoBehaviour, ILedgerPanel
         _segmentsData.Clear();
 
         EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
-        DynamicBuffer<Department> playerDepartments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity());
+        DynamicBuffer<Department> playerDepartments = entityManager.GetBuffer<Department>(GameState.GetPlayerEntity(0));
 
         for(int i = 0; i < System.Enum.GetValues(typeof(PotionCategory)).Length; i++)
         {
@@ -226,7 +226,7 @@ public class LedgerSegmentsPanel : MonoBehaviour, ILedgerPanel
     {
         MarketSegment segment = new MarketSegment(category);
         NativeList<Entity> marketList = new NativeList<Entity>(Allocator.TempJob);
-        segment.GetSuperiorPotions(marketList);
+        segment.GetSuperiorPotions(marketList, Entity.Null);
 
         List<SegmentSuperior> result = new List<SegmentSuperior>();
         EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;

@@ -180,8 +180,8 @@ public class LedgerSegmentsStatus : MonoBehaviour, IPointerEnterHandler, IPointe
                         int n = i > a.potionIds.Count - 1 ? a.potionIds.Count - 1 : i;
                         int t = i > b.potionIds.Count - 1 ? b.potionIds.Count - 1 : i;
 
-                        float aScore = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(a.potionIds[n]).entity);
-                        float bScore = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(b.potionIds[t]).entity);
+                        float aScore = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(a.potionIds[n]).entity, Unity.Entities.Entity.Null);
+                        float bScore = Potion.CalculateTotalAppeal(Inventory.Database.GetUnit(b.potionIds[t]).entity, Unity.Entities.Entity.Null);
 
                         if(aScore != bScore)
                         {

@@ -425,7 +425,7 @@ public class ConstructionManager : MonoBehaviour
         Localize.GetText("UI/Yes"),
         Localize.GetText("UI/No"),
         OnConfirmDialogComplete,
-        cancellable: true);
+        keepDimmer: true);
     }
     else
     {

@@ -635,7 +635,7 @@ public class UIManager : MonoBehaviour
                 var gameTimeSystem = World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>();
                 if (!gameTimeSystem.IsPaused)
                 {
-                    gameTimeSystem.PauseGame();
+                    gameTimeSystem.PauseGame(true);
                 }
             }
 
@@ -862,7 +862,7 @@ public class UIManager : MonoBehaviour
     public IEnumerator StartEndScene(string regentSkin)
     {
         // Disable input
-        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame();
+        World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(true);
         BlockCameraControls = true;
         BlockTimeControl = true;
         BlockPopups = true;

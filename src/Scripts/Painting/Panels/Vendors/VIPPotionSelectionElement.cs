@@ -51,7 +51,7 @@ public class VIPPotionSelectionElement : MonoBehaviour, IPointerEnterHandler, IP
         string categoryWithPotion = potionRef.GetLocalizedCategoryWithPotion();
 
         System.Collections.Generic.List<LedgerProductAttributes> attributes = GameManager.UIManager.ledgerPanel.productsPanel.GetPotionAttributes(entityManager, item);
-        float appeal = Potion.CalculateTotalAppeal(item);
+        float appeal = Potion.CalculateTotalAppeal(item, Entity.Null);
 
         // Update visuals
         bottle.sprite = bottleSprite;

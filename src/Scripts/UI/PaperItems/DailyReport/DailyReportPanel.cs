@@ -40,7 +40,7 @@ public class DailyReportPanel : MonoBehaviour
         GameManager.Input.OverrideEsc(true);
         GameManager.Input.Actions.MainView.PauseMenu.performed += OnCancelKey;
         
-        GetComponent<PanelFader>().Show();
+        GetComponent<PanelFader>().Show(true);
         
         var em = World.DefaultGameObjectInjectionWorld.EntityManager;
 

@@ -25,12 +25,14 @@ public struct EntityPrefab : IComponentData
         }
         else if (em.HasComponent<Equipment.Machine>(prefab))
         {
-            (entity, var machine) = Equipment.InstantiateMachine(prefab, tilePosition, room);
+            var (machineEntity, machine) = Equipment.InstantiateMachine(prefab, tilePosition, room);
+            entity = machineEntity;
             component = machine;
         }
         else if (em.HasComponent<Storage.StorageUnit>(prefab))
         {
-            (entity, var unit) = Storage.InstantiateStorage(prefab, tilePosition, room);
+            var (storageEntity, unit) = Storage.InstantiateStorage(prefab, tilePosition, room);
+            entity = storageEntity;
             component = unit;
         }
         else if (em.HasComponent<Shop.CashRegister>(prefab))

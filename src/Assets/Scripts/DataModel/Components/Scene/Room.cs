@@ -6,9 +6,6 @@ using Unity.Mathematics;
 using Unity.Collections;
 using Unity.Properties;
 using UnityEngine;
-using EntityEventCollection =
-    BovineLabs.Event.Containers.EntityEventCollection<BovineLabs.Event.Streams.EntityPair<Unity.Entities.Entity,
-        Unity.Entities.Entity>>;
 
 public struct Room : IComponentData
 {

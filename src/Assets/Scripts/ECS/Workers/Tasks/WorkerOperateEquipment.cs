@@ -29,7 +29,7 @@ public class WorkerOperateEquipment : SystemBase
 
         Entities
             .WithNone<NPCTask.Finished>()
-            .WithAll<NPCTask.Idle, NPCTask.Active, WorkerTaskOperate, NPCTask, WorkerActionOperate.Finished,
+            .WithAll<NPCTask.Idle, NPCTask.Active, WorkerTaskOperate, NPCTask>().WithAll<WorkerActionOperate.Finished,
                 NPC.Action>()
             .WithName("WorkerTaskOperate_Initialize")
             .WithStoreEntityQueryInField(ref _queryFinish)

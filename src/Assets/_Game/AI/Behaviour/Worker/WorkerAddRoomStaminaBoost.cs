@@ -21,7 +21,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 			var workers = _query.ToEntityArray(Allocator.TempJob);
 			Entities.ForEach((Entity taskEntity, in NPCActionMove moving, in NPCTask task) =>
 				{
-					if (!HasComponent<Worker.State>(task.Owner)) {
+					if (!HasComponent<global::Worker.State>(task.Owner)) {
 						return;
 					}
 					var state = GetComponent<NPC.State>(task.Owner);

@@ -5,7 +5,6 @@ using Unity.Burst.Intrinsics;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
-using Experience = Bubbles.AI.Requests.Experiences;
 namespace Bubbles.AI.Behaviour.Worker {
 	/// <summary>
 	/// Drains a worker's stamina when they do a work block in an equipment room.
@@ -20,7 +19,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 			var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
 			var moodModifiers = World.GetExistingSystem<WorkerUpdateMood>().moodModifiers;
 			var minStamina = GameManager.Config.workers.minStamina;
-			Entities.ForEach((in Bubbles.Equipment.WorkBlockFinishedEvent finished) =>
+			Entities.ForEach((in Equipment.WorkBlockFinishedEvent finished) =>
 				{
 					if (!finished.IsActiveBlock) {
 						return;
@@ -30,12 +29,12 @@ namespace Bubbles.AI.Behaviour.Worker {
 						var task = GetComponent<NPCTask>(finished.ConstructionTask);
 						workerEntity = task.Owner;
 					}
-					else if (HasComponent<Bubbles.Equipment.HasOperator>(finished.MachineEntity)) {
-						var hasWorker = GetComponent<Bubbles.Equipment.HasOperator>(finished.MachineEntity);
+					else if (HasComponent<Equipment.HasOperator>(finished.MachineEntity)) {
+						var hasWorker = GetComponent<Equipment.HasOperator>(finished.MachineEntity);
 						workerEntity = hasWorker.Worker;
 					}
 					if (workerEntity != Entity.Null) {
-						var state = GetComponent<Worker.State>(workerEntity);
+						var state = GetComponent<global::Worker.State>(workerEntity);
 						var stamina = GetComponent<NPC.Stamina>(workerEntity);
 						var traitValues = GetBuffer<WorkerTraitEntry>(workerEntity);
 						var staminaCost = 1f;
@@ -52,7 +51,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 						stamina.CurrentStamina = math.max(stamina.CurrentStamina, minStamina);
 						GameEvent.Create(ecb, new ExperienceGained { Worker = workerEntity, Experience = xpGain }, true);
 						ecb.SetComponent<NPC.Stamina>(workerEntity, stamina);
-						ecb.AddComponent<Worker.CheckRest>(workerEntity, new Worker.CheckRest() { WasWorkFinished = ( finished.BlockIndex & 65536 ) != 0 });
+						ecb.AddComponent<global::Worker.CheckRest>(workerEntity, new global::Worker.CheckRest() { WasWorkFinished = ( finished.BlockIndex & 65536 ) != 0 });
 					}
 				})
 				.WithReadOnly(traitData)

@@ -12,7 +12,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 	public class WorkerAddRestTask : SystemBase {
 		protected override void OnUpdate() {
 			var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
-			Entities.WithAll<NPC.Idle, Worker.Resting>().ForEach((Entity worker) =>
+			Entities.WithAll<NPC.Idle, global::Worker.Resting>().ForEach((Entity worker) =>
 				{
 					UnityEngine.Debug.Log($"Create rest task {worker}");
 					NPC.CreateTask<WorkerTaskRest>(ecb, worker, Entity.Null, new WorkerTaskRest());

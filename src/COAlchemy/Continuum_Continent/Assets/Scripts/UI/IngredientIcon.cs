@@ -88,7 +88,7 @@ public class IngredientIcon : MonoBehaviour, IPointerEnterHandler, IPointerExitH
 
     public void UpdateIcons()
     {
-        PotionEffect[] effects = _ingredient.GetEffects();
+        PotionEffect[] effects = _ingredient.GetEffects(false);
         for (int i = 0; i < 4; i++)
         {
             effectIcons[i].sprite = GameManager.UIManager.IconRegistry.GetPotionEffectIcon(effects[i], _highlightStates[i]);

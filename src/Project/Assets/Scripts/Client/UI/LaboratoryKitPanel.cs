@@ -131,7 +131,7 @@ public class LaboratoryKitPanel : EntityUIPanel, IHideable
 	{
 		EntityManager mgr = World.DefaultGameObjectInjectionWorld.EntityManager;
 		Equipment.RequiredSkill skill = mgr.GetComponentData<Equipment.RequiredSkill>(Entity);
-		GameManager.UIManager.assignWorkerPanel.Show(Entity, skill.Skill, skill.MinimumLevel);
+		GameManager.UIManager.assignWorkerPanel.Show(Entity, skill.Skill, skill.MinimumLevel, null);
 		Hide();
 	}
 

@@ -129,7 +129,7 @@ public class WorkerInitRest : SystemBase
                         {
                             Type = NPC.ActionType.Move,
                             TargetPosition = p,
-                            Flags = PathFinderFlags.ConstructionAccess
+                            Flags = (int)PathFinderFlags.ConstructionAccess
                         });
                     }
                     else
@@ -156,7 +156,7 @@ public class WorkerInitRest : SystemBase
                                 {
                                     Type = NPC.ActionType.Move,
                                     TargetPosition = p,
-                                    Flags = PathFinderFlags.ConstructionAccess
+                                    Flags = (int)PathFinderFlags.ConstructionAccess
                                 });
                             }
                         }

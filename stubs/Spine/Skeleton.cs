@@ -74,6 +74,9 @@ namespace Spine
         public Skin Skin { get; private set; }
         public float ScaleX { get; set; } = 1f;
         public float ScaleY { get; set; } = 1f;
+        public float R { get; set; } = 1f;
+        public float G { get; set; } = 1f;
+        public float B { get; set; } = 1f;
         public float A { get; set; } = 1f;
 
         public Skeleton(SkeletonData data)

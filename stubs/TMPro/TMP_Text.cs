@@ -35,6 +35,8 @@ namespace TMPro
 
         public void SetText(string sourceText) => text = sourceText;
 
+        public void SetText(System.Text.StringBuilder sourceText) => text = sourceText.ToString();
+
         // No mesh is built (nothing is drawn); the update is announced as TextMeshPro does.
         public void ForceMeshUpdate() => TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this);
 

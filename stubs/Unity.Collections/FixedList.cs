@@ -33,6 +33,11 @@ namespace Unity.Collections
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
+            set
+            {
+                CheckIndex(index);
+                Set(index, value);
+            }
         }
 
         void Set(int index, T value)
@@ -135,6 +140,11 @@ namespace Unity.Collections
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
+            set
+            {
+                CheckIndex(index);
+                Set(index, value);
+            }
         }
 
         void Set(int index, T value)
@@ -236,6 +246,11 @@ namespace Unity.Collections
                 CheckIndex(index);
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
+            }
+            set
+            {
+                CheckIndex(index);
+                Set(index, value);
             }
         }
 

@@ -66,6 +66,11 @@ namespace Unity.Collections
                 utf8LengthInBytes = FixedStringUtf8.Write(p, UTF8MaxLengthInBytes, source);
         }
 
+        // A longer string's text, cut at a whole character when it doesn't fit.
+        public FixedString64(FixedString128 source) : this(source.ToString())
+        {
+        }
+
         public int Length => utf8LengthInBytes;
         public bool IsEmpty => utf8LengthInBytes == 0;
 

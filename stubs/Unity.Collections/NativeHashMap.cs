@@ -91,6 +91,7 @@ namespace Unity.Collections
     {
         internal TKey _key;
         internal int _next;
+        internal object _values;
 
         public TKey GetKey() => _key;
     }
@@ -123,18 +124,41 @@ namespace Unity.Collections
             return values.Count;
         }
 
+        // Removes the value that the iterator last returned; the iteration goes on over the values it started with.
+        public void Remove(NativeMultiHashMapIterator<TKey> it)
+        {
+            if (it._values is TValue[] seen && it._next > 0 && Map.TryGetValue(it._key, out var values))
+            {
+                var index = values.IndexOf(seen[it._next - 1]);
+                if (index >= 0)
+                    values.RemoveAt(index);
+                if (values.Count == 0)
+                    Map.Remove(it._key);
+            }
+        }
+
+        // Removes every pairing of the key with the value.
+        public void Remove(TKey key, TValue value)
+        {
+            if (!Map.TryGetValue(key, out var values))
+                return;
+            values.RemoveAll(v => EqualityComparer<TValue>.Default.Equals(v, value));
+            if (values.Count == 0)
+                Map.Remove(key);
+        }
+
         public bool ContainsKey(TKey key) => Map.ContainsKey(key);
         public void Clear() => Map.Clear();
 
         public bool TryGetFirstValue(TKey key, out TValue item, out NativeMultiHashMapIterator<TKey> it)
         {
-            it = new NativeMultiHashMapIterator<TKey> { _key = key, _next = 0 };
+            it = new NativeMultiHashMapIterator<TKey> { _key = key, _next = 0, _values = Map.TryGetValue(key, out var values) ? values.ToArray() : new TValue[0] };
             return TryGetNextValue(out item, ref it);
         }
 
         public bool TryGetNextValue(out TValue item, ref NativeMultiHashMapIterator<TKey> it)
         {
-            if (Map.TryGetValue(it._key, out var values) && it._next < values.Count)
+            if (it._values is TValue[] values && it._next < values.Length)
             {
                 item = values[it._next++];
                 return true;

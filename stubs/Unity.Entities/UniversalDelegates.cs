@@ -4,6 +4,7 @@ namespace Unity.Entities.UniversalDelegates
 {
     public delegate void I<T0>(in T0 t0);
     public delegate void R<T0>(ref T0 t0);
+    public delegate void RI<T0, T1>(ref T0 t0, in T1 t1);
     public delegate void V<T0>(T0 t0);
     public delegate void II<T0, T1>(in T0 t0, in T1 t1);
     public delegate void VI<T0, T1>(T0 t0, in T1 t1);
@@ -40,6 +41,8 @@ namespace Unity.Entities
         public ForEachLambdaJobDescription ForEach<T0>(V<T0> codeToRun) => SetLambda(codeToRun);
 
         public ForEachLambdaJobDescription ForEach<T0, T1>(II<T0, T1> codeToRun) => SetLambda(codeToRun);
+
+        public ForEachLambdaJobDescription ForEach<T0, T1>(RI<T0, T1> codeToRun) => SetLambda(codeToRun);
 
         public ForEachLambdaJobDescription ForEach<T0, T1>(VI<T0, T1> codeToRun) => SetLambda(codeToRun);
 

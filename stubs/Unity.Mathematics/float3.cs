@@ -25,6 +25,7 @@ namespace Unity.Mathematics
         public static float3 operator *(float a, float3 b) => b * a;
 
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
+        public static implicit operator float3(float v) => new float3(v, v, v);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
 
         public bool Equals(float3 other) => x == other.x && y == other.y && z == other.z;

@@ -158,6 +158,14 @@ namespace Spine.Unity
     {
         public static Vector2 GetSkeletonSpacePosition(this Bone bone) => new Vector2(bone.WorldX, bone.WorldY);
 
+        public static void SetColor(this Skeleton skeleton, Color color)
+        {
+            skeleton.R = color.r;
+            skeleton.G = color.g;
+            skeleton.B = color.b;
+            skeleton.A = color.a;
+        }
+
         public static Vector3 GetWorldPosition(this Bone bone, Transform spineGameObjectTransform) =>
             spineGameObjectTransform.TransformPoint(new Vector3(bone.WorldX, bone.WorldY));
     }

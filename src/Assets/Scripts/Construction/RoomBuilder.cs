@@ -15,7 +15,7 @@ public class RoomBuilder : MonoBehaviour
     public ConstructionStatusPanel statusPanel;
     public RoomResizeManager handleManager;
     public GameObject resizeHandlePrefab;
-    [HideInInspector] public RoomStyle SelectedStyle { get; set; }
+    [field: HideInInspector] public RoomStyle SelectedStyle { get; set; }
     public BuildState State { get { return _state; } }
     public Dictionary<int, PlannedRoom> Rooms { get { return _rooms; } }
     public bool HasChanges

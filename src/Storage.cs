@@ -183,6 +183,26 @@ public partial class Storage
             m_Marker = new Unity.Profiling.ProfilerMarker("Initialize_Pallet");
         }
 
+        protected override void OnUpdate()
+        {
+            var displayClass = new InitializePalletDisplayClass
+            {
+                ecb = new Unity.Entities.EntityCommandBuffer(Unity.Collections.Allocator.TempJob),
+                system = this
+            };
+
+            using (m_Marker.Auto())
+            {
+                var job = new InitializePalletJob();
+                job.ScheduleTimeInitialize(this, ref displayClass);
+                CompleteDependency();
+                InitializePalletJob.s_RunWithoutJobSystemDelegateFieldBurst(query, job);
+            }
+
+            displayClass.ecb.Playback(EntityManager);
+            displayClass.ecb.Dispose();
+        }
+
         public static Unity.Entities.EntityQuery GetEntityQuery(Unity.Entities.ComponentSystemBase componentSystem)
         {
             return componentSystem.GetEntityQuery(new Unity.Entities.EntityQueryDesc[]
@@ -301,6 +321,17 @@ public partial class Storage
                 _ComponentDataFromEntity_InventoryHolder_1 = ((Unity.Entities.ComponentSystemBase) componentSystem).GetComponentDataFromEntity<Inventory.InventoryHolder>(true);
                 _BufferFromEntity_InventoryUnit_2 = ((Unity.Entities.ComponentSystemBase) componentSystem).GetBufferFromEntity<InventoryUnit>(false);
             }
+
+            public void Execute(Unity.Entities.ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+            {
+                var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+                IterateEntities(ref chunk, ref runtimes);
+            }
+
+            public static void RunWithoutJobSystem(Unity.Entities.EntityQuery query, object jobData)
+            {
+                ((InitializePalletJob)jobData).Run(query);
+            }
             
             private struct LambdaParameterValueProviders
             {
@@ -390,6 +421,25 @@ public partial class Storage
             m_Marker = new Unity.Profiling.ProfilerMarker("Open_Built_Storage");
         }
 
+        protected override void OnUpdate()
+        {
+            var displayClass = new OpenBuiltStorageDisplayClass
+            {
+                ecb = new Unity.Entities.EntityCommandBuffer(Unity.Collections.Allocator.TempJob)
+            };
+
+            using (m_Marker.Auto())
+            {
+                var job = new OpenBuiltStorageJob();
+                job.ScheduleTimeInitialize(this, ref displayClass);
+                CompleteDependency();
+                OpenBuiltStorageJob.s_RunWithoutJobSystemDelegateFieldBurst(query, job);
+            }
+
+            displayClass.ecb.Playback(EntityManager);
+            displayClass.ecb.Dispose();
+        }
+
         public static Unity.Entities.EntityQuery GetEntityQuery(Unity.Entities.ComponentSystemBase componentSystem)
         {
             return componentSystem.GetEntityQuery(new Unity.Entities.EntityQueryDesc[]
@@ -459,6 +509,17 @@ public partial class Storage
             {
                 _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
                 ReadFromDisplayClass(ref displayClass);
+            }
+
+            public void Execute(Unity.Entities.ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+            {
+                var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+                IterateEntities(ref chunk, ref runtimes);
+            }
+
+            public static void RunWithoutJobSystem(Unity.Entities.EntityQuery query, object jobData)
+            {
+                ((OpenBuiltStorageJob)jobData).Run(query);
             }
             
             private struct LambdaParameterValueProviders

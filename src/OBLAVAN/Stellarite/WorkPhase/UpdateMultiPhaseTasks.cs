@@ -49,6 +49,31 @@ public partial class UpdateMultiPhaseTasks : SystemBase
         _SingletonEntityQuery_GameTime_160 = GetEntityQuery(new ComponentType[]{ ComponentType.ReadOnly<GameTime>() });
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new LambdaDisplayClass
+        {
+            ownerSystem = this,
+            progressBoostBonus = GameManager.Config.workers.workerBoostWorkSpeedBonusPercentage / 100f,
+            deltaTime = _SingletonEntityQuery_GameTime_160.GetSingleton<GameTime>().DeltaTime,
+            secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock,
+            phaseBuffer = GetBuffer<WorkPhaseStatus>(_SingletonEntityQuery_WorkPhaseContainer_159.GetSingletonEntity()),
+            emptyGuid = System.Guid.Empty,
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_ProfilerMarker_NotConvertedLambdaToScheduleInvoke.Auto())
+        {
+            var job = new LambdaJob0();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            LambdaJob0.s_RunWithoutJobSystemDelegateFieldBurst(_query, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
     private struct LambdaDisplayClass
     {
@@ -220,6 +245,17 @@ public partial class UpdateMultiPhaseTasks : SystemBase
             _ComponentDataFromEntity_NeedsOperator_0 = componentSystem.GetComponentDataFromEntity<Equipment.NeedsOperator>(true);
             _ComponentDataFromEntity_HasOperator_1 = componentSystem.GetComponentDataFromEntity<Equipment.HasOperator>(true);
             _ComponentDataFromEntity_State_2 = componentSystem.GetComponentDataFromEntity<Worker.State>(true);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((LambdaJob0)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

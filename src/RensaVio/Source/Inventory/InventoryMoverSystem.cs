@@ -32,6 +32,28 @@ public partial class InventoryMoverSystem : SystemBase
         CleanupPalletsJob.s_RunWithoutJobSystemDelegateFieldBurst = InternalCompilerInterface.BurstCompile(CleanupPalletsJob.s_RunWithoutJobSystemDelegateFieldNoBurst);
         this._cleanupPalletsMarker = new ProfilerMarker("Cleanup_Pallets");
     }
+
+    protected override void OnUpdate()
+    {
+        var npcDelivery = World.GetExistingSystem<NPCDeliverItems>();
+        var displayClass = new CleanupPalletsDisplayClass
+        {
+            frameCount = _frameCount++,
+            _this = this,
+            storageEntities = npcDelivery.warehouseInventoriesQuery.ToEntityArray(Allocator.TempJob)
+        };
+        npcDelivery.GetInventoryLookupData(ref displayClass.data);
+
+        using (_cleanupPalletsMarker.Auto())
+        {
+            var job = new CleanupPalletsJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            CleanupPalletsJob.s_RunWithoutJobSystemDelegateFieldBurst(_palletQuery, job);
+        }
+
+        displayClass.storageEntities.Dispose();
+    }
     public static EntityQuery GetPalletQuery(ComponentSystemBase componentSystem)
     {
         var query = new EntityQueryDesc[]
@@ -123,6 +145,17 @@ public partial class InventoryMoverSystem : SystemBase
             _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
             _BufferFromEntity_InventoryUnit_0 = ((ComponentSystemBase)componentSystem).GetBufferFromEntity<InventoryUnit>(false);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((CleanupPalletsJob)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

@@ -32,6 +32,32 @@ public partial class FinishRandomEvents : SystemBase
         _SingletonEntityQuery_GameTime_125 = GetEntityQuery(new EntityQueryDesc { All = new ComponentType[] { ComponentType.ReadOnly<GameTime>() } });
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new LambdaDisplayClass
+        {
+            gameTime = _SingletonEntityQuery_GameTime_125.GetSingleton<GameTime>(),
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_finishEventsMarker.Auto())
+        {
+            var job = new FinishEventsJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            FinishEventsJob.s_RunWithoutJobSystemDelegateFieldNoBurst(_activeEventsQuery, job);
+        }
+
+        using (_expireEventsMarker.Auto())
+        {
+            var job = new ExpireEventsJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            ExpireEventsJob.s_RunWithoutJobSystemDelegateFieldNoBurst(_cooldownEventsQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CreateActiveEventsQuery(ComponentSystemBase componentSystem)
     {
         return componentSystem.GetEntityQuery(new EntityQueryDesc
@@ -137,6 +163,17 @@ public partial class FinishRandomEvents : SystemBase
             ReadFromDisplayClass(ref displayClass);
         }
 
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((FinishEventsJob)jobData).Run(query);
+        }
+
         private struct LambdaParameterValueProviders
         {
             [ReadOnly]
@@ -211,6 +248,17 @@ public partial class FinishRandomEvents : SystemBase
         {
             _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((ExpireEventsJob)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

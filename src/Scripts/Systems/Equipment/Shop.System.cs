@@ -84,6 +84,47 @@ _SingletonEntityQuery_GameTime_143 = GetEntityQuery(ComponentType.ReadOnly<GameT
 _SingletonEntityQuery_Ledger_144 = GetEntityQuery(ComponentType.ReadOnly<Ledger>());
 		}
 
+		protected override void OnUpdate()
+		{
+			var gameTime = _SingletonEntityQuery_GameTime_143.GetSingleton<GameTime>();
+			var captures = new LambdaCaptures
+			{
+				ecb = _ecbSystem.CreateCommandBuffer(),
+				gameTime = gameTime,
+				system = this,
+				purchaseDuration = GameManager.Config.customers.purchaseAnimationDuration,
+				deltaTime = gameTime.DeltaTime,
+				recordBuf = GetBuffer<CustomerRecord>(_SingletonEntityQuery_Ledger_144.GetSingletonEntity()),
+				bargainGoal = DataBase.GetItem<DataBase.Goal>("Bargain"),
+				culturalIconGoal = DataBase.GetItem<DataBase.Goal>("CulturalIcon"),
+				highSocietyGoal = DataBase.GetItem<DataBase.Goal>("HighSociety"),
+				xpGain = GameManager.Config.workers.xpGainPerStaminaUsed
+			};
+
+			var idleJob = new LambdaJobChunk_IdleOp();
+			idleJob.ScheduleTimeInitialize(this, ref captures);
+			Dependency = idleJob.Schedule(_Register_Idle, Dependency);
+
+			using (_Process_CashRegister.Auto())
+			{
+				var activeJob = new LambdaJobChunk_ActiveOp();
+				activeJob.ScheduleTimeInitialize(this, ref captures);
+				CompleteDependency();
+				object jobData = activeJob;
+				LambdaJobChunk_ActiveOp.s_RunWithoutJobSystemDelegateFieldNoBurst(_Register_Active, jobData);
+				((LambdaJobChunk_ActiveOp)jobData).WriteToDisplayClass(ref captures);
+			}
+
+			_ecbSystem.AddJobHandleForProducer(Dependency);
+
+			if (captures.bargainGoalProgress > 0)
+				GameManager.Goals.IncrementSubgoalProgress(captures.bargainGoal.Id, 0, captures.bargainGoalProgress);
+			if (captures.culturalIconProgress > 0)
+				GameManager.Goals.IncrementSubgoalProgress(captures.culturalIconGoal.Id, 0, captures.culturalIconProgress);
+			if (captures.highSocietyProgress > 0)
+				GameManager.Goals.IncrementSubgoalProgress(captures.highSocietyGoal.Id, 0, captures.highSocietyProgress);
+		}
+
 		public static EntityQuery CreateIdleRegisterQuery(ComponentSystemBase componentSystem)
 		{
 			var query = componentSystem.GetEntityQuery(new EntityQueryDesc
@@ -185,6 +226,12 @@ internal partial struct LambdaJobChunk_IdleOp : IJobChunk
 	{
 		_lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
 		ReadFromDisplayClass(ref displayClass);
+	}
+
+	public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+	{
+		var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+		IterateEntities(ref chunk, ref runtimes);
 	}
 
 	[global::System.Runtime.CompilerServices.CompilerGenerated]
@@ -548,6 +595,23 @@ internal partial struct LambdaJobChunk_ActiveOp : IJobChunk
 		_ComponentDataFromEntity_State_7 = componentSystem.GetComponentDataFromEntity<Worker.State>(true);
 		_ComponentDataFromEntity_Stamina_8 = componentSystem.GetComponentDataFromEntity<NPC.Stamina>(true);
 		_BufferFromEntity_WorkerTraitEntry_9 = componentSystem.GetBufferFromEntity<WorkerTraitEntry>(false);
+	}
+
+	public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+	{
+		var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+		IterateEntities(ref chunk, ref runtimes);
+	}
+
+	// Runs on the boxed job itself, so that the counts it adds up reach WriteToDisplayClass.
+	public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+	{
+		int chunkIndex = 0, firstEntityIndex = 0;
+		foreach (var chunk in query.CreateArchetypeChunkArray(Allocator.Temp))
+		{
+			((IJobChunk)jobData).Execute(chunk, chunkIndex++, firstEntityIndex);
+			firstEntityIndex += chunk.Count;
+		}
 	}
 	
 	[global::System.Runtime.CompilerServices.CompilerGenerated]

@@ -78,6 +78,29 @@ public partial class NPCHandleMoveTask : SystemBase
         _cancelMarker = new ProfilerMarker("NPCTask_Cancel_Move");
     }
 
+    protected override void OnUpdate()
+    {
+        var ecb = new EntityCommandBuffer(Allocator.TempJob);
+
+        using (_initMarker.Auto())
+        {
+            new InitializeTaskMoveJob { ecb = ecb }.RunOn(_initializedMoveTaskQuery, EntityManager);
+        }
+
+        using (_finish1Marker.Auto())
+        {
+            new FinishMoveTaskJob { ecb = ecb }.RunOn(_activeMoveTaskQuery, EntityManager);
+        }
+
+        using (_cancelMarker.Auto())
+        {
+            new CancelMoveTaskJob { ecb = ecb }.RunOn(_cancelMoveTaskQuery, EntityManager);
+        }
+
+        ecb.Playback(EntityManager);
+        ecb.Dispose();
+    }
+
     [BurstCompile]
     partial struct InitializeTaskMoveJob : IJobEntity
     {
@@ -103,6 +126,20 @@ public partial class NPCHandleMoveTask : SystemBase
             actions.Add(action);
             ecb.AddComponent<NPCTask.Initialized>(taskEntity);
         }
+
+        public void RunOn(EntityQuery query, EntityManager entityManager)
+        {
+            using (var entities = query.ToEntityArray(Allocator.Temp))
+            {
+                foreach (var taskEntity in entities)
+                {
+                    var actions = entityManager.GetBuffer<NPC.Action>(taskEntity);
+                    var move = entityManager.GetComponentData<NPCTaskMove>(taskEntity);
+                    OriginalLambdaBody(taskEntity, ref actions, ref move, entityManager.GetComponentData<NPCTask>(taskEntity));
+                    entityManager.SetComponentData(taskEntity, move);
+                }
+            }
+        }
     }
 
     [BurstCompile]
@@ -117,6 +154,18 @@ public partial class NPCHandleMoveTask : SystemBase
                 NPCTask.FinishTask(ecb, taskEntity, task.Owner, false, true);
             }
         }
+
+        public void RunOn(EntityQuery query, EntityManager entityManager)
+        {
+            using (var entities = query.ToEntityArray(Allocator.Temp))
+            {
+                foreach (var taskEntity in entities)
+                {
+                    var actions = entityManager.GetBuffer<NPC.Action>(taskEntity);
+                    OriginalLambdaBody(taskEntity, ref actions, entityManager.GetComponentData<NPCTaskMove>(taskEntity), entityManager.GetComponentData<NPCTask>(taskEntity));
+                }
+            }
+        }
     }
     
     [BurstCompile]
@@ -128,6 +177,17 @@ public partial class NPCHandleMoveTask : SystemBase
         {
             ecb.RemoveComponent<NPCTask.Cancel>(taskEntity);
             NPCTask.FinishTask(ecb, taskEntity, task.Owner, true, true);
+        }
+
+        public void RunOn(EntityQuery query, EntityManager entityManager)
+        {
+            using (var entities = query.ToEntityArray(Allocator.Temp))
+            {
+                foreach (var taskEntity in entities)
+                {
+                    OriginalLambdaBody(taskEntity, entityManager.GetComponentData<NPCTask>(taskEntity));
+                }
+            }
         }
     }
 }

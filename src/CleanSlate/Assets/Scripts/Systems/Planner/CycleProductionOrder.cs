@@ -208,6 +208,42 @@ public partial class CycleProductionOrder : SystemBase
         _SingletonEntityQuery_GameTime_113 = GetEntityQuery(ComponentType.ReadOnly<GameTime>());
     }
 
+    protected override void OnUpdate()
+    {
+        var capture = new CycleOrderCapture
+        {
+            thisSystem = this,
+            data = GetProductionData(),
+            newSchematics = new NativeList<NewSchematic>(Allocator.TempJob),
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_cycleOrderMarker.Auto())
+        {
+            var job = new CycleProductionOrderJob();
+            job.ScheduleTimeInitialize(this, ref capture);
+            CompleteDependency();
+            CycleProductionOrderJob.s_RunWithoutJobSystemDelegateFieldBurst(_productionQuery, job);
+        }
+
+        capture.ecb.Playback(EntityManager);
+        capture.ecb.Dispose();
+
+        // A cooker's order that had no schematic yet gets one; the cooker takes it up when it comes to that order again.
+        foreach (var newSchematic in capture.newSchematics)
+        {
+            var (schematicEntity, _) = ProductionSchematic.GetSchematic(newSchematic.product, newSchematic.cooker);
+            var orders = EntityManager.GetBuffer<ProductionOrder>(newSchematic.cooker);
+            var order = orders[newSchematic.orderIndex];
+            order.Schematic = schematicEntity;
+            orders[newSchematic.orderIndex] = order;
+        }
+
+        capture.newSchematics.Dispose();
+        capture.data.storageEntities.Dispose();
+        capture.data.workerInventoryEntities.Dispose();
+    }
+
     private EntityQuery _productionQuery;
     private ProfilerMarker _cycleOrderMarker;
 
@@ -505,6 +541,17 @@ public partial class CycleProductionOrder : SystemBase
                 ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<Potion>(isReadOnly: true);
             _ComponentDataFromEntity_Machine_7 =
                 ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<Machine>(isReadOnly: true);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((CycleProductionOrderJob)jobData).Run(query);
         }
     }
 

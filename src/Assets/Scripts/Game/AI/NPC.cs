@@ -136,6 +136,35 @@ public partial class NPC
 			this._SingletonEntityQuery_GameTime_98 = this.GetEntityQuery(ComponentType.ReadOnly<GameTime>());
 		}
 
+		protected override void OnUpdate()
+		{
+			var displayClass = new SwitchTasksDisplayClass
+			{
+				orderBuffer = GetBuffer<WorkOrderEntry>(this._SingletonEntityQuery_WorkOrderList_97.GetSingletonEntity()),
+				system = this,
+				ecb = new EntityCommandBuffer(Allocator.TempJob),
+				gameTime = this._SingletonEntityQuery_GameTime_98.GetSingleton<GameTime>().Time
+			};
+
+			using (this._finishTaskMarker.Auto())
+			{
+				var job = new FinishTaskJob();
+				job.ScheduleTimeInitialize(this, ref displayClass);
+				CompleteDependency();
+				FinishTaskJob.s_RunWithoutJobSystemDelegateFieldBurst(this._finishedTaskQuery, job);
+			}
+
+			using (this._switchTaskMarker.Auto())
+			{
+				var job = new SwitchTaskJob();
+				job.ScheduleTimeInitialize(this, ref displayClass);
+				SwitchTaskJob.s_RunWithoutJobSystemDelegateFieldBurst(this._switchTaskQuery, job);
+			}
+
+			displayClass.ecb.Playback(EntityManager);
+			displayClass.ecb.Dispose();
+		}
+
 		public static EntityQuery GetFinishedTaskQuery(ComponentSystemBase componentSystem)
 		{
 			var queryDesc = new EntityQueryDesc[1];
@@ -364,6 +393,17 @@ public partial class NPC
 
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldNoBurst;
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldBurst;
+
+			public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+			{
+				var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+				IterateEntities(ref chunk, ref runtimes);
+			}
+
+			public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+			{
+				((FinishTaskJob)jobData).Run(query);
+			}
 		}
 
 		[Unity.Burst.NoAliasAttribute]
@@ -497,6 +537,17 @@ public partial class NPC
 
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldNoBurst;
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldBurst;
+
+			public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+			{
+				var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+				IterateEntities(ref chunk, ref runtimes);
+			}
+
+			public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+			{
+				((SwitchTaskJob)jobData).Run(query);
+			}
 		}
 	}
 
@@ -521,6 +572,26 @@ public partial class NPC
 			VerifyAvailableJob.s_RunWithoutJobSystemDelegateFieldNoBurst = VerifyAvailableJob.RunWithoutJobSystem;
 			VerifyAvailableJob.s_RunWithoutJobSystemDelegateFieldBurst = Unity.Entities.InternalCompilerInterface.BurstCompile(VerifyAvailableJob.s_RunWithoutJobSystemDelegateFieldNoBurst);
 			this._verifyMarker = new ProfilerMarker("Verify_AvailableForTasking");
+		}
+
+		protected override void OnUpdate()
+		{
+			var displayClass = new VerifyDisplayClass
+			{
+				system = this,
+				ecb = new EntityCommandBuffer(Allocator.TempJob)
+			};
+
+			using (this._verifyMarker.Auto())
+			{
+				var job = new VerifyAvailableJob();
+				job.ScheduleTimeInitialize(this, ref displayClass);
+				CompleteDependency();
+				VerifyAvailableJob.s_RunWithoutJobSystemDelegateFieldBurst(this._checkAvailableQuery, job);
+			}
+
+			displayClass.ecb.Playback(EntityManager);
+			displayClass.ecb.Dispose();
 		}
 
 		public static EntityQuery GetCheckAvailableQuery(ComponentSystemBase componentSystem)
@@ -651,6 +722,17 @@ public partial class NPC
 
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldNoBurst;
 			internal static InternalCompilerInterface.JobChunkRunWithoutJobSystemDelegate s_RunWithoutJobSystemDelegateFieldBurst;
+
+			public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+			{
+				var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+				IterateEntities(ref chunk, ref runtimes);
+			}
+
+			public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+			{
+				((VerifyAvailableJob)jobData).Run(query);
+			}
 		}
 	}
 

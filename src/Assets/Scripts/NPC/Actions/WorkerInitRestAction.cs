@@ -54,6 +54,23 @@ public partial class WorkerInitRestAction : SystemBase {
         _mCodeRegion = new Unity.Profiling.ProfilerMarker("Worker_Init_Action_Rest");
     }
 
+    protected override void OnUpdate() {
+        var fields = new Execute_17__Lambda__1 {
+            ecb = _endSimulationEcbSystem.CreateCommandBuffer(),
+            @this = this,
+            random = new Random((uint)UnityEngine.Random.Range(1, int.MaxValue))
+        };
+
+        using (_mCodeRegion.Auto()) {
+            var job = new Job_Run_0();
+            job.ScheduleTimeInitialize(this, ref fields);
+            CompleteDependency();
+            Job_Run_0.s_RunWithoutJobSystemDelegateFieldBurst(_query, job);
+        }
+
+        _endSimulationEcbSystem.AddJobHandleForProducer(Dependency);
+    }
+
     private struct Execute_17__Lambda__1 {
         public EntityCommandBuffer ecb;
 
@@ -263,6 +280,15 @@ public partial class WorkerInitRestAction : SystemBase {
             _ComponentDataFromEntity_AnimationAnchor_7 = componentSystem.GetComponentDataFromEntity<AnimationAnchor>(true);
             _ComponentDataFromEntity_Room_8 = componentSystem.GetComponentDataFromEntity<Room>(true);
             _ComponentDataFromEntity_Stamina_9 = componentSystem.GetComponentDataFromEntity<NPC.Stamina>(true);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex) {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunk.Count, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData) {
+            ((Job_Run_0)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders {

@@ -29,6 +29,27 @@ public partial class CleanupRemovedContentAssignments : SystemBase
         _profilerMarker = new ProfilerMarker("CleanupRemovedContentAssignments");
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new DisplayClass_OnUpdate
+        {
+            assignmentData = World.GetExistingSystem<WorkerAssignments>().GetAssignmentData(),
+            system = this,
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_profilerMarker.Auto())
+        {
+            var job = new ForEach_41421218();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            ForEach_41421218.s_RunWithoutJobSystemDelegateFieldBurst(_generatedQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CodeGeneratedQuery_0(ComponentSystemBase componentSystem)
     {
         var _filter_0 = new EntityQueryDesc[] {
@@ -139,6 +160,17 @@ public partial class CleanupRemovedContentAssignments : SystemBase
             _valueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
             _BufferFromEntity_Assignment_0 = componentSystem.GetBufferFromEntity<Worker.Assignment>();
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _valueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, firstEntityIndex);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((ForEach_41421218)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

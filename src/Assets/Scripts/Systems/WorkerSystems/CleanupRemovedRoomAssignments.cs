@@ -29,6 +29,27 @@ public partial class CleanupRemovedRoomAssignments : SystemBase
         _profilerMarker = new ProfilerMarker("CleanupRemovedRoomAssignments");
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new DisplayClass_OnUpdate
+        {
+            assignmentData = World.GetExistingSystem<WorkerAssignments>().GetAssignmentData(),
+            system = this,
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_profilerMarker.Auto())
+        {
+            var job = new ForEach_ADF1877D();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            ForEach_ADF1877D.s_RunWithoutJobSystemDelegateFieldBurst(_generatedQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CodeGeneratedQuery_0(ComponentSystemBase componentSystem)
     {
         var _filter_0 = new EntityQueryDesc[] {
@@ -124,6 +145,17 @@ public partial class CleanupRemovedRoomAssignments : SystemBase
             _valueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
             _BufferFromEntity_Assignment_0 = componentSystem.GetBufferFromEntity<Worker.Assignment>();
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _valueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, firstEntityIndex);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((ForEach_ADF1877D)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

@@ -30,6 +30,26 @@ public partial class CleanupWorkerAssignments : SystemBase
         _profilerMarker = new ProfilerMarker("CleanupWorkerAssignments");
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new DisplayClass_OnUpdate
+        {
+            cache = World.GetExistingSystem<WorkerAssignments>()._assignmentCache,
+            ecb = new EntityCommandBuffer(Allocator.TempJob)
+        };
+
+        using (_profilerMarker.Auto())
+        {
+            var job = new ForEach_D549DFBB();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            ForEach_D549DFBB.s_RunWithoutJobSystemDelegateFieldBurst(_generatedQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CodeGeneratedQuery_0(ComponentSystemBase componentSystem)
     {
         var _filter_0 = new EntityQueryDesc[] {
@@ -116,6 +136,17 @@ public partial class CleanupWorkerAssignments : SystemBase
         {
             _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, firstEntityIndex);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((ForEach_D549DFBB)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

@@ -34,6 +34,28 @@ public partial class UpdateGuidanceSignSprites : SystemBase {
         _staleSpriteJobMarker = new Unity.Profiling.ProfilerMarker("OnUpdate_LambdaJob1");
     }
 
+    protected override void OnUpdate() {
+        var displayClass = new DisplayClass { ecb = new EntityCommandBuffer(Allocator.TempJob) };
+
+        using (_spriteJobMarker.Auto())
+        {
+            var job = new UpdateSpriteJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            UpdateSpriteJob.s_RunWithoutJobSystemDelegateFieldNoBurst(_spriteQuery, job);
+        }
+
+        using (_staleSpriteJobMarker.Auto())
+        {
+            var job = new RemoveSpriteStateJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            RemoveSpriteStateJob.s_RunWithoutJobSystemDelegateFieldBurst(_staleSpriteQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CreateSpriteQuery(UpdateGuidanceSignSprites componentSystem) {
         return componentSystem.GetEntityQuery(new EntityQueryDesc[1]
         {
@@ -132,6 +154,17 @@ public partial class UpdateGuidanceSignSprites : SystemBase {
             ReadFromDisplayClass(ref displayClass);
         }
 
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((UpdateSpriteJob)jobData).Run(query);
+        }
+
         private struct LambdaParameterValueProviders
         {
             [ReadOnly]
@@ -217,6 +250,17 @@ public partial class UpdateGuidanceSignSprites : SystemBase {
         {
             _lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             ReadFromDisplayClass(ref displayClass);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((RemoveSpriteStateJob)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

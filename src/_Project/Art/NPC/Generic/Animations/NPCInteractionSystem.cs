@@ -62,6 +62,28 @@ protected override void OnCreateForCompiler()
   new ProfilerMarker("OnUpdate_LambdaJob1");
 #endregion
 }
+
+  protected override void OnUpdate()
+  {
+    var displayClass = new InteractionDisplayClass { system = this, ecb = _endSimulationEcbSystem.CreateCommandBuffer() };
+
+    using (__profilerMarker_0.Auto())
+    {
+      var job = new FinishInteractionJob();
+      job.ScheduleTimeInitialize( this, ref displayClass );
+      CompleteDependency();
+      FinishInteractionJob.s_RunWithoutJobSystemDelegateFieldBurst( __query_1531971016_0, job );
+    }
+
+    using (__profilerMarker_1.Auto())
+    {
+      var job = new UpdateInteractionJob();
+      job.ScheduleTimeInitialize( this, ref displayClass );
+      UpdateInteractionJob.s_RunWithoutJobSystemDelegateFieldBurst( __query_1531971016_1, job );
+    }
+
+    _endSimulationEcbSystem.AddJobHandleForProducer( Dependency );
+  }
 #region OnCreate_NPCInteractionSystem_0_QueryGetterMethod_0
   public static EntityQuery _FinishInteractionJob_InternalGetEntityQuery( ComponentSystemBase componentSystem )
   {
@@ -178,6 +200,17 @@ private partial struct FinishInteractionJob : IJobChunk
     ReadFromDisplayClass( ref displayClass );
 
     _ComponentDataFromEntity_NPCInteractAnimations_0 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<NPCInteractAnimations>(true );
+  }
+
+  public void Execute( ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex )
+  {
+    var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod( ref chunk, chunkIndex, firstEntityIndex );
+    IterateEntities( ref chunk, ref runtimes );
+  }
+
+  public static void RunWithoutJobSystem( EntityQuery query, object jobData )
+  {
+    ((FinishInteractionJob)jobData).Run( query );
   }
 
   private struct LambdaParameterValueProviders
@@ -335,6 +368,17 @@ private partial struct UpdateInteractionJob : IJobChunk
 
     _ComponentDataFromEntity_NPCInteractAnimations_0 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<NPCInteractAnimations>(true );
     _ComponentDataFromEntity_AnimationSystemState_1 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<AnimationSystemState>(true );
+  }
+
+  public void Execute( ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex )
+  {
+    var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod( ref chunk, chunkIndex, firstEntityIndex );
+    IterateEntities( ref chunk, ref runtimes );
+  }
+
+  public static void RunWithoutJobSystem( EntityQuery query, object jobData )
+  {
+    ((UpdateInteractionJob)jobData).Run( query );
   }
 
   private struct LambdaParameterValueProviders

@@ -435,6 +435,30 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
         __Singleton_GameState_53_00_EntityQuery = GetEntityQuery(ComponentType.ReadOnly<GameState>());
         __Singleton_GameState_54_00_EntityQuery = GetEntityQuery(ComponentType.ReadWrite<GameState>());
     }
+
+    protected override void OnUpdate()
+    {
+        var context = new UpdateEquipmentStatusNotifications_OnUpdate_LambdaJob0_Context
+        {
+            __gameTime = __Singleton_GameTime_52_00_EntityQuery.GetSingleton<GameTime>(),
+            __ecb = new EntityCommandBuffer(Allocator.TempJob),
+            __operatorMissing = false,
+            __self = this
+        };
+
+        using (ProfilerMarker_Lambda0.Auto())
+        {
+            var job = new UpdateEquipmentStatusNotifications_OnUpdate_LambdaJob0();
+            job.ScheduleTimeInitialize(this, ref context);
+            CompleteDependency();
+            object jobData = job;
+            UpdateEquipmentStatusNotifications_OnUpdate_LambdaJob0.s_RunWithoutJobSystemDelegateFieldNoBurst(entityQuery1, jobData);
+            ((UpdateEquipmentStatusNotifications_OnUpdate_LambdaJob0)jobData).WriteToDisplayClass(ref context);
+        }
+
+        context.__ecb.Playback(EntityManager);
+        context.__ecb.Dispose();
+    }
     public static EntityQuery __query_1880400147_0(Unity.Entities.ComponentSystemBase componentSystem)
     {
         EntityQueryDesc[] queryDescs = new EntityQueryDesc[1];
@@ -531,6 +555,23 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
         {
             this.__lambdaParameterValueProviders.ScheduleTimeInitialize(componentSystem);
             this.ReadFromDisplayClass(ref displayClass);
+        }
+
+        public void Execute(Unity.Entities.ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = this.__lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, firstEntityIndex, chunk.Count);
+            this.IterateEntities(ref chunk, ref runtimes);
+        }
+
+        // Runs on the boxed job itself, so that what the lambda sets reaches WriteToDisplayClass.
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            int chunkIndex = 0, firstEntityIndex = 0;
+            foreach (var chunk in query.CreateArchetypeChunkArray(Allocator.Temp))
+            {
+                ((Unity.Entities.IJobChunk)jobData).Execute(chunk, chunkIndex++, firstEntityIndex);
+                firstEntityIndex += chunk.Count;
+            }
         }
         private struct LambdaParameterValueProviders
         {

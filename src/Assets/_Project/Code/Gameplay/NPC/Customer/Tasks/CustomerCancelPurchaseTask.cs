@@ -36,6 +36,26 @@ public partial class CustomerCancelPurchaseTask : SystemBase
         _profilerMarker = new ProfilerMarker("Customer_Cancel_Purchase_Task");
     }
 
+    protected override void OnUpdate()
+    {
+        var displayClass = new DisplayClass
+        {
+            ecb = new EntityCommandBuffer(Unity.Collections.Allocator.TempJob),
+            system = this
+        };
+
+        using (_profilerMarker.Auto())
+        {
+            var job = new CancelPurchaseJob();
+            job.ScheduleTimeInitialize(this, ref displayClass);
+            CompleteDependency();
+            CancelPurchaseJob.s_RunWithoutJobSystemDelegateFieldBurst(_lambdaQuery, job);
+        }
+
+        displayClass.ecb.Playback(EntityManager);
+        displayClass.ecb.Dispose();
+    }
+
     public static EntityQuery CreateEntityQueryForLambdaRef0(Unity.Entities.ComponentSystemBase componentSystem)
     {
         EntityQuery query = componentSystem.GetEntityQuery(new EntityQueryDesc[1] { new EntityQueryDesc()
@@ -134,6 +154,17 @@ public partial class CustomerCancelPurchaseTask : SystemBase
             _ComponentDataFromEntity_CustomerActionPurchase_0 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<CustomerActionPurchase>(true);
             _ComponentDataFromEntity_CashRegister_1 = ((ComponentSystemBase)componentSystem).GetComponentDataFromEntity<Shop.CashRegister>(true);
             _BufferFromEntity_CustomerQueueEntry_2 = ((ComponentSystemBase)componentSystem).GetBufferFromEntity<Shop.CustomerQueueEntry>(false);
+        }
+
+        public void Execute(ArchetypeChunk chunk, int chunkIndex, int firstEntityIndex)
+        {
+            var runtimes = _lambdaParameterValueProviders.PrepareToExecuteOnEntitiesInMethod(ref chunk, chunkIndex, firstEntityIndex);
+            IterateEntities(ref chunk, ref runtimes);
+        }
+
+        public static void RunWithoutJobSystem(EntityQuery query, object jobData)
+        {
+            ((CancelPurchaseJob)jobData).Run(query);
         }
 
         private struct LambdaParameterValueProviders

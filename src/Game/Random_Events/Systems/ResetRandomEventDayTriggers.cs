@@ -19,6 +19,39 @@ public partial class ResetRandomEventDayTriggers : SystemBase
         RequireForUpdate(_query);
     }
 
+    protected override void OnUpdate()
+    {
+        // Random chance triggers roll again once a day, at midnight
+        if (GetSingleton<HourTickEvent>().Time.Hour != 0)
+            return;
+
+        var eventQuery = GetEntityQuery(new EntityQueryDesc
+        {
+            All = new ComponentType[]
+            {
+                ComponentType.ReadWrite<ActiveEventElementTrigger>(),
+                ComponentType.ReadOnly<ActiveRandomEvent>()
+            },
+            None = new ComponentType[]
+            {
+                ComponentType.ReadOnly<ActiveRandomEvent.InCooldown>()
+            }
+        });
+
+        var job = new ResetTriggerTimesJob
+        {
+            gameTime = GetSingleton<GameTime>()
+        };
+
+        var events = eventQuery.ToEntityArray(Allocator.Temp);
+        foreach (var eventEntity in events)
+        {
+            var triggers = GetBuffer<ActiveEventElementTrigger>(eventEntity);
+            var randomEvent = GetComponent<ActiveRandomEvent>(eventEntity);
+            job.Execute(eventEntity, ref triggers, in randomEvent);
+        }
+        events.Dispose();
+    }
 }
 
 partial class ResetRandomEventDayTriggers

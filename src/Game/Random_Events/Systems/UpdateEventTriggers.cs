@@ -30,6 +30,38 @@ public partial class UpdateEventTriggers : SystemBase
         });
     }
 
+    protected override void OnUpdate()
+    {
+        var updateQuery = GetEntityQuery(
+            ComponentType.ReadOnly<ActiveRandomEvent.UpdateTriggers>(),
+            ComponentType.ReadWrite<ActiveEventElementTrigger>(),
+            ComponentType.ReadWrite<ActiveRandomEvent>());
+        if (updateQuery.IsEmpty)
+            return;
+
+        var ecb = new EntityCommandBuffer(Allocator.Temp);
+        var job = new UpdateTimeTriggersJob
+        {
+            ecb = ecb,
+            system = this,
+            gameTime = GetSingleton<GameTime>()
+        };
+
+        // Configure the triggers of events that were spawned or changed since the last update
+        var events = updateQuery.ToEntityArray(Allocator.Temp);
+        foreach (var eventEntity in events)
+        {
+            var triggers = GetBuffer<ActiveEventElementTrigger>(eventEntity);
+            var randomEvent = GetComponent<ActiveRandomEvent>(eventEntity);
+            job.Execute(eventEntity, ref triggers, ref randomEvent);
+            SetComponent(eventEntity, randomEvent);
+        }
+        events.Dispose();
+
+        ecb.Playback(EntityManager);
+        ecb.Dispose();
+    }
+
     private float InitializeTriggerTime(RandomEventElement element, ActiveRandomEvent randomEvent, DynamicBuffer<ActiveEventElementTrigger> triggers, float gameTime)
     {
         float time = 0f;

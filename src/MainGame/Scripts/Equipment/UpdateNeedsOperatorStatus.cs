@@ -1,3 +1,4 @@
+using Unity.Collections;
 using Unity.Entities;
 using Unity.Jobs;
 
@@ -23,6 +24,61 @@ public partial class UpdateNeedsOperatorStatus : SystemBase
 		releaseShutdownMarker = new Unity.Profiling.ProfilerMarker("Free_MultiPhase_Operator");
 
 		_SingletonEntityQuery_GameTime_161 = base.GetEntityQuery(ComponentType.ReadOnly<GameTime>());
+	}
+
+	protected override void OnUpdate()
+	{
+		var time = _SingletonEntityQuery_GameTime_161.GetSingleton<GameTime>().Time;
+		var blocksFromEntity = GetBufferFromEntity<Equipment.ProcessingBlock>(true);
+		var ecb = new EntityCommandBuffer(Allocator.Temp);
+
+		// Operating equipment whose current work block needs a worker asks for an operator
+		using (requestShutdownMarker.Auto())
+		{
+			var entities = requestingShutdownQuery.ToEntityArray(Allocator.Temp);
+			foreach (var entity in entities)
+			{
+				var equipment = GetComponent<MultiPhaseEquipment>(entity);
+				if (CurrentBlockNeedsOperator(blocksFromEntity, entity, equipment))
+				{
+					ecb.AddComponent(entity, new Equipment.NeedsOperator
+					{
+						Timestamp = time,
+						Priority = equipment.TaskPriority
+					});
+				}
+			}
+			entities.Dispose();
+		}
+
+		// Equipment whose current work block runs on its own frees its operator
+		using (releaseShutdownMarker.Auto())
+		{
+			var entities = releasingShutdownQuery.ToEntityArray(Allocator.Temp);
+			foreach (var entity in entities)
+			{
+				var equipment = GetComponent<MultiPhaseEquipment>(entity);
+				if (!CurrentBlockNeedsOperator(blocksFromEntity, entity, equipment))
+				{
+					ecb.RemoveComponent<Equipment.NeedsOperator>(entity);
+				}
+			}
+			entities.Dispose();
+		}
+
+		ecb.Playback(EntityManager);
+		ecb.Dispose();
+	}
+
+	static bool CurrentBlockNeedsOperator(BufferFromEntity<Equipment.ProcessingBlock> blocksFromEntity, Entity entity, MultiPhaseEquipment equipment)
+	{
+		if (!blocksFromEntity.HasComponent(entity))
+		{
+			return false;
+		}
+
+		var blocks = blocksFromEntity[entity];
+		return equipment.CurrentBlockIndex < blocks.Length && blocks[equipment.CurrentBlockIndex].NeedsOperator;
 	}
 
 	public static EntityQuery GetEntityQueryToRequestShutdown(ComponentSystemBase componentSystem)

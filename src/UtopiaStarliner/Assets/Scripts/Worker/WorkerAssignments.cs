@@ -350,6 +350,42 @@ public partial class WorkerAssignments : SystemBase
         ecb.Playback(manager);
     }
 
+    protected override void OnUpdate()
+    {
+        var rooms = World.GetExistingSystem<RoomGraph>().existingRoomsQuery.ToEntityArray(Allocator.Temp);
+
+        // Workers whose assignments changed (or were never set up) rebuild their part of the cache
+        Entities
+            .WithName("WorkerAssignments_UpdateCache")
+            .WithStoreEntityQueryInField(ref _query)
+            .WithAll<Worker.Assignment, SkillFilter>()
+            .WithNone<Cached>()
+            .WithoutBurst()
+            .WithStructuralChanges()
+            .ForEach((Entity worker) =>
+            {
+                if (!HasComponent<Initialized>(worker))
+                {
+                    // A new worker (or "select all") is allowed in every room and its content
+                    var buffer = GetBuffer<Worker.Assignment>(worker);
+                    foreach (var room in rooms)
+                    {
+                        if (FindIndex(buffer, room) == -1)
+                        {
+                            AllowRoom(worker, ref buffer, room, addContent: true);
+                        }
+                    }
+
+                    EntityManager.AddComponent<Initialized>(worker);
+                }
+
+                UpdateCache(worker, GetBuffer<Worker.Assignment>(worker), _assignmentCache);
+                EntityManager.AddComponent<Cached>(worker);
+            }).Run();
+
+        rooms.Dispose();
+    }
+
     protected override void OnDestroy()
     {
         _assignmentCache.Dispose();

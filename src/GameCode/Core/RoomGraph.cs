@@ -122,6 +122,161 @@ public partial class RoomGraph : SystemBase
         _pathfinder.Dispose();
     }
 
+    protected override void OnUpdate()
+    {
+        if (_updateQuery.IsEmpty && _deleteQuery.IsEmpty)
+        {
+            return;
+        }
+
+        var ecb = _ecbSystem.CreateCommandBuffer();
+        var lookups = new RoomLookups
+        {
+            rooms = GetComponentDataFromEntity<Room>(true),
+            plannedForConstruction = GetComponentDataFromEntity<PlannedForConstruction>(true),
+            underConstruction = GetComponentDataFromEntity<UnderConstruction>(true),
+            markedForRemoval = GetComponentDataFromEntity<MarkedForRemoval>(true),
+            edges = GetBufferFromEntity<RoomGraphEdge>(false)
+        };
+        var constructionBounds = GameManager.HouseSceneManager.Scene.constructionBounds;
+        var allRooms = roomQuery.ToEntityArray(Allocator.Temp);
+        var deletedRooms = _deleteQuery.ToEntityArray(Allocator.Temp);
+        var updatedRooms = _updateQuery.ToEntityArray(Allocator.Temp);
+
+        // Rooms whose edges must be rebuilt: the added/changed ones, and every room that was or will be next to them
+        var relink = new NativeHashSet<Entity>(32, Allocator.Temp);
+        foreach (var roomEntity in updatedRooms)
+        {
+            relink.Add(roomEntity);
+            AddConnectedRooms(roomEntity, lookups, ref relink);
+            for (int direction = -1; direction <= 1; direction += 2)
+            {
+                var neighbor = FindNeighbor(allRooms, constructionBounds, roomEntity, lookups.rooms, direction);
+                if (neighbor != Entity.Null)
+                {
+                    relink.Add(neighbor);
+                }
+            }
+        }
+
+        // Rooms that are gone leave the graph
+        foreach (var roomEntity in deletedRooms)
+        {
+            AddConnectedRooms(roomEntity, lookups, ref relink);
+            relink.Remove(roomEntity);
+            RemoveEdgesWithRoom(_edges, roomEntity);
+            RemoveEdges(allRooms, lookups.edges, roomEntity);
+            RemoveRoomFromTypeMap(ref _roomsByType, roomEntity);
+            _rooms.Remove(roomEntity);
+            ecb.RemoveComponent<State>(roomEntity);
+        }
+
+        var relinkRooms = relink.ToNativeArray(Allocator.Temp);
+        foreach (var roomEntity in relinkRooms)
+        {
+            RemoveEdgesWithRoom(_edges, roomEntity);
+            RemoveEdges(allRooms, lookups.edges, roomEntity);
+        }
+
+        foreach (var roomEntity in updatedRooms)
+        {
+            var room = lookups.rooms[roomEntity];
+            RemoveRoomFromTypeMap(ref _roomsByType, roomEntity);
+            _roomsByType.Add((int)room.Type, roomEntity);
+            _rooms[roomEntity] = room;
+            ecb.AddComponent<State>(roomEntity);
+        }
+
+        // Each pair of connected rooms is linked once: by the first of the two that is rebuilt
+        var linked = new NativeHashSet<Entity>(32, Allocator.Temp);
+        foreach (var roomEntity in relinkRooms)
+        {
+            for (int direction = -1; direction <= 1; direction += 2)
+            {
+                var neighbor = FindNeighbor(allRooms, constructionBounds, roomEntity, lookups.rooms, direction);
+                if (neighbor != Entity.Null && !linked.Contains(neighbor))
+                {
+                    AddNeighborEdges(roomEntity, neighbor, ref lookups, direction, ref _edges);
+                }
+            }
+
+            if (lookups.rooms[roomEntity].IsStaircase)
+            {
+                foreach (var other in allRooms)
+                {
+                    if (other != roomEntity && !linked.Contains(other) && IsStairNeighbor(lookups.rooms[roomEntity], lookups.rooms[other]))
+                    {
+                        AddStairEdges(roomEntity, other, ref lookups, ref _edges);
+                    }
+                }
+            }
+
+            linked.Add(roomEntity);
+        }
+
+        // Let the entrances, accessibility and stats catch up
+        GameEvent.Create(new RoomGraphUpdated(), true);
+
+        linked.Dispose();
+        relinkRooms.Dispose();
+        relink.Dispose();
+        updatedRooms.Dispose();
+        deletedRooms.Dispose();
+        allRooms.Dispose();
+    }
+
+    void AddConnectedRooms(Entity roomEntity, RoomLookups lookups, ref NativeHashSet<Entity> rooms)
+    {
+        foreach (var edge in _edges.GetValuesForKey(roomEntity))
+        {
+            if (lookups.rooms.HasComponent(edge.EndRoom))
+            {
+                rooms.Add(edge.EndRoom);
+            }
+        }
+    }
+
+    // Staircases stacked right on top of each other are joined by stairs
+    static bool IsStairNeighbor(Room room, Room other)
+    {
+        if (!other.IsStaircase)
+        {
+            return false;
+        }
+
+        bool touching = other.Bounds.min.y == room.Bounds.max.y || room.Bounds.min.y == other.Bounds.max.y;
+        bool overlapping = other.Bounds.min.x < room.Bounds.max.x && room.Bounds.min.x < other.Bounds.max.x;
+        return touching && overlapping;
+    }
+
+    static void AddStairEdges(Entity room, Entity other, ref RoomLookups lookups, ref NativeMultiHashMap<Entity, RoomGraphEdge> edges)
+    {
+        bool roomUnderConstruction = lookups.plannedForConstruction.HasComponent(room) || lookups.underConstruction.HasComponent(room);
+        bool otherUnderConstruction = lookups.plannedForConstruction.HasComponent(other) || lookups.underConstruction.HasComponent(other);
+
+        BoundsInt roomBounds = lookups.rooms[room].Bounds;
+        BoundsInt otherBounds = lookups.rooms[other].Bounds;
+        float x = math.max(roomBounds.x, otherBounds.x) + 1.25f;
+        var roomPos = new float3(x, roomBounds.y + 1, 0);
+        var otherPos = new float3(x, otherBounds.y + 1, 0);
+
+        if (!lookups.markedForRemoval.HasComponent(other))
+        {
+            edges.Add(room, MakeEdge(lookups.edges[room], room, other, roomPos, otherPos,
+                MovementType.ClimbStairs,
+                lookups.rooms[other].AllowCustomers,
+                underConstruction: otherUnderConstruction));
+        }
+
+        if (!lookups.markedForRemoval.HasComponent(room))
+        {
+            edges.Add(other, MakeEdge(lookups.edges[other], other, room, otherPos, roomPos,
+                MovementType.ClimbStairs,
+                lookups.rooms[room].AllowCustomers,
+                underConstruction: roomUnderConstruction));
+        }
+    }
+
     static Entity FindNeighbor(NativeArray<Entity> rooms, BoundsInt constructionBounds, Entity roomEntity, ComponentDataFromEntity<Room> roomLookup, int direction)
     {
         Room room = roomLookup[roomEntity];

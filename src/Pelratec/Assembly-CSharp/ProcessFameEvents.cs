@@ -12,6 +12,29 @@ public partial class ProcessFameEvents : SystemBase
 	{
 		RequireSingletonForUpdate<GameInitialized>();
 	}
+
+	protected override void OnUpdate()
+	{
+		// Every potion sold this frame makes the buyer's customer group think better of the shop for a while
+		DynamicBuffer<FameEntry> fameEntries = GetBuffer<FameEntry>(GetSingletonEntity<GameState>());
+		float saleFame = GameManager.Config.fame.potionSaleFameBonus;
+		float saleFameTime = GameTime.WorldTimeToSeconds(new WorldTime { Day = GameManager.Config.fame.potionSaleFameDuration });
+		Entities.WithoutBurst().ForEach((in Shop.PurchaseEvent purchase) =>
+		{
+			if (purchase.CustomerGroupId == System.Guid.Empty)
+			{
+				return;
+			}
+			fameEntries.Add(new FameEntry
+			{
+				Type = FameType.Sales,
+				CustomerGroupId = purchase.CustomerGroupId,
+				Value = saleFame,
+				TimeRemaining = saleFameTime,
+				ItemId = purchase.ItemId
+			});
+		}).Run();
+	}
 }
 
 [UpdateAfter(typeof(ProcessFameEvents))]

@@ -90,6 +90,63 @@ public partial class StartMarketingCampaigns : SystemBase, ISaveDataOwner
         }
     }
 
+    protected override void OnUpdate()
+    {
+        var time = GetSingleton<GameTime>().Time;
+
+        // Count this frame's sales per product
+        var sales = new NativeHashMap<System.Guid, int>(8, Allocator.Temp);
+        Entities.WithoutBurst().ForEach((in Shop.PurchaseEvent purchase) =>
+        {
+            sales.TryGetValue(purchase.ItemId, out var count);
+            sales[purchase.ItemId] = count + 1;
+        }).Run();
+
+        // A product launch starts once the product has sold often enough
+        Entities
+            .WithName("Start_Launch_Marketing")
+            .WithoutBurst()
+            .ForEach((Entity entity, ref MarketingCampaign campaign, ref LaunchMarketing launch) =>
+            {
+                if (campaign.State != MarketingCampaign.CampaignState.None)
+                {
+                    return;
+                }
+
+                if (sales.TryGetValue(launch.ProductId, out var numSold))
+                {
+                    launch.NumSales += numSold;
+                }
+
+                if (launch.NumSales < launch.NumSalesToTrigger)
+                {
+                    return;
+                }
+
+                launch.TriggerTime = time;
+                campaign.Result = LaunchMarketingAction.RollResult(campaign.SuccessChance);
+                campaign.State = MarketingCampaign.CampaignState.Active;
+            }).Run();
+
+        // A campaign finished at a marketing desk rolls its result and goes live (reported by ReportMarketingResults)
+        Entities
+            .WithName("Start_Marketing_Campaigns")
+            .WithNone<LaunchMarketing>()
+            .WithoutBurst()
+            .ForEach((Entity entity, ref MarketingCampaign campaign) =>
+            {
+                if (campaign.State != MarketingCampaign.CampaignState.Started)
+                {
+                    return;
+                }
+
+                campaign.Result = RollCampaignResult(campaign.SuccessChance);
+                campaign.State = MarketingCampaign.CampaignState.Active;
+            }).Run();
+
+        sales.Dispose();
+    }
+
     public MarketingCampaign.ResultType RollCampaignResult(float successChance)
     {
         if (UnityEngine.Random.Range(0.0f, 100.0f) > successChance)

@@ -356,3 +356,73 @@ public partial class CustomerTriggerBubbles : SystemBase
         }
     }
 }
+
+partial class CustomerTriggerBubbles
+{
+    protected override void OnUpdate()
+    {
+        var ecbSystem = World.GetExistingSystem<EntityPrefabCommandBufferSystem>();
+        var ecb = ecbSystem.CreateCommandBuffer();
+        var customerConfig = GameManager.Config.customers;
+        var translations = GetComponentDataFromEntity<Translation>(true);
+        var states = GetComponentDataFromEntity<Customer.State>(true);
+        var iconsFromEntity = GetComponentDataFromEntity<NPCStatusIcon>(true);
+
+        // Customers reaching the entrance say what they think of the shop's stock and queue
+        new BubblesUponEnterShopJob
+        {
+            enterDistance = customerConfig.customerSpeechBubbleEnterTriggerDistance,
+            system = this,
+            ecb = ecb,
+            reactionDuration = customerConfig.customerReactionTextDuration,
+            translations = translations,
+            moveModifiers = GetComponentDataFromEntity<NPCMoveModifier>(true),
+            states = states,
+            iconsFromEntity = iconsFromEntity
+        }.RunOn(GetEntityQuery(ComponentType.ReadOnly<CustomerTaskEnterShop>(), ComponentType.ReadOnly<NPCTask>(),
+            ComponentType.Exclude<Customer.HasMoodBubble>()), EntityManager);
+
+        // Customers walking away from the shop show how the visit went
+        new BubblesUponExitShopJob
+        {
+            exitDistance = customerConfig.customerSpeechBubbleExitTriggerDistance,
+            ecb = ecb,
+            translations = translations,
+            states = states,
+            iconsFromEntity = iconsFromEntity
+        }.RunOn(GetEntityQuery(ComponentType.ReadOnly<CustomerTaskExitShop>(), ComponentType.ReadOnly<NPCTask>(),
+            ComponentType.Exclude<Customer.HasMoodBubble>()), EntityManager);
+
+        ecbSystem.AddJobHandleForProducer(Dependency);
+    }
+
+    private partial struct BubblesUponEnterShopJob
+    {
+        public void RunOn(EntityQuery query, EntityManager manager)
+        {
+            var entities = query.ToEntityArray(Allocator.Temp);
+            foreach (var taskEntity in entities)
+            {
+                var enter = manager.GetComponentData<CustomerTaskEnterShop>(taskEntity);
+                var task = manager.GetComponentData<NPCTask>(taskEntity);
+                Execute(taskEntity, in enter, in task);
+            }
+            entities.Dispose();
+        }
+    }
+
+    private partial struct BubblesUponExitShopJob
+    {
+        public void RunOn(EntityQuery query, EntityManager manager)
+        {
+            var entities = query.ToEntityArray(Allocator.Temp);
+            foreach (var taskEntity in entities)
+            {
+                var exit = manager.GetComponentData<CustomerTaskExitShop>(taskEntity);
+                var task = manager.GetComponentData<NPCTask>(taskEntity);
+                Execute(taskEntity, in exit, in task);
+            }
+            entities.Dispose();
+        }
+    }
+}

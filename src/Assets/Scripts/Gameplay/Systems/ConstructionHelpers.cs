@@ -24,4 +24,58 @@ public partial class HandleContentConstructionOverlays : SystemBase
 		_ecbSystem = World.GetExistingSystem<EntityPrefabCommandBufferSystem>();
 		base.RequireSingletonForUpdate<GameInitialized>();
 	}
+
+	protected override void OnUpdate()
+	{
+		var ecb = _ecbSystem.CreateCommandBuffer();
+
+		Entities
+			.WithoutBurst()
+			.WithName("Add_Content_Construction_Overlays")
+			.WithNone<RoomContentUnderConstructionState>()
+			.WithAll<UnderConstruction>()
+			.ForEach((Entity entity, in RoomContent content) =>
+			{
+				if (_largeOverlayPrefab == null)
+				{
+					_largeOverlayPrefab = GameManager.AssetManager.GetAsset<GameObject>("ContentUnderConstructionOverlayLarge");
+					_smallOverlayPrefab = GameManager.AssetManager.GetAsset<GameObject>("ContentUnderConstructionOverlaySmall");
+				}
+
+				// Wide equipment gets the large overlay, the rest the small one
+				var prefab = content.Bounds.size.x > 2 ? _largeOverlayPrefab : _smallOverlayPrefab;
+				var go = Object.Instantiate(prefab);
+				var t = go.transform;
+				var w = House.TileToWorld(new Vector3Int((int)content.Bounds.center.x, content.Bounds.max.y, 0));
+				w.z += .5f;
+				t.position = w;
+
+				var collider = t.gameObject.GetComponent<BoxCollider2D>();
+				collider.offset = new Vector2(0, -content.Bounds.size.y / 2f);
+				collider.size = new Vector2(content.Bounds.size.x, content.Bounds.size.y);
+
+				var popupTrigger = t.GetComponent<MonoPrefabPopupTrigger>();
+				popupTrigger.customEntity = entity;
+
+				_overlays[entity] = go;
+				ecb.AddComponent<RoomContentUnderConstructionState>(entity);
+			})
+			.Run();
+
+		Entities
+			.WithoutBurst()
+			.WithName("Remove_Content_Construction_Overlays")
+			.WithAll<RoomContentUnderConstructionState>()
+			.WithNone<UnderConstruction>()
+			.ForEach((Entity entity) =>
+			{
+				if (_overlays.TryGetValue(entity, out var overlay))
+				{
+					Object.Destroy(overlay);
+					_overlays.Remove(entity);
+				}
+				ecb.RemoveComponent<RoomContentUnderConstructionState>(entity);
+			})
+			.Run();
+	}
 }

@@ -54,6 +54,53 @@ public partial class CustomerDrinkPotion : SystemBase
 
     }
 
+    protected override void OnUpdate()
+    {
+        var ecbSystem = World.GetExistingSystem<NPCCommandBufferSystem>();
+        var ecb = ecbSystem.CreateCommandBuffer();
+
+        profile_init.Begin();
+        var initJob = new InitJob { ecb = ecb };
+        var entities = group_init.ToEntityArray(Allocator.Temp);
+        foreach (var taskEntity in entities)
+        {
+            var actions = EntityManager.GetBuffer<NPC.Action>(taskEntity);
+            var drink = EntityManager.GetComponentData<CustomerTaskDrinkPotion>(taskEntity);
+            var task = EntityManager.GetComponentData<NPCTask>(taskEntity);
+            initJob.Execute(taskEntity, ref actions, ref drink, in task);
+            EntityManager.SetComponentData(taskEntity, drink);
+        }
+        entities.Dispose();
+        profile_init.End();
+
+        profile_cancel.Begin();
+        var cancelJob = new CancelJob { ecb = ecb };
+        entities = group_cancel.ToEntityArray(Allocator.Temp);
+        foreach (var taskEntity in entities)
+        {
+            var task = EntityManager.GetComponentData<NPCTask>(taskEntity);
+            cancelJob.Execute(taskEntity, in task);
+        }
+        entities.Dispose();
+        profile_cancel.End();
+
+        profile_finish.Begin();
+        var finishJob = new FinishJob { ecb = ecb };
+        entities = group_finish.ToEntityArray(Allocator.Temp);
+        foreach (var taskEntity in entities)
+        {
+            var drink = EntityManager.GetComponentData<CustomerTaskDrinkPotion>(taskEntity);
+            var actions = EntityManager.GetBuffer<NPC.Action>(taskEntity);
+            var task = EntityManager.GetComponentData<NPCTask>(taskEntity);
+            finishJob.Execute(taskEntity, ref drink, in actions, in task);
+            EntityManager.SetComponentData(taskEntity, drink);
+        }
+        entities.Dispose();
+        profile_finish.End();
+
+        ecbSystem.AddJobHandleForProducer(Dependency);
+    }
+
     //======================================================
     // Init
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public interface IIngredientIconPopup
 {
-	void Show(Ingredient ingredient, Vector3 position, Transform parent = null);
+	void Show(Database.Ingredient ingredient, Vector3 position, Transform parent = null);
 	void Toggle(bool toggle);
 	void Hide();
 }

@@ -43,6 +43,28 @@ public partial class UpdateEquipmentViews : SystemBase
         _gameWasLoaded = true;
     }
 
+    protected override void OnUpdate()
+    {
+        if (_gameWasLoaded)
+        {
+            // The equipment views are spawned again after a load; show their status from the next frame on
+            _gameWasLoaded = false;
+            return;
+        }
+
+        Entities
+            .WithName("Update_Equipment_Status_Icons")
+            .WithoutBurst()
+            .ForEach((in EquipmentStatus status, in MonoPrefabState prefabState) =>
+            {
+                var view = GameManager.AssetManager.GetSpawnedObject(prefabState.SpawnIndex).gameObject.GetComponent<EquipmentStatusIcon>();
+                if (view != null)
+                {
+                    SetStatusIcon(view, status);
+                }
+            }).Run();
+    }
+
     private void SetStatusIcon(EquipmentStatusIcon view, EquipmentStatus status)
     {
         

@@ -501,6 +501,203 @@ public class SpineAnimation
             RequireForUpdate(_changeQuery);
         }
 
+        protected override void OnUpdate()
+        {
+            // Initializations first, animations that play once last
+            var changes = new List<AnimationChange>(_changeQuery.ToComponentDataArray<AnimationChange>(Allocator.Temp));
+            changes.Sort(new ChangeComparer());
+
+            foreach (var change in changes)
+            {
+                var entity = change.Entity;
+                if (!HasComponent<MonoPrefabState>(entity) || !HasComponent<AnimationSystemState>(entity))
+                {
+                    continue;
+                }
+
+                var spawnIndex = GetComponent<MonoPrefabState>(entity).SpawnIndex;
+                var obj = GameManager.AssetManager.GetSpawnedObject(spawnIndex);
+                if (obj == null || obj.skeletonAnimation == null)
+                {
+                    continue;
+                }
+
+                var skeleton = obj.skeletonAnimation.Skeleton;
+                var systemState = GetComponent<AnimationSystemState>(entity);
+                var flags = change.Flags;
+                var initialize = (flags & AnimationUpdateFlags.Initialize) != 0;
+                var forceUpdate = (flags & AnimationUpdateFlags.ForceUpdate) != 0;
+
+                // Skin: default, carrying, decor
+                if ((flags & AnimationUpdateFlags.RebuildSkin) != 0)
+                {
+                    RebuildSkin(entity, obj, spawnIndex);
+                }
+
+                if (HasComponent<AnimationSkin>(entity) && (initialize || (flags & (AnimationUpdateFlags.Skin | AnimationUpdateFlags.RebuildSkin)) != 0))
+                {
+                    var animSkin = GetComponent<AnimationSkin>(entity);
+                    if ((flags & AnimationUpdateFlags.Skin) != 0 && (flags & AnimationUpdateFlags.RebuildSkin) == 0)
+                    {
+                        animSkin.IsCarrying = change.IsCarrying;
+                    }
+
+                    Skin skin = null;
+                    if (_skins.TryGetValue(spawnIndex, out var cachedSkin))
+                    {
+                        skin = cachedSkin.DefaultSkin;
+                        if (animSkin.UseCarrySkin && animSkin.IsCarrying)
+                        {
+                            skin = IsCarryingCrate(entity) ? cachedSkin.CarryCrateSkin : cachedSkin.CarryBarrelSkin;
+                        }
+                    }
+                    else if (!animSkin.DefaultSkinName.IsEmpty)
+                    {
+                        skin = skeleton.Data.FindSkin(animSkin.DefaultSkinName.ToString());
+                    }
+
+                    if (skin != null && !animSkin.DecorSkinName.IsEmpty)
+                    {
+                        var decorSkin = skeleton.Data.FindSkin(animSkin.DecorSkinName.ToString());
+                        if (decorSkin != null)
+                        {
+                            var combined = new Skin(skin.Name + " " + decorSkin.Name);
+                            combined.CopySkin(skin);
+                            combined.AddSkin(decorSkin);
+                            skin = combined;
+                            animSkin.DecorSet = true;
+                        }
+                    }
+
+                    if (skin != null)
+                    {
+                        skeleton.SetSkin(skin);
+                        skeleton.SetSlotsToSetupPose();
+                    }
+
+                    systemState.IsCarrying = animSkin.IsCarrying;
+                    SetComponent(entity, animSkin);
+                }
+
+                // Animation
+                if ((initialize || (flags & AnimationUpdateFlags.Animation) != 0) && !change.Animation.IsEmpty &&
+                    (initialize || forceUpdate || !change.StartAnimation.IsEmpty || systemState.Animation != change.Animation))
+                {
+                    string prefix = null;
+                    if (HasComponent<AnimationNamePrefix>(entity))
+                    {
+                        prefix = GetComponent<AnimationNamePrefix>(entity).Prefix.ToString();
+                    }
+
+                    var loop = (flags & AnimationUpdateFlags.NoLoop) == 0;
+                    var animation = ExpandAnimationWithPrefix(change.Animation.ToString(), skeleton.Data, prefix);
+                    var animationState = obj.skeletonAnimation.AnimationState;
+                    if (!change.StartAnimation.IsEmpty)
+                    {
+                        var startAnimation = ExpandAnimationWithPrefix(change.StartAnimation.ToString(), skeleton.Data, prefix);
+                        animationState.SetAnimation(0, startAnimation, false);
+                        animationState.AddAnimation(0, animation, loop, 0);
+                    }
+                    else
+                    {
+                        animationState.SetAnimation(0, animation, loop);
+                    }
+
+                    systemState.Animation = change.Animation;
+                    systemState.IsComplete = false;
+
+                    if (HasComponent<AnimationState>(entity))
+                    {
+                        var animState = GetComponent<AnimationState>(entity);
+                        animState.Animation = change.Animation;
+                        animState.Flags = flags & ~(AnimationUpdateFlags.Initialize | AnimationUpdateFlags.ForceUpdate);
+                        SetComponent(entity, animState);
+                    }
+                }
+
+                if ((flags & AnimationUpdateFlags.FadeOut) != 0)
+                {
+                    skeleton.A = 0f;
+                }
+                else if ((flags & AnimationUpdateFlags.FadeIn) != 0 || initialize)
+                {
+                    skeleton.A = 1f;
+                }
+
+                // Facing
+                if (initialize || forceUpdate)
+                {
+                    systemState.HorizontalFlip = change.HorizontalFlip;
+                    skeleton.ScaleX = change.HorizontalFlip ? -1 : 1;
+                    if (HasComponent<AnimationState>(entity))
+                    {
+                        var animState = GetComponent<AnimationState>(entity);
+                        animState.HorizontalFlip = change.HorizontalFlip;
+                        SetComponent(entity, animState);
+                    }
+                    skeleton.UpdateWorldTransform();
+                }
+
+                // Held and thrown items
+                if ((flags & (AnimationUpdateFlags.Animation | AnimationUpdateFlags.SetAttachments)) != 0)
+                {
+                    UpdatePotionAttachment(obj.bottleSprite, change.BottleAttachment, default);
+                    UpdatePotionAttachment(obj.throwSprite, change.ThrowAttachment, change.SpriteAttachment);
+                }
+
+                // Sorting
+                var sortingGroup = obj.gameObject.GetComponent<SortingGroup>();
+                if (sortingGroup != null)
+                {
+                    if ((flags & AnimationUpdateFlags.DisableSortingGroup) != 0)
+                    {
+                        sortingGroup.enabled = false;
+                        systemState.DisableSortingGroup = true;
+                    }
+                    else if ((flags & AnimationUpdateFlags.EnableSortingGroup) != 0)
+                    {
+                        sortingGroup.enabled = true;
+                        systemState.DisableSortingGroup = false;
+                    }
+
+                    if ((flags & AnimationUpdateFlags.SetSorting) != 0)
+                    {
+                        sortingGroup.sortingLayerName = change.SortingGroup.ToString();
+                        sortingGroup.sortingOrder = change.SortingOrder;
+                    }
+                    else if ((flags & AnimationUpdateFlags.RestoreSorting) != 0)
+                    {
+                        sortingGroup.sortingLayerName = systemState.DefaultSortingGroup.ToString();
+                        sortingGroup.sortingOrder = systemState.DefaultSortingOrder;
+                    }
+                    else if ((flags & AnimationUpdateFlags.AdjustSortingGroup) != 0)
+                    {
+                        sortingGroup.sortingOrder = systemState.SortingOrder + (int)change.Value;
+                    }
+                }
+
+                SetComponent(entity, systemState);
+            }
+        }
+
+        // A carrier with a crate in its pockets carries a crate, else a barrel
+        private bool IsCarryingCrate(Entity entity)
+        {
+            if (!HasComponent<NPC.State>(entity))
+            {
+                return false;
+            }
+
+            var inventory = GetComponent<NPC.State>(entity).Inventory;
+            if (inventory == Entity.Null || !EntityManager.HasComponent<InventoryUnit>(inventory))
+            {
+                return false;
+            }
+
+            var items = GetBuffer<InventoryUnit>(inventory);
+            return items.Length > 0 && items[0].IsCrate;
+        }
+
         private void UpdatePotionAttachment(SpriteRenderer sprite, Entity potion, FixedString64 spriteAttachmentName)
         {
             if (sprite != null)
@@ -545,6 +742,27 @@ public class SpineAnimation
     [UpdateAfter(typeof(UpdateAnimations))]
     public class TrackAnimationCompletion : SystemBase
     {
+        protected override void OnUpdate()
+        {
+            // Flag the entities whose animation that plays once has come to its end (reset by ResetAnimationSystemState)
+            Entities
+                .WithoutBurst()
+                .ForEach((Entity entity, ref AnimationSystemState systemState, in MonoPrefabState prefabState) =>
+                {
+                    var obj = GameManager.AssetManager.GetSpawnedObject(prefabState.SpawnIndex);
+                    if (obj == null || obj.skeletonAnimation == null)
+                    {
+                        return;
+                    }
+
+                    var entry = obj.skeletonAnimation.AnimationState.GetCurrent(0);
+                    if (entry != null && !entry.Loop && entry.Next == null && entry.TrackTime >= entry.Animation.Duration)
+                    {
+                        systemState.IsComplete = true;
+                    }
+                })
+                .Run();
+        }
     }
 
     //-------------------------------------------------------------------------

@@ -57,7 +57,8 @@ public partial class UpdateEquipmentViews : SystemBase
             .WithoutBurst()
             .ForEach((in EquipmentStatus status, in MonoPrefabState prefabState) =>
             {
-                var view = GameManager.AssetManager.GetSpawnedObject(prefabState.SpawnIndex).gameObject.GetComponent<EquipmentStatusIcon>();
+                var obj = GameManager.AssetManager.GetSpawnedObject(prefabState.SpawnIndex);
+                var view = obj?.gameObject.GetComponent<EquipmentStatusIcon>();
                 if (view != null)
                 {
                     SetStatusIcon(view, status);

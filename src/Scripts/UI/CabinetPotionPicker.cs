@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GalaxyCSharp;
 using TMPro;
 using Unity.Collections;
 using Unity.Entities;

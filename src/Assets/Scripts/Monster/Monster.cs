@@ -3,7 +3,6 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
-using Debug = Pigeon.Debug;
 
 [UpdateInGroup(typeof(PlanningSystemGroup))]
 public class MonsterTrigger : SystemBase

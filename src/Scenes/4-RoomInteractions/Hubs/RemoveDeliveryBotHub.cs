@@ -1,5 +1,4 @@
-using DeliveryBotHub = Hubs.Maze.ScriptableObjects.DeliveryBotHub;
-using ActiveBot = Hubs.Maze.ScriptableObjects.DeliveryBotHub.ActiveBot;
+using ActiveBot = DeliveryBotHub.ActiveBot;
 
 using Unity.Collections;
 using Unity.Entities;

@@ -40,4 +40,10 @@ public partial class EventReminder : MonoBehaviour
         Tooltip tooltip = GetComponent<Tooltip>();
         tooltip.OnHover = UpdateTooltip;
     }
+
+    private void UpdateTooltip(Tooltip tooltip)
+    {
+        // The reminder's tooltip tells the event's story: the lead article of its newspaper.
+        tooltip.SetText(Localize.GetText(newspaperIcon.content.LeadTextKey), description.text, TextAlignmentOptions.Center);
+    }
 }

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using TMPro;
 using Unity.Collections;
 using Unity.Entities;
-using GalaxyCSharp;
 using static InputManager;
 using System;
 using static GameTimeSystem;

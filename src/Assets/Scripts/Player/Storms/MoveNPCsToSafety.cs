@@ -2,7 +2,6 @@ using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
-using Debug = Pigeon.Debug;
 
 [UpdateInGroup(typeof(NPCSystemGroup))]
 [UpdateAfter(typeof(ClearRoomsMarkedForRemoval))]

@@ -470,6 +470,34 @@ public class ProductCreationView : MonoBehaviour
         marketingPanel.UpdateMarketing(_creationMode, _numExistingCrates);
     }
 
+    // What finishing makes: a new product, or, for the loaded product under its own name, an update of it,
+    // a relaunch of it and its crates in stock (when its price segment changes) or a blocked change of its recipe.
+    private void UpdateCreationMode()
+    {
+        _numExistingCrates = 0;
+
+        if (_recipe.BaseProduct == Entity.Null || potionNameInput.text != _recipe.BaseProductName)
+        {
+            _creationMode = CreationMode.NewPotion;
+            return;
+        }
+
+        var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var potion = entityManager.GetComponentData<Potion>(_recipe.BaseProduct);
+
+        if (potion.BaseRecipeId != _recipe.RecipeId)
+        {
+            _creationMode = CreationMode.RecipeChanged;
+            return;
+        }
+
+        var crateUnit = InventoryUnit.MakeItem(potion.Id, 1, InventoryItemType.None);
+        crateUnit.IsCrate = true;
+        _numExistingCrates = Inventory.GetNumUnitsInStock(crateUnit);
+
+        _creationMode = GetPriceRange() != potion.PriceRange ? CreationMode.Relaunch : CreationMode.UpdateExisting;
+    }
+
     public string GetAppealTooltipText(Dictionary<string, StatBreakdownTextEntry> entries, float total, bool alchemyView = false)
     {
         var sb = new StringBuilder();

@@ -56,7 +56,7 @@ public class MarketingActionListElement :
 
     float t;
     if (_action.CheckMaxSegmentSize) {
-      HouseScene scene = GameManager.HouseSceneManager.Scene;
+      HouseSceneSettings scene = GameManager.HouseSceneManager.Scene;
       if (Enum.TryParse(_action.GetParameterTable().GetValue("PriceRange").ToString(),
                         true, out PriceSegment segment)) {
         _maxSegmentSizeReached = true;

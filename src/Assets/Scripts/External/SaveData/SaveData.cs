@@ -41,7 +41,7 @@ public class  SaveData
     public RivalSaveState Rivals;
     public Dictionary<System.Guid, Goals.GoalEntry> Goals;
     public List<GoalPath> HiddenGoalPaths;
-    public List<Letter> UnreadMessages;
+    public List<NotificationDialogue.Letter> UnreadMessages;
     public Dictionary<System.Guid, int> PrefabInstanceIds;
     public Dictionary<RoomType, int> RoomTypeIds;
     public GameDifficulty Difficulty;

@@ -7,6 +7,7 @@ using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.UI;
+using BrunoMikoski.AnimationSequencer;
 
 public class TutorialGraphicManager : MonoBehaviour
 {

@@ -381,7 +381,7 @@ public partial class Equipment
         {
             var time = GetSingleton<GameTime>().Time;
             var deltaTime = World.Time.DeltaTime;
-            var progressBoostBonus = RoomStat.GlobalSkillBonus;
+            var progressBoostBonus = GameManager.Config.workers.workerBoostWorkSpeedBonusPercentage / 100f;
             var secondsPerBlock = Database.MachineProductionSeconds;
 
             var mainEcb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
@@ -394,7 +394,7 @@ public partial class Equipment
             var workerDataFromEntity = GetComponentDataFromEntity<Worker.State>(true);
             var blocksFromEntity = GetBufferFromEntity<ProcessingBlock>(false);
             var potionCrateSize = GetSingleton<GameState>().CrateSize;
-            var statData = RoomStat.GetLookupData(this, World);
+            var statData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var bottlerFromEntity = GetComponentDataFromEntity<Bottler>(true);
             var contentFromEntity = GetBufferFromEntity<RoomContentEntry>();
             var traitFromEntity = GetBufferFromEntity<WorkerTraitEntry>();

@@ -33,14 +33,15 @@ public class CustomerFindCashRegister : SystemBase {
         if (isSleepMode)
             return;
 
-        var queueOffset = GetSingleton<CustomerController.Settings>().QueueOffset;
+        var queueOffset = new float3(GameManager.Config.customers.cashRegisterQueueOffset, 0f, 0f);
         
         var registers = _cashRegisterQuery.ToEntityArray(Allocator.TempJob);
         var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
         
         var random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(int.MinValue, int.MaxValue));
-        var pathFinder = new PathFinder(ref PhysicsWorldHelper.PhysicsWorld, random);
-        var deliveryData = new NPCDeliverItems.DeliveryData(GetComponentDataFromEntity<Translation>(true), GetComponentDataFromEntity<NPCFollower.Component>(true), GetComponentDataFromEntity<VehicleEntrance>(true));
+        var pathFinder = World.GetExistingSystem<RoomGraph>().PathFinder;
+        var deliveryData = new NPCDeliverItems.DeliveryData();
+        World.GetExistingSystem<NPCDeliverItems>().GetDeliveryData(ref deliveryData);
         
         Entities
             .WithName("Customer_Purchase_Init")
@@ -113,5 +114,6 @@ public class CustomerFindCashRegister : SystemBase {
             }).Run();
 
         registers.Dispose(Dependency);
+        deliveryData.Dispose(Dependency);
     }
 }

@@ -175,10 +175,10 @@ public static class SaveFixes {
     for (var i = 0; i < entities.Length; i++) {
       var lab = labs[i];
       lab.MaxIngredients = 3;
-      lab.AllowedProcesses.SetBits((int)Alchemy.Process.Divination, true);
-      lab.AllowedProcesses.SetBits((int)Alchemy.Process.BrewRestorative, true);
-      lab.AllowedProcesses.SetBits((int)Alchemy.Process.BrewPowerful, true);
-      lab.AllowedProcesses.SetBits((int)Alchemy.Process.BrewWidespread, true);
+      lab.AllowedProcesses.SetBits((int)IngredientProcessResult.Divination, true);
+      lab.AllowedProcesses.SetBits((int)IngredientProcessResult.BrewRestorative, true);
+      lab.AllowedProcesses.SetBits((int)IngredientProcessResult.BrewPowerful, true);
+      lab.AllowedProcesses.SetBits((int)IngredientProcessResult.BrewWidespread, true);
       entityManager.SetComponentData(entities[i], lab);
     }
 

@@ -41,7 +41,7 @@ public class UpdateEquipmentInventoryViews : SystemBase
 
     protected override void OnUpdate()        
     {        
-        var ecb = World.GetOrCreateSystem<PostSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
+        var ecb = World.GetOrCreateSystem<PostSimulationCommandBufferSystem>().CreateCommandBuffer();
 
         if (!removeQuery.IsEmptyIgnoreFilter)
         {

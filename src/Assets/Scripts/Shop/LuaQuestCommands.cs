@@ -669,7 +669,7 @@ public partial class LuaCommands : MonoBehaviour
 			Debug.LogError("CheckEventConditions: Invalid event name " + eventName);
 			return LuaNil.Nil;
 		}
-		if (db.ConditionType == RandomEventCondition.None)
+		if (db.ConditionType == EventTriggerType.None)
         {
 			return LuaBoolean.True;
         }

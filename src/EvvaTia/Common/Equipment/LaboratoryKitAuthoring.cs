@@ -8,6 +8,7 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.ResourceLocations;
 using Unity.Entities;
 using Unity.Collections;
+using Unity.Transforms;
 
 public class LaboratoryKitAuthoring: MonoBehaviour, IConvertGameObjectToEntity
 {

@@ -19,7 +19,7 @@ public class MoveOutputToLoadingPallets : SystemBase
     protected override void OnUpdate()
     {
         var data = Inventory.CreateLookupData(this);
-        var ecb = World.GetExistingSystem<EquipmentSystemCommandBufferSystem>().CreateCommandBuffer();
+        var ecb = World.GetExistingSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
 
         Entities
             .WithName("MoveOutputToLoadingPallets")

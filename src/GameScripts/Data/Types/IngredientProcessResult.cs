@@ -45,5 +45,25 @@ public enum IngredientProcessResult
 	/// <summary>
 	/// The processing step refined the ingredient.
 	/// </summary>
-	Refine
+	Refine,
+	/// <summary>
+	/// The alchemy lab's divination step.
+	/// </summary>
+	Divination,
+	/// <summary>
+	/// The alchemy lab brewed a restorative potion.
+	/// </summary>
+	BrewRestorative,
+	/// <summary>
+	/// The alchemy lab brewed a powerful potion.
+	/// </summary>
+	BrewPowerful,
+	/// <summary>
+	/// The alchemy lab brewed a widespread potion.
+	/// </summary>
+	BrewWidespread,
+	/// <summary>
+	/// The processing step cut the ingredient with copper.
+	/// </summary>
+	CutCopper
 }

@@ -141,7 +141,7 @@ public class SpawnRandomEvents : SystemBase
 
             var conditionState = true;
             
-            if (randomEvent.ConditionType != ScriptTriggerType.None)
+            if (randomEvent.ConditionType != EventTriggerType.None)
             {
                 conditionState =
                     RandomEventScriptTriggers.CheckTrigger(randomEvent.ConditionType, randomEvent, -1);

@@ -19,7 +19,7 @@ public partial class HandleFinishedProducts : SystemBase
     protected override void OnUpdate()
     {
         var ecb = _ecbSystem.CreateCommandBuffer();
-        var inventoryDatabase = DatabaseManagerSystem.Database;
+        var inventoryDatabase = InventoryDatabase.GetDatabase();
 
         Entities
             .WithAll<EndProcessingEvent>()

@@ -14,6 +14,14 @@ public partial struct GrowingArtifact : IComponentData
     {
     }
 
+    public struct Growing : IComponentData
+    {
+    }
+
+    public struct RefreshDeliveries : IComponentData
+    {
+    }
+
     public Guid AllowedBaseRecipeId;
     public FixedList64<float> GrowthStages;
     public bool StateChanged;
@@ -131,9 +139,9 @@ public partial struct GrowingArtifact : IComponentData
         // ReSharper disable once Unity.PerformanceAnalysis
         protected override void OnUpdate()
         {
-            var database = InventoryDatabaseBlob.BlobFromEntity(EntityManager);
+            var database = InventoryDatabase.GetDatabase();
 
-            var ecb = World.GetOrCreateSystem<CreateCommandBufferSystem>().CreateCommandBuffer();
+            var ecb = World.GetOrCreateSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
             
             Entities
                 .WithStoreEntityQueryInField(ref _query)
@@ -225,14 +233,14 @@ public partial struct GrowingArtifact : IComponentData
 
         protected override void OnUpdate()
         {
-            var ecb = World.GetExistingSystem<BeginPlanningEntityCommandBufferSystem>().CreateCommandBuffer();
+            var ecb = World.GetExistingSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
             var gameTime = GetSingleton<GameTime>(); 
             var orderList = GetSingletonEntity<WorkOrderList>();
 
             if (orderList == Entity.Null) return;
 
             float time = gameTime.Value;
-            float deliveryPriority = GetSingleton<PlanningConstants>().DeliveryPriority;
+            float deliveryPriority = GameManager.Config.workers.deliveryTaskPriority;
             int crateSize = GameManager.Config.alchemy.potionCrateSize;
             
             Entities

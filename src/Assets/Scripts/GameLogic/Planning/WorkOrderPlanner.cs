@@ -411,11 +411,11 @@ public partial class WorkOrderPlanner
 
         void CreateCabinetRestockingOrders(EntityCommandBuffer ecb, JobData data)
         {
-            var emptyGuid = InventoryItem.EmptyItemId;
+            var emptyGuid = Guid.Empty;
 
             var crateSize = GameManager.Config.inventory.inventoryCrateSize;
 
-            var inventoryDB = InventoryDB.GetInventoryLookupMap(World);
+            var inventoryDB = InventoryDatabase.GetDatabase();
 
             float deliveryPriority = GameManager.Config.workers.deliveryTaskPriority;
 

@@ -6,7 +6,6 @@ using Unity.Mathematics;
 using Unity.Transforms;
 using static WorkOrderPlanner;
 using Unity.Profiling;
-using static Placeable;
 
 [UpdateInGroup(typeof(PlanningSystemGroup))]
 public partial class InitializeBuiltMachines : SystemBase

@@ -18,7 +18,7 @@ public partial class ProcessPortalPallets : SystemBase
 
     protected override void OnUpdate()
     {
-        LookupData data = GetInventoryLookup();
+        LookupData data = LookupData.Create(this);
         var ecbSystem = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>();
         var ecb = ecbSystem.CreateCommandBuffer();
         

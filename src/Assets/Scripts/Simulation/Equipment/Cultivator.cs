@@ -172,7 +172,7 @@ public struct Cultivator : IComponentData
             var workerInventoryEntities = Inventory.GetWorkerInventoryEntities(Allocator.TempJob);
             var phaseBuffer = EntityManager.GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
             var ecb = new EntityCommandBuffer(Allocator.TempJob);
-            var scenarioGrowthModifier = GetSingleton<GameData>().scenarioGrowthModifier;
+            var scenarioGrowthModifier = GameManager.Config.scenario.ingredientGrowthModifier;
 
             var inventoryFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();
 
@@ -281,18 +281,18 @@ public struct Cultivator : IComponentData
             var ingredientGroupCache = Database.IngredientGroupCache;
 
             var statData = new RecalculateRoomStats.LookupData(this);
-            var random = World.GetExistingSystem<RandomSystem>().GetUniqueRandom();
+            var random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
 
             var cropSizeBonusChance = GetSingleton<GameState>().baseHarvestCropSizeBonusChance;
-            var shroomsId = GetSingleton<WorkerConfig>().shroomsId;
+            var shroomsId = Database.GetIngredientGroup("Mushrooms").Id;
             var shroomsCropSizeBonusChance = GetSingleton<GameState>().shroomsCropSizeBonusChance;
 
-            var traitData = GetSingleton<WorkerConfig>().traitData;
+            var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
             var workerTraitCropSizeBonusChance = GetSingleton<GameState>().workerTraitCropSizeBonusChance;
-            var herbsId = GetSingleton<WorkerConfig>().herbsId;
+            var herbsId = Database.GetIngredientGroup("Herbs").Id;
             var herbsCropSizeBonusChance = GetSingleton<GameState>().herbsCropSizeBonusChance;
             
-            var serial = World.GetOrCreateSystem<UniqueSerialNumberSystem>().GetSerialSync();
+            var serial = GetSingleton<GameState>().SerialNumber;
             var inventoryHolderFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();
             var slotsFromEntity = GetBufferFromEntity<InventoryUnit>();
             var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
@@ -300,7 +300,7 @@ public struct Cultivator : IComponentData
             var totalProduced = 0;
 
             var phaseBuffer = EntityManager.GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
-            var scenarioGrowthModifier = GetSingleton<GameData>().scenarioGrowthModifier;
+            var scenarioGrowthModifier = GameManager.Config.scenario.ingredientGrowthModifier;
 
             Entities
                 .WithNone<OutputBlocked>()
@@ -473,6 +473,10 @@ public struct Cultivator : IComponentData
 
                     ecb.RemoveComponent<WorkPhaseReady>(entity);
                 }).Run();
+
+            var gameState = GetSingleton<GameState>();
+            gameState.SerialNumber = serial;
+            SetSingleton(gameState);
         }
 	}
 
@@ -573,7 +577,7 @@ public struct Cultivator : IComponentData
             var orderList = GetSingletonEntity<WorkOrderList>();
             var orderBuffer = EntityManager.GetBuffer<WorkOrderEntry>(orderList);
             var time = (float)GetSingleton<GameTime>().Time;
-            var deliveryPriority = GetSingleton<WorkOrderConfig>().deliverFromOutputInventoryPriority;
+            var deliveryPriority = GameManager.Config.workers.deliveryTaskPriority;
 
             var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
             

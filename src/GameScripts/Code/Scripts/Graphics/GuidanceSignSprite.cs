@@ -14,7 +14,7 @@ public class GuidanceSignSprite : MonoBehaviour
         var entity = GameManager.AssetManager.GetEntity(gameObject);
         var guidanceSign = em.GetComponentData<GuidanceSign>(entity);
 
-        var stringCategory = guidanceSign.Category == GuidanceSignCategory.Red ? "restricted" : guidanceSign.Category.ToString().ToLowerInvariant();
+        var stringCategory = guidanceSign.Category == PotionCategory.None ? "restricted" : guidanceSign.Category.ToString().ToLowerInvariant();
 
         string spriteName; 
         string prefix = spritePrefix;

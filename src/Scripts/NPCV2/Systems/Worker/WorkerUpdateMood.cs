@@ -55,8 +55,8 @@ public class WorkerUpdateMood : SystemBase
         int numEcstatic = 0;
 
         var gameTime = GetSingleton<GameTime>();
-        float roomRatingGlobalMod = Game.Mode.GetRoomRatingGlobalModifier();
-        float workerMoodGlobalMod = Game.Mode.GetWorkerMoodGlobalModifier();
+        float roomRatingGlobalMod = Stats.GetGlobalModifier(GlobalModifierType.RoomRating);
+        float workerMoodGlobalMod = Stats.GetGlobalModifier(GlobalModifierType.WorkerMood);
         float workerMoodGlobalContentMod = GetMoodModifiers(moodModifiers, Worker.MoodState.Content).modPerSecond;
         float secondsPerHour = GameManager.Config.timeManagement.secondsPerHour;
         float secondsPerDay = secondsPerHour * GameManager.Config.timeManagement.hoursPerDay;

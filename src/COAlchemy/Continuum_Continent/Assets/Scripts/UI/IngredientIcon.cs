@@ -322,7 +322,7 @@ public class IngredientIcon : MonoBehaviour, IPointerEnterHandler, IPointerExitH
             RectTransform iconRectTransform = (RectTransform)transform;
             Vector3 offset = new Vector3(iconRectTransform.sizeDelta.x / 2 + 8f, 0f, 0f);
 
-            if (!_ingredient.Processes.IsSet(IngredientProcess.CutCopper) || fullHoverEnabled)
+            if (!_ingredient.Processes.IsSet((int)IngredientProcessResult.CutCopper) || fullHoverEnabled)
             {
                 offset.x += iconRectTransform.sizeDelta.x / 2;
             }

@@ -18,8 +18,8 @@ public class WorkerInitMoodBreak : SystemBase {
     protected override void OnUpdate() {
 
         EntityCommandBuffer ecb = World.GetOrCreateSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
-        float minDuration = DataManager.BALANCING.NPC.WorkerDuration.Min;
-        float maxDuration = DataManager.BALANCING.NPC.WorkerDuration.Max;
+        float minDuration = GameManager.Config.workers.workerMoodBreakMinDurationHours * GameManager.Config.time.secondsPerGameHour;
+        float maxDuration = GameManager.Config.workers.workerMoodBreakMaxDurationHours * GameManager.Config.time.secondsPerGameHour;
         Random random = new Random((uint)(UnityEngine.Time.timeSinceLevelLoad * 100 + 12334));
         bool workerFit = false;
         MonoPrefabState monoPrefab = default;

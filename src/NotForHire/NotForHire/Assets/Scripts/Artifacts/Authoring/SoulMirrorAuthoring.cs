@@ -10,6 +10,10 @@ public partial struct SoulMirror : IComponentData
     {
     }
 
+    public struct State : ISystemStateComponentData
+    {
+    }
+
     public Entity OriginalWorker;
     public Entity ClonedWorker;
     public FixedString64 ClonedWorkerName;

@@ -1,0 +1,4 @@
+using Unity.Entities;
+
+// Tag: the content's variants differ by their sprite.
+public struct PrefabSpriteVariant : IComponentData { }

@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+// Event: production schematics need their processing machines filled in again.
+public struct UpdateProductionSchematics : IComponentData
+{
+}

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
-// Daily wage of a worker: the pay rate of the level of its main skill, scaled by that profession's modifier
-// (GameConfiguration.workers.workerPayRates).
+// Daily wage of a worker: the pay rate of the level of its main skill, scaled by that profession's modifier.
+// The rates are the scenario's (copied from GameConfiguration.workers.workerPayRates, or chosen for a custom scenario).
 public static class WorkerWagesManager
 {
     public static float GetWage(List<LedgerWorkerStatsSkills> skills)
@@ -18,7 +18,7 @@ public static class WorkerWagesManager
                 main = skill;
         }
 
-        var rates = GameManager.Config.workers.workerPayRates;
+        var rates = GameManager.Config.scenario.workerPayRates;
         return GetPayRate(rates, main.value) * GetProfessionModifier(rates, main.type);
     }
 

@@ -33,7 +33,7 @@ public class CustomerFindCashRegister : SystemBase {
         if (isSleepMode)
             return;
 
-        var queueOffset = GetSingleton<CustomerController.Settings>().QueueOffset;
+        var queueOffset = new float3(GameManager.Config.customers.cashRegisterQueueOffset, 0f, 0f);
         
         var registers = _cashRegisterQuery.ToEntityArray(Allocator.TempJob);
         var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
@@ -114,5 +114,6 @@ public class CustomerFindCashRegister : SystemBase {
             }).Run();
 
         registers.Dispose(Dependency);
+        deliveryData.Dispose(Dependency);
     }
 }

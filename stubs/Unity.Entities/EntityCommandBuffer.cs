@@ -6,14 +6,14 @@ using Unity.Jobs;
 
 namespace Unity.Entities
 {
+    public enum PlaybackPolicy
+    {
+        SinglePlayback,
+        MultiPlayback
+    }
+
     public struct EntityCommandBuffer : IDisposable
     {
-        public enum PlaybackPolicy
-        {
-            SinglePlayback,
-            MultiPlayback
-        }
-
         sealed class Recording
         {
             public readonly List<Action<EntityManager, Func<Entity, Entity>>> Commands = new List<Action<EntityManager, Func<Entity, Entity>>>();

@@ -393,12 +393,12 @@ public partial class Equipment
             var hasOperatorFromEntity = GetComponentDataFromEntity<HasOperator>(true);
             var workerDataFromEntity = GetComponentDataFromEntity<Worker.State>(true);
             var blocksFromEntity = GetBufferFromEntity<ProcessingBlock>(false);
-            var potionCrateSize = GetSingleton<GameState>().CrateSize;
+            var potionCrateSize = GameManager.Config.alchemy.potionCrateSize;
             var statData = RoomStat.GetLookupData(this, World);
             var bottlerFromEntity = GetComponentDataFromEntity<Bottler>(true);
             var contentFromEntity = GetBufferFromEntity<RoomContentEntry>();
             var traitFromEntity = GetBufferFromEntity<WorkerTraitEntry>();
-            var traitData = GetSingleton<GameState>().WorkerTraits;
+            var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
             var random = new Random(math.max(1u, (uint) World.Time.ElapsedTime));
             var productionFromEntity = GetComponentDataFromEntity<ProductionStatus>(true); //used for setting lastProducedOrderIndex when processing ends
 

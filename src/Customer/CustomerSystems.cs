@@ -48,7 +48,7 @@ public class CustomerExitShop : SystemBase
             if (entrances.Length == 0)
                 return;
 
-            if (exit.State != CustomerTaskExitShop.ExitState.NotStarted)
+            if (exit.State != CustomerTaskExitShop.ExitState.Starting)
             {
                 ecb.AddComponent(task.Owner, new NPC.CurrentTask() { Task = taskEntity });
                 ecb.AddComponent<NPCTask.Initialized>(taskEntity);
@@ -85,7 +85,7 @@ public class CustomerExitShop : SystemBase
 
             if (room != Entity.Null || distMin == Mathf.Infinity)
             {
-                actions.Add(new NPC.Action() { Type = NPC.ActionType.Move, TargetPosition = House.TileFloorToWorld(entrances[entranceIndex].Position), Flags = PathFinderFlags.IgnorePlayer });
+                actions.Add(new NPC.Action() { Type = NPC.ActionType.Move, TargetPosition = House.TileFloorToWorld(entrances[entranceIndex].Position), Flags = (int)PathFinderFlags.None });
             }
 
             exit.State = CustomerTaskExitShop.ExitState.MovingToEntrance;
@@ -112,16 +112,16 @@ public class CustomerExitShop : SystemBase
         }).Run();
 
         var customerConfig = GameManager.Config.customers;
-        var exitTriggerDistance = customerConfig.exitTriggerDistance;
+        var exitTriggerDistance = customerConfig.customerSpeechBubbleExitTriggerDistance;
         var ledger = GetSingletonEntity<Ledger>();
         var recordBuf = GetBuffer<CustomerRecord>(ledger);
         var gameTime = GetSingleton<GameTime>().Time;
         var happyCustomers = GetBuffer<RecentHappyCustomer>(ledger);
-        var maxHappy = customerConfig.maxHappyCustomers;
-        var bonus = customerConfig.happyCustomerBonus;
+        var maxHappy = GameManager.Config.resources.maxHappyCustomerTycoonPointsPerDay;
+        var bonus = GameManager.Config.resources.happyCustomerTycoonPointsBonus;
         int totalBonus = 0;
         var random = new Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
-        var drinkChance = customerConfig.drinkChance;
+        var drinkChance = customerConfig.customerDrinkAnimationChance;
 
         Entities
             .WithName("Customer_Check_Exit_Trigger")
@@ -197,7 +197,7 @@ public class CustomerExitShop : SystemBase
             SetSingleton(gameState);
         }
 
-        var spawnX = GameManager.Config.customers.spawnPosition.x;
+        var spawnX = GameManager.Tutorial.CustomerSpawnPosition();
 
         Entities
             .WithAll<NPCTask.Idle, NPCTask.Initialized>()

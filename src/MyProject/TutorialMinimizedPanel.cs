@@ -41,7 +41,7 @@ public class TutorialMinimizedPanel : MonoBehaviour
 
     public void SetupPositions(TutorialData.TutorialBark bark_, TutorialPanel panel)
     {
-        if (bark_.minimized == TutorialData.MinimizedPosition.Normal)
+        if (bark_.minimized == TutorialData.MinimizedPosition.DefaultPosition)
         {
             goalPanel.SetPosition(RectTransformPositions.BottomCenter);
             maximizeButtonSeparate.SetPosition(RectTransformPositions.BottomCenter);

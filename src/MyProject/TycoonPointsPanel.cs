@@ -61,14 +61,14 @@ public class TycoonPointsPanel : MonoBehaviour, IPointerEnterHandler, IPointerEx
 
         float pointsPerDay = UpdateTycoonPoints.CalculatePointsPerDay(ref bonuses);
 
-        text.Append(string.Format("{0} {1}\n", Localize.GetText("TycoonPoints/DailyGeneration"), (pointsPerDay + customers.Length).RoundToInt()));
+        text.Append(string.Format("{0} {1}\n", Localize.GetText("TycoonPoints/DailyGeneration"), Utils.RoundToInt(pointsPerDay + customers.Length)));
         if (bonuses.AdminSkill > 0)
         {
             string skillText = Localize.FormatText("TycoonPoints/ManagementSkill", bonuses.AdminSkill);
             text.AppendFormat("<color=#3d5727>    {0}</color>\n", skillText);
         }
 
-        int perks = bonuses.Perks.RoundToInt();
+        int perks = Utils.RoundToInt(bonuses.Perks);
         if (perks > 0)
         {
             string perksText = Localize.FormatText("TycoonPoints/Perks", perks);

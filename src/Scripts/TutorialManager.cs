@@ -1503,7 +1503,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
             }
             else if(id == "TB_01.12")
             {
-                if(GameManager.UIManager.notificationPanel.panelManager.State == NotificationPanelManager.NotificationPanelStates.maximized)
+                if(GameManager.UIManager.notificationPanel.panelManager.State == NotificationPanelManager.NotificationPanelStates.normal)
                 {
                     SetBarkGraphicState("TB_01.12", 0);
                 }

@@ -1549,5 +1549,19 @@ public partial class Inventory
 		public BufferFromEntity<FilterId> filterIds;
 		[ReadOnly]
 		public NativeHashMap<Guid, Guid> ingredientGroups;
+
+		// The inventory lookups as seen from the given system, for use inside its jobs.
+		public static LookupData Create(ComponentSystemBase system, bool isReadOnly = false)
+		{
+			return new LookupData
+			{
+				slots = system.GetBufferFromEntity<InventoryUnit>(isReadOnly),
+				holders = system.GetComponentDataFromEntity<InventoryHolder>(isReadOnly),
+				isLoadingPallet = system.GetComponentDataFromEntity<LoadingPallet>(true),
+				filters = system.GetBufferFromEntity<Filter>(true),
+				filterIds = system.GetBufferFromEntity<FilterId>(true),
+				ingredientGroups = system.World.GetExistingSystem<InitializeInventorySystem>().IngredientGroupCache
+			};
+		}
 	}
 }

@@ -131,7 +131,7 @@ public class CustomerKeyPotions
 
         foreach (Guid ingredientID in ingredients)
         {
-            foreach (var item in Database.GetItem<Ingredient>(ingredientID).Effects)
+            foreach (var item in Database.GetItem<Database.Ingredient>(ingredientID).Effects)
             {
                 effects.Add(item);
             }

@@ -169,7 +169,7 @@ public partial struct House : IComponentData
     {
         var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var roomGraph = World.DefaultGameObjectInjectionWorld.GetExistingSystem<RoomGraph>();
-        var entranceRooms = roomGraph.RoomsByType.GetValuesForKey((int)RoomType.Entrance);
+        var entranceRooms = roomGraph.RoomsByType.GetValuesForKey((int)RoomType.Shop);
         var path = new NativeList<PathNode>(Allocator.TempJob);
 
         float3 worldStartPos = new float3(pos.x, pos.y, 0);

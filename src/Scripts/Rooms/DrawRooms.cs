@@ -36,8 +36,8 @@ public partial class DrawRooms : SystemBase
 			.ForEach((Entity entity, in Room room) =>
 			{
 				var buildState = HasComponent<UnderConstruction>(entity)
-					? RoomBuildState.UnderConstruction
-					: RoomBuildState.Done;
+					? RoomBuildState.Building
+					: RoomBuildState.Built;
 				var id = GameManager.RoomManager.DrawRoom(room, buildState);
 				var ecb = EntityManager;
 				ecb.AddComponentData(entity, new RoomRendererState { RoomId = id });

@@ -90,7 +90,7 @@ public class QuestDeliveryPicker
                 if (unit.Type != InventoryUnitType.Item) {
                     continue;
                 }
-                if (!entityManager.HasComponent<Potion>(unit.ItemId.GetDefinition())) {
+                if (!entityManager.HasComponent<Potion>(Inventory.Database.GetUnit(unit.ItemId).entity)) {
                     continue;
                 }
 
@@ -100,12 +100,12 @@ public class QuestDeliveryPicker
                 }
 
                 // Check recipe and quality filter.
-                Potion potion = entityManager.GetComponentData<Potion>(unit.ItemId.GetDefinition());
+                Potion potion = entityManager.GetComponentData<Potion>(Inventory.Database.GetUnit(unit.ItemId).entity);
                 bool tagsOk = true;
 
                 // Check tags.
                 if (potionTags.Count > 0) {
-                    var tags2 = entityManager.GetBuffer<PotionAttribute>(unit.ItemId.GetDefinition());
+                    var tags2 = entityManager.GetBuffer<PotionAttribute>(Inventory.Database.GetUnit(unit.ItemId).entity);
                     foreach (PotionTag tag in potionTags) {
                         bool ok = false;
                         foreach (PotionAttribute tag2 in tags2) {
@@ -131,7 +131,7 @@ public class QuestDeliveryPicker
                 
                 // Custom filter type.
                 if (filterType != PotionFilterType.None) {
-                    filterOk = QuestPotionFilters.CheckFilter(filterType, unit.ItemId.GetDefinition());
+                    filterOk = QuestPotionFilters.CheckFilter(filterType, Inventory.Database.GetUnit(unit.ItemId).entity);
                 }
                 
                 // Basic filter.

@@ -824,7 +824,7 @@ public class QuestManager : MonoBehaviour, ISaveDataOwner
         rt.GetWorldCorners(corners);
         var local = (corners[0] + corners[1]) / 2 + new Vector3(-32, 0, 0);
         Vector2 localScreenPoint = RectTransformUtility.WorldToScreenPoint(null, local);
-        dirtyCast.anchoredPosition = localScreenPoint.ScreenPointToReference();
+        dirtyCast.anchoredPosition = UIHelpers.ScreenPointToReference(localScreenPoint);
         GameManager.UIManager.ShowModalDimmer(true);
         
         if (loanPayment)

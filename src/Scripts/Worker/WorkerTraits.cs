@@ -166,7 +166,7 @@ public class WorkerTraits
             _globalTraits.Add((int)WorkerTrait.Organizer);
             _globalTraits.Add((int)WorkerTrait.Contractor);
             _globalTraits.Add((int)WorkerTrait.Tyrant);
-            _globalTraits.Add((int)WorkerTrait.Hypeman);
+            _globalTraits.Add((int)WorkerTrait.Motivator);
             _globalTraits.Add((int)WorkerTrait.Charismatic);
         }
 

@@ -160,7 +160,7 @@ public struct AlchemyLab : IComponentData
         {
             var ecb = new EntityCommandBuffer(Allocator.TempJob);
             var phaseBuffer = GetSingletonBuffer<WorkPhaseStatus>();
-            var statsData = RecalculateRoomStats.Lookup.Create(this);
+            var statsData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var globalModifiers = GetSingletonBuffer<Stats.GlobalModifier>();
             Entities.WithName("Start_Alchemy_Labs").WithAll<Equipment.HasOperator>().WithNone<PlannedForConstruction, UnderConstruction, Equipment.Disabled>().WithNone<Equipment.WaitingForInput, MultiPhaseEquipment.Operating>().WithStoreEntityQueryInField(ref _query).ForEach((Entity entity,
                 ref MultiPhaseEquipment equipment,
@@ -262,10 +262,10 @@ public struct AlchemyLab : IComponentData
         {
             var ecb = new EntityCommandBuffer(Allocator.TempJob);
             var phaseBuffer = GetSingletonBuffer<WorkPhaseStatus>();
-            var statData = RecalculateRoomStats.Lookup.Create(this);
+            var statData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var gameState = GetSingleton<GameState>();
             var random = gameState.Random;
-            var serial = gameState.InventorySerial;
+            var serial = gameState.SerialNumber;
             var inventoryFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();
             var slotsFromEntity = GetBufferFromEntity<InventoryUnit>();
             Entities.WithStoreEntityQueryInField(ref _query).ForEach((Entity entity, ref AlchemyLab lab, ref MultiPhaseEquipment equipment, ref Equipment.ProductionStatus productionStatus,
@@ -314,7 +314,7 @@ public struct AlchemyLab : IComponentData
                 ecb.RemoveComponent<WorkPhaseReady>(entity);
             }).Run();
 
-            gameState.InventorySerial = serial;
+            gameState.SerialNumber = serial;
             gameState.Random = random;
             SetSingleton(gameState);
 

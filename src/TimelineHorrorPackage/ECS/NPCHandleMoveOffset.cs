@@ -27,7 +27,7 @@ public class NPCHandleMoveOffset : SystemBase
         Entities.WithStoreEntityQueryInField(ref _query).ForEach(
             (Entity entity, ref NPCMoveOffset move, ref Translation translation) =>
             {
-                if (move.State == NPCMoveOffset.MoveState.Starting)
+                if (move.State == NPCMoveOffset.MoveState.None)
                 {
                     GameEvent.Create(ecb, new AnimationChange()
                     {

@@ -13,6 +13,8 @@ public class SpriteButton : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
     public Action OnPointerEnter;
     public Action OnPointerExit;
 
+    public bool IsHovered { get; private set; }
+
     void IPointerClickHandler.OnPointerClick(PointerEventData eventData)
     {
         if (enabled)
@@ -23,6 +25,7 @@ public class SpriteButton : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
     {
         if (!enabled)
             return;
+        IsHovered = true;
         if (spriteRenderer != null)
             spriteRenderer.color = hoverOnColor;
         OnPointerEnter?.Invoke();
@@ -30,6 +33,7 @@ public class SpriteButton : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
 
     void IPointerExitHandler.OnPointerExit(PointerEventData eventData)
     {
+        IsHovered = false;
         if (spriteRenderer != null)
             spriteRenderer.color = hoverOffColor;
         OnPointerExit?.Invoke();

@@ -122,7 +122,7 @@ public class LedgerWorkerStats
 
         skills = new List<LedgerWorkerStatsSkills>();
         DynamicBuffer<Worker.Skill> skillsData = entityManager.GetBuffer<Worker.Skill> (entity);
-        for (int i = 0 ; i < (int)(Worker.SkillType.Count) ; i++)
+        for (int i = 0 ; i < Worker.NumSkills ; i++)
         {
             skills.Add(new LedgerWorkerStatsSkills((Worker.SkillType)i, skillsData[i].Value));
         }
@@ -162,7 +162,7 @@ public class LedgerWorkerStats
 
             if(rand >= currentTemp && rand < currentTemp + template.SpawnChance)
             {
-                for(int j = 0; j < (int)(Worker.SkillType.Count); j++)
+                for(int j = 0; j < Worker.NumSkills; j++)
                 {
                     bool foundStartingValue = false;
 
@@ -228,7 +228,7 @@ public class LedgerWorkerStats
                 else if(traits.Contains(WorkerTrait.Tough))
                     staminaMin = staminaMax - ((staminaMax - staminaMin) * 0.2f);
 
-                values = new LedgerWorkerStatsValues(staminaMin.RoundToInt(), staminaMax.RoundToInt());
+                values = new LedgerWorkerStatsValues(Utils.RoundToInt(staminaMin), Utils.RoundToInt(staminaMax));
 
                 values.wage = WorkerWagesManager.GetWage(skills);
                 
@@ -368,7 +368,7 @@ public class LedgerWorkerStats
         skills = new List<LedgerWorkerStatsSkills>();
         traits = new List<WorkerTrait>();
 
-        for(int i = 0; i < (int)(Worker.SkillType.Count); i++)
+        for(int i = 0; i < Worker.NumSkills; i++)
         {
             bool foundStartingValue = false;
 
@@ -404,7 +404,7 @@ public class LedgerWorkerStats
         else if(traits.Contains(WorkerTrait.Tough))
             staminaMin = staminaMax - ((staminaMax - staminaMin) * 0.2f);
 
-        values = new LedgerWorkerStatsValues(staminaMin.RoundToInt(), staminaMax.RoundToInt());
+        values = new LedgerWorkerStatsValues(Utils.RoundToInt(staminaMin), Utils.RoundToInt(staminaMax));
 
         values.wage = WorkerWagesManager.GetWage(skills);
 

@@ -274,6 +274,7 @@ public class GameConfiguration : ScriptableObject
         public float StaminaMultiplier;
         public float XPGainMultiplier;
         public int WorkloadModifier;
+        public float modPerSecond;
     }
 
     [Serializable]

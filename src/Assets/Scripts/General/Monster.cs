@@ -158,7 +158,7 @@ public struct Monster : IComponentData
 			if (roomKVP.Value.IsStaircase)
 				continue;
 
-			if (roomKVP.Value.Type == RoomType.FacadeStreet ||
+			if (roomKVP.Value.Type == RoomType.Arboretum ||
 			    roomKVP.Value.Type == RoomType.Shop ||
 			    roomKVP.Value.Type == RoomType.CrewQuarters ||
 			    roomKVP.Value.Type == RoomType.AlchemyLab ||

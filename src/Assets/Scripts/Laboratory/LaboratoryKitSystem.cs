@@ -37,7 +37,7 @@ public struct LaboratoryKit : IComponentData
         {
             var phaseBuffer         = EntityManager.GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
             var globalModifiers     = EntityManager.GetBuffer<Stats.GlobalModifier>(GetSingletonEntity<GameState>());
-            var statsData           = World.GetExistingSystem<RecalculateRoomStats>().GetLookupData();
+            var statsData           = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var ecb                 = new EntityCommandBuffer(Allocator.TempJob);
             var time                = GetSingleton<GameTime>().Truce;
             Entities

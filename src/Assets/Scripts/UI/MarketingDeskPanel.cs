@@ -262,8 +262,8 @@ public class MarketingDeskPanel : EquipmentPanel, IHideable
 
     void ShowIngredients()
     {
-        List<Ingredient> ingredients = Database
-            .GetItems<Ingredient>()
+        List<Database.Ingredient> ingredients = Database
+            .GetItems<Database.Ingredient>()
             .OrderBy(i => i.LocalizedName)
             .ToList();
 
@@ -276,7 +276,7 @@ public class MarketingDeskPanel : EquipmentPanel, IHideable
             if(data == null)
             {
                 data = new LedgerIngredientData(new Ingredient(ingredients[i].Id, Array.Empty<IngredientProcessResult>()), ingredients[i].LocalizedName, 0, 0);
-                data.ingredientGroup = Database.GetItem<IngredientGroup>(ingredients[i].GroupId).LocalizedName;
+                data.ingredientGroup = Database.GetItem<Database.IngredientGroup>(ingredients[i].GroupId).LocalizedName;
             }
             elementData[i + 1] = new MarketingIngredientListElement.Data(i + 1, data);
         }

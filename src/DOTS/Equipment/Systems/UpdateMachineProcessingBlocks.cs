@@ -89,9 +89,9 @@ public class UpdateMachineProcessingBlocks : SystemBase
 
 	protected override void OnUpdate()
 	{
-		var moodModifiers = WorkerUpdateMood.GetModifiers();
+		var moodModifiers = World.GetExistingSystem<WorkerUpdateMood>().moodModifiers;
 		var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
-		var traitData = WorkerTraits.TraitData;
+		var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
 		
 		var underConstructionFromEntity = GetComponentDataFromEntity<UnderConstruction>(true);
 		var requiredSkillFromEntity = GetComponentDataFromEntity<RequiredSkill>(true);
@@ -107,7 +107,7 @@ public class UpdateMachineProcessingBlocks : SystemBase
 		var statusIconFromEntity = GetComponentDataFromEntity<NPCStatusIcon>(true);
 		var operatorWorkloadBonusFromEntity = GetComponentDataFromEntity<OperatorWorkloadBonus>(true);
 		
-		var statsData = RecalculateRoomStats.GetLookupData(this);
+		var statsData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
 		
 		var contentFromEntity = GetBufferFromEntity<RoomContentEntry>(false);
 		Guid emptyGuid = new Guid();
@@ -151,7 +151,7 @@ public class UpdateMachineProcessingBlocks : SystemBase
 					WorkerTraits.GetValues(traitData, traitBuffer, WorkerTrait.Constructor, out var buffFlat, out var buffMultiplier);
 					buffLevel += (int)buffFlat;
 					trait = WorkerTrait.Constructor;
-				}else if (skillType == Worker.SkillType.Handling && laboratory.HasComponent(machineEntity))
+				}else if (skillType == Worker.SkillType.Alchemy && laboratory.HasComponent(machineEntity))
 				{
 					WorkerTraits.GetValues(traitData, traitBuffer, WorkerTrait.Scholar, out var buffFlat, out var buffMultiplier);
 					buffLevel += (int)buffFlat;

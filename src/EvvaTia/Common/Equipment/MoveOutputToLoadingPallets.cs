@@ -18,7 +18,7 @@ public class MoveOutputToLoadingPallets : SystemBase
 
     protected override void OnUpdate()
     {
-        var data = Inventory.CreateLookupData(this);
+        var data = Inventory.LookupData.Create(this);
         var ecb = World.GetExistingSystem<EquipmentSystemCommandBufferSystem>().CreateCommandBuffer();
 
         Entities

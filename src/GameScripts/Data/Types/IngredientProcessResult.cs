@@ -45,5 +45,13 @@ public enum IngredientProcessResult
 	/// <summary>
 	/// The processing step refined the ingredient.
 	/// </summary>
-	Refine
+	Refine,
+	/// <summary>
+	/// The processing step split the ingredient in 2 through the middle.
+	/// </summary>
+	SplitMiddle,
+	/// <summary>
+	/// The processing step duplicated the ingredient's left/top half.
+	/// </summary>
+	DuplicateLeftTop
 }

@@ -20,7 +20,7 @@ public class WorkerBanishTrackBottle : SystemBase
 
     protected override void OnUpdate()
     {
-        var ecb = GameManager.BeginECBChunk();
+        var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         Entities
             .WithStoreEntityQueryInField(ref _query)
             .WithName("WorkerBanishTrackBottle")
@@ -58,6 +58,6 @@ public class WorkerBanishTrackBottle : SystemBase
             .WithoutBurst()
             .ScheduleParallel();
 
-        GameManager.AddJobHandleForProducer(this.Dependency);
+        World.GetExistingSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(this.Dependency);
     }
 }

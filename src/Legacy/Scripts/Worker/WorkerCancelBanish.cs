@@ -13,9 +13,9 @@ public class WorkerCancelBanish : SystemBase
 
     protected override void OnUpdate()
     {
-        var ecb = GameManager.BeginECBChunk();
+        var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         var data = Inventory.LookupData.Create(this, true);
-        var warehouseInventories = GameManager.RoomManager.GetWarehouseInventories();
+        var warehouseInventories = World.GetExistingSystem<NPCDeliverItems>().warehouseInventoriesQuery.ToEntityArray(Unity.Collections.Allocator.TempJob);
         Entities
             .WithName("WorkerCancelBanish")
             .WithStoreEntityQueryInField(ref _query)
@@ -41,6 +41,6 @@ public class WorkerCancelBanish : SystemBase
             .WithDisposeOnCompletion(warehouseInventories)
             .ScheduleParallel();
 
-        GameManager.AddJobHandleForProducer(this.Dependency);
+        World.GetExistingSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(this.Dependency);
     }
 }

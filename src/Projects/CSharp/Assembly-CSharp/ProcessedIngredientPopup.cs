@@ -72,7 +72,7 @@ public class ProcessedIngredientPopup : MonoBehaviour, IHideable
         starter.OnDragStarted = OnDragStarted;
 
         var text = go.transform.Find("Details").GetComponent<TextMeshProUGUI>();
-        if (processResult == IngredientProcessResult.Invalid)
+        if (processResult == IngredientProcessResult.None)
         {
             text.text = Localize.GetText("Process_Unprocessed");
         }

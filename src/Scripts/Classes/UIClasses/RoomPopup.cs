@@ -139,7 +139,7 @@ public class RoomPopup : MonoUIPanel, IHideable
 
         var roomName = Localize.GetText(RoomManager.GetRoomName(_room.room.Type).ToString());
         string roomSizeText = $"({r.Bounds.size.x - 2} x {r.Bounds.size.y - 2})";
-        if (_room.room.Type != RoomType.Ceiling && _room.roomEntity != Entity.Null && em.HasComponent<PrefabInstanceId>(_room.roomEntity))
+        if (_room.room.Type != RoomType.None && _room.roomEntity != Entity.Null && em.HasComponent<PrefabInstanceId>(_room.roomEntity))
         {
             int count = em.GetComponentData<PrefabInstanceId>(_room.roomEntity).Id;
             title.text = $"{roomName} {count.ToString()} {roomSizeText}";
@@ -203,7 +203,7 @@ public class RoomPopup : MonoUIPanel, IHideable
         _room.room.BackgroundId = bgName;
         em.SetComponentData(roomEntity, _room.room);
 
-        var buildstate = em.HasComponent<UnderConstruction>(roomEntity) ? RoomBuildState.UnderConstruction : RoomBuildState.Placed;
+        var buildstate = em.HasComponent<UnderConstruction>(roomEntity) ? RoomBuildState.Building : RoomBuildState.Built;
         if (_room.roomId == -1)
         {
             _room.roomId = em.GetComponentData<RoomRendererState>(roomEntity).RoomId;

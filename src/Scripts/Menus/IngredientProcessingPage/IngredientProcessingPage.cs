@@ -208,7 +208,7 @@ public class IngredientProcessingPage : MonoBehaviour
                 }
                 else if (processResult == IngredientProcessResult.Refine)
                 {
-                    if (_ingredient.Processes.IsSet((int)IngredientProcessResult.DuplicateLeftTop) == false && _ingredient.GetSplit() == IngredientSplit.NoSplit)
+                    if (_ingredient.Processes.IsSet((int)IngredientProcessResult.DuplicateLeftTop) == false && _ingredient.GetSplit() == IngredientSplit.None)
                     {
                         buttonState = IngredientProcessButton.ButtonState.Disabled;
                     }
@@ -320,7 +320,7 @@ public class IngredientProcessingPage : MonoBehaviour
         }
         else
         {
-            if (process.ToSplit() != IngredientSplit.NoSplit && _ingredient.Processes.IsSet((int)process) == false)
+            if (process.ToSplit() != IngredientSplit.None && _ingredient.Processes.IsSet((int)process) == false)
             {
                 _ingredient.Processes.SetBits((int)IngredientProcessResult.SplitLeft, false);
                 _ingredient.Processes.SetBits((int)IngredientProcessResult.SplitRight, false);

@@ -278,19 +278,19 @@ public struct Cultivator : IComponentData
 
         protected override void OnUpdate()
         {
-            var ingredientGroupCache = Database.IngredientGroupCache;
+            var ingredientGroupCache = World.GetExistingSystem<Database.DatabaseSystem>().ingredientGroupCache;
 
             var statData = new RecalculateRoomStats.LookupData(this);
             var random = World.GetExistingSystem<RandomSystem>().GetUniqueRandom();
 
-            var cropSizeBonusChance = GetSingleton<GameState>().baseHarvestCropSizeBonusChance;
+            var cropSizeBonusChance = GameManager.Config.economy.cropSizeBonusChance;
             var shroomsId = GetSingleton<WorkerConfig>().shroomsId;
-            var shroomsCropSizeBonusChance = GetSingleton<GameState>().shroomsCropSizeBonusChance;
+            var shroomsCropSizeBonusChance = GameManager.Config.economy.shroomsCropSizeBonusChance;
 
             var traitData = GetSingleton<WorkerConfig>().traitData;
-            var workerTraitCropSizeBonusChance = GetSingleton<GameState>().workerTraitCropSizeBonusChance;
+            var workerTraitCropSizeBonusChance = GameManager.Config.economy.workerTraitCropSizeBonusChance;
             var herbsId = GetSingleton<WorkerConfig>().herbsId;
-            var herbsCropSizeBonusChance = GetSingleton<GameState>().herbsCropSizeBonusChance;
+            var herbsCropSizeBonusChance = GameManager.Config.economy.herbsCropSizeBonusChance;
             
             var serial = World.GetOrCreateSystem<UniqueSerialNumberSystem>().GetSerialSync();
             var inventoryHolderFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();

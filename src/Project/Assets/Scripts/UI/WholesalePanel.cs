@@ -98,13 +98,13 @@ public class WholesalePanel : MonoUIPanel, IHideable
             _orders.Add(order);
 
         var commonIngredients = Database
-            .GetItems<Ingredient>()
+            .GetItems<Database.Ingredient>()
             .Where(i => i.GroupId == _selectedGroup && i.Rarity == IngredientRarity.Common)
             .OrderBy(i => i.LocalizedName)
             .ToList();
 
         var rareIngredients = Database
-            .GetItems<Ingredient>()
+            .GetItems<Database.Ingredient>()
             .Where(i => i.GroupId == _selectedGroup && i.Rarity == IngredientRarity.Rare)
             .OrderBy(i => i.LocalizedName)
             .ToList();
@@ -118,10 +118,10 @@ public class WholesalePanel : MonoUIPanel, IHideable
         FillCategory(rareCategory.transform, _selectedGroup, true, rareIngredients);
     }
 
-    private void FillCategory(Transform category, System.Guid groupId, bool rare, List<Ingredient> ingredients)
+    private void FillCategory(Transform category, System.Guid groupId, bool rare, List<Database.Ingredient> ingredients)
     {
         TextMeshProUGUI title = category.Find("TitleBackground/CategoryTitle").GetComponent<TextMeshProUGUI>();
-        IngredientGroup group = Database.GetItem<IngredientGroup>(groupId);
+        Database.IngredientGroup group = Database.GetItem<Database.IngredientGroup>(groupId);
         string rareText = rare ? Localize.GetText("UI/Wholesalers/Rare") : Localize.GetText("UI/Wholesalers/Common");
         title.text = $"{group.LocalizedName} - {rareText}";
         
@@ -161,9 +161,9 @@ public class WholesalePanel : MonoUIPanel, IHideable
 
         EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
 
-        var groups = Database.GetItems<IngredientGroup>();
+        var groups = Database.GetItems<Database.IngredientGroup>();
         
-        foreach (IngredientGroup group in groups)
+        foreach (Database.IngredientGroup group in groups)
         {
             Toggle toggle = Instantiate(ingredientGroupButtonPrefab).GetComponent<Toggle>();
             string iconName = "icon-" + group.ShortName;

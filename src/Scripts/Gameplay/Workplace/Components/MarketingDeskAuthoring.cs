@@ -82,13 +82,13 @@ public class MarketingDeskAuthoring : MonoBehaviour, IConvertGameObjectToEntity
         dstManager.AddComponentData(entity, new MonoPrefab { AssetId = assetGuid });
 
         // Construction
-        var group = gameObject.name.StartsWith("Artifact_") || gameObject.name.Contains("RitualTable") ? ConstructionDataGroup.Artifact : ConstructionDataGroup.Other;
+        var group = gameObject.name.StartsWith("Artifact_") || gameObject.name.Contains("RitualTable") ? ConstructionDataGroup.Artifacts : ConstructionDataGroup.Office;
         dstManager.AddComponentData(entity, new ConstructionData
         { 
             Id = GetComponent<EntityPrefabId>().Id,
             Group = group,
-            ContentType = salesDesk ? RoomContentType.MarketingDeskSales : RoomContentType.MarketingDesk,
-            AllowedRoomTypes = salesDesk ? RoomType.Sales : RoomType.MarketingRoom,
+            ContentType = salesDesk ? RoomContentType.Sales : RoomContentType.Marketing,
+            AllowedRoomTypes = salesDesk ? RoomType.Sales : RoomType.Marketing,
             Cost = cost,
             Size = size,
             Workload = buildTime,

@@ -40,7 +40,7 @@ public class WorkerUpdateMood : SystemBase
     public static GameConfiguration.WorkerMoodModifiers GetMoodModifiers(NativeArray<GameConfiguration.WorkerMoodModifiers> modifiers, Worker.MoodState state)
     {
         // Content mood uses the modifiers at index 2. All others are offset by -1.
-        if (state == Worker.MoodState.Content)
+        if (state == Worker.MoodState.Neutral)
         {     
             return modifiers[2];
         }
@@ -57,17 +57,17 @@ public class WorkerUpdateMood : SystemBase
         var gameTime = GetSingleton<GameTime>();
         float roomRatingGlobalMod = Game.Mode.GetRoomRatingGlobalModifier();
         float workerMoodGlobalMod = Game.Mode.GetWorkerMoodGlobalModifier();
-        float workerMoodGlobalContentMod = GetMoodModifiers(moodModifiers, Worker.MoodState.Content).modPerSecond;
-        float secondsPerHour = GameManager.Config.timeManagement.secondsPerHour;
-        float secondsPerDay = secondsPerHour * GameManager.Config.timeManagement.hoursPerDay;
-        float promotionReadyPenalty = GameManager.Config.workers.promotionAvailablelMoodChange;
-        float promotionReadyMaxPenalty = GameManager.Config.workers.promotionAvailablelMaximum;
+        float workerMoodGlobalContentMod = GetMoodModifiers(moodModifiers, Worker.MoodState.Neutral).modPerSecond;
+        float secondsPerHour = GameManager.Config.time.secondsPerGameHour;
+        float secondsPerDay = secondsPerHour * GameManager.Config.time.gameHoursPerDay;
+        float promotionReadyPenalty = GameManager.Config.workers.workerNotPromotedMoodPenaltyPerDay;
+        float promotionReadyMaxPenalty = GameManager.Config.workers.workerNotPromotedMaxMoodPenalty;
 
         NativeArray<float> levelPenalties = moodPenaltiesPerLevel;
-        float resistanceStart = GameManager.Config.workers.resistanceMoodStart;
-        float resistanceRange = GameManager.Config.workers.resistanceMoodRange;
-        float resistanceMax = GameManager.Config.workers.resistanceMax;
-        var traitData = WorkerTraits.TraitData;
+        float resistanceStart = GameManager.Config.workers.moodResistanceStartPoint;
+        float resistanceRange = GameManager.Config.workers.moodResistanceEndPoint - GameManager.Config.workers.moodResistanceStartPoint;
+        float resistanceMax = GameManager.Config.workers.moodResistanceMax;
+        var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
 
         Entities
         .WithName("Worker_Update_Mood")

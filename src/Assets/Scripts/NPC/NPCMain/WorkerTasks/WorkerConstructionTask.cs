@@ -41,13 +41,13 @@ public class WorkerConstructionTask : SystemBase
                     var b = GetComponentDataFromEntity<Room>(true)[construct.Target].Bounds;
                     // Walk into the room
                     var pos = new Vector3Int(random.NextInt(b.xMin + 1, b.xMax - 2), b.y + 1, 0);
-                    actions.Add(new NPC.Action { Type = NPC.ActionType.Move, TargetPosition = House.TileFloorToWorld(pos), Flags = NPC.ActionFlag.ExactTarget } );
+                    actions.Add(new NPC.Action { Type = NPC.ActionType.Move, TargetPosition = House.TileFloorToWorld(pos), Flags = (int)PathFinderFlags.DontSnap } );
                     // .. and construct on spot
                 }
                 else
                 {
                     // it is a not-room (Stairs, Well etc) that needs a direct construction.
-                    actions.Add(new NPC.Action { Type = NPC.ActionType.Move, Target1 = construct.Target, Flags = NPC.ActionFlag.ExactTarget });
+                    actions.Add(new NPC.Action { Type = NPC.ActionType.Move, Target1 = construct.Target, Flags = (int)PathFinderFlags.DontSnap });
                     ecb.AddBuffer<Equipment.BaseProcessingBlock>(taskEntity);
                     ecb.AddBuffer<Equipment.ProcessingBlock>(taskEntity);
 

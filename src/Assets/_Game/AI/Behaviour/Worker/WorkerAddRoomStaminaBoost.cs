@@ -13,7 +13,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 			RequireForUpdate(_query);
 		}
 		protected override void OnUpdate() {
-			var statsData = RecalculateRoomStats.GetLookupData(this, Allocator.TempJob);
+			var statsData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
 			var minStamina = 0f;
 			var ecb = World.GetExistingSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
 			var traitLookup = GetBufferFromEntity<WorkerTraitEntry>(true);

@@ -19,7 +19,7 @@ public class WorkerInitBanishMonster : SystemBase
     {
         var allInventories = _query.ToEntityArray(Allocator.TempJob);
 
-        var data = Inventory.PrepareLookupData(this);
+        var data = Inventory.LookupData.Create(this);
 
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
         Entities

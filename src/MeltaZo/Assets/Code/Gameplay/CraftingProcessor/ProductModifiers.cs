@@ -28,7 +28,7 @@ public struct ProductModifiers : IComponentData
 		Entity entity = GameManager.Singletons.GetEntity<ProductModifiers>();
 
 		float result = 0;
-		Ingredient ingredient = GetItem<Ingredient>(itemId);
+		Database.Ingredient ingredient = GetItem<Database.Ingredient>(itemId);
 
 		var ingredientSupplyModifierBuffer = entityManager.GetBuffer<IngredientSupplyModifier>(entity);
 		foreach (IngredientSupplyModifier modifier in ingredientSupplyModifierBuffer)

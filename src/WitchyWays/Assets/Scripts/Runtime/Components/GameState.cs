@@ -16,6 +16,7 @@ public struct GameState : IComponentData {
     public float LastCustomerSpawnTime;
     public float LastClientGroupsUpdateTime;
     public int SerialNumber;
+    public Random Random;
 
     public ShopBranding Branding;
 
@@ -45,7 +46,8 @@ public struct GameState : IComponentData {
             Credits = GameManager.Config.economy.startingCredits,
             TycoonPoints = GameManager.Config.resources.initialTycoonPoints,
             ArcanePower = GameManager.Config.alchemy.baseArcanePower,
-            QuestTriggerPercentage = GameManager.Config.quests.initialQuestTriggerPercentage
+            QuestTriggerPercentage = GameManager.Config.quests.initialQuestTriggerPercentage,
+            Random = new Random((uint)UnityEngine.Random.Range(1, int.MaxValue))
         });
         manager.AddComponentData(entity, new DebugName {
             Value = "Game State"

@@ -134,12 +134,12 @@ public class AlchemyCauldron
 		}
 		else if (Mathf.Abs(elementBalance) > Mathf.Abs(coreBalance))
 		{
-			_recipe.Element = elementBalance > 0 ? PotionEffect.Vulcan : PotionEffect.Frost;
+			_recipe.Element = elementBalance > 0 ? PotionEffect.Fire : PotionEffect.Water;
 			_recipe.NumActiveElement = Math.Abs(elementBalance);
 		}
 		else
 		{
-			_recipe.Element = coreBalance > 0 ? PotionEffect.Ether : PotionEffect.Quake;
+			_recipe.Element = coreBalance > 0 ? PotionEffect.Aether : PotionEffect.Earth;
 			_recipe.NumActiveElement = Math.Abs(coreBalance);
 		}
 

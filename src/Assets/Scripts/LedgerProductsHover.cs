@@ -171,7 +171,7 @@ public class LedgerProductsHover : MonoBehaviour, IHideable {
             foreach (RoomContent.GlobalStatModifier statMod in buffer) {
                 if (statMod.Stat == StatType.Appeal &&
                     (statMod.BaseRecipeId == Guid.Empty || statMod.BaseRecipeId == potion.BaseRecipeId) &&
-                    (statMod.Category == PotionCategory.Undefined || statMod.Category == potion.Category)
+                    (statMod.Category == PotionCategory.None || statMod.Category == potion.Category)
                     ) {
                     string key;
                     MonoPrefab prefab = _entityManager.GetComponentData<MonoPrefab>(statModEntity);

@@ -8,5 +8,6 @@ public enum RoomConstructionState
 	Invalid,
 	Inaccessible,
     Removed,
-    OutOfBounds
+    OutOfBounds,
+    Dirty
 }

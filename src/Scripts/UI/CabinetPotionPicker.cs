@@ -262,7 +262,7 @@ public class CabinetPotionPicker : MonoUIPanel, IHideable
                 if (AllowedBaseRecipes != null && !AllowedBaseRecipes.Contains(potion.BaseRecipeId))
                     continue;
                 
-                if (filter != null && filter.ActiveFilter != PotionCategory.NONE && potion.Category != filter.ActiveFilter)
+                if (filter != null && filter.ActiveFilter != PotionCategory.None && potion.Category != filter.ActiveFilter)
                     continue;
                 
                 var element = Instantiate(elementPrefab,elementLayout).transform.GetComponent<CabinetListElement>();

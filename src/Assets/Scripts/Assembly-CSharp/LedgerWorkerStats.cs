@@ -264,7 +264,7 @@ public class LedgerWorkerStats
     {
         List<int> dlcs = GameManager.DLCManager.GetEnabledDLCs();
         return (
-            from s in Database.Database.GetItems<WorkerSkin>()
+            from s in Database.GetItems<WorkerSkin>()
             where !s.SpecialUse && (s.RequiredDLC == -1 || dlcs.Contains(s.RequiredDLC))
             select s.SkinName
         ).ToList();

@@ -451,7 +451,7 @@ public class RoomBuilder : MonoBehaviour
             else
             {
                 _rooms[roomId].isRemoved = !_rooms[roomId].isRemoved;
-                GameManager.RoomManager.SetRoomConstructionState(roomId, _rooms[roomId].isRemoved ? RoomConstructionState.Unplanned : RoomConstructionState.Valid, false);
+                GameManager.RoomManager.SetRoomConstructionState(roomId, _rooms[roomId].isRemoved ? RoomConstructionState.Removed : RoomConstructionState.Valid, false);
             }
         }
 

@@ -39,7 +39,7 @@ public struct LaboratoryKit : IComponentData
             var globalModifiers     = EntityManager.GetBuffer<Stats.GlobalModifier>(GetSingletonEntity<GameState>());
             var statsData           = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var ecb                 = new EntityCommandBuffer(Allocator.TempJob);
-            var time                = GetSingleton<GameTime>().Truce;
+            var time                = GetSingleton<GameTime>().Time;
             Entities
                 // Find all Laboratory Kits that are not being assembled and are not already operating
                 .WithNone<MultiPhaseEquipment.Operating, PlannedForConstruction, UnderConstruction>()

@@ -80,7 +80,7 @@ public partial class NPCHandleItemsSystem : SystemBase {
                             // remove the 'fetching pending' logic
                             if (GetComponentDataFromEntity<NPCTaskDeliver>(true).HasComponent(taskEntity)) {
                                 var deliver = GetComponentDataFromEntity<NPCTaskDeliver>(true)[taskEntity];
-                                deliver.State &= ~NPCTaskDeliver.DeliveryState.FetchPending;
+                                deliver.State &= ~NPCTaskDeliver.DeliveryState.HasItem;
                                 ecb.SetComponent(taskEntity, deliver);
                             }
 
@@ -158,7 +158,7 @@ public partial class NPCHandleItemsSystem : SystemBase {
                         {
                             Debug.Log($"put item: item disappeared?? {task.Owner} {taskEntity}");
 
-                            deliver.State &= ~NPCTaskDeliver.DeliveryState.FetchPending;
+                            deliver.State &= ~NPCTaskDeliver.DeliveryState.HasItem;
 
                             // remove the task components so that a task will be created again
                             ecb.RemoveComponent<NPCActionPutItem>(taskEntity);
@@ -186,7 +186,7 @@ public partial class NPCHandleItemsSystem : SystemBase {
                     Debug.Log($"{npcState.Inventory} {putItem.ToInventory} {putItem.Item.ItemId}");
 
                     // retry the delivery from scratch
-                    deliver.State &= ~NPCTaskDeliver.DeliveryState.Delivering;
+                    deliver.State &= ~NPCTaskDeliver.DeliveryState.HasDestination;
 
                     // remove the task components so that a task will be created again
                     ecb.RemoveComponent<NPCActionPutItem>(taskEntity);

@@ -105,7 +105,7 @@ public class MarketingDeskPanel : EquipmentPanel, IHideable
                 continue;
             }
 
-            OfficeDeskType desk = campaignDesk.DeskType == OfficeDeskType.All ? OfficeDeskType.Marketing : campaignDesk.DeskType;
+            OfficeDeskType desk = campaignDesk.DeskType == (OfficeDeskType.Marketing | OfficeDeskType.Sales) ? OfficeDeskType.Marketing : campaignDesk.DeskType;
 
             // if there is no DB config given for DeskType, assume its for Marketing
             bool validDeskType = (desk & action.DeskType) != 0;

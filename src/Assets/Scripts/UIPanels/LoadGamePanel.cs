@@ -172,7 +172,7 @@ public class LoadGamePanel : MonoUIPanel, IHideable
 
     public void GameLoaded(SaveManager.LoadGameResult result)
     {
-        if (result.Result == SaveManager.LoadGameResult.ResultType.Ok)
+        if (result.Result == SaveManager.Result.Ok)
         {
             GameManager.UIManager.ledgerPanel.ResetLedger();
             

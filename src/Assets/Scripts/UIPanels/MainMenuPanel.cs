@@ -298,7 +298,7 @@ public class MainMenuPanel : MonoBehaviour
     
     void OnGameLoaded(SaveManager.LoadGameResult result)
     {
-        if (result.Result == SaveManager.LoadGameResult.ResultType.Ok)
+        if (result.Result == SaveManager.Result.Ok)
         {
             Hide(false, true);
         }

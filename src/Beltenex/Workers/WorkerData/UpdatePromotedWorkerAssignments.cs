@@ -12,8 +12,9 @@ public class UpdatePromotedWorkerAssignments : SystemBase {
     }
 
     protected override void OnUpdate() {
-        GameManager.WorkerAssignments.GetAssignmentData(out var data);
-        GameManager.World.Storage.GetRoomContents(out var contents, out var contentEntities);
+        var data = World.GetExistingSystem<WorkerAssignments>().GetAssignmentData();
+        var contents = World.GetExistingSystem<WorkerAssignments>().roomContentQuery.ToComponentDataArray<RoomContent>(Unity.Collections.Allocator.Temp);
+        var contentEntities = World.GetExistingSystem<WorkerAssignments>().roomContentQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
         Entities
             .WithName("UpdatePromotedWorkerAssignments")
             .ForEach((in Worker.Promoted promote, in DynamicBuffer<Worker.Skill> oldSkills) => {

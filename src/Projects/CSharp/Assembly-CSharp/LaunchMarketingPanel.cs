@@ -375,8 +375,8 @@ public class LaunchMarketingPanel : MonoBehaviour
         
         switch (mode)
         {
-            case ProductCreationView.CreationMode.NewBatch:
-            case ProductCreationView.CreationMode.Analyze:
+            case ProductCreationView.CreationMode.NewPotion:
+            case ProductCreationView.CreationMode.UpdateExisting:
                 {
                     if (campaignList.SelectedId != Guid.Empty)
                     {

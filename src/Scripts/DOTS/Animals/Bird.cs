@@ -132,8 +132,8 @@ public partial class BirdBehaviour : SystemBase
         var landingDuration = _landingDuration;
 
         var random = _random;
-        var minIdle = GameManager.Config.animals.birdMinIdle;
-        var maxIdle = GameManager.Config.animals.birdMaxIdle;
+        var minIdle = GameManager.Config.animals.minBirdIdleTime;
+        var maxIdle = GameManager.Config.animals.maxBirdIdleTime;
         var preTakeoffDuration = GameManager.Config.animals.birdPreTakeoffDuration;
         var startX = new float2(-GameManager.Config.camera.cameraSizeMax * 4, GameManager.Config.camera.cameraSizeMax * 4);
         var takeoffSpeed = GameManager.Config.animals.birdSpeed;

@@ -375,7 +375,7 @@ public static class LuaRival
         var potionName = possiblePotionNames[Random.Range(0, possiblePotionNames.Length)];
         var gameTime = GameManager.Singletons.Get<GameTime>().Time;        
         
-        (var potion, var productData) = Potion.CreateProduct(potionName, default, 0, 0, PriceSegment.Medium, new RecipeDraft { RecipeId = recipeGuid});
+        (var potion, var productData) = Potion.CreateProduct(potionName, default, 0, 0, PriceSegment.Regular, new RecipeDraft { RecipeId = recipeGuid});
         productData.FixedAppeal = appeal;
         productData.TimeFirstStocked = gameTime;
         

@@ -20,7 +20,7 @@ public partial class UpdateRoomAccessibility : SystemBase
     protected override void OnUpdate()
     {
         var numRooms = _roomQuery.CalculateEntityCount();
-        var pathFinder = World.Unmanaged.GetExistingUnmanagedSystem<PathFinderSystem>().pathFinder;
+        var pathFinder = World.GetExistingSystem<RoomGraph>().PathFinder;
         var path = new NativeList<PathNode>(Allocator.TempJob);
         Marker.Begin();
         Entities.WithStructuralChanges().ForEach((Entity roomEntity, ref DynamicBuffer<RoomGraphEdge> edges, in Room room, in RoomRendererState state) =>

@@ -120,7 +120,7 @@ public class SpawnRandomEvents : SystemBase
             if (!randomEvent.SpawnsOnConditions || data.activeEventIds.Contains(randomEvent.Id))
                 continue;
 
-            if (allowedEvents != ScenarioConfig.AllowedEvents.Normal && !randomEvent.IgnoreScenarioLimits)
+            if (allowedEvents != ScenarioConfig.AllowedEvents.All && !randomEvent.IgnoreScenarioLimits)
                 continue;
 
             if (allowedEvents == ScenarioConfig.AllowedEvents.NoDisasters &&
@@ -302,7 +302,7 @@ public class SpawnRandomEvents : SystemBase
             if (randomEvent.Weight == 0 || randomEvent.SpawnsOnConditions)
                 continue;
 
-            if (allowedEvents != ScenarioConfig.AllowedEvents.Normal && !randomEvent.IgnoreScenarioLimits)
+            if (allowedEvents != ScenarioConfig.AllowedEvents.All && !randomEvent.IgnoreScenarioLimits)
                 continue;
 
             if (allowedEvents == ScenarioConfig.AllowedEvents.NoDisasters &&

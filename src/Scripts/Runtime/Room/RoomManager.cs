@@ -991,6 +991,13 @@ public class RoomManager : MonoBehaviour
         return state;
     }
 
+    // Rooms were built or changed: have the house rebuild its room graph (edges, entrances) on the next update.
+    public void RegenerateGraphRoomGrid()
+    {
+        var entityManager = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
+        entityManager.AddComponent<House.RoomsUpdated>(GameManager.Singletons.GetEntity<House>());
+    }
+
     public void SetRoomBackgroundBuildingState(int roomId, bool building)
     {
         if (!_roomRenderData.TryGetValue(roomId, out RoomRenderData renderData))

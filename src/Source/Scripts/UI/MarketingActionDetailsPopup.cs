@@ -12,7 +12,7 @@ public class MarketingActionDetailsPopup : MonoBehaviour {
       Database.MarketingAction.State state, float endTime) {
     title.text = action.LocalizedName;
 
-    if (state != Database.MarketingAction.State.Available) {
+    if (state != Database.MarketingAction.State.None) {
       float time = GameManager.Singletons.Get<GameTime>().Time;
       WorldTime remaining = GameTime.GetWorldTime(endTime - time);
       string days = Localize.Pluralize((int)remaining.Day, "day");

@@ -73,7 +73,7 @@ public class MarketingActionListElement :
       }
     }
 
-    if (MarketingCampaign.GetCampaignState(_action, out t) != Database.MarketingAction.State.Available
+    if (MarketingCampaign.GetCampaignState(_action, out t) != Database.MarketingAction.State.None
         || GameManager.Instance.GetGameState().TycoonPoints < _action.TPCost
         || _maxSegmentSizeReached) {
       SetEnabled(false);
@@ -136,7 +136,7 @@ public class MarketingActionListElement :
         WaitForCompletion();
       _popup = o.GetComponent<MarketingActionDetailsPopup>();
       PlacePopup(_popup.transform as RectTransform, GameManager.UIManager.popupCanvas);
-      if (state == Database.MarketingAction.State.Available) {
+      if (state == Database.MarketingAction.State.None) {
         SetEnabled(GetComponentInChildren<Button>().interactable);
         _popup.Initialize(_action, BuildSuccessChanceSummary(), state, 0f);
       }

@@ -231,7 +231,7 @@ public partial struct GrowingArtifact : IComponentData
 
             if (orderList == Entity.Null) return;
 
-            float time = gameTime.Value;
+            float time = gameTime.Time;
             float deliveryPriority = GetSingleton<PlanningConstants>().DeliveryPriority;
             int crateSize = GameManager.Config.alchemy.potionCrateSize;
             

@@ -72,7 +72,7 @@ public class WorkerConstructAction : SystemBase
             return;
         
         var deltaTime = Time.DeltaTime * 2.0f;
-        var constructSpeed = GetSingleton<GameTime>().TimeScale;
+        var constructSpeed = GetSingleton<GameTime>().CurrentGameSpeed;
         var secondsPerBlock = Parameters.ConstructionSingleton.SecondsPerBlock / (Time.DeltaTime * constructSpeed);
         
         // Prepare data

@@ -21,7 +21,7 @@ public class DeliverOutputToWarehouse : SystemBase
 
     protected override void OnUpdate()
     {
-        float time = GetSingleton<GameTime>().Now;
+        float time = GetSingleton<GameTime>().Time;
         var ecb = new EntityCommandBuffer(Allocator.Temp, playbackPolicy: EntityCommandBuffer.PlaybackPolicy.MultiPlayback);
         Entity orderList = GetSingletonEntity<WorkOrderList>();
         DynamicBuffer<WorkOrderEntry> orderBuffer = EntityManager.GetBuffer<WorkOrderEntry>(orderList);

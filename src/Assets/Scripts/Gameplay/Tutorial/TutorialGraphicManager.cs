@@ -610,7 +610,7 @@ public class TutorialGraphicManager : MonoBehaviour
 
     private object GetTargetObject(TutorialGraphicItem item)
     {
-        if (item.targetMethod == TutorialTarget.UseReference)
+        if (item.targetMethod == TutorialTarget.TargetObject)
         {
             if (item.targetActive)
             {

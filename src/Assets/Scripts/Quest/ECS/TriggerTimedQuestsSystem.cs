@@ -17,7 +17,7 @@ public partial class TriggerTimedQuests : SystemBase
     protected override void OnUpdate()
     {
         float time = GetSingleton<GameTime>().Time;
-        var ecb = GameManager.Instance.GetECB();
+        var ecb = World.GetExistingSystem<EndGameSimulationCommandBufferSystem>().CreateCommandBuffer();
 
         Entities
             .WithName("Trigger_Timed_Quests")

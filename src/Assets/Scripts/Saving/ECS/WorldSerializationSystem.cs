@@ -237,7 +237,7 @@ public partial class UpdateQuestsSystem : SystemBase
         var ingredientName = DialogueLua.GetQuestField(quest, "Ingredient").AsString;
         if (!string.IsNullOrEmpty(ingredientName))
         {
-            var ingredient = Database.Database.GetIngredient(ingredientName);
+            var ingredient = Database.GetIngredient(ingredientName);
             conditions.Ingredient = ingredient.Id;
             conditions.IngredientProcesses.Value = (uint)DialogueLua.GetQuestField(quest, "IngredientProcessValue").AsInt;
             return;

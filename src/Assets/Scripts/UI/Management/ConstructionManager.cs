@@ -18,7 +18,7 @@ public class ConstructionManager : MonoBehaviour
   public ConstructionBorder border;
 
   public bool IsActive { get; private set; }
-  public bool IsBuilding => roomBuilder.State != RoomBuilder.BuildState.Disabled || roomContentBuilder.IsBuilding;
+  public bool IsBuilding => roomBuilder.State != RoomBuilder.BuildState.None || roomContentBuilder.IsBuilding;
 
   World _saveState;
   NotificationPanelManager.NotificationPanelStates _notificationPanelState;
@@ -90,7 +90,7 @@ public class ConstructionManager : MonoBehaviour
       return;
     }
 
-    if (roomBuilder.State != RoomBuilder.BuildState.Disabled)
+    if (roomBuilder.State != RoomBuilder.BuildState.None)
     {
       roomBuilder.CancelBuild(false);
     }
@@ -374,7 +374,7 @@ public class ConstructionManager : MonoBehaviour
       return;
     }
 
-    if (roomBuilder.State != RoomBuilder.BuildState.Disabled)
+    if (roomBuilder.State != RoomBuilder.BuildState.None)
     {
       roomBuilder.CancelBuild(false);
     }
@@ -493,7 +493,7 @@ public class ConstructionManager : MonoBehaviour
       return;
     }
 
-    if (roomBuilder.State != RoomBuilder.BuildState.Disabled)
+    if (roomBuilder.State != RoomBuilder.BuildState.None)
     {
       var openedFromButtons = roomBuilder.SelectedStyle != null;
             

@@ -12,12 +12,12 @@ public static class PotionTagExtensions
 
     public static bool IsTasteTag(this PotionTag tag)
     {
-        return (tag >= PotionTag.Taste_Bitter && tag <= PotionTag.Taste_Sweet);
+        return (tag >= PotionTag.Taste_Delicious && tag <= PotionTag.Taste_Garbage);
     }
 
     public static bool IsPriceSlotTag(this PotionTag tag)
     {
-        return (tag >= PotionTag.Price_Low && tag <= PotionTag.Price_Excessive) || (tag == PotionTag.Price_Neutral);
+        return (tag >= PotionTag.Price_Blowout && tag <= PotionTag.Price_Absurd) || (tag == PotionTag.Price_Neutral);
     }
 
     public static int GetDemandRank(this PotionTag tag)

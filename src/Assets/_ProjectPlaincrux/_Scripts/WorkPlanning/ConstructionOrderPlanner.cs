@@ -36,13 +36,13 @@ public class ConstructionOrderPlanner
         {
             Profiler.BeginSample("ConstructionOrderPlanner");
 
-            var ecb = GameManager.GetCommandBuffer(EntityCommandBufferSystem.Planning);
+            var ecb = World.GetExistingSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
 
             Entity orderList = GetSingletonEntity<WorkOrderList>();
             
-            float time = GetSingleton<GameTime>().WorldTime;
+            float time = GetSingleton<GameTime>().Time;
 
-            float constructionPriority = WorkOrder.ConstructionPriority;
+            float constructionPriority = GameManager.Config.workers.constructionTaskPriority;
 
             UnityEngine.Assertions.Assert.IsTrue(MissingOrderGroup.CalculateEntityCount() < 10,
                 "NEW Construction Order planner: Number of entities without a existing order is above 10. Possible bug. Open profiler for more information.");

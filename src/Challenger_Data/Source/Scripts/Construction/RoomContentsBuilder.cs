@@ -129,7 +129,7 @@ public class RoomContentsBuilder : MonoBehaviour
                 RoomConstructionState newState =
                     CheckRoomCompatibility(roomId, out unused) 
                         ? RoomConstructionState.None 
-                        : RoomConstructionState.PlacedNotPossible;
+                        : RoomConstructionState.Invalid;
                 GameManager.RoomManager.SetRoomConstructionState(roomId, newState, true);
             }
         }

@@ -81,7 +81,7 @@ public class RecalculateRoomStats : SystemBase
 
         var usedContent = new NativeHashSet<Guid>(10, Allocator.TempJob);
         var data = GetStatLookupData();
-        var roomRatingBonus = GameManager.Instance.SaveSystem.Data.roomRatingBonus;
+        var roomRatingBonus = Stats.GetGlobalModifier(GlobalModifierType.RoomRating);
 
         var ecb = World.GetExistingSystem<EndGameSimulationCommandBufferSystem>().CreateCommandBuffer();
 

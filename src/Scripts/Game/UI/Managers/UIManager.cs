@@ -91,7 +91,7 @@ public class UIManager : MonoBehaviour
     private Dictionary<GameObject, ActivePanel> _panels;        // list of all active entity panels, to track and auto hide them
     private GameObject _currentPopup;							// entity of current popup
 
-    private UIState _state = UIState.MainGame;
+    private UIState _state = UIState.None;
     public UIState State => _state;
     public Action<UIState> OnStateChanged;
 
@@ -370,7 +370,7 @@ public class UIManager : MonoBehaviour
 
     private void OnGameLoaded(SaveManager.LoadGameResult result)
     {
-        if (result.Result == SaveManager.LoadGameResult.ResultCode.Ok)
+        if (result.Result == SaveManager.Result.Ok)
         {
             GameManager.UIManager.ledgerPanel.ResetLedger();
         }

@@ -15,7 +15,7 @@ public class StartMarketingTasks : SystemBase
     {
         var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
         var phaseBuffer = GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
-        float time = GetSingleton<GameTime>().TimeSeconds;
+        float time = GetSingleton<GameTime>().Time;
         Entities
             .WithNone<MultiPhaseEquipment.Operating, PlannedForConstruction, UnderConstruction>() 
             .ForEach((Entity entity, 

@@ -188,7 +188,7 @@ public class LedgerIngredientsPanel : MonoBehaviour, ILedgerPanel
                 }
                 else
                 {
-                    element.SetStatus(data_.amount > 0 ? LedgerIngredientsListElement.ProductionStatus.AlreadyProducing : LedgerIngredientsListElement.ProductionStatus.CanProduce);
+                    element.SetStatus(data_.amount > 0 ? LedgerIngredientsListElement.ProductionStatus.InStock : LedgerIngredientsListElement.ProductionStatus.OutOfStock);
                 }
             }
             else

@@ -75,8 +75,8 @@ public partial class UpdateEquipmentViews : SystemBase
                 {
                     NotificationSystem.ChangeNotificationPriority(status.NotificationId,
                         icon == EquipmentStatusIcon.IconType.RedWarning
-                            ? NotificationPriority.Warning
-                            : NotificationPriority.Info
+                            ? NotificationPriority.Important
+                            : NotificationPriority.Normal
                     );
                 }
                 break;

@@ -168,7 +168,7 @@ public class Stats
                 if (mod.BaseRecipeId != Guid.Empty && mod.BaseRecipeId != baseRecipeId)
                     continue;
 
-                if (mod.Category != PotionCategory.Any && mod.Category != category)
+                if (mod.Category != PotionCategory.None && mod.Category != category)
                     continue;
 
                 result += mod.Value;
@@ -234,10 +234,10 @@ public class Stats
             if (mod.BaseRecipeId != Guid.Empty && mod.BaseRecipeId != baseRecipeId)
                 continue;
 
-            if (mod.Category != PotionCategory.Any && mod.Category != category)
+            if (mod.Category != PotionCategory.None && mod.Category != category)
                 continue;
 
-            if (mod.PriceRange != PriceSegment.Any && mod.PriceRange != priceRange)
+            if (mod.PriceRange != PriceSegment.None && mod.PriceRange != priceRange)
                 continue;
 
             result += mod.Value;

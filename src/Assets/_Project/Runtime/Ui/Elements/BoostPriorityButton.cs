@@ -14,7 +14,7 @@ public class BoostPriorityButton : MonoBehaviour
 		{
 			ProductionStatus productionStatus = entityManager.GetComponentData<ProductionStatus>(entity);
 
-			if (productionStatus.State is ProductionState.NoIngredients or ProductionState.StorageBlocked)
+			if (productionStatus.State is ProductionState.Idle or ProductionState.StorageBlocked)
 			{
 				return;
 			}

@@ -36,7 +36,7 @@ public class SendWorkersToRest : SystemBase
         var staminaLimit = GameManager.Config.workers.allowRestWhenStaminaLessThan;
 
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
-        var assignmentData = WorkerAssignments.GetForRead(this);
+        var assignmentData = World.GetExistingSystem<WorkerAssignments>().GetAssignmentData();
         var crewQuarterEntities = _crewQuartersQuery.ToEntityArray(Allocator.TempJob);
         var crewQuarters = _crewQuartersQuery.ToComponentDataArray<CrewQuarters>(Allocator.TempJob);
 

@@ -73,7 +73,7 @@ public class InfoModePanel : MonoBehaviour
         Vector3 position2 = Vector3.zero;
         Vector2 direction = Vector2.zero;
 
-        if (position == InfoModePosition.Smart)
+        if (position == InfoModePosition.normal)
         {
             Vector3 targetPosition = Vector3.zero;
             Vector3 targetOffset = Vector3.zero;

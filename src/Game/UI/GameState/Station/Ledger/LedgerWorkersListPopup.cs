@@ -232,7 +232,7 @@ public class LedgerWorkersListPopup : MonoBehaviour, IHideable
 		EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
 		Entity gameStateEntity = GameManager.Instance.GetGameStateEntity();
 		DynamicBuffer<GlobalModifier> buffer = entityManager.GetBuffer<GlobalModifier>(gameStateEntity);
-		using (DynamicBuffer<GlobalModifier>.Enumerator enumerator2 = buffer.GetEnumerator())
+		using (Unity.Collections.NativeArray<GlobalModifier>.Enumerator enumerator2 = buffer.GetEnumerator())
 		{
 			while (enumerator2.MoveNext())
 			{

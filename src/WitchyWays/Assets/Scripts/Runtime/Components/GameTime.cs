@@ -74,6 +74,9 @@ public struct GameTime : IComponentData {
 
     public bool WasSpeedChanged;
 
+    // Was this frame's speed change asked for by the player?
+    public bool IsUserInput;
+
     public static TimeOfDay GetTimeOfDay(WorldTime time) {
         var cfg = GameManager.Config.time;
         
@@ -145,6 +148,7 @@ public partial class ClearGameTimeChanges : SystemBase {
     {
         var gameTime = GetSingleton<GameTime>();
         gameTime.WasSpeedChanged = false;
+        gameTime.IsUserInput = false;
         SetSingleton(gameTime);
     }
 }

@@ -11,7 +11,7 @@ public class WorkerMoodBreak : SystemBase {
     protected override void OnUpdate() {
         float deltaTime = Time.DeltaTime;
         EntityCommandBuffer ecb = World.GetOrCreateSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
-        float resetMood = GetSingleton<GameTime>().NormalizedTimeOfDay;
+        float resetMood = GameManager.Config.workers.workerMoodAfterBreak;
 
         Entities
             .WithName("Worker_Update_Mood_Break")

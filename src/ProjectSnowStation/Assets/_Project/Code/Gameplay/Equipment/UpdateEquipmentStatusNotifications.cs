@@ -82,7 +82,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
         var status1 = status.Status;
 
-        if (status1 == EquipmentStatusType.ProcessHalted)
+        if (status1 == EquipmentStatusType.OperatorsBusy)
         {
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/ProcessStalled" });
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/WorkersBusy" });
@@ -128,7 +128,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
             priority = NotificationPriority.Important;
         }
-        else if (status1 == EquipmentStatusType.NoQualifiedWorkerFound)
+        else if (status1 == EquipmentStatusType.WorkerSkillTooLow)
         {
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/ProcessStalled" });
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/NoQualifiedWorker" });
@@ -163,7 +163,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
             priority = NotificationPriority.High;
         }
-        else if (status1 == EquipmentStatusType.MaterialsMissing)
+        else if (status1 == EquipmentStatusType.IngredientMissing)
         {
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/ProcessStalled" });
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/IngredientNeeded" });
@@ -237,7 +237,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
             priority = NotificationPriority.High;
         }
-        else if (status1 == EquipmentStatusType.PotionRunOut)
+        else if (status1 == EquipmentStatusType.CabinetOutOfPotions)
         {
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/PotionRunOut" });
 
@@ -256,7 +256,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
             priority = NotificationPriority.High;
         }
-        else if (status1 == EquipmentStatusType.NotActive)
+        else if (status1 == EquipmentStatusType.None)
         {
         }
         else if (status1 == EquipmentStatusType.NoOperatorFound)
@@ -291,7 +291,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
 
             priority = NotificationPriority.High;
         }
-        else if (status1 == EquipmentStatusType.OutputFull)
+        else if (status1 == EquipmentStatusType.OutputBlocked)
         {
             tooltipIndex = 1;
 
@@ -313,7 +313,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
                 LinkedEntity = machineEntity
             });
         }
-        else if (status1 == EquipmentStatusType.NoWorkersAssigned)
+        else if (status1 == EquipmentStatusType.NoOperatorsAssigned)
         {
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/ProcessStalled" });
             ecb.AppendToBuffer(contentEntity, new NotificationTextEntry { TextKey = "Notification/NoAssignedWorkers" });
@@ -493,7 +493,7 @@ public partial class UpdateEquipmentStatusNotifications : SystemBase
             status.Status = status.WaitingStatus;
             __operatorMissing = status.Status == EquipmentStatusType.NoOperatorFound;
 
-            if (status.Status != EquipmentStatusType.Idle && status.Status != EquipmentStatusType.AllClear)
+            if (status.Status != EquipmentStatusType.None && status.Status != EquipmentStatusType.AllClear)
             {
                 status.NotificationId = __self.MakeNotification(__ecb, machineEntity, status);
             }

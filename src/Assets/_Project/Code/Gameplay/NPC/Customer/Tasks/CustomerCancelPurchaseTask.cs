@@ -84,7 +84,7 @@ public partial class CustomerCancelPurchaseTask : SystemBase
             if (_ComponentDataFromEntity_CustomerActionPurchase_0.HasComponent(taskEntity))
             {
                 var customerActionPurchase = _ComponentDataFromEntity_CustomerActionPurchase_0[taskEntity];
-                if (customerActionPurchase.State != CustomerActionPurchase.ActionState.Init && customerActionPurchase.State != CustomerActionPurchase.ActionState.Done)
+                if (customerActionPurchase.State != CustomerActionPurchase.ActionState.None && customerActionPurchase.State != CustomerActionPurchase.ActionState.Done)
                 {
                     if (purchase.CashRegister != Entity.Null && _ComponentDataFromEntity_CashRegister_1.HasComponent(purchase.CashRegister))
                     {

@@ -382,7 +382,7 @@ public partial class Equipment
             var time = GetSingleton<GameTime>().Time;
             var deltaTime = World.Time.DeltaTime;
             var progressBoostBonus = RoomStat.GlobalSkillBonus;
-            var secondsPerBlock = Database.MachineProductionSeconds;
+            var secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock;
 
             var mainEcb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
             var serial = GetSingleton<InventoryManager>().NextSerialNumber;

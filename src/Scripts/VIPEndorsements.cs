@@ -38,7 +38,7 @@ public static class VIPEndorsements
 
     protected override void OnUpdate()
     {
-      if (EntityManager.GetComponentData<HourTickEvent>(_query.GetSingletonEntity()).NewDay == false)
+      if (EntityManager.GetComponentData<HourTickEvent>(_query.GetSingletonEntity()).Time.Hour != 0)
       {
         return;
       }

@@ -1129,6 +1129,20 @@ public partial class Inventory
 		return result;
 	}
 
+	// The inventories the workers carry, in a new array that the caller disposes.
+	public static NativeArray<Entity> GetWorkerInventoryEntities(Allocator allocator)
+	{
+		var workerQuery = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery;
+		var states = workerQuery.ToComponentDataArray<NPC.State>(Allocator.Temp);
+		var result = new NativeArray<Entity>(states.Length, allocator);
+		for (int i = 0; i < states.Length; i++)
+		{
+			result[i] = states[i].Inventory;
+		}
+		states.Dispose();
+		return result;
+	}
+
 	public static void DeleteItemsFromWarehouse(
 		List<InventoryUnit> items,
 		int amount)

@@ -55,6 +55,18 @@ public class InventoryDatabase
     public static NativeHashMap<Guid, InventoryDatabaseEntry> GetDatabase() =>
         World.DefaultGameObjectInjectionWorld.GetExistingSystem<Inventory.InitializeInventorySystem>().InventorySKUDatabase;
 
+    // A copy of the unit database for a job to read; the caller disposes it.
+    public NativeHashMap<Guid, InventoryDatabaseEntry> GetDatabaseForJob(Allocator allocator)
+    {
+        var database = GetDatabase();
+        var copy = new NativeHashMap<Guid, InventoryDatabaseEntry>(database.Count(), allocator);
+        foreach (var entry in database)
+        {
+            copy.Add(entry.Key, entry.Value);
+        }
+        return copy;
+    }
+
     public InventoryDatabaseEntry GetUnit(Guid id)
     {
         var database = GetDatabase();

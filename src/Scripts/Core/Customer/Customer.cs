@@ -39,6 +39,7 @@ public class Customer
         Manic                = 1 << 13,
         Panic                = 1 << 14,
         NoKeyPotionFound     = 1 << 15,
+        Annoyed              = 1 << 16,
     }
 
     public enum ProfileType
@@ -140,9 +141,9 @@ public class Customer
 
             var monsters = _monsterQuery.ToEntityArray(Allocator.TempJob);
 
-            var config = GameManager.Config.gameplayDifficulty;
+            var config = GameManager.Config.customers;
             var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
-            var shockMoveMultiplier = config.customerShockMoveMultiplier;
+            var shockMoveMultiplier = config.shockMoveSpeedMultiplier;
             var reactionDuration = GameManager.Config.customers.customerReactionTextDuration;
 
             Entities.WithAll<State, Translation>().WithNone<MoveNPCToSafePlace>().ForEach((Entity entity, ref State state, in Translation translation) =>

@@ -413,7 +413,7 @@ public partial class WorkOrderPlanner
         {
             var emptyGuid = InventoryItem.EmptyItemId;
 
-            var crateSize = GameManager.Config.inventory.inventoryCrateSize;
+            var crateSize = GameManager.Config.alchemy.potionCrateSize;
 
             var inventoryDB = InventoryDB.GetInventoryLookupMap(World);
 

@@ -361,7 +361,7 @@ public class LedgerProductionPanel : MonoBehaviour, ILedgerPanel
         var potion = em.GetComponentData<Potion>(data.order.Product);
         var recipe = em.GetComponentData<Recipe>(Inventory.Database.GetUnit(potion.RecipeId).entity);
 
-        _schematicEntity = ProductionSchematic.GetSchematic(data.order.Product, machineEntity).schematicEntity;
+        _schematicEntity = ProductionSchematic.GetSchematic(data.order.Product, machineEntity).Item1;
         _schematicPanel.Show(machineEntity, _schematicEntity, true, OnModifySchematicReady);
     }
 
@@ -375,7 +375,7 @@ public class LedgerProductionPanel : MonoBehaviour, ILedgerPanel
     {
         _schematicPanel = Instantiate(schematicPanelPrefab).GetComponent<ProductionSchematicPanel>();
         _schematicPanel.transform.SetParent(GameManager.UIManager.popupCanvas, false);
-        _schematicEntity = ProductionSchematic.CreateIngredientSchematic(unit).schematicEntity;
+        _schematicEntity = ProductionSchematic.CreateIngredientSchematic(unit).Item1;
         _schematicPanel.Show(Entity.Null, _schematicEntity, false, OnNewSchematicReady);
     }
 

@@ -548,8 +548,8 @@ public class CustomerCheckCabinet : SystemBase
         var reactionDuration = GameManager.Config.customers.customerReactionTextDuration;
 
         var gameTime = this.GetSingleton<GameTime>();
-        var evaluateCost = GameManager.Config.customers.perPotionActionCost;
-        var purchaseCost = GameManager.Config.customers.perPotionActionCost * 2;
+        var evaluateCost = GameManager.Config.customers.evaluatePotionStaminaCost;
+        var purchaseCost = GameManager.Config.customers.purchaseStaminaCost;
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
         var slotsFromEntity = GetBufferFromEntity<InventoryUnit>();
         var inventoryFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();
@@ -583,7 +583,7 @@ public class CustomerCheckCabinet : SystemBase
             }
             var usesAnimations = GetComponentDataFromEntity<NPCInteractAnimations>(true).HasComponent(check.TargetCabinet);
             
-            if (check.State == CustomerActionCheckCabinet.CheckState.WalkToCabinet)
+            if (check.State == CustomerActionCheckCabinet.CheckState.None)
             {
                 var slotEntities = GetBufferFromEntity<Inventory.InventoryEntities>()[check.TargetCabinet];
                 var slots = slotsFromEntity[slotEntities[0].Value];

@@ -18,7 +18,7 @@ public class CheckPathsForRemovedRooms : SystemBase
 
     protected override void OnUpdate()
     {
-        var ecb = DOTSEvents.GetACB(EntityManager.WorldUnmanaged);
+        var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         var tasks = _taskQuery.ToEntityArray(Allocator.TempJob);
 
         Entities

@@ -34,7 +34,7 @@ public class ClearManualAssignmentsFromRemovedRooms : SystemBase
     
     protected override void OnUpdate()
     {
-        var ecb = DOTSEvents.GetACB(EntityManager.WorldUnmanaged);
+        var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         var workerEntities = _workerQuery.ToEntityArray(Allocator.TempJob);
         var assignments = _workerQuery.ToComponentDataArray<Worker.ManualAssignment>(Allocator.TempJob);
         

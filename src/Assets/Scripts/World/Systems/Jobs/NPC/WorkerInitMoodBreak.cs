@@ -32,7 +32,7 @@ public class WorkerInitMoodBreak : SystemBase {
             .WithNone<NPCTask.Initialized>()
             .ForEach((Entity taskEntity, ref WorkerTaskMoodBreak mood, in NPCTask task) => {
                 //Initialize
-                if(mood.State == WorkerTaskMoodBreak.TaskState.Queued) {
+                if(mood.State == WorkerTaskMoodBreak.TaskState.None) {
                     // Add notification on first init
                     GameEvent.Create(ecb, new NotificationEvent {
                         TextKey = "Notification/UnableToWork",

@@ -382,7 +382,7 @@ public partial class Equipment
             var time = GetSingleton<GameTime>().Time;
             var deltaTime = World.Time.DeltaTime;
             var progressBoostBonus = GameManager.Config.workers.workerBoostWorkSpeedBonusPercentage / 100f;
-            var secondsPerBlock = Database.MachineProductionSeconds;
+            var secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock;
 
             var mainEcb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
             var serial = GetSingleton<InventoryManager>().NextSerialNumber;
@@ -393,12 +393,12 @@ public partial class Equipment
             var hasOperatorFromEntity = GetComponentDataFromEntity<HasOperator>(true);
             var workerDataFromEntity = GetComponentDataFromEntity<Worker.State>(true);
             var blocksFromEntity = GetBufferFromEntity<ProcessingBlock>(false);
-            var potionCrateSize = GetSingleton<GameState>().CrateSize;
+            var potionCrateSize = GameManager.Config.alchemy.potionCrateSize;
             var statData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var bottlerFromEntity = GetComponentDataFromEntity<Bottler>(true);
             var contentFromEntity = GetBufferFromEntity<RoomContentEntry>();
             var traitFromEntity = GetBufferFromEntity<WorkerTraitEntry>();
-            var traitData = GetSingleton<GameState>().WorkerTraits;
+            var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
             var random = new Random(math.max(1u, (uint) World.Time.ElapsedTime));
             var productionFromEntity = GetComponentDataFromEntity<ProductionStatus>(true); //used for setting lastProducedOrderIndex when processing ends
 

@@ -1129,6 +1129,20 @@ public partial class Inventory
 		return result;
 	}
 
+	// The inventories the workers carry, in a new array that the caller disposes.
+	public static NativeArray<Entity> GetWorkerInventoryEntities(Allocator allocator)
+	{
+		var workerQuery = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery;
+		var states = workerQuery.ToComponentDataArray<NPC.State>(Allocator.Temp);
+		var result = new NativeArray<Entity>(states.Length, allocator);
+		for (int i = 0; i < states.Length; i++)
+		{
+			result[i] = states[i].Inventory;
+		}
+		states.Dispose();
+		return result;
+	}
+
 	public static void DeleteItemsFromWarehouse(
 		List<InventoryUnit> items,
 		int amount)
@@ -1549,5 +1563,19 @@ public partial class Inventory
 		public BufferFromEntity<FilterId> filterIds;
 		[ReadOnly]
 		public NativeHashMap<Guid, Guid> ingredientGroups;
+
+		// The inventory lookups as seen from the given system, for use inside its jobs.
+		public static LookupData Create(ComponentSystemBase system, bool isReadOnly = false)
+		{
+			return new LookupData
+			{
+				slots = system.GetBufferFromEntity<InventoryUnit>(isReadOnly),
+				holders = system.GetComponentDataFromEntity<InventoryHolder>(isReadOnly),
+				isLoadingPallet = system.GetComponentDataFromEntity<LoadingPallet>(true),
+				filters = system.GetBufferFromEntity<Filter>(true),
+				filterIds = system.GetBufferFromEntity<FilterId>(true),
+				ingredientGroups = system.World.GetExistingSystem<InitializeInventorySystem>().IngredientGroupCache
+			};
+		}
 	}
 }

@@ -65,5 +65,13 @@ public enum IngredientProcessResult
 	/// <summary>
 	/// The processing step cut the ingredient with copper.
 	/// </summary>
-	CutCopper
+	CutCopper,
+	/// <summary>
+	/// The processing step split the ingredient in 2 through the middle.
+	/// </summary>
+	SplitMiddle,
+	/// <summary>
+	/// The processing step duplicated the ingredient's left/top half.
+	/// </summary>
+	DuplicateLeftTop
 }

@@ -239,7 +239,7 @@ public partial struct GrowingArtifact : IComponentData
 
             if (orderList == Entity.Null) return;
 
-            float time = gameTime.Value;
+            float time = gameTime.Time;
             float deliveryPriority = GameManager.Config.workers.deliveryTaskPriority;
             int crateSize = GameManager.Config.alchemy.potionCrateSize;
             

@@ -413,7 +413,7 @@ public partial class WorkOrderPlanner
         {
             var emptyGuid = Guid.Empty;
 
-            var crateSize = GameManager.Config.inventory.inventoryCrateSize;
+            var crateSize = GameManager.Config.alchemy.potionCrateSize;
 
             var inventoryDB = InventoryDatabase.GetDatabase();
 

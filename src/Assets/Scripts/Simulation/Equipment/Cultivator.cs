@@ -278,19 +278,19 @@ public struct Cultivator : IComponentData
 
         protected override void OnUpdate()
         {
-            var ingredientGroupCache = Database.IngredientGroupCache;
+            var ingredientGroupCache = World.GetExistingSystem<Database.DatabaseSystem>().ingredientGroupCache;
 
             var statData = World.GetExistingSystem<RecalculateRoomStats>().GetStatLookupData();
             var random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
 
-            var cropSizeBonusChance = GetSingleton<GameState>().baseHarvestCropSizeBonusChance;
+            var cropSizeBonusChance = GameManager.Config.economy.cropSizeBonusChance;
             var shroomsId = Database.GetIngredientGroup("Mushrooms").Id;
-            var shroomsCropSizeBonusChance = GetSingleton<GameState>().shroomsCropSizeBonusChance;
+            var shroomsCropSizeBonusChance = GameManager.Config.economy.shroomsCropSizeBonusChance;
 
             var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
-            var workerTraitCropSizeBonusChance = GetSingleton<GameState>().workerTraitCropSizeBonusChance;
+            var workerTraitCropSizeBonusChance = GameManager.Config.economy.workerTraitCropSizeBonusChance;
             var herbsId = Database.GetIngredientGroup("Herbs").Id;
-            var herbsCropSizeBonusChance = GetSingleton<GameState>().herbsCropSizeBonusChance;
+            var herbsCropSizeBonusChance = GameManager.Config.economy.herbsCropSizeBonusChance;
             
             var serial = GetSingleton<GameState>().SerialNumber;
             var inventoryHolderFromEntity = GetComponentDataFromEntity<Inventory.InventoryHolder>();

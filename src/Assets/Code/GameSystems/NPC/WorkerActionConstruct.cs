@@ -277,7 +277,6 @@ public class WorkerConstructAction : SystemBase
         // Apply
         using (_constructMarker.Auto())
         {
-            GameEvent.CopyTo(EntityManager, eventBuffer);
             
             eventBuffer.Playback(EntityManager);
             eventBuffer.Dispose();

@@ -77,5 +77,38 @@ public partial struct PotionVaporizer : IComponentData
         {
             RequireSingletonForUpdate<GameInitialized>();
         }
+
+        // The stocked potion's potency (a 0-10 scale) gives its bonus in percent: a Potion of Vitality raises the
+        // crop size bonus chance of the room's cultivators, a Speed Potion their growth rate.
+        protected override void OnUpdate()
+        {
+            var vitalityId = Database.GetItem<Database.PotionRecipe>("PotionOfVitality").Id;
+            var speedId = Database.GetItem<Database.PotionRecipe>("SpeedPotion").Id;
+            var unitsFromEntity = GetBufferFromEntity<InventoryUnit>(true);
+
+            Entities
+                .WithoutBurst()
+                .ForEach((ref PotionVaporizer vaporizer, in DynamicBuffer<Inventory.InventoryEntities> inventories) =>
+                {
+                    vaporizer.CropSizeBonusChance = 0f;
+                    vaporizer.GrowthRateBonus = 0f;
+                    if (inventories.Length == 0 || !unitsFromEntity.HasComponent(inventories[0].Value))
+                        return;
+
+                    var units = unitsFromEntity[inventories[0].Value];
+                    if (units.Length == 0)
+                        return;
+
+                    var potionEntity = Inventory.Database.GetUnit(units[0].ItemId).entity;
+                    if (potionEntity == Entity.Null || !HasComponent<Potion>(potionEntity))
+                        return;
+
+                    var potion = GetComponent<Potion>(potionEntity);
+                    if (potion.BaseRecipeId == vitalityId)
+                        vaporizer.CropSizeBonusChance = potion.Potency * 10f;
+                    else if (potion.BaseRecipeId == speedId)
+                        vaporizer.GrowthRateBonus = potion.Potency * 10f;
+                }).Run();
+        }
     }
 }

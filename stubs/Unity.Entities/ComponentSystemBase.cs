@@ -1,6 +1,7 @@
 // Stand-in for Unity.Entities' systems: ComponentSystemBase and SystemBase with their lifecycle (OnCreate,
 // OnStartRunning, OnUpdate, OnStopRunning, OnDestroy), and the attributes that place and order them.
 using System;
+using System.Reflection;
 
 namespace Unity.Entities
 {
@@ -16,6 +17,17 @@ namespace Unity.Entities
         {
             World = world;
             OnBeforeCreateInternal(world);
+            if (this is SystemBase system && !(this is ComponentSystemGroup))
+            {
+                try
+                {
+                    CompiledForEachQueries.Create(system);
+                }
+                catch (Exception e) when (e is TargetInvocationException || e is ArgumentException || e is BadImageFormatException)
+                {
+                    UnityEngine.Debug.LogWarning($"{GetType().Name}: the queries of its ForEach calls could not be read ({e.GetBaseException().Message})");
+                }
+            }
             OnCreateForCompiler();
             OnCreate();
         }

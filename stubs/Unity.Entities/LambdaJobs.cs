@@ -102,6 +102,9 @@ namespace Unity.Entities
         EntityQueryOptions _options;
         EntityQuery _query;
         Delegate _lambda;
+        MethodInfo _compiledLambda;
+
+        MethodInfo LambdaMethod => _lambda?.Method ?? _compiledLambda;
 
         internal ForEachLambdaJobDescription(SystemBase system) => _system = system;
 
@@ -143,7 +146,7 @@ namespace Unity.Entities
             if (query == null || query.System != _system)
                 query = new EntityQuery(_system.EntityManager, _system, null);
             _query = query;
-            if (_lambda != null)
+            if (LambdaMethod != null)
                 ResolveQuery();
             return this;
         }
@@ -155,9 +158,16 @@ namespace Unity.Entities
             return this;
         }
 
+        // The query of a ForEach found in a system's compiled OnUpdate, made before the system runs (see CompiledForEachQueries).
+        internal EntityQuery ResolveCompiled(MethodInfo lambdaMethod)
+        {
+            _compiledLambda = lambdaMethod;
+            return ResolveQuery();
+        }
+
         EntityQuery ResolveQuery()
         {
-            var plan = LambdaPlan.For(_lambda.Method);
+            var plan = LambdaPlan.For(LambdaMethod);
             var desc = new EntityQueryDesc
             {
                 All = plan.Components.Concat(_all).ToArray(),

@@ -4,24 +4,69 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
+    // The list work shared by the sizes: the values lie in the struct's fixed buffer, the length beside it.
+    static unsafe class FixedListData
+    {
+        public static int Capacity<T>(int bufferBytes) where T : unmanaged => bufferBytes / sizeof(T);
+
+        public static void CheckIndex(string name, int index, int length)
+        {
+            if ((uint)index >= length)
+                throw new IndexOutOfRangeException($"Index {index} is out of range of a {name} of length {length}.");
+        }
+
+        public static void SetLength<T>(string name, byte* buffer, int bufferBytes, ref ushort length, int value) where T : unmanaged
+        {
+            if (value < 0 || value > Capacity<T>(bufferBytes))
+                throw new IndexOutOfRangeException($"Length {value} is out of range of a {name} of capacity {Capacity<T>(bufferBytes)}.");
+            for (int i = length; i < value; i++)
+                ((T*)buffer)[i] = default;
+            length = (ushort)value;
+        }
+
+        public static void Add<T>(string name, byte* buffer, int bufferBytes, ref ushort length, T item) where T : unmanaged
+        {
+            if (length >= Capacity<T>(bufferBytes))
+                throw new IndexOutOfRangeException($"A {name} of capacity {Capacity<T>(bufferBytes)} is full.");
+            ((T*)buffer)[length++] = item;
+        }
+
+        public static int IndexOf<T>(byte* buffer, int length, T item) where T : unmanaged
+        {
+            var comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < length; i++)
+                if (comparer.Equals(((T*)buffer)[i], item))
+                    return i;
+            return -1;
+        }
+
+        public static bool Remove<T>(byte* buffer, ref ushort length, T item) where T : unmanaged
+        {
+            int index = IndexOf(buffer, length, item);
+            if (index < 0)
+                return false;
+            for (int i = index; i < length - 1; i++)
+                ((T*)buffer)[i] = ((T*)buffer)[i + 1];
+            length--;
+            return true;
+        }
+    }
+
     [Serializable]
     public unsafe struct FixedList64<T> where T : unmanaged
     {
+        const int BufferBytes = 62;
+        const string Name = "FixedList64";
         ushort length;
-        fixed byte buffer[62];
-
-        int Capacity => 62 / sizeof(T);
+        fixed byte buffer[BufferBytes];
 
         public int Length
         {
             get => length;
             set
             {
-                if (value < 0 || value > Capacity)
-                    throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList64 of capacity {Capacity}.");
-                for (int i = length; i < value; i++)
-                    Set(i, default);
-                length = (ushort)value;
+                fixed (byte* p = buffer)
+                    FixedListData.SetLength<T>(Name, p, BufferBytes, ref length, value);
             }
         }
 
@@ -29,67 +74,38 @@ namespace Unity.Collections
         {
             get
             {
-                CheckIndex(index);
+                FixedListData.CheckIndex(Name, index, length);
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
             set
             {
-                CheckIndex(index);
-                Set(index, value);
+                FixedListData.CheckIndex(Name, index, length);
+                fixed (byte* p = buffer)
+                    ((T*)p)[index] = value;
             }
-        }
-
-        void Set(int index, T value)
-        {
-            fixed (byte* p = buffer)
-                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
-            if (length >= Capacity)
-                throw new IndexOutOfRangeException($"A FixedList64 of capacity {Capacity} is full.");
-            Set(length, item);
-            length++;
+            fixed (byte* p = buffer)
+                FixedListData.Add(Name, p, BufferBytes, ref length, item);
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        int IndexOf(T item)
+        public bool Contains(T item)
         {
-            var comparer = EqualityComparer<T>.Default;
-            for (int i = 0; i < length; i++)
-                if (comparer.Equals(this[i], item))
-                    return i;
-            return -1;
-        }
-
-        public bool Contains(T item) => IndexOf(item) >= 0;
-
-        void RemoveAt(int index)
-        {
-            CheckIndex(index);
-            for (int i = index; i < length - 1; i++)
-                Set(i, this[i + 1]);
-            length--;
+            fixed (byte* p = buffer)
+                return FixedListData.IndexOf(p, length, item) >= 0;
         }
 
         public bool Remove(T item)
         {
-            int index = IndexOf(item);
-            if (index < 0)
-                return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        void CheckIndex(int index)
-        {
-            if ((uint)index >= length)
-                throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList64 of length {length}.");
+            fixed (byte* p = buffer)
+                return FixedListData.Remove(p, ref length, item);
         }
 
         public Enumerator GetEnumerator() => new Enumerator(this);
@@ -114,21 +130,18 @@ namespace Unity.Collections
     [Serializable]
     public unsafe struct FixedList128<T> where T : unmanaged
     {
+        const int BufferBytes = 126;
+        const string Name = "FixedList128";
         ushort length;
-        fixed byte buffer[126];
-
-        int Capacity => 126 / sizeof(T);
+        fixed byte buffer[BufferBytes];
 
         public int Length
         {
             get => length;
             set
             {
-                if (value < 0 || value > Capacity)
-                    throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList128 of capacity {Capacity}.");
-                for (int i = length; i < value; i++)
-                    Set(i, default);
-                length = (ushort)value;
+                fixed (byte* p = buffer)
+                    FixedListData.SetLength<T>(Name, p, BufferBytes, ref length, value);
             }
         }
 
@@ -136,67 +149,38 @@ namespace Unity.Collections
         {
             get
             {
-                CheckIndex(index);
+                FixedListData.CheckIndex(Name, index, length);
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
             set
             {
-                CheckIndex(index);
-                Set(index, value);
+                FixedListData.CheckIndex(Name, index, length);
+                fixed (byte* p = buffer)
+                    ((T*)p)[index] = value;
             }
-        }
-
-        void Set(int index, T value)
-        {
-            fixed (byte* p = buffer)
-                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
-            if (length >= Capacity)
-                throw new IndexOutOfRangeException($"A FixedList128 of capacity {Capacity} is full.");
-            Set(length, item);
-            length++;
+            fixed (byte* p = buffer)
+                FixedListData.Add(Name, p, BufferBytes, ref length, item);
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        int IndexOf(T item)
+        public bool Contains(T item)
         {
-            var comparer = EqualityComparer<T>.Default;
-            for (int i = 0; i < length; i++)
-                if (comparer.Equals(this[i], item))
-                    return i;
-            return -1;
-        }
-
-        public bool Contains(T item) => IndexOf(item) >= 0;
-
-        void RemoveAt(int index)
-        {
-            CheckIndex(index);
-            for (int i = index; i < length - 1; i++)
-                Set(i, this[i + 1]);
-            length--;
+            fixed (byte* p = buffer)
+                return FixedListData.IndexOf(p, length, item) >= 0;
         }
 
         public bool Remove(T item)
         {
-            int index = IndexOf(item);
-            if (index < 0)
-                return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        void CheckIndex(int index)
-        {
-            if ((uint)index >= length)
-                throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList128 of length {length}.");
+            fixed (byte* p = buffer)
+                return FixedListData.Remove(p, ref length, item);
         }
 
         public Enumerator GetEnumerator() => new Enumerator(this);
@@ -221,21 +205,18 @@ namespace Unity.Collections
     [Serializable]
     public unsafe struct FixedList512<T> where T : unmanaged
     {
+        const int BufferBytes = 510;
+        const string Name = "FixedList512";
         ushort length;
-        fixed byte buffer[510];
-
-        int Capacity => 510 / sizeof(T);
+        fixed byte buffer[BufferBytes];
 
         public int Length
         {
             get => length;
             set
             {
-                if (value < 0 || value > Capacity)
-                    throw new IndexOutOfRangeException($"Length {value} is out of range of a FixedList512 of capacity {Capacity}.");
-                for (int i = length; i < value; i++)
-                    Set(i, default);
-                length = (ushort)value;
+                fixed (byte* p = buffer)
+                    FixedListData.SetLength<T>(Name, p, BufferBytes, ref length, value);
             }
         }
 
@@ -243,67 +224,38 @@ namespace Unity.Collections
         {
             get
             {
-                CheckIndex(index);
+                FixedListData.CheckIndex(Name, index, length);
                 fixed (byte* p = buffer)
                     return ((T*)p)[index];
             }
             set
             {
-                CheckIndex(index);
-                Set(index, value);
+                FixedListData.CheckIndex(Name, index, length);
+                fixed (byte* p = buffer)
+                    ((T*)p)[index] = value;
             }
-        }
-
-        void Set(int index, T value)
-        {
-            fixed (byte* p = buffer)
-                ((T*)p)[index] = value;
         }
 
         public void Add(T item)
         {
-            if (length >= Capacity)
-                throw new IndexOutOfRangeException($"A FixedList512 of capacity {Capacity} is full.");
-            Set(length, item);
-            length++;
+            fixed (byte* p = buffer)
+                FixedListData.Add(Name, p, BufferBytes, ref length, item);
         }
 
         public void Add(ref T item) => Add(item);
 
         public void Clear() => length = 0;
 
-        int IndexOf(T item)
+        public bool Contains(T item)
         {
-            var comparer = EqualityComparer<T>.Default;
-            for (int i = 0; i < length; i++)
-                if (comparer.Equals(this[i], item))
-                    return i;
-            return -1;
-        }
-
-        public bool Contains(T item) => IndexOf(item) >= 0;
-
-        void RemoveAt(int index)
-        {
-            CheckIndex(index);
-            for (int i = index; i < length - 1; i++)
-                Set(i, this[i + 1]);
-            length--;
+            fixed (byte* p = buffer)
+                return FixedListData.IndexOf(p, length, item) >= 0;
         }
 
         public bool Remove(T item)
         {
-            int index = IndexOf(item);
-            if (index < 0)
-                return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        void CheckIndex(int index)
-        {
-            if ((uint)index >= length)
-                throw new IndexOutOfRangeException($"Index {index} is out of range of a FixedList512 of length {length}.");
+            fixed (byte* p = buffer)
+                return FixedListData.Remove(p, ref length, item);
         }
 
         public Enumerator GetEnumerator() => new Enumerator(this);

@@ -20,6 +20,12 @@ namespace Unity.Collections
             return (ushort)n;
         }
 
+        public static void Copy(byte* src, byte* dst, int length)
+        {
+            for (int i = 0; i < length; i++)
+                dst[i] = src[i];
+        }
+
         public static string Read(byte* src, int length) => length == 0 ? string.Empty : Encoding.UTF8.GetString(src, length);
 
         public static bool Equal(byte* a, int lengthA, byte* b, int lengthB)
@@ -124,9 +130,7 @@ namespace Unity.Collections
         public static implicit operator FixedString128(FixedString64 source)
         {
             var result = new FixedString128();
-            byte* src = source.bytes;
-            for (int i = 0; i < source.utf8LengthInBytes; i++)
-                result.bytes[i] = src[i];
+            FixedStringUtf8.Copy(source.bytes, result.bytes, source.utf8LengthInBytes);
             result.utf8LengthInBytes = source.utf8LengthInBytes;
             return result;
         }
@@ -183,9 +187,7 @@ namespace Unity.Collections
         public static implicit operator FixedString512(FixedString128 source)
         {
             var result = new FixedString512();
-            byte* src = source.bytes;
-            for (int i = 0; i < source.utf8LengthInBytes; i++)
-                result.bytes[i] = src[i];
+            FixedStringUtf8.Copy(source.bytes, result.bytes, source.utf8LengthInBytes);
             result.utf8LengthInBytes = source.utf8LengthInBytes;
             return result;
         }

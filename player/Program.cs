@@ -1,8 +1,5 @@
-// The start: does the Unity player's part and no more. It starts the stand-in engine, runs the game's
-// [RuntimeInitializeOnLoadMethod] methods, lets Entities find the game's ICustomBootstrap (WorldBootstrap),
-// creates the systems as GameManager.Bootstrap does, runs N frames and reports the world.
+// The player: starts the game as Unity starts it (PlayerStart), runs N frames and reports the world.
 using System;
-using System.IO;
 using System.Linq;
 using Unity.Entities;
 using UnityEngine;
@@ -12,13 +9,7 @@ static class Program
     static int Main(string[] args)
     {
         int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "PotionShopStandIn", "save");
-        Directory.CreateDirectory(Application.persistentDataPath);
-
-        StandInEngine.RunRuntimeInitializeMethods(typeof(WorldBootstrap).Assembly);
-        DefaultWorldInitialization.Initialize("Default World");
-        WorldBootstrap.CreateSystems();
-
+        PlayerStart.Start();
         StandInEngine.RunFrames(frames);
 
         var world = World.DefaultGameObjectInjectionWorld;

@@ -205,8 +205,14 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100) =>
             Run($"LoadSceneAsync({KeyString(key)})", () =>
             {
-                var location = Locate(key, typeof(SceneInstance)).OfType<DataLocation>().FirstOrDefault(l => l.FilePath != null) ?? throw NoAsset(key, typeof(SceneInstance));
-                var scene = new SceneInstance(AssetBuilder.BuildScene(location.FilePath));
+                SceneInstance scene;
+                if (StandInEngine.Scenes.TryGetValue(KeyString(key), out var build))
+                    scene = new SceneInstance(KeyString(key), new List<GameObject> { build() });
+                else
+                {
+                    var location = Locate(key, typeof(SceneInstance)).OfType<DataLocation>().FirstOrDefault(l => l.FilePath != null) ?? throw NoAsset(key, typeof(SceneInstance));
+                    scene = new SceneInstance(location.PrimaryKey, AssetBuilder.BuildScene(location.FilePath));
+                }
                 if (activateOnLoad)
                     scene.ActivateAsync();
                 return scene;

@@ -77,9 +77,15 @@ namespace UnityEngine.AddressableAssets
             else if (type == typeof(GameObject))
                 asset = NewPrefabObject(name);
             else if (typeof(Component).IsAssignableFrom(type))
+            {
                 asset = NewPrefabObject(name).AddComponentSilently(type).gameObject;
+                SerializedFields.WireReferences((GameObject)asset);
+            }
             else
+            {
                 asset = (Object)Activator.CreateInstance(type, true);
+                SerializedFields.FillDefaults(asset);
+            }
             asset.name = name;
             if (asset is ScriptableObject)
                 SendMessages(asset);
@@ -102,10 +108,7 @@ namespace UnityEngine.AddressableAssets
                 var pending = new List<(Object, JToken)>();
                 var root = BuildTree(json, null, name, pending);
                 register(root);
-                var serializer = Serializer(path => Find(root.transform, path));
-                foreach (var (target, fields) in pending)
-                    using (var reader = fields.CreateReader())
-                        serializer.Populate(reader, target);
+                Populate(Serializer(path => Find(root.transform, path)), pending);
                 return root;
             }
             var asset = (Object)Activator.CreateInstance(FindType(typeName), true);
@@ -114,6 +117,7 @@ namespace UnityEngine.AddressableAssets
             if (json["fields"] is JObject assetFields)
                 using (var reader = assetFields.CreateReader())
                     Serializer(null).Populate(reader, asset);
+            SerializedFields.FillDefaults(asset);
             if (asset is ScriptableObject)
                 SendMessages(asset);
             return asset;
@@ -171,10 +175,19 @@ namespace UnityEngine.AddressableAssets
                 var root = roots.FirstOrDefault(r => r.name == parts[0]);
                 return root == null ? null : Find(root.transform, parts.Length > 1 ? parts[1] : null);
             });
+            Populate(serializer, pending);
+            return roots;
+        }
+
+        // Sets the components' fields from their data; what the data leaves null is given Unity's serialized defaults.
+        static void Populate(JsonSerializer serializer, List<(Object, JToken)> pending)
+        {
             foreach (var (target, fields) in pending)
+            {
                 using (var reader = fields.CreateReader())
                     serializer.Populate(reader, target);
-            return roots;
+                SerializedFields.FillDefaults(target);
+            }
         }
 
         internal static void Activate(List<GameObject> roots)

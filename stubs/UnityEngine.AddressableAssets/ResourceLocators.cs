@@ -48,7 +48,9 @@ namespace UnityEngine.AddressableAssets
                 return true;
             if (asked == typeof(TextAsset))
                 return FilePath != null;
-            return ResourceType == typeof(GameObject) && typeof(Component).IsAssignableFrom(asked);
+            // a prefab named by its root component gives its object too
+            return (ResourceType == typeof(GameObject) && typeof(Component).IsAssignableFrom(asked))
+                   || (asked == typeof(GameObject) && typeof(Component).IsAssignableFrom(ResourceType));
         }
     }
 

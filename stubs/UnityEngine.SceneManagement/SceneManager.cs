@@ -91,6 +91,18 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(new Scene(record.Handle), mode);
         }
 
+        // A scene loaded through Addressables: registered under its file name, owning the given roots.
+        internal static Scene AddScene(string path, IEnumerable<GameObject> roots)
+        {
+            var record = new Record { Handle = _nextHandle++, Name = System.IO.Path.GetFileNameWithoutExtension(path), Path = path, Loaded = true };
+            Scenes.Add(record);
+            foreach (var root in roots)
+                root.SceneHandle = record.Handle;
+            var scene = new Scene(record.Handle);
+            sceneLoaded?.Invoke(scene, LoadSceneMode.Additive);
+            return scene;
+        }
+
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)

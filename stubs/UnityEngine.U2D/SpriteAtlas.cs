@@ -9,7 +9,18 @@ namespace UnityEngine.U2D
 
         public int spriteCount => Sprites.Count;
 
-        public Sprite GetSprite(string name) => Sprites.Find(s => s != null && s.name == name);
+        // The atlas's art is blank: a sprite asked by name is a blank one of that name, packed from then on.
+        public Sprite GetSprite(string name)
+        {
+            var sprite = Sprites.Find(s => s != null && s.name == name);
+            if (sprite == null)
+            {
+                sprite = Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+                sprite.name = name;
+                Sprites.Add(sprite);
+            }
+            return sprite;
+        }
 
         public int GetSprites(Sprite[] sprites)
         {

@@ -17,7 +17,7 @@ namespace UnityEngine
     public static partial class Application
     {
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "PotionShopStandIn");
-        public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets");
         public static string dataPath { get; set; } = AppContext.BaseDirectory;
         public static string temporaryCachePath => Path.GetTempPath();
         public static string version { get; set; } = "1.0.0";

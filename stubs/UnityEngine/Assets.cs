@@ -11,6 +11,7 @@ namespace UnityEngine
         {
             var instance = (ScriptableObject)Activator.CreateInstance(type, true);
             instance.name = "";
+            SerializedFields.FillDefaults(instance);
             instance.GetType().GetMethod("Awake", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(instance, null);
             instance.GetType().GetMethod("OnEnable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(instance, null);
             return instance;

@@ -108,6 +108,7 @@ namespace UnityEngine
                 return ReplaceTransform(type);
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
+            SerializedFields.FillDefaults(component);
             ComponentList.Add(component);
             return component;
         }

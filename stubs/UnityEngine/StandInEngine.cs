@@ -36,6 +36,9 @@ namespace UnityEngine
         public static readonly List<Action> UpdatePhase = new List<Action>();
         public static readonly List<Action> PreLateUpdatePhase = new List<Action>();
 
+        // The scenes that the player builds in code, by address: each gives its root, inactive until the scene is activated.
+        public static readonly Dictionary<string, Func<GameObject>> Scenes = new Dictionary<string, Func<GameObject>>();
+
         public static float FrameStep { get; set; } = 1f / 60f;
         public static int FramesRun { get; private set; }
         public static bool QuitRequested { get; internal set; }

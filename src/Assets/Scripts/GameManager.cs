@@ -419,7 +419,7 @@ public class GameManager : MonoBehaviour
     IEnumerator Bootstrap()
     {
         // Block events until game is initialized
-        UIManager.ShowModalDimmer(true);
+        UIManager.ShowModalDimmer(true, false);
         UIManager.ShowLoadingSpinner(true);
 
         _inputManager.Initialize();

@@ -1,0 +1,57 @@
+// The House scene, which no scene file holds here: its objects made in code when the game loads "Scenes/House",
+// bare objects with the game's components under one inactive root, their serialized references filled by the
+// stand-in's generic routine (SerializedFields.WireReferences). The order is the order they wake in: UIManager,
+// RoomManager and ExteriorWallManager reach GameManager.AssetManager in Awake; EffectsManager reads its SaveManager.
+using System;
+using PixelCrushers.DialogueSystem;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.EventSystems;
+
+public static class HouseScene
+{
+    public static GameObject Build()
+    {
+        var root = Add(null, "House");
+        foreach (var name in new[] { "Main Camera", "Background Camera", "Sky Camera" })
+            Add(root, name, typeof(Camera)).tag = name == "Main Camera" ? "MainCamera" : "Untagged";
+        foreach (var name in new[] { "TopUIPanelCanvas", "InfoModeCanvas", "TimePanelCanvas", "ConstructionUICanvas" })
+            Add(root, name, typeof(RectTransform), typeof(Canvas));
+
+        var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
+        Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
+        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
+        var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
+        gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
+        gameManager.easyConfig = Asset<GameConfiguration>("Configuration/Easy");
+        gameManager.veteranConfig = Asset<GameConfiguration>("Configuration/Veteran");
+        foreach (var type in new[] { typeof(HouseSceneManager), typeof(ConstructionManager), typeof(WorkerAssignmentManager), typeof(GameSettings),
+                     typeof(TutorialManager), typeof(InfoModeManager), typeof(InputManager), typeof(DayCycleManager), typeof(ObjectSelector),
+                     typeof(PlatformManager), typeof(LuaCommands), typeof(LuaConsole), typeof(EventSystem) })
+            Add(root, type.Name, type);
+        root.transform.Find("TutorialManager").gameObject.AddComponent<TutorialGraphicManager>();
+        root.transform.Find("TutorialManager").GetComponent<TutorialManager>().tutorialEnabled = true;
+        var dialogue = Add(root, "Dialogue Manager", typeof(DialogueSystemController), typeof(DialogueSystemEvents), typeof(NotificationDialogue));
+        Add(dialogue, "EventDialogueUI", typeof(RectTransform), typeof(EventDialogueUI));
+        Add(root, "EffectsManager", typeof(EffectsManager));
+
+        SerializedFields.WireReferences(root);
+        return root;
+    }
+
+    // An asset that the scene refers to.
+    static T Asset<T>(string key) => Addressables.LoadAssetAsync<T>(key).WaitForCompletion();
+
+    // A bare object holding the given components; a root is made inactive, so that nothing under it wakes before its scene is activated.
+    public static GameObject Add(GameObject parent, string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        if (parent == null)
+            go.SetActive(false);
+        else
+            go.transform.SetParent(parent.transform, false);
+        foreach (var type in components)
+            go.AddComponent(type);
+        return go;
+    }
+}

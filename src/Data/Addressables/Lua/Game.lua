@@ -1,0 +1,1 @@
+-- The game's Lua helpers, run by QuestManager.Initialize (label "LuaScript").

@@ -4,9 +4,11 @@
 // RoomManager and ExteriorWallManager reach GameManager.AssetManager in Awake; EffectsManager reads its SaveManager.
 using System;
 using PixelCrushers.DialogueSystem;
+using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 public static class HouseScene
 {
@@ -29,6 +31,7 @@ public static class HouseScene
                      typeof(TutorialManager), typeof(InfoModeManager), typeof(InputManager), typeof(DayCycleManager), typeof(ObjectSelector),
                      typeof(PlatformManager), typeof(LuaCommands), typeof(LuaConsole), typeof(EventSystem) })
             Add(root, type.Name, type);
+        root.transform.Find("DayCycleManager").GetComponent<DayCycleManager>().data = Asset<DayCycleData>("Configuration/DayCycle");
         root.transform.Find("TutorialManager").gameObject.AddComponent<TutorialGraphicManager>();
         root.transform.Find("TutorialManager").GetComponent<TutorialManager>().tutorialEnabled = true;
         var dialogue = Add(root, "Dialogue Manager", typeof(DialogueSystemController), typeof(DialogueSystemEvents), typeof(NotificationDialogue));
@@ -36,6 +39,18 @@ public static class HouseScene
         Add(root, "EffectsManager", typeof(EffectsManager));
 
         SerializedFields.WireReferences(root);
+
+        // What the scene holds beyond its references: children found by name or by component, the components that the
+        // code asks a prefab field's instances for (wired in turn), and the panels that start hidden (each one
+        // activates itself when shown).
+        Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
+        Add(root.GetComponentInChildren<NotificationPanel>(true).gameObject, "Scroll View", typeof(RectTransform), typeof(ScrollRect));
+        root.GetComponentInChildren<MainMenuPanel>(true).logosAndText.AddComponent<CanvasGroup>();
+        root.GetComponentInChildren<NotificationPanel>(true).linePrefab.AddComponent<NotificationLine>();
+        root.GetComponentInChildren<CreditsPanel>(true).popupPrefab.AddComponent<TextMeshProUGUI>();
+        SerializedFields.WireReferences(root);
+        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
+            root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }
 

@@ -116,7 +116,7 @@ public class CustomerExitShop : SystemBase
         var ledger = GetSingletonEntity<Ledger>();
         var recordBuf = GetBuffer<CustomerRecord>(ledger);
         var gameTime = GetSingleton<GameTime>().Time;
-        var happyCustomers = GetBuffer<RecentHappyCustomer>(ledger);
+        var happyCustomers = GetBuffer<RecentHappyCustomer>(GameManager.Instance.GetGameStateEntity());
         var maxHappy = GameManager.Config.resources.maxHappyCustomerTycoonPointsPerDay;
         var bonus = GameManager.Config.resources.happyCustomerTycoonPointsBonus;
         int totalBonus = 0;

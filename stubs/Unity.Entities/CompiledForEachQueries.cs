@@ -1,5 +1,5 @@
 // Stand-in for what Unity's Entities code generation does when a system is created: it makes the queries of the
-// Entities.ForEach calls in the system's OnUpdate (so that they count for whether the system runs) and stores those
+// Entities.ForEach calls and GetSingleton<T>() accesses in the system's OnUpdate (so that they count for whether the system runs) and stores those
 // asked for with WithStoreEntityQueryInField in their fields, before OnCreate. Here they are read from OnUpdate's IL.
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,8 @@ namespace Unity.Entities
     internal static class CompiledForEachQueries
     {
         static readonly Dictionary<short, OpCode> OpCodesByValue = new Dictionary<short, OpCode>();
+        static readonly string[] SingletonAccess = { "GetSingleton", "SetSingleton", "GetSingletonEntity", "HasSingleton" };
+        static readonly MethodInfo SingletonQuery = typeof(ComponentSystemBase).GetMethod("SingletonQuery", BindingFlags.Instance | BindingFlags.NonPublic);
 
         static CompiledForEachQueries()
         {
@@ -68,6 +70,9 @@ namespace Unity.Entities
                         storeField = null;
                         continue;
                     }
+                    // GetSingleton<T>() and its kin are compiled into a query made when the system is created
+                    if (method.IsGenericMethod && method.DeclaringType == typeof(ComponentSystemBase) && Array.IndexOf(SingletonAccess, method.Name) >= 0)
+                        SingletonQuery.MakeGenericMethod(method.GetGenericArguments()).Invoke(system, null);
                     if (chain == null || method.DeclaringType != typeof(ForEachLambdaJobDescription))
                         continue;
                     switch (method.Name)

@@ -65,16 +65,19 @@ namespace Unity.Entities
             var presentation = world.GetOrCreateSystem<PresentationSystemGroup>();
             var roots = new HashSet<Type> { typeof(InitializationSystemGroup), typeof(SimulationSystemGroup), typeof(PresentationSystemGroup) };
 
-            // Every system is created first, so that a group that makes its own subgroups in OnCreate is found below.
-            var systems = new List<ComponentSystemBase>();
-            foreach (var type in types.Where(t => !roots.Contains(t)))
+            // Every system is allocated first, then each one's OnCreate runs, as Unity does: a system's OnCreate finds
+            // the others with GetExistingSystem, and a group that makes its own subgroups in OnCreate is found below.
+            var systems = types.Where(t => !roots.Contains(t)).Select(t => world.GetExistingSystem(t) ?? world.AllocateSystem(t)).ToList();
+            foreach (var system in systems.ToList())
             {
                 try
                 {
-                    systems.Add(world.GetOrCreateSystem(type));
+                    if (system.World == null)
+                        system.CreateInstance(world);
                 }
                 catch (Exception e)
                 {
+                    systems.Remove(system);
                     Debug.LogException(e);
                 }
             }

@@ -79,7 +79,7 @@ namespace Unity.Entities
 
         public void RequireSingletonForUpdate<T>() => RequireForUpdate(GetEntityQuery(ComponentType.ReadOnly<T>()));
 
-        EntityQuery SingletonQuery<T>() => GetEntityQuery(ComponentType.ReadOnly<T>());
+        internal EntityQuery SingletonQuery<T>() => GetEntityQuery(ComponentType.ReadOnly<T>());
 
         public T GetSingleton<T>() where T : IComponentData => SingletonQuery<T>().GetSingleton<T>();
 

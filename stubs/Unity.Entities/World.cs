@@ -56,11 +56,18 @@ namespace Unity.Entities
 
         public ComponentSystemBase CreateSystem(Type type)
         {
+            var system = AllocateSystem(type);
+            system.CreateInstance(this);
+            return system;
+        }
+
+        // A system that the world holds (GetExistingSystem finds it) before its OnCreate runs.
+        internal ComponentSystemBase AllocateSystem(Type type)
+        {
             var system = (ComponentSystemBase)Activator.CreateInstance(type, true);
             _systems.Add(system);
             if (!_systemLookup.ContainsKey(type))
                 _systemLookup[type] = system;
-            system.CreateInstance(this);
             return system;
         }
 

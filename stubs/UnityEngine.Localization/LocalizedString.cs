@@ -34,12 +34,12 @@ namespace UnityEngine.Localization
             }
         }
 
-        public bool IsEmpty => m_TableReference.TableCollectionName == "" || (m_TableEntryReference.Key == "" && m_TableEntryReference.KeyId == 0);
+        public bool IsEmpty => string.IsNullOrEmpty(m_TableReference.TableCollectionName) || (string.IsNullOrEmpty(m_TableEntryReference.Key) && m_TableEntryReference.KeyId == 0);
 
         public string GetLocalizedString() =>
             LocalizationSettings.StringDatabase.GetLocalizedString(m_TableReference, m_TableEntryReference);
 
-        // A new listener is told the current text at once, as Unity does.
+        // A new listener is told the current text at once, as Unity does (an empty reference has none).
         public event ChangeHandler StringChanged
         {
             add
@@ -47,7 +47,8 @@ namespace UnityEngine.Localization
                 if (_changed == null)
                     LocalizationSettings.SelectedLocaleChanged += OnSelectedLocaleChanged;
                 _changed += value;
-                value?.Invoke(GetLocalizedString());
+                if (!IsEmpty)
+                    value?.Invoke(GetLocalizedString());
             }
             remove
             {

@@ -54,8 +54,7 @@ namespace UnityEngine
 
         // The scene's references: each null serialized field of a GameObject or Component type (also inside a
         // [Serializable] class or struct field) gets a bare child named after the field, holding that component and
-        // wired the same way; a game MonoBehaviour that the objects already hold is referenced instead of made twice;
-        // an asset field that the scene leaves null gets a blank asset of its type.
+        // wired the same way; a game MonoBehaviour that the objects already hold is referenced instead of made twice.
         public static void WireReferences(GameObject root)
         {
             var held = root.SelfAndDescendants().SelectMany(g => g.ComponentList).ToList();
@@ -79,14 +78,7 @@ namespace UnityEngine
                         field.SetValue(holder, Wire(value, owner, depth + 1, root, held, queue));
                     continue;
                 }
-                if (type.IsAbstract || (value is Object o && o) || !(type == typeof(GameObject) || typeof(Object).IsAssignableFrom(type)))
-                    continue;
-                if (typeof(ScriptableObject).IsAssignableFrom(type))
-                {
-                    field.SetValue(holder, ScriptableObject.CreateInstance(type));
-                    continue;
-                }
-                if (!(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
+                if (type.IsAbstract || (value is Object o && o) || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
                     continue;
                 var existing = IsGameBehaviour(type) ? held.FirstOrDefault(type.IsInstanceOfType) : null;
                 if (existing != null)

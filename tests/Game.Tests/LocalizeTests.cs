@@ -29,6 +29,11 @@ public class LocalizeTests : IDisposable
         Localize.Shutdown();
         Addressables.DataFolder = _previousFolder;
         Directory.Delete(_folder, true);
+        // the started game's text comes back
+        var initialize = Localize.Initialize();
+        while (initialize.MoveNext())
+        {
+        }
     }
 
     [Fact]

@@ -3,8 +3,7 @@ using System.Linq;
 using Unity.Entities;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
+[Collection("Game")]
 public class WorldBootstrapTests
 {
     static Type[] InOrder(ComponentSystemGroup group, params Type[] expected) =>
@@ -13,12 +12,8 @@ public class WorldBootstrapTests
     [Fact]
     public void BootstrapMakesGameWorldAndPutsSystemsInTheirGroupsInOrder()
     {
-        World.DisposeAllWorlds();
-        DefaultWorldInitialization.Initialize("Default World");
         var world = World.DefaultGameObjectInjectionWorld;
         Assert.Equal("Game World", world.Name);
-
-        WorldBootstrap.CreateSystems();
 
         var late = world.GetExistingSystem<LateSimulationSystemGroup>();
         Assert.Contains(late, world.GetExistingSystem<SimulationSystemGroup>().Systems);
@@ -27,6 +22,5 @@ public class WorldBootstrapTests
 
         var presentationOrder = new[] { typeof(UIUpdateGroup), typeof(LateUpdateGroup), typeof(EndFrameCommandBufferSystem) };
         Assert.Equal(presentationOrder, InOrder(world.GetExistingSystem<PresentationSystemGroup>(), presentationOrder));
-        world.Dispose();
     }
 }

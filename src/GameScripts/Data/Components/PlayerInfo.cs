@@ -47,6 +47,7 @@ public struct PlayerInfo : IComponentData
 				segments.Add(new PlayerSegment { Segment = segment });
 		}
 
+		manager.AddBuffer<Department>(entity);
 		manager.GetBuffer<PlayerInfoEntry>(gameStateEntity).Add(new PlayerInfoEntry { Player = entity });
 		return entity;
 	}

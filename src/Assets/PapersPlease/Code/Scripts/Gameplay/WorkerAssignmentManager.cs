@@ -33,6 +33,12 @@ public class WorkerAssignmentManager : MonoBehaviour
 
     public void Start()
     {
+        GameManager.Instance.OnInitialized += OnGameInitialized;
+    }
+
+    private void OnGameInitialized()
+    {
+        GameManager.Instance.OnInitialized -= OnGameInitialized;
         _roomOverlayPrefab = ObjectPool.GetObjectReference("RoomAssignmentOverlay");
         _equipmentOverlayPrefab = ObjectPool.GetObjectReference("EquipmentAssignmentOverlay");
     }

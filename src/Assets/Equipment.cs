@@ -385,7 +385,7 @@ public partial class Equipment
             var secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock;
 
             var mainEcb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
-            var serial = GetSingleton<InventoryManager>().NextSerialNumber;
+            var serial = GetSingleton<GameState>().SerialNumber;
 
             var inventoryHolderFromEntity = GetComponentDataFromEntity<InventoryHolder>(false);
             var slotsFromEntity = GetBufferFromEntity<InventoryUnit>(false);

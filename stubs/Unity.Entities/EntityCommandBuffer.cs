@@ -89,6 +89,7 @@ namespace Unity.Entities
 
         static void CopyBuffer<T>(DynamicBuffer<T> buffer, GrowList<T> contents, Func<Entity, Entity> map) where T : struct
         {
+            buffer.Clear();
             for (int i = 0; i < contents.Count; i++)
                 buffer.Add(EntityRemapping.Remap(contents.Items[i], map));
         }

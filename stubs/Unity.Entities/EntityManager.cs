@@ -418,11 +418,14 @@ namespace Unity.Entities
                 RemoveComponent(entity, type);
         }
 
+        // A buffer that the entity already has keeps its contents, as Unity's does.
         public DynamicBuffer<T> AddBuffer<T>(Entity entity) where T : struct, IBufferElementData
         {
+            var had = HasComponent<T>(entity);
             AddComponent<T>(entity);
             var list = BufferStore<T>().Get(entity.Index);
-            list.Resize(0);
+            if (!had)
+                list.Resize(0);
             return new DynamicBuffer<T>(list);
         }
 

@@ -233,6 +233,7 @@ public struct Ledger : IComponentData
                     totalCredits += transaction.Credits;
                 }
             }).Run();
+            EntityManager.DestroyEntity(_query);
             SetSingleton(gameState);
         }
     }

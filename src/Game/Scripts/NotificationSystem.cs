@@ -173,3 +173,23 @@ public class NotificationSystem : SystemBase
 		}
 	}
 }
+
+// NotificationEvents raised inside the simulation or by UI and Lua code before it would be destroyed with the other
+// simulation events before NotificationSystem sees them: they last until the end of the frame, as lateUpdate ones do.
+[UpdateInGroup(typeof(GameSimulationGroup), OrderLast = true)]
+[UpdateBefore(typeof(DestroySimulationGameEvents))]
+public class KeepNotificationEventsForUI : SystemBase
+{
+	private EntityQuery _query;
+
+	protected override void OnCreate()
+	{
+		_query = GetEntityQuery(ComponentType.ReadOnly<GameEvent>(), ComponentType.ReadOnly<NotificationEvent>(), ComponentType.Exclude<GameEvent.UntilEndOfFrame>());
+		RequireForUpdate(_query);
+	}
+
+	protected override void OnUpdate()
+	{
+		EntityManager.AddComponent<GameEvent.UntilEndOfFrame>(_query);
+	}
+}

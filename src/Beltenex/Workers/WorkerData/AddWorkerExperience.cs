@@ -22,6 +22,12 @@ public class AddWorkerExperience : SystemBase {
                 xpGains[gain.Worker] = gainsForWorker;
             }).Run();
         var time = GetSingleton<GameTime>();
+        foreach (var gain in xpGains)
+        {
+            var state = GetComponent<Worker.State>(gain.Key);
+            state.Experience += gain.Value;
+            SetComponent(gain.Key, state);
+        }
         xpGains.Dispose();
     }
 }

@@ -143,6 +143,23 @@ public class GameTimeSystem : SystemBase
         if (isUserInput)
             gameTime.IsUserInput = true;
 
+        // Advance the clock by the frame's step while the game runs (SimulationGroup runs this once a step, speed steps a frame)
+        gameTime.DeltaTime = gameTime.IsPaused ? 0f : UnityEngine.Time.deltaTime;
+        gameTime.Time += gameTime.DeltaTime;
+        IsPaused = gameTime.IsPaused;
+        CurrentTime = gameTime.Time;
+
+        // One HourTickEvent a game hour
+        var hour = (int)math.floor(gameTime.Time / GameManager.Config.time.secondsPerGameHour);
+        if (hour != _currentHour)
+        {
+            _currentHour = hour;
+            var worldTime = gameTime.GetWorldTime();
+            GameEvent.Create(new HourTickEvent { Time = worldTime });
+            TimeOfDay = GameTime.GetTimeOfDay(worldTime);
+            AudioManager.SetTimeOfDay(TimeOfDay, false);
+        }
+
         // Update the time singleton
         SetSingleton(gameTime);
     }

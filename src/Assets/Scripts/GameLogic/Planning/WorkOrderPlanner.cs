@@ -71,6 +71,7 @@ public partial class WorkOrderPlanner
 
             Entities
                 .WithStoreEntityQueryInField(ref _query)
+                .WithAll<WorkOrder.Cancel>()
                 .ForEach(
                     (
                         Entity orderEntity,

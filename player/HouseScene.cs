@@ -45,13 +45,40 @@ public static class HouseScene
         // activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         Add(root.GetComponentInChildren<NotificationPanel>(true).gameObject, "Scroll View", typeof(RectTransform), typeof(ScrollRect));
-        root.GetComponentInChildren<MainMenuPanel>(true).logosAndText.AddComponent<CanvasGroup>();
-        root.GetComponentInChildren<NotificationPanel>(true).linePrefab.AddComponent<NotificationLine>();
-        root.GetComponentInChildren<CreditsPanel>(true).popupPrefab.AddComponent<TextMeshProUGUI>();
+        foreach (var page in new[] { typeof(LedgerWorkersPanel), typeof(LedgerIngredientsPanel), typeof(LedgerSegmentsPanel), typeof(LedgerProductsPanel),
+                     typeof(LedgerGoalsPanel), typeof(LedgerFactionsPanel), typeof(LedgerProductionPanel) })
+            root.GetComponentInChildren(page, true).gameObject.AddComponent<LedgerElementManager>();
+        foreach (var (owner, field, count) in ListedChildren)
+            FillList(root.GetComponentInChildren(owner, true), field, count);
+        foreach (var (owner, field, component) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(component);
         SerializedFields.WireReferences(root);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
+    }
+
+    // The components that the code asks a GameObject field's instances for: (the field's owner, the field, the component).
+    static readonly (Type, string, Type)[] PrefabComponents =
+    {
+        (typeof(MainMenuPanel), "logosAndText", typeof(CanvasGroup)),
+        (typeof(NotificationPanel), "linePrefab", typeof(NotificationLine)),
+        (typeof(CreditsPanel), "popupPrefab", typeof(TextMeshProUGUI)),
+        (typeof(LedgerRevenuesPanel), "revenueListElementPrefab", typeof(LedgerRevenuesListElement)),
+    };
+
+    // The lists of components that the code indexes: (the list's owner, the list, how many bare children it holds).
+    static readonly (Type, string, int)[] ListedChildren =
+    {
+        (typeof(LedgerWorkersPanel), "Toggles", 2),
+    };
+
+    static void FillList(Component owner, string field, int count)
+    {
+        var list = (System.Collections.IList)owner.GetType().GetField(field).GetValue(owner);
+        var type = list.GetType().GetGenericArguments()[0];
+        for (int i = 0; i < count; i++)
+            list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
     }
 
     // An asset that the scene refers to.

@@ -109,6 +109,7 @@ namespace UnityEngine.AddressableAssets
                 var root = BuildTree(json, null, name, pending);
                 register(root);
                 Populate(Serializer(path => Find(root.transform, path)), pending);
+                SerializedFields.WireReferences(root);
                 return root;
             }
             var asset = (Object)Activator.CreateInstance(FindType(typeName), true);
@@ -210,6 +211,19 @@ namespace UnityEngine.AddressableAssets
         // Unity's serialized fields: public or [SerializeField], not static, readonly or [NonSerialized]; no properties.
         sealed class UnityFieldsResolver : DefaultContractResolver
         {
+            // A class with no parameterless constructor is made without one, as Unity's serializer does.
+            protected override JsonObjectContract CreateObjectContract(Type objectType)
+            {
+                var contract = base.CreateObjectContract(objectType);
+                if (!objectType.IsValueType && objectType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+                {
+                    contract.OverrideCreator = null;
+                    contract.DefaultCreator = () => SerializedFields.New(objectType);
+                    contract.DefaultCreatorNonPublic = false;
+                }
+                return contract;
+            }
+
             protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
             {
                 var properties = new List<JsonProperty>();

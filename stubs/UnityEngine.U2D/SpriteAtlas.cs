@@ -1,24 +1,31 @@
-// Stand-in for Unity's UnityEngine.U2D.SpriteAtlas: a named set of sprites looked up by name.
+// Stand-in for Unity's UnityEngine.U2D.SpriteAtlas: a named set of sprites looked up by name; the art is blank.
 using System.Collections.Generic;
 
 namespace UnityEngine.U2D
 {
     public partial class SpriteAtlas : Object
     {
-        internal readonly List<Sprite> Sprites = new List<Sprite>();
+        // The names of the sprites packed in the atlas (its data); each is a blank sprite.
+        [SerializeField] List<string> packedSprites = new List<string>();
+        List<Sprite> _sprites;
+
+        internal List<Sprite> Sprites => _sprites ??= packedSprites.ConvertAll(Blank);
 
         public int spriteCount => Sprites.Count;
 
-        // The atlas's art is blank: a sprite asked by name is a blank one of that name, packed from then on.
+        static Sprite Blank(string name)
+        {
+            var sprite = Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
+        }
+
+        // A sprite asked by name that the data doesn't list is a blank one of that name, packed from then on.
         public Sprite GetSprite(string name)
         {
             var sprite = Sprites.Find(s => s != null && s.name == name);
             if (sprite == null)
-            {
-                sprite = Sprite.Create(new Texture2D(1, 1) { name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
-                sprite.name = name;
-                Sprites.Add(sprite);
-            }
+                Sprites.Add(sprite = Blank(name));
             return sprite;
         }
 

@@ -20,37 +20,57 @@ namespace UnityEngine
                         yield return field;
         }
 
-        // A null serialized list, array, string or [Serializable] class becomes an empty one, as Unity's serializer leaves it.
+        // A null serialized list, array, string or [Serializable] class becomes an empty one, as Unity's serializer leaves
+        // it, also inside [Serializable] classes and structs and the elements of arrays and lists.
         internal static void FillDefaults(object target, int depth = 0)
         {
             foreach (var field in Of(target.GetType()))
             {
-                var type = field.FieldType;
-                object value = field.GetValue(target);
-                if (depth < MaxDepth && type.IsValueType && !type.IsPrimitive && !type.IsEnum && type.IsSerializable)
-                {
-                    FillDefaults(value, depth + 1);
-                    field.SetValue(target, value);
-                    continue;
-                }
-                if (value != null)
-                    continue;
-                if (type == typeof(string))
-                    value = "";
-                else if (type.IsArray && type.GetArrayRank() == 1)
-                    value = Array.CreateInstance(type.GetElementType(), 0);
-                else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-                    value = Activator.CreateInstance(type);
-                else if (depth < MaxDepth && type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(Object).IsAssignableFrom(type)
-                         && !typeof(Delegate).IsAssignableFrom(type) && !typeof(IDictionary).IsAssignableFrom(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
-                {
-                    value = Activator.CreateInstance(type, true);
-                    FillDefaults(value, depth + 1);
-                }
-                if (value != null)
-                    field.SetValue(target, value);
+                var value = field.GetValue(target);
+                var filled = Filled(field.FieldType, value, depth);
+                if (!ReferenceEquals(filled, value) || field.FieldType.IsValueType)
+                    field.SetValue(target, filled);
             }
         }
+
+        static object Filled(Type type, object value, int depth)
+        {
+            if (depth >= MaxDepth)
+                return value;
+            if (value == null)
+            {
+                if (type == typeof(string))
+                    return "";
+                if (type.IsArray && type.GetArrayRank() == 1)
+                    return Array.CreateInstance(type.GetElementType(), 0);
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                    return Activator.CreateInstance(type);
+                if (!IsSerializedValue(type) || type.IsValueType)
+                    return null;
+                value = New(type);
+            }
+            if (value is IList list && (type.IsArray || type.IsGenericType))
+            {
+                var element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                if (IsSerializedValue(element))
+                    for (int i = 0; i < list.Count; i++)
+                        list[i] = Filled(element, list[i], depth + 1);
+            }
+            else if (IsSerializedValue(type))
+                FillDefaults(value, depth + 1);
+            return value;
+        }
+
+        // A [Serializable] class or struct of fields (not an engine object, a delegate or a dictionary).
+        static bool IsSerializedValue(Type type) =>
+            type.IsSerializable && !type.IsPrimitive && !type.IsEnum && !type.IsArray && type != typeof(string) && !type.IsAbstract
+            && !typeof(Object).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type) && !typeof(IEnumerable).IsAssignableFrom(type);
+
+        // An instance made as Unity's serializer makes one: by its parameterless constructor, or with none run.
+        internal static object New(Type type) =>
+            type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true)
+                : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
 
         // The scene's references: each null serialized field of a GameObject or Component type (also inside a
         // [Serializable] class or struct field) gets a bare child named after the field, holding that component and
@@ -78,7 +98,11 @@ namespace UnityEngine
                         field.SetValue(holder, Wire(value, owner, depth + 1, root, held, queue));
                     continue;
                 }
-                if (type.IsAbstract || (value is Object o && o) || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
+                if ((value is Object o && o) || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
+                    continue;
+                // an abstract field is left alone, but for the UI's Graphic and TMP_Text: they get what Unity's UI menu makes
+                var made = type == typeof(UI.Graphic) ? typeof(UI.Image) : type == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : type;
+                if (made.IsAbstract)
                     continue;
                 var existing = IsGameBehaviour(type) ? held.FirstOrDefault(type.IsInstanceOfType) : null;
                 if (existing != null)
@@ -93,7 +117,7 @@ namespace UnityEngine
                     GameObject.All.Remove(child);
                 child.AddComponentRaw(typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
-                field.SetValue(holder, type == typeof(GameObject) ? (object)child : child.GetComponent(type) ?? child.AddComponentSilently(type));
+                field.SetValue(holder, type == typeof(GameObject) ? (object)child : child.GetComponent(made) ?? child.AddComponentSilently(made));
                 foreach (var added in child.ComponentList)
                 {
                     held.Add(added);

@@ -1,5 +1,7 @@
+using System;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,6 +16,35 @@ public sealed class StartedGame
     }
 
     public static void Frames(int count) => StandInEngine.RunFrames(count);
+
+    // Runs frames until the condition holds (at most the given number).
+    public static void FramesUntil(Func<bool> condition, int max = 600)
+    {
+        for (int i = 0; i < max && !condition(); i++)
+            StandInEngine.Frame();
+        Assert.True(condition(), "the game never got there");
+    }
+
+    // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
+    // and No to the tutorial.
+    public static void NewGame(Action<NewGameOptionsDialog> choose = null)
+    {
+        var menu = Object.FindObjectOfType<MainMenuPanel>(true);
+        if (!menu.IsVisible)
+            menu.Show();
+        FramesUntil(() => GameManager.IsInitialized && menu.IsVisible);
+        menu.OnNewGameButton();
+        var dialog = Object.FindObjectOfType<NewGameOptionsDialog>();
+        choose?.Invoke(dialog);
+        dialog.OnOkButton();
+        FramesUntil(() => Object.FindObjectOfType<HouseBannerPanel>() != null);
+        var banner = Object.FindObjectOfType<HouseBannerPanel>();
+        banner.nameInput.text = "Test House";
+        banner.OnAcceptButton();
+        FramesUntil(() => banner == null);
+        GameManager.Tutorial.OnDialogue(1); // the tutorial's first question: no tutorial
+        Frames(2);
+    }
 }
 
 [CollectionDefinition("Game")]

@@ -19,6 +19,7 @@ public static class HouseScene
             Add(root, name, typeof(Camera)).tag = name == "Main Camera" ? "MainCamera" : "Untagged";
         foreach (var name in new[] { "TopUIPanelCanvas", "InfoModeCanvas", "TimePanelCanvas", "ConstructionUICanvas" })
             Add(root, name, typeof(RectTransform), typeof(Canvas));
+        Add(root.transform.Find("TimePanelCanvas").gameObject, "TimePanel", typeof(RectTransform), typeof(TimePanel));
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
@@ -40,32 +41,18 @@ public static class HouseScene
 
         SerializedFields.WireReferences(root);
 
-        // What the scene holds beyond its references: children found by name or by component, the components that the
-        // code asks a prefab field's instances for (wired in turn), and the panels that start hidden (each one
-        // activates itself when shown).
+        // What the scene holds beyond its references and the components its code asks for: children found by name, the
+        // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
+        // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
-        Add(root.GetComponentInChildren<NotificationPanel>(true).gameObject, "Scroll View", typeof(RectTransform), typeof(ScrollRect));
-        foreach (var page in new[] { typeof(LedgerWorkersPanel), typeof(LedgerIngredientsPanel), typeof(LedgerSegmentsPanel), typeof(LedgerProductsPanel),
-                     typeof(LedgerGoalsPanel), typeof(LedgerFactionsPanel), typeof(LedgerProductionPanel) })
-            root.GetComponentInChildren(page, true).gameObject.AddComponent<LedgerElementManager>();
+        root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
-        foreach (var (owner, field, component) in PrefabComponents)
-            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(component);
         SerializedFields.WireReferences(root);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }
-
-    // The components that the code asks a GameObject field's instances for: (the field's owner, the field, the component).
-    static readonly (Type, string, Type)[] PrefabComponents =
-    {
-        (typeof(MainMenuPanel), "logosAndText", typeof(CanvasGroup)),
-        (typeof(NotificationPanel), "linePrefab", typeof(NotificationLine)),
-        (typeof(CreditsPanel), "popupPrefab", typeof(TextMeshProUGUI)),
-        (typeof(LedgerRevenuesPanel), "revenueListElementPrefab", typeof(LedgerRevenuesListElement)),
-    };
 
     // The lists of components that the code indexes: (the list's owner, the list, how many bare children it holds).
     static readonly (Type, string, int)[] ListedChildren =

@@ -23,6 +23,7 @@ public static class HouseScene
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
+        Add(ui, "LoadGamePanel", typeof(RectTransform), typeof(LoadGamePanel)); // the main menu's and the pause menu's
         Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
@@ -49,7 +50,7 @@ public static class HouseScene
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
-        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
+        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }

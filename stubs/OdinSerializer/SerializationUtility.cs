@@ -143,39 +143,23 @@ namespace OdinSerializer
             public override bool CanConvert(Type objectType) =>
                 objectType.IsValueType && objectType.IsDefined(typeof(UnsafeValueTypeAttribute), false) && objectType.IsDefined(typeof(CompilerGeneratedAttribute), false);
 
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                int size = Marshal.SizeOf(value.GetType());
-                var bytes = new byte[size];
-                var handle = Marshal.AllocHGlobal(size);
-                try
-                {
-                    Marshal.StructureToPtr(value, handle, false);
-                    Marshal.Copy(handle, bytes, 0, size);
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(handle);
-                }
-                writer.WriteValue(bytes);
-            }
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) =>
+                writer.WriteValue((byte[])Generic(nameof(ToBytes), value.GetType()).Invoke(null, new[] { value }));
 
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+                Generic(nameof(FromBytes), objectType).Invoke(null, new object[] { serializer.Deserialize<byte[]>(reader) ?? Array.Empty<byte>() });
+
+            // Raw copies of the value (Marshal can't size the buffer type of a generic struct such as FixedList64<T>).
+            static MethodInfo Generic(string name, Type type) =>
+                typeof(FixedBufferConverter).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(type);
+
+            static byte[] ToBytes<T>(T value) where T : struct => MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)).ToArray();
+
+            static T FromBytes<T>(byte[] read) where T : struct
             {
-                int size = Marshal.SizeOf(objectType);
-                var bytes = new byte[size];
-                var read = serializer.Deserialize<byte[]>(reader) ?? Array.Empty<byte>();
-                Array.Copy(read, bytes, Math.Min(read.Length, size));
-                var handle = Marshal.AllocHGlobal(size);
-                try
-                {
-                    Marshal.Copy(bytes, 0, handle, size);
-                    return Marshal.PtrToStructure(handle, objectType);
-                }
-                finally
-                {
-                    Marshal.FreeHGlobal(handle);
-                }
+                var bytes = new byte[Unsafe.SizeOf<T>()];
+                Array.Copy(read, bytes, Math.Min(read.Length, bytes.Length));
+                return MemoryMarshal.Read<T>(bytes);
             }
         }
 

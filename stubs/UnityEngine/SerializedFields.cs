@@ -233,7 +233,7 @@ namespace UnityEngine
         {
             FieldInfo first = null;
             bool self = false;
-            var locals = new Dictionary<object, FieldInfo>(); // the locals (and lambdas' captured ones) that hold what a field's object gave
+            var locals = new Dictionary<object, FieldInfo>(); // the locals (and lambdas' captured or coroutines' hoisted ones) that hold what a field's object gave
             foreach (var ins in ILInstructions.Read(method))
             {
                 var code = ins.Code;
@@ -256,7 +256,7 @@ namespace UnityEngine
                     self = !method.IsStatic && typeof(Component).IsAssignableFrom(method.DeclaringType);
                     continue;
                 }
-                if (code == OpCodes.Stfld && ILInstructions.Field(method.Module, ins.Token) is FieldInfo captured && captured.DeclaringType.Name.Contains("<>c__DisplayClass"))
+                if (code == OpCodes.Stfld && ILInstructions.Field(method.Module, ins.Token) is FieldInfo captured && (captured.DeclaringType.Name.Contains("<>c__DisplayClass") || captured.Name.Contains(">5__")))
                 {
                     locals[captured] = first;
                     first = null;

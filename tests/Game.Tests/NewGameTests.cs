@@ -22,4 +22,25 @@ public class NewGameTests
         Assert.False(Object.FindObjectOfType<MainMenuPanel>(true).IsVisible);
         Assert.False(World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().IsPaused);
     }
+
+    [Fact]
+    public void TheHouseBannerGivesTheHouseItsSigilAndColourAndRefusesANameUnderTwoCharacters()
+    {
+        StartedGame.NewGame(name: banner =>
+        {
+            Assert.Equal(0f, GameManager.Singletons.Get<GameTime>().Time);
+            banner.nameInput.text = "A";
+            banner.OnTextChanged("A");
+            Assert.False(banner.acceptButton.interactable);
+            banner.nameInput.text = "Azure House";
+            banner.OnTextChanged("Azure House");
+            Assert.True(banner.acceptButton.interactable);
+            banner.OnSigilChange(1);
+            banner.colorLayout.GetChild(1).GetComponent<HouseBannerToggle>().toggle.isOn = true;
+        });
+
+        Assert.Equal("Azure House", GameManager.Instance.PlayerHouseName);
+        Assert.Equal("Sigil_1", GameManager.Instance.PlayerHouseSigil);
+        Assert.Equal(ColorUtility.ToHtmlStringRGBA(GameManager.Config.sigils.colors[1].color), GameManager.Instance.PlayerHouseColor);
+    }
 }

@@ -27,7 +27,7 @@ public sealed class StartedGame
 
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
     // and No to the tutorial.
-    public static void NewGame(Action<NewGameOptionsDialog> choose = null)
+    public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
         if (!menu.IsVisible)
@@ -40,6 +40,7 @@ public sealed class StartedGame
         FramesUntil(() => Object.FindObjectOfType<HouseBannerPanel>() != null);
         var banner = Object.FindObjectOfType<HouseBannerPanel>();
         banner.nameInput.text = "Test House";
+        name?.Invoke(banner);
         banner.OnAcceptButton();
         FramesUntil(() => banner == null);
         GameManager.Tutorial.OnDialogue(1); // the tutorial's first question: no tutorial

@@ -1,3 +1,6 @@
+using System.IO;
+using System.Linq;
+using Galaxy.Api;
 using UnityEngine;
 using Xunit;
 
@@ -40,5 +43,89 @@ public class SaveLoadTests
         Assert.Equal(GameManager.Instance.easyConfig.economy.startingCredits, GameManager.Instance.GetGameState().Credits);
         Assert.InRange(Now, saved, saved + 0.1f);
         Assert.Equal("Default", GameManager.HouseSceneManager.CurrentSceneId);
+    }
+
+    [Fact]
+    public void NoGameIsSavedWhileSavingIsOffAndASaveNeedingADlcThatIsNotOwnedIsRefused()
+    {
+        var quickSave = Path.Combine(Application.persistentDataPath, "SavedGame_3.sav");
+        StartedGame.NewGame(name: banner =>
+        {
+            GameManager.UIManager.SaveOrLoadGame(3); // the 3 key while the house is being named
+            StartedGame.Frames(2);
+            Assert.False(File.Exists(quickSave));
+            banner.nameInput.text = "DLC House";
+        });
+
+        GalaxyInstance.SetDlcInstalledForTests(GOGDLCManager.DLCIds[0], true);
+        try
+        {
+            GameManager.UIManager.SaveOrLoadGame(3);
+            StartedGame.FramesUntil(() => !GameManager.SaveManager.IsSaveInProgress());
+            Assert.Equal(new[] { 0 }, GameManager.SaveManager.Backend.ReadSaveHeaderFromFile(quickSave).DLCRequired);
+        }
+        finally
+        {
+            GalaxyInstance.SetDlcInstalledForTests(GOGDLCManager.DLCIds[0], false);
+        }
+        StartedGame.NewGame();
+
+        var pause = GameManager.UIManager.menuPanel;
+        GameManager.UIManager.OnPauseKey(default);
+        pause.OnLoadButton();
+        StartedGame.Frames(2);
+        pause.loadPanel.layoutContent.GetComponentsInChildren<SavePrefab>().First(s => s.title.text.StartsWith("DLC House")).OnClick();
+        StartedGame.Frames(5);
+
+        Assert.Equal("Test House", GameManager.Instance.PlayerHouseName);
+        Assert.Equal(Localize.GetText("UI/DLCRequired") + "\n<style=Bullet>" + Localize.GetText("DLC0/Name") + "</style>\n", GameManager.UIManager.confirmDialog.Details);
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        pause.Hide();
+        StartedGame.Frames(2); // the dimmer fades out
+        File.Delete(quickSave);
+    }
+
+    [Fact]
+    public void ASaveWithABadHeaderGivesTheLoadErrorDialog()
+    {
+        StartedGame.NewGame();
+        GameManager.UIManager.OnPauseKey(default);
+        GameManager.UIManager.menuPanel.OnMainMenuButton();
+        var menu = GameManager.UIManager.menuPanel.mainMenuPanel;
+        var autosave = GameManager.Instance.GetComponent<AutosaveManager>();
+        StartedGame.FramesUntil(() => menu.IsVisible && !autosave.DefaultAutosaveRequested);
+        var bad = Path.Combine(Application.persistentDataPath, "SavedGame_Bad.sav");
+        File.WriteAllBytes(bad, new byte[300]);
+        menu.OnLoadButton(); // the list leaves it out, and the main menu's Continue now sees it as the newest
+        StartedGame.Frames(2);
+        menu.OnLoadButton();
+
+        menu.OnContinueButton();
+        StartedGame.Frames(5);
+
+        Assert.Equal(Localize.GetText("Error/LoadError"), GameManager.UIManager.confirmDialog.Details);
+        Assert.True(menu.IsVisible);
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        File.Delete(bad);
+    }
+
+    [Fact]
+    public void AutosavesComeAtTheSetIntervalAndTakeTurnsInTheirSlots()
+    {
+        StartedGame.NewGame();
+        var names = GameManager.SaveManager.Backend;
+        StandInEngine.FrameStep = 1f; // a second a frame: the interval is in minutes
+        try
+        {
+            StartedGame.FramesUntil(() => names.GetAllSaveFileNames().Count(n => n.StartsWith("Autosave_")) == 5, 400);
+            Assert.Equal("Autosave_004.sav", names.GetAllSaveFileNames()[0]);
+            StartedGame.FramesUntil(() => names.GetAllSaveFileNames()[0] == "Autosave_000.sav", 100);
+        }
+        finally
+        {
+            StandInEngine.FrameStep = 1f / 60f;
+        }
+        Assert.Equal(5, names.GetAllSaveFileNames().Count(n => n.StartsWith("Autosave_")));
     }
 }

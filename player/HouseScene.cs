@@ -47,6 +47,12 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
+        settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");
+        settings.settingsToggle = Asset<GameObject>("UI/SettingsToggle");
+        settings.settingsDLCToggle = Asset<GameObject>("UI/SettingsDLCToggle");
+        settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
+        root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);

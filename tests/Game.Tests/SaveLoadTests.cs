@@ -46,6 +46,35 @@ public class SaveLoadTests
     }
 
     [Fact]
+    public void ASaveInTheSavePanelIsOverwrittenAndDeleted()
+    {
+        StartedGame.NewGame(name: banner => banner.nameInput.text = "Slot House");
+        var pause = GameManager.UIManager.menuPanel;
+        SavePrefab Slot()
+        {
+            GameManager.UIManager.OnPauseKey(default);
+            pause.OnSaveButton();
+            StartedGame.Frames(2);
+            return pause.savePanel.layoutContent.GetComponentsInChildren<SavePrefab>().FirstOrDefault(s => s.title.text.Contains("Slot House"));
+        }
+        Assert.Null(Slot());
+        pause.savePanel.OnNewSave();
+        StartedGame.Frames(60);
+
+        Slot().OnClick();
+        StartedGame.Frames(2);
+        var file = GameManager.SaveManager.Backend.GetAllSaveFileNames()[0];
+        Assert.True(GameManager.SaveManager.Backend.ReadSaveHeaderFromFile(file).GameTime > 0.5f);
+
+        Slot().OnDelete();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Assert.False(GameManager.SaveManager.Backend.FileExists(file));
+        Assert.DoesNotContain(pause.savePanel.layoutContent.GetComponentsInChildren<SavePrefab>(), s => s.title.text.Contains("Slot House"));
+        pause.Hide();
+    }
+
+    [Fact]
     public void NoGameIsSavedWhileSavingIsOffAndASaveNeedingADlcThatIsNotOwnedIsRefused()
     {
         var quickSave = Path.Combine(Application.persistentDataPath, "SavedGame_3.sav");

@@ -61,18 +61,28 @@ public static class HouseScene
         return root;
     }
 
-    // The lists of components that the code indexes: (the list's owner, the list, how many bare children it holds).
+    // The lists (or arrays) of components that the code indexes: (the list's owner, the list, how many bare children it holds).
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(GameSettingsPanel), "tabs", 4),
     };
 
     static void FillList(Component owner, string field, int count)
     {
-        var list = (System.Collections.IList)owner.GetType().GetField(field).GetValue(owner);
-        var type = list.GetType().GetGenericArguments()[0];
+        var info = owner.GetType().GetField(field);
+        var type = info.FieldType.IsArray ? info.FieldType.GetElementType() : info.FieldType.GetGenericArguments()[0];
+        if (info.FieldType.IsArray)
+            info.SetValue(owner, Array.CreateInstance(type, count));
+        var list = (System.Collections.IList)info.GetValue(owner);
         for (int i = 0; i < count; i++)
-            list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
+        {
+            var item = Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type);
+            if (info.FieldType.IsArray)
+                list[i] = item;
+            else
+                list.Add(item);
+        }
     }
 
     // An asset that the scene refers to.

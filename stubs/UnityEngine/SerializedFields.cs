@@ -116,6 +116,8 @@ namespace UnityEngine
                     }
                     if ((value is Object o && o) || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
                         continue;
+                    if (field.DeclaringType == typeof(UI.Toggle) && type == typeof(UI.ToggleGroup))
+                        continue; // a toggle's group is only what the scene sets: Unity's UI menu makes a toggle with none
                     var made = Concrete(type);
                     if (made == null)
                         continue;

@@ -24,10 +24,11 @@ public class SaveLoadTests
         var saved = Now;
         pause.OnSaveButton();
         StartedGame.Frames(2);
+        var before = GameManager.SaveManager.Backend.GetAllSaveFileNames();
         pause.savePanel.OnNewSave();
         StartedGame.FramesUntil(() => !GameManager.SaveManager.IsSaveInProgress());
         Assert.False(pause.IsVisible);
-        Assert.Contains("SavedGame_1.sav", GameManager.SaveManager.Backend.GetAllSaveFileNames());
+        Assert.StartsWith("SavedGame_", Assert.Single(GameManager.SaveManager.Backend.GetAllSaveFileNames().Except(before)));
 
         StartedGame.NewGame();
         Assert.Equal(GameDifficulty.Normal, GameManager.Difficulty);

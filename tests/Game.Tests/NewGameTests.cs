@@ -43,4 +43,23 @@ public class NewGameTests
         Assert.Equal("Sigil_1", GameManager.Instance.PlayerHouseSigil);
         Assert.Equal(ColorUtility.ToHtmlStringRGBA(GameManager.Config.sigils.colors[1].color), GameManager.Instance.PlayerHouseColor);
     }
+
+    [Fact]
+    public void ACustomScenarioStartingInDebtTakesLoans()
+    {
+        StartedGame.NewGame(dialog =>
+        {
+            dialog.SelectTab(1);
+            var money = dialog.scenarioSettingsPanel.layout.GetComponentInChildren<ScenarioSettingElement>();
+            money.slider.value = 2; // "in debt"
+            money.OnValueChanged(2);
+        });
+        StartedGame.Frames(2);
+
+        var bank = GameManager.UIManager.bankModule;
+        Assert.Equal(GameDifficulty.Custom, GameManager.Difficulty);
+        Assert.Equal(-2000, GameManager.Config.scenario.startingMoney);
+        Assert.Equal(0, bank.TotalAvailableLoanCredits()); // both of the bank's loans taken
+        Assert.Equal(2 * bank.LoanAmount(), GameManager.Instance.GetGameState().Credits);
+    }
 }

@@ -50,8 +50,9 @@ public class MainMenuTests
 
         Menu.OnNewGameButton();
         Menu.OnNewGameButton();
-        Assert.Single(Object.FindObjectsOfType<NewGameOptionsDialog>());
-        Object.FindObjectOfType<NewGameOptionsDialog>().ClickedOutside();
+        var dialog = Assert.Single(Object.FindObjectsOfType<NewGameOptionsDialog>());
+        Assert.Same(GameManager.UIManager.modalDialogCanvas, dialog.transform.parent);
+        dialog.ClickedOutside();
         StartedGame.Frames(2);
         Assert.Null(Object.FindObjectOfType<NewGameOptionsDialog>());
 

@@ -23,7 +23,7 @@ public static class HouseScene
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
-        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
+        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager), typeof(Grid)), "Backgrounds"); // its Tilemaps lie under its Grid
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
         gameManager.easyConfig = Asset<GameConfiguration>("Configuration/Easy");
@@ -46,6 +46,9 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
+        root.GetComponentInChildren<RoomResizeHandle>(true).removeButtonPrefab.AddComponent<SpriteButton>();
+        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);

@@ -234,8 +234,10 @@ namespace UnityEngine
             FieldInfo first = null;
             bool self = false;
             var locals = new Dictionary<object, FieldInfo>(); // the locals (and lambdas' captured ones) that hold what a field's object gave
-            foreach (var ins in ILInstructions.Read(method))
+            var instructions = ILInstructions.Read(method).ToList();
+            for (var i = 0; i < instructions.Count; i++)
             {
+                var ins = instructions[i];
                 var code = ins.Code;
                 if (code.Name.StartsWith("stloc"))
                 {
@@ -283,7 +285,10 @@ namespace UnityEngine
                         && (m.DeclaringType == typeof(GameObject) || m.DeclaringType == typeof(Component)))
                     {
                         var wanted = Concrete(m.GetGenericArguments()[0]);
-                        if (wanted != null && typeof(Component).IsAssignableFrom(wanted))
+                        // if (GetComponent<T>()) only tests whether the object holds one: not an ask
+                        var tested = i + 1 < instructions.Count && instructions[i + 1].Code == OpCodes.Call
+                            && ILInstructions.Method(method.Module, instructions[i + 1].Token)?.Name == "op_Implicit";
+                        if (wanted != null && typeof(Component).IsAssignableFrom(wanted) && !tested)
                         {
                             if (first != null)
                                 asked.OnFields.Add((first, wanted));

@@ -47,7 +47,8 @@ public static class HouseScene
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
-        root.GetComponentInChildren<RoomResizeHandle>(true).removeButtonPrefab.AddComponent<SpriteButton>();
+        foreach (var (owner, field, type) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
@@ -61,6 +62,14 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+    };
+
+    // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
+    // owner, its field, the component).
+    static readonly (Type, string, Type)[] PrefabComponents =
+    {
+        (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
     };
 
     static void FillList(Component owner, string field, int count)

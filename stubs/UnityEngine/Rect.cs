@@ -8,20 +8,25 @@ namespace UnityEngine
     {
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
+            m_XMin = x;
+            m_YMin = y;
+            m_Width = width;
+            m_Height = height;
         }
 
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
         {
         }
 
-        public float x { get; set; }
-        public float y { get; set; }
-        public float width { get; set; }
-        public float height { get; set; }
+        [SerializeField] float m_XMin;
+        [SerializeField] float m_YMin;
+        [SerializeField] float m_Width;
+        [SerializeField] float m_Height;
+
+        public float x { get => m_XMin; set => m_XMin = value; }
+        public float y { get => m_YMin; set => m_YMin = value; }
+        public float width { get => m_Width; set => m_Width = value; }
+        public float height { get => m_Height; set => m_Height = value; }
         // Moving one edge keeps the opposite edge where it is.
         public float xMin
         {

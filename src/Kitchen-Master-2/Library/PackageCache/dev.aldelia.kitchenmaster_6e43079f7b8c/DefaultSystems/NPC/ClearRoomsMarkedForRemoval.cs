@@ -132,5 +132,7 @@ public class ClearRoomsMarkedForRemoval : SystemBase
                     }
                 }
             }).Schedule();
+        ecb.Playback(EntityManager);
+        lateEcb.Playback(EntityManager);
     }
 }

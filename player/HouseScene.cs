@@ -70,6 +70,7 @@ public static class HouseScene
     {
         (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
         (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -3,6 +3,7 @@ using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using PixelCrushers.DialogueSystem;
 using Xunit;
 
 [Collection("Game")]
@@ -76,5 +77,34 @@ public class ConstructionTests
         StartedGame.Frames(5);
         Assert.False(Em.Exists(room));
         Assert.Equal(credits - 860 + 370, Credits);
+    }
+
+    [Fact]
+    public void AnOverlappingRoomIsRefusedShortCreditsAcceptNothingAndCancelRestoresTheHouse()
+    {
+        StartedGame.NewGame();
+        var shop = new BoundsInt(-8, -1, 0, 12, 6, 1);
+        var rooms = Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount();
+
+        PlaceRoom(-2, 2); // over the shop
+        Assert.Equal(RoomBuilder.BuildState.Move, Construction.roomBuilder.State);
+        Construction.statusPanel.OnCancelButton();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        Assert.False(Construction.IsActive);
+
+        Lua.Run("AddCredits(-4900)");
+        StartedGame.Frames(2);
+        PlaceRoom(12, 2);
+        Construction.statusPanel.OnOkButton(); // 860 of 100
+        Assert.True(Construction.IsActive);
+        Assert.Equal(100, Credits);
+
+        Construction.statusPanel.OnCancelButton();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Assert.False(Construction.IsActive);
+        Assert.Equal(rooms, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
+        Assert.NotEqual(Entity.Null, RoomAt(shop));
+        Assert.Equal(100, Credits);
     }
 }

@@ -58,6 +58,7 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(LedgerPanel), "Toggles", 8),
     };
 
     static void FillList(Component owner, string field, int count)

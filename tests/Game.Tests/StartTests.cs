@@ -2,7 +2,7 @@ using Unity.Entities;
 using UnityEngine;
 using Xunit;
 
-[Collection("Game")]
+[Collection("Start")]
 public class StartTests
 {
     [Fact]

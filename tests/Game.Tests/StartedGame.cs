@@ -4,12 +4,18 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("StartFirst", "Game.Tests")]
 
 // One game started by the player's own start code for the whole test run; the tests that need it share it.
 public sealed class StartedGame
 {
+    static bool _started;
+
     public StartedGame()
     {
+        if (_started)
+            return;
+        _started = true;
         PlayerStart.Start();
         PlayerStart.RunUntilInitialized();
         Frames(60); // the main menu fades in
@@ -50,4 +56,16 @@ public sealed class StartedGame
 [CollectionDefinition("Game")]
 public class GameCollection : ICollectionFixture<StartedGame>
 {
+}
+
+// The start's own test sees the game as it starts: its collection (sharing the one started game) runs before the others.
+[CollectionDefinition("Start")]
+public class StartCollection : ICollectionFixture<StartedGame>
+{
+}
+
+public class StartFirst : ITestCollectionOrderer
+{
+    public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName != "Start");
 }

@@ -55,6 +55,7 @@ public class ConstructionTests
         var order = Em.GetComponentData<ConstructionOrdered>(room).WorkOrder;
         Assert.Equal(WorkOrder.OrderType.Construction, Em.GetComponentData<WorkOrder>(order).Type);
         Assert.False(Construction.IsActive);
+        Assert.False(GameManager.Singletons.Get<GameTime>().IsPaused);
 
         // Its right wall dragged two tiles in: smaller costs nothing.
         Construction.StartModify();
@@ -62,12 +63,11 @@ public class ConstructionTests
         var handle = Object.FindObjectsOfType<RoomResizeHandle>().Single(h => h.Bounds.Equals(bounds));
         var resizer = Construction.roomBuilder.handleManager;
         resizer.StartDrag(handle, roomId);
-        bounds = new BoundsInt(6, -1, 0, 10, 6, 1);
-        resizer.DragUpdated(handle, roomId, bounds);
+        resizer.DragUpdated(handle, roomId, new BoundsInt(6, -1, 0, 10, 6, 1));
         resizer.EndDrag(roomId, false);
         Construction.statusPanel.OnOkButton();
         StartedGame.Frames(3);
-        Assert.Equal(room, RoomAt(bounds));
+        Assert.Equal(room, RoomAt(new BoundsInt(6, -1, 0, 10, 6, 1)));
         Assert.Equal(credits - 860, Credits);
 
         // Removed: half of what a 10x6 room costs comes back, once.

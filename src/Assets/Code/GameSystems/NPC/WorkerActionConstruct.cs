@@ -73,7 +73,7 @@ public class WorkerConstructAction : SystemBase
         
         var deltaTime = Time.DeltaTime * 2.0f;
         var constructSpeed = GetSingleton<GameTime>().CurrentGameSpeed;
-        var secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock / (Time.DeltaTime * constructSpeed);
+        var secondsPerBlock = GameManager.Config.time.secondsPerProductionBlock / constructSpeed;
         
         // Prepare data
         var ecb = new EntityCommandBuffer(Allocator.TempJob);

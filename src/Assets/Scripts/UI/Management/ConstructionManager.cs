@@ -294,6 +294,7 @@ public class ConstructionManager : MonoBehaviour
       return;
     }
 
+    IsActive = false;
     if (!((EventDialogueUI)DialogueManager.DialogueUI).WasMinimized)
     {
       World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().Resume(0);
@@ -314,8 +315,6 @@ public class ConstructionManager : MonoBehaviour
     GameManager.UIManager.notificationPanel.panelManager.State = _notificationPanelState;
     GameManager.QuestManager.reminderContainer.gameObject.SetActive(true);
     border.gameObject.SetActive(false);
-    
-    IsActive = false;
   }
 
   public void ShowUI(bool show)

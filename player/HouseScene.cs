@@ -49,6 +49,7 @@ public static class HouseScene
         root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
         foreach (var (owner, field, type) in PrefabComponents)
             ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
+        Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
@@ -72,6 +73,7 @@ public static class HouseScene
         (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
         (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
         (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentsBuilder), "previewPrefab", typeof(SpriteRenderer)),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -43,16 +43,16 @@ public partial class HandleContentConstructionOverlays : SystemBase
 				}
 
 				// Wide equipment gets the large overlay, the rest the small one
-				var prefab = content.Bounds.size.x > 2 ? _largeOverlayPrefab : _smallOverlayPrefab;
+				var prefab = content.WorldBounds.size.x > 2 ? _largeOverlayPrefab : _smallOverlayPrefab;
 				var go = Object.Instantiate(prefab);
 				var t = go.transform;
-				var w = House.TileToWorld(new Vector3Int((int)content.Bounds.center.x, content.Bounds.max.y, 0));
+				var w = House.TileToWorld(new Vector3Int((int)content.WorldBounds.center.x, (int)content.WorldBounds.max.y, 0));
 				w.z += .5f;
 				t.position = w;
 
 				var collider = t.gameObject.GetComponent<BoxCollider2D>();
-				collider.offset = new Vector2(0, -content.Bounds.size.y / 2f);
-				collider.size = new Vector2(content.Bounds.size.x, content.Bounds.size.y);
+				collider.offset = new Vector2(0, -content.WorldBounds.size.y / 2f);
+				collider.size = new Vector2(content.WorldBounds.size.x, content.WorldBounds.size.y);
 
 				var popupTrigger = t.GetComponent<MonoPrefabPopupTrigger>();
 				popupTrigger.customEntity = entity;

@@ -28,7 +28,6 @@ public class ConstructionManager : MonoBehaviour
 
   void Start()
   {
-    GameManager.Input.OverrideEsc(true);
     GameManager.Input.Actions.MainView.PauseMenu.performed += OnCancelKey;
     GameManager.Input.Actions.Construction.Cancel.started += OnCancelStart;
     GameManager.Input.Actions.Construction.Cancel.canceled += OnCancelKey;
@@ -273,6 +272,7 @@ public class ConstructionManager : MonoBehaviour
     GameManager.UIManager.notificationPanel.panelManager.HidePanel();
     GameManager.QuestManager.reminderContainer.gameObject.SetActive(false);
     GameManager.UIManager.SetState(UIState.Construction);
+    GameManager.Input.OverrideEsc(true);
 
     GameManager.Input.Actions.Construction.Select.performed += OnSelectButton;
     GameManager.Input.Actions.Construction.Submit.performed += OnAcceptButton;
@@ -307,6 +307,7 @@ public class ConstructionManager : MonoBehaviour
     ShowUI(false);
     statusPanel.gameObject.SetActive(false);
     GameManager.UIManager.SetState(UIState.None);
+    GameManager.Input.OverrideEsc(false);
 
     GameManager.Input.Actions.Construction.Select.performed -= OnSelectButton;
     GameManager.Input.Actions.Construction.Submit.performed -= OnAcceptButton;

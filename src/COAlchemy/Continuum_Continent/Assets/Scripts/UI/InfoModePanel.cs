@@ -26,6 +26,9 @@ public class InfoModePanel : MonoBehaviour
 
     public void Initialize()
     {
+        GameManager.Instance.OnLocaleChanged += OnLocaleChanged;
+        GameManager.InfoMode.OnInfoModeActive += OnInfoModeActive;
+        SetTooltip();
     }
 
     private void OnDestroy()
@@ -53,6 +56,7 @@ public class InfoModePanel : MonoBehaviour
 
     public void OnToggleInfoMode()
     {
+        GameManager.InfoMode.InfoModeToggle(!GameManager.InfoMode.InfoModeActive);
     }
 
     private void OnInfoModeActive(bool value)

@@ -34,7 +34,7 @@ public class ConstructionTests
     }
 
     [Fact]
-    public void ARoomIsPlacedPaidForOrderedResizedAndRemovedWithItsRefund()
+    public void ARoomIsPlacedPaidForResizedRemovedWithItsRefundAndFinishedByAWorker()
     {
         StartedGame.NewGame();
         var credits = Credits;
@@ -59,6 +59,7 @@ public class ConstructionTests
 
         // Its right wall dragged two tiles in: smaller costs nothing.
         Construction.StartModify();
+        StartedGame.Frames(2);
         var roomId = Em.GetComponentData<RoomRendererState>(room).RoomId;
         var handle = Object.FindObjectsOfType<RoomResizeHandle>().Single(h => h.Bounds.Equals(bounds));
         var resizer = Construction.roomBuilder.handleManager;
@@ -72,11 +73,20 @@ public class ConstructionTests
 
         // Removed: half of what a 10x6 room costs comes back, once.
         Construction.StartModify();
+        StartedGame.Frames(2);
         Construction.RemoveRoom(roomId);
         Construction.statusPanel.OnOkButton();
         StartedGame.Frames(5);
         Assert.False(Em.Exists(room));
         Assert.Equal(credits - 860 + 370, Credits);
+
+        // Built again, and a worker finishes it.
+        PlaceRoom(12, 2);
+        Construction.statusPanel.OnOkButton();
+        room = RoomAt(bounds);
+        Lua.Run("AddWorker(\"Bob\")");
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(room), 900);
+        Assert.Equal(credits - 860 + 370 - 860, Credits);
     }
 
     [Fact]

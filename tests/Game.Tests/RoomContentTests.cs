@@ -34,7 +34,7 @@ public class RoomContentTests
     }
 
     [Fact]
-    public void AShopCabinetIsPlacedPaidForAndRemovedWithItsRefund()
+    public void AShopCabinetIsPlacedPaidForBuiltByAWorkerAndRemovedWithItsRefund()
     {
         StartedGame.NewGame();
         var credits = Credits;
@@ -52,10 +52,13 @@ public class RoomContentTests
         var cabinet = Contents("ShopCabinet").Single(e => Em.GetComponentData<RoomContent>(e).WorldBounds.min.x == 1);
         Assert.Equal(shop, Em.GetComponentData<RoomContent>(cabinet).Room);
         Assert.True(Em.HasComponent<PrefabInstanceId>(cabinet));
-        Assert.True(Em.HasComponent<UnderConstruction>(cabinet)); // for a worker to build
+        Assert.True(Em.HasComponent<UnderConstruction>(cabinet));
         Assert.Equal(credits - 200, Credits);
+        PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Bob\")"); // a worker builds it
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(cabinet), 900);
 
         Construction.StartModify();
+        StartedGame.Frames(2);
         Construction.roomContentBuilder.OnRemoveButton(cabinet);
         Construction.statusPanel.OnOkButton();
         StartedGame.Frames(5);

@@ -24,7 +24,7 @@ public static class HouseScene
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
         Add(ui, "LoadGamePanel", typeof(RectTransform), typeof(LoadGamePanel)); // the main menu's and the pause menu's
-        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
+        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager), typeof(Grid)), "Backgrounds"); // its Tilemaps lie under its Grid
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
         gameManager.easyConfig = Asset<GameConfiguration>("Configuration/Easy");
@@ -53,6 +53,11 @@ public static class HouseScene
         settings.settingsDLCToggle = Asset<GameObject>("UI/SettingsDLCToggle");
         settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
         root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
+        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
+        foreach (var (owner, field, type) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
+        Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
+        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
@@ -66,6 +71,17 @@ public static class HouseScene
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(GameSettingsPanel), "tabs", 4),
+        (typeof(LedgerPanel), "Toggles", 8),
+    };
+
+    // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
+    // owner, its field, the component).
+    static readonly (Type, string, Type)[] PrefabComponents =
+    {
+        (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentsBuilder), "previewPrefab", typeof(SpriteRenderer)),
     };
 
     static void FillList(Component owner, string field, int count)

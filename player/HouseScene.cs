@@ -3,6 +3,7 @@
 // stand-in's generic routine (SerializedFields.WireReferences). The order is the order they wake in: UIManager,
 // RoomManager and ExteriorWallManager reach GameManager.AssetManager in Awake; EffectsManager reads its SaveManager.
 using System;
+using System.Linq;
 using PixelCrushers.DialogueSystem;
 using TMPro;
 using UnityEngine;
@@ -44,12 +45,31 @@ public static class HouseScene
         // What the scene holds beyond its references and the components its code asks for: children found by name, the
         // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
         // start hidden (each one activates itself when shown).
-        Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
+        var alchemyBackground = root.GetComponentInChildren<AlchemyBackground>(true);
+        Add(alchemyBackground.gameObject, "AlchemyCamera", typeof(Camera));
+        alchemyBackground.cauldronBgSprite = Asset<Sprite>("Blank");
+        alchemyBackground.elementColors.AddRange(new[] { PotionEffect.None, PotionEffect.Fire, PotionEffect.Water, PotionEffect.Aether, PotionEffect.Earth }
+            .Select(element => new AlchemyBackground.ElementColor
+                { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
+        (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });
+        book.elementPrefab = Asset<GameObject>("UI/AlchemyIngredientListElement");
+        // the bottle editor is in the alchemy view, which initializes it while the product view is hidden
+        root.GetComponentInChildren<BottleEditor>(true).transform.SetParent(root.GetComponentInChildren<AlchemyView>(true).transform, false);
+        foreach (var (owner, fields) in SeparateObjects)
+            foreach (var field in fields.Select(owner.GetField))
+                field.SetValue(root.GetComponentInChildren(owner, true), Add(root.GetComponentInChildren(owner, true).gameObject, field.Name, typeof(RectTransform), field.FieldType).GetComponent(field.FieldType));
+        root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
+        for (int i = 0; i < 9; i++)
+            Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
+        foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))
+            (layout.rowPrefab, layout.bubblePrefab) = (Asset<GameObject>("UI/PotionAttributeRow"), Asset<GameObject>("UI/PotionAttributeBubble"));
         foreach (var (owner, field, count) in ListedChildren)
-            FillList(root.GetComponentInChildren(owner, true), field, count);
+            foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
+                FillList(component, field, count);
         SerializedFields.WireReferences(root);
-        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
+        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(AlchemyView), typeof(ProductCreationView) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }
@@ -58,14 +78,27 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(IngredientIcon), "effectIcons", 4),
+    };
+
+    // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).
+    static readonly (Type, string[])[] SeparateObjects =
+    {
+        (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
+        (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
     };
 
     static void FillList(Component owner, string field, int count)
     {
-        var list = (System.Collections.IList)owner.GetType().GetField(field).GetValue(owner);
-        var type = list.GetType().GetGenericArguments()[0];
+        var info = owner.GetType().GetField(field);
+        var type = info.FieldType.IsArray ? info.FieldType.GetElementType() : info.FieldType.GetGenericArguments()[0];
+        var list = info.FieldType.IsArray ? Array.CreateInstance(type, count) : (System.Collections.IList)info.GetValue(owner);
         for (int i = 0; i < count; i++)
-            list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
+            if (info.FieldType.IsArray)
+                list[i] = Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type);
+            else
+                list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
+        info.SetValue(owner, list);
     }
 
     // An asset that the scene refers to.

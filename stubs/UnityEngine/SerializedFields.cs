@@ -168,11 +168,11 @@ namespace UnityEngine
             void HoldAsked(Component component, int depth)
             {
                 var asked = Asked(component.GetType());
-                foreach (var (field, type) in asked.OnFields)
+                foreach (var (field, type, inChildren) in asked.OnFields)
                 {
                     var value = field.GetValue(component);
                     var go = value as GameObject ?? (value as Component)?.gameObject;
-                    if (go)
+                    if (go && !(inChildren && go.GetComponentInChildren(type, true) != null))
                         Hold(go, type, depth);
                 }
                 foreach (var type in asked.OnSelf)
@@ -200,7 +200,7 @@ namespace UnityEngine
         // prefab that the code works with holds these, so the stand-in's bare objects are given them.
         sealed class AskedComponents
         {
-            public readonly List<(FieldInfo, Type)> OnFields = new List<(FieldInfo, Type)>();
+            public readonly List<(FieldInfo, Type, bool)> OnFields = new List<(FieldInfo, Type, bool)>(); // (field, type, asked in its children)
             public readonly List<Type> OnSelf = new List<Type>();
             public readonly List<Type> InChildren = new List<Type>();
         }
@@ -286,11 +286,13 @@ namespace UnityEngine
                         if (wanted != null && typeof(Component).IsAssignableFrom(wanted))
                         {
                             if (first != null)
-                                asked.OnFields.Add((first, wanted));
+                                asked.OnFields.Add((first, wanted, m.Name == "GetComponentInChildren"));
                             else if (self)
                                 (m.Name == "GetComponent" ? asked.OnSelf : asked.InChildren).Add(wanted);
                         }
-                        first = null;
+                        if (m.Name != "GetComponent")
+                            first = null; // what GetComponent gives is on the same object
+
                     }
                     else if (m == null || m.ReturnType == typeof(void) || m.Name == "Find" || m.Name == "GetChild")
                         first = null;

@@ -189,8 +189,20 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
+        // Without includeInactive, the objects that are inactive themselves or under an inactive one of the searched tree are
+        // left out; the state of the tree's parents doesn't count (the game reaches the texts of list elements that it makes
+        // under a hidden panel this way).
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-            SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
+            SelfAndDescendants().Where(g => includeInactive || g.ActiveUpTo(this)).SelectMany(g => g.GetComponents<T>()).ToArray();
+
+        bool ActiveUpTo(GameObject top)
+        {
+            for (var go = this; ; go = go.transform.parent.gameObject)
+                if (!go.activeSelf)
+                    return false;
+                else if (go == top)
+                    return true;
+        }
 
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 

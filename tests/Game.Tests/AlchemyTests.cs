@@ -50,4 +50,47 @@ public class AlchemyTests
         Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
         Assert.False(view.IsVisible);
     }
+
+    static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
+
+    [Fact]
+    public void TheCauldronAndTheProductViewRefuseWhatTheRulesForbid()
+    {
+        StartedGame.NewGame();
+        var view = GameManager.UIManager.alchemyView;
+        PixelCrushers.DialogueSystem.Lua.Run("OpenAlchemy(2)"); // the game's Lua command
+        StartedGame.Frames(2);
+
+        Drop(view, "Mandrake");
+        Assert.False(view.Cauldron.CheckDragDrop(Named("Mandrake"), out var reason));
+        Assert.Equal(Localize.GetText("UI/Alchemy/IngredientExists"), reason);
+        Assert.False(view.finishButton.interactable); // fewer than minRecipeIngredients
+        Drop(view, "Toadstool");
+        Drop(view, "Sage");
+        Assert.False(view.Cauldron.CheckDragDrop(Named("Puffball"), out reason));
+        Assert.Equal(Localize.GetText("UI/Alchemy/NotEnoughAP"), reason);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        manager.SetComponentData(manager.CreateEntity(typeof(Potion)), new Potion { Name = "Rival Brew" });
+        var before = PlayerPotions();
+        view.OnFinishRecipe();
+        var product = view.productView;
+        product.potionNameInput.text = "";
+        product.OnFinishButton();
+        Assert.False(product.confirmCanvas.activeSelf);
+        product.potionNameInput.text = "Rival Brew";
+        product.OnFinishButton();
+        Assert.Equal(Localize.GetText("UI/ProductCreation/ChangeName"), product.confirmDialog.Details);
+        product.confirmDialog.OnConfirmButton();
+        Assert.Equal(before, PlayerPotions());
+        product.OnCancelButton();
+
+        var state = GameManager.Instance.GetGameState();
+        state.ChangeTycoonPoints(-state.GetTycoonPoints());
+        GameManager.Instance.SetGameState(state);
+        view.OnFinishRecipe();
+        Assert.False(product.finishButton.interactable);
+        product.OnCancelButton();
+        view.Hide();
+    }
 }

@@ -60,6 +60,13 @@ public static class HouseScene
         foreach (var (owner, fields) in SeparateObjects)
             foreach (var field in fields.Select(owner.GetField))
                 field.SetValue(root.GetComponentInChildren(owner, true), Add(root.GetComponentInChildren(owner, true).gameObject, field.Name, typeof(RectTransform), field.FieldType).GetComponent(field.FieldType));
+        foreach (var button in root.GetComponentsInChildren<IngredientProcessButton>(true))
+            button.gameObject.AddComponent<Tooltip>();
+        // the processed ingredient's layout and one animation a process, by the process's name
+        var processedIcon = root.GetComponentInChildren<IngredientProcessingPage>(true).ingredientIcon.gameObject;
+        Add(processedIcon, "Layout", typeof(RectTransform));
+        foreach (var name in new[] { "Purified", "TopHalf", "BottomHalf", "LeftHalf", "RightHalf", "Refined", "Infused", "Fermented", "Extracted" })
+            Add(processedIcon, name, typeof(RectTransform), typeof(BrunoMikoski.AnimationSequencer.AnimationSequencerController));
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
         for (int i = 0; i < 9; i++)
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
@@ -86,6 +93,7 @@ public static class HouseScene
     {
         (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
         (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
+        (typeof(IngredientProcessingPage), new[] { "splitRightButton", "splitTopButton", "splitBottomButton", "rotateButton", "fermentButton", "infuseButton", "refineButton", "extractButton" }),
     };
 
     static void FillList(Component owner, string field, int count)

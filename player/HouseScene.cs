@@ -24,7 +24,7 @@ public static class HouseScene
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
-        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
+        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager), typeof(Grid)), "Backgrounds"); // its Tilemaps lie under its Grid
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
         gameManager.easyConfig = Asset<GameConfiguration>("Configuration/Easy");
@@ -72,6 +72,10 @@ public static class HouseScene
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
         foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))
             (layout.rowPrefab, layout.bubblePrefab) = (Asset<GameObject>("UI/PotionAttributeRow"), Asset<GameObject>("UI/PotionAttributeBubble"));
+        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
+        foreach (var (owner, field, type) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
+        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
                 FillList(component, field, count);
@@ -86,6 +90,7 @@ public static class HouseScene
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(IngredientIcon), "effectIcons", 4),
+        (typeof(LedgerPanel), "Toggles", 8),
     };
 
     // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).
@@ -94,6 +99,15 @@ public static class HouseScene
         (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
         (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
         (typeof(IngredientProcessingPage), new[] { "splitRightButton", "splitTopButton", "splitBottomButton", "rotateButton", "fermentButton", "infuseButton", "refineButton", "extractButton" }),
+    };
+
+    // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
+    // owner, its field, the component).
+    static readonly (Type, string, Type)[] PrefabComponents =
+    {
+        (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
     };
 
     static void FillList(Component owner, string field, int count)

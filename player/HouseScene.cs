@@ -67,6 +67,11 @@ public static class HouseScene
         Add(processedIcon, "Layout", typeof(RectTransform));
         foreach (var name in new[] { "Purified", "TopHalf", "BottomHalf", "LeftHalf", "RightHalf", "Refined", "Infused", "Fermented", "Extracted" })
             Add(processedIcon, name, typeof(RectTransform), typeof(BrunoMikoski.AnimationSequencer.AnimationSequencerController));
+        var wholesale = root.GetComponentInChildren<WholesalePanel>(true);
+        (wholesale.ingredientGroupButtonPrefab, wholesale.categoryPrefab, wholesale._wholesalerIconsAtlas) =
+            (Asset<GameObject>("UI/WholesaleGroupButton"), Asset<GameObject>("UI/WholesaleCategory"), Asset<UnityEngine.U2D.SpriteAtlas>("WholesalerIcons"));
+        wholesale.elementPrefab.GetComponent<WholesaleListElement>().priceTierIcons = new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }; // a price tier's
+
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
         for (int i = 0; i < 9; i++)
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));

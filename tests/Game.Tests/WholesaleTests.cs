@@ -1,0 +1,76 @@
+using System.Linq;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class WholesaleTests
+{
+    // The ingredient units that the storages hold.
+    static int UnitsInStorage(System.Guid ingredient)
+    {
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var storages = manager.CreateEntityQuery(typeof(Storage.StorageUnit)).ToComponentDataArray<Storage.StorageUnit>(Unity.Collections.Allocator.Temp);
+        return storages.ToArray().Sum(s => manager.GetBuffer<InventoryUnit>(s.Inventory).ToNativeArray(Unity.Collections.Allocator.Temp).ToArray().Count(u => u.ItemId == ingredient));
+    }
+
+    [Fact]
+    public void AnOrderedBatchIsDeliveredIntoStorageAndPaidOnce()
+    {
+        StartedGame.NewGame();
+        var panel = OpenAndOrder(0);
+        Assert.True(panel.IsVisible);
+        var credits = GameManager.Instance.GetGameState().Credits;
+        GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>().OnConfirmButton();
+        StartedGame.Frames(5);
+
+        var order = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0];
+        Assert.Equal(order.Amount, UnitsInStorage(order.Unit.ItemId));
+        Assert.Equal(credits - order.Amount * order.UnitPrice, GameManager.Instance.GetGameState().Credits);
+        Assert.Equal(6, order.NumDeliveriesRemaining); // a batch: daily for a week
+        panel.Hide();
+    }
+
+    static WholesalePanel OpenAndOrder(int element)
+    {
+        var panel = GameManager.UIManager.wholesalePanel;
+        if (!panel.IsVisible)
+            GameManager.UIManager.OnWholesalesButton();
+        StartedGame.Frames(2);
+        panel.categoryLayout.GetComponentsInChildren<WholesaleListElement>()[element].orderButton.onClick.Invoke();
+        return panel;
+    }
+
+    [Fact]
+    public void AnOrderThatStorageCannotHoldIsRefused()
+    {
+        StartedGame.NewGame();
+        OpenAndOrder(0);
+        GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>().OnConfirmButton();
+        StartedGame.Frames(5);
+        OpenAndOrder(1); // the starting pallet holds 6 barrels, 4 are taken
+        Assert.Equal(Localize.GetText("UI/Wholesalers/NoSpaceTitle"), GameManager.UIManager.confirmDialog.Title);
+        Assert.Null(GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>());
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2); // the dimmer fades out
+        GameManager.UIManager.wholesalePanel.Hide();
+    }
+
+    [Fact]
+    public void AnOrderWithoutTheCreditsStaysPending()
+    {
+        StartedGame.NewGame();
+        var state = GameManager.Instance.GetGameState();
+        state.ChangeCredits(-state.Credits);
+        GameManager.Instance.SetGameState(state);
+        var panel = OpenAndOrder(0);
+        GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>().OnConfirmButton();
+        StartedGame.Frames(5);
+
+        var order = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0];
+        Assert.True(order.FirstDeliveryPending);
+        Assert.Equal(0, UnitsInStorage(order.Unit.ItemId));
+        Assert.Equal(0, GameManager.Instance.GetGameState().Credits);
+        panel.Hide();
+    }
+}

@@ -28,6 +28,15 @@ public class WholesaleTests
         Assert.Equal(order.Amount, UnitsInStorage(order.Unit.ItemId));
         Assert.Equal(credits - order.Amount * order.UnitPrice, GameManager.Instance.GetGameState().Credits);
         Assert.Equal(6, order.NumDeliveriesRemaining); // a batch: daily for a week
+
+        // cancelled for a fee
+        credits = GameManager.Instance.GetGameState().Credits;
+        panel.categoryLayout.GetComponentsInChildren<WholesaleListElement>()[0].cancelButton.onClick.Invoke();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        Assert.Equal(0, World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>()).Length);
+        Assert.True(order.GetCancellationFee() > 0);
+        Assert.Equal(credits - order.GetCancellationFee(), GameManager.Instance.GetGameState().Credits);
         panel.Hide();
     }
 

@@ -21,13 +21,25 @@ public class WholesaleTests
         var panel = OpenAndOrder(0);
         Assert.True(panel.IsVisible);
         var credits = GameManager.Instance.GetGameState().Credits;
-        GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>().OnConfirmButton();
+        var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>();
+        dialog.OnBarrelsUpdated(2); // two of the offer's four barrels
+        dialog.OnConfirmButton();
         StartedGame.Frames(5);
 
         var order = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0];
-        Assert.Equal(order.Amount, UnitsInStorage(order.Unit.ItemId));
-        Assert.Equal(credits - order.Amount * order.UnitPrice, GameManager.Instance.GetGameState().Credits);
+        Assert.Equal(2, UnitsInStorage(order.Unit.ItemId));
+        Assert.Equal(credits - 2 * order.UnitPrice, GameManager.Instance.GetGameState().Credits);
         Assert.Equal(6, order.NumDeliveriesRemaining); // a batch: daily for a week
+
+        // modified to four barrels: the two more are delivered at once
+        panel.categoryLayout.GetComponentsInChildren<WholesaleListElement>()[0].modifyButton.onClick.Invoke();
+        dialog = GameManager.UIManager.modalDialogCanvas.GetComponentsInChildren<WholesaleOrderDialog>().Last();
+        dialog.OnBarrelsUpdated(4);
+        dialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        order = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0];
+        Assert.Equal(4, order.Amount);
+        Assert.Equal(4, UnitsInStorage(order.Unit.ItemId));
 
         // cancelled for a fee
         credits = GameManager.Instance.GetGameState().Credits;

@@ -49,6 +49,21 @@ public class AlchemyTests
         Assert.Equal(2, manager.GetBuffer<InventoryUnit>(Inventory.Database.GetUnit(potion.RecipeId).entity).Length);
         Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
         Assert.False(view.IsVisible);
+
+        // loaded again (what the potion picker's choice calls), a third ingredient added, and updated
+        StartedGame.Frames(30);
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.LoadPotion(potion.Id);
+        Drop(view, "Sage");
+        view.OnFinishRecipe();
+        product.OnFinishButton();
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Assert.Single(query.ToEntityArray(Unity.Collections.Allocator.Temp));
+        potion = manager.GetComponentData<Potion>(potions[0]);
+        Assert.Equal(3, manager.GetBuffer<InventoryUnit>(Inventory.Database.GetUnit(potion.RecipeId).entity).Length);
+        Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost - GameManager.Config.alchemy.productUpdateTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
     }
 
     static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();

@@ -3,6 +3,7 @@
 // stand-in's generic routine (SerializedFields.WireReferences). The order is the order they wake in: UIManager,
 // RoomManager and ExteriorWallManager reach GameManager.AssetManager in Awake; EffectsManager reads its SaveManager.
 using System;
+using System.Linq;
 using PixelCrushers.DialogueSystem;
 using TMPro;
 using UnityEngine;
@@ -45,7 +46,12 @@ public static class HouseScene
         // What the scene holds beyond its references and the components its code asks for: children found by name, the
         // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
         // start hidden (each one activates itself when shown).
-        Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
+        var alchemyBackground = root.GetComponentInChildren<AlchemyBackground>(true);
+        Add(alchemyBackground.gameObject, "AlchemyCamera", typeof(Camera));
+        alchemyBackground.cauldronBgSprite = Asset<Sprite>("Blank");
+        alchemyBackground.elementColors.AddRange(new[] { PotionEffect.None, PotionEffect.Fire, PotionEffect.Water, PotionEffect.Aether, PotionEffect.Earth }
+            .Select(element => new AlchemyBackground.ElementColor
+                { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
         settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");
@@ -53,15 +59,41 @@ public static class HouseScene
         settings.settingsDLCToggle = Asset<GameObject>("UI/SettingsDLCToggle");
         settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
         root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
+        var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
+        (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });
+        book.elementPrefab = Asset<GameObject>("UI/AlchemyIngredientListElement");
+        // the bottle editor is in the alchemy view, which initializes it while the product view is hidden
+        root.GetComponentInChildren<BottleEditor>(true).transform.SetParent(root.GetComponentInChildren<AlchemyView>(true).transform, false);
+        foreach (var (owner, fields) in SeparateObjects)
+            foreach (var field in fields.Select(owner.GetField))
+                field.SetValue(root.GetComponentInChildren(owner, true), Add(root.GetComponentInChildren(owner, true).gameObject, field.Name, typeof(RectTransform), field.FieldType).GetComponent(field.FieldType));
+        foreach (var button in root.GetComponentsInChildren<IngredientProcessButton>(true))
+            button.gameObject.AddComponent<Tooltip>();
+        // the processed ingredient's layout and one animation a process, by the process's name
+        var processedIcon = root.GetComponentInChildren<IngredientProcessingPage>(true).ingredientIcon.gameObject;
+        Add(processedIcon, "Layout", typeof(RectTransform));
+        foreach (var name in new[] { "Purified", "TopHalf", "BottomHalf", "LeftHalf", "RightHalf", "Refined", "Infused", "Fermented", "Extracted" })
+            Add(processedIcon, name, typeof(RectTransform), typeof(BrunoMikoski.AnimationSequencer.AnimationSequencerController));
+        var wholesale = root.GetComponentInChildren<WholesalePanel>(true);
+        (wholesale.ingredientGroupButtonPrefab, wholesale.categoryPrefab, wholesale._wholesalerIconsAtlas) =
+            (Asset<GameObject>("UI/WholesaleGroupButton"), Asset<GameObject>("UI/WholesaleCategory"), Asset<UnityEngine.U2D.SpriteAtlas>("WholesalerIcons"));
+        wholesale.elementPrefab.GetComponent<WholesaleListElement>().priceTierIcons = new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }; // a price tier's
+
+        root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
+        for (int i = 0; i < 9; i++)
+            Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
+        foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))
+            (layout.rowPrefab, layout.bubblePrefab) = (Asset<GameObject>("UI/PotionAttributeRow"), Asset<GameObject>("UI/PotionAttributeBubble"));
         root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
         foreach (var (owner, field, type) in PrefabComponents)
             ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
         Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
-            FillList(root.GetComponentInChildren(owner, true), field, count);
+            foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
+                FillList(component, field, count);
         SerializedFields.WireReferences(root);
-        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel) })
+        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel), typeof(AlchemyView), typeof(ProductCreationView) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }
@@ -71,7 +103,16 @@ public static class HouseScene
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(GameSettingsPanel), "tabs", 4),
+        (typeof(IngredientIcon), "effectIcons", 4),
         (typeof(LedgerPanel), "Toggles", 8),
+    };
+
+    // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).
+    static readonly (Type, string[])[] SeparateObjects =
+    {
+        (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
+        (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
+        (typeof(IngredientProcessingPage), new[] { "splitRightButton", "splitTopButton", "splitBottomButton", "rotateButton", "fermentButton", "infuseButton", "refineButton", "extractButton" }),
     };
 
     // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
@@ -88,17 +129,13 @@ public static class HouseScene
     {
         var info = owner.GetType().GetField(field);
         var type = info.FieldType.IsArray ? info.FieldType.GetElementType() : info.FieldType.GetGenericArguments()[0];
-        if (info.FieldType.IsArray)
-            info.SetValue(owner, Array.CreateInstance(type, count));
-        var list = (System.Collections.IList)info.GetValue(owner);
+        var list = info.FieldType.IsArray ? Array.CreateInstance(type, count) : (System.Collections.IList)info.GetValue(owner);
         for (int i = 0; i < count; i++)
-        {
-            var item = Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type);
             if (info.FieldType.IsArray)
-                list[i] = item;
+                list[i] = Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type);
             else
-                list.Add(item);
-        }
+                list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
+        info.SetValue(owner, list);
     }
 
     // An asset that the scene refers to.

@@ -23,7 +23,7 @@ public static class HouseScene
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
-        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
+        Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager), typeof(Grid)), "Backgrounds"); // its Tilemaps lie under its Grid
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
         gameManager.easyConfig = Asset<GameConfiguration>("Configuration/Easy");
@@ -46,6 +46,10 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
+        foreach (var (owner, field, type) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
+        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
@@ -59,6 +63,15 @@ public static class HouseScene
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(LedgerPanel), "Toggles", 8),
+    };
+
+    // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
+    // owner, its field, the component).
+    static readonly (Type, string, Type)[] PrefabComponents =
+    {
+        (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
     };
 
     static void FillList(Component owner, string field, int count)

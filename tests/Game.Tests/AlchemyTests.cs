@@ -1,0 +1,96 @@
+using System.Linq;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class AlchemyTests
+{
+    static Ingredient Named(string name) => new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
+
+    // What a drop into the cauldron does (AlchemyView.AcceptDrag): the icon placed, the ingredient added, the recipe updated.
+    static void Drop(AlchemyView view, string name)
+    {
+        Assert.True(view.Cauldron.CheckDragDrop(Named(name), out _));
+        view.PlaceIngredientIcon(Named(name), Vector2.zero);
+        view.Cauldron.AddIngredient(Named(name));
+        view.UpdateRecipe();
+    }
+
+    [Fact]
+    public void ADesignedPotionBecomesAPlayerProductWithItsRecipe()
+    {
+        StartedGame.NewGame();
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        Assert.True(view.IsVisible);
+
+        Drop(view, "Mandrake");
+        Drop(view, "Toadstool");
+        Assert.Equal(Database.GetItem<Database.PotionRecipe>("PotionOfVitality").Id, view.Cauldron.Recipe.RecipeId);
+        Assert.True(view.finishButton.interactable);
+
+        var points = GameManager.Instance.GetGameState().GetTycoonPoints();
+        view.OnFinishRecipe();
+        var product = view.productView;
+        Assert.True(product.IsVisible);
+        product.potionNameInput.text = "Vigor";
+        product.OnFinishButton();
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var query = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct));
+        var potions = query.ToEntityArray(Unity.Collections.Allocator.Temp);
+        Assert.Single(potions);
+        var potion = manager.GetComponentData<Potion>(potions[0]);
+        Assert.Equal("Vigor", potion.Name.ToString());
+        Assert.Equal(2, manager.GetBuffer<InventoryUnit>(Inventory.Database.GetUnit(potion.RecipeId).entity).Length);
+        Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
+        Assert.False(view.IsVisible);
+    }
+
+    static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
+
+    [Fact]
+    public void TheCauldronAndTheProductViewRefuseWhatTheRulesForbid()
+    {
+        StartedGame.NewGame();
+        var view = GameManager.UIManager.alchemyView;
+        PixelCrushers.DialogueSystem.Lua.Run("OpenAlchemy(2)"); // the game's Lua command
+        StartedGame.Frames(2);
+
+        Drop(view, "Mandrake");
+        Assert.False(view.Cauldron.CheckDragDrop(Named("Mandrake"), out var reason));
+        Assert.Equal(Localize.GetText("UI/Alchemy/IngredientExists"), reason);
+        Assert.False(view.finishButton.interactable); // fewer than minRecipeIngredients
+        Drop(view, "Toadstool");
+        Drop(view, "Sage");
+        Assert.False(view.Cauldron.CheckDragDrop(Named("Puffball"), out reason));
+        Assert.Equal(Localize.GetText("UI/Alchemy/NotEnoughAP"), reason);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        manager.SetComponentData(manager.CreateEntity(typeof(Potion)), new Potion { Name = "Rival Brew" });
+        var before = PlayerPotions();
+        view.OnFinishRecipe();
+        var product = view.productView;
+        product.potionNameInput.text = "";
+        product.OnFinishButton();
+        Assert.False(product.confirmCanvas.activeSelf);
+        product.potionNameInput.text = "Rival Brew";
+        product.OnFinishButton();
+        Assert.Equal(Localize.GetText("UI/ProductCreation/ChangeName"), product.confirmDialog.Details);
+        product.confirmDialog.OnConfirmButton();
+        Assert.Equal(before, PlayerPotions());
+        product.OnCancelButton();
+
+        var state = GameManager.Instance.GetGameState();
+        state.ChangeTycoonPoints(-state.GetTycoonPoints());
+        GameManager.Instance.SetGameState(state);
+        view.OnFinishRecipe();
+        Assert.False(product.finishButton.interactable);
+        product.OnCancelButton();
+        view.Hide();
+    }
+}

@@ -101,6 +101,21 @@ public class UpdatePotionSuperiority : SystemBase
             return appealB.CompareTo(appealA);
         });
 
+        // The potion with the highest appeal of each base recipe is superior, the others of that recipe are rivaled
+        float time = GameManager.Singletons.Get<GameTime>().Time;
+        HashSet<System.Guid> superiorRecipes = new HashSet<System.Guid>();
+        foreach (int index in potionOrder)
+        {
+            Entity entity = potionEntities[index];
+            bool superior = superiorRecipes.Add(GetComponent<Potion>(entity).BaseRecipeId);
+            if (superior && !previousSuperiors.Contains(entity))
+                EntityManager.AddComponentData(entity, new Potion.Superior { Time = time });
+            else if (!superior && previousSuperiors.Contains(entity))
+                EntityManager.RemoveComponent<Potion.Superior>(entity);
+            if (EntityManager.HasComponent<PotionAttribute>(entity))
+                EntityManager.GetBuffer<PotionAttribute>(entity).Add(superior ? new PotionAttribute(PotionTag.Rivals_Superior, 1) : new PotionAttribute(PotionTag.Rivals_Rivaled, -1));
+        }
+
         previousSuperiors.Dispose();
         potionEntities.Dispose();
     }

@@ -30,7 +30,8 @@ public class SalesBoothAuthoring : MonoBehaviour, IConvertGameObjectToEntity
     {
         dstManager.AddComponentData(entity, new SalesBooth
         {
-            MaxCustomers = 2
+            MaxCustomers = 2,
+            TaskPriority = (int)taskPriority
         });
         
         dstManager.AddComponentData(entity, new Equipment.RequiredSkill

@@ -52,10 +52,6 @@ public static class HouseScene
             .Select(element => new AlchemyBackground.ElementColor
                 { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
-        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
-        foreach (var (owner, field, type) in PrefabComponents)
-            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
-        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
         (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });
         book.elementPrefab = Asset<GameObject>("UI/AlchemyIngredientListElement");
@@ -64,11 +60,22 @@ public static class HouseScene
         foreach (var (owner, fields) in SeparateObjects)
             foreach (var field in fields.Select(owner.GetField))
                 field.SetValue(root.GetComponentInChildren(owner, true), Add(root.GetComponentInChildren(owner, true).gameObject, field.Name, typeof(RectTransform), field.FieldType).GetComponent(field.FieldType));
+        foreach (var button in root.GetComponentsInChildren<IngredientProcessButton>(true))
+            button.gameObject.AddComponent<Tooltip>();
+        // the processed ingredient's layout and one animation a process, by the process's name
+        var processedIcon = root.GetComponentInChildren<IngredientProcessingPage>(true).ingredientIcon.gameObject;
+        Add(processedIcon, "Layout", typeof(RectTransform));
+        foreach (var name in new[] { "Purified", "TopHalf", "BottomHalf", "LeftHalf", "RightHalf", "Refined", "Infused", "Fermented", "Extracted" })
+            Add(processedIcon, name, typeof(RectTransform), typeof(BrunoMikoski.AnimationSequencer.AnimationSequencerController));
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
         for (int i = 0; i < 9; i++)
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
         foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))
             (layout.rowPrefab, layout.bubblePrefab) = (Asset<GameObject>("UI/PotionAttributeRow"), Asset<GameObject>("UI/PotionAttributeBubble"));
+        root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";
+        foreach (var (owner, field, type) in PrefabComponents)
+            ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
+        root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         foreach (var (owner, field, count) in ListedChildren)
             foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
                 FillList(component, field, count);
@@ -82,8 +89,16 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
-        (typeof(LedgerPanel), "Toggles", 8),
         (typeof(IngredientIcon), "effectIcons", 4),
+        (typeof(LedgerPanel), "Toggles", 8),
+    };
+
+    // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).
+    static readonly (Type, string[])[] SeparateObjects =
+    {
+        (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
+        (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
+        (typeof(IngredientProcessingPage), new[] { "splitRightButton", "splitTopButton", "splitBottomButton", "rotateButton", "fermentButton", "infuseButton", "refineButton", "extractButton" }),
     };
 
     // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's
@@ -93,13 +108,6 @@ public static class HouseScene
         (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
         (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
         (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
-    };
-
-    // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).
-    static readonly (Type, string[])[] SeparateObjects =
-    {
-        (typeof(BottleEditor), new[] { "capStylesList", "decalStylesList" }),
-        (typeof(LaunchMarketingPanel), new[] { "campaignList", "endorsementList" }),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -46,6 +46,9 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        var ledger = root.GetComponentInChildren<LedgerPanel>(true);
+        ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
+        root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
@@ -59,6 +62,8 @@ public static class HouseScene
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(LedgerPanel), "Toggles", 8),
+        (typeof(WorkerCustomizationPanel), "skills", 6),
+        (typeof(WorkerCustomizationPanel), "colors", 8),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -13,13 +13,17 @@ public class WorkerTests
     static Entity[] Workers() =>
         World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
 
-    // The ledger's workers page on its hire tab, as its button opens it; the first worker offered.
-    static LedgerWorkersListElement HireElement()
+    // The ledger's workers page (its button, then the tab's click) on the given tab: 0 current workers, 1 hire.
+    static LedgerWorkersListElement Element(int tab, System.Func<LedgerWorkerStats, bool> which)
     {
+        var ledger = GameManager.UIManager.ledgerPanel;
         StartedGame.Frames(10);
-        GameManager.UIManager.ledgerPanel.ShowHireWorkers();
+        ledger.Show();
+        ledger.Toggles[1].onValueChanged.Invoke(true);
+        StartedGame.Frames(10);
+        ledger.workersPanel.Toggles[tab].onValueChanged.Invoke(true);
         StartedGame.Frames(2);
-        return Object.FindObjectsOfType<LedgerWorkersListElement>().First(e => e.CurrentWorker != null && e.hirePanel.activeSelf);
+        return Object.FindObjectsOfType<LedgerWorkersListElement>().First(e => e.CurrentWorker != null && (tab == 1 ? e.hirePanel : e.currentPanel).activeSelf && which(e.CurrentWorker));
     }
 
     [Fact]
@@ -27,7 +31,7 @@ public class WorkerTests
     {
         StartedGame.NewGame();
         Lua.Run("AddTycoonPoints(50)");
-        var element = HireElement();
+        var element = Element(1, w => true);
         var stats = element.CurrentWorker;
         element.OnHireWorker();
         var (credits, points) = (State.Credits, State.TycoonPoints);
@@ -50,5 +54,57 @@ public class WorkerTests
         StartedGame.Frames(10);
         Assert.Equal(2, Workers().Length);
         Assert.Contains(Workers(), w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == "Bob");
+    }
+
+    [Fact]
+    public void HiringWithTooFewTycoonPointsOrCreditsShowsWhyAndHiresNobody()
+    {
+        StartedGame.NewGame(); // a new game's few tycoon points
+        var element = Element(1, w => true);
+        var points = State.TycoonPoints;
+        element.OnHireWorker();
+        Assert.Equal(element.CurrentWorker.name, GameManager.UIManager.confirmDialog.Title);
+        Assert.StartsWith("Not enough", GameManager.UIManager.confirmDialog.Details);
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        Assert.Equal(points, State.TycoonPoints, 3);
+
+        Lua.Run("AddTycoonPoints(50)");
+        Ledger.CreateTransaction(new Ledger.TransactionEvent { Category = Ledger.TransactionCategory.Credits, Credits = 1 - State.Credits });
+        StartedGame.Frames(10);
+        element.OnHireWorker();
+        Assert.Equal("Not enough credits.", GameManager.UIManager.confirmDialog.Details);
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(10);
+        Assert.Empty(Workers());
+        Assert.Equal(1, State.Credits);
+    }
+
+    [Fact]
+    public void AWorkerIsCustomisedAndRenamed()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\")");
+        var element = Element(0, w => w.name == "Bob");
+        var worker = element.CurrentWorker.entity;
+
+        element.OnCustomizeButton();
+        var panel = Object.FindObjectsOfType<WorkerCustomizationPanel>().Last();
+        panel.OnWorkerNameChanged("Zed");
+        panel.OnSkill("Alchemist");
+        panel.OnColor("Rose");
+        panel.OnHead(1);
+        panel.OnAcceptButton();
+        StartedGame.Frames(2);
+        Assert.Equal("Zed", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
+        Assert.Equal("Template", Manager.GetComponentData<AnimationSkin>(worker).DefaultSkinName.ToString());
+        Assert.Equal("Alchemist Rose", Manager.GetComponentData<AnimationSkin>(worker).UniformSkinName.ToString());
+
+        element = Element(0, w => w.name == "Zed");
+        element.OnRenameButton();
+        var dialog = Object.FindObjectOfType<RenameDialog>();
+        dialog.nameInput.text = "Ulla";
+        dialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Assert.Equal("Ulla", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
     }
 }

@@ -107,4 +107,46 @@ public class WorkerTests
         StartedGame.Frames(2);
         Assert.Equal("Ulla", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
     }
+
+    [Fact]
+    public void ADismissedIdleWorkerIsGone()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\")");
+        var element = Element(0, w => w.name == "Bob");
+        var worker = element.CurrentWorker.entity;
+        element.OnDismissWorker();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(60);
+        Assert.False(Manager.Exists(worker));
+        Assert.Empty(Workers());
+    }
+
+    static Worker.State WorkerState(string name) =>
+        Manager.GetComponentData<Worker.State>(Workers().First(w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == name));
+
+    [Fact]
+    public void MoodSetFromLuaGivesItsStatusAndTheBoostButtonLiftsIt()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\")");
+        Lua.Run("SetWorkerMood(\"Bob\", -125)");
+        StartedGame.Frames(2);
+        Assert.Equal(Worker.MoodState.Angry, WorkerState("Bob").MoodStatus);
+
+        Lua.Run("AddWorker(\"Cleo\")"); // hired after the Lua commands first listed the workers
+        Lua.Run("SetWorkerMood(\"Cleo\", -60)");
+        StartedGame.Frames(2);
+        Assert.Equal(Worker.MoodState.Neutral, WorkerState("Cleo").MoodStatus);
+
+        Lua.Run("AddTycoonPoints(5)");
+        var element = Element(0, w => w.name == "Bob");
+        var (mood, points) = (WorkerState("Bob").Mood, State.TycoonPoints);
+        element.OnBoostButton();
+        Assert.Equal(points - GameManager.Config.workers.workerBoostTPCost, State.TycoonPoints, 3);
+        Assert.Equal(mood + GameManager.Config.workers.workerBoostMoodRecovery, WorkerState("Bob").Mood, 3);
+        Assert.True(WorkerState("Bob").BoostTimeRemaining > 0);
+        StartedGame.Frames(2);
+        Assert.Equal(Worker.MoodState.Unhappy, WorkerState("Bob").MoodStatus);
+    }
 }

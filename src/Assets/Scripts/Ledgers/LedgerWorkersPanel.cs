@@ -1263,7 +1263,7 @@ public class LedgerWorkersPanel : MonoBehaviour, ILedgerPanel, ISaveDataOwner
             Initialize();
         }
 
-        if (_currentWorkers.Count == 0)
+        if (!_currentWorkers.Exists(w => w.entity == entity))
         {
             RefreshCurrentWorkers();
         }

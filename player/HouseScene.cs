@@ -76,6 +76,9 @@ public static class HouseScene
         foreach (var (owner, field, type) in PrefabComponents)
             ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
+        var ledger = root.GetComponentInChildren<LedgerPanel>(true);
+        ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
+        root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");
         foreach (var (owner, field, count) in ListedChildren)
             foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
                 FillList(component, field, count);
@@ -91,6 +94,8 @@ public static class HouseScene
         (typeof(LedgerWorkersPanel), "Toggles", 2),
         (typeof(IngredientIcon), "effectIcons", 4),
         (typeof(LedgerPanel), "Toggles", 8),
+        (typeof(WorkerCustomizationPanel), "skills", 6),
+        (typeof(WorkerCustomizationPanel), "colors", 8),
     };
 
     // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).

@@ -42,13 +42,19 @@ public static class HouseScene
         SerializedFields.WireReferences(root);
 
         // What the scene holds beyond its references and the components its code asks for: children found by name, the
-        // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
+        // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), the dialogue's hidden
+        // response button template (a button with its label and tooltip, copied for each response), and the panels that
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
+        var responseButton = root.GetComponentInChildren<EventDialogueUI>(true).conversationUIElements.defaultMenuPanel.buttonTemplate.gameObject;
+        responseButton.AddComponent<Button>();
+        responseButton.AddComponent<Tooltip>();
+        Add(responseButton, "Text", typeof(RectTransform), typeof(TextMeshProUGUI));
         SerializedFields.WireReferences(root);
+        responseButton.SetActive(false);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;

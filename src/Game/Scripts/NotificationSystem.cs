@@ -3,8 +3,9 @@ using Unity.Entities;
 
 // Keeps the notification list (the NotificationList singleton's Notification buffer): turns NotificationEvents into
 // notifications, replaces one with the same UserId, removes them on request or when they expire (all but the
-// permanent ones), and shows the list in the notification panel.
-[UpdateInGroup(typeof(UIUpdateGroup))]
+// permanent ones), and shows the list in the notification panel; it runs after the other UI systems, which raise
+// notifications too (random event triggers, quests).
+[UpdateInGroup(typeof(UIUpdateGroup), OrderLast = true)]
 public class NotificationSystem : SystemBase
 {
 	private EntityQuery _eventQuery;

@@ -53,6 +53,22 @@ public partial class CallEventUpdateFunctions : SystemBase
         })
       .WithoutBurst()
       .Run();
+
+    // The queued update functions run once the events are iterated, each with its event as the current one
+    foreach (var call in _delayedScripts)
+    {
+      GameManager.QuestManager.CurrentEvent = call.eventName;
+      try
+      {
+        call.function.Invoke(call.eventData);
+      }
+      catch (Exception e)
+      {
+        Debug.LogError($"Error executing update function {call.functionName} for event {call.eventName}: {e}");
+      }
+    }
+    GameManager.QuestManager.CurrentEvent = null;
+    _delayedScripts.Clear();
   }
 
   class DelayedScriptCall

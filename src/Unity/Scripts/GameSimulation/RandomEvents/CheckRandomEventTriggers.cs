@@ -217,6 +217,21 @@ public partial class CheckRandomEventTriggers : SystemBase
 
     ecb.Playback(EntityManager);
     ecb.Dispose();
+
+    // The triggered elements' script functions and start conversation run once the events are updated
+    foreach (var call in _delayedScripts)
+    {
+      GameManager.QuestManager.CallEventScript(call.eventName, call.functionName);
+    }
+    _delayedScripts.Clear();
+
+    if (_startConversation != null && !DialogueManager.IsConversationActive)
+    {
+      GameManager.QuestManager.CurrentQuest = null;
+      GameManager.QuestManager.CurrentEvent = _startConversationEvent;
+      DialogueManager.StartConversation(_startConversation);
+      _startConversation = null;
+    }
   }
 
   struct DelayedScriptCall

@@ -1,0 +1,75 @@
+using PixelCrushers.DialogueSystem;
+using PixelCrushers.DialogueSystem.UnityGUI;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class QuestTests
+{
+    static float Now => GameManager.Singletons.Get<GameTime>().Time;
+
+    static void Respond(int index) =>
+        ((EventDialogueUI)DialogueManager.DialogueUI).conversationUIElements.defaultMenuPanel.instantiatedButtons[index].GetComponent<StandardUIResponseButton>().OnClick();
+
+    [Fact]
+    public void AQuestStartedByLuaIsAcceptedTimedAndFailsPastItsDeadline()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartQuest(\"Mayor/Request\")");
+        StartedGame.Frames(2);
+        Assert.True(DialogueManager.IsConversationActive);
+        Assert.Equal("Mayor/Request/Start", DialogueManager.LastConversationStarted);
+        Assert.Equal(2, DialogueLua.GetQuestField("Mayor/Request", "Amount").AsInt);
+        Respond(0);
+        StartedGame.Frames(2);
+        Assert.Equal(QuestState.Active, QuestLog.GetQuestState("Mayor/Request"));
+        var start = DialogueLua.GetQuestField("Mayor/Request", "StartTime").AsFloat;
+        var end = DialogueLua.GetQuestField("Mayor/Request", "EndTime").AsFloat;
+        Assert.Equal(2 * 24 * GameManager.Config.time.secondsPerGameHour, end - start, 1);
+        var reminder = GameManager.QuestManager.GetQuestReminder("Mayor/Request");
+        Assert.NotNull(reminder);
+
+        StartedGame.Frames(40);
+        Assert.Equal(0, DialogueLua.GetQuestField("Mayor/Request", "ProductInStock").AsInt);
+        Assert.False(DialogueLua.GetQuestField("Mayor/Request", "CanDeliver").AsBool);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var entity = GameManager.Singletons.GetEntity<GameTime>();
+        var time = manager.GetComponentData<GameTime>(entity);
+        time.Time = end + 1;
+        manager.SetComponentData(entity, time);
+        StartedGame.FramesUntil(() => GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<QuestDeadlineChoice>() != null, 120);
+        var choice = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<QuestDeadlineChoice>();
+        Assert.False(choice.deliverButton.interactable);
+        choice.OnClick((int)QuestDeadlineChoice.ResponseType.Fail);
+        StartedGame.Frames(2);
+        Assert.Equal(QuestState.Failure, QuestLog.GetQuestState("Mayor/Request"));
+        Assert.Null(GameManager.QuestManager.GetQuestReminder("Mayor/Request"));
+    }
+
+    // A quest started with a delay comes as a letter at its time; the letter opens its conversation.
+    [Fact]
+    public void ATimedQuestComesAsALetterThatOpensItsConversation()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartQuest(\"Mayor/Request\", 1)");
+        BankLoanTests.SkipToHour(((int)GameManager.Singletons.Get<GameTime>().GetWorldTime().Hour + 2) % 24);
+        StartedGame.Frames(40);
+        Assert.Equal(QuestState.Grantable, QuestLog.GetQuestState("Mayor/Request"));
+        var letter = GameManager.QuestManager.letterIconContainer.GetComponentInChildren<QuestLetterIcon>();
+        letter.OnClick();
+        Assert.True(DialogueManager.IsConversationActive);
+        Assert.Equal("Mayor/Request/Start", DialogueManager.LastConversationStarted);
+    }
+
+    [Fact]
+    public void AQuestWithoutAnInitFunctionLogsAndStartsNothing()
+    {
+        StartedGame.NewGame();
+        var logged = RandomEventTests.Logged(() => Lua.Run("StartQuest(\"Banker/Advice\")"));
+        Assert.Contains("Quest init script Banker_Advice_Init not found", logged);
+        Assert.Null(GameManager.QuestManager.CurrentQuest);
+        Assert.False(DialogueManager.IsConversationActive);
+    }
+}

@@ -43,17 +43,21 @@ public static class HouseScene
 
         // What the scene holds beyond its references and the components its code asks for: children found by name, the
         // prefabs whose children or components the code reaches, the lists that the code indexes (wired in turn), the
-        // dialogue's hidden response button template (a button with its label and tooltip, copied for each response), and
-        // the panels that start hidden (each one activates itself when shown).
+        // dialogues' button templates (a button with its label, copied for each button; the hidden response button has a
+        // tooltip), and the panels that start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         root.GetComponentInChildren<QuestManager>(true).deadlineChoicePrefab.AddComponent<QuestDeadlineChoice>();
         var responseButton = root.GetComponentInChildren<EventDialogueUI>(true).conversationUIElements.defaultMenuPanel.buttonTemplate.gameObject;
-        responseButton.AddComponent<Button>();
         responseButton.AddComponent<Tooltip>();
-        Add(responseButton, "Text", typeof(RectTransform), typeof(TextMeshProUGUI));
+        var buttonTemplates = new[] { responseButton, root.GetComponentInChildren<NotificationDialogue>(true).buttonTemplate };
+        foreach (var button in buttonTemplates)
+        {
+            button.AddComponent<Button>();
+            Add(button, "Text", typeof(RectTransform), typeof(TextMeshProUGUI));
+        }
         SerializedFields.WireReferences(root);
         responseButton.SetActive(false);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })

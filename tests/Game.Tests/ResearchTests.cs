@@ -1,0 +1,60 @@
+using System;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using Xunit;
+
+[Collection("Game")]
+public class ResearchTests
+{
+    static Guid IndustrialTech => Database.GetItem<Database.ResearchItem>("IndustrialTech").Id;
+
+    static bool InUnlockedBuffer()
+    {
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        foreach (var item in manager.GetBuffer<UnlockedResearchItem>(GameManager.Research.GetEntity()))
+            if (item.Id == IndustrialTech)
+                return true;
+        return false;
+    }
+
+    [Fact]
+    public void LuaUnlocksAndLocksResearchWithItsNoticesAndScript()
+    {
+        StartedGame.NewGame();
+        Assert.False(Lua.Run("return IsResearchUnlocked(\"IndustrialTech\")").AsBool);
+        Lua.Run("SetResearch(\"IndustrialTech\", true)");
+        Assert.True(Lua.Run("return IsResearchUnlocked(\"IndustrialTech\")").AsBool);
+        Assert.True(InUnlockedBuffer());
+        Assert.True(DialogueLua.GetVariable("IndustrialAge").AsBool);
+        StartedGame.Frames(2);
+        Assert.True(BankLoanTests.Notified("Notification/ResearchComplete"));
+        var banner = GameManager.UIManager.popupCanvas.GetComponentInChildren<NoticeBanner>(true);
+        Assert.Equal("Research complete: \n<size=-10>Industrial Tech</size>", banner.text.text);
+
+        Lua.Run("SetResearch(\"IndustrialTech\", false)");
+        Assert.False(GameManager.Research.IsItemUnlocked(IndustrialTech));
+        Assert.False(InUnlockedBuffer());
+        Lua.Run("UnlockAllResearch()");
+        Assert.True(GameManager.Research.IsItemUnlocked(IndustrialTech));
+    }
+
+    // The event that a laboratory kit raises when its research is done.
+    [Fact]
+    public void AResearchUnlockedEventUnlocksItsItem()
+    {
+        StartedGame.NewGame();
+        GameEvent.Create(new ResearchUnlockedEvent { Id = IndustrialTech });
+        StartedGame.Frames(2);
+        Assert.True(GameManager.Research.IsItemUnlocked(IndustrialTech));
+        Assert.True(InUnlockedBuffer());
+        Assert.True(DialogueLua.GetVariable("IndustrialAge").AsBool);
+        Assert.True(BankLoanTests.Notified("Notification/ResearchComplete"));
+    }
+
+    [Fact]
+    public void SetResearchOfAnUnknownItemLogsIt()
+    {
+        StartedGame.NewGame();
+        Assert.Contains("Research item not found: Alchemy101", RandomEventTests.Logged(() => Lua.Run("SetResearch(\"Alchemy101\", true)")));
+    }
+}

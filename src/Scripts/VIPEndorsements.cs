@@ -42,6 +42,24 @@ public static class VIPEndorsements
       {
         return;
       }
+
+      // Each day, a VIP who endorses the house may send a gift at some hour of the day
+      var events = GetBuffer<VIPEvent>(GetSingletonEntity<VIPEventList>());
+      float time = GetSingleton<GameTime>().Time;
+      foreach (var vip in GetAll())
+      {
+        if (vip.Value < GameManager.Config.vips.numFavorsNeeded || UnityEngine.Random.value >= GameManager.Config.vips.dailyGiftPercentage)
+        {
+          continue;
+        }
+
+        events.Add(new VIPEvent
+        {
+          ActorName = vip.Key,
+          Time = time + new WorldTime { Hour = UnityEngine.Random.Range(0f, GameManager.Config.time.gameHoursPerDay) }.ToSeconds(),
+          Conversation = GetActor(vip.Key).LookupValue("EndorsementKey") + "/Gift",
+        });
+      }
     }
   }
 

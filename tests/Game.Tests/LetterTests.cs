@@ -46,4 +46,24 @@ public class LetterTests
         dialogue.buttonTemplate.transform.parent.GetChild(dialogue.buttonTemplate.transform.parent.childCount - 1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.False(dialogue.IsVisible);
     }
+
+    // At midnight an endorsing VIP may send a gift (here the chance is made certain).
+    [Fact]
+    public void AtMidnightAnEndorsingVIPSchedulesAGift()
+    {
+        StartedGame.NewGame();
+        var chance = GameManager.Config.vips.dailyGiftPercentage;
+        Lua.Run("AddVIPPoints(\"Mayor\", 3)");
+        var manager = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
+        var events = manager.GetBuffer<VIPEvent>(GameManager.Singletons.GetEntity<VIPEventList>());
+        events.Clear();
+        GameManager.Config.vips.dailyGiftPercentage = 1;
+        BankLoanTests.SkipToHour(0);
+        StartedGame.Frames(40);
+        GameManager.Config.vips.dailyGiftPercentage = chance;
+        events = manager.GetBuffer<VIPEvent>(GameManager.Singletons.GetEntity<VIPEventList>());
+        Assert.Equal(1, events.Length);
+        Assert.Equal("Mayor/Gift", events[0].Conversation.ToString());
+        Assert.InRange(events[0].Time, GameManager.Singletons.Get<GameTime>().Time - 1, GameManager.Singletons.Get<GameTime>().Time + 24 * GameManager.Config.time.secondsPerGameHour);
+    }
 }

@@ -34,6 +34,15 @@ public class QuestTests
         Assert.Equal(0, DialogueLua.GetQuestField("Mayor/Request", "ProductInStock").AsInt);
         Assert.False(DialogueLua.GetQuestField("Mayor/Request", "CanDeliver").AsBool);
 
+        // Its reminder opens the delivery picker, which has no potions to offer; closed, the quest goes on.
+        reminder.OnClick();
+        var picker = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<VIPPotionSelectionPanel>();
+        Assert.True(picker.IsVisible);
+        picker.OnOutsideClick();
+        StartedGame.Frames(2);
+        Assert.Null(GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<VIPPotionSelectionPanel>());
+        Assert.Equal(QuestState.Active, QuestLog.GetQuestState("Mayor/Request"));
+
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var entity = GameManager.Singletons.GetEntity<GameTime>();
         var time = manager.GetComponentData<GameTime>(entity);

@@ -44,8 +44,9 @@ public static class HouseScene
         SerializedFields.WireReferences(root);
 
         // What the scene holds beyond its references and the components its code asks for: children found by name, the
-        // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
-        // start hidden (each one activates itself when shown).
+        // prefabs whose children or components the code reaches, the lists that the code indexes (wired in turn), the
+        // dialogues' button templates (a button with its label, copied for each button; the hidden response button has a
+        // tooltip), and the panels that start hidden (each one activates itself when shown).
         var alchemyBackground = root.GetComponentInChildren<AlchemyBackground>(true);
         Add(alchemyBackground.gameObject, "AlchemyCamera", typeof(Camera));
         alchemyBackground.cauldronBgSprite = Asset<Sprite>("Blank");
@@ -95,7 +96,17 @@ public static class HouseScene
         foreach (var (owner, field, count) in ListedChildren)
             foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))
                 FillList(component, field, count);
+        root.GetComponentInChildren<QuestManager>(true).deadlineChoicePrefab.AddComponent<QuestDeadlineChoice>();
+        var responseButton = root.GetComponentInChildren<EventDialogueUI>(true).conversationUIElements.defaultMenuPanel.buttonTemplate.gameObject;
+        responseButton.AddComponent<Tooltip>();
+        var buttonTemplates = new[] { responseButton, root.GetComponentInChildren<NotificationDialogue>(true).buttonTemplate };
+        foreach (var button in buttonTemplates)
+        {
+            button.AddComponent<Button>();
+            Add(button, "Text", typeof(RectTransform), typeof(TextMeshProUGUI));
+        }
         SerializedFields.WireReferences(root);
+        responseButton.SetActive(false);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel), typeof(AlchemyView), typeof(ProductCreationView) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;

@@ -46,9 +46,15 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
+        root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
+        var ledger = root.GetComponentInChildren<LedgerPanel>(true);
+        foreach (var page in new Component[] { ledger.revenuesPanel, ledger.workersPanel, ledger.ingredientsPanel, ledger.segmentsPanel,
+                     ledger.productsPanel, ledger.goalsPanel, ledger.factionsPanel, ledger.productionPanel })
+            ledger.ledgerPanels.Add(page.gameObject);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
@@ -58,6 +64,8 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(LedgerPanel), "Toggles", 8),
+        (typeof(LedgerRevenuesPanel), "Toggles", 3),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -70,6 +70,13 @@ namespace UnityEngine.InputSystem
         // Nothing is pressed, so the action was not performed this frame.
         public bool WasPerformedThisFrame() => false;
 
+        // A press of the action's bound control, as a test makes it: the performed callbacks run while the action is enabled.
+        public void Perform()
+        {
+            if (_enabled)
+                performed?.Invoke(new CallbackContext(this));
+        }
+
         public string GetBindingDisplayString() =>
             string.Join(" | ", _bindings.Select(b => InputControlPath.ToHumanReadableString(b.effectivePath)));
     }

@@ -57,7 +57,7 @@ public class NotificationSystem : SystemBase
 		events.Dispose();
 
 		// Notifications that ran out of time leave the list; a permanent one stays until a newer one comes.
-		var duration = GameManager.Config.ui.notificationDuration;
+		var duration = GameTime.WorldSecondsToTime(GameManager.Config.ui.notificationDuration);
 		for (int i = notifications.Length - 1; i >= 0; i--)
 		{
 			var n = notifications[i];

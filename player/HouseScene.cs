@@ -20,6 +20,7 @@ public static class HouseScene
         foreach (var name in new[] { "TopUIPanelCanvas", "InfoModeCanvas", "TimePanelCanvas", "ConstructionUICanvas" })
             Add(root, name, typeof(RectTransform), typeof(Canvas));
         Add(root.transform.Find("TimePanelCanvas").gameObject, "TimePanel", typeof(RectTransform), typeof(TimePanel));
+        Add(root.transform.Find("TopUIPanelCanvas").gameObject, "TycoonPointsPanel", typeof(RectTransform), typeof(TycoonPointsPanel));
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));

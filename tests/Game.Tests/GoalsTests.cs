@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class GoalsTests
+{
+    static Database.Goal Goal(string name) => Database.GetItem<Database.Goal>(name);
+    static int Status(string name) => Lua.Run($"return GetGoalStatus(\"{name}\")").asInt;
+    static bool HasReminder(string name) => GameManager.Goals.GetGoalReminder(Goal(name).Id) != null;
+
+    [Fact]
+    public void AGoalDoneUnlocksTheNextWithItsReminder()
+    {
+        StartedGame.NewGame();
+        Lua.Run("UnlockGoal(\"GetNoticed\")");
+        Assert.Equal((int)Database.Goal.Status.Unlocked, Status("GetNoticed"));
+        Assert.True(HasReminder("GetNoticed"));
+
+        var goal = Goal("GetNoticed");
+        for (int i = 0; i < goal.Subgoals.Count; i++)
+            GameManager.Goals.SetSubgoalProgress(goal.Id, i, goal.Subgoals[i].NumProgressSteps);
+        StartedGame.Frames(2);
+
+        Assert.Equal((int)Database.Goal.Status.Done, Status("GetNoticed"));
+        Assert.Equal((int)Database.Goal.Status.Unlocked, Status("BranchOut")); // next on the path of fame
+        Assert.True(HasReminder("BranchOut"));
+        var banner = GameManager.UIManager.popupCanvas.GetComponentInChildren<NoticeBanner>();
+        Assert.StartsWith("Get Noticed", banner.text.text);
+
+        Lua.Run("LockGoal(\"BranchOut\")");
+        StartedGame.Frames(1);
+        Assert.Equal((int)Database.Goal.Status.Locked, Status("BranchOut"));
+        Assert.False(HasReminder("BranchOut"));
+        Lua.Run("FinishGoal(\"Inventor\")");
+        Assert.Equal((int)Database.Goal.Status.Done, Status("Inventor"));
+    }
+
+    [Fact]
+    public void UnlockingAnUnknownGoalLogsNotFound()
+    {
+        StartedGame.NewGame();
+        var errors = new List<string>();
+        void Log(string text, string trace, LogType type) { if (type == LogType.Error) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        Lua.Run("UnlockGoal(\"NoSuchGoal\")");
+        Debug.LogMessageReceived -= Log;
+        Assert.Equal(new[] { "UnlockGoal: Goal NoSuchGoal not found" }, errors);
+    }
+
+    [Fact]
+    public void TycoonPointsGrowWithTimeAndFromLua()
+    {
+        StartedGame.NewGame();
+        var state = GameManager.Singletons.Get<GameState>().TycoonPoints;
+        var time = GameManager.Singletons.Get<GameTime>().Time;
+        StartedGame.Frames(60);
+        var bonuses = default(TycoonPointBonuses);
+        var perDay = UpdateTycoonPoints.CalculatePointsPerDay(ref bonuses);
+        var day = GameManager.Config.time.gameHoursPerDay * GameManager.Config.time.secondsPerGameHour;
+        var grown = GameManager.Singletons.Get<GameState>().TycoonPoints - state;
+        Assert.Equal(perDay * (GameManager.Singletons.Get<GameTime>().Time - time) / day, grown, 0.0001);
+
+        var before = GameManager.Singletons.Get<GameState>().GetTycoonPoints();
+        Lua.Run("AddTycoonPoints(5)");
+        Assert.Equal(before + 5, GameManager.Singletons.Get<GameState>().GetTycoonPoints());
+        StartedGame.Frames(1);
+        Assert.Equal((before + 5).ToString(), Object.FindObjectOfType<TycoonPointsPanel>().pointsText.text);
+    }
+
+    [Fact]
+    public void LuaAddFameRaisesTheGroupsFame()
+    {
+        StartedGame.NewGame();
+        var group = Database.GetItem<Database.CustomerGroup>("Townsfolk").Id;
+        float Fame() => World.DefaultGameObjectInjectionWorld.EntityManager
+            .GetBuffer<ClientGroup>(GameManager.Instance.GetGameStateEntity()).ToNativeArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(g => g.CustomerGroupId == group).Fame;
+        var before = Fame();
+
+        Lua.Run("AddFame(\"Townsfolk\", 10, 1, \"Fame/Test\")");
+        StartedGame.Frames(3);
+        Assert.Equal(before + 0.1f, Fame(), 4);
+    }
+}

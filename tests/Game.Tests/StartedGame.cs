@@ -26,8 +26,8 @@ public sealed class StartedGame
     }
 
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
-    // and No to the tutorial.
-    public static void NewGame(Action<NewGameOptionsDialog> choose = null)
+    // and No to the tutorial (or the given answer: 0 is Yes).
+    public static void NewGame(Action<NewGameOptionsDialog> choose = null, int tutorialAnswer = 1)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
         if (!menu.IsVisible)
@@ -42,7 +42,7 @@ public sealed class StartedGame
         banner.nameInput.text = "Test House";
         banner.OnAcceptButton();
         FramesUntil(() => banner == null);
-        GameManager.Tutorial.OnDialogue(1); // the tutorial's first question: no tutorial
+        GameManager.Tutorial.OnDialogue(tutorialAnswer); // the tutorial's first question
         Frames(2);
     }
 }

@@ -1,0 +1,40 @@
+using Xunit;
+
+[Collection("Game")]
+public class BeginnersTutorialTests
+{
+    static string Bark => GameManager.Tutorial.CurrentBark?.bark.id;
+
+    [Fact]
+    public void YesToTheTutorialRunsTheStartupAndShowsTheSecondBarkThenNextAndOk()
+    {
+        StartedGame.NewGame(tutorialAnswer: 0);
+        var tutorial = GameManager.Tutorial;
+        StartedGame.FramesUntil(() => Bark == "TB_01.2" && tutorial.mainPanel.gameObject.activeSelf, 300);
+        Assert.Contains("Here is a crate of your first potion.", tutorial.mainPanel.descriptionText.text);
+        Assert.NotEmpty(GameManager.UIManager.ledgerPanel.productsPanel.GetAllPotions(false)); // the startup scripts' potion
+
+        tutorial.mainPanel.OnMinimizeButton();
+        Assert.False(tutorial.mainPanel.gameObject.activeSelf);
+        tutorial.OnMaximizeButton();
+        Assert.True(tutorial.mainPanel.gameObject.activeSelf);
+
+        tutorial.mainPanel.OnNextButton();
+        StartedGame.FramesUntil(() => Bark == "TB_01.3" && tutorial.mainPanel.gameObject.activeSelf, 300);
+        tutorial.mainPanel.OnOKButton(); // the module's last bark
+        Assert.Null(tutorial.CurrentBark);
+        Assert.Equal(Database.Goal.Status.Unlocked, GameManager.Goals.GetGoalStatus(Database.GetItem<Database.Goal>("BranchOut").Id));
+    }
+
+    [Fact]
+    public void ABarkNeitherFirstNorNextIsIgnored()
+    {
+        StartedGame.NewGame(tutorialAnswer: 0);
+        StartedGame.FramesUntil(() => Bark == "TB_01.2", 300);
+        GameManager.Input.Actions.MainView.LedgerGoals.Perform(); // the goals page asks for TB_15B.2
+        StartedGame.Frames(2);
+        Assert.Equal("TB_01.2", Bark);
+        GameManager.UIManager.ledgerPanel.Hide();
+        GameManager.Tutorial.StopTutorial();
+    }
+}

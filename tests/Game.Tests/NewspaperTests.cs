@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class NewspaperTests
+{
+    static Newspaper Paper => GameManager.UIManager.newspaper;
+    static GameTime Now => GameManager.Singletons.Get<GameTime>();
+
+    [Fact]
+    public void ANewspaperIconOpensThePaperPausedWithItsHeadlineAndCloses()
+    {
+        StartedGame.NewGame();
+        var icon = GameManager.QuestManager.AddNewspaperIcon(new NewspaperContent(Now.Time, "Newspaper/ShopOpening/Lead*", "Newspaper/Market/Prices", "Newspaper/Weather/Week"));
+        StartedGame.Frames(2);
+        icon.OnClick();
+        StartedGame.Frames(2);
+        Assert.True(Paper.IsVisible);
+        Assert.True(Now.IsPaused);
+        Assert.Equal("Potion shop opens its doors", Paper.headline.text);
+        Assert.Equal("Day 1 of the new year", Paper.subtitle.text);
+        Assert.Equal("Market news", Paper.leftColumnTitle.text);
+
+        Paper.Hide();
+        StartedGame.Frames(2);
+        Assert.False(Paper.IsVisible);
+        Assert.False(Now.IsPaused);
+    }
+
+    [Fact]
+    public void ANewspaperTextOfOneLineLogsInvalidFormat()
+    {
+        StartedGame.NewGame();
+        var errors = new List<string>();
+        void Log(string text, string trace, LogType type) { if (type == LogType.Error) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        var content = new NewspaperContent(Now.Time, "Newspaper/Brief/Headline", "", "");
+        Paper.Show(ref content);
+        Debug.LogMessageReceived -= Log;
+        Paper.Hide();
+        Assert.Contains("Invalid newspaper text format: Newspaper/Brief/Headline", errors);
+    }
+}

@@ -41,4 +41,22 @@ public class NewspaperTests
         Paper.Hide();
         Assert.Contains("Invalid newspaper text format: Newspaper/Brief/Headline", errors);
     }
+
+    [Fact]
+    public void TheDailyReportOpensUnderTheDimmerAndCloses()
+    {
+        StartedGame.NewGame();
+        PixelCrushers.DialogueSystem.Lua.Run("ShowDailyReport()");
+        StartedGame.Frames(2);
+        var report = Object.FindObjectOfType<DailyReportPanel>();
+        Assert.True(report.IsVisible);
+        Assert.True(GameManager.UIManager.IsModalDimmerActive());
+        Assert.True(GameManager.UIManager.BlockTimeControl);
+
+        report.Hide();
+        StartedGame.Frames(30);
+        Assert.False(GameManager.UIManager.IsModalDimmerActive());
+        Assert.False(GameManager.UIManager.BlockTimeControl);
+        Assert.Null(Object.FindObjectOfType<DailyReportPanel>());
+    }
 }

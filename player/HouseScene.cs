@@ -47,6 +47,7 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCreditsPanel");
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
         root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
         foreach (var (owner, field, count) in ListedChildren)

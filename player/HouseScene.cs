@@ -46,6 +46,7 @@ public static class HouseScene
         // prefabs whose children the code reaches, the lists that the code indexes (wired in turn), and the panels that
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
+        Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCreditsPanel");
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4

@@ -20,6 +20,7 @@ public static class PlayerStart
         Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "PotionShopStandIn", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Application.persistentDataPath);
         StandInEngine.Scenes["Scenes/House"] = HouseScene.Build;
+        StandInEngine.Scenes["Scenes/End Scene"] = EndScene.Build;
 
         StandInEngine.RunRuntimeInitializeMethods(typeof(WorldBootstrap).Assembly);
         DefaultWorldInitialization.Initialize("Default World");

@@ -47,14 +47,14 @@ public class LedgerTests
             keys.LedgerGoals, keys.LedgerFactions, keys.LedgerProduction };
         try
         {
-            foreach (var page in new[] { 7, 0, 1, 2, 3, 4, 5 })
+            foreach (var page in new[] { 7, 0, 1, 2, 3, 4, 5, 6 })
             {
                 pageKeys[page].Perform();
                 StartedGame.Frames(2);
                 Assert.True(ledger.LedgerPageOpen(page));
                 Assert.True(ledger.ledgerPanels[page].activeSelf);
             }
-            keys.LedgerGoals.Perform();
+            keys.LedgerFactions.Perform();
         }
         finally
         {

@@ -9,7 +9,7 @@ using Xunit;
 public class LedgerTests
 {
     [Fact]
-    public void TheRevenuesPageShowsTheCreditsAddedAsOtherAndInTheTotals()
+    public void TheRevenuesPageShowsTheCreditsAddedAsOtherAndInTheTotalsAndATakenLoan()
     {
         StartedGame.NewGame();
         Lua.Run("AddCredits(250)");
@@ -30,6 +30,17 @@ public class LedgerTests
         StartedGame.Frames(2);
         var other = page.contentLayout.GetComponentsInChildren<LedgerRevenuesListElement>().Single(r => r.type.text == "Other");
         Assert.Equal("+250<color=#646464>¢</color>", other.value.text);
+
+        var credits = GameManager.Instance.GetGameState().Credits;
+        var loan = GameManager.Config.economy.bankLoans.loanAmount;
+        page.OnTakeLoanButton();
+        StartedGame.Frames(2);
+        Assert.Equal(credits + loan, GameManager.Instance.GetGameState().Credits);
+        Assert.True(page.payLoanButton.interactable);
+        page.Toggles[0].isOn = true; // 1 day
+        StartedGame.Frames(2);
+        var loans = page.contentLayout.GetComponentsInChildren<LedgerRevenuesListElement>().Single(r => r.type.text == "Loans");
+        Assert.Equal($"+{loan:n0}<color=#646464>¢</color>", loans.value.text);
         ui.OnLedgerButton();
     }
 

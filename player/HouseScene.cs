@@ -21,6 +21,7 @@ public static class HouseScene
         foreach (var name in new[] { "TopUIPanelCanvas", "InfoModeCanvas", "TimePanelCanvas", "ConstructionUICanvas" })
             Add(root, name, typeof(RectTransform), typeof(Canvas));
         Add(root.transform.Find("TimePanelCanvas").gameObject, "TimePanel", typeof(RectTransform), typeof(TimePanel));
+        Add(root.transform.Find("TopUIPanelCanvas").gameObject, "TycoonPointsPanel", typeof(RectTransform), typeof(TycoonPointsPanel));
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
@@ -54,6 +55,9 @@ public static class HouseScene
             .Select(element => new AlchemyBackground.ElementColor
                 { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
+        root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
+        root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
         var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
         settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");
         settings.settingsToggle = Asset<GameObject>("UI/SettingsToggle");
@@ -107,6 +111,9 @@ public static class HouseScene
         }
         SerializedFields.WireReferences(root);
         responseButton.SetActive(false);
+        foreach (var page in new Component[] { ledger.revenuesPanel, ledger.workersPanel, ledger.ingredientsPanel, ledger.segmentsPanel,
+                     ledger.productsPanel, ledger.goalsPanel, ledger.factionsPanel, ledger.productionPanel })
+            ledger.ledgerPanels.Add(page.gameObject);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel), typeof(AlchemyView), typeof(ProductCreationView) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
@@ -119,6 +126,7 @@ public static class HouseScene
         (typeof(GameSettingsPanel), "tabs", 4),
         (typeof(IngredientIcon), "effectIcons", 4),
         (typeof(LedgerPanel), "Toggles", 8),
+        (typeof(LedgerRevenuesPanel), "Toggles", 3),
         (typeof(WorkerCustomizationPanel), "skills", 6),
         (typeof(WorkerCustomizationPanel), "colors", 8),
     };

@@ -32,8 +32,8 @@ public sealed class StartedGame
     }
 
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
-    // and No to the tutorial.
-    public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null)
+    // and No to the tutorial (or the given answer: 0 is Yes).
+    public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null, int tutorialAnswer = 1)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
         if (!menu.IsVisible)
@@ -49,7 +49,7 @@ public sealed class StartedGame
         name?.Invoke(banner);
         banner.OnAcceptButton();
         FramesUntil(() => banner == null);
-        GameManager.Tutorial.OnDialogue(1); // the tutorial's first question: no tutorial
+        GameManager.Tutorial.OnDialogue(tutorialAnswer); // the tutorial's first question
         Frames(2);
     }
 }

@@ -46,6 +46,7 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
         root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");

@@ -149,4 +149,60 @@ public class WorkerTests
         StartedGame.Frames(2);
         Assert.Equal(Worker.MoodState.Unhappy, WorkerState("Bob").MoodStatus);
     }
+
+    // Bob with the experience for his next level, on the ledger's promotion panel.
+    static WorkerPromotionPanel PromotionPanel(int tycoonPoints)
+    {
+        StartedGame.NewGame();
+        Lua.Run($"AddWorker(\"Bob\") AddTycoonPoints({tycoonPoints}) AddWorkerXP(\"Bob\", {Worker.GetMinXPForLevel(2)})");
+        StartedGame.Frames(2);
+        Element(0, w => w.name == "Bob").OnPromoteWorker();
+        return GameManager.UIManager.workerPromotion;
+    }
+
+    static void Upgrade(WorkerPromotionPanel panel, Worker.SkillType skill)
+    {
+        StartedGame.Frames(1);
+        panel.skillPanel.GetComponentsInChildren<LedgerWorkersListSkills>().First(s => s.Skill.type == skill).OnPromotionButton();
+        StartedGame.Frames(1); // the panel's earlier elements go (destroyed at the frame's end)
+    }
+
+    [Fact]
+    public void AWorkerWithTheExperienceIsPromotedWithASkillAndAPerk()
+    {
+        var panel = PromotionPanel(10);
+        var worker = Workers().Single();
+        Assert.Equal(Worker.GetMinXPForLevel(2), WorkerState("Bob").Experience);
+        var (points, mood) = (State.TycoonPoints, WorkerState("Bob").Mood);
+
+        Upgrade(panel, Worker.SkillType.Greasing);
+        panel.traitsPanel.GetComponentInChildren<LedgerWorkerTraitPromotion>().OnClick();
+        Assert.True(panel.approveButton.interactable);
+        panel.OnApprove();
+        StartedGame.Frames(2);
+
+        Assert.Equal(2, WorkerState("Bob").Level);
+        Assert.Equal(2, Manager.GetBuffer<Worker.Skill>(worker)[(int)Worker.SkillType.Greasing].Value);
+        Assert.Contains(WorkerTrait.Strong_Back, Manager.GetBuffer<WorkerTraitEntry>(worker).AsNativeArray().Select(t => t.Type));
+        Assert.Equal(Worker.SkillType.Greasing, WorkerState("Bob").Profession);
+        Assert.True(WorkerState("Bob").Mood > mood);
+        Assert.Equal((int)WorkerWagesManager.GetWage(new LedgerWorkerStats(worker).skills), WorkerState("Bob").Wage);
+        Assert.Equal(points - GameManager.Config.workers.workerPromotionTPCost, State.TycoonPoints, 1);
+    }
+
+    [Fact]
+    public void ApproveIsRefusedWithoutAPerkForALevelOrWithTooFewTycoonPoints()
+    {
+        var panel = PromotionPanel(10);
+        Upgrade(panel, Worker.SkillType.Greasing);
+        Assert.False(panel.approveButton.interactable);
+
+        panel.OnCancel();
+        Lua.Run("AddTycoonPoints(-100)");
+        Element(0, w => w.name == "Bob").OnPromoteWorker();
+        Upgrade(panel, Worker.SkillType.Greasing);
+        panel.traitsPanel.GetComponentInChildren<LedgerWorkerTraitPromotion>().OnClick();
+        Assert.False(panel.approveButton.interactable);
+        Assert.True(panel.tycoonPointsText.gameObject.activeSelf);
+    }
 }

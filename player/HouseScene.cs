@@ -23,6 +23,7 @@ public static class HouseScene
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));
+        Add(ui, "LoadGamePanel", typeof(RectTransform), typeof(LoadGamePanel)); // the main menu's and the pause menu's
         Add(Add(root, "RoomManager", typeof(RoomManager), typeof(ExteriorWallManager)), "Backgrounds");
         var gameManager = Add(root, "GameManager", typeof(GameManager), typeof(QuestManager), typeof(SaveManager), typeof(AutosaveManager), typeof(DatabaseConverter)).GetComponent<GameManager>();
         gameManager.normalConfig = Asset<GameConfiguration>("Configuration/Normal");
@@ -46,6 +47,12 @@ public static class HouseScene
         // start hidden (each one activates itself when shown).
         Add(root.GetComponentInChildren<AlchemyBackground>(true).gameObject, "AlchemyCamera", typeof(Camera));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
+        settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");
+        settings.settingsToggle = Asset<GameObject>("UI/SettingsToggle");
+        settings.settingsDLCToggle = Asset<GameObject>("UI/SettingsDLCToggle");
+        settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
+        root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
         root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
@@ -53,15 +60,16 @@ public static class HouseScene
         foreach (var (owner, field, count) in ListedChildren)
             FillList(root.GetComponentInChildren(owner, true), field, count);
         SerializedFields.WireReferences(root);
-        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel) })
+        foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         return root;
     }
 
-    // The lists of components that the code indexes: (the list's owner, the list, how many bare children it holds).
+    // The lists (or arrays) of components that the code indexes: (the list's owner, the list, how many bare children it holds).
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(GameSettingsPanel), "tabs", 4),
         (typeof(LedgerPanel), "Toggles", 8),
         (typeof(WorkerCustomizationPanel), "skills", 6),
         (typeof(WorkerCustomizationPanel), "colors", 8),
@@ -69,10 +77,19 @@ public static class HouseScene
 
     static void FillList(Component owner, string field, int count)
     {
-        var list = (System.Collections.IList)owner.GetType().GetField(field).GetValue(owner);
-        var type = list.GetType().GetGenericArguments()[0];
+        var info = owner.GetType().GetField(field);
+        var type = info.FieldType.IsArray ? info.FieldType.GetElementType() : info.FieldType.GetGenericArguments()[0];
+        if (info.FieldType.IsArray)
+            info.SetValue(owner, Array.CreateInstance(type, count));
+        var list = (System.Collections.IList)info.GetValue(owner);
         for (int i = 0; i < count; i++)
-            list.Add(Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type));
+        {
+            var item = Add(owner.gameObject, field + i, typeof(RectTransform), type).GetComponent(type);
+            if (info.FieldType.IsArray)
+                list[i] = item;
+            else
+                list.Add(item);
+        }
     }
 
     // An asset that the scene refers to.

@@ -116,6 +116,8 @@ namespace UnityEngine
                     }
                     if ((value is Object o && o) || !(type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)))
                         continue;
+                    if (field.DeclaringType == typeof(UI.Toggle) && type == typeof(UI.ToggleGroup))
+                        continue; // a toggle's group is only what the scene sets: Unity's UI menu makes a toggle with none
                     var made = Concrete(type);
                     if (made == null)
                         continue;
@@ -233,7 +235,7 @@ namespace UnityEngine
         {
             FieldInfo first = null;
             bool self = false;
-            var locals = new Dictionary<object, FieldInfo>(); // the locals (and lambdas' captured ones) that hold what a field's object gave
+            var locals = new Dictionary<object, FieldInfo>(); // the locals (and lambdas' captured or coroutines' hoisted ones) that hold what a field's object gave
             foreach (var ins in ILInstructions.Read(method))
             {
                 var code = ins.Code;
@@ -256,7 +258,7 @@ namespace UnityEngine
                     self = !method.IsStatic && typeof(Component).IsAssignableFrom(method.DeclaringType);
                     continue;
                 }
-                if (code == OpCodes.Stfld && ILInstructions.Field(method.Module, ins.Token) is FieldInfo captured && captured.DeclaringType.Name.Contains("<>c__DisplayClass"))
+                if (code == OpCodes.Stfld && ILInstructions.Field(method.Module, ins.Token) is FieldInfo captured && (captured.DeclaringType.Name.Contains("<>c__DisplayClass") || captured.Name.Contains(">5__")))
                 {
                     locals[captured] = first;
                     first = null;

@@ -73,6 +73,7 @@ public static class HouseScene
         (typeof(LedgerPanel), "Toggles", 8),
         (typeof(WorkerCustomizationPanel), "skills", 6),
         (typeof(WorkerCustomizationPanel), "colors", 8),
+        (typeof(WorkerCustomizationPanel), "disableOptions", 1),
     };
 
     static void FillList(Component owner, string field, int count)

@@ -106,6 +106,14 @@ public class WorkerTests
         dialog.OnConfirmButton();
         StartedGame.Frames(2);
         Assert.Equal("Ulla", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
+
+        Lua.Run("AddWorker(\"Wendy\", \"Special Trailer Witch Rose\")"); // a special skin: head and outfit locked
+        Element(0, w => w.name == "Wendy").OnCustomizeButton();
+        panel = Object.FindObjectsOfType<WorkerCustomizationPanel>().Last();
+        Assert.All(panel.disableOptions, option => Assert.False(option.interactable));
+        Assert.False(panel.colors[7].interactable);
+        Assert.True(panel.colors[0].interactable);
+        panel.OnCloseButton();
     }
 
     [Fact]

@@ -128,6 +128,7 @@ public class WorkerTests
         StartedGame.Frames(60);
         Assert.False(Manager.Exists(worker));
         Assert.Empty(Workers());
+        Assert.Equal(0, Manager.CreateEntityQuery(typeof(WorkerAssignments.Cached)).CalculateEntityCount()); // its assignments cleaned up
     }
 
     static Worker.State WorkerState(string name) =>

@@ -7,7 +7,7 @@ using Unity.Entities;
 [UpdateBefore(typeof(PlanningSystemGroup))]
 public partial class WorkerAssignments : SystemBase
 {
-    public struct Cached : IComponentData
+    public struct Cached : ISystemStateComponentData
     {
     }
 

@@ -214,4 +214,17 @@ public class WorkerTests
         Assert.False(panel.approveButton.interactable);
         Assert.True(panel.tycoonPointsText.gameObject.activeSelf);
     }
+
+    [Fact]
+    public void AnExhaustedWorkerWithNoCrewQuartersRestsWhereHeIs()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\") SetStamina(\"Bob\", -10)");
+        var worker = Workers().Single();
+        StartedGame.Frames(10);
+        Assert.True(Manager.HasComponent<Worker.Resting>(worker));
+        var stamina = Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina;
+        StartedGame.Frames(300);
+        Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina > stamina);
+    }
 }

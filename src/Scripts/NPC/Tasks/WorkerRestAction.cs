@@ -101,7 +101,9 @@ public partial class WorkerRestAction : SystemBase
                     case WorkerActionRest.RestState.Active:
                     {
                         var stamina = GetComponent<NPC.Stamina>(task.Owner);
-                        stamina.CurrentStamina = math.min(stamina.CurrentStamina + rest.RecoveryRate * deltaTime, stamina.MaxStamina);
+                        // a worker with no room to go to rests on the spot (WorkerInitRestAction starts it here at once)
+                        var recoveryRate = rest.Room == Entity.Null ? noCrewQuartersRecovery : rest.RecoveryRate;
+                        stamina.CurrentStamina = math.min(stamina.CurrentStamina + recoveryRate * deltaTime, stamina.MaxStamina);
                         ecb.SetComponent(task.Owner, stamina);
 
                         if (stamina.CurrentStamina < stamina.MaxStamina)

@@ -94,6 +94,7 @@ public static class HouseScene
             ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
         Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
+        root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
         root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");
@@ -129,6 +130,7 @@ public static class HouseScene
         (typeof(LedgerRevenuesPanel), "Toggles", 3),
         (typeof(WorkerCustomizationPanel), "skills", 6),
         (typeof(WorkerCustomizationPanel), "colors", 8),
+        (typeof(WorkerCustomizationPanel), "disableOptions", 1),
     };
 
     // The fields of one type that the scene gives objects of their own (the wiring would reference the first one of a game type).

@@ -36,6 +36,7 @@ public sealed class StartedGame
     public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null, int tutorialAnswer = 1)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
+        Frames(5); // the last job's frame ends, as it would before a player reaches the menu
         if (!menu.IsVisible)
             menu.Show();
         FramesUntil(() => GameManager.IsInitialized && menu.IsVisible);

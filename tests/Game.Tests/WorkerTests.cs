@@ -106,6 +106,14 @@ public class WorkerTests
         dialog.OnConfirmButton();
         StartedGame.Frames(2);
         Assert.Equal("Ulla", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
+
+        Lua.Run("AddWorker(\"Wendy\", \"Special Trailer Witch Rose\")"); // a special skin: head and outfit locked
+        Element(0, w => w.name == "Wendy").OnCustomizeButton();
+        panel = Object.FindObjectsOfType<WorkerCustomizationPanel>().Last();
+        Assert.All(panel.disableOptions, option => Assert.False(option.interactable));
+        Assert.False(panel.colors[7].interactable);
+        Assert.True(panel.colors[0].interactable);
+        panel.OnCloseButton();
     }
 
     [Fact]
@@ -120,6 +128,7 @@ public class WorkerTests
         StartedGame.Frames(60);
         Assert.False(Manager.Exists(worker));
         Assert.Empty(Workers());
+        Assert.Equal(0, Manager.CreateEntityQuery(typeof(WorkerAssignments.Cached)).CalculateEntityCount()); // its assignments cleaned up
     }
 
     static Worker.State WorkerState(string name) =>
@@ -148,5 +157,74 @@ public class WorkerTests
         Assert.True(WorkerState("Bob").BoostTimeRemaining > 0);
         StartedGame.Frames(2);
         Assert.Equal(Worker.MoodState.Unhappy, WorkerState("Bob").MoodStatus);
+    }
+
+    // Bob with the experience for his next level, on the ledger's promotion panel.
+    static WorkerPromotionPanel PromotionPanel(int tycoonPoints)
+    {
+        StartedGame.NewGame();
+        Lua.Run($"AddWorker(\"Bob\") AddTycoonPoints({tycoonPoints}) AddWorkerXP(\"Bob\", {Worker.GetMinXPForLevel(2)})");
+        StartedGame.Frames(2);
+        Element(0, w => w.name == "Bob").OnPromoteWorker();
+        return GameManager.UIManager.workerPromotion;
+    }
+
+    static void Upgrade(WorkerPromotionPanel panel, Worker.SkillType skill)
+    {
+        StartedGame.Frames(1);
+        panel.skillPanel.GetComponentsInChildren<LedgerWorkersListSkills>().First(s => s.Skill.type == skill).OnPromotionButton();
+        StartedGame.Frames(1); // the panel's earlier elements go (destroyed at the frame's end)
+    }
+
+    [Fact]
+    public void AWorkerWithTheExperienceIsPromotedWithASkillAndAPerk()
+    {
+        var panel = PromotionPanel(10);
+        var worker = Workers().Single();
+        Assert.Equal(Worker.GetMinXPForLevel(2), WorkerState("Bob").Experience);
+        var (points, mood) = (State.TycoonPoints, WorkerState("Bob").Mood);
+
+        Upgrade(panel, Worker.SkillType.Greasing);
+        panel.traitsPanel.GetComponentInChildren<LedgerWorkerTraitPromotion>().OnClick();
+        Assert.True(panel.approveButton.interactable);
+        panel.OnApprove();
+        StartedGame.Frames(2);
+
+        Assert.Equal(2, WorkerState("Bob").Level);
+        Assert.Equal(2, Manager.GetBuffer<Worker.Skill>(worker)[(int)Worker.SkillType.Greasing].Value);
+        Assert.Contains(WorkerTrait.Strong_Back, Manager.GetBuffer<WorkerTraitEntry>(worker).AsNativeArray().Select(t => t.Type));
+        Assert.Equal(Worker.SkillType.Greasing, WorkerState("Bob").Profession);
+        Assert.True(WorkerState("Bob").Mood > mood);
+        Assert.Equal((int)WorkerWagesManager.GetWage(new LedgerWorkerStats(worker).skills), WorkerState("Bob").Wage);
+        Assert.Equal(points - GameManager.Config.workers.workerPromotionTPCost, State.TycoonPoints, 1);
+    }
+
+    [Fact]
+    public void ApproveIsRefusedWithoutAPerkForALevelOrWithTooFewTycoonPoints()
+    {
+        var panel = PromotionPanel(10);
+        Upgrade(panel, Worker.SkillType.Greasing);
+        Assert.False(panel.approveButton.interactable);
+
+        panel.OnCancel();
+        Lua.Run("AddTycoonPoints(-100)");
+        Element(0, w => w.name == "Bob").OnPromoteWorker();
+        Upgrade(panel, Worker.SkillType.Greasing);
+        panel.traitsPanel.GetComponentInChildren<LedgerWorkerTraitPromotion>().OnClick();
+        Assert.False(panel.approveButton.interactable);
+        Assert.True(panel.tycoonPointsText.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void AnExhaustedWorkerWithNoCrewQuartersRestsWhereHeIs()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\") SetStamina(\"Bob\", -10)");
+        var worker = Workers().Single();
+        StartedGame.Frames(10);
+        Assert.True(Manager.HasComponent<Worker.Resting>(worker));
+        var stamina = Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina;
+        StartedGame.Frames(300);
+        Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina > stamina);
     }
 }

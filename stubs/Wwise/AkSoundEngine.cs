@@ -1,5 +1,6 @@
 // Stand-in for Wwise's AkSoundEngine, AkSoundEngineController, AkGameObj, AKRESULT and AkActionOnEventType: a sound device that accepts banks, game objects, events, RTPC values and states, keeps track of them and plays nothing.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public enum AKRESULT
@@ -28,6 +29,11 @@ public static class AkSoundEngine
     static readonly Dictionary<uint, (string eventName, GameObject gameObject, bool paused)> Playing = new Dictionary<uint, (string, GameObject, bool)>();
     static readonly Dictionary<string, float> GlobalRtpcs = new Dictionary<string, float>();
     static readonly Dictionary<string, string> States = new Dictionary<string, string>();
+
+    // What the device holds, read-only.
+    public static IReadOnlyDictionary<string, string> HeldStates => States;
+    public static IReadOnlyDictionary<string, float> HeldRtpcs => GlobalRtpcs;
+    public static IEnumerable<string> PlayingEvents => Playing.Values.Select(p => p.eventName);
 
     // The stand-in device is ready from the start, until the controller terminates it.
     public static bool IsInitialized() => _initialized;

@@ -65,8 +65,8 @@ namespace UnityEngine
     [Serializable]
     public partial struct BoundsInt : IEquatable<BoundsInt>
     {
-        Vector3Int m_Position;
-        Vector3Int m_Size;
+        [SerializeField] Vector3Int m_Position;
+        [SerializeField] Vector3Int m_Size;
 
         public BoundsInt(int xMin, int yMin, int zMin, int sizeX, int sizeY, int sizeZ)
         {

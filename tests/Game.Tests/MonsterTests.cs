@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class MonsterTests
+{
+    static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
+    static EntityQuery Monsters => Em.CreateEntityQuery(typeof(Monster));
+
+    [Fact]
+    public void AnOgreSpawnedByLuaWandersAndIsBanishedOutOfTheHouse()
+    {
+        StartedGame.NewGame();
+        Lua.Run("SpawnMonster(\"Ogre\")");
+        StartedGame.Frames(2);
+        var ogre = Monsters.ToEntityArray(Allocator.Temp).Single();
+        Assert.Equal(MonsterType.Ogre, Em.GetComponentData<Monster>(ogre).Type);
+        var start = Em.GetComponentData<Translation>(ogre).Value;
+        StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(ogre), 300); // walked in from the street and idles
+        var monster = Em.GetComponentData<Monster>(ogre);
+        Assert.NotEqual(start.x, Em.GetComponentData<Translation>(ogre).Value.x);
+        Assert.InRange(Em.GetComponentData<Translation>(ogre).Value.x, monster.MinX - 0.5f, monster.MaxX + 0.5f);
+
+        Lua.Run("BanishMonsters()");
+        StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 10);
+        StartedGame.FramesUntil(() => !Em.Exists(ogre), 400); // runs back out to the street and is gone
+    }
+
+    [Fact]
+    public void AnUnknownMonsterTypeIsLoggedAndNothingSpawns()
+    {
+        StartedGame.NewGame();
+        var before = Monsters.CalculateEntityCount();
+        string error = null;
+        Action<string, string, LogType> log = (text, _, type) => error = type == LogType.Error ? text : error;
+        Debug.LogMessageReceived += log;
+        Lua.Run("SpawnMonster(\"Dragon\")");
+        Debug.LogMessageReceived -= log;
+        StartedGame.Frames(2);
+        Assert.Contains("Invalid monster type", error);
+        Assert.Equal(before, Monsters.CalculateEntityCount());
+    }
+}

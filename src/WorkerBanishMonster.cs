@@ -48,7 +48,7 @@ public class WorkerBanishMonster : SystemBase
 					if (GetBuffer<InventoryUnit>(inventory).Length == 0)
 					{
 						banish.State = WorkerTaskBanishMonster.TaskState.None;
-						ecb.RemoveComponent<NPCTask.Initialized>(task.Owner);
+						ecb.RemoveComponent<NPCTask.Initialized>(taskEntity);
 						return;
 					}
 

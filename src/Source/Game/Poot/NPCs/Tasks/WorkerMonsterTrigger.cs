@@ -34,6 +34,24 @@ public class WorkerMonsterTrigger : SystemBase
         WithDeallocateOnJobCompletion(monsters).
         ForEach((Entity entity, ref  Worker.State state, ref DynamicBuffer<Stats.NPCStatModifier> modifiers) =>
         {
+            if (state.Shocked)
+                return;
+
+            var position = translations[entity].Value;
+            foreach (var monsterEntity in monsters)
+            {
+                var monster = GetComponent<Monster>(monsterEntity);
+                var monsterPosition = translations[monsterEntity].Value;
+                if (monsterPosition.y == position.y && math.abs(monsterPosition.x - position.x) < monster.SpookRadius)
+                {
+                    state.Shocked = true;
+                    state.Mood += moodPenalty;
+                    modifiers.Add(new Stats.NPCStatModifier { Type = StatType.MoodChange, Value = random.NextInt(math.min(moodModifierMin, moodModifierMax), math.max(moodModifierMin, moodModifierMax) + 1), DecayPerHour = moodModifierDecay, SourceName = "NPC/Mood/Shocked" });
+                    ecb.AddComponent(entity, new NPCMoveModifier { MoveSpeedMultiplier = shockMoveMultiplier });
+                    NPC.CreateTask(ecb, entity, Entity.Null, new WorkerTaskSpooked());
+                    break;
+                }
+            }
         }).Schedule();
 
     }

@@ -50,4 +50,22 @@ public class AnimalTests
             Assert.Superset(new HashSet<Bird.BirdState> { Bird.BirdState.Landing, Bird.BirdState.Idle, Bird.BirdState.Takeoff, Bird.BirdState.Leaving }, states);
         Assert.Equal(GameManager.Config.animals.maxBirds, mostBirds);
     }
+
+    [Fact]
+    public void TheFishSwimsWhileGameTimeRunsAndStaysStillWhilePaused()
+    {
+        StartedGame.NewGame();
+        var fish = UnityEngine.Object.FindObjectOfType<Fish>();
+        var timePanel = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        var x = fish.transform.position.x;
+        StartedGame.Frames(120);
+        Assert.NotEqual(x, fish.transform.position.x);
+
+        timePanel.OnPauseButton();
+        StartedGame.Frames(2);
+        x = fish.transform.position.x;
+        StartedGame.Frames(60);
+        timePanel.OnPauseButton();
+        Assert.Equal(x, fish.transform.position.x);
+    }
 }

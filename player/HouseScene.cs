@@ -62,6 +62,7 @@ public static class HouseScene
     static readonly (Type, string, int)[] ListedChildren =
     {
         (typeof(LedgerWorkersPanel), "Toggles", 2),
+        (typeof(LedgerPanel), "Toggles", 8),
     };
 
     // The components that prefabs referenced by the scene hold beyond what the code visibly asks of them: (the prefab's

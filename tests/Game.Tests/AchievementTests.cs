@@ -9,7 +9,7 @@ public class AchievementTests
     static bool Unlocked(string id) => Lua.Run($"return IsAchievementUnlocked(\"{id}\")").AsBool;
 
     [Fact]
-    public void NoneUnlocksAtTheMainMenuOrANewGameAndAStatPastItsThresholdUnlocksItsAchievementOnce()
+    public void NoneUnlocksAtTheMainMenuOrANewGameAStatPastItsThresholdUnlocksItsAchievementOnceAndWorkersUnlockTheirs()
     {
         Lua.Run("ResetAchievements()");
         StartedGame.NewGame();
@@ -31,5 +31,12 @@ public class AchievementTests
         Assert.Equal(threshold + 1, (int)Lua.Run("return GetAchievementStat(\"TotalPotionsSold\")").AsFloat);
         Assert.True(Unlocked("ACH_TOTAL_POTIONS_SOLD"));
         Assert.Equal(1, unlocks);
+
+        // The workers' achievements: a worker with every skill, one of them at its top.
+        Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {5, 1, 1, 1, 1, 1})");
+        StartedGame.Frames(150);
+        Assert.True(Unlocked("ACH_JACK_OF_ALL_TRADES"));
+        Assert.True(Unlocked("ACH_GRANDMASTER"));
+        Assert.False(Unlocked("ACH_GRANDMASTER_ALL_SKILLS"));
     }
 }

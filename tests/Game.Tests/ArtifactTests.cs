@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using Xunit;
@@ -15,6 +16,25 @@ public class ArtifactTests
         Assert.Equal(3, Lua.Run("return AddArtifact(\"Seed_Mandrake\", 5, 3)").AsInt);
         Assert.Equal(3, Lua.Run("return GetArtifactAmount(\"Seed_Mandrake\")").AsInt);
         Assert.Equal(3, Lua.Run("return GetSeedAmount(\"Seed_Mandrake\")").AsInt);
+    }
+
+    [Fact]
+    public void TheArtifactsMenuOffersAnArtifactOnlyWhileOneIsAvailable()
+    {
+        StartedGame.NewGame();
+        string[] Offered()
+        {
+            GameManager.ConstructionManager.ShowArtifactsMenu();
+            StartedGame.Frames(2);
+            var titles = UnityEngine.Object.FindObjectsOfType<RoomContentPickerElement>().Select(e => e.title.text).ToArray();
+            GameManager.ConstructionManager.contentPicker.Hide();
+            StartedGame.Frames(2);
+            return titles;
+        }
+
+        Assert.DoesNotContain(Offered(), t => t.StartsWith("Potion Vaporizer"));
+        Assert.Equal(1, Lua.Run("return AddArtifact(\"PotionVaporizer\", 1, 1)").AsInt);
+        Assert.Contains("Potion Vaporizer (1)", Offered());
     }
 
     [Fact]

@@ -31,6 +31,26 @@ public class DLCTests
     }
 
     [Fact]
+    public void ASaveMadeWithADLCNeedsItToLoad()
+    {
+        StartedGame.NewGame();
+        var path = System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "dlc-save.sav");
+        GalaxyInstance.SetDlcInstalledForTests(GOGDLCManager.DLCIds[0], true);
+        try
+        {
+            GameManager.SaveManager.Save(path, false, true, true);
+            StartedGame.Frames(5);
+        }
+        finally
+        {
+            GalaxyInstance.SetDlcInstalledForTests(GOGDLCManager.DLCIds[0], false);
+        }
+        var result = GameManager.SaveManager.DeserializeSaveData(path);
+        Assert.Equal(SaveManager.Result.DLCRequired, result.Result);
+        Assert.Equal(new[] { 0 }, result.MissingDLC);
+    }
+
+    [Fact]
     public void AnOutOfRangeDLCIndexIsNotEnabled()
     {
         StartedGame.NewGame();

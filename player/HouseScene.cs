@@ -58,6 +58,7 @@ public static class HouseScene
         Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
         root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
+        root.GetComponentInChildren<ResearchTree>(true).itemBoxPrefab = Asset<GameObject>("UI/ResearchItemBox");
         var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
         settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");
         settings.settingsToggle = Asset<GameObject>("UI/SettingsToggle");

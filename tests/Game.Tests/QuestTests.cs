@@ -1,3 +1,4 @@
+using System.Linq;
 using PixelCrushers.DialogueSystem;
 using PixelCrushers.DialogueSystem.UnityGUI;
 using Unity.Entities;
@@ -55,6 +56,45 @@ public class QuestTests
         StartedGame.Frames(2);
         Assert.Equal(QuestState.Failure, QuestLog.GetQuestState("Mayor/Request"));
         Assert.Null(GameManager.QuestManager.GetQuestReminder("Mayor/Request"));
+    }
+
+    // The mayor's request for two Potions of Vitality: a designed potion made by Lua, delivered through the reminder's picker.
+    [Fact]
+    public void AQuestIsDeliveredWithAPlayersPotionAndFinishes()
+    {
+        StartedGame.NewGame();
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        foreach (var name in new[] { "Mandrake", "Toadstool" })
+        {
+            var ingredient = new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
+            view.PlaceIngredientIcon(ingredient, Vector2.zero);
+            view.Cauldron.AddIngredient(ingredient);
+            view.UpdateRecipe();
+        }
+        view.OnFinishRecipe();
+        view.productView.potionNameInput.text = "Vigor";
+        view.productView.OnFinishButton();
+        view.productView.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Lua.Run("MakePotions(\"Vigor\", 3)");
+
+        Lua.Run("StartQuest(\"Mayor/Request\")");
+        StartedGame.Frames(2);
+        Respond(0);
+        StartedGame.Frames(40);
+        Assert.True(DialogueLua.GetQuestField("Mayor/Request", "CanDeliver").AsBool);
+        GameManager.QuestManager.GetQuestReminder("Mayor/Request").OnClick();
+        var picker = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<VIPPotionSelectionPanel>();
+        var element = picker.layoutContent.GetComponentsInChildren<VIPPotionSelectionElement>().Single();
+        element.IncreaseCount();
+        element.IncreaseCount();
+        picker.OnAmountChanged();
+        picker.OnFinishButton();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Mayor/Request"));
     }
 
     // A quest started with a delay comes as a letter at its time; the letter opens its conversation.

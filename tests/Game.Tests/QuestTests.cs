@@ -58,7 +58,8 @@ public class QuestTests
         Assert.Null(GameManager.QuestManager.GetQuestReminder("Mayor/Request"));
     }
 
-    // The mayor's request for two Potions of Vitality: a designed potion made by Lua, delivered through the reminder's picker.
+    // The mayor's request for two Potions of Vitality: a designed potion made by Lua, delivered through the reminder's picker,
+    // advances the town's VIP tier.
     [Fact]
     public void AQuestIsDeliveredWithAPlayersPotionAndFinishes()
     {
@@ -95,6 +96,9 @@ public class QuestTests
         GameManager.UIManager.confirmDialog.OnConfirmButton();
         StartedGame.Frames(5);
         Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Mayor/Request"));
+        Assert.Equal(1, DialogueLua.GetVariable("Townsfolk_NumRequestsCompleted").AsInt); // the town's first request: its next tier's letter
+        Assert.Equal(2, DialogueLua.GetVariable("Townsfolk_ReportedTier").AsInt);
+        Assert.Equal("Mayor/NewTier", GameManager.QuestManager.letterIconContainer.GetComponentInChildren<GenericLetterIcon>().Letter.Conversation);
     }
 
     // A quest started with a delay comes as a letter at its time; the letter opens its conversation.

@@ -167,7 +167,7 @@ public struct Cultivator : IComponentData
         {
             var emptyGuid = Guid.Empty;
             var storageTargets = EntityManager.GetBuffer<StorageTarget>(GetSingletonEntity<StorageTargets>());
-            var warehouseEntities = _query.ToEntityArray(Allocator.TempJob);
+            var warehouseEntities = GetEntityQuery(ComponentType.ReadOnly<Inventory.WarehouseInventory>()).ToEntityArray(Allocator.TempJob);
             var slotsFromEntity = GetBufferFromEntity<InventoryUnit>();
             var workerInventoryEntities = Inventory.GetWorkerInventoryEntities(Allocator.TempJob);
             var phaseBuffer = EntityManager.GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());

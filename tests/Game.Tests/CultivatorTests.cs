@@ -20,6 +20,16 @@ public class CultivatorTests
         StartedGame.Frames(2);
     }
 
+    // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6).
+    static void Place(System.Action menu, string name, float x)
+    {
+        menu();
+        StartedGame.Frames(2);
+        Object.FindObjectsOfType<RoomContentPickerElement>().Single(e => e.title.text.StartsWith(name)).OnButtonClick();
+        PointAt(x, -5.1f);
+        Construction.roomContentBuilder.OnSelectButton();
+    }
+
     [Fact]
     public void AHerbBoxPlantedWithASeedHarvestsIntoTheWarehouse()
     {
@@ -27,10 +37,7 @@ public class CultivatorTests
         Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0)");
         Lua.Run("AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})"); // a gardener builds, plants and harvests
         Construction.StartModify();
-        Construction.ShowEquipmentMenu();
-        Object.FindObjectsOfType<RoomContentPickerElement>().Single(e => e.title.text.StartsWith("Herb Box")).OnButtonClick();
-        PointAt(14.2f, -5.1f); // its bottom left on the production floor at (13, -6)
-        Construction.roomContentBuilder.OnSelectButton();
+        Place(Construction.ShowEquipmentMenu, "Herb Box", 14.2f);
         Construction.statusPanel.OnOkButton();
         StartedGame.Frames(3);
         var box = Em.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Allocator.Temp).Single();
@@ -47,6 +54,57 @@ public class CultivatorTests
         var stocked = Inventory.GetNumUnitsInInventories(unit, warehouse);
         StartedGame.FramesUntil(() => Em.GetComponentData<MultiPhaseEquipment>(box).Phase == 2, 400); // planted, growing
         StartedGame.FramesUntil(() => Inventory.GetNumUnitsInInventories(unit, warehouse) > stocked, 600); // harvested, carried to the warehouse
+        time.OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void ASpeedPotionInAVaporizerShortensTheGrowingOfItsRoomsHerbBox()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0) AddArtifact(\"PotionVaporizer\", 1, 1)");
+        Lua.Run("AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})");
+        Construction.StartModify();
+        Place(Construction.ShowEquipmentMenu, "Herb Box", 14.2f);
+        Place(Construction.ShowArtifactsMenu, "Potion Vaporizer", 16.2f); // beside it, in the same room
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var box = Em.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Allocator.Temp).Single();
+        var vaporizer = Em.CreateEntityQuery(typeof(PotionVaporizer)).ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(box), 900);
+
+        // a speed potion designed (Puffball alone makes the Speed Potion's base)
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        var puffball = new Ingredient(Database.GetItem<Database.Ingredient>("Puffball").Id);
+        for (int i = 0; i < 2; i++)
+        {
+            view.PlaceIngredientIcon(puffball, Vector2.zero);
+            view.Cauldron.AddIngredient(puffball);
+            view.UpdateRecipe();
+        }
+        view.OnFinishRecipe();
+        view.productView.potionNameInput.text = "Quick";
+        view.productView.OnFinishButton();
+        view.productView.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        var quick = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).Single();
+
+        // the vaporizer's panel and what its potion picker's choice calls (the picker's OnPotionSelected)
+        var panel = new GameObject("PotionVaporizerPanel").AddComponent<PotionVaporizerPanel>();
+        panel.Show(vaporizer, new GameObject("PotionVaporizer"), null);
+        typeof(PotionVaporizerPanel).GetMethod("OnPotionSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(panel, new object[] { quick.Id });
+        panel.Hide();
+        Object.Destroy(panel.gameObject);
+        StartedGame.Frames(2);
+        Assert.Equal(quick.Potency * 10f, Em.GetComponentData<PotionVaporizer>(vaporizer).GrowthRateBonus, 3); // 14%
+
+        var time = Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+        var seed = Em.CreateEntityQuery(typeof(SeedArtifact), typeof(EntityPrefab), typeof(Prefab)).ToComponentDataArray<EntityPrefab>(Allocator.Temp)[0].Id;
+        Cultivator.ChangeIngredient(box, Database.GetItem<Database.Ingredient>("Mandrake").Id, seed);
+        StartedGame.FramesUntil(() => Em.GetComponentData<MultiPhaseEquipment>(box).Phase == 1, 400);
+        Assert.Equal(3, Em.GetBuffer<Equipment.ProcessingBlock>(box).Length); // growing: 4 blocks less 14%
         time.OnNormalSpeedButton();
     }
 }

@@ -1,0 +1,110 @@
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[Collection("Game")]
+public class CultivatorTests
+{
+    static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
+    static ConstructionManager Construction => GameManager.ConstructionManager;
+
+    static void PointAt(float x, float y)
+    {
+        var screen = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0));
+        typeof(InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(Mouse.current.position, new Vector2(screen.x, screen.y));
+        StartedGame.Frames(2);
+    }
+
+    // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6).
+    static void Place(System.Action menu, string name, float x)
+    {
+        menu();
+        StartedGame.Frames(2);
+        Object.FindObjectsOfType<RoomContentPickerElement>().Single(e => e.title.text.StartsWith(name)).OnButtonClick();
+        PointAt(x, -5.1f);
+        Construction.roomContentBuilder.OnSelectButton();
+    }
+
+    [Fact]
+    public void AHerbBoxPlantedWithASeedHarvestsIntoTheWarehouse()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0)");
+        Lua.Run("AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})"); // a gardener builds, plants and harvests
+        Construction.StartModify();
+        Place(Construction.ShowEquipmentMenu, "Herb Box", 14.2f);
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var box = Em.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(box), 900);
+
+        var seed = Em.CreateEntityQuery(typeof(SeedArtifact), typeof(EntityPrefab), typeof(Prefab)).ToComponentDataArray<EntityPrefab>(Allocator.Temp)[0].Id;
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+        var time = Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+        Cultivator.ChangeIngredient(box, mandrake, seed);
+        Assert.Equal(0, Lua.Run("return GetArtifactAmount(\"Seed_Mandrake\")").AsInt); // planted, still owned
+        var warehouse = Em.CreateEntityQuery(typeof(Inventory.WarehouseInventory)).ToEntityArray(Allocator.Temp);
+        var unit = InventoryUnit.MakeIngredient(mandrake);
+        var stocked = Inventory.GetNumUnitsInInventories(unit, warehouse);
+        StartedGame.FramesUntil(() => Em.GetComponentData<MultiPhaseEquipment>(box).Phase == 2, 400); // planted, growing
+        StartedGame.FramesUntil(() => Inventory.GetNumUnitsInInventories(unit, warehouse) > stocked, 600); // harvested, carried to the warehouse
+        time.OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void ASpeedPotionInAVaporizerShortensTheGrowingOfItsRoomsHerbBox()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0) AddArtifact(\"PotionVaporizer\", 1, 1)");
+        Lua.Run("AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})");
+        Construction.StartModify();
+        Place(Construction.ShowEquipmentMenu, "Herb Box", 14.2f);
+        Place(Construction.ShowArtifactsMenu, "Potion Vaporizer", 16.2f); // beside it, in the same room
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var box = Em.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Allocator.Temp).Single();
+        var vaporizer = Em.CreateEntityQuery(typeof(PotionVaporizer)).ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(box), 900);
+
+        // a speed potion designed (Puffball alone makes the Speed Potion's base)
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        var puffball = new Ingredient(Database.GetItem<Database.Ingredient>("Puffball").Id);
+        for (int i = 0; i < 2; i++)
+        {
+            view.PlaceIngredientIcon(puffball, Vector2.zero);
+            view.Cauldron.AddIngredient(puffball);
+            view.UpdateRecipe();
+        }
+        view.OnFinishRecipe();
+        view.productView.potionNameInput.text = "Quick";
+        view.productView.OnFinishButton();
+        view.productView.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        var quick = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).Single();
+
+        // the vaporizer's panel and what its potion picker's choice calls (the picker's OnPotionSelected)
+        var panel = new GameObject("PotionVaporizerPanel").AddComponent<PotionVaporizerPanel>();
+        panel.Show(vaporizer, new GameObject("PotionVaporizer"), null);
+        typeof(PotionVaporizerPanel).GetMethod("OnPotionSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(panel, new object[] { quick.Id });
+        panel.Hide();
+        Object.Destroy(panel.gameObject);
+        StartedGame.Frames(2);
+        Assert.Equal(quick.Potency * 10f, Em.GetComponentData<PotionVaporizer>(vaporizer).GrowthRateBonus, 3); // 14%
+
+        var time = Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+        var seed = Em.CreateEntityQuery(typeof(SeedArtifact), typeof(EntityPrefab), typeof(Prefab)).ToComponentDataArray<EntityPrefab>(Allocator.Temp)[0].Id;
+        Cultivator.ChangeIngredient(box, Database.GetItem<Database.Ingredient>("Mandrake").Id, seed);
+        StartedGame.FramesUntil(() => Em.GetComponentData<MultiPhaseEquipment>(box).Phase == 1, 400);
+        Assert.Equal(3, Em.GetBuffer<Equipment.ProcessingBlock>(box).Length); // growing: 4 blocks less 14%
+        time.OnNormalSpeedButton();
+    }
+}

@@ -42,9 +42,9 @@ namespace UnityEngine
             {
                 if (type == typeof(string))
                     return "";
-                if (type.IsArray && type.GetArrayRank() == 1)
+                if (type.IsArray && type.GetArrayRank() == 1 && UnitySerializes(type.GetElementType()))
                     return Array.CreateInstance(type.GetElementType(), 0);
-                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && UnitySerializes(type.GetGenericArguments()[0]))
                     return Activator.CreateInstance(type);
                 if (!IsSerializedValue(type) || type.IsValueType)
                     return null;
@@ -61,6 +61,9 @@ namespace UnityEngine
                 FillDefaults(value, depth + 1);
             return value;
         }
+
+        // An element type Unity's serializer keeps (System's own types but the primitives and string, e.g. Guid, it doesn't).
+        static bool UnitySerializes(Type type) => type.IsPrimitive || type == typeof(string) || type.Namespace != "System";
 
         // A [Serializable] class or struct of fields (not an engine object, a delegate or a dictionary).
         static bool IsSerializedValue(Type type) =>

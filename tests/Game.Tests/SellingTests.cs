@@ -1,0 +1,77 @@
+using System.Linq;
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class SellingTests
+{
+    static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
+
+    static Ingredient Named(string name) => new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
+
+    // A potion designed in the alchemy view (what AlchemyTests drives), named Vigor.
+    static Potion DesignVigor()
+    {
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        foreach (var name in new[] { "Mandrake", "Toadstool" })
+        {
+            view.PlaceIngredientIcon(Named(name), Vector2.zero);
+            view.Cauldron.AddIngredient(Named(name));
+            view.UpdateRecipe();
+        }
+        view.OnFinishRecipe();
+        view.productView.potionNameInput.text = "Vigor";
+        view.productView.OnFinishButton();
+        view.productView.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        return Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp)[0];
+    }
+
+    static Entity Cabinet() => Em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Allocator.Temp).ToArray()
+        .Single(e => Em.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == "ShopCabinet");
+
+    static int Stocked(Entity cabinet)
+    {
+        var units = Em.GetBuffer<InventoryUnit>(Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory);
+        return units.Length == 0 ? 0 : units[0].StackCount;
+    }
+
+    // The cabinet hovered shows its panel; its select button opens the potion picker, whose element is clicked.
+    static CabinetPanel ChoosePotion(Entity cabinet, string potionName)
+    {
+        var trigger = Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cabinet);
+        trigger.OnHover(true);
+        StartedGame.FramesUntil(() => Object.FindObjectOfType<CabinetPanel>() != null, 120);
+        var panel = Object.FindObjectOfType<CabinetPanel>();
+        panel.OnButtonClicked();
+        var picker = Object.FindObjectOfType<CabinetPotionPicker>();
+        picker.GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == potionName).button.onClick.Invoke();
+        return panel;
+    }
+
+    [Fact]
+    public void APotionChosenForTheCabinetIsStockedByAWorkerAndChosenAgainChangesNothing()
+    {
+        StartedGame.NewGame();
+        var potion = DesignVigor();
+        PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 5)");
+        var cabinet = Cabinet();
+        var panel = ChoosePotion(cabinet, "Vigor");
+        StartedGame.Frames(2);
+        Assert.Equal(potion.Id, Em.GetBuffer<InventoryUnit>(Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory)[0].ItemId);
+        PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Bob\")");
+        StartedGame.FramesUntil(() => Stocked(cabinet) > 0, 1500);
+
+        var stocked = Stocked(cabinet);
+
+        // choosing the potion already stocked again changes nothing: no switch dialog (it would pause), the stock stays
+        panel.OnButtonClicked();
+        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
+        Assert.False(World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().IsPaused);
+        Assert.Equal(stocked, Stocked(cabinet));
+    }
+}

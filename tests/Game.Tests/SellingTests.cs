@@ -53,8 +53,15 @@ public class SellingTests
         return panel;
     }
 
+    static Entity LedgerEntity => Em.CreateEntityQuery(typeof(Ledger)).GetSingletonEntity();
+
+    static CustomerRecord[] Records() => Em.GetBuffer<CustomerRecord>(LedgerEntity).AsNativeArray().ToArray();
+
+    static Ledger.Transaction[] Sales() => Em.GetBuffer<Ledger.Transaction>(LedgerEntity).AsNativeArray().ToArray()
+        .Where(t => t.Type == Ledger.TransactionType.Sales).ToArray();
+
     [Fact]
-    public void APotionChosenForTheCabinetIsStockedByAWorkerAndChosenAgainChangesNothing()
+    public void AChosenPotionIsStockedByAWorkerBoughtByACustomerAndPaidForAtTheRegister()
     {
         StartedGame.NewGame();
         var potion = DesignVigor();
@@ -64,6 +71,7 @@ public class SellingTests
         StartedGame.Frames(2);
         Assert.Equal(potion.Id, Em.GetBuffer<InventoryUnit>(Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory)[0].ItemId);
         PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Bob\")");
+        PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Sue\", \"Worker Ash\", {1, 1, 5, 1, 1, 1})"); // a sales worker for the register
         StartedGame.FramesUntil(() => Stocked(cabinet) > 0, 1500);
 
         var stocked = Stocked(cabinet);
@@ -73,5 +81,21 @@ public class SellingTests
         Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
         Assert.False(World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().IsPaused);
         Assert.Equal(stocked, Stocked(cabinet));
+
+        // a customer takes one from the cabinet and pays at the register that Sue operates: credits once more, the sale booked
+        var credits = 0;
+        StartedGame.FramesUntil(() =>
+        {
+            var paid = Records().Any(r => r.Type == CustomerRecord.EventType.Purchase);
+            credits = paid ? credits : GameManager.Instance.GetGameState().Credits;
+            return paid;
+        }, 4000);
+        var sale = Assert.Single(Sales());
+        Assert.Equal(potion.Id, sale.DatabaseId);
+        Assert.Equal(1, sale.Amount);
+        Assert.Equal(Potion.GetPrice(Inventory.Database.GetUnit(potion.Id).entity), sale.Credits);
+        StartedGame.Frames(2);
+        Assert.Equal(credits + sale.Credits, GameManager.Instance.GetGameState().Credits);
+        StartedGame.FramesUntil(() => Records().Any(r => r.Type == CustomerRecord.EventType.Exit), 2000);
     }
 }

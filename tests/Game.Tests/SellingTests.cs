@@ -97,5 +97,11 @@ public class SellingTests
         StartedGame.Frames(2);
         Assert.Equal(credits + sale.Credits, GameManager.Instance.GetGameState().Credits);
         StartedGame.FramesUntil(() => Records().Any(r => r.Type == CustomerRecord.EventType.Exit), 2000);
+
+        // the first sale started Vigor's launch marketing: its Lua start script's result reported
+        var launch = Em.CreateEntityQuery(typeof(LaunchMarketing), typeof(MarketingCampaign)).ToEntityArray(Allocator.Temp).ToArray()
+            .Single(e => Em.GetComponentData<LaunchMarketing>(e).ProductId == potion.Id);
+        Assert.Equal(MarketingCampaign.CampaignState.ActiveReported, Em.GetComponentData<MarketingCampaign>(launch).State);
+        Assert.NotNull(Object.FindObjectOfType<MarketingReportIcon>());
     }
 }

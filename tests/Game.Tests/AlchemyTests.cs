@@ -9,7 +9,7 @@ public class AlchemyTests
     static Ingredient Named(string name) => new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
 
     // What a drop into the cauldron does (AlchemyView.AcceptDrag): the icon placed, the ingredient added, the recipe updated.
-    static void Drop(AlchemyView view, string name)
+    internal static void Drop(AlchemyView view, string name)
     {
         Assert.True(view.Cauldron.CheckDragDrop(Named(name), out _));
         view.PlaceIngredientIcon(Named(name), Vector2.zero);

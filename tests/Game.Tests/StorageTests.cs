@@ -1,0 +1,50 @@
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using Xunit;
+
+[Collection("Game")]
+public class StorageTests
+{
+    // The units (counted by amount) of one item that the storages hold.
+    static int InStorage(System.Guid item)
+    {
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var storages = manager.CreateEntityQuery(typeof(Storage.StorageUnit)).ToComponentDataArray<Storage.StorageUnit>(Unity.Collections.Allocator.Temp);
+        return storages.ToArray().Sum(s => manager.GetBuffer<InventoryUnit>(s.Inventory).ToNativeArray(Unity.Collections.Allocator.Temp).ToArray().Count(u => u.ItemId == item));
+    }
+
+    [Fact]
+    public void LuaMakesIngredientsAndPotionsInTheWarehouse()
+    {
+        StartedGame.NewGame();
+        var serial = GameManager.Instance.GetGameState().SerialNumber;
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 3)");
+        StartedGame.Frames(2);
+        Assert.Equal(3, InStorage(Database.GetItem<Database.Ingredient>("Mandrake").Id));
+        Assert.Equal(serial + 3, GameManager.Instance.GetGameState().SerialNumber);
+
+        var potion = Designed("Vigor");
+        Lua.Run("MakePotions(\"Vigor\", 2)");
+        StartedGame.Frames(2);
+        Assert.Equal(2, InStorage(potion.Id));
+    }
+
+    // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality), named and confirmed.
+    internal static Potion Designed(string name)
+    {
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        AlchemyTests.Drop(view, "Mandrake");
+        AlchemyTests.Drop(view, "Toadstool");
+        view.OnFinishRecipe();
+        view.productView.potionNameInput.text = name;
+        view.productView.OnFinishButton();
+        view.productView.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var potions = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Unity.Collections.Allocator.Temp);
+        return potions.ToArray().Single(p => p.Name.ToString() == name);
+    }
+}

@@ -295,6 +295,7 @@ public class ProductionPanel : MonoBehaviour, IHideable
 				}
 				break;
 			}
+			GameManager.Instance.SetGameState(gameState);
 
 			var status = manager.GetComponentData<Equipment.ProductionStatus>(_machine);
 			if (status.NextOrderIndex == status.ActiveOrderIndex && status.NextOrderIndex == addOrderIndex - 1) {

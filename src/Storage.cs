@@ -267,6 +267,9 @@ public partial class Storage
                 if (pallet.FixedMaxSlots > 0)
                 {
                     pallet.MaxSlots = pallet.FixedMaxSlots;
+                    Inventory.InventoryHolder fixedHolder = _ComponentDataFromEntity_InventoryHolder_1[storage.Inventory];
+                    fixedHolder.MaxSlots = pallet.MaxSlots;
+                    ecb.SetComponent(storage.Inventory, fixedHolder);
             
                     ecb.AddComponent<Storage.Pallet.Initialized>(entity);
                     return;

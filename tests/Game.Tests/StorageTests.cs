@@ -30,6 +30,24 @@ public class StorageTests
         Assert.Equal(2, InStorage(potion.Id));
     }
 
+    [Fact]
+    public void APortalPalletSendsWhatItHoldsToItsReceiver()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartBuild() BuildContent(\"PortalPalletSender\", 12, -6) BuildContent(\"PortalPalletReceiver\", -2, -6) EndBuild()");
+        StartedGame.Frames(5);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var sender = manager.GetComponentData<Storage.StorageUnit>(manager.CreateEntityQuery(typeof(PortalPalletSender)).GetSingletonEntity()).Inventory;
+        var receiver = manager.GetComponentData<Storage.StorageUnit>(manager.CreateEntityQuery(typeof(PortalPalletReceiver)).GetSingletonEntity()).Inventory;
+        Assert.Equal(4, manager.GetComponentData<Inventory.InventoryHolder>(receiver).MaxSlots); // the receiver's fixed capacity
+
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+        Inventory.AddItems(manager, sender, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)), 1); // what a worker's delivery does
+        StartedGame.Frames(3);
+        Assert.Equal(0, manager.GetBuffer<InventoryUnit>(sender).Length);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(receiver)[0].ItemId);
+    }
+
     // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality), named and confirmed.
     internal static Potion Designed(string name)
     {

@@ -21,10 +21,7 @@ public class ProductionTests
         var bottler = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
             .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
 
-        var panel = Addressables.InstantiateAsync("UI/ProductionPanel").WaitForCompletion().GetComponent<ProductionPanel>();
-        panel.transform.SetParent(GameManager.UIManager.popupCanvas, false);
-        var target = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(bottler).SpawnIndex).gameObject;
-        panel.Show(target, Vector2.zero, bottler);
+        var panel = Open(bottler);
         var selection = panel.GetComponent<SelectionPanel>();
         for (int i = 0; i < 2; i++)
         {
@@ -35,5 +32,45 @@ public class ProductionTests
         Assert.Equal(2, orders.Length);
         Assert.NotEqual(orders[0].SerialNumber, orders[1].SerialNumber);
         panel.Hide();
+    }
+
+    static ProductionPanel Open(Entity machine)
+    {
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var panel = Addressables.InstantiateAsync("UI/ProductionPanel").WaitForCompletion().GetComponent<ProductionPanel>();
+        panel.transform.SetParent(GameManager.UIManager.popupCanvas, false);
+        var target = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(machine).SpawnIndex).gameObject;
+        panel.Show(target, Vector2.zero, machine);
+        return panel;
+    }
+
+    [Fact]
+    public void AGrinderOrderIsDeliveredByAWorker()
+    {
+        StartedGame.NewGame();
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\") StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
+        panel.Hide();
+        var timePanel = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 900);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId); // carried from the warehouse
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        Assert.True(manager.HasComponent<Equipment.NeedsOperator>(grinder)); // the machine calls for its operator
+        timePanel.OnNormalSpeedButton();
     }
 }

@@ -7,7 +7,7 @@ using Xunit;
 public class StorageTests
 {
     // The units (counted by amount) of one item that the storages hold.
-    static int InStorage(System.Guid item)
+    internal static int InStorage(System.Guid item)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var storages = manager.CreateEntityQuery(typeof(Storage.StorageUnit)).ToComponentDataArray<Storage.StorageUnit>(Unity.Collections.Allocator.Temp);

@@ -45,10 +45,10 @@ public class ProductionTests
     }
 
     [Fact]
-    public void AGrinderOrderIsDeliveredByAWorker()
+    public void AGrinderOrderIsDeliveredByAWorkerAndProcessed()
     {
         StartedGame.NewGame();
-        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\") StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
@@ -70,7 +70,10 @@ public class ProductionTests
         StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 900);
         Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId); // carried from the warehouse
         Assert.Equal(0, StorageTests.InStorage(mandrake));
-        Assert.True(manager.HasComponent<Equipment.NeedsOperator>(grinder)); // the machine calls for its operator
+        Assert.True(manager.HasComponent<Equipment.NeedsOperator>(grinder)); // the machine calls for its operator (Gus has Machinery 1)
+        var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).Length > 0, 1200);
+        Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
         timePanel.OnNormalSpeedButton();
     }
 }

@@ -1,0 +1,79 @@
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using Xunit;
+
+[Collection("Game")]
+public class ProductionTests
+{
+    [Fact]
+    public void ABottlerTakesOrdersWithTheirOwnSerialNumbers()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Tonic");
+        Lua.Run("BuildContent(\"Bottler\", 12, -6)");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var potionEntity = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => manager.GetComponentData<Potion>(e).Id == potion.Id);
+        var bottler = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+
+        var panel = Open(bottler);
+        var selection = panel.GetComponent<SelectionPanel>();
+        for (int i = 0; i < 2; i++)
+        {
+            selection.OnElementSelected(0, null); // the "add" element: the products to choose from
+            selection.OnElementSelected(0, potionEntity);
+        }
+        var orders = manager.GetBuffer<ProductionOrder>(bottler);
+        Assert.Equal(2, orders.Length);
+        Assert.NotEqual(orders[0].SerialNumber, orders[1].SerialNumber);
+        panel.Hide();
+    }
+
+    static ProductionPanel Open(Entity machine)
+    {
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var panel = Addressables.InstantiateAsync("UI/ProductionPanel").WaitForCompletion().GetComponent<ProductionPanel>();
+        panel.transform.SetParent(GameManager.UIManager.popupCanvas, false);
+        var target = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(machine).SpawnIndex).gameObject;
+        panel.Show(target, Vector2.zero, machine);
+        return panel;
+    }
+
+    [Fact]
+    public void AGrinderOrderIsDeliveredByAWorkerAndProcessed()
+    {
+        StartedGame.NewGame();
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
+        panel.Hide();
+        var timePanel = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 900);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId); // carried from the warehouse
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        Assert.True(manager.HasComponent<Equipment.NeedsOperator>(grinder)); // the machine calls for its operator (Gus has Machinery 1)
+        var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).Length > 0, 1200);
+        Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
+        timePanel.OnNormalSpeedButton();
+    }
+}

@@ -95,6 +95,8 @@ public static class HouseScene
         Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
+        var assignment = root.GetComponentInChildren<WorkerAssignmentManager>(true);
+        (assignment.tooltipPrefab, assignment.panelPrefab) = (new AssetReference("UI/WorkerAssignmentTooltip"), new AssetReference("UI/WorkerAssignmentPanel"));
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
         root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");

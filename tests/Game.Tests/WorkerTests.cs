@@ -14,7 +14,7 @@ public class WorkerTests
         World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
 
     // The ledger's workers page (its button, then the tab's click) on the given tab: 0 current workers, 1 hire.
-    static LedgerWorkersListElement Element(int tab, System.Func<LedgerWorkerStats, bool> which)
+    internal static LedgerWorkersListElement Element(int tab, System.Func<LedgerWorkerStats, bool> which)
     {
         var ledger = GameManager.UIManager.ledgerPanel;
         StartedGame.Frames(10);

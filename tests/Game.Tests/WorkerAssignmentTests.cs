@@ -1,0 +1,81 @@
+using System.Linq;
+using PixelCrushers.DialogueSystem;
+using Unity.Entities;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class WorkerAssignmentTests
+{
+    static EntityManager Manager => World.DefaultGameObjectInjectionWorld.EntityManager;
+    static WorkerAssignments Assignments => World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkerAssignments>();
+
+    static Entity Content(string name) => Object.FindObjectsOfType<EquipmentAssignmentOverlay>()
+        .Single(o => Manager.GetComponentData<EntityPrefab>(o.Target).PrefabName.ToString() == name).Target;
+
+    // A new worker, allowed everywhere, on the assignment view opened from his row of the ledger's workers page.
+    static Entity Show(string addWorker, string name)
+    {
+        StartedGame.NewGame();
+        Lua.Run(addWorker);
+        StartedGame.Frames(10);
+        var element = WorkerTests.Element(0, w => w.name == name);
+        element.OnAssignmentButton();
+        return element.CurrentWorker.entity;
+    }
+
+    static void Click(Entity target)
+    {
+        IAssignmentOverlay overlay = Object.FindObjectsOfType<EquipmentAssignmentOverlay>().FirstOrDefault(o => o.Target == target);
+        overlay ??= Object.FindObjectsOfType<RoomAssignmentOverlay>().First(o => o.Target == target);
+        overlay.OnClick(overlay);
+    }
+
+    [Fact]
+    public void AWorkerIsDeniedARoomAndItsContentAndACancelledChangeIsUndone()
+    {
+        var bob = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 })", "Sue"); // alchemy and sales
+        Assert.True(GameManager.WorkerAssignmentManager.IsVisible);
+        var register = Content("CashRegister");
+        var shop = Manager.GetComponentData<RoomContent>(register).Room;
+        Assert.True(Assignments.IsAllowed(bob, shop));
+        Assert.True(Assignments.IsAllowed(bob, register));
+
+        Click(shop);
+        Assert.False(Assignments.IsAllowed(bob, shop));
+        Assert.False(Assignments.IsAllowed(bob, register));
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+        Assert.False(GameManager.WorkerAssignmentManager.IsVisible);
+        StartedGame.Frames(5);
+        Assert.False(Assignments.IsAllowed(bob, shop));
+
+        GameManager.WorkerAssignmentManager.Show(bob);
+        Click(register);
+        Assert.True(Assignments.IsAllowed(bob, shop));
+        Assert.True(Assignments.IsAllowed(bob, register));
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnCancelButton();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        Assert.False(GameManager.WorkerAssignmentManager.IsVisible);
+        Assert.False(Assignments.IsAllowed(bob, shop));
+        Assert.False(Assignments.IsAllowed(bob, register));
+    }
+
+    [Fact]
+    public void EquipmentNeedingMoreSkillIsShownUnavailableAndSkipped()
+    {
+        var bob = Show("AddWorker(\"Bob\")", "Bob"); // a greaser with no alchemy
+        var cauldron = Content("Cauldron");
+        var room = Manager.GetComponentData<RoomContent>(cauldron).Room;
+        var overlay = Object.FindObjectsOfType<EquipmentAssignmentOverlay>().Single(o => o.Target == cauldron);
+        Assert.False(overlay.button.enabled);
+        overlay.OnMouseEnter(overlay);
+        Assert.Equal("Needs a Novice Alchemist", Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Single(t => t.name == "Text" && t.transform.parent.name == "WorkerAssignmentHoverPopup").text);
+
+        Click(room);
+        Click(room);
+        Assert.True(Assignments.IsAllowed(bob, room));
+        Assert.False(Assignments.IsAllowed(bob, cauldron));
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+    }
+}

@@ -55,6 +55,7 @@ public static class HouseScene
             .Select(element => new AlchemyBackground.ElementColor
                 { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<AssignWorkerPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
         root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");

@@ -10,8 +10,8 @@ public class WorkerAssignmentTests
     static EntityManager Manager => World.DefaultGameObjectInjectionWorld.EntityManager;
     static WorkerAssignments Assignments => World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkerAssignments>();
 
-    static Entity Content(string name) => Object.FindObjectsOfType<EquipmentAssignmentOverlay>()
-        .Single(o => Manager.GetComponentData<EntityPrefab>(o.Target).PrefabName.ToString() == name).Target;
+    static Entity Content(string name) => Manager.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+        .Single(e => Manager.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == name);
 
     // A new worker, allowed everywhere, on the assignment view opened from his row of the ledger's workers page.
     static Entity Show(string addWorker, string name)
@@ -77,5 +77,49 @@ public class WorkerAssignmentTests
         Assert.True(Assignments.IsAllowed(bob, room));
         Assert.False(Assignments.IsAllowed(bob, cauldron));
         Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+    }
+
+    [Fact]
+    public void TheDetailsPanelFiltersBySkillSelectsNoneOrAllAndPastesACopy()
+    {
+        var sue = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 })", "Sue");
+        var (register, cauldron) = (Content("CashRegister"), Content("Cauldron"));
+        var shop = Manager.GetComponentData<RoomContent>(register).Room;
+        var details = Object.FindObjectOfType<WorkerAssignmentPanelDetails>();
+        details.GetComponentsInChildren<WorkerAssignmentToggle>().Single(t => t.Skill == Worker.SkillType.Sales).OnToggle(false);
+        Assert.False(Assignments.IsAllowed(sue, register));
+        Assert.True(Assignments.IsAllowed(sue, shop));
+        Assert.True(Assignments.IsAllowed(sue, cauldron));
+
+        details.OnCopySettings();
+        details.OnSelectNone();
+        StartedGame.Frames(2);
+        Assert.False(Assignments.IsAllowed(sue, shop));
+        Assert.False(Assignments.IsAllowed(sue, cauldron));
+        details.OnPasteSettings();
+        Assert.True(Assignments.IsAllowed(sue, shop));
+        Assert.True(Assignments.IsAllowed(sue, cauldron));
+        Assert.False(Assignments.IsAllowed(sue, register));
+
+        details.OnSelectAll();
+        StartedGame.Frames(2);
+        Assert.True(Assignments.IsAllowed(sue, register));
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+    }
+
+    [Fact]
+    public void AnEquipmentsAssignButtonListsTheSkilledWorkersAndTogglesOne()
+    {
+        var sue = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 }) AddWorker(\"Bob\")", "Sue");
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+        var register = Content("CashRegister");
+        var panel = GameManager.UIManager.assignWorkerPanel;
+        panel.Show(register, Worker.SkillType.Sales, 1, null); // as an equipment panel's assign button does
+        Assert.Single(panel.layout.GetComponentsInChildren<LedgerWorkersListElement>()); // Bob has no sales
+        panel.OnListButton(0);
+        Assert.False(Assignments.IsAllowed(sue, register));
+        panel.OnListButton(0);
+        Assert.True(Assignments.IsAllowed(sue, register));
+        panel.OnAcceptButton();
     }
 }

@@ -159,6 +159,18 @@ public class WorkerTests
         Assert.Equal(Worker.MoodState.Unhappy, WorkerState("Bob").MoodStatus);
     }
 
+    [Fact]
+    public void AWorkerAtTheLowestMoodBreaksDown()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\") SetWorkerMood(\"Bob\", -300)");
+        var worker = Workers().Single();
+        StartedGame.FramesUntil(() => Manager.HasComponent<NPC.CurrentTask>(worker)
+            && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task), 120);
+        Assert.True(Manager.HasComponent<Worker.MoodBreak>(worker));
+        Assert.True(BankLoanTests.Notified("Notification/UnableToWork")); // the break lasts hours: its end is not waited for
+    }
+
     // Bob with the experience for his next level, on the ledger's promotion panel.
     static WorkerPromotionPanel PromotionPanel(int tycoonPoints)
     {

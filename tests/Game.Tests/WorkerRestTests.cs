@@ -34,7 +34,7 @@ public class WorkerRestTests
     {
         var quarters = QuartersWithBobResting();
         var worker = Worker("Bob");
-        StartedGame.FramesUntil(() => Stamina(worker).CurrentStamina > -10, 600); // walked to the bed
+        StartedGame.FramesUntil(() => Stamina(worker).CurrentStamina > -10, 1800); // walked to the bed (from a room picked at random)
         var stamina = Stamina(worker).CurrentStamina;
         StartedGame.Frames(60);
         Assert.Equal(stamina + GameManager.Config.workers.baseCrewQuartersRecovery, Stamina(worker).CurrentStamina, 1); // a game second's rest in quarters

@@ -55,6 +55,7 @@ public static class HouseScene
             .Select(element => new AlchemyBackground.ElementColor
                 { element = element, bubbleParticles = Add(alchemyBackground.gameObject, element + "Bubbles", typeof(ParticleSystem)).GetComponent<ParticleSystem>() }));
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
+        root.GetComponentInChildren<AssignWorkerPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
         root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
@@ -96,6 +97,8 @@ public static class HouseScene
         Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
         root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
+        var assignment = root.GetComponentInChildren<WorkerAssignmentManager>(true);
+        (assignment.tooltipPrefab, assignment.panelPrefab) = (new AssetReference("UI/WorkerAssignmentTooltip"), new AssetReference("UI/WorkerAssignmentPanel"));
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
         root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");

@@ -14,7 +14,7 @@ public class WorkerTests
         World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
 
     // The ledger's workers page (its button, then the tab's click) on the given tab: 0 current workers, 1 hire.
-    static LedgerWorkersListElement Element(int tab, System.Func<LedgerWorkerStats, bool> which)
+    internal static LedgerWorkersListElement Element(int tab, System.Func<LedgerWorkerStats, bool> which)
     {
         var ledger = GameManager.UIManager.ledgerPanel;
         StartedGame.Frames(10);
@@ -157,6 +157,18 @@ public class WorkerTests
         Assert.True(WorkerState("Bob").BoostTimeRemaining > 0);
         StartedGame.Frames(2);
         Assert.Equal(Worker.MoodState.Unhappy, WorkerState("Bob").MoodStatus);
+    }
+
+    [Fact]
+    public void AWorkerAtTheLowestMoodBreaksDown()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\") SetWorkerMood(\"Bob\", -300)");
+        var worker = Workers().Single();
+        StartedGame.FramesUntil(() => Manager.HasComponent<NPC.CurrentTask>(worker)
+            && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task), 120);
+        Assert.True(Manager.HasComponent<Worker.MoodBreak>(worker));
+        Assert.True(BankLoanTests.Notified("Notification/UnableToWork")); // the break lasts hours: its end is not waited for
     }
 
     // Bob with the experience for his next level, on the ledger's promotion panel.

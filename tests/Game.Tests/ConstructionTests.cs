@@ -13,14 +13,6 @@ public class ConstructionTests
     static ConstructionManager Construction => GameManager.ConstructionManager;
     static int Credits => GameManager.Instance.GetGameState().Credits;
 
-    // The player points the mouse at a world position: the stand-in mouse's position, written as the device would.
-    static void PointAt(float x, float y)
-    {
-        var screen = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0));
-        typeof(InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(Mouse.current.position, new Vector2(screen.x, screen.y));
-        StartedGame.Frames(2);
-    }
 
     static Entity RoomAt(BoundsInt bounds) =>
         Em.CreateEntityQuery(typeof(Room)).ToEntityArray(Allocator.Temp).ToArray().FirstOrDefault(e => Em.GetComponentData<Room>(e).Bounds.Equals(bounds));
@@ -29,7 +21,7 @@ public class ConstructionTests
     static void PlaceRoom(int x, int y)
     {
         Construction.BuildRoom(GameManager.RoomManager.GetRoomStyle("RoomStyle_Grotto"));
-        PointAt(x + 0.5f, y + 0.5f);
+        StartedGame.PointAt(x + 0.5f, y + 0.5f);
         Construction.roomBuilder.OnSelectButton();
     }
 

@@ -12,13 +12,6 @@ public class CultivatorTests
     static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
     static ConstructionManager Construction => GameManager.ConstructionManager;
 
-    static void PointAt(float x, float y)
-    {
-        var screen = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0));
-        typeof(InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(Mouse.current.position, new Vector2(screen.x, screen.y));
-        StartedGame.Frames(2);
-    }
 
     // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6).
     static void Place(System.Action menu, string name, float x)
@@ -26,7 +19,7 @@ public class CultivatorTests
         menu();
         StartedGame.Frames(2);
         Object.FindObjectsOfType<RoomContentPickerElement>().Single(e => e.title.text.StartsWith(name)).OnButtonClick();
-        PointAt(x, -5.1f);
+        StartedGame.PointAt(x, -5.1f);
         Construction.roomContentBuilder.OnSelectButton();
     }
 

@@ -12,13 +12,6 @@ public class RoomContentTests
     static ConstructionManager Construction => GameManager.ConstructionManager;
     static int Credits => GameManager.Instance.GetGameState().Credits;
 
-    static void PointAt(float x, float y)
-    {
-        var screen = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0));
-        typeof(InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(Mouse.current.position, new Vector2(screen.x, screen.y));
-        StartedGame.Frames(2);
-    }
 
     static Entity[] Contents(string name) => Em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Allocator.Temp).ToArray()
         .Where(e => Em.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == name).ToArray();
@@ -43,7 +36,7 @@ public class RoomContentTests
         Pick(Construction.ShowShopMenu, "Shop Cabinet");
         Assert.True(Construction.roomContentBuilder.IsBuilding);
         var contents = Contents();
-        PointAt(2.2f, 1.2f); // its bottom left on the shop's floor at (1, 0)
+        StartedGame.PointAt(2.2f, 1.2f); // its bottom left on the shop's floor at (1, 0)
         Construction.roomContentBuilder.OnSelectButton();
         Assert.Equal(contents + 1, Contents());
         Construction.statusPanel.OnOkButton();
@@ -73,13 +66,13 @@ public class RoomContentTests
         var contents = Contents();
 
         Pick(Construction.ShowEquipmentMenu, "Cauldron");
-        PointAt(2.2f, 1.2f); // the shop's floor, above ground
+        StartedGame.PointAt(2.2f, 1.2f); // the shop's floor, above ground
         Construction.roomContentBuilder.OnSelectButton();
         Assert.Equal(contents, Contents());
         Construction.CancelBuild();
 
         Pick(Construction.ShowShopMenu, "Shop Cabinet");
-        PointAt(0.2f, 1.2f); // on the starting cabinet
+        StartedGame.PointAt(0.2f, 1.2f); // on the starting cabinet
         Construction.roomContentBuilder.OnSelectButton();
         Assert.Equal(contents, Contents());
         Construction.CancelBuild();

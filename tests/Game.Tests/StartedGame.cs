@@ -31,6 +31,15 @@ public sealed class StartedGame
         Assert.True(condition(), "the game never got there");
     }
 
+    // The player points the mouse at a world position: the stand-in mouse's position, written as the device would.
+    public static void PointAt(float x, float y)
+    {
+        var screen = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0));
+        typeof(UnityEngine.InputSystem.InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(UnityEngine.InputSystem.Mouse.current.position, new Vector2(screen.x, screen.y));
+        Frames(2);
+    }
+
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
     // and No to the tutorial (or the given answer: 0 is Yes).
     public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null, int tutorialAnswer = 1)

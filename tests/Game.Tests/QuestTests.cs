@@ -64,21 +64,7 @@ public class QuestTests
     public void AQuestIsDeliveredWithAPlayersPotionAndFinishes()
     {
         StartedGame.NewGame();
-        var view = GameManager.UIManager.alchemyView;
-        GameManager.UIManager.OnAlchemyButton();
-        StartedGame.Frames(2);
-        foreach (var name in new[] { "Mandrake", "Toadstool" })
-        {
-            var ingredient = new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
-            view.PlaceIngredientIcon(ingredient, Vector2.zero);
-            view.Cauldron.AddIngredient(ingredient);
-            view.UpdateRecipe();
-        }
-        view.OnFinishRecipe();
-        view.productView.potionNameInput.text = "Vigor";
-        view.productView.OnFinishButton();
-        view.productView.confirmDialog.OnConfirmButton();
-        StartedGame.Frames(2);
+        StorageTests.Designed("Vigor");
         Lua.Run("MakePotions(\"Vigor\", 3)");
 
         Lua.Run("StartQuest(\"Mayor/Request\")");

@@ -9,28 +9,6 @@ public class SellingTests
 {
     static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
 
-    static Ingredient Named(string name) => new Ingredient(Database.GetItem<Database.Ingredient>(name).Id);
-
-    // A potion designed in the alchemy view (what AlchemyTests drives), named Vigor.
-    static Potion DesignVigor()
-    {
-        var view = GameManager.UIManager.alchemyView;
-        GameManager.UIManager.OnAlchemyButton();
-        StartedGame.Frames(2);
-        foreach (var name in new[] { "Mandrake", "Toadstool" })
-        {
-            view.PlaceIngredientIcon(Named(name), Vector2.zero);
-            view.Cauldron.AddIngredient(Named(name));
-            view.UpdateRecipe();
-        }
-        view.OnFinishRecipe();
-        view.productView.potionNameInput.text = "Vigor";
-        view.productView.OnFinishButton();
-        view.productView.confirmDialog.OnConfirmButton();
-        StartedGame.Frames(2);
-        return Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp)[0];
-    }
-
     static Entity Cabinet() => Em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Allocator.Temp).ToArray()
         .Single(e => Em.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == "ShopCabinet");
 
@@ -64,7 +42,7 @@ public class SellingTests
     public void AChosenPotionIsStockedByAWorkerBoughtByACustomerAndPaidForAtTheRegister()
     {
         StartedGame.NewGame();
-        var potion = DesignVigor();
+        var potion = StorageTests.Designed("Vigor");
         PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 5)");
         var cabinet = Cabinet();
         var panel = ChoosePotion(cabinet, "Vigor");

@@ -152,6 +152,7 @@ public static class HouseScene
         (typeof(RoomResizeHandle), "removeButtonPrefab", typeof(SpriteButton)),
         (typeof(RoomPopupManager), "buttonPrefab", typeof(SpriteButton)),
         (typeof(RoomContentConstructionOverlay), "removeButtonPrefab", typeof(SpriteButton)),
+        (typeof(RoomContentConstructionOverlay), "variantButtonPrefab", typeof(BoxCollider2D)),
         (typeof(RoomContentsBuilder), "previewPrefab", typeof(SpriteRenderer)),
     };
 

@@ -109,4 +109,22 @@ public class ConstructionTests
         Assert.NotEqual(Entity.Null, RoomAt(shop));
         Assert.Equal(100, Credits);
     }
+
+    [Fact]
+    public void LuaBuildsARoomWithItsContentFinishedAndFree()
+    {
+        StartedGame.NewGame();
+        var credits = Credits;
+
+        Lua.Run("StartBuild() BuildRoom(\"Grotto\", 6, -1, 12, 6) BuildContent(\"ShopCabinet\", 8, 0) EndBuild()");
+        StartedGame.Frames(3);
+
+        var room = RoomAt(new BoundsInt(6, -1, 0, 12, 6, 1));
+        Assert.False(Em.HasComponent<UnderConstruction>(room));
+        Assert.Equal(RoomType.Shop, Em.GetComponentData<Room>(room).Type);
+        var cabinet = Em.GetBuffer<RoomContentEntry>(room)[0].Value;
+        Assert.False(Em.HasComponent<UnderConstruction>(cabinet));
+        Assert.Equal(credits, Credits);
+        Assert.False(Construction.IsActive);
+    }
 }

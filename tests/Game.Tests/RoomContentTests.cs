@@ -80,4 +80,57 @@ public class RoomContentTests
         StartedGame.Frames(2);
         Assert.Equal(contents, Contents());
     }
+
+    [Fact]
+    public void ABuiltCabinetIsMovedForFreeAndRebuiltByAWorker()
+    {
+        StartedGame.NewGame();
+        var credits = Credits;
+        var cabinet = Contents("ShopCabinet")[0];
+
+        Construction.StartModify();
+        StartedGame.Frames(2);
+        Construction.roomContentBuilder.Contents[cabinet].overlay.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+        Assert.True(Construction.roomContentBuilder.IsMoving);
+        StartedGame.PointAt(2.2f, 1.2f); // its bottom left to (1, 0)
+        Construction.roomContentBuilder.OnSelectButton();
+        Assert.Equal(0, Construction.statusPanel.TotalCost);
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+
+        Assert.Equal(1, Em.GetComponentData<RoomContent>(cabinet).WorldBounds.min.x);
+        Assert.True(Em.HasComponent<UnderConstruction>(cabinet));
+        PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Bob\")");
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(cabinet), 900);
+        Assert.Equal(1, Em.GetComponentData<RoomContent>(cabinet).WorldBounds.min.x);
+        Assert.Equal(credits, Credits);
+    }
+
+    [Fact]
+    public void DecorIsBuiltAtOnceTurnedAndChangedToItsNextVariant()
+    {
+        StartedGame.NewGame();
+        var credits = Credits;
+
+        Pick(Construction.ShowDecorMenu, "Potted Plant");
+        StartedGame.PointAt(1.6f, 0.6f); // the shop's floor at (1, 0)
+        Construction.roomContentBuilder.OnSelectButton();
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var plant = Contents("PottedPlant").Single();
+        Assert.False(Em.HasComponent<UnderConstruction>(plant));
+        Assert.Equal(credits - 50, Credits);
+
+        Construction.StartModify();
+        StartedGame.Frames(2);
+        var overlay = Construction.roomContentBuilder.Contents[plant].overlay;
+        overlay.Rotate();
+        Assert.True(Em.GetComponentData<RoomContent>(plant).IsMirrored);
+        overlay.OnPointerEnter(null);
+        GameManager.Input.Actions.Construction.NextVariant.Perform();
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        Assert.StartsWith("PottedFern_Mono", GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(plant).SpawnIndex).gameObject.name);
+        Assert.Equal(credits - 50, Credits);
+    }
 }

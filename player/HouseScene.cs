@@ -121,6 +121,8 @@ public static class HouseScene
             ledger.ledgerPanels.Add(page.gameObject);
         foreach (var type in new[] { typeof(ConstructionStatusPanel), typeof(RoomContentPicker), typeof(LedgerPanel), typeof(LoadGamePanel), typeof(AlchemyView), typeof(ProductCreationView) })
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
+        foreach (var popup in root.GetComponentsInChildren<WorkerPopupPanel>(true))
+            popup.gameObject.SetActive(false); // a worker's popup is shown when a worker is clicked; hidden, it hides nothing each frame
         return root;
     }
 

@@ -127,4 +127,26 @@ public class ConstructionTests
         Assert.Equal(credits, Credits);
         Assert.False(Construction.IsActive);
     }
+
+    [Fact]
+    public void ThePlacedRoomsListEntryTakesTheCameraToItAndEscOpensThePauseMenuOnceConstructionEnds()
+    {
+        StartedGame.NewGame();
+        var camera = GameManager.UIManager.MainCamera;
+
+        PlaceRoom(12, 2);
+        var entry = Construction.statusPanel.contentLayout.GetComponentsInChildren<ConstructionStatusElement>().Single();
+        entry.OnButtonClick();
+        StartedGame.Frames(2);
+        Assert.Equal(new Vector2(12, 2), (Vector2)camera.transform.position); // the room's center
+        Assert.True(GameManager.UIManager.BlockEntityPanels);
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(2);
+
+        GameManager.Input.Actions.MainView.PauseMenu.Perform();
+        StartedGame.Frames(2);
+        Assert.True(GameManager.UIManager.menuPanel.IsVisible);
+        GameManager.UIManager.menuPanel.OnResumeButton();
+        StartedGame.Frames(2);
+    }
 }

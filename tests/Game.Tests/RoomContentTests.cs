@@ -133,4 +133,23 @@ public class RoomContentTests
         Assert.StartsWith("PottedFern_Mono", GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(plant).SpawnIndex).gameObject.name);
         Assert.Equal(credits - 50, Credits);
     }
+
+    [Fact]
+    public void AClickedPalletOpensItsFilterPanel()
+    {
+        StartedGame.NewGame();
+        var pallet = Contents("StoragePallet")[0];
+        var trigger = Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == pallet);
+
+        trigger.OnClick();
+        StartedGame.Frames(2);
+        var panel = Object.FindObjectOfType<InventoryFilterPanel>();
+        Assert.True(panel.IsVisible);
+        Assert.Equal(pallet, panel.OwnerEntity);
+        Assert.Contains(panel.contentLayout.GetComponentsInChildren<InventoryFilterElement>(), e => e.Data.group.groupType == InventoryFilterGroupType.all && e.IsSelected); // no filter: all goes in
+        Assert.True(GameManager.UIManager.BlockEntityPanels);
+        panel.Hide();
+        StartedGame.Frames(2);
+        Assert.False(GameManager.UIManager.BlockEntityPanels);
+    }
 }

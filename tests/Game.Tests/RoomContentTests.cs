@@ -107,10 +107,15 @@ public class RoomContentTests
     }
 
     [Fact]
-    public void DecorIsBuiltAtOnceTurnedAndChangedToItsNextVariant()
+    public void DecorIsOfferedOnceResearchedBuiltAtOnceTurnedAndChangedToItsNextVariant()
     {
         StartedGame.NewGame();
         var credits = Credits;
+        Construction.StartModify();
+        Construction.ShowDecorMenu();
+        Assert.DoesNotContain(Object.FindObjectsOfType<RoomContentPickerElement>(), e => e.title.text.StartsWith("Potted Plant"));
+        Construction.CancelBuild();
+        PixelCrushers.DialogueSystem.Lua.Run("SetResearch(\"IndustrialTech\", true)");
 
         Pick(Construction.ShowDecorMenu, "Potted Plant");
         StartedGame.PointAt(1.6f, 0.6f); // the shop's floor at (1, 0)

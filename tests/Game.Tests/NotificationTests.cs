@@ -13,7 +13,7 @@ public class NotificationTests
         return manager.GetBuffer<Notification>(GameManager.Singletons.GetEntity<NotificationList>()).AsNativeArray().ToArray();
     }
 
-    static string[] Lines() =>
+    internal static string[] Lines() =>
         GameManager.UIManager.notificationPanel.layout.GetComponentsInChildren<NotificationLine>(true).Select(l => l.notificationText.text).ToArray();
 
     [Fact]

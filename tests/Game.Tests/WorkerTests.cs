@@ -168,7 +168,15 @@ public class WorkerTests
         StartedGame.FramesUntil(() => Manager.HasComponent<NPC.CurrentTask>(worker)
             && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task), 120);
         Assert.True(Manager.HasComponent<Worker.MoodBreak>(worker));
-        Assert.True(BankLoanTests.Notified("Notification/UnableToWork")); // the break lasts hours: its end is not waited for
+        Assert.True(BankLoanTests.Notified("Notification/UnableToWork"));
+
+        var time = Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X: the break lasts hours
+        StartedGame.FramesUntil(() => !Manager.HasComponent<Worker.MoodBreak>(worker), 1000);
+        time.OnNormalSpeedButton();
+        Assert.InRange(WorkerState("Bob").Mood, GameManager.Config.workers.workerMoodAfterBreak - 1, GameManager.Config.workers.workerMoodAfterBreak + 1); // reset, then a frame's mood change
+        StartedGame.Frames(2);
+        Assert.False(Manager.HasComponent<NPC.CurrentTask>(worker) && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task));
     }
 
     // Bob with the experience for his next level, on the ledger's promotion panel.
@@ -235,6 +243,7 @@ public class WorkerTests
         var worker = Workers().Single();
         StartedGame.Frames(10);
         Assert.True(Manager.HasComponent<Worker.Resting>(worker));
+        Assert.Contains(NotificationTests.Lines(), l => l.Contains("There are no crew quarters"));
         var stamina = Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina;
         StartedGame.Frames(300);
         Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina > stamina);

@@ -14,11 +14,11 @@ public class ConstructionTests
     static int Credits => GameManager.Instance.GetGameState().Credits;
 
 
-    static Entity RoomAt(BoundsInt bounds) =>
+    internal static Entity RoomAt(BoundsInt bounds) =>
         Em.CreateEntityQuery(typeof(Room)).ToEntityArray(Allocator.Temp).ToArray().FirstOrDefault(e => Em.GetComponentData<Room>(e).Bounds.Equals(bounds));
 
     // The Grotto's room button, then the room placed with its center at the given tile.
-    static void PlaceRoom(int x, int y)
+    internal static void PlaceRoom(int x, int y)
     {
         Construction.BuildRoom(GameManager.RoomManager.GetRoomStyle("RoomStyle_Grotto"));
         StartedGame.PointAt(x + 0.5f, y + 0.5f);

@@ -14,7 +14,7 @@ public class CultivatorTests
 
 
     // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6).
-    static void Place(System.Action menu, string name, float x)
+    internal static void Place(System.Action menu, string name, float x)
     {
         menu();
         StartedGame.Frames(2);

@@ -19,7 +19,7 @@ public class RoomContentTests
     static int Contents() => Em.CreateEntityQuery(typeof(RoomContent)).CalculateEntityCount();
 
     // The construction button, a menu of the content picker, the item's element clicked.
-    static void Pick(System.Action menu, string name)
+    internal static void Pick(System.Action menu, string name)
     {
         Construction.StartModify();
         menu();

@@ -62,6 +62,36 @@ public class WorkerAssignmentTests
     }
 
     [Fact]
+    public void ABuiltRoomAndEquipmentAreAssignedToTheWorkersAllowedThereAndARemovedRoomIsNot()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\") AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})"); // Gail gardens, Bob doesn't
+        StartedGame.Frames(10);
+        var (bob, gail) = (WorkerRestTests.Worker("Bob"), WorkerRestTests.Worker("Gail"));
+        var construction = GameManager.ConstructionManager;
+        ConstructionTests.PlaceRoom(12, 2);
+        construction.statusPanel.OnOkButton();
+        construction.StartModify();
+        CultivatorTests.Place(construction.ShowEquipmentMenu, "Herb Box", 14.2f);
+        construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var room = ConstructionTests.RoomAt(new BoundsInt(6, -1, 0, 12, 6, 1));
+        var box = Manager.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Unity.Collections.Allocator.Temp).Single();
+        Assert.True(Assignments.IsAllowed(bob, room));
+        Assert.True(Assignments.IsAllowed(gail, room));
+        Assert.True(Assignments.IsAllowed(gail, box));
+        Assert.False(Assignments.IsAllowed(bob, box));
+
+        construction.StartModify();
+        StartedGame.Frames(2);
+        construction.RemoveRoom(Manager.GetComponentData<RoomRendererState>(room).RoomId);
+        construction.statusPanel.OnOkButton();
+        StartedGame.Frames(5);
+        Assert.False(Assignments.IsAllowed(bob, room));
+        Assert.DoesNotContain(Manager.GetBuffer<Worker.Assignment>(gail).AsNativeArray(), a => a.Target == room);
+    }
+
+    [Fact]
     public void EquipmentNeedingMoreSkillIsShownUnavailableAndSkipped()
     {
         var bob = Show("AddWorker(\"Bob\")", "Bob"); // a greaser with no alchemy

@@ -11,7 +11,7 @@ public class WorkerRestTests
 
     static NPC.Stamina Stamina(Entity worker) => Manager.GetComponentData<NPC.Stamina>(worker);
 
-    static Entity Worker(string name) => Manager.CreateEntityQuery(typeof(Worker.State)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+    internal static Entity Worker(string name) => Manager.CreateEntityQuery(typeof(Worker.State)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
         .Single(w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == name);
 
     // Crew quarters with one bed, built from Lua, and Bob exhausted on his way to the bed.

@@ -179,6 +179,26 @@ public class WorkerTests
         Assert.False(Manager.HasComponent<NPC.CurrentTask>(worker) && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task));
     }
 
+    [Fact]
+    public void BuildingGivesExperienceAndAWorkerReadyForALevelShowsThePromotionSignal()
+    {
+        StartedGame.NewGame();
+        Lua.Run($"AddWorker(\"Bob\") AddWorkerXP(\"Bob\", {Worker.GetMinXPForLevel(2) - 1})");
+        var worker = Workers().Single();
+        RoomContentTests.Pick(GameManager.ConstructionManager.ShowShopMenu, "Shop Cabinet");
+        StartedGame.PointAt(2.2f, 1.2f);
+        GameManager.ConstructionManager.roomContentBuilder.OnSelectButton();
+        GameManager.ConstructionManager.statusPanel.OnOkButton();
+        StartedGame.Frames(2);
+        var time = Object.FindObjectOfType<TimePanel>();
+        time.OnNormalSpeedButton(); // time runs again after the building
+        for (int i = 0; i < 3; i++) { StartedGame.Frames(2); time.OnFastForwardButton(); } // 8X: no promotion signal in a game's first minute
+        StartedGame.FramesUntil(() => Manager.GetComponentData<NPCStatusIcon>(worker).MoodBubbleName.ToString() == "signal-worker-promotion", 900);
+        time.OnNormalSpeedButton();
+        Assert.True(WorkerState("Bob").Experience >= Worker.GetMinXPForLevel(2)); // a work block of building
+        Assert.Equal(1, WorkerState("Bob").Level);
+    }
+
     // Bob with the experience for his next level, on the ledger's promotion panel.
     static WorkerPromotionPanel PromotionPanel(int tycoonPoints)
     {
@@ -217,6 +237,22 @@ public class WorkerTests
         Assert.True(WorkerState("Bob").Mood > mood);
         Assert.Equal((int)WorkerWagesManager.GetWage(new LedgerWorkerStats(worker).skills), WorkerState("Bob").Wage);
         Assert.Equal(points - GameManager.Config.workers.workerPromotionTPCost, State.TycoonPoints, 1);
+    }
+
+    [Fact]
+    public void APromotionToAnEquipmentsSkillLevelAssignsTheWorkerToIt()
+    {
+        var panel = PromotionPanel(10);
+        var worker = Workers().Single();
+        var assignments = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkerAssignments>();
+        var cauldron = Manager.CreateEntityQuery(typeof(Equipment.Cooker)).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+        Assert.False(assignments.IsAllowed(worker, cauldron)); // it needs Alchemy 1, Bob has none
+
+        Upgrade(panel, Worker.SkillType.Alchemy); // not above his best skill: no perk to pick
+        panel.OnApprove();
+        StartedGame.Frames(2);
+        Assert.Equal(1, Manager.GetBuffer<Worker.Skill>(worker)[(int)Worker.SkillType.Alchemy].Value);
+        Assert.True(assignments.IsAllowed(worker, cauldron));
     }
 
     [Fact]

@@ -56,6 +56,28 @@ public class WorkerTests
         Assert.Contains(Workers(), w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == "Bob");
     }
 
+    static int Offers()
+    {
+        Element(1, w => true);
+        return Object.FindObjectsOfType<LedgerWorkersListElement>().Count(e => e.CurrentWorker != null && e.hirePanel.activeSelf);
+    }
+
+    [Fact]
+    public void TheHireOffersLoseSomeAndGainNewOnesAtTheirHours()
+    {
+        StartedGame.NewGame();
+        var generation = GameManager.Config.workers.workerGeneration;
+        var offers = Offers();
+        BankLoanTests.SkipToHour(generation.RemoveWorkersHour);
+        StartedGame.Frames(40);
+        var left = Offers();
+        Assert.InRange(left, offers - generation.RemoveWorkersMax, offers - generation.RemoveWorkersMin);
+
+        BankLoanTests.SkipToHour(generation.NewWorkersHour);
+        StartedGame.Frames(40);
+        Assert.InRange(Offers(), System.Math.Min(left + generation.NewWorkersMin, generation.MaxHireableWorkers), generation.MaxHireableWorkers);
+    }
+
     [Fact]
     public void HiringWithTooFewTycoonPointsOrCreditsShowsWhyAndHiresNobody()
     {

@@ -202,7 +202,7 @@ public class WorkerTests
     }
 
     [Fact]
-    public void BuildingGivesExperienceAndAWorkerReadyForALevelShowsThePromotionSignal()
+    public void BuildingDrainsStaminaGivesExperienceAndAWorkerReadyForALevelShowsThePromotionSignal()
     {
         StartedGame.NewGame();
         Lua.Run($"AddWorker(\"Bob\") AddWorkerXP(\"Bob\", {Worker.GetMinXPForLevel(2) - 1})");
@@ -218,6 +218,7 @@ public class WorkerTests
         StartedGame.FramesUntil(() => Manager.GetComponentData<NPCStatusIcon>(worker).MoodBubbleName.ToString() == "signal-worker-promotion", 900);
         time.OnNormalSpeedButton();
         Assert.True(WorkerState("Bob").Experience >= Worker.GetMinXPForLevel(2)); // a work block of building
+        Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina < Manager.GetComponentData<NPC.Stamina>(worker).MaxStamina); // it drained his stamina
         Assert.Equal(1, WorkerState("Bob").Level);
     }
 

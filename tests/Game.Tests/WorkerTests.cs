@@ -56,6 +56,28 @@ public class WorkerTests
         Assert.Contains(Workers(), w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == "Bob");
     }
 
+    static int Offers()
+    {
+        Element(1, w => true);
+        return Object.FindObjectsOfType<LedgerWorkersListElement>().Count(e => e.CurrentWorker != null && e.hirePanel.activeSelf);
+    }
+
+    [Fact]
+    public void TheHireOffersLoseSomeAndGainNewOnesAtTheirHours()
+    {
+        StartedGame.NewGame();
+        var generation = GameManager.Config.workers.workerGeneration;
+        var offers = Offers();
+        BankLoanTests.SkipToHour(generation.RemoveWorkersHour);
+        StartedGame.Frames(40);
+        var left = Offers();
+        Assert.InRange(left, offers - generation.RemoveWorkersMax, offers - generation.RemoveWorkersMin);
+
+        BankLoanTests.SkipToHour(generation.NewWorkersHour);
+        StartedGame.Frames(40);
+        Assert.InRange(Offers(), System.Math.Min(left + generation.NewWorkersMin, generation.MaxHireableWorkers), generation.MaxHireableWorkers);
+    }
+
     [Fact]
     public void HiringWithTooFewTycoonPointsOrCreditsShowsWhyAndHiresNobody()
     {
@@ -168,7 +190,36 @@ public class WorkerTests
         StartedGame.FramesUntil(() => Manager.HasComponent<NPC.CurrentTask>(worker)
             && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task), 120);
         Assert.True(Manager.HasComponent<Worker.MoodBreak>(worker));
-        Assert.True(BankLoanTests.Notified("Notification/UnableToWork")); // the break lasts hours: its end is not waited for
+        Assert.True(BankLoanTests.Notified("Notification/UnableToWork"));
+
+        var time = Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X: the break lasts hours
+        StartedGame.FramesUntil(() => !Manager.HasComponent<Worker.MoodBreak>(worker), 1000);
+        time.OnNormalSpeedButton();
+        Assert.InRange(WorkerState("Bob").Mood, GameManager.Config.workers.workerMoodAfterBreak - 1, GameManager.Config.workers.workerMoodAfterBreak + 1); // reset, then a frame's mood change
+        StartedGame.Frames(2);
+        Assert.False(Manager.HasComponent<NPC.CurrentTask>(worker) && Manager.HasComponent<WorkerTaskMoodBreak>(Manager.GetComponentData<NPC.CurrentTask>(worker).Task));
+    }
+
+    [Fact]
+    public void BuildingDrainsStaminaGivesExperienceAndAWorkerReadyForALevelShowsThePromotionSignal()
+    {
+        StartedGame.NewGame();
+        Lua.Run($"AddWorker(\"Bob\") AddWorkerXP(\"Bob\", {Worker.GetMinXPForLevel(2) - 1})");
+        var worker = Workers().Single();
+        RoomContentTests.Pick(GameManager.ConstructionManager.ShowShopMenu, "Shop Cabinet");
+        StartedGame.PointAt(2.2f, 1.2f);
+        GameManager.ConstructionManager.roomContentBuilder.OnSelectButton();
+        GameManager.ConstructionManager.statusPanel.OnOkButton();
+        StartedGame.Frames(2);
+        var time = Object.FindObjectOfType<TimePanel>();
+        time.OnNormalSpeedButton(); // time runs again after the building
+        for (int i = 0; i < 3; i++) { StartedGame.Frames(2); time.OnFastForwardButton(); } // 8X: no promotion signal in a game's first minute
+        StartedGame.FramesUntil(() => Manager.GetComponentData<NPCStatusIcon>(worker).MoodBubbleName.ToString() == "signal-worker-promotion", 900);
+        time.OnNormalSpeedButton();
+        Assert.True(WorkerState("Bob").Experience >= Worker.GetMinXPForLevel(2)); // a work block of building
+        Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina < Manager.GetComponentData<NPC.Stamina>(worker).MaxStamina); // it drained his stamina
+        Assert.Equal(1, WorkerState("Bob").Level);
     }
 
     // Bob with the experience for his next level, on the ledger's promotion panel.
@@ -212,6 +263,22 @@ public class WorkerTests
     }
 
     [Fact]
+    public void APromotionToAnEquipmentsSkillLevelAssignsTheWorkerToIt()
+    {
+        var panel = PromotionPanel(10);
+        var worker = Workers().Single();
+        var assignments = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkerAssignments>();
+        var cauldron = Manager.CreateEntityQuery(typeof(Equipment.Cooker)).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+        Assert.False(assignments.IsAllowed(worker, cauldron)); // it needs Alchemy 1, Bob has none
+
+        Upgrade(panel, Worker.SkillType.Alchemy); // not above his best skill: no perk to pick
+        panel.OnApprove();
+        StartedGame.Frames(2);
+        Assert.Equal(1, Manager.GetBuffer<Worker.Skill>(worker)[(int)Worker.SkillType.Alchemy].Value);
+        Assert.True(assignments.IsAllowed(worker, cauldron));
+    }
+
+    [Fact]
     public void ApproveIsRefusedWithoutAPerkForALevelOrWithTooFewTycoonPoints()
     {
         var panel = PromotionPanel(10);
@@ -235,6 +302,7 @@ public class WorkerTests
         var worker = Workers().Single();
         StartedGame.Frames(10);
         Assert.True(Manager.HasComponent<Worker.Resting>(worker));
+        Assert.Contains(NotificationTests.Lines(), l => l.Contains("There are no crew quarters"));
         var stamina = Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina;
         StartedGame.Frames(300);
         Assert.True(Manager.GetComponentData<NPC.Stamina>(worker).CurrentStamina > stamina);

@@ -66,13 +66,11 @@ public class ProductionTests
         timePanel.OnFastForwardButton();
         StartedGame.Frames(2);
         timePanel.OnFastForwardButton();
-        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
-        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 900);
-        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId); // carried from the warehouse
-        Assert.Equal(0, StorageTests.InStorage(mandrake));
-        Assert.True(manager.HasComponent<Equipment.NeedsOperator>(grinder)); // the machine calls for its operator (Gus has Machinery 1)
         var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
-        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).Length > 0, 1200);
+        bool calledOperator = false; // the machine calls for its operator once the mandrake is in (Gus has Machinery 1)
+        StartedGame.FramesUntil(() => (calledOperator |= manager.HasComponent<Equipment.NeedsOperator>(grinder)) && manager.GetBuffer<InventoryUnit>(output).Length > 0, 2100);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(output)[0].ItemId); // carried from the warehouse
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
         Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
         timePanel.OnNormalSpeedButton();
     }

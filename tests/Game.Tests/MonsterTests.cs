@@ -33,6 +33,30 @@ public class MonsterTests
     }
 
     [Fact]
+    public void AWardingPotionChosenInTheOgresPopupIsThrownByAWorkerAndBanishesIt()
+    {
+        StartedGame.NewGame();
+        var ward = StorageTests.Designed("Ward", "Sage");
+        Assert.Equal(Database.GetItem<Database.PotionRecipe>("WardingPotion").Id, ward.BaseRecipeId);
+        Lua.Run("MakePotions(\"Ward\", 1) AddWorker(\"Bob\")");
+        Lua.Run("SpawnMonster(\"Ogre\")");
+        StartedGame.Frames(2);
+        var ogre = Monsters.ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(ogre), 300);
+
+        // the ogre clicked: its popup's potion picker offers the warding potion in stock; the potion clicked
+        var ogreObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(ogre).SpawnIndex).gameObject;
+        ogreObject.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        UnityEngine.Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Ward").button.onClick.Invoke();
+        StartedGame.Frames(2);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<BanishPotionPicker>());
+        Assert.Equal(1, Em.CreateEntityQuery(typeof(WorkerTaskBanishMonster)).CalculateEntityCount()); // the order went to Bob
+
+        StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 900); // fetched, carried over and thrown
+        StartedGame.FramesUntil(() => !Em.Exists(ogre), 400);
+    }
+
+    [Fact]
     public void AnUnknownMonsterTypeIsLoggedAndNothingSpawns()
     {
         StartedGame.NewGame();

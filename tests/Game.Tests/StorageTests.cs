@@ -48,14 +48,14 @@ public class StorageTests
         Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(receiver)[0].ItemId);
     }
 
-    // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality), named and confirmed.
-    internal static Potion Designed(string name)
+    // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality, or the given ingredients), named and confirmed.
+    internal static Potion Designed(string name, params string[] ingredients)
     {
         var view = GameManager.UIManager.alchemyView;
         GameManager.UIManager.OnAlchemyButton();
         StartedGame.Frames(2);
-        AlchemyTests.Drop(view, "Mandrake");
-        AlchemyTests.Drop(view, "Toadstool");
+        foreach (var ingredient in ingredients.Length > 0 ? ingredients : new[] { "Mandrake", "Toadstool" })
+            AlchemyTests.Drop(view, ingredient);
         view.OnFinishRecipe();
         view.productView.potionNameInput.text = name;
         view.productView.OnFinishButton();

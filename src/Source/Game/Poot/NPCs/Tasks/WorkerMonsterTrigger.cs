@@ -34,8 +34,8 @@ public class WorkerMonsterTrigger : SystemBase
         WithDeallocateOnJobCompletion(monsters).
         ForEach((Entity entity, ref  Worker.State state, ref DynamicBuffer<Stats.NPCStatModifier> modifiers) =>
         {
-            if (state.Shocked)
-                return;
+            if (state.Shocked || (HasComponent<NPC.CurrentTask>(entity) && HasComponent<WorkerTaskBanishMonster>(GetComponent<NPC.CurrentTask>(entity).Task)))
+                return; // a worker sent to banish a monster walks up to it
 
             var position = translations[entity].Value;
             foreach (var monsterEntity in monsters)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 [Collection("Game")]
@@ -35,6 +36,37 @@ public class ArtifactTests
         Assert.DoesNotContain(Offered(), t => t.StartsWith("Potion Vaporizer"));
         Assert.Equal(1, Lua.Run("return AddArtifact(\"PotionVaporizer\", 1, 1)").AsInt);
         Assert.Contains("Potion Vaporizer (1)", Offered());
+    }
+
+    [Fact]
+    public void AGrowingArtifactFedItsPotionGrowsThroughItsStagesToFinished()
+    {
+        StartedGame.NewGame();
+        var em = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
+        StorageTests.Designed("Vigor"); // a Potion of Vitality, the crystal's recipe
+        Lua.Run("MakePotions(\"Vigor\", 3)");
+        Lua.Run("StartBuild() BuildContent(\"Artifact_Crystal\", 13, -6) EndBuild()");
+        StartedGame.Frames(3);
+        var time = Object.FindObjectOfType<TimePanel>();
+        time.OnNormalSpeedButton(); // the Lua build leaves the game paused
+        Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})"); // an alchemist of the crystal's level
+        var crystal = em.CreateEntityQuery(typeof(GrowingArtifact)).GetSingletonEntity();
+
+        // hovered, its panel's button opens the potion picker; the potion clicked
+        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == crystal).OnHover(true);
+        StartedGame.FramesUntil(() => Object.FindObjectOfType<GrowingArtifactPanel>() != null, 120);
+        Object.FindObjectOfType<GrowingArtifactPanel>().OnClick();
+        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
+        Assert.True(em.HasComponent<GrowingArtifact.Growing>(crystal));
+
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+        StartedGame.FramesUntil(() => em.GetComponentData<GrowingArtifact>(crystal).Growth > 0, 600); // delivered, worked by Ann
+        Assert.True(em.GetComponentData<GrowingArtifact>(crystal).CurrentStage > 0); // grown a stage or more, not yet finished
+        Assert.False(em.HasComponent<GrowingArtifact.Finished>(crystal));
+        StartedGame.FramesUntil(() => em.HasComponent<GrowingArtifact.Finished>(crystal), 600);
+        Assert.Equal(3f, em.GetComponentData<GrowingArtifact>(crystal).Growth);
+        Assert.Equal(1, em.CreateEntityQuery(typeof(EndgameRequestCompleted)).CalculateEntityCount()); // for the endgame request
+        time.OnNormalSpeedButton();
     }
 
     [Fact]

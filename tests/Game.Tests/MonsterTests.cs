@@ -52,8 +52,12 @@ public class MonsterTests
         Assert.Null(UnityEngine.Object.FindObjectOfType<BanishPotionPicker>());
         Assert.Equal(1, Em.CreateEntityQuery(typeof(WorkerTaskBanishMonster)).CalculateEntityCount()); // the order went to Bob
 
-        StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 900); // fetched, carried over and thrown
+        var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+
+        StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 300); // fetched, carried over and thrown
         StartedGame.FramesUntil(() => !Em.Exists(ogre), 400);
+        time.OnNormalSpeedButton();
     }
 
     [Fact]

@@ -70,6 +70,34 @@ public class ArtifactTests
     }
 
     [Fact]
+    public void TheMoonlightCitySpiritGivesThePotionChosenInItsPanelItsAttribute()
+    {
+        StartedGame.NewGame();
+        var em = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
+        var vigor = StorageTests.Designed("Vigor");
+        var vigorEntity = Inventory.Database.GetUnit(vigor.Id).entity;
+        bool Spirited() => ProductModifiers.GetPotionModifiers(vigor, em.GetComponentData<Bottle>(vigorEntity)).ToArray().Any(a => a.Tag == PotionTag.Artifact_CitySpirit);
+        Lua.Run("StartBuild() BuildContent(\"MoonlightCitySpirit\", 1, 0) EndBuild()");
+        StartedGame.Frames(3);
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        var spirit = em.CreateEntityQuery(typeof(MoonlightCitySpirit)).GetSingletonEntity();
+        Assert.False(Spirited());
+
+        // hovered, its panel's select button opens the potion picker; the potion clicked
+        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == spirit).OnHover(true);
+        StartedGame.FramesUntil(() => Object.FindObjectOfType<MoonlightCitySpiritPanel>() != null, 120);
+        Object.FindObjectOfType<MoonlightCitySpiritPanel>().OnButtonClicked();
+        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
+        Assert.Equal(vigor.Id, em.GetComponentData<MoonlightCitySpirit>(spirit).PotionId);
+        Assert.True(Spirited());
+
+        // None chosen: the attribute is taken off again
+        Object.FindObjectOfType<MoonlightCitySpiritPanel>().OnButtonClicked();
+        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "None").button.onClick.Invoke();
+        Assert.False(Spirited());
+    }
+
+    [Fact]
     public void AddArtifactOfAnUnknownPrefabLogsAndReturnsNil()
     {
         StartedGame.NewGame();

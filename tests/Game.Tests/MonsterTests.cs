@@ -61,6 +61,31 @@ public class MonsterTests
     }
 
     [Fact]
+    public void ASkeletonSentHomeWithoutAPotionIsKnockedOutAndReforms()
+    {
+        StartedGame.NewGame();
+        Lua.Run("BuildRoom(\"Grotto\", 6, -1, 12, 6) BuildContent(\"CrewBed\", 7, -1) AddWorker(\"Bob\")"); // crew quarters for it to rise in
+        StartedGame.Frames(3);
+        Lua.Run("SpawnMonster(\"Skeleton\")");
+        StartedGame.Frames(2);
+        var skeleton = Monsters.ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(skeleton), 300);
+
+        // its popup offers sending it home; that clicked
+        var skeletonObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(skeleton).SpawnIndex).gameObject;
+        skeletonObject.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        UnityEngine.Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Send it home").button.onClick.Invoke();
+        var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+
+        StartedGame.FramesUntil(() => Em.GetComponentData<Monster>(skeleton).KnockedOut, 300); // Bob walks up and throws
+        Assert.False(Em.HasComponent<Monster.Banished>(skeleton));
+        StartedGame.FramesUntil(() => !Em.GetComponentData<Monster>(skeleton).KnockedOut, 300); // its time out: reformed
+        Assert.True(Em.Exists(skeleton));
+        time.OnNormalSpeedButton();
+    }
+
+    [Fact]
     public void AnUnknownMonsterTypeIsLoggedAndNothingSpawns()
     {
         StartedGame.NewGame();

@@ -36,11 +36,18 @@ public class CultivatorTests
         var box = Em.CreateEntityQuery(typeof(Cultivator)).ToEntityArray(Allocator.Temp).Single();
         StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(box), 900);
 
-        var seed = Em.CreateEntityQuery(typeof(SeedArtifact), typeof(EntityPrefab), typeof(Prefab)).ToComponentDataArray<EntityPrefab>(Allocator.Temp)[0].Id;
         var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
         var time = Object.FindObjectOfType<TimePanel>();
         for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
-        Cultivator.ChangeIngredient(box, mandrake, seed);
+        // its panel (as hovering shows it): the ingredient shown clicked lists the seeds at hand; the Mandrake seeds clicked
+        var boxObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(box).SpawnIndex).gameObject;
+        var panel = (CultivatorPanel)GameManager.UIManager.ShowEntityPanel(box, boxObject, new UnityEngine.AddressableAssets.AssetReference("UI/CultivatorPanel"), default);
+        panel.OnClick();
+        var selection = Object.FindObjectOfType<SelectionPanel>();
+        selection.OnElementSelected(2, null); // what the choose element's click hands on (its autoHide would close the list at once)
+        selection.GetComponentsInChildren<CultivatorIngredientListElement>().Single(e => e.ingredientName.text == "Mandrake (1)").OnClick();
+        panel.Hide();
+        Assert.Equal(mandrake, Em.GetComponentData<MultiPhaseEquipment>(box).ItemId);
         Assert.Equal(0, Lua.Run("return GetArtifactAmount(\"Seed_Mandrake\")").AsInt); // planted, still owned
         var warehouse = Em.CreateEntityQuery(typeof(Inventory.WarehouseInventory)).ToEntityArray(Allocator.Temp);
         var unit = InventoryUnit.MakeIngredient(mandrake);

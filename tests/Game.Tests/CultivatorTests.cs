@@ -90,12 +90,12 @@ public class CultivatorTests
         StartedGame.Frames(2);
         var quick = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).Single();
 
-        // the vaporizer's panel and what its potion picker's choice calls (the picker's OnPotionSelected)
-        var panel = new GameObject("PotionVaporizerPanel").AddComponent<PotionVaporizerPanel>();
-        panel.Show(vaporizer, new GameObject("PotionVaporizer"), null);
-        typeof(PotionVaporizerPanel).GetMethod("OnPotionSelected", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(panel, new object[] { quick.Id });
+        // the vaporizer's panel (as hovering shows it): its select button opens the potion picker; the potion clicked
+        var vaporizerObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(vaporizer).SpawnIndex).gameObject;
+        var panel = (PotionVaporizerPanel)GameManager.UIManager.ShowEntityPanel(vaporizer, vaporizerObject, new UnityEngine.AddressableAssets.AssetReference("UI/PotionVaporizerPanel"), default);
+        panel.OnButtonClicked();
+        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Quick").button.onClick.Invoke();
         panel.Hide();
-        Object.Destroy(panel.gameObject);
         StartedGame.Frames(2);
         Assert.Equal(quick.Potency * 10f, Em.GetComponentData<PotionVaporizer>(vaporizer).GrowthRateBonus, 3); // 14%
 

@@ -33,6 +33,59 @@ public class MonsterTests
     }
 
     [Fact]
+    public void AWardingPotionChosenInTheOgresPopupIsThrownByAWorkerAndBanishesIt()
+    {
+        StartedGame.NewGame();
+        var ward = StorageTests.Designed("Ward", "Sage");
+        Assert.Equal(Database.GetItem<Database.PotionRecipe>("WardingPotion").Id, ward.BaseRecipeId);
+        Lua.Run("MakePotions(\"Ward\", 1) AddWorker(\"Bob\")");
+        Lua.Run("SpawnMonster(\"Ogre\")");
+        StartedGame.Frames(2);
+        var ogre = Monsters.ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(ogre), 300);
+
+        // the ogre clicked: its popup's potion picker offers the warding potion in stock; the potion clicked
+        var ogreObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(ogre).SpawnIndex).gameObject;
+        ogreObject.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        UnityEngine.Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Ward").button.onClick.Invoke();
+        StartedGame.Frames(2);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<BanishPotionPicker>());
+        Assert.Equal(1, Em.CreateEntityQuery(typeof(WorkerTaskBanishMonster)).CalculateEntityCount()); // the order went to Bob
+
+        var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+
+        StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 300); // fetched, carried over and thrown
+        StartedGame.FramesUntil(() => !Em.Exists(ogre), 400);
+        time.OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void ASkeletonSentHomeWithoutAPotionIsKnockedOutAndReforms()
+    {
+        StartedGame.NewGame();
+        Lua.Run("BuildRoom(\"Grotto\", 6, -1, 12, 6) BuildContent(\"CrewBed\", 7, -1) AddWorker(\"Bob\")"); // crew quarters for it to rise in
+        StartedGame.Frames(3);
+        Lua.Run("SpawnMonster(\"Skeleton\")");
+        StartedGame.Frames(2);
+        var skeleton = Monsters.ToEntityArray(Allocator.Temp).Single();
+        StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(skeleton), 300);
+
+        // its popup offers sending it home; that clicked
+        var skeletonObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(skeleton).SpawnIndex).gameObject;
+        skeletonObject.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        UnityEngine.Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Send it home").button.onClick.Invoke();
+        var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+
+        StartedGame.FramesUntil(() => Em.GetComponentData<Monster>(skeleton).KnockedOut, 300); // Bob walks up and throws
+        Assert.False(Em.HasComponent<Monster.Banished>(skeleton));
+        StartedGame.FramesUntil(() => !Em.GetComponentData<Monster>(skeleton).KnockedOut, 300); // its time out: reformed
+        Assert.True(Em.Exists(skeleton));
+        time.OnNormalSpeedButton();
+    }
+
+    [Fact]
     public void AnUnknownMonsterTypeIsLoggedAndNothingSpawns()
     {
         StartedGame.NewGame();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Unity.Entities;
 using UnityEngine;
 using Xunit;
 
@@ -58,5 +59,36 @@ public class NewspaperTests
         Assert.False(GameManager.UIManager.IsModalDimmerActive());
         Assert.False(GameManager.UIManager.BlockTimeControl);
         Assert.Null(Object.FindObjectOfType<DailyReportPanel>());
+    }
+
+    [Fact]
+    public void ANewDayPlaysItsAnimationAndShowsTheDaysCustomersAndSalesInTheDailyReport()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Vigor");
+        var product = Inventory.Database.GetUnit(potion.Id).entity;
+        var group = Database.GetItem<Database.CustomerGroup>("Townsfolk").Id;
+        var records = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<CustomerRecord>(GameManager.Singletons.GetEntity<Ledger>());
+        // the day's customers as the shop records them: two bought a Vigor each, one wandered off without buying
+        foreach (var mood in new[] { Customer.Mood.Happy | Customer.Mood.MadeAPurchase, Customer.Mood.Happy | Customer.Mood.MadeAPurchase, Customer.Mood.VisitedAllRooms })
+        {
+            if (mood.HasFlag(Customer.Mood.MadeAPurchase))
+                records.Add(new CustomerRecord { Timestamp = Now.Time, Type = CustomerRecord.EventType.Purchase, CustomerGroupId = group, Product = product });
+            records.Add(new CustomerRecord { Timestamp = Now.Time, Type = CustomerRecord.EventType.Exit, CustomerGroupId = group, Mood = mood });
+        }
+
+        BankLoanTests.SkipToHour(0);
+        StartedGame.FramesUntil(() => Object.FindObjectOfType<DailyReportPanel>() != null, 60);
+        var report = Object.FindObjectOfType<DailyReportPanel>();
+        Assert.True(report.IsVisible);
+        Assert.NotNull(Object.FindObjectOfType<TimePanel>().newDayAnimation.PlayingSequence);
+        var townsfolk = report.groupContainers[0];
+        Assert.Equal(("Townsfolk", "2", "1"), (townsfolk.groupName.text, townsfolk.happyNumber.text, townsfolk.grumpyNumber.text));
+        StartedGame.Frames(2);
+        Assert.Equal(product, report.salesGraphs[0].Potion);
+        Assert.Equal("2", report.salesGraphs[0].sales.text);
+        Assert.False(report.salesGraphs[1].gameObject.activeSelf);
+
+        report.Hide();
     }
 }

@@ -45,6 +45,8 @@ public sealed class StartedGame
     public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null, int tutorialAnswer = 1)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
+        foreach (var report in Object.FindObjectsOfType<DailyReportPanel>(true)) // a day that passed in the last job left its report open
+            report.Hide();
         Frames(5); // the last job's frame ends, as it would before a player reaches the menu
         if (!menu.IsVisible)
             menu.Show();

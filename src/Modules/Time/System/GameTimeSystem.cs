@@ -153,11 +153,18 @@ public class GameTimeSystem : SystemBase
         var hour = (int)math.floor(gameTime.Time / GameManager.Config.time.secondsPerGameHour);
         if (hour != _currentHour)
         {
+            var ranInto = hour > _currentHour; // the clock ran into this hour (a new game starts its count afresh)
             _currentHour = hour;
             var worldTime = gameTime.GetWorldTime();
             GameEvent.Create(new HourTickEvent { Time = worldTime });
             TimeOfDay = GameTime.GetTimeOfDay(worldTime);
             AudioManager.SetTimeOfDay(TimeOfDay, false);
+            if (ranInto && worldTime.Hour == 0) // a new day, as the systems that wait for the tick read it
+            {
+                World.GetExistingSystem<UpdateGameTimeUISystem>().timePanel?.PlayNewDayAnimation();
+                GameManager.Goals.NewDayGoalReset();
+                Lua.Run("ShowDailyReport()");
+            }
         }
 
         // Update the time singleton

@@ -22,6 +22,11 @@ public static class HouseScene
             Add(root, name, typeof(RectTransform), typeof(Canvas));
         Add(root.transform.Find("TimePanelCanvas").gameObject, "TimePanel", typeof(RectTransform), typeof(TimePanel));
         Add(root.transform.Find("TopUIPanelCanvas").gameObject, "TycoonPointsPanel", typeof(RectTransform), typeof(TycoonPointsPanel));
+        foreach (var category in GameConfiguration.TrackedPotionCategories) // the HUD's fame trackers
+        {
+            var tracker = Add(root.transform.Find("TopUIPanelCanvas").gameObject, category + "FameTracker", typeof(RectTransform), typeof(FameTracker)).GetComponent<FameTracker>();
+            (tracker.potionCategory, tracker.prestigeIcons) = (category, Enumerable.Repeat(Asset<Sprite>("Blank"), 5).ToArray()); // department sizes 0..4
+        }
 
         var ui = Add(root, "UIManager", typeof(UIManager), typeof(IconRegistry), typeof(RoomPopupManager));
         Add(ui, "MainMenuPanel", typeof(RectTransform), typeof(MainMenuPanel));

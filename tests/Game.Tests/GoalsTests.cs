@@ -72,18 +72,46 @@ public class GoalsTests
         Assert.Equal((before + 5).ToString(), Object.FindObjectOfType<TycoonPointsPanel>().pointsText.text);
     }
 
+    static System.Guid Townsfolk => Database.GetItem<Database.CustomerGroup>("Townsfolk").Id;
+    static float Fame() => World.DefaultGameObjectInjectionWorld.EntityManager
+        .GetBuffer<ClientGroup>(GameManager.Instance.GetGameStateEntity()).ToNativeArray(Unity.Collections.Allocator.Temp).ToArray()
+        .Single(g => g.CustomerGroupId == Townsfolk).Fame;
+
     [Fact]
     public void LuaAddFameRaisesTheGroupsFame()
     {
         StartedGame.NewGame();
-        var group = Database.GetItem<Database.CustomerGroup>("Townsfolk").Id;
-        float Fame() => World.DefaultGameObjectInjectionWorld.EntityManager
-            .GetBuffer<ClientGroup>(GameManager.Instance.GetGameStateEntity()).ToNativeArray(Unity.Collections.Allocator.Temp).ToArray()
-            .Single(g => g.CustomerGroupId == group).Fame;
         var before = Fame();
 
         Lua.Run("AddFame(\"Townsfolk\", 10, 1, \"Fame/Test\")");
         StartedGame.Frames(3);
         Assert.Equal(before + 0.1f, Fame(), 4);
+    }
+
+    [Fact]
+    public void APurchaseRaisesItsGroupsFameAndItsSegmentsFameTrackerWhichOpensItsSummary()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Vigor");
+        var em = World.DefaultGameObjectInjectionWorld.EntityManager;
+        float HealthFame() => em.GetBuffer<PotionCategoryFame>(GameManager.Instance.GetGameStateEntity()).AsNativeArray().ToArray()
+            .Single(f => f.Category == PotionCategory.Health).Fame;
+        var (before, healthBefore) = (Fame(), HealthFame());
+        var health = Object.FindObjectsOfType<FameTracker>().Single(t => t.potionCategory == PotionCategory.Health); // a Townsfolk segment
+        var register = em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => em.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == "CashRegister");
+        // a customer of the Townsfolk pays for a Vigor at the register: the shop's sale raises its purchase event
+        GameEvent.Create(new Shop.PurchaseEvent { ItemId = potion.Id, CustomerGroupId = Townsfolk, Price = 20, CashRegister = register });
+        StartedGame.Frames(3);
+        var bonus = GameManager.Config.fame.potionSaleFameBonus;
+        Assert.Equal(before + bonus / 100f, Fame(), 4);
+        Assert.Equal(healthBefore + bonus, HealthFame(), 4);
+        Assert.Equal(HealthFame() / 100f, health.filler.fillAmount, 4);
+
+        health.OnPointerClick(null);
+        StartedGame.Frames(2);
+        Assert.True(health.summaryPanel.IsVisible);
+        health.OnPointerClick(null);
+        Assert.False(health.summaryPanel.IsVisible);
     }
 }

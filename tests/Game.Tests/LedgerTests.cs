@@ -76,10 +76,18 @@ public class LedgerTests
     }
 
     [Fact]
-    public void TheLedgerKeyIsIgnoredUnderTheModalDimmer()
+    public void TheLedgerKeyIsIgnoredUnderTheModalDimmerAndTheButtonWhileTheAlchemyViewIsOpen()
     {
         StartedGame.NewGame();
         var ui = GameManager.UIManager;
+        ui.OnAlchemyButton();
+        StartedGame.Frames(2);
+        Assert.True(ui.alchemyView.IsVisible);
+        ui.OnLedgerButton();
+        Assert.False(ui.ledgerPanel.IsVisible);
+        ui.alchemyView.Hide();
+        StartedGame.Frames(2);
+
         ui.ShowModalDimmer(true);
         GameManager.Input.Actions.MainView.Ledger.Perform();
         Assert.False(ui.ledgerPanel.IsVisible);
@@ -88,5 +96,25 @@ public class LedgerTests
         GameManager.Input.Actions.MainView.Ledger.Perform();
         Assert.True(ui.ledgerPanel.IsVisible);
         ui.OnLedgerButton();
+    }
+
+    [Fact]
+    public void TheGoalsPagesReminderToggleHidesAndShowsItsPathsReminders()
+    {
+        StartedGame.NewGame();
+        Lua.Run("UnlockGoal(\"GetNoticed\")"); // on the path of fame, the goals page's first
+        var goal = Database.GetItem<Database.Goal>("GetNoticed").Id;
+        GameManager.Input.Actions.MainView.LedgerGoals.Perform();
+        StartedGame.Frames(2);
+        var page = GameManager.UIManager.ledgerPanel.goalsPanel;
+        Assert.Equal(GoalPath.Fame, page.GetDisplayedGoalPath());
+        Assert.NotNull(GameManager.Goals.GetGoalReminder(goal));
+
+        page.OnShowReminderToggle(false);
+        StartedGame.Frames(2);
+        Assert.Null(GameManager.Goals.GetGoalReminder(goal));
+        page.OnShowReminderToggle(true);
+        Assert.NotNull(GameManager.Goals.GetGoalReminder(goal));
+        GameManager.UIManager.OnLedgerButton();
     }
 }

@@ -40,6 +40,18 @@ public class GoalsTests
     }
 
     [Fact]
+    public void UpdateGoalsMarksASubgoalThatTheHousesStateMeets()
+    {
+        StartedGame.NewGame();
+        Lua.Run("UnlockGoal(\"Apothecary\")");
+        var goal = Goal("Apothecary").Id;
+        Assert.Equal(Database.Goal.Status.Unlocked, GameManager.Goals.GetSubgoalStatus(goal, 0, out _));
+        StorageTests.Designed("Vigor"); // a Health potion, the first subgoal of the apothecary
+        StartedGame.FramesUntil(() => GameManager.Goals.GetSubgoalStatus(goal, 0, out _) == Database.Goal.Status.Done, 60);
+        Assert.Equal((int)Database.Goal.Status.Unlocked, Status("Apothecary"));
+    }
+
+    [Fact]
     public void UnlockingAnUnknownGoalLogsNotFound()
     {
         StartedGame.NewGame();

@@ -111,6 +111,22 @@ public class ConstructionTests
     }
 
     [Fact]
+    public void TheFirstRoomOfAnEmptyHouseStandsOnTheGround()
+    {
+        StartedGame.NewGame(tutorialAnswer: 0); // the tutorial starts from an empty house
+        Assert.Equal(0, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
+
+        PlaceRoom(12, 8); // a floor up: refused
+        Assert.Equal(0, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
+        StartedGame.PointAt(12.5f, 2.5f); // on the ground
+        Construction.roomBuilder.OnSelectButton();
+        Assert.Equal(1, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
+        Construction.statusPanel.OnCancelButton();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        GameManager.Tutorial.StopTutorial();
+    }
+
+    [Fact]
     public void LuaBuildsARoomWithItsContentFinishedAndFree()
     {
         StartedGame.NewGame();

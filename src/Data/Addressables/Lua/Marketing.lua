@@ -13,3 +13,17 @@ end
 
 function LaunchMarketing_Cleanup(data)
 end
+
+-- Posters (a marketing desk's action): more Townsfolk come while they hang, the more the better the result; taken down
+-- when the campaign ends.
+PostersMultipliers = { Flop = 1, ModerateSuccess = 1.25, Success = 1.5, GreatSuccess = 1.5, EpicSuccess = 2 }
+
+function Posters_Start(params)
+    local id = AddCustomerModifier("Townsfolk", PostersMultipliers[params.Result], "MarketingAction/Posters")
+    return { Result = params.Result, Duration = 2, ModifierId = id, Worker = params.Worker,
+             ResultDetails = "{Worker} put up posters all over town." }
+end
+
+function Posters_Cleanup(data)
+    RemoveCustomerModifier(data.ModifierId)
+end

@@ -180,6 +180,7 @@ public class CustomerExitShop : SystemBase
                             {
                                 NPC.CreateTask<CustomerTaskDrinkPotion>(ecb, task.Owner, Entity.Null, new CustomerTaskDrinkPotion() { ProductId = inventory[0].ItemId, RecipeId = recipeId, Entrance = exit.Entrance, ExitRight = exit.ExitRight });
                                 ecb.AddComponent<Customer.HasMoodBubble>(taskEntity);
+                                exit.ExitTriggerChecked = true;
                                 return;
                             }
                         }

@@ -38,6 +38,11 @@ public class SellingTests
     static Ledger.Transaction[] Sales() => Em.GetBuffer<Ledger.Transaction>(LedgerEntity).AsNativeArray().ToArray()
         .Where(t => t.Type == Ledger.TransactionType.Sales).ToArray();
 
+    static System.Guid Townsfolk => Database.GetItem<Database.CustomerGroup>("Townsfolk").Id;
+
+    static float TownsfolkFame() =>
+        Em.GetBuffer<ClientGroup>(GameManager.Instance.GetGameStateEntity()).AsNativeArray().ToArray().Single(g => g.CustomerGroupId == Townsfolk).Fame;
+
     [Fact]
     public void AChosenPotionIsStockedByAWorkerBoughtByACustomerAndPaidForAtTheRegister()
     {
@@ -61,11 +66,11 @@ public class SellingTests
         Assert.Equal(stocked, Stocked(cabinet));
 
         // a customer takes one from the cabinet and pays at the register that Sue operates: credits once more, the sale booked
-        var credits = 0;
+        var (credits, fame) = (0, 0f);
         StartedGame.FramesUntil(() =>
         {
             var paid = Records().Any(r => r.Type == CustomerRecord.EventType.Purchase);
-            credits = paid ? credits : GameManager.Instance.GetGameState().Credits;
+            (credits, fame) = paid ? (credits, fame) : (GameManager.Instance.GetGameState().Credits, TownsfolkFame());
             return paid;
         }, 4000);
         var sale = Assert.Single(Sales());
@@ -74,7 +79,39 @@ public class SellingTests
         Assert.Equal(Potion.GetPrice(Inventory.Database.GetUnit(potion.Id).entity), sale.Credits);
         StartedGame.Frames(2);
         Assert.Equal(credits + sale.Credits, GameManager.Instance.GetGameState().Credits);
-        StartedGame.FramesUntil(() => Records().Any(r => r.Type == CustomerRecord.EventType.Exit), 2000);
+
+        var (points, chance) = (0f, GameManager.Config.customers.customerDrinkAnimationChance);
+        GameManager.Config.customers.customerDrinkAnimationChance = 1; // the buyer surely drinks on the way out
+        try
+        {
+            StartedGame.FramesUntil(() =>
+            {
+                var left = Records().Any(r => r.Type == CustomerRecord.EventType.Exit && (r.Mood & Customer.Mood.MadeAPurchase) != 0);
+                points = left ? points : GameManager.Instance.GetGameState().TycoonPoints;
+                return left;
+            }, 2000);
+        }
+        finally
+        {
+            GameManager.Config.customers.customerDrinkAnimationChance = chance;
+        }
+
+        // the customer leaves happy: the day's happy-customer tycoon point; the sale's fame with the buyer's group
+        var state = GameManager.Instance.GetGameStateEntity();
+        var bonus = GameManager.Config.resources.happyCustomerTycoonPointsBonus;
+        Assert.Equal(bonus, Assert.Single(Em.GetBuffer<RecentHappyCustomer>(state).AsNativeArray().ToArray()).TPBonus);
+        Assert.InRange(GameManager.Instance.GetGameState().TycoonPoints - points, bonus, bonus + 0.01f); // and a frame's daily points
+        var saleFame = Assert.Single(Em.GetBuffer<FameEntry>(state).AsNativeArray().ToArray(), f => f.Type == FameType.Sales);
+        Assert.Equal((Townsfolk, potion.Id), (saleFame.CustomerGroupId, saleFame.ItemId));
+        Assert.Equal(fame + GameManager.Config.fame.potionSaleFameBonus / 100f, TownsfolkFame(), 3);
+
+        // on the way out the buyer drinks the potion (its recipe's drink animation), leaving once, then walks off
+        var drinks = Em.CreateEntityQuery(typeof(CustomerTaskDrinkPotion));
+        StartedGame.Frames(2);
+        var drink = Assert.Single(drinks.ToComponentDataArray<CustomerTaskDrinkPotion>(Allocator.Temp).ToArray());
+        Assert.Equal((potion.Id, CustomerTaskDrinkPotion.TaskState.Drink, "Drink"), (drink.ProductId, drink.State, drink.DrinkAnimation.ToString()));
+        Assert.Single(Records(), r => r.Type == CustomerRecord.EventType.Exit && (r.Mood & Customer.Mood.MadeAPurchase) != 0);
+        StartedGame.FramesUntil(() => drinks.CalculateEntityCount() == 0, 600);
 
         // the first sale started Vigor's launch marketing: its Lua start script's result reported
         var launch = Em.CreateEntityQuery(typeof(LaunchMarketing), typeof(MarketingCampaign)).ToEntityArray(Allocator.Temp).ToArray()

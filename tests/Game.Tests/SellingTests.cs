@@ -25,11 +25,20 @@ public class SellingTests
         trigger.OnHover(true);
         StartedGame.FramesUntil(() => Object.FindObjectOfType<CabinetPanel>() != null, 120);
         var panel = Object.FindObjectOfType<CabinetPanel>();
+        ChooseAgain(panel, potionName);
+        return panel;
+    }
+
+    static void ChooseAgain(CabinetPanel panel, string potionName)
+    {
         panel.OnButtonClicked();
         var picker = Object.FindObjectOfType<CabinetPotionPicker>();
         picker.GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == potionName).button.onClick.Invoke();
-        return panel;
     }
+
+    static WorkOrderEntry[] Deliveries(Entity cabinet) =>
+        Em.GetBuffer<WorkOrderEntry>(GameManager.Singletons.GetEntity<WorkOrderList>()).AsNativeArray().ToArray()
+            .Where(o => o.Type == WorkOrder.OrderType.DeliverItems && o.TargetInventory == Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory).ToArray();
 
     static Entity LedgerEntity => Em.CreateEntityQuery(typeof(Ledger)).GetSingletonEntity();
 
@@ -60,9 +69,8 @@ public class SellingTests
         var stocked = Stocked(cabinet);
 
         // choosing the potion already stocked again changes nothing: no switch dialog (it would pause), the stock stays
-        panel.OnButtonClicked();
-        Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
-        Assert.False(World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().IsPaused);
+        ChooseAgain(panel, "Vigor");
+        Assert.False(GameManager.UIManager.confirmDialog.gameObject.activeSelf);
         Assert.Equal(stocked, Stocked(cabinet));
 
         // a customer takes one from the cabinet and pays at the register that Sue operates: credits once more, the sale booked
@@ -118,5 +126,30 @@ public class SellingTests
             .Single(e => Em.GetComponentData<LaunchMarketing>(e).ProductId == potion.Id);
         Assert.Equal(MarketingCampaign.CampaignState.ActiveReported, Em.GetComponentData<MarketingCampaign>(launch).State);
         Assert.NotNull(Object.FindObjectOfType<MarketingReportIcon>());
+    }
+
+    // Switching the cabinet to another potion asks first, paused; confirmed, the deliveries of the first potion to it are cancelled.
+    [Fact]
+    public void SwitchingTheCabinetsPotionCancelsTheDeliveriesOfTheFirst()
+    {
+        StartedGame.NewGame();
+        var vigor = StorageTests.Designed("Vigor");
+        PixelCrushers.DialogueSystem.Lua.Run("LoadPotions(\"TutorialPotions\") MakePotions(\"Vigor\", 5) AddWorker(\"Bob\")"); // Tonic
+        var cabinet = Cabinet();
+        var panel = ChoosePotion(cabinet, "Vigor");
+        StartedGame.FramesUntil(() => Deliveries(cabinet).Any(), 300);
+
+        ChooseAgain(panel, "Tonic");
+        var dialog = GameManager.UIManager.confirmDialog;
+        Assert.True(dialog.gameObject.activeSelf);
+        Assert.Equal(Localize.GetText("UI/CabinetRestockWarning"), dialog.Details);
+        StartedGame.Frames(2);
+        Assert.True(GameManager.Singletons.Get<GameTime>().IsPaused);
+        dialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        Assert.False(GameManager.Singletons.Get<GameTime>().IsPaused);
+        var tonic = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).ToArray().Single(p => p.Name.ToString() == "Tonic");
+        Assert.Equal(tonic.Id, Em.GetBuffer<InventoryUnit>(Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory)[0].ItemId);
+        Assert.DoesNotContain(Deliveries(cabinet), o => o.Item.ItemId == vigor.Id);
     }
 }

@@ -89,6 +89,8 @@ public static class HouseScene
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
         for (int i = 0; i < 9; i++)
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
+        var priceSlots = root.GetComponentInChildren<PriceSlider>(true).GetComponent<Slider>(); // one whole step a filler
+        (priceSlots.maxValue, priceSlots.wholeNumbers) = (8, true);
         foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))
             (layout.rowPrefab, layout.bubblePrefab) = (Asset<GameObject>("UI/PotionAttributeRow"), Asset<GameObject>("UI/PotionAttributeBubble"));
         root.GetComponentInChildren<RoomManager>(true).roomBeingBuiltBackgroundSprite = "RoomBeingBuilt";

@@ -152,4 +152,32 @@ public class SellingTests
         Assert.Equal(tonic.Id, Em.GetBuffer<InventoryUnit>(Em.GetComponentData<Storage.StorageUnit>(cabinet).Inventory)[0].ItemId);
         Assert.DoesNotContain(Deliveries(cabinet), o => o.Item.ItemId == vigor.Id);
     }
+
+    // The price slider dragged while the potion is designed prices it (its price tag); a sale on it sells it a price point lower.
+    [Fact]
+    public void ThePriceSliderPricesThePotionAndASaleLowersIt()
+    {
+        StartedGame.NewGame();
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        AlchemyTests.Drop(view, "Mandrake");
+        AlchemyTests.Drop(view, "Toadstool");
+        view.OnFinishRecipe();
+        var product = view.productView;
+        var points = GameManager.Config.scenario.potionPricePoints;
+        product.priceSlider.GetComponent<UnityEngine.UI.Slider>().value = 7; // dragged to the premium slots
+        Assert.Equal($"Sell price: {points[7]}¢", product.sellPriceLabel.text);
+        product.potionNameInput.text = "Vigor";
+        product.OnFinishButton();
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+        var potion = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Allocator.Temp).Single();
+        var tag = Em.GetComponentData<Shop.PriceTag>(potion);
+        Assert.Equal((points[7], 7), (tag.Price, tag.PricePoint));
+        Assert.Equal((points[7], PriceSegment.Premium), (Potion.GetPrice(potion), Em.GetComponentData<Potion>(potion).PriceRange));
+
+        PixelCrushers.DialogueSystem.Lua.Run($"AddPotionTrendModifier(\"{Em.GetComponentData<Potion>(potion).Id}\", \"Price_Sale\", 1)");
+        Assert.Equal(points[6], Potion.GetPrice(potion));
+    }
 }

@@ -180,4 +180,19 @@ public class SellingTests
         PixelCrushers.DialogueSystem.Lua.Run($"AddPotionTrendModifier(\"{Em.GetComponentData<Potion>(potion).Id}\", \"Price_Sale\", 1)");
         Assert.Equal(points[6], Potion.GetPrice(potion));
     }
+
+    // A sales booth built in the shop: a customer steps up to it, the sales worker operating it talks to them, they move on.
+    [Fact]
+    public void ACustomerStepsUpToTheSalesBoothItsSalesWorkerOperates()
+    {
+        StartedGame.NewGame();
+        PixelCrushers.DialogueSystem.Lua.Run("StartBuild() BuildContent(\"SalesBooth\", 1, 0) EndBuild() AddWorker(\"Sue\", \"Worker Ash\", {1, 1, 5, 1, 1, 1})");
+        StartedGame.Frames(3);
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // the Lua build leaves the game paused
+        var booth = Em.CreateEntityQuery(typeof(SalesBooth)).GetSingletonEntity();
+        StartedGame.FramesUntil(() => Em.GetComponentData<SalesBooth>(booth).NumCustomers > 0, 3000);
+        Assert.Equal("Sue", Em.GetComponentData<NPC.State>(Em.GetComponentData<Equipment.HasOperator>(booth).Worker).Name.ToString());
+        var customer = Em.GetBuffer<SalesBooth.Reserved>(booth).AsNativeArray().ToArray().First(r => r.CustomerReady).Customer;
+        StartedGame.FramesUntil(() => Em.GetBuffer<SalesBooth.Reserved>(booth).AsNativeArray().ToArray().All(r => r.Customer != customer), 2000);
+    }
 }

@@ -114,4 +114,38 @@ public class MarketingTests
         Assert.StartsWith("Error in marketing script Posters_Cleanup", Assert.Single(errors));
         Assert.Equal(MarketingCampaign.CampaignState.Cooldown, Campaign().State); // the action cools down all the same
     }
+
+    // A potion loaded again and priced into another segment is relaunched: the Relaunch strategy is offered and chosen, and
+    // its launch waits for its first sale.
+    [Fact]
+    public void APotionPricedIntoAnotherSegmentIsRelaunched()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddTycoonPoints(10)");
+        var slider = GameManager.UIManager.alchemyView.productView.priceSlider.GetComponent<UnityEngine.UI.Slider>();
+        var slot = slider.value;
+        slider.value = 0; // designed at a Bulk price
+        var vigor = StorageTests.Designed("Vigor");
+        StartedGame.Frames(30);
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.LoadPotion(vigor.Id);
+        view.OnFinishRecipe();
+        var product = view.productView;
+        slider.value = 7; // then priced into Premium
+        var relaunch = Database.GetItem<Database.LaunchMarketingStrategy>("Relaunch");
+        product.marketingPanel.strategyList.GetElement(relaunch.Id).OnButtonClick(); // offered now that the segment changes
+        product.OnFinishButton();
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+
+        var potion = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).ToArray().Single();
+        Assert.Equal((PriceSegment.Premium, Potion.UpdateType.Relaunch), (potion.PriceRange, potion.ProductUpdateType));
+        var launch = Em.CreateEntityQuery(typeof(LaunchMarketing), typeof(MarketingCampaign)).ToEntityArray(Allocator.Temp).ToArray()
+            .Single(e => Em.GetComponentData<LaunchMarketing>(e).StrategyId == relaunch.Id);
+        Assert.Equal(vigor.Id, Em.GetComponentData<LaunchMarketing>(launch).ProductId);
+        Assert.Equal(MarketingCampaign.CampaignState.None, Em.GetComponentData<MarketingCampaign>(launch).State);
+        slider.value = slot; // the next game's potions are designed at the slot the others are
+    }
 }

@@ -166,7 +166,9 @@ public class SellingTests
         view.OnFinishRecipe();
         var product = view.productView;
         var points = GameManager.Config.scenario.potionPricePoints;
-        product.priceSlider.GetComponent<UnityEngine.UI.Slider>().value = 7; // dragged to the premium slots
+        var slider = product.priceSlider.GetComponent<UnityEngine.UI.Slider>();
+        var slot = slider.value;
+        slider.value = 7; // dragged to the premium slots
         Assert.Equal($"Sell price: {points[7]}¢", product.sellPriceLabel.text);
         product.potionNameInput.text = "Vigor";
         product.OnFinishButton();
@@ -179,6 +181,7 @@ public class SellingTests
 
         PixelCrushers.DialogueSystem.Lua.Run($"AddPotionTrendModifier(\"{Em.GetComponentData<Potion>(potion).Id}\", \"Price_Sale\", 1)");
         Assert.Equal(points[6], Potion.GetPrice(potion));
+        slider.value = slot; // the next game's potions are designed at the slot the others are
     }
 
     // A sales booth built in the shop: a customer steps up to it, the sales worker operating it talks to them, they move on.

@@ -92,6 +92,25 @@ public class MarketingTests
         Assert.Empty(Campaigns());
     }
 
+    // An action for one department asks which in its popup first; the campaign's Lua start script gets the chosen one.
+    [Fact]
+    public void AnActionForADepartmentAsksWhichAndTargetsIt()
+    {
+        StartedGame.NewGame();
+        var (desk, actions) = OpenActions();
+        Choose(actions, "Demonstration");
+        Assert.Equal(System.Guid.Empty, Em.GetComponentData<MultiPhaseEquipment>(desk).ItemId); // not before a department is chosen
+        var popup = Object.FindObjectOfType<ChooseDepartmentPopup>();
+        popup.OnButtonClicked(2); // the third department
+        popup.OnAcceptButton();
+        Assert.Equal(PotionCategory.Sorcery, Em.GetComponentData<MarketingDesk>(desk).TargetCategory);
+
+        var campaign = Reported();
+        Assert.Equal(PotionCategory.Sorcery, campaign.TargetedCategory);
+        var modifiers = Em.GetBuffer<ProductAttributeModifier>(GameManager.Singletons.GetEntity<ProductModifiers>()).AsNativeArray().ToArray();
+        Assert.Contains(modifiers, m => m.Category == PotionCategory.Sorcery && m.Attribute.Tag == PotionTag.Trend_Noticed);
+    }
+
     [Fact]
     public void AFailingMarketingScriptIsCaughtAndLogged()
     {

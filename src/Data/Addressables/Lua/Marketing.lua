@@ -27,3 +27,14 @@ end
 function Posters_Cleanup(data)
     RemoveCustomerModifier(data.ModifierId)
 end
+
+-- Demonstration (a marketing desk's action for one department): the town notices the department's potions while it runs.
+function Demonstration_Start(params)
+    local id = AddPotionTrendModifier(params.PotionCategory, "Trend_Noticed", 1)
+    return { Result = params.Result, Duration = 2, ModifierId = id, Worker = params.Worker,
+             ResultDetails = "{Worker} showed the town what the shop brews." }
+end
+
+function Demonstration_Cleanup(data)
+    RemovePotionTrendModifier(data.ModifierId)
+end

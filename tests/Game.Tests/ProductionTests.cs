@@ -34,6 +34,37 @@ public class ProductionTests
         panel.Hide();
     }
 
+    [Fact]
+    public void ACauldronBrewsTheScheduledPotionAndTheBottlerCratesItIntoStorage()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Tonic");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0}) StartBuild() BuildContent(\"Bottler\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var potionEntity = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity();
+        var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
+
+        var panel = Open(cauldron);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, potionEntity); // a cooker's order goes through its schematic
+        Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+        panel.Hide();
+        Assert.Equal(potionEntity, manager.GetBuffer<ProductionOrder>(cauldron)[0].Product);
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => StorageTests.InStorage(potion.Id) > 0, 900); // brewed, bottled and carried back
+        Assert.Equal(0, StorageTests.InStorage(Database.GetItem<Database.Ingredient>("Mandrake").Id));
+        var ledger = manager.CreateEntityQuery(typeof(Ledger)).GetSingletonEntity();
+        Assert.Contains(manager.GetBuffer<Ledger.Transaction>(ledger).AsNativeArray().ToArray(), t => t.Type == Ledger.TransactionType.Production && t.Credits < 0); // the bottle's cost
+        timePanel.OnNormalSpeedButton();
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

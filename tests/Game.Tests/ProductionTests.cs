@@ -65,6 +65,33 @@ public class ProductionTests
         timePanel.OnNormalSpeedButton();
     }
 
+    [Fact]
+    public void AStorageTargetSetInItsDialogThatStorageHoldsBlocksTheBottler()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Tonic");
+        Lua.Run("BuildContent(\"Bottler\", 12, -6) MakePotions(\"Tonic\", 1)");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var bottler = manager.CreateEntityQuery(typeof(Equipment.Bottler)).GetSingletonEntity();
+        var panel = Open(bottler);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity());
+
+        ((ProductionListElement)selection.GetElement(0).Element).storageTargetButton.button.onClick.Invoke();
+        var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<StorageTargetDialog>();
+        Assert.Equal(GameManager.Config.economy.defaultPotionStorageTarget.ToString(), dialog.number.text);
+        while (dialog.number.text != "1")
+            dialog.OnDecreaseButton();
+        dialog.OnAcceptButton();
+        var crate = InventoryUnit.MakeItem(potion.Id, 1, InventoryItemType.Potion);
+        crate.IsCrate = true;
+        Assert.Equal(1, StorageTarget.GetTarget(crate));
+        panel.Hide();
+        StartedGame.FramesUntil(() => manager.GetComponentData<Equipment.ProductionStatus>(bottler).State == Equipment.ProductionState.StorageBlocked, 60);
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

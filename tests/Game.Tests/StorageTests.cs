@@ -48,6 +48,29 @@ public class StorageTests
         Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(receiver)[0].ItemId);
     }
 
+    [Fact]
+    public void AnIngredientGroupDeniedInAPalletsFilterIsMovedToAnotherPallet()
+    {
+        StartedGame.NewGame();
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) StartBuild() BuildContent(\"StoragePallet\", -2, -6) EndBuild()");
+        StartedGame.Frames(5);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var pallets = manager.CreateEntityQuery(typeof(Storage.StorageUnit), typeof(Storage.Pallet)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
+        DynamicBuffer<InventoryUnit> Units(Entity pallet) => manager.GetBuffer<InventoryUnit>(manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory);
+        var first = pallets.Single(p => Units(p).Length == 1);
+        var other = pallets.Single(p => p != first);
+
+        var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(first).SpawnIndex).gameObject;
+        view.GetComponent<MonoPrefabPopupTrigger>().OnClick(); // the pallet clicked
+        var panel = UnityEngine.Object.FindObjectOfType<InventoryFilterPanel>();
+        var herbs = Database.GetIngredientGroup(Database.GetItem<Database.Ingredient>("Mandrake").Id);
+        panel.contentLayout.GetComponentsInChildren<InventoryFilterElement>()
+            .Single(e => e.Data.group.id == herbs && e.Data.group.groupType == InventoryFilterGroupType.raw).OnSelectionButtonClick(false);
+        StartedGame.FramesUntil(() => Units(first).Length == 0, 60); // the mover's round comes every 30 frames
+        Assert.Equal(Database.GetItem<Database.Ingredient>("Mandrake").Id, Units(other)[0].ItemId);
+        panel.Hide();
+    }
+
     // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality), named and confirmed.
     internal static Potion Designed(string name)
     {

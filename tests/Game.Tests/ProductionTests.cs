@@ -92,6 +92,38 @@ public class ProductionTests
         StartedGame.FramesUntil(() => manager.GetComponentData<Equipment.ProductionStatus>(bottler).State == Equipment.ProductionState.StorageBlocked, 60);
     }
 
+    [Fact]
+    public void AHubsDeliveryBotCarriesTheGrindersIngredientIn()
+    {
+        StartedGame.NewGame();
+        // Gus only operates machines: he has no Greasing to carry
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var bot = manager.CreateEntityQuery(typeof(DeliveryBot)).GetSingletonEntity(); // made by the hub
+        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
+        panel.Hide();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(manager.GetComponentData<NPC.State>(bot).Inventory).Length > 0, 120);
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 300);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId);
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        timePanel.OnNormalSpeedButton();
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

@@ -52,6 +52,34 @@ public class WholesaleTests
         panel.Hide();
     }
 
+    [Fact]
+    public void AtSixTheOffersRefreshAndADailyBatchThatStorageCannotHoldIsAnnounced()
+    {
+        StartedGame.NewGame();
+        var panel = OpenAndOrder(1);
+        var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>();
+        dialog.OnBarrelsUpdated(2);
+        dialog.OnConfirmButton(); // a batch: daily for a week
+        StartedGame.Frames(5);
+        OpenAndOrder(0);
+        dialog = GameManager.UIManager.modalDialogCanvas.GetComponentsInChildren<WholesaleOrderDialog>().Last();
+        dialog.OnDailyToggle(false); // once: it takes the barrels from the offer
+        dialog.OnBarrelsUpdated(4);
+        dialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var offers = manager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<Wholesales.AvailableContracts>());
+        var offered = offers[0].Unit.ItemId;
+        Assert.Equal(0, offers[0].Amount);
+        panel.Hide();
+
+        BankLoanTests.SkipToHour(6);
+        StartedGame.FramesUntil(() => BankLoanTests.Notified("Notification/DeliveryNoSpace"), 60); // the pallet is full
+        offers = manager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<Wholesales.AvailableContracts>());
+        Assert.Equal(Database.GetItem<Database.Ingredient>(offered).MaxDailyWholesalesAmount, offers[Wholesales.FindIndex(offers, offered)].Amount);
+        Assert.Equal(5, manager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0].NumDeliveriesRemaining);
+    }
+
     static WholesalePanel OpenAndOrder(int element)
     {
         var panel = GameManager.UIManager.wholesalePanel;

@@ -96,6 +96,7 @@ public static class HouseScene
             ((GameObject)owner.GetField(field).GetValue(root.GetComponentInChildren(owner, true))).AddComponent(type);
         Add(root.GetComponentInChildren<RoomContentsBuilder>(true).previewPrefab, "Overlay", typeof(SpriteRenderer)); // the content preview's overlay
         root.GetComponentInChildren<ConstructionStatusPanel>(true).elementPrefab = new AssetReference("UI/ConstructionStatusElement");
+        root.GetComponentInChildren<AlchemyView>(true).recipeCollectionPrefab = new AssetReference("UI/AlchemyRecipeCollectionPanel");
         root.GetComponentInChildren<WorkerPromotionPanel>(true).skillPrefab = Asset<GameObject>("UI/WorkerPromotionSkill");
         var assignment = root.GetComponentInChildren<WorkerAssignmentManager>(true);
         (assignment.tooltipPrefab, assignment.panelPrefab) = (new AssetReference("UI/WorkerAssignmentTooltip"), new AssetReference("UI/WorkerAssignmentPanel"));

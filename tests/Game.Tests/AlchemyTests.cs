@@ -66,6 +66,29 @@ public class AlchemyTests
         Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost - GameManager.Config.alchemy.productUpdateTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
     }
 
+    [Fact]
+    public void ARecipePickedInTheCollectionFillsTheCauldronWithIngredientsInStock()
+    {
+        StartedGame.NewGame();
+        PixelCrushers.DialogueSystem.Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1)");
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.OnRecipeCollectionButton();
+        var panel = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<AlchemyRecipeCollectionPanel>();
+        var vitality = Database.GetItem<Database.PotionRecipe>("PotionOfVitality");
+        var element = panel.layout.GetComponentsInChildren<AlchemyRecipeCollectionElement>().Single(e => e.recipeName.text.Contains(vitality.LocalizedName));
+        Assert.True(element.button.interactable); // its effect and element are in stock
+        element.button.onClick.Invoke(); // AutoAlchemist finds the ingredients
+        StartedGame.Frames(2);
+
+        Assert.Equal(vitality.Id, view.Cauldron.Recipe.RecipeId);
+        Assert.Equal(2, view.Cauldron.Recipe.Ingredients.Count());
+        Assert.All(view.Cauldron.Recipe.Ingredients, i => Assert.Contains(i.ItemId, new[] { Named("Mandrake").Id, Named("Toadstool").Id }));
+        Assert.Null(GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<AlchemyRecipeCollectionPanel>());
+        view.Hide();
+    }
+
     static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
 
     [Fact]

@@ -87,6 +87,8 @@ public static class HouseScene
         wholesale.elementPrefab.GetComponent<WholesaleListElement>().priceTierIcons = new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }; // a price tier's
 
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
+        var priceSlider = root.GetComponentInChildren<ProductCreationView>(true).priceSlider.GetComponent<Slider>();
+        (priceSlider.maxValue, priceSlider.wholeNumbers) = (5, true); // a slot for each of the configuration's price points
         for (int i = 0; i < 9; i++)
             Add(root.GetComponentInChildren<PriceSlider>(true).fillerLayout.gameObject, "Filler" + i, typeof(RectTransform), typeof(Image));
         foreach (var layout in root.GetComponentsInChildren<PotionAttributeLayout>(true))

@@ -89,6 +89,34 @@ public class AlchemyTests
         view.Hide();
     }
 
+    [Fact]
+    public void APotionUpdatedAtAnotherPriceSegmentIsRelaunchedForItsCratesInStock()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Vigor");
+        PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 6)"); // as many as the pallet holds
+        StartedGame.Frames(2);
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.LoadPotion(potion.Id);
+        view.OnFinishRecipe();
+        var product = view.productView;
+        product.priceSlider.GetComponent<UnityEngine.UI.Slider>().value = 3; // from Bulk to Regular
+        var points = GameManager.Instance.GetGameState().GetTycoonPoints();
+        product.OnFinishButton();
+        var cost = Utils.RoundToInt(GameManager.Config.alchemy.productRelaunchTPCostPerCrate * 6);
+        Assert.Equal(Localize.FormatText("UI/ProductCreation/Confirm/RelaunchProduct", GameManager.Config.alchemy.productRelaunchTPCostPerCrate, cost), product.confirmDialog.Details);
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var relaunched = manager.GetComponentData<Potion>(Inventory.Database.GetUnit(potion.Id).entity);
+        Assert.Equal(PriceSegment.Regular, relaunched.PriceRange);
+        Assert.Equal(Potion.UpdateType.Relaunch, relaunched.ProductUpdateType);
+        Assert.Equal(points - cost, GameManager.Instance.GetGameState().GetTycoonPoints());
+    }
+
     static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
 
     [Fact]

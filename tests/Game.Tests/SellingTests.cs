@@ -9,7 +9,7 @@ public class SellingTests
 {
     static EntityManager Em => World.DefaultGameObjectInjectionWorld.EntityManager;
 
-    static Entity Cabinet() => Em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Allocator.Temp).ToArray()
+    internal static Entity Cabinet() => Em.CreateEntityQuery(typeof(RoomContent), typeof(EntityPrefab)).ToEntityArray(Allocator.Temp).ToArray()
         .Single(e => Em.GetComponentData<EntityPrefab>(e).PrefabName.ToString() == "ShopCabinet");
 
     static int Stocked(Entity cabinet)
@@ -19,7 +19,7 @@ public class SellingTests
     }
 
     // The cabinet hovered shows its panel; its select button opens the potion picker, whose element is clicked.
-    static CabinetPanel ChoosePotion(Entity cabinet, string potionName)
+    internal static CabinetPanel ChoosePotion(Entity cabinet, string potionName)
     {
         var trigger = Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cabinet);
         trigger.OnHover(true);

@@ -71,6 +71,29 @@ public class StorageTests
         panel.Hide();
     }
 
+    [Fact]
+    public void AStockpiledPotionIsNoLongerCarriedToTheShop()
+    {
+        StartedGame.NewGame();
+        var potion = Designed("Vigor");
+        Lua.Run("MakePotions(\"Vigor\", 1)");
+        var cabinet = SellingTests.Cabinet();
+        SellingTests.ChoosePotion(cabinet, "Vigor").Hide();
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var shelf = manager.GetComponentData<Storage.StorageUnit>(cabinet).Inventory;
+        bool Restocking() => manager.GetBuffer<WorkOrderEntry>(GameManager.Singletons.GetEntity<WorkOrderList>()).AsNativeArray().ToArray()
+            .Any(o => o.Type == WorkOrder.OrderType.DeliverItems && o.Item.ItemId == potion.Id && o.TargetInventory == shelf);
+        StartedGame.FramesUntil(Restocking, 120); // no worker takes it up
+
+        GameManager.Input.Actions.MainView.LedgerProducts.Perform();
+        StartedGame.Frames(2);
+        var page = GameManager.UIManager.ledgerPanel.productsPanel;
+        page.ElementManager.contentLayout.GetComponentsInChildren<LedgerProductsElement>().Single(e => e.title.text == "Vigor").OnStockpileButton(true);
+        StartedGame.Frames(60);
+        Assert.False(Restocking());
+        GameManager.UIManager.OnLedgerButton();
+    }
+
     // A potion designed as its player does (Mandrake and Toadstool: a Potion of Vitality), named and confirmed.
     internal static Potion Designed(string name)
     {

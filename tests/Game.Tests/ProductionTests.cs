@@ -124,6 +124,31 @@ public class ProductionTests
         timePanel.OnNormalSpeedButton();
     }
 
+    [Fact]
+    public void ALoadingPalletBesideTheGrinderFeedsItsOrderWithNoWorker()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var pallet = manager.CreateEntityQuery(typeof(LoadingPallet)).GetSingletonEntity();
+        var grinder = manager.GetBuffer<ConnectedMachine>(pallet)[0].Machine; // the machine beside it
+        var mandrake = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0));
+        var held = manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory;
+        Inventory.AddItems(manager, held, mandrake, 1); // what a worker's delivery does
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, mandrake);
+        panel.Hide();
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // time runs again after the building
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 30);
+        Assert.Equal(mandrake.ItemId, manager.GetBuffer<InventoryUnit>(input)[0].ItemId);
+        Assert.Equal(0, manager.GetBuffer<InventoryUnit>(held).Length);
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

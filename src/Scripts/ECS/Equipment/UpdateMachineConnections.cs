@@ -26,7 +26,6 @@ public class UpdateMachineConnections : SystemBase
 
         //Connect the different machines together
         Entities.WithName("update_machine_connections")
-            .WithAll<HasMachineConnections>()
             .WithChangeFilter<RoomContentsChanged>()
             .ForEach((
                 Entity roomEntity,

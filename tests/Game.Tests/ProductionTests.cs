@@ -149,6 +149,47 @@ public class ProductionTests
         Assert.Equal(0, manager.GetBuffer<InventoryUnit>(held).Length);
     }
 
+    [Fact]
+    public void AGrinderWhoseOutputSlotsAreFullIsOutputBlocked()
+    {
+        StartedGame.NewGame();
+        // Gus operates machines and carries nothing; the loading pallet feeds the grinder but takes no processed herbs from it
+        Lua.Run("AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var pallet = manager.CreateEntityQuery(typeof(LoadingPallet)).GetSingletonEntity();
+        var grinder = manager.GetBuffer<ConnectedMachine>(pallet)[0].Machine;
+        var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(pallet).SpawnIndex).gameObject;
+        view.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        var herbs = Database.GetIngredientGroup(Database.GetItem<Database.Ingredient>("Mandrake").Id);
+        var filter = Object.FindObjectOfType<InventoryFilterPanel>();
+        filter.contentLayout.GetComponentsInChildren<InventoryFilterElement>()
+            .Single(e => e.Data.group.id == herbs && e.Data.group.groupType == InventoryFilterGroupType.processed).OnSelectionButtonClick(false);
+        filter.Hide();
+
+        var mandrake = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0));
+        Inventory.AddItems(manager, manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory, mandrake, 1);
+        var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
+        var sage = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Sage").Id, new[] { IngredientProcessResult.SplitLeft });
+        for (int i = 0; i < manager.GetComponentData<Inventory.InventoryHolder>(output).MaxSlots; i++)
+            Inventory.AddItems(manager, output, sage, 1);
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, mandrake);
+        panel.Hide();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => manager.HasComponent<Equipment.OutputBlocked>(grinder), 900);
+        Assert.True(manager.GetComponentData<Equipment.OutputBlocked>(grinder).PendingResult.Processes.IsSet((int)IngredientProcessResult.SplitTop));
+        timePanel.OnNormalSpeedButton();
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

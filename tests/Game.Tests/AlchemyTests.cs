@@ -94,7 +94,7 @@ public class AlchemyTests
     {
         StartedGame.NewGame();
         var potion = StorageTests.Designed("Vigor");
-        PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 6)"); // as many as the pallet holds
+        PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 5)"); // a full warehouse would start the storage tutorial (TM_12A)
         StartedGame.Frames(2);
         var view = GameManager.UIManager.alchemyView;
         GameManager.UIManager.OnAlchemyButton();
@@ -105,7 +105,7 @@ public class AlchemyTests
         product.priceSlider.GetComponent<UnityEngine.UI.Slider>().value = 3; // from Bulk to Regular
         var points = GameManager.Instance.GetGameState().GetTycoonPoints();
         product.OnFinishButton();
-        var cost = Utils.RoundToInt(GameManager.Config.alchemy.productRelaunchTPCostPerCrate * 6);
+        var cost = Utils.RoundToInt(GameManager.Config.alchemy.productRelaunchTPCostPerCrate * 5);
         Assert.Equal(Localize.FormatText("UI/ProductCreation/Confirm/RelaunchProduct", GameManager.Config.alchemy.productRelaunchTPCostPerCrate, cost), product.confirmDialog.Details);
         product.confirmDialog.OnConfirmButton();
         StartedGame.Frames(2);

@@ -66,6 +66,57 @@ public class AlchemyTests
         Assert.Equal(points - GameManager.Config.alchemy.finalizeProductTPCost - GameManager.Config.alchemy.productUpdateTPCost, GameManager.Instance.GetGameState().GetTycoonPoints());
     }
 
+    [Fact]
+    public void ARecipePickedInTheCollectionFillsTheCauldronWithIngredientsInStock()
+    {
+        StartedGame.NewGame();
+        PixelCrushers.DialogueSystem.Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1)");
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.OnRecipeCollectionButton();
+        var panel = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<AlchemyRecipeCollectionPanel>();
+        var vitality = Database.GetItem<Database.PotionRecipe>("PotionOfVitality");
+        var element = panel.layout.GetComponentsInChildren<AlchemyRecipeCollectionElement>().Single(e => e.recipeName.text.Contains(vitality.LocalizedName));
+        Assert.True(element.button.interactable); // its effect and element are in stock
+        element.button.onClick.Invoke(); // AutoAlchemist finds the ingredients
+        StartedGame.Frames(2);
+
+        Assert.Equal(vitality.Id, view.Cauldron.Recipe.RecipeId);
+        Assert.Equal(2, view.Cauldron.Recipe.Ingredients.Count());
+        Assert.All(view.Cauldron.Recipe.Ingredients, i => Assert.Contains(i.ItemId, new[] { Named("Mandrake").Id, Named("Toadstool").Id }));
+        Assert.Null(GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<AlchemyRecipeCollectionPanel>());
+        view.Hide();
+    }
+
+    [Fact]
+    public void APotionUpdatedAtAnotherPriceSegmentIsRelaunchedForItsCratesInStock()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Vigor");
+        PixelCrushers.DialogueSystem.Lua.Run("MakePotions(\"Vigor\", 5)"); // a full warehouse would start the storage tutorial (TM_12A)
+        StartedGame.Frames(2);
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        view.LoadPotion(potion.Id);
+        view.OnFinishRecipe();
+        var product = view.productView;
+        product.priceSlider.GetComponent<UnityEngine.UI.Slider>().value = 3; // from Bulk to Regular
+        var points = GameManager.Instance.GetGameState().GetTycoonPoints();
+        product.OnFinishButton();
+        var cost = Utils.RoundToInt(GameManager.Config.alchemy.productRelaunchTPCostPerCrate * 5);
+        Assert.Equal(Localize.FormatText("UI/ProductCreation/Confirm/RelaunchProduct", GameManager.Config.alchemy.productRelaunchTPCostPerCrate, cost), product.confirmDialog.Details);
+        product.confirmDialog.OnConfirmButton();
+        StartedGame.Frames(2);
+
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var relaunched = manager.GetComponentData<Potion>(Inventory.Database.GetUnit(potion.Id).entity);
+        Assert.Equal(PriceSegment.Regular, relaunched.PriceRange);
+        Assert.Equal(Potion.UpdateType.Relaunch, relaunched.ProductUpdateType);
+        Assert.Equal(points - cost, GameManager.Instance.GetGameState().GetTycoonPoints());
+    }
+
     static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
 
     [Fact]

@@ -34,6 +34,162 @@ public class ProductionTests
         panel.Hide();
     }
 
+    [Fact]
+    public void ACauldronBrewsTheScheduledPotionAndTheBottlerCratesItIntoStorage()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Tonic");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0}) StartBuild() BuildContent(\"Bottler\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var potionEntity = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity();
+        var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
+
+        var panel = Open(cauldron);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, potionEntity); // a cooker's order goes through its schematic
+        Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+        panel.Hide();
+        Assert.Equal(potionEntity, manager.GetBuffer<ProductionOrder>(cauldron)[0].Product);
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => StorageTests.InStorage(potion.Id) > 0, 900); // brewed, bottled and carried back
+        Assert.Equal(0, StorageTests.InStorage(Database.GetItem<Database.Ingredient>("Mandrake").Id));
+        var ledger = manager.CreateEntityQuery(typeof(Ledger)).GetSingletonEntity();
+        Assert.Contains(manager.GetBuffer<Ledger.Transaction>(ledger).AsNativeArray().ToArray(), t => t.Type == Ledger.TransactionType.Production && t.Credits < 0); // the bottle's cost
+        timePanel.OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void AStorageTargetSetInItsDialogThatStorageHoldsBlocksTheBottler()
+    {
+        StartedGame.NewGame();
+        var potion = StorageTests.Designed("Tonic");
+        Lua.Run("BuildContent(\"Bottler\", 12, -6) MakePotions(\"Tonic\", 1)");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var bottler = manager.CreateEntityQuery(typeof(Equipment.Bottler)).GetSingletonEntity();
+        var panel = Open(bottler);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity());
+
+        ((ProductionListElement)selection.GetElement(0).Element).storageTargetButton.button.onClick.Invoke();
+        var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<StorageTargetDialog>();
+        Assert.Equal(GameManager.Config.economy.defaultPotionStorageTarget.ToString(), dialog.number.text);
+        while (dialog.number.text != "1")
+            dialog.OnDecreaseButton();
+        dialog.OnAcceptButton();
+        var crate = InventoryUnit.MakeItem(potion.Id, 1, InventoryItemType.Potion);
+        crate.IsCrate = true;
+        Assert.Equal(1, StorageTarget.GetTarget(crate));
+        panel.Hide();
+        StartedGame.FramesUntil(() => manager.GetComponentData<Equipment.ProductionStatus>(bottler).State == Equipment.ProductionState.StorageBlocked, 60);
+    }
+
+    [Fact]
+    public void AHubsDeliveryBotCarriesTheGrindersIngredientIn()
+    {
+        StartedGame.NewGame();
+        // Gus only operates machines: he has no Greasing to carry
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var bot = manager.CreateEntityQuery(typeof(DeliveryBot)).GetSingletonEntity(); // made by the hub
+        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
+        panel.Hide();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(manager.GetComponentData<NPC.State>(bot).Inventory).Length > 0, 120);
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 300);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId);
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        timePanel.OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void ALoadingPalletBesideTheGrinderFeedsItsOrderWithNoWorker()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var pallet = manager.CreateEntityQuery(typeof(LoadingPallet)).GetSingletonEntity();
+        var grinder = manager.GetBuffer<ConnectedMachine>(pallet)[0].Machine; // the machine beside it
+        var mandrake = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0));
+        var held = manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory;
+        Inventory.AddItems(manager, held, mandrake, 1); // what a worker's delivery does
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, mandrake);
+        panel.Hide();
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // time runs again after the building
+        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 30);
+        Assert.Equal(mandrake.ItemId, manager.GetBuffer<InventoryUnit>(input)[0].ItemId);
+        Assert.Equal(0, manager.GetBuffer<InventoryUnit>(held).Length);
+    }
+
+    [Fact]
+    public void AGrinderWhoseOutputSlotsAreFullIsOutputBlocked()
+    {
+        StartedGame.NewGame();
+        // Gus operates machines and carries nothing; the loading pallet feeds the grinder but takes no processed herbs from it
+        Lua.Run("AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var pallet = manager.CreateEntityQuery(typeof(LoadingPallet)).GetSingletonEntity();
+        var grinder = manager.GetBuffer<ConnectedMachine>(pallet)[0].Machine;
+        var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(pallet).SpawnIndex).gameObject;
+        view.GetComponent<MonoPrefabPopupTrigger>().OnClick();
+        var herbs = Database.GetIngredientGroup(Database.GetItem<Database.Ingredient>("Mandrake").Id);
+        var filter = Object.FindObjectOfType<InventoryFilterPanel>();
+        filter.contentLayout.GetComponentsInChildren<InventoryFilterElement>()
+            .Single(e => e.Data.group.id == herbs && e.Data.group.groupType == InventoryFilterGroupType.processed).OnSelectionButtonClick(false);
+        filter.Hide();
+
+        var mandrake = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0));
+        Inventory.AddItems(manager, manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory, mandrake, 1);
+        var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
+        var sage = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Sage").Id, new[] { IngredientProcessResult.SplitLeft });
+        for (int i = 0; i < manager.GetComponentData<Inventory.InventoryHolder>(output).MaxSlots; i++)
+            Inventory.AddItems(manager, output, sage, 1);
+
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, mandrake);
+        panel.Hide();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.FramesUntil(() => manager.HasComponent<Equipment.OutputBlocked>(grinder), 900);
+        Assert.True(manager.GetComponentData<Equipment.OutputBlocked>(grinder).PendingResult.Processes.IsSet((int)IngredientProcessResult.SplitTop));
+        timePanel.OnNormalSpeedButton();
+    }
+
     static ProductionPanel Open(Entity machine)
     {
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

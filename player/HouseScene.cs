@@ -131,6 +131,7 @@ public static class HouseScene
             root.GetComponentInChildren(type, true).gameObject.SetActive(false);
         foreach (var popup in root.GetComponentsInChildren<WorkerPopupPanel>(true))
             popup.gameObject.SetActive(false); // a worker's popup is shown when a worker is clicked; hidden, it hides nothing each frame
+        root.GetComponentInChildren<TutorialManager>(true).tutorialList.SetActive(false); // the module list, opened by ToggleList
         return root;
     }
 

@@ -37,4 +37,18 @@ public class BeginnersTutorialTests
         GameManager.UIManager.ledgerPanel.Hide();
         GameManager.Tutorial.StopTutorial();
     }
+
+    [Fact]
+    public void AFullWarehouseOffersTheStorageModuleEvenWithTheTutorialDeclined()
+    {
+        StartedGame.NewGame();
+        var tutorial = GameManager.Tutorial;
+        PixelCrushers.DialogueSystem.Lua.Run("for _, name in ipairs({\"Mandrake\", \"Toadstool\", \"Sage\", \"Puffball\"}) do MakeIngredients(name, \"\", 1000) end");
+        StartedGame.FramesUntil(() => tutorial.dialoguePanel.activeSelf, 120); // the inactive checks come every half second
+        Assert.Equal("Your warehouse is full. Shall I show you how to make room?", tutorial.dialoguePanelText.text);
+
+        tutorial.OnDialogue(0);
+        StartedGame.FramesUntil(() => Bark == "TB_12B.1", 300);
+        tutorial.StopTutorial();
+    }
 }

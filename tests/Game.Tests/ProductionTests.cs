@@ -173,6 +173,7 @@ public class ProductionTests
         var sage = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Sage").Id, new[] { IngredientProcessResult.SplitLeft });
         for (int i = 0; i < manager.GetComponentData<Inventory.InventoryHolder>(output).MaxSlots; i++)
             Inventory.AddItems(manager, output, sage, 1);
+        Lua.Run("MakeIngredients(\"Toadstool\", \"\", 1000) MakeIngredients(\"Puffball\", \"\", 1000)"); // and the warehouse has no room for it
 
         var panel = Open(grinder);
         var selection = panel.GetComponent<SelectionPanel>();
@@ -203,6 +204,35 @@ public class ProductionTests
     [Fact]
     public void AGrinderOrderIsDeliveredByAWorkerAndProcessed()
     {
+        var output = GrinderOutput(out var calledOperator);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+        Assert.True(calledOperator); // the machine called for its operator once the mandrake was in (Gus has Machinery 1)
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(output)[0].ItemId); // carried from the warehouse
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
+        StartedGame.FramesUntil(() => StorageTests.InStorage(mandrake) == 1, 600); // and the result carried back
+        UnityEngine.Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+    }
+
+    [Fact]
+    public void AnOutputCarriedToAWarehouseThatFilledMeanwhileIsNotDelivered()
+    {
+        var output = GrinderOutput(out _);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).AsNativeArray().ToArray().All(u => u.StackCount == 0), 600); // Gus takes it
+        Lua.Run("for _, name in ipairs({\"Toadstool\", \"Sage\", \"Puffball\"}) do MakeIngredients(name, \"\", 1000) end");
+        // no inventory with space: the delivery is cancelled and Gus puts the mandrake back where he took it
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).AsNativeArray().ToArray().Any(u => u.ItemId == mandrake && u.StackCount == 1), 600);
+        Assert.Equal(0, StorageTests.InStorage(mandrake));
+        UnityEngine.Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+    }
+
+    // A grinder ordered to split a Mandrake from the warehouse, with Gus to carry and operate, at fast speed until its
+    // output holds the result.
+    static Entity GrinderOutput(out bool calledOperator)
+    {
         StartedGame.NewGame();
         Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
         StartedGame.Frames(2);
@@ -223,11 +253,9 @@ public class ProductionTests
         StartedGame.Frames(2);
         timePanel.OnFastForwardButton();
         var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
-        bool calledOperator = false; // the machine calls for its operator once the mandrake is in (Gus has Machinery 1)
-        StartedGame.FramesUntil(() => (calledOperator |= manager.HasComponent<Equipment.NeedsOperator>(grinder)) && manager.GetBuffer<InventoryUnit>(output).Length > 0, 2100);
-        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(output)[0].ItemId); // carried from the warehouse
-        Assert.Equal(0, StorageTests.InStorage(mandrake));
-        Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
-        timePanel.OnNormalSpeedButton();
+        bool called = false;
+        StartedGame.FramesUntil(() => (called |= manager.HasComponent<Equipment.NeedsOperator>(grinder)) && manager.GetBuffer<InventoryUnit>(output).Length > 0, 2100);
+        calledOperator = called;
+        return output;
     }
 }

@@ -66,6 +66,9 @@ public class DeliverOutputToWarehouse : SystemBase
                 }
             }
         }).Schedule(Dependency);
+        Dependency.Complete();
+        ecb.Playback(EntityManager);
+        ecb.Dispose();
     }
 
     #region Queries

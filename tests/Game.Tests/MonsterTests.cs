@@ -86,6 +86,25 @@ public class MonsterTests
     }
 
     [Fact]
+    public void ACustomerComingNearAGhostInTheShopIsSpooked()
+    {
+        StartedGame.NewGame();
+        // a ghost haunts a shop room without a cash register: a second shop room beside the first
+        Lua.Run("StartBuild() BuildRoom(\"Grotto\", 6, -1, 12, 6) BuildContent(\"ShopCabinet\", 8, 0) EndBuild()");
+        UnityEngine.Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        StartedGame.Frames(2);
+        Lua.Run("SpawnMonster(\"Ghost\")");
+        StartedGame.Frames(2);
+        Assert.Equal(8f, Em.GetComponentData<Translation>(Monsters.GetSingletonEntity()).Value.x); // two tiles into the new room
+        var spooked = Entity.Null;
+        StartedGame.FramesUntil(() => (spooked = Em.CreateEntityQuery(typeof(Customer.State)).ToEntityArray(Allocator.Temp).ToArray()
+            .FirstOrDefault(c => (Em.GetComponentData<Customer.State>(c).Mood & Customer.Mood.Shock) != 0)) != Entity.Null, 4000);
+        StartedGame.Frames(2);
+        Assert.Equal("Customer/Reaction/Spooked", Em.GetComponentData<CustomerReaction>(spooked).TextKey.ToString());
+        Assert.Equal("Exit Shock Run", Em.GetComponentData<NPCMoveModifier>(spooked).WalkAnimation.ToString());
+    }
+
+    [Fact]
     public void AnUnknownMonsterTypeIsLoggedAndNothingSpawns()
     {
         StartedGame.NewGame();

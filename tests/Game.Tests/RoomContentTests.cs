@@ -107,6 +107,21 @@ public class RoomContentTests
     }
 
     [Fact]
+    public void AContractorsDiscountLowersWhatTheContentMenuCharges()
+    {
+        StartedGame.NewGame();
+        PixelCrushers.DialogueSystem.Lua.Run("AddWorker(\"Carl\") AddTrait(\"Carl\", \"Contractor\")");
+        StartedGame.Frames(2);
+        var credits = Credits;
+        Pick(Construction.ShowShopMenu, "Shop Cabinet");
+        StartedGame.PointAt(2.2f, 1.2f);
+        Construction.roomContentBuilder.OnSelectButton();
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        Assert.Equal(credits - 180, Credits); // 200 less the trait's 10 %
+    }
+
+    [Fact]
     public void DecorIsOfferedOnceResearchedBuiltAtOnceTurnedAndChangedToItsNextVariant()
     {
         StartedGame.NewGame();

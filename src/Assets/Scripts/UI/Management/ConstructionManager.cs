@@ -134,6 +134,7 @@ public class ConstructionManager : MonoBehaviour
         }
 
         data.Cost = Utils.RoundToInt(data.Cost * (1.0f - constructionDiscount / 100.0f));
+        allData[i] = data;
         if (data.Group == constructionGroup)
         {
           if (constructionGroup == ConstructionDataGroup.Artifacts || entityManager.HasComponent<Artifact>(allEntities[i]))

@@ -95,33 +95,17 @@ public class ProductionTests
     [Fact]
     public void AHubsDeliveryBotCarriesTheGrindersIngredientIn()
     {
-        StartedGame.NewGame();
         // Gus only operates machines: he has no Greasing to carry
-        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
-        StartedGame.Frames(2);
+        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var bot = manager.CreateEntityQuery(typeof(DeliveryBot)).GetSingletonEntity(); // made by the hub
-        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
-            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
         var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
-
-        var panel = Open(grinder);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
-        panel.Hide();
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
         StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(manager.GetComponentData<NPC.State>(bot).Inventory).Length > 0, 120);
-        var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
-        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 300);
-        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(input)[0].ItemId);
+        var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
+        StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).Length > 0, 1200);
+        Assert.Equal(mandrake, manager.GetBuffer<InventoryUnit>(output)[0].ItemId); // carried in by the bot, ground by Gus
         Assert.Equal(0, StorageTests.InStorage(mandrake));
-        timePanel.OnNormalSpeedButton();
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
     }
 
     [Fact]
@@ -212,7 +196,7 @@ public class ProductionTests
         Assert.Equal(0, StorageTests.InStorage(mandrake));
         Assert.True(manager.GetBuffer<InventoryUnit>(output)[0].Processes.IsSet((int)IngredientProcessResult.SplitTop));
         StartedGame.FramesUntil(() => StorageTests.InStorage(mandrake) == 1, 600); // and the result carried back
-        UnityEngine.Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
     }
 
     [Fact]
@@ -226,36 +210,42 @@ public class ProductionTests
         // no inventory with space: the delivery is cancelled and Gus puts the mandrake back where he took it
         StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(output).AsNativeArray().ToArray().Any(u => u.ItemId == mandrake && u.StackCount == 1), 600);
         Assert.Equal(0, StorageTests.InStorage(mandrake));
-        UnityEngine.Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
     }
 
     // A grinder ordered to split a Mandrake from the warehouse, with Gus to carry and operate, at fast speed until its
     // output holds the result.
     static Entity GrinderOutput(out bool calledOperator)
     {
-        StartedGame.NewGame();
-        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
-        StartedGame.Frames(2);
+        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
-        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
-            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
-        var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
-
-        var panel = Open(grinder);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(mandrake, new Unity.Collections.BitField32(0)));
-        panel.Hide();
-        var timePanel = UnityEngine.Object.FindObjectOfType<TimePanel>();
-        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
         var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
         bool called = false;
         StartedGame.FramesUntil(() => (called |= manager.HasComponent<Equipment.NeedsOperator>(grinder)) && manager.GetBuffer<InventoryUnit>(output).Length > 0, 2100);
         calledOperator = called;
         return output;
+    }
+
+    // A new game set up by the Lua line, its grinder ordered in its panel to split a Mandrake, and time at fast speed.
+    static Entity GrinderOrderedAMandrake(string setup)
+    {
+        StartedGame.NewGame();
+        Lua.Run(setup);
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+            .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
+        var panel = Open(grinder);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0)));
+        panel.Hide();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        return grinder;
     }
 }

@@ -45,19 +45,11 @@ public class ProductionTests
         var potionEntity = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity();
         var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
 
-        var panel = Open(cauldron);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, potionEntity); // a cooker's order goes through its schematic
+        var panel = Order(cauldron, potionEntity); // a cooker's order goes through its schematic
         Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
         panel.Hide();
         Assert.Equal(potionEntity, manager.GetBuffer<ProductionOrder>(cauldron)[0].Product);
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
+        var timePanel = AtFastSpeed();
         StartedGame.FramesUntil(() => StorageTests.InStorage(potion.Id) > 0, 900); // brewed, bottled and carried back
         Assert.Equal(0, StorageTests.InStorage(Database.GetItem<Database.Ingredient>("Mandrake").Id));
         var ledger = manager.CreateEntityQuery(typeof(Ledger)).GetSingletonEntity();
@@ -74,10 +66,8 @@ public class ProductionTests
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var bottler = manager.CreateEntityQuery(typeof(Equipment.Bottler)).GetSingletonEntity();
-        var panel = Open(bottler);
+        var panel = Order(bottler, manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity());
         var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity());
 
         ((ProductionListElement)selection.GetElement(0).Element).storageTargetButton.button.onClick.Invoke();
         var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<StorageTargetDialog>();
@@ -121,11 +111,7 @@ public class ProductionTests
         var held = manager.GetComponentData<Storage.StorageUnit>(pallet).Inventory;
         Inventory.AddItems(manager, held, mandrake, 1); // what a worker's delivery does
 
-        var panel = Open(grinder);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, mandrake);
-        panel.Hide();
+        Order(grinder, mandrake).Hide();
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // time runs again after the building
         var input = manager.GetComponentData<Equipment.Machine>(grinder).InputInventory;
         StartedGame.FramesUntil(() => manager.GetBuffer<InventoryUnit>(input).Length > 0 && manager.GetBuffer<InventoryUnit>(input)[0].StackCount > 0, 30);
@@ -159,20 +145,33 @@ public class ProductionTests
             Inventory.AddItems(manager, output, sage, 1);
         Lua.Run("MakeIngredients(\"Toadstool\", \"\", 1000) MakeIngredients(\"Puffball\", \"\", 1000)"); // and the warehouse has no room for it
 
-        var panel = Open(grinder);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, mandrake);
-        panel.Hide();
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
+        Order(grinder, mandrake).Hide();
+        var timePanel = AtFastSpeed();
         StartedGame.FramesUntil(() => manager.HasComponent<Equipment.OutputBlocked>(grinder), 900);
         Assert.True(manager.GetComponentData<Equipment.OutputBlocked>(grinder).PendingResult.Processes.IsSet((int)IngredientProcessResult.SplitTop));
         timePanel.OnNormalSpeedButton();
+    }
+
+    // The machine's production panel as its player uses it: the "add" element, then the item chosen from its list.
+    static ProductionPanel Order(Entity machine, object item)
+    {
+        var panel = Open(machine);
+        var selection = panel.GetComponent<SelectionPanel>();
+        selection.OnElementSelected(0, null);
+        selection.OnElementSelected(0, item);
+        return panel;
+    }
+
+    // Time runs again after the building, then the fast-forward button twice: 4X.
+    static TimePanel AtFastSpeed()
+    {
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnNormalSpeedButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        StartedGame.Frames(2);
+        timePanel.OnFastForwardButton();
+        return timePanel;
     }
 
     static ProductionPanel Open(Entity machine)
@@ -235,17 +234,8 @@ public class ProductionTests
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var grinder = manager.CreateEntityQuery(typeof(Equipment.Machine), typeof(Equipment.ProductionStatus)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
             .Single(e => !manager.HasComponent<Equipment.Cooker>(e));
-        var panel = Open(grinder);
-        var selection = panel.GetComponent<SelectionPanel>();
-        selection.OnElementSelected(0, null);
-        selection.OnElementSelected(0, InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0)));
-        panel.Hide();
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        timePanel.OnNormalSpeedButton(); // time runs again after the building, at 4X
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
-        StartedGame.Frames(2);
-        timePanel.OnFastForwardButton();
+        Order(grinder, InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new Unity.Collections.BitField32(0))).Hide();
+        AtFastSpeed();
         return grinder;
     }
 }

@@ -10,6 +10,17 @@ public class QuestTests
 {
     static float Now => GameManager.Singletons.Get<GameTime>().Time;
 
+    // The errors and exceptions that the action logs.
+    internal static System.Collections.Generic.List<string> ErrorsLogged(System.Action action)
+    {
+        var errors = new System.Collections.Generic.List<string>();
+        void Log(string text, string trace, LogType type) { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        try { action(); }
+        finally { Debug.LogMessageReceived -= Log; }
+        return errors;
+    }
+
     static void Respond(int index) =>
         ((EventDialogueUI)DialogueManager.DialogueUI).conversationUIElements.defaultMenuPanel.instantiatedButtons[index].GetComponent<StandardUIResponseButton>().OnClick();
 
@@ -69,6 +80,15 @@ public class QuestTests
 
         Lua.Run("StartQuest(\"Mayor/Request\")");
         StartedGame.Frames(2);
+        AcceptAndDeliverTwo();
+        Assert.Equal(1, DialogueLua.GetVariable("Townsfolk_NumRequestsCompleted").AsInt); // the town's first request: its next tier's letter
+        Assert.Equal(2, DialogueLua.GetVariable("Townsfolk_ReportedTier").AsInt);
+        Assert.Equal("Mayor/NewTier", GameManager.QuestManager.letterIconContainer.GetComponentInChildren<GenericLetterIcon>().Letter.Conversation);
+    }
+
+    // Accepted in its conversation, the mayor's request is delivered through its reminder's picker (two of the three Vigor).
+    static void AcceptAndDeliverTwo()
+    {
         Respond(0);
         StartedGame.Frames(40);
         Assert.True(DialogueLua.GetQuestField("Mayor/Request", "CanDeliver").AsBool);
@@ -78,28 +98,34 @@ public class QuestTests
         element.IncreaseCount();
         element.IncreaseCount();
         picker.OnAmountChanged();
+        Assert.True(picker.finishButton.interactable);
         picker.OnFinishButton();
         GameManager.UIManager.confirmDialog.OnConfirmButton();
         StartedGame.Frames(5);
         Assert.Equal(QuestState.Success, QuestLog.GetQuestState("Mayor/Request"));
-        Assert.Equal(1, DialogueLua.GetVariable("Townsfolk_NumRequestsCompleted").AsInt); // the town's first request: its next tier's letter
-        Assert.Equal(2, DialogueLua.GetVariable("Townsfolk_ReportedTier").AsInt);
-        Assert.Equal("Mayor/NewTier", GameManager.QuestManager.letterIconContainer.GetComponentInChildren<GenericLetterIcon>().Letter.Conversation);
     }
 
-    // A quest started with a delay comes as a letter at its time; the letter opens its conversation.
+    // A quest started with a delay comes as a letter at its time; the letter opens its conversation (its Init run first),
+    // and the request accepted there is delivered.
     [Fact]
-    public void ATimedQuestComesAsALetterThatOpensItsConversation()
+    public void ATimedQuestComesAsALetterWhoseRequestIsAcceptedAndDelivered()
     {
         StartedGame.NewGame();
+        StorageTests.Designed("Vigor");
+        Lua.Run("MakePotions(\"Vigor\", 3)");
         Lua.Run("StartQuest(\"Mayor/Request\", 1)");
         BankLoanTests.SkipToHour(((int)GameManager.Singletons.Get<GameTime>().GetWorldTime().Hour + 2) % 24);
         StartedGame.Frames(40);
         Assert.Equal(QuestState.Grantable, QuestLog.GetQuestState("Mayor/Request"));
         var letter = GameManager.QuestManager.letterIconContainer.GetComponentInChildren<QuestLetterIcon>();
-        letter.OnClick();
-        Assert.True(DialogueManager.IsConversationActive);
-        Assert.Equal("Mayor/Request/Start", DialogueManager.LastConversationStarted);
+        var errors = ErrorsLogged(() =>
+        {
+            letter.OnClick();
+            Assert.True(DialogueManager.IsConversationActive);
+            Assert.Equal("Mayor/Request/Start", DialogueManager.LastConversationStarted);
+            AcceptAndDeliverTwo();
+        });
+        Assert.Empty(errors);
     }
 
     [Fact]

@@ -76,7 +76,7 @@ public class QuestLetterIcon : LetterIcon
 	{
 		if (DialogueManager.IsConversationActive) return;
 		AudioManager.PlayAudio("ui_event_message_open", gameObject);
-		GameManager.QuestManager.ShowQuestDialogue(Quest);
+		GameManager.QuestManager.InitializeQuest(Quest);
 		// The letter is read: the quest goes on in its conversation.
 		Destroy(gameObject);
 	}

@@ -109,6 +109,7 @@ public static class HouseScene
         (assignment.tooltipPrefab, assignment.panelPrefab) = (new AssetReference("UI/WorkerAssignmentTooltip"), new AssetReference("UI/WorkerAssignmentPanel"));
         var ledger = root.GetComponentInChildren<LedgerPanel>(true);
         ledger.hideOnOutsideClick = ledger.gameObject.AddComponent<HideOnOutsideClick>();
+        ledger.ingredientsPanel.elementPrefab.GetComponent<LedgerIngredientsListElement>().storageTargetButton.gameObject.AddComponent<Image>(); // its button's sprite
         root.GetComponentInChildren<WorkerCustomizationPanel>(true).skeletonGraphic.skeletonDataAsset = Asset<Spine.Unity.SkeletonDataAsset>("Spine/Worker");
         foreach (var (owner, field, count) in ListedChildren)
             foreach (var component in root.GetComponentsInChildren<Component>(true).Where(owner.IsInstanceOfType))

@@ -27,7 +27,7 @@ public class CultivatorTests
     public void AHerbBoxPlantedWithASeedHarvestsIntoTheWarehouse()
     {
         StartedGame.NewGame();
-        Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0)");
+        Lua.Run("AddArtifact(\"Seed_Mandrake\", 1, 0) MakeIngredients(\"Toadstool\", \"\", 1)"); // the never opened ledger lists a stocked ingredient
         Lua.Run("AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})"); // a gardener builds, plants and harvests
         Construction.StartModify();
         Place(Construction.ShowEquipmentMenu, "Herb Box", 14.2f);
@@ -45,7 +45,7 @@ public class CultivatorTests
         panel.OnClick();
         var selection = Object.FindObjectOfType<SelectionPanel>();
         selection.OnElementSelected(2, null); // what the choose element's click hands on (its autoHide would close the list at once)
-        selection.GetComponentsInChildren<CultivatorIngredientListElement>().Single(e => e.ingredientName.text == "Mandrake (1)").OnClick();
+        Assert.Empty(QuestTests.ErrorsLogged(selection.GetComponentsInChildren<CultivatorIngredientListElement>().Single(e => e.ingredientName.text == "Mandrake (1)").OnClick));
         panel.Hide();
         Assert.Equal(mandrake, Em.GetComponentData<MultiPhaseEquipment>(box).ItemId);
         Assert.Equal(0, Lua.Run("return GetArtifactAmount(\"Seed_Mandrake\")").AsInt); // planted, still owned

@@ -32,6 +32,7 @@ public class LedgerConstructionButtonBlocker : MonoBehaviour
 
     public void UpdateState()
     {
+        if (_group == null) _group = GetComponent<CanvasGroup>(); // as in Disable: a list element made under a hidden ledger page is not awake yet
         OnUIStateChanged(GameManager.UIManager.State);
     }
     

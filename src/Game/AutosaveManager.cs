@@ -35,7 +35,7 @@ public class AutosaveManager : MonoBehaviour
             {
                 Debug.Log("Autosave default");
                 DefaultAutosaveRequested = false;
-                GameManager.SaveManager.Save(GameConfiguration.DefaultAutosaveName);
+                GameManager.SaveManager.Save(GameConfiguration.DefaultAutosaveName, true);
             }
 
             return;
@@ -78,7 +78,7 @@ public class AutosaveManager : MonoBehaviour
         _gametimeSinceLastSave = 0;
         _cleanupAfterSave = true;
         var saveName = GetNextAutosaveFilename();
-        GameManager.SaveManager.Save(saveName);
+        GameManager.SaveManager.Save(saveName, true);
     }
 
     private void OnSettingsChanged()

@@ -157,5 +157,18 @@ public class SaveLoadTests
             StandInEngine.FrameStep = 1f / 60f;
         }
         Assert.Equal(5, names.GetAllSaveFileNames().Count(n => n.StartsWith("Autosave_")));
+
+        // the pause menu's load panel labels the autosaves; its save panel offers them not as slots to overwrite
+        var autosaves = names.GetAllSaveFileNames().Count(n => n.StartsWith("Autosave"));
+        var pause = GameManager.UIManager.menuPanel;
+        GameManager.UIManager.OnPauseKey(default);
+        pause.OnLoadButton();
+        StartedGame.Frames(2);
+        var listed = pause.loadPanel.layoutContent.GetComponentsInChildren<SavePrefab>();
+        Assert.Equal(autosaves, listed.Count(s => s.title.text.Contains(Localize.GetText("UI/IsAutosave"))));
+        pause.OnSaveButton();
+        StartedGame.Frames(2);
+        Assert.Equal(listed.Length - autosaves, pause.savePanel.layoutContent.GetComponentsInChildren<SavePrefab>().Length);
+        pause.Hide();
     }
 }

@@ -77,10 +77,16 @@ public class ArtifactTests
         var vigor = StorageTests.Designed("Vigor");
         var vigorEntity = Inventory.Database.GetUnit(vigor.Id).entity;
         bool Spirited() => ProductModifiers.GetPotionModifiers(vigor, em.GetComponentData<Bottle>(vigorEntity)).ToArray().Any(a => a.Tag == PotionTag.Artifact_CitySpirit);
-        Lua.Run("StartBuild() BuildContent(\"MoonlightCitySpirit\", 1, 0) EndBuild()");
+        // picked from the artifacts menu and put down in the shop, it leaves the menu and is built by a worker
+        Lua.Run("AddArtifact(\"MoonlightCitySpirit\", 1, 1) AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})");
+        GameManager.ConstructionManager.StartModify();
+        CultivatorTests.Place(GameManager.ConstructionManager.ShowArtifactsMenu, "Moonlight City Spirit", 2.2f, 1.1f);
+        GameManager.ConstructionManager.statusPanel.OnOkButton();
         StartedGame.Frames(3);
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
         var spirit = em.CreateEntityQuery(typeof(MoonlightCitySpirit)).GetSingletonEntity();
+        Assert.Equal(0, Lua.Run("return GetArtifactAmount(\"MoonlightCitySpirit\")").AsInt);
+        StartedGame.FramesUntil(() => !em.HasComponent<UnderConstruction>(spirit), 900);
         Assert.False(Spirited());
 
         // hovered, its panel's select button opens the potion picker; the potion clicked

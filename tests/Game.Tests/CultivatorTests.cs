@@ -13,13 +13,14 @@ public class CultivatorTests
     static ConstructionManager Construction => GameManager.ConstructionManager;
 
 
-    // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6).
-    internal static void Place(System.Action menu, string name, float x)
+    // The content picker's item clicked and put down with its bottom left on the production floor at (x - 1, -6)
+    // (or on the floor below the given height).
+    internal static void Place(System.Action menu, string name, float x, float y = -5.1f)
     {
         menu();
         StartedGame.Frames(2);
         Object.FindObjectsOfType<RoomContentPickerElement>().Single(e => e.title.text.StartsWith(name)).OnButtonClick();
-        StartedGame.PointAt(x, -5.1f);
+        StartedGame.PointAt(x, y);
         Construction.roomContentBuilder.OnSelectButton();
     }
 

@@ -74,6 +74,8 @@ public static class HouseScene
         var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
         (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });
         book.elementPrefab = Asset<GameObject>("UI/AlchemyIngredientListElement");
+        for (int i = 0; i < 8; i++) // the book's page dots, one a page
+            Add(book.pager.pageDots.gameObject, "Dot" + i, typeof(RectTransform), typeof(Image));
         // the bottle editor is in the alchemy view, which initializes it while the product view is hidden
         root.GetComponentInChildren<BottleEditor>(true).transform.SetParent(root.GetComponentInChildren<AlchemyView>(true).transform, false);
         foreach (var (owner, fields) in SeparateObjects)
@@ -89,7 +91,7 @@ public static class HouseScene
         var wholesale = root.GetComponentInChildren<WholesalePanel>(true);
         (wholesale.ingredientGroupButtonPrefab, wholesale.categoryPrefab, wholesale._wholesalerIconsAtlas) =
             (Asset<GameObject>("UI/WholesaleGroupButton"), Asset<GameObject>("UI/WholesaleCategory"), Asset<UnityEngine.U2D.SpriteAtlas>("WholesalerIcons"));
-        wholesale.elementPrefab.GetComponent<WholesaleListElement>().priceTierIcons = new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }; // a price tier's
+        wholesale.elementPrefab.GetComponent<WholesaleListElement>().priceTierIcons = Enumerable.Repeat(Asset<Sprite>("Blank"), 5).ToArray(); // one a price tier (VeryLow..VeryHigh)
 
         root.GetComponentInChildren<ProductCreationView>(true).productionCostLinePrefab = Asset<GameObject>("UI/ProductionCostLine");
         for (int i = 0; i < 9; i++)

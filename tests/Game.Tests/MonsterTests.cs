@@ -36,7 +36,7 @@ public class MonsterTests
     public void AWardingPotionChosenInTheOgresPopupIsThrownByAWorkerAndBanishesIt()
     {
         StartedGame.NewGame();
-        var ward = StorageTests.Designed("Ward", "Sage");
+        var ward = StorageTests.Designed("Ward", "Sage", "Garlic");
         Assert.Equal(Database.GetItem<Database.PotionRecipe>("WardingPotion").Id, ward.BaseRecipeId);
         Lua.Run("MakePotions(\"Ward\", 1) AddWorker(\"Bob\")");
         Lua.Run("SpawnMonster(\"Ogre\")");

@@ -102,6 +102,7 @@ public class StorageTests
         StartedGame.Frames(2);
         foreach (var ingredient in ingredients.Length > 0 ? ingredients : new[] { "Mandrake", "Toadstool" })
             AlchemyTests.Drop(view, ingredient);
+        Assert.True(view.finishButton.interactable); // the cauldron's rules allow it
         view.OnFinishRecipe();
         view.productView.potionNameInput.text = name;
         view.productView.OnFinishButton();

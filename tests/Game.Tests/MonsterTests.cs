@@ -38,7 +38,7 @@ public class MonsterTests
         StartedGame.NewGame();
         var ward = StorageTests.Designed("Ward", "Sage", "Garlic");
         Assert.Equal(Database.GetItem<Database.PotionRecipe>("WardingPotion").Id, ward.BaseRecipeId);
-        Lua.Run("MakePotions(\"Ward\", 1) AddWorker(\"Bob\")");
+        Lua.Run("MakePotions(\"Ward\", 2) AddWorker(\"Bob\")");
         Lua.Run("SpawnMonster(\"Ogre\")");
         StartedGame.Frames(2);
         var ogre = Monsters.ToEntityArray(Allocator.Temp).Single();
@@ -55,7 +55,9 @@ public class MonsterTests
         var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
         for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
 
+        Assert.Equal(2, StorageTests.InStorage(ward.Id));
         StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 300); // fetched, carried over and thrown
+        Assert.Equal(1, StorageTests.InStorage(ward.Id)); // the thrown potion left the warehouse
         StartedGame.FramesUntil(() => !Em.Exists(ogre), 400);
         time.OnNormalSpeedButton();
     }

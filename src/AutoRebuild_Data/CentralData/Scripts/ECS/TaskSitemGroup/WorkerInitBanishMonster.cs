@@ -72,8 +72,7 @@ public class WorkerInitBanishMonster : SystemBase
                     {
                         Type = NPC.ActionType.GetItem,
                         Target1 = banish.Inventory,
-                        Item = banish.Potion,
-                        Flags = 1
+                        Item = banish.Potion
                     });
                 }
 

@@ -62,6 +62,8 @@ public class WholesaleTests
         dialog.OnConfirmButton(); // a batch: daily for a week
         StartedGame.Frames(5);
         OpenAndOrder(0);
+        var first = panel.categoryLayout.GetComponentsInChildren<WholesaleListElement>()[0].ingredientName.text;
+        var offered = Database.GetItems<Database.Ingredient>().Single(i => i.LocalizedName == first).Id;
         dialog = GameManager.UIManager.modalDialogCanvas.GetComponentsInChildren<WholesaleOrderDialog>().Last();
         dialog.OnDailyToggle(false); // once: it takes the barrels from the offer
         dialog.OnBarrelsUpdated(4);
@@ -69,8 +71,7 @@ public class WholesaleTests
         StartedGame.Frames(5);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var offers = manager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<Wholesales.AvailableContracts>());
-        var offered = offers[0].Unit.ItemId;
-        Assert.Equal(0, offers[0].Amount);
+        Assert.Equal(0, offers[Wholesales.FindIndex(offers, offered)].Amount);
         panel.Hide();
 
         BankLoanTests.SkipToHour(6);

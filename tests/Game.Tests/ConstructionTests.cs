@@ -81,6 +81,38 @@ public class ConstructionTests
         Assert.Equal(credits - 860 + 370 - 860, Credits);
     }
 
+    // The shop removed while a customer is in it: the customer is set down in a room that stays, and the room goes with its refund.
+    [Fact]
+    public void ARoomRemovedWithACustomerInsideGoesOnceTheCustomerIsMovedToSafety()
+    {
+        StartedGame.NewGame();
+        var shop = RoomAt(new BoundsInt(-8, -1, 0, 12, 6, 1));
+        var npcs = Em.CreateEntityQuery(typeof(Customer.State), typeof(NPC.State));
+        StartedGame.FramesUntil(() => npcs.ToComponentDataArray<NPC.State>(Allocator.Temp).Any(s => s.CurrentRoom == shop), 3000);
+        var customer = npcs.ToEntityArray(Allocator.Temp).First(c => Em.GetComponentData<NPC.State>(c).CurrentRoom == shop);
+        var credits = Credits;
+        var errors = new System.Collections.Generic.List<string>();
+        void Log(string text, string trace, LogType type) { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        try
+        {
+            Construction.StartModify();
+            StartedGame.Frames(2);
+            Construction.RemoveRoom(Em.GetComponentData<RoomRendererState>(shop).RoomId);
+            Construction.statusPanel.OnOkButton();
+            StartedGame.FramesUntil(() => !Em.Exists(shop), 300);
+            StartedGame.Frames(5);
+        }
+        finally
+        {
+            Debug.LogMessageReceived -= Log;
+        }
+        Assert.Equal(credits + 250 + 430, Credits); // the register's and cabinet's refund, and half of what the 12x6 room cost
+        Assert.Equal(0, Em.CreateEntityQuery(typeof(MoveNPCToSafePlace)).CalculateEntityCount());
+        Assert.True(Em.HasComponent<Room>(Em.GetComponentData<NPC.State>(customer).CurrentRoom));
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void AnOverlappingRoomIsRefusedShortCreditsAcceptNothingAndCancelRestoresTheHouse()
     {

@@ -40,7 +40,7 @@ public class ClearRoomsMarkedForRemoval : SystemBase
         RequireForUpdate(_query);
     }
 
-    private struct SafeRoomSearch : IDisposable
+    internal struct SafeRoomSearch : IDisposable
     {
         public NativeMultiHashMap<Entity, RoomGraphEdge> edges;
         public NativeHashSet<RoomGraphEdge> usedEdges;
@@ -53,7 +53,7 @@ public class ClearRoomsMarkedForRemoval : SystemBase
         }
     }
     
-    private static bool FindSafePosition(ref SafeRoomSearch data, Entity startingRoom)
+    internal static bool FindSafePosition(ref SafeRoomSearch data, Entity startingRoom)
     {
         EntityManager e = World.DefaultGameObjectInjectionWorld.EntityManager;
         foreach (RoomGraphEdge outgoingEdge in data.edges.GetValuesForKey(startingRoom))

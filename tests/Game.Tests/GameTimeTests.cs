@@ -56,6 +56,15 @@ public class GameTimeTests
         var fast = Now.Time;
         StartedGame.Frames(10);
         Assert.Equal(fast + 20 * step, Now.Time, 3);
+        foreach (var (speed, steps) in new[] { (4, 4), (8, 8), (16, 8) }) // the top speed is held to eight steps a frame
+        {
+            panel.OnFastForwardButton();
+            StartedGame.Frames(2);
+            Assert.Equal(speed, Now.CurrentGameSpeed);
+            fast = Now.Time;
+            StartedGame.Frames(10);
+            Assert.Equal(fast + 10 * steps * step, Now.Time, 3);
+        }
 
         var group = World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameSimulationGroup>();
         var probe = World.DefaultGameObjectInjectionWorld.CreateSystem<HourTickProbe>();

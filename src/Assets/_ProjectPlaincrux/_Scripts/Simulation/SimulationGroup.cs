@@ -57,7 +57,7 @@ public class FixedUpdateCountManager : IFixedRateManager
 
         GameTime time = _timeQuery.GetSingleton<GameTime>();
 
-        int speed = time.CurrentGameSpeed == (int)SpeedState.Speed3 ? 8 : (int) time.CurrentGameSpeed;
+        int speed = time.CurrentGameSpeed == GameTime.GameSpeed.Max ? 8 : (int) time.CurrentGameSpeed;
         int iterations = time.IsPaused ? 1 : speed;
 
         if (_iterationCount >= iterations)

@@ -54,6 +54,12 @@ public struct GameTime : IComponentData {
     // The current amount of time the game has experienced
     public float Time;
 
+    // The speeds the time panel sets (1, 2, 4, 8, 16); the top one runs eight steps a frame
+    public static class GameSpeed
+    {
+        public const int Max = 16;
+    }
+
     // How fast time is passing
     public int CurrentGameSpeed;
 

@@ -69,6 +69,8 @@ public class AutoAlchemist
         float resultPotency = 0;
         foreach (Ingredient element in elementIngredients)
         {
+            if (element.Id == effectIngredients[0].Id)
+                continue; // the cauldron holds one of each ingredient
             foreach (IngredientProcessResult process in _processes)
             {
                 BitField32 processes = new();

@@ -83,8 +83,7 @@ public class AlchemyTests
         StartedGame.Frames(2);
 
         Assert.Equal(vitality.Id, view.Cauldron.Recipe.RecipeId);
-        Assert.Equal(2, view.Cauldron.Recipe.Ingredients.Count());
-        Assert.All(view.Cauldron.Recipe.Ingredients, i => Assert.Contains(i.ItemId, new[] { Named("Mandrake").Id, Named("Toadstool").Id }));
+        Assert.Equal(new[] { Named("Mandrake").Id, Named("Toadstool").Id }.OrderBy(id => id), view.Cauldron.Recipe.Ingredients.Select(i => i.ItemId).OrderBy(id => id)); // one of each
         Assert.Null(GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<AlchemyRecipeCollectionPanel>());
         view.Hide();
     }

@@ -57,6 +57,35 @@ public class ProductionTests
         timePanel.OnNormalSpeedButton();
     }
 
+    // A new cauldron works its orders in the order they were given: the first, whose ingredients are in stock, before the
+    // second, whose Sage is missing.
+    [Fact]
+    public void ANewCauldronWorksItsFirstOrderFirst()
+    {
+        StartedGame.NewGame();
+        var tonic = StorageTests.Designed("Hearth Tonic");
+        StartedGame.Frames(30); // the alchemy view closes
+        var ward = StorageTests.Designed("Ward", "Sage");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0})");
+        StartedGame.Frames(2);
+        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+        var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
+        var potions = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
+        var timePanel = Object.FindObjectOfType<TimePanel>();
+        timePanel.OnPauseButton();
+        StartedGame.Frames(2);
+        foreach (var potion in new[] { tonic, ward })
+        {
+            var panel = Order(cauldron, potions.Single(e => manager.GetComponentData<Potion>(e).Id == potion.Id));
+            Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+            panel.Hide();
+        }
+        timePanel.OnPauseButton();
+        StartedGame.FramesUntil(() => manager.GetComponentData<Equipment.ProductionStatus>(cauldron).State == Equipment.ProductionState.Working, 60);
+        Assert.Equal(manager.GetBuffer<ProductionOrder>(cauldron)[0].SerialNumber, manager.GetComponentData<Equipment.ProductionStatus>(cauldron).ActiveOrderSerialNumber);
+        StartedGame.FramesUntil(() => StorageTests.InStorage(Database.GetItem<Database.Ingredient>("Mandrake").Id) == 0, 1800); // Al carries the tonic's Mandrake to the cauldron
+    }
+
     [Fact]
     public void AStorageTargetSetInItsDialogThatStorageHoldsBlocksTheBottler()
     {

@@ -298,7 +298,7 @@ public class ProductionPanel : MonoBehaviour, IHideable
 			GameManager.Instance.SetGameState(gameState);
 
 			var status = manager.GetComponentData<Equipment.ProductionStatus>(_machine);
-			if (status.NextOrderIndex == status.ActiveOrderIndex && status.NextOrderIndex == addOrderIndex - 1) {
+			if (status.NextOrderIndex == status.ActiveOrderIndex && status.NextOrderIndex == addOrderIndex - 1 && status.ActiveOrderSerialNumber != 0) {
 				status.NextOrderIndex++;
 				manager.SetComponentData(_machine, status);
 			}

@@ -324,7 +324,7 @@ public partial class CycleProductionOrder : SystemBase
             {
                 int countLoop = 0;
                 
-                if (!production.KeepIndexes && production.NextOrderIndex == production.ActiveOrderIndex)
+                if (!production.KeepIndexes && production.NextOrderIndex == production.ActiveOrderIndex && production.ActiveOrderSerialNumber != 0)
                 {
                     // advance the next index
                     production.NextOrderIndex = production.ActiveOrderIndex + 1 >= orders.Length

@@ -29,6 +29,35 @@ public class CustomerTests
         Assert.Equal(townsfolk, Records().First(r => r.Type == CustomerRecord.EventType.Exit).CustomerGroupId);
     }
 
+    // Each spawn draws the next from ClientGroup.CalculateInterval (at least log 2 over the group's rate a game second) and the
+    // customer comes then, or at the minimum interval if that is later: ten spawns, one of them after more than the minimum.
+    [Fact]
+    public void CustomersComeAtTheIntervalsTheSpawnFormulaDraws()
+    {
+        StartedGame.NewGame();
+        var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
+        for (int i = 0; i < 4; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 16X
+        var state = Manager.CreateEntityQuery(typeof(GameState)).GetSingletonEntity();
+        var least = GameManager.Config.customers.minimumCustomerSpawnInterval;
+        var last = Manager.GetBuffer<ClientGroup>(state)[0];
+        var spawns = 0;
+        bool longer = false;
+        StartedGame.FramesUntil(() =>
+        {
+            var group = Manager.GetBuffer<ClientGroup>(state)[0];
+            if (group.LastSpawnTime == last.LastSpawnTime)
+                return longer && spawns >= 10;
+            if (spawns++ > 0)
+                Assert.InRange(group.LastSpawnTime - System.Math.Max(last.NextSpawnTime, last.LastSpawnTime + least), 0, 0.05f);
+            var rate = group.NumCustomersCurrent / (24 * GameManager.Config.time.secondsPerGameHour);
+            Assert.InRange(group.NextSpawnTime - group.LastSpawnTime, System.MathF.Log(2) / rate, System.MathF.Log(100000) / rate);
+            longer |= spawns > 1 && last.NextSpawnTime > last.LastSpawnTime + least;
+            last = group;
+            return longer && spawns >= 10;
+        }, 4000);
+        time.OnNormalSpeedButton();
+    }
+
     // A group that names a customer prefab that doesn't exist gets no customer (the game logs the missing prefab).
     [Fact]
     public void AMissingCustomerPrefabSpawnsNothing()

@@ -65,7 +65,7 @@ public class ProductionTests
         StartedGame.NewGame();
         var tonic = StorageTests.Designed("Hearth Tonic");
         StartedGame.Frames(30); // the alchemy view closes
-        var ward = StorageTests.Designed("Ward", "Sage");
+        var ward = StorageTests.Designed("Ward", "Sage", "Garlic");
         Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0})");
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;

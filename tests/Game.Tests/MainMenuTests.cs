@@ -72,9 +72,12 @@ public class MainMenuTests
         Menu.OnCreditsButton();
         var credits = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<GameCreditsPanel>();
         Assert.True(credits.IsVisible);
+        StartedGame.Frames(30);
+        Assert.True(credits.gameObject.activeInHierarchy); // faded in, not out
         Assert.Contains("Credits", credits.text.text);
         credits.Hide();
-        StartedGame.Frames(2);
+        StartedGame.Frames(30);
+        Assert.True(credits == null); // faded out and destroyed
     }
 
     [Fact]

@@ -70,6 +70,7 @@ public static class HouseScene
         settings.settingsToggle = Asset<GameObject>("UI/SettingsToggle");
         settings.settingsDLCToggle = Asset<GameObject>("UI/SettingsDLCToggle");
         settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
+        (settings.masterVolume.Name, settings.musicVolume.Name, settings.effectsVolume.Name) = ("Master_volume", "Music_volume", "Effects_volume"); // named as AudioManager's Time_speed and Zoom_distance
         root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
         var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
         (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });

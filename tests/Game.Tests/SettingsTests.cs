@@ -70,6 +70,7 @@ public class SettingsTests
             var saved = File.ReadAllText(SettingsFile);
             Assert.Contains("\"Audio/Music Volume\"", saved);
             Assert.Contains("\"40\"", saved);
+            Assert.Equal(0.4f, AkSoundEngine.HeldRtpcs["Music_volume"]); // the volume reached the sound device
 
             GameManager.UIManager.menuPanel.mainMenuPanel.OnSettingsButton(); // back on the Audio tab
             StartedGame.Frames(1);

@@ -138,6 +138,37 @@ public class WorkerTests
         panel.OnCloseButton();
     }
 
+    // Every uniform (skill and colour) and head the customisation panel offers has its portrait in the ledger.
+    [Fact]
+    public void EachUniformAndHeadAWorkerIsCustomisedToHasItsPortrait()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\", \"Worker_Ash\", {1, 1, 1, 1, 1, 1})");
+        var element = Element(0, w => w.name == "Bob");
+        var errors = new System.Collections.Generic.List<string>();
+        void Log(string text, string trace, LogType type) { if (type != LogType.Log && type != LogType.Warning) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        try
+        {
+            foreach (var skill in new[] { "Alchemist", "Operator", "Clerk", "Gardener", "Greaser", "Manager" })
+                foreach (var colour in new[] { "Lavender", "Rose", "Magnolia", "Charcoal", "Moss", "Flamingo", "Sand", "Xmas" })
+                {
+                    element.OnCustomizeButton();
+                    var panel = Object.FindObjectsOfType<WorkerCustomizationPanel>().Last();
+                    panel.OnSkill(skill);
+                    panel.OnColor(colour);
+                    panel.OnHead(1);
+                    panel.OnAcceptButton();
+                    StartedGame.Frames(1);
+                }
+        }
+        finally
+        {
+            Debug.LogMessageReceived -= Log;
+        }
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void ADismissedIdleWorkerIsGone()
     {

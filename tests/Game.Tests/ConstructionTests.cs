@@ -110,6 +110,35 @@ public class ConstructionTests
         Assert.Equal(100, Credits);
     }
 
+    // Pointing at the shop shows its room button; its click opens the room's popup, a second click closes it.
+    [Fact]
+    public void ARoomsButtonOpensAndClosesItsPopup()
+    {
+        StartedGame.NewGame();
+        var errors = new System.Collections.Generic.List<string>();
+        void Log(string text, string trace, LogType type) { if (type != LogType.Log && type != LogType.Warning) errors.Add(text); }
+        Debug.LogMessageReceived += Log;
+        try
+        {
+            StartedGame.PointAt(-2.5f, 1.5f); // into the shop
+            var button = (UnityEngine.EventSystems.IPointerClickHandler)Object.FindObjectsOfType<SpriteButton>().Single(b => b.OnClick?.Target is RoomPopupManager);
+            button.OnPointerClick(null);
+            var popup = Object.FindObjectOfType<RoomPopup>();
+            Assert.True(popup.IsVisible);
+            Assert.Equal(RoomType.Shop, popup.TargetRoom.room.Type);
+            Assert.StartsWith(Localize.GetText(RoomManager.GetRoomName(RoomType.Shop).ToString()), popup.title.text);
+            Assert.Contains(Localize.GetText("RoomType/Shop"), popup.content.text);
+            button.OnPointerClick(null);
+            StartedGame.Frames(30);
+            Assert.True(popup == null);
+        }
+        finally
+        {
+            Debug.LogMessageReceived -= Log;
+        }
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void TheFirstRoomOfAnEmptyHouseStandsOnTheGround()
     {

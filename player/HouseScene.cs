@@ -72,6 +72,9 @@ public static class HouseScene
         settings.settingsDropdown = Asset<GameObject>("UI/SettingsDropdown");
         (settings.masterVolume.Name, settings.musicVolume.Name, settings.effectsVolume.Name) = ("Master_volume", "Music_volume", "Effects_volume"); // named as AudioManager's Time_speed and Zoom_distance
         root.GetComponentInChildren<MainMenuPanel>(true).creditsPrefab = Asset<GameObject>("UI/GameCredits");
+        var picker = root.GetComponentInChildren<RoomContentPicker>(true); // its element is a prefab, not a blank entry of the menu
+        UnityEngine.Object.Destroy(picker.contentPrefab);
+        picker.contentPrefab = Asset<GameObject>("UI/RoomContentPickerElement");
         var book = root.GetComponentInChildren<AlchemyIngredientList>(true);
         (book.ingredientIconSizes, book.ingredientIconFontSizes) = (new[] { new Vector2(96, 96), new Vector2(80, 80), new Vector2(64, 64) }, new[] { 18, 16, 14 });
         book.elementPrefab = Asset<GameObject>("UI/AlchemyIngredientListElement");

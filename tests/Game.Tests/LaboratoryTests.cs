@@ -31,6 +31,27 @@ public class LaboratoryTests
         return (lab, tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == IndustrialTech.LocalizedName), panel);
     }
 
+    // The construction's research button offers the laboratory kit alone; bought into a new room, it makes the room an alchemy lab.
+    [Fact]
+    public void ALaboratoryKitIsBoughtFromTheResearchMenuIntoANewRoom()
+    {
+        StartedGame.NewGame();
+        var construction = GameManager.ConstructionManager;
+        var credits = GameManager.Instance.GetGameState().Credits;
+        ConstructionTests.PlaceRoom(12, 2);
+        construction.buttonPanel.OnResearchButton();
+        StartedGame.Frames(1); // the room styles' elements go
+        Assert.Equal(new[] { "Laboratory Kit" }, Object.FindObjectsOfType<RoomContentPickerElement>().Select(e => e.title.text));
+        RoomContentTests.Pick(construction.buttonPanel.OnResearchButton, "Laboratory Kit");
+        StartedGame.PointAt(9.2f, 1.2f); // its bottom left on the new room's floor at (8, 0)
+        construction.roomContentBuilder.OnSelectButton();
+        construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var lab = Em.CreateEntityQuery(typeof(LaboratoryKit), typeof(RoomContent)).GetSingletonEntity();
+        Assert.Equal(RoomType.AlchemyLab, Em.GetComponentData<Room>(Em.GetComponentData<RoomContent>(lab).Room).Type);
+        Assert.Equal(credits - 860 - 600, GameManager.Instance.GetGameState().Credits); // the room and the kit
+    }
+
     [Fact]
     public void ALaboratoryKitResearchesTheItemChosenInTheTreeForItsTycoonPoints()
     {

@@ -3,7 +3,6 @@ using PixelCrushers.DialogueSystem;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 [Collection("Game")]
@@ -22,8 +21,7 @@ public class LaboratoryTests
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // the Lua build leaves the game paused
         Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})"); // an alchemist of the kit's level
         var lab = Em.CreateEntityQuery(typeof(LaboratoryKit)).ToEntityArray(Allocator.Temp)[0];
-        var labObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(lab).SpawnIndex).gameObject;
-        var panel = (LaboratoryKitPanel)GameManager.UIManager.ShowEntityPanel(lab, labObject, new AssetReference("UI/LaboratoryKitPanel"), default);
+        var panel = StartedGame.Hover<LaboratoryKitPanel>(lab);
         panel.OnSelectResearchClick();
         StartedGame.Frames(1); // the boxes of an earlier showing go
         var tree = GameManager.UIManager.researchTree;
@@ -65,6 +63,7 @@ public class LaboratoryTests
         Assert.Equal(IndustrialTech.Id, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
 
         var timePanel = Object.FindObjectOfType<TimePanel>();
+        StartedGame.Frames(2); // the time panel shows time running again
         timePanel.OnFastForwardButton();
         timePanel.OnFastForwardButton(); // 4X: the worker walks to the kit and works its block
         StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(IndustrialTech.Id), 500);

@@ -4,7 +4,6 @@ using PixelCrushers.DialogueSystem;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 [Collection("Game")]
@@ -37,9 +36,7 @@ public class MarketingTests
         StartedGame.Frames(3);
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // the Lua build leaves the game paused
         var desk = Em.CreateEntityQuery(typeof(MarketingDesk)).ToEntityArray(Allocator.Temp).Single();
-        var deskObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(desk).SpawnIndex).gameObject;
-        var panel = (MarketingDeskPanel)GameManager.UIManager.ShowEntityPanel(desk, deskObject, new AssetReference("UI/MarketingDeskPanel"), default);
-        panel.OnClick();
+        StartedGame.Hover<MarketingDeskPanel>(desk).OnClick();
         return (desk, Object.FindObjectsOfType<SelectionPanel>().Single(p => p.IsVisible));
     }
 

@@ -2,7 +2,6 @@ using System.Linq;
 using PixelCrushers.DialogueSystem;
 using Unity.Entities;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 [Collection("Game")]
@@ -174,14 +173,11 @@ public class ProductionTests
         return timePanel;
     }
 
+    // The machine hovered shows its equipment panel, whose click opens its production panel.
     static ProductionPanel Open(Entity machine)
     {
-        var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
-        var panel = Addressables.InstantiateAsync("UI/ProductionPanel").WaitForCompletion().GetComponent<ProductionPanel>();
-        panel.transform.SetParent(GameManager.UIManager.popupCanvas, false);
-        var target = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(machine).SpawnIndex).gameObject;
-        panel.Show(target, Vector2.zero, machine);
-        return panel;
+        StartedGame.Hover<EquipmentPanel>(machine).OnClick();
+        return Object.FindObjectOfType<ProductionPanel>();
     }
 
     [Fact]

@@ -21,10 +21,7 @@ public class SellingTests
     // The cabinet hovered shows its panel; its select button opens the potion picker, whose element is clicked.
     internal static CabinetPanel ChoosePotion(Entity cabinet, string potionName)
     {
-        var trigger = Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cabinet);
-        trigger.OnHover(true);
-        StartedGame.FramesUntil(() => Object.FindObjectOfType<CabinetPanel>() != null, 120);
-        var panel = Object.FindObjectOfType<CabinetPanel>();
+        var panel = StartedGame.Hover<CabinetPanel>(cabinet);
         ChooseAgain(panel, potionName);
         return panel;
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -38,6 +39,14 @@ public sealed class StartedGame
         typeof(UnityEngine.InputSystem.InputControl<Vector2>).GetField("State", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .SetValue(UnityEngine.InputSystem.Mouse.current.position, new Vector2(screen.x, screen.y));
         Frames(2);
+    }
+
+    // The player hovers a content's object: its trigger shows the content's panel after the popup delay.
+    public static T Hover<T>(Unity.Entities.Entity content) where T : EntityUIPanel
+    {
+        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == content).OnHover(true);
+        FramesUntil(() => Object.FindObjectOfType<T>() != null, 120);
+        return Object.FindObjectOfType<T>();
     }
 
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,

@@ -138,18 +138,19 @@ public class WorkerAssignmentTests
     }
 
     [Fact]
-    public void AnEquipmentsAssignButtonListsTheSkilledWorkersAndTogglesOne()
+    public void AMachinesAssignButtonListsTheSkilledWorkersAndTogglesOne()
     {
         var sue = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 }) AddWorker(\"Bob\")", "Sue");
         Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
-        var register = Content("CashRegister");
+        var cauldron = Content("Cauldron");
+        StartedGame.Hover<EquipmentPanel>(cauldron).OnAssignWorkerClick(); // the cauldron's panel's assign button
         var panel = GameManager.UIManager.assignWorkerPanel;
-        panel.Show(register, Worker.SkillType.Sales, 1, null); // as an equipment panel's assign button does
-        Assert.Single(panel.layout.GetComponentsInChildren<LedgerWorkersListElement>()); // Bob has no sales
+        Assert.True(panel.IsVisible);
+        Assert.Single(panel.layout.GetComponentsInChildren<LedgerWorkersListElement>()); // Bob has no alchemy
         panel.OnListButton(0);
-        Assert.False(Assignments.IsAllowed(sue, register));
+        Assert.False(Assignments.IsAllowed(sue, cauldron));
         panel.OnListButton(0);
-        Assert.True(Assignments.IsAllowed(sue, register));
+        Assert.True(Assignments.IsAllowed(sue, cauldron));
         panel.OnAcceptButton();
     }
 }

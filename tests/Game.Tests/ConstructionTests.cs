@@ -127,7 +127,8 @@ public class ConstructionTests
             Assert.True(popup.IsVisible);
             Assert.Equal(RoomType.Shop, popup.TargetRoom.room.Type);
             Assert.StartsWith(Localize.GetText(RoomManager.GetRoomName(RoomType.Shop).ToString()), popup.title.text);
-            Assert.Contains(Localize.GetText("RoomType/Shop"), popup.content.text);
+            Assert.Contains("Purpose: <color=#5a5a5a>Shop</color>", popup.content.text);
+            Assert.DoesNotContain("No translation", popup.title.text + popup.content.text);
             button.OnPointerClick(null);
             StartedGame.Frames(30);
             Assert.True(popup == null);

@@ -143,7 +143,10 @@ public class WorkerAssignmentTests
         var sue = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 }) AddWorker(\"Bob\")", "Sue");
         Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
         var cauldron = Content("Cauldron");
-        StartedGame.Hover<EquipmentPanel>(cauldron).OnAssignWorkerClick(); // the cauldron's panel's assign button
+        var equipment = StartedGame.Hover<EquipmentPanel>(cauldron);
+        StartedGame.Frames(2);
+        Assert.DoesNotContain("No translation", equipment.title.text + equipment.statusText.text + equipment.buttonText.text);
+        equipment.OnAssignWorkerClick(); // the cauldron's panel's assign button
         var panel = GameManager.UIManager.assignWorkerPanel;
         Assert.True(panel.IsVisible);
         Assert.Single(panel.layout.GetComponentsInChildren<LedgerWorkersListElement>()); // Bob has no alchemy

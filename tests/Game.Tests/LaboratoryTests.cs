@@ -3,7 +3,6 @@ using PixelCrushers.DialogueSystem;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Xunit;
 
 [Collection("Game")]
@@ -22,13 +21,33 @@ public class LaboratoryTests
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton(); // the Lua build leaves the game paused
         Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})"); // an alchemist of the kit's level
         var lab = Em.CreateEntityQuery(typeof(LaboratoryKit)).ToEntityArray(Allocator.Temp)[0];
-        var labObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(lab).SpawnIndex).gameObject;
-        var panel = (LaboratoryKitPanel)GameManager.UIManager.ShowEntityPanel(lab, labObject, new AssetReference("UI/LaboratoryKitPanel"), default);
+        var panel = StartedGame.Hover<LaboratoryKitPanel>(lab);
         panel.OnSelectResearchClick();
         StartedGame.Frames(1); // the boxes of an earlier showing go
         var tree = GameManager.UIManager.researchTree;
         Assert.True(tree.IsVisible);
         return (lab, tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == IndustrialTech.LocalizedName), panel);
+    }
+
+    // The construction's research button offers the laboratory kit alone; bought into a new room, it makes the room an alchemy lab.
+    [Fact]
+    public void ALaboratoryKitIsBoughtFromTheResearchMenuIntoANewRoom()
+    {
+        StartedGame.NewGame();
+        var construction = GameManager.ConstructionManager;
+        var credits = GameManager.Instance.GetGameState().Credits;
+        ConstructionTests.PlaceRoom(12, 2);
+        construction.buttonPanel.OnResearchButton();
+        StartedGame.Frames(1); // the room styles' elements go
+        Assert.Equal(new[] { "Laboratory Kit" }, Object.FindObjectsOfType<RoomContentPickerElement>().Select(e => e.title.text));
+        RoomContentTests.Pick(construction.buttonPanel.OnResearchButton, "Laboratory Kit");
+        StartedGame.PointAt(9.2f, 1.2f); // its bottom left on the new room's floor at (8, 0)
+        construction.roomContentBuilder.OnSelectButton();
+        construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var lab = Em.CreateEntityQuery(typeof(LaboratoryKit), typeof(RoomContent)).GetSingletonEntity();
+        Assert.Equal(RoomType.AlchemyLab, Em.GetComponentData<Room>(Em.GetComponentData<RoomContent>(lab).Room).Type);
+        Assert.Equal(credits - 860 - 600, GameManager.Instance.GetGameState().Credits); // the room and the kit
     }
 
     [Fact]
@@ -44,6 +63,7 @@ public class LaboratoryTests
         Assert.Equal(IndustrialTech.Id, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
 
         var timePanel = Object.FindObjectOfType<TimePanel>();
+        StartedGame.Frames(2); // the time panel shows time running again
         timePanel.OnFastForwardButton();
         timePanel.OnFastForwardButton(); // 4X: the worker walks to the kit and works its block
         StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(IndustrialTech.Id), 500);

@@ -134,12 +134,13 @@ namespace Unity.Entities
             }
         }
 
-        // The jobs it waits for are done already: the buffer plays back at once, into the default world.
+        // The jobs it waits for are done already: the buffer is handed over for playback at the default world's next
+        // sync point, the next command buffer system that updates (in its turn among that system's own buffers).
         public JobHandle CreateJobHandleForPlayback(JobHandle dependency)
         {
             var world = World.DefaultGameObjectInjectionWorld;
             if (world != null && world.IsCreated)
-                Playback(world.EntityManager);
+                world.PendingPlayback.Add((null, this));
             return dependency;
         }
 

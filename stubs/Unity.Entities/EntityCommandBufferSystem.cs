@@ -1,5 +1,6 @@
-// Stand-in for Unity.Entities' EntityCommandBufferSystem: plays back the command buffers made from it when it updates.
+// Stand-in for Unity.Entities' EntityCommandBufferSystem: plays back the command buffers made from it (and those handed over for the next sync point) when it updates.
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Collections;
 using Unity.Jobs;
 
@@ -7,8 +8,6 @@ namespace Unity.Entities
 {
     public abstract partial class EntityCommandBufferSystem : ComponentSystemBase
     {
-        readonly List<EntityCommandBuffer> _pending = new List<EntityCommandBuffer>();
-
         internal override void UpdateInternal() => OnUpdate();
 
         protected virtual void OnUpdate()
@@ -21,7 +20,7 @@ namespace Unity.Entities
         public EntityCommandBuffer CreateCommandBuffer()
         {
             var buffer = new EntityCommandBuffer(Allocator.TempJob);
-            _pending.Add(buffer);
+            World.PendingPlayback.Add((this, buffer));
             return buffer;
         }
 
@@ -30,12 +29,14 @@ namespace Unity.Entities
         {
         }
 
+        // Its own buffers and those handed over with no system (CreateJobHandleForPlayback), in the order they came.
         protected void FlushPendingBuffers()
         {
             // Buffers made during playback wait for the next update.
-            var buffers = _pending.ToArray();
-            _pending.Clear();
-            foreach (var buffer in buffers)
+            var pending = World.PendingPlayback;
+            var buffers = pending.Where(p => p.System == this || p.System == null).ToArray();
+            pending.RemoveAll(p => p.System == this || p.System == null);
+            foreach (var (_, buffer) in buffers)
                 buffer.Playback(EntityManager);
         }
     }

@@ -29,6 +29,9 @@ namespace Unity.Entities
         readonly Dictionary<Type, ComponentSystemBase> _systemLookup = new Dictionary<Type, ComponentSystemBase>();
 
         public static World DefaultGameObjectInjectionWorld { get; set; }
+
+        // Command buffers awaiting playback, in the order they were made or handed over, with the system that plays them (null: the next one).
+        internal readonly List<(EntityCommandBufferSystem System, EntityCommandBuffer Buffer)> PendingPlayback = new List<(EntityCommandBufferSystem, EntityCommandBuffer)>();
         public static IReadOnlyList<World> All => _all;
 
         public World(string name) : this(name, WorldFlags.Simulation)

@@ -154,6 +154,10 @@ public partial class NPC
 				FinishTaskJob.s_RunWithoutJobSystemDelegateFieldBurst(this._finishedTaskQuery, job);
 			}
 
+			// The finished tasks are gone before the switch step cancels a worker's current task.
+			displayClass.ecb.Playback(EntityManager);
+			displayClass.ecb = new EntityCommandBuffer(Allocator.TempJob);
+
 			using (this._switchTaskMarker.Auto())
 			{
 				var job = new SwitchTaskJob();

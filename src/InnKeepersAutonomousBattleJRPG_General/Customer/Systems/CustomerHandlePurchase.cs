@@ -20,7 +20,7 @@ public class CustomerHandlePurchase : SystemBase
 
         var random = new Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
 
-        var ecbSystem = World.GetOrCreateSystem<BeginSimulationEntityCommandBufferSystem>();
+        var ecbSystem = World.GetOrCreateSystem<NPCCommandBufferSystem>();
         var ecb = ecbSystem.CreateCommandBuffer();
 
         //the NPC is buying something

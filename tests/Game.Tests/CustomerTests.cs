@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
+using PixelCrushers.DialogueSystem;
 using Unity.Entities;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [Collection("Game")]
 public class CustomerTests
@@ -40,5 +44,40 @@ public class CustomerTests
         var before = Customers().Length;
         Assert.Equal(Entity.Null, SpawnCustomers.SpawnCustomer(Manager, group, Customer.ProfileType.Regular, ref data, "Customer_Missing", entrance));
         Assert.Equal(before, Customers().Length);
+    }
+
+    // A new game's shop at work, run fast from the time panel: two workers stock the cabinet, customers come, buy and leave,
+    // for 3,000 frames at 4X and at 8X (fast-forward pressed twice, then three times), and nothing logs an error.
+    [Fact]
+    public void AStockedShopWithTwoWorkersRunsAt4XAnd8XWithNoError()
+    {
+        var errors = new List<string>();
+        void Log(string text, string trace, LogType type) { if (type == LogType.Error || type == LogType.Exception) errors.Add(text); }
+        foreach (var presses in new[] { 2, 3 })
+        {
+            StartedGame.NewGame();
+            StorageTests.Designed("Vigor");
+            Lua.Run("MakePotions(\"Vigor\", 40) AddWorker(\"Bob\") AddWorker(\"Sue\", \"Worker Ash\", {1, 1, 5, 1, 1, 1})");
+            SellingTests.ChoosePotion(SellingTests.Cabinet(), "Vigor").Hide();
+            var timePanel = Object.FindObjectOfType<TimePanel>();
+            for (int i = 0; i < presses; i++)
+            {
+                timePanel.OnFastForwardButton();
+                StartedGame.Frames(2);
+            }
+            Assert.Equal(1 << presses, GameManager.Singletons.Get<GameTime>().CurrentGameSpeed);
+            Debug.LogMessageReceived += Log;
+            try
+            {
+                StartedGame.Frames(3000);
+            }
+            finally
+            {
+                Debug.LogMessageReceived -= Log;
+                timePanel.OnNormalSpeedButton();
+            }
+            Assert.Contains(Records(), r => r.Type == CustomerRecord.EventType.Purchase);
+        }
+        Assert.Empty(errors);
     }
 }

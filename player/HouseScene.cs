@@ -63,7 +63,9 @@ public static class HouseScene
         root.GetComponentInChildren<AssignWorkerPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
         root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
-        root.GetComponentInChildren<LedgerProductionPanel>(true).dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
+        var productionPage = root.GetComponentInChildren<LedgerProductionPanel>(true);
+        productionPage.dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
+        productionPage.productionPrefab = productionPage.productionIngredientPrefab = Asset<GameObject>("UI/ProductionListElement"); // a machine's orders, as its production panel lists them
         root.GetComponentInChildren<ResearchTree>(true).itemBoxPrefab = Asset<GameObject>("UI/ResearchItemBox");
         var settings = root.GetComponentInChildren<GameSettingsPanel>(true);
         settings.settingsSlider = Asset<GameObject>("UI/SettingsSlider");

@@ -136,7 +136,8 @@ public class AlchemyTests
         Assert.Equal(Localize.GetText("UI/Alchemy/NotEnoughAP"), reason);
 
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
-        manager.SetComponentData(manager.CreateEntity(typeof(Potion)), new Potion { Name = "Rival Brew" });
+        var rival = manager.CreateEntity(typeof(Potion)); // a rival's potion by its name alone
+        manager.SetComponentData(rival, new Potion { Name = "Rival Brew" });
         var before = PlayerPotions();
         view.OnFinishRecipe();
         var product = view.productView;
@@ -157,5 +158,6 @@ public class AlchemyTests
         Assert.False(product.finishButton.interactable);
         product.OnCancelButton();
         view.Hide();
+        manager.DestroyEntity(rival); // before the shop's next frame ranks it
     }
 }

@@ -38,7 +38,7 @@ public class ProductionTests
     {
         StartedGame.NewGame();
         var potion = StorageTests.Designed("Tonic");
-        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0}) StartBuild() BuildContent(\"Bottler\", 12, -6) EndBuild()");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker Ash\", {1, 0, 1, 1, 0, 0}) StartBuild() BuildContent(\"Bottler\", 12, -6) EndBuild()");
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var potionEntity = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).GetSingletonEntity();
@@ -65,7 +65,7 @@ public class ProductionTests
         var tonic = StorageTests.Designed("Hearth Tonic");
         StartedGame.Frames(30); // the alchemy view closes
         var ward = StorageTests.Designed("Ward", "Sage", "Garlic");
-        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker_Ash\", {1, 0, 1, 1, 0, 0})");
+        Lua.Run("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Toadstool\", \"\", 1) AddWorker(\"Al\", \"Worker Ash\", {1, 0, 1, 1, 0, 0})");
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
@@ -73,14 +73,17 @@ public class ProductionTests
         var timePanel = Object.FindObjectOfType<TimePanel>();
         timePanel.OnPauseButton();
         StartedGame.Frames(2);
-        foreach (var potion in new[] { tonic, ward })
+        Assert.Empty(QuestTests.ErrorsLogged(() =>
         {
-            var panel = Order(cauldron, potions.Single(e => manager.GetComponentData<Potion>(e).Id == potion.Id));
-            Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
-            panel.Hide();
-            Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cauldron).OnHover(false); // the mouse leaves the cauldron
-            StartedGame.Frames(2);
-        }
+            foreach (var potion in new[] { tonic, ward })
+            {
+                var panel = Order(cauldron, potions.Single(e => manager.GetComponentData<Potion>(e).Id == potion.Id));
+                Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+                panel.Hide();
+                Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cauldron).OnHover(false); // the mouse leaves the cauldron
+                StartedGame.Frames(2);
+            }
+        }));
         timePanel.OnPauseButton();
         StartedGame.FramesUntil(() => manager.GetComponentData<Equipment.ProductionStatus>(cauldron).State == Equipment.ProductionState.Working, 60);
         Assert.Equal(manager.GetBuffer<ProductionOrder>(cauldron)[0].SerialNumber, manager.GetComponentData<Equipment.ProductionStatus>(cauldron).ActiveOrderSerialNumber);
@@ -116,7 +119,7 @@ public class ProductionTests
     public void AHubsDeliveryBotCarriesTheGrindersIngredientIn()
     {
         // Gus only operates machines: he has no Greasing to carry
-        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"DeliveryBotHub\", -2, -6) BuildContent(\"Grinder\", 12, -6) EndBuild()");
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var bot = manager.CreateEntityQuery(typeof(DeliveryBot)).GetSingletonEntity(); // made by the hub
         var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
@@ -154,7 +157,7 @@ public class ProductionTests
     {
         StartedGame.NewGame();
         // Gus operates machines and carries nothing; the loading pallet feeds the grinder but takes no processed herbs from it
-        Lua.Run("AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
+        Lua.Run("AddWorker(\"Gus\", \"Worker Ash\", {0, 1, 0, 0, 0, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"LoadingPallet\", 14, -6) EndBuild()");
         StartedGame.Frames(2);
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var pallet = manager.CreateEntityQuery(typeof(LoadingPallet)).GetSingletonEntity();
@@ -243,7 +246,7 @@ public class ProductionTests
     // output holds the result.
     static Entity GrinderOutput(out bool calledOperator)
     {
-        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker_Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
+        var grinder = GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) AddWorker(\"Gus\", \"Worker Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) EndBuild()");
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
         var output = manager.GetComponentData<Equipment.Machine>(grinder).OutputInventory;
         bool called = false;

@@ -143,7 +143,7 @@ public class WorkerTests
     public void EachUniformAndHeadAWorkerIsCustomisedToHasItsPortrait()
     {
         StartedGame.NewGame();
-        Lua.Run("AddWorker(\"Bob\", \"Worker_Ash\", {1, 1, 1, 1, 1, 1})");
+        Lua.Run("AddWorker(\"Bob\", \"Worker Ash\", {1, 1, 1, 1, 1, 1})");
         var element = Element(0, w => w.name == "Bob");
         var errors = new System.Collections.Generic.List<string>();
         void Log(string text, string trace, LogType type) { if (type != LogType.Log && type != LogType.Warning) errors.Add(text); }

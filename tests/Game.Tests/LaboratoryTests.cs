@@ -14,7 +14,7 @@ public class LaboratoryTests
     static int Points => GameManager.Instance.GetGameState().GetTycoonPoints();
 
     // A laboratory kit built in the production room, its panel opened as hovering it does, and the research tree shown.
-    static (Entity, ResearchItemBox, LaboratoryKitPanel) OpenTree()
+    internal static (Entity, ResearchItemBox, LaboratoryKitPanel) OpenTree()
     {
         StartedGame.NewGame();
         Lua.Run("StartBuild() BuildContent(\"LaboratoryKit\", 13, -6) EndBuild()");
@@ -24,11 +24,32 @@ public class LaboratoryTests
         var lab = Em.CreateEntityQuery(typeof(LaboratoryKit)).ToEntityArray(Allocator.Temp)[0];
         var labObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(lab).SpawnIndex).gameObject;
         var panel = (LaboratoryKitPanel)GameManager.UIManager.ShowEntityPanel(lab, labObject, new AssetReference("UI/LaboratoryKitPanel"), default);
+        return (lab, ShowTree(panel, IndustrialTech), panel);
+    }
+
+    // The panel's Select Research button; the box of the given item in the tree shown.
+    internal static ResearchItemBox ShowTree(LaboratoryKitPanel panel, Database.ResearchItem item)
+    {
         panel.OnSelectResearchClick();
         StartedGame.Frames(1); // the boxes of an earlier showing go
         var tree = GameManager.UIManager.researchTree;
         Assert.True(tree.IsVisible);
-        return (lab, tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == IndustrialTech.LocalizedName), panel);
+        return tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == item.LocalizedName);
+    }
+
+    // The box's button and Yes to its confirmation.
+    internal static void Choose(ResearchItemBox box)
+    {
+        box.OnItemClicked();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+    }
+
+    // At 4X the worker walks to the kit and works its block until the item is researched.
+    internal static void WorkUntilUnlocked(Database.ResearchItem item)
+    {
+        var timePanel = ProductionTests.AtFastSpeed();
+        StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(item.Id), 500);
+        timePanel.OnNormalSpeedButton();
     }
 
     [Fact]
@@ -37,19 +58,14 @@ public class LaboratoryTests
         var (lab, box, panel) = OpenTree();
         Lua.Run("AddTycoonPoints(5)");
         var points = Points;
-        box.OnItemClicked(); // the box's button
-        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        Choose(box);
         Assert.Equal(points - IndustrialTech.TPCost, Points);
         Assert.False(GameManager.UIManager.researchTree.IsVisible);
         Assert.Equal(IndustrialTech.Id, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
 
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        timePanel.OnFastForwardButton();
-        timePanel.OnFastForwardButton(); // 4X: the worker walks to the kit and works its block
-        StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(IndustrialTech.Id), 500);
+        WorkUntilUnlocked(IndustrialTech);
         Assert.True(DialogueLua.GetVariable("IndustrialAge").AsBool);
         Assert.Equal(System.Guid.Empty, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
-        timePanel.OnNormalSpeedButton();
         panel.Hide();
     }
 

@@ -163,7 +163,7 @@ public class ProductionTests
     }
 
     // Time runs again after the building, then the fast-forward button twice: 4X.
-    static TimePanel AtFastSpeed()
+    internal static TimePanel AtFastSpeed()
     {
         var timePanel = Object.FindObjectOfType<TimePanel>();
         timePanel.OnNormalSpeedButton();

@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using PixelCrushers.DialogueSystem;
 using Unity.Entities;
+using UnityEngine.UI;
 using Xunit;
 
 [Collection("Game")]
@@ -49,6 +51,24 @@ public class ResearchTests
         Assert.True(InUnlockedBuffer());
         Assert.True(DialogueLua.GetVariable("IndustrialAge").AsBool);
         Assert.True(BankLoanTests.Notified("Notification/ResearchComplete"));
+    }
+
+    // Advanced Machinery waits for Industrial Tech in the tree; once that is researched, the kit researches it too.
+    [Fact]
+    public void AfterIndustrialTechTheTreeOffersAndTheKitResearchesAdvancedMachinery()
+    {
+        var (lab, box, panel) = LaboratoryTests.OpenTree();
+        var machinery = Database.GetItem<Database.ResearchItem>("AdvancedMachinery");
+        var tree = GameManager.UIManager.researchTree;
+        Assert.False(tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == machinery.LocalizedName).GetComponent<Button>().interactable);
+        Lua.Run("AddTycoonPoints(10)");
+        LaboratoryTests.Choose(box);
+        LaboratoryTests.WorkUntilUnlocked(Database.GetItem<Database.ResearchItem>(IndustrialTech));
+
+        LaboratoryTests.Choose(LaboratoryTests.ShowTree(panel, machinery));
+        Assert.Equal(machinery.Id, World.DefaultGameObjectInjectionWorld.EntityManager.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
+        LaboratoryTests.WorkUntilUnlocked(machinery);
+        panel.Hide();
     }
 
     [Fact]

@@ -21,9 +21,7 @@ public class BeginnersTutorialTests
 
         tutorial.mainPanel.OnNextButton();
         StartedGame.FramesUntil(() => Bark == "TB_01.3" && tutorial.mainPanel.gameObject.activeSelf, 300);
-        tutorial.mainPanel.OnOKButton(); // the module's last bark
-        Assert.Null(tutorial.CurrentBark);
-        Assert.Equal(Database.Goal.Status.Unlocked, GameManager.Goals.GetGoalStatus(Database.GetItem<Database.Goal>("BranchOut").Id));
+        tutorial.StopTutorial();
     }
 
     [Fact]

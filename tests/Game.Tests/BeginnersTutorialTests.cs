@@ -1,3 +1,4 @@
+using Unity.Entities;
 using Xunit;
 
 [Collection("Game")]
@@ -47,6 +48,31 @@ public class BeginnersTutorialTests
 
         tutorial.OnDialogue(0);
         StartedGame.FramesUntil(() => Bark == "TB_12B.1", 300);
+        tutorial.StopTutorial();
+    }
+
+    // With the first module ended from the Djinnius button, a rival that takes the lead in a segment the player led asks
+    // TM_14A's question; Yes shows the segments module.
+    [Fact]
+    public void ARivalTakingThePlayersMarketLeadAsksTM14A()
+    {
+        StartedGame.NewGame(tutorialAnswer: 0);
+        var tutorial = GameManager.Tutorial;
+        StartedGame.FramesUntil(() => Bark == "TB_01.2", 300);
+        tutorial.djinniusButton.StopModule();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        var errors = RandomEventTests.Logged(() =>
+        {
+            var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var leaders = manager.GetBuffer<MarketSegmentLeader>(manager.CreateEntityQuery(typeof(MarketSegmentLeader)).GetSingletonEntity());
+            for (var i = 0; i < leaders.Length; i++) // the player led every segment until now
+                leaders[i] = new MarketSegmentLeader { Segment = leaders[i].Segment, Player = GameState.GetPlayerEntity(0), PlayerIndex = 0 };
+            StartedGame.FramesUntil(() => tutorial.dialoguePanel.activeSelf, 300);
+        });
+        Assert.DoesNotContain(errors, e => e.Contains("Exception"));
+        Assert.Equal("A rival has taken your lead in a market. Shall I show you the market segments?", tutorial.dialoguePanelText.text);
+        tutorial.OnDialogue(0);
+        StartedGame.FramesUntil(() => Bark == "TB_14B.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
         tutorial.StopTutorial();
     }
 }

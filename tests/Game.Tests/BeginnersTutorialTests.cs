@@ -22,7 +22,35 @@ public class BeginnersTutorialTests
 
         tutorial.mainPanel.OnNextButton();
         StartedGame.FramesUntil(() => Bark == "TB_01.3" && tutorial.mainPanel.gameObject.activeSelf, 300);
+        StartedGame.Frames(90); // the camera turns to TB_01.3's customer a second after it comes
         tutorial.StopTutorial();
+    }
+
+    // The first module's barks as the player's own doings bring them: the crate sits in the starting house's cabinet, the
+    // tutorial's customer takes a potion and waits at the unmanned register (its red warning), the clerk hired from the
+    // ledger sells it.
+    [Fact]
+    public void TheFirstModuleGoesOnByThePlayersOwnActionsFromTheCrateToTheFirstSale()
+    {
+        var errors = RandomEventTests.Logged(() =>
+        {
+            StartedGame.NewGame(tutorialAnswer: 0);
+            var tutorial = GameManager.Tutorial;
+            StartedGame.FramesUntil(() => Bark == "TB_01.2" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.4" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.5" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            var clerk = WorkerTests.Element(1, w => GameManager.UIManager.ledgerPanel.workersPanel.GetMainSkill(w.skills).type == Worker.SkillType.Sales);
+            clerk.OnHireWorker();
+            GameManager.UIManager.confirmDialog.OnConfirmButton();
+            Assert.Equal("TB_01.6", Bark);
+            GameManager.UIManager.ledgerPanel.Hide();
+            StartedGame.FramesUntil(() => Bark == "TB_01.7" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            Assert.Equal(1, GlobalStats.GetValue(GlobalStatType.NumPotionsSold));
+            tutorial.StopTutorial();
+        });
+        Assert.DoesNotContain(errors, e => e.Contains("Exception") || e.Contains("No translation of"));
     }
 
     [Fact]

@@ -113,7 +113,7 @@ public class ConstructionTests
     [Fact]
     public void TheFirstRoomOfAnEmptyHouseStandsOnTheGround()
     {
-        StartedGame.NewGame(tutorialAnswer: 0); // the tutorial starts from an empty house
+        StartedGame.NewGame(tutorialAnswer: -1); // the house is empty while the tutorial's question waits
         Assert.Equal(0, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
 
         PlaceRoom(12, 8); // a floor up: refused
@@ -123,7 +123,7 @@ public class ConstructionTests
         Assert.Equal(1, Em.CreateEntityQuery(typeof(Room)).CalculateEntityCount());
         Construction.statusPanel.OnCancelButton();
         GameManager.UIManager.confirmDialog.OnConfirmButton();
-        GameManager.Tutorial.StopTutorial();
+        GameManager.Tutorial.OnDialogue(1);
     }
 
     [Fact]

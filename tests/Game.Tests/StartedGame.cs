@@ -41,7 +41,7 @@ public sealed class StartedGame
     }
 
     // A new game as the player starts one: the main menu's New button, the options dialog's Ok, the house banner's Accept,
-    // and No to the tutorial (or the given answer: 0 is Yes).
+    // and No to the tutorial (or the given answer: 0 is Yes, -1 leaves the question open).
     public static void NewGame(Action<NewGameOptionsDialog> choose = null, Action<HouseBannerPanel> name = null, int tutorialAnswer = 1)
     {
         var menu = Object.FindObjectOfType<MainMenuPanel>(true);
@@ -61,7 +61,8 @@ public sealed class StartedGame
         name?.Invoke(banner);
         banner.OnAcceptButton();
         FramesUntil(() => banner == null);
-        GameManager.Tutorial.OnDialogue(tutorialAnswer); // the tutorial's first question
+        if (tutorialAnswer >= 0)
+            GameManager.Tutorial.OnDialogue(tutorialAnswer); // the tutorial's first question
         Frames(2);
     }
 }

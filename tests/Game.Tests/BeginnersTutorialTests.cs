@@ -1,3 +1,4 @@
+using System.Linq;
 using Unity.Entities;
 using Xunit;
 
@@ -48,6 +49,31 @@ public class BeginnersTutorialTests
             GameManager.UIManager.ledgerPanel.Hide();
             StartedGame.FramesUntil(() => Bark == "TB_01.7" && tutorial.mainPanel.gameObject.activeSelf, 3000);
             Assert.Equal(1, GlobalStats.GetValue(GlobalStatType.NumPotionsSold));
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.8" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var customers = manager.CreateEntityQuery(typeof(Customer.State), typeof(MonoPrefabState));
+            StartedGame.FramesUntil(() => customers.CalculateEntityCount() > 0, 600); // TB_01.8's customer
+            var customer = customers.ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+            var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(customer).SpawnIndex).gameObject;
+            var panel = GameManager.UIManager.ShowEntityPanel(customer, view, view.GetComponent<MonoPrefabPopupTrigger>().hoverPanelPrefab, default); // hovering the customer
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.9" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Assert.Equal("Let us brew more Tonic. Choose it on the cauldron in the production room.", tutorial.mainPanel.descriptionText.text);
+            panel.Hide();
+
+            var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
+            var tonic = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+            var production = ProductionTests.Order(cauldron, tonic); // the cauldron's production panel: Choose potion, the Tonic
+            StartedGame.FramesUntil(() => Bark == "TB_01.10" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            UnityEngine.Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+            production.Hide();
+            StartedGame.FramesUntil(() => Bark == "TB_01.11" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.11.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.12" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            System.Console.WriteLine("DBG at 12");
             tutorial.StopTutorial();
         });
         Assert.DoesNotContain(errors, e => e.Contains("Exception") || e.Contains("No translation of"));

@@ -153,7 +153,7 @@ public class ProductionTests
     }
 
     // The machine's production panel as its player uses it: the "add" element, then the item chosen from its list.
-    static ProductionPanel Order(Entity machine, object item)
+    internal static ProductionPanel Order(Entity machine, object item)
     {
         var panel = Open(machine);
         var selection = panel.GetComponent<SelectionPanel>();

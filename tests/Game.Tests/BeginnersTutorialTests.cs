@@ -29,9 +29,10 @@ public class BeginnersTutorialTests
 
     // The first module's barks as the player's own doings bring them: the crate sits in the starting house's cabinet, the
     // tutorial's customer takes a potion and waits at the unmanned register (its red warning), the clerk hired from the
-    // ledger sells it.
+    // ledger sells it; hovering the next customer lets it go on to the cauldron, whose production panel and schematic
+    // bring it to the wait for the brewed potions (TB_01.12).
     [Fact]
-    public void TheFirstModuleGoesOnByThePlayersOwnActionsFromTheCrateToTheFirstSale()
+    public void TheFirstModuleGoesOnByThePlayersOwnActionsFromTheCrateToTheBrewing()
     {
         var errors = RandomEventTests.Logged(() =>
         {
@@ -73,7 +74,6 @@ public class BeginnersTutorialTests
             StartedGame.FramesUntil(() => Bark == "TB_01.11.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
             tutorial.mainPanel.OnNextButton();
             StartedGame.FramesUntil(() => Bark == "TB_01.12" && tutorial.mainPanel.gameObject.activeSelf, 300);
-            System.Console.WriteLine("DBG at 12");
             tutorial.StopTutorial();
         });
         Assert.DoesNotContain(errors, e => e.Contains("Exception") || e.Contains("No translation of"));

@@ -1,3 +1,5 @@
+using System.Linq;
+using Unity.Entities;
 using Xunit;
 
 [Collection("Game")]
@@ -21,9 +23,60 @@ public class BeginnersTutorialTests
 
         tutorial.mainPanel.OnNextButton();
         StartedGame.FramesUntil(() => Bark == "TB_01.3" && tutorial.mainPanel.gameObject.activeSelf, 300);
-        tutorial.mainPanel.OnOKButton(); // the module's last bark
-        Assert.Null(tutorial.CurrentBark);
-        Assert.Equal(Database.Goal.Status.Unlocked, GameManager.Goals.GetGoalStatus(Database.GetItem<Database.Goal>("BranchOut").Id));
+        StartedGame.Frames(90); // the camera turns to TB_01.3's customer a second after it comes
+        tutorial.StopTutorial();
+    }
+
+    // The first module's barks as the player's own doings bring them: the crate sits in the starting house's cabinet, the
+    // tutorial's customer takes a potion and waits at the unmanned register (its red warning), the clerk hired from the
+    // ledger sells it; hovering the next customer lets it go on to the cauldron, whose production panel and schematic
+    // bring it to the wait for the brewed potions (TB_01.12).
+    [Fact]
+    public void TheFirstModuleGoesOnByThePlayersOwnActionsFromTheCrateToTheBrewing()
+    {
+        var errors = RandomEventTests.Logged(() =>
+        {
+            StartedGame.NewGame(tutorialAnswer: 0);
+            var tutorial = GameManager.Tutorial;
+            StartedGame.FramesUntil(() => Bark == "TB_01.2" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.4" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.5" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            var clerk = WorkerTests.Element(1, w => GameManager.UIManager.ledgerPanel.workersPanel.GetMainSkill(w.skills).type == Worker.SkillType.Sales);
+            clerk.OnHireWorker();
+            GameManager.UIManager.confirmDialog.OnConfirmButton();
+            Assert.Equal("TB_01.6", Bark);
+            GameManager.UIManager.ledgerPanel.Hide();
+            StartedGame.FramesUntil(() => Bark == "TB_01.7" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            Assert.Equal(1, GlobalStats.GetValue(GlobalStatType.NumPotionsSold));
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.8" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var customers = manager.CreateEntityQuery(typeof(Customer.State), typeof(MonoPrefabState));
+            StartedGame.FramesUntil(() => customers.CalculateEntityCount() > 0, 600); // TB_01.8's customer
+            var customer = customers.ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+            var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(customer).SpawnIndex).gameObject;
+            var panel = GameManager.UIManager.ShowEntityPanel(customer, view, view.GetComponent<MonoPrefabPopupTrigger>().hoverPanelPrefab, default); // hovering the customer
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.9" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Assert.Equal("Let us brew more Tonic. Choose it on the cauldron in the production room.", tutorial.mainPanel.descriptionText.text);
+            panel.Hide();
+
+            var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
+            var tonic = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+            var production = ProductionTests.Order(cauldron, tonic); // the cauldron's production panel: Choose potion, the Tonic
+            StartedGame.FramesUntil(() => Bark == "TB_01.10" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            UnityEngine.Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
+            production.Hide();
+            StartedGame.FramesUntil(() => Bark == "TB_01.11" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.11.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.mainPanel.OnNextButton();
+            StartedGame.FramesUntil(() => Bark == "TB_01.12" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            tutorial.StopTutorial();
+        });
+        Assert.DoesNotContain(errors, e => e.Contains("Exception") || e.Contains("No translation of"));
     }
 
     [Fact]
@@ -49,6 +102,31 @@ public class BeginnersTutorialTests
 
         tutorial.OnDialogue(0);
         StartedGame.FramesUntil(() => Bark == "TB_12B.1", 300);
+        tutorial.StopTutorial();
+    }
+
+    // With the first module ended from the Djinnius button, a rival that takes the lead in a segment the player led asks
+    // TM_14A's question; Yes shows the segments module.
+    [Fact]
+    public void ARivalTakingThePlayersMarketLeadAsksTM14A()
+    {
+        StartedGame.NewGame(tutorialAnswer: 0);
+        var tutorial = GameManager.Tutorial;
+        StartedGame.FramesUntil(() => Bark == "TB_01.2", 300);
+        tutorial.djinniusButton.StopModule();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        var errors = RandomEventTests.Logged(() =>
+        {
+            var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var leaders = manager.GetBuffer<MarketSegmentLeader>(manager.CreateEntityQuery(typeof(MarketSegmentLeader)).GetSingletonEntity());
+            for (var i = 0; i < leaders.Length; i++) // the player led every segment until now
+                leaders[i] = new MarketSegmentLeader { Segment = leaders[i].Segment, Player = GameState.GetPlayerEntity(0), PlayerIndex = 0 };
+            StartedGame.FramesUntil(() => tutorial.dialoguePanel.activeSelf, 300);
+        });
+        Assert.DoesNotContain(errors, e => e.Contains("Exception"));
+        Assert.Equal("A rival has taken your lead in a market. Shall I show you the market segments?", tutorial.dialoguePanelText.text);
+        tutorial.OnDialogue(0);
+        StartedGame.FramesUntil(() => Bark == "TB_14B.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
         tutorial.StopTutorial();
     }
 }

@@ -13,7 +13,7 @@ public class LaboratoryTests
     static int Points => GameManager.Instance.GetGameState().GetTycoonPoints();
 
     // A laboratory kit built in the production room, its panel opened as hovering it does, and the research tree shown.
-    static (Entity, ResearchItemBox, LaboratoryKitPanel) OpenTree()
+    internal static (Entity, ResearchItemBox, LaboratoryKitPanel) OpenTree()
     {
         StartedGame.NewGame();
         Lua.Run("StartBuild() BuildContent(\"LaboratoryKit\", 13, -6) EndBuild()");
@@ -22,11 +22,32 @@ public class LaboratoryTests
         Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})"); // an alchemist of the kit's level
         var lab = Em.CreateEntityQuery(typeof(LaboratoryKit)).ToEntityArray(Allocator.Temp)[0];
         var panel = StartedGame.Hover<LaboratoryKitPanel>(lab);
+        return (lab, ShowTree(panel, IndustrialTech), panel);
+    }
+
+    // The panel's Select Research button; the box of the given item in the tree shown.
+    internal static ResearchItemBox ShowTree(LaboratoryKitPanel panel, Database.ResearchItem item)
+    {
         panel.OnSelectResearchClick();
         StartedGame.Frames(1); // the boxes of an earlier showing go
         var tree = GameManager.UIManager.researchTree;
         Assert.True(tree.IsVisible);
-        return (lab, tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == IndustrialTech.LocalizedName), panel);
+        return tree.layout.GetComponentsInChildren<ResearchItemBox>().Single(b => b.title.text == item.LocalizedName);
+    }
+
+    // The box's button and Yes to its confirmation.
+    internal static void Choose(ResearchItemBox box)
+    {
+        box.OnItemClicked();
+        GameManager.UIManager.confirmDialog.OnConfirmButton();
+    }
+
+    // At 4X the worker walks to the kit and works its block until the item is researched.
+    internal static void WorkUntilUnlocked(Database.ResearchItem item)
+    {
+        var timePanel = ProductionTests.AtFastSpeed();
+        StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(item.Id), 500);
+        timePanel.OnNormalSpeedButton();
     }
 
     // The construction's research button offers the laboratory kit alone; bought into a new room, it makes the room an alchemy lab.
@@ -56,20 +77,14 @@ public class LaboratoryTests
         var (lab, box, panel) = OpenTree();
         Lua.Run("AddTycoonPoints(5)");
         var points = Points;
-        box.OnItemClicked(); // the box's button
-        GameManager.UIManager.confirmDialog.OnConfirmButton();
+        Choose(box);
         Assert.Equal(points - IndustrialTech.TPCost, Points);
         Assert.False(GameManager.UIManager.researchTree.IsVisible);
         Assert.Equal(IndustrialTech.Id, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
 
-        var timePanel = Object.FindObjectOfType<TimePanel>();
-        StartedGame.Frames(2); // the time panel shows time running again
-        timePanel.OnFastForwardButton();
-        timePanel.OnFastForwardButton(); // 4X: the worker walks to the kit and works its block
-        StartedGame.FramesUntil(() => GameManager.Research.IsItemUnlocked(IndustrialTech.Id), 500);
+        WorkUntilUnlocked(IndustrialTech);
         Assert.True(DialogueLua.GetVariable("IndustrialAge").AsBool);
         Assert.Equal(System.Guid.Empty, Em.GetComponentData<MultiPhaseEquipment>(lab).ItemId);
-        timePanel.OnNormalSpeedButton();
         panel.Hide();
     }
 

@@ -186,7 +186,7 @@ public class ProductionTests
     }
 
     // The machine's production panel as its player uses it: the "add" element, then the item chosen from its list.
-    static ProductionPanel Order(Entity machine, object item)
+    internal static ProductionPanel Order(Entity machine, object item)
     {
         var panel = Open(machine);
         var selection = panel.GetComponent<SelectionPanel>();
@@ -196,7 +196,7 @@ public class ProductionTests
     }
 
     // Time runs again after the building, then the fast-forward button twice: 4X.
-    static TimePanel AtFastSpeed()
+    internal static TimePanel AtFastSpeed()
     {
         var timePanel = Object.FindObjectOfType<TimePanel>();
         timePanel.OnNormalSpeedButton();

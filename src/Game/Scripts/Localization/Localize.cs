@@ -107,6 +107,8 @@ public static class Localize
     // The entry with its smart-format arguments ({0}, {name}) placed.
     public static string GetText(string key, params object[] args)
     {
+        if (string.IsNullOrEmpty(key))
+            return ""; // no key, no text: RoomAssignmentOverlay then shows the room's own name
         var entry = _table != null && !string.IsNullOrEmpty(key) ? _table.GetEntry(key) : null;
         if (entry == null)
             return LocalizationSettings.StringDatabase.GetLocalizedString(TableName, key ?? "", LocalizationSettings.SelectedLocale, args);

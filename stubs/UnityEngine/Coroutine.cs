@@ -56,14 +56,15 @@ namespace UnityEngine
         }
 
         // Runs the coroutine until it yields something that waits; endOfFrame says whether this is the end-of-frame pass.
-        // A coroutine resumes at most once a frame in the update pass: one started or stepped this frame waits for the next.
+        // A coroutine resumes at most once a frame in the update pass: one started or stepped this frame waits for the next
+        // (one started between frames, as by a click in the next frame's Update, waits for the frame after).
         internal void Step(bool endOfFrame = false)
         {
             if (Done || (WaitsForEndOfFrame && !endOfFrame) || (!WaitsForEndOfFrame && _waitingFor != null && Waiting()))
                 return;
             if (!endOfFrame && _steppedFrame == Time.frameCount && _steppedOnce)
                 return;
-            _steppedFrame = Time.frameCount;
+            _steppedFrame = Time.frameCount + (StandInEngine.InFrame ? 0 : 1);
             _steppedOnce = true;
             _waitingFor = null;
             while (_stack.Count > 0)

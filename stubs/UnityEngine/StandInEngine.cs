@@ -42,6 +42,8 @@ namespace UnityEngine
         public static float FrameStep { get; set; } = 1f / 60f;
         public static int FramesRun { get; private set; }
         public static bool QuitRequested { get; internal set; }
+        // Whether a frame is running: a handler called between frames acts as a click in the next frame's Update.
+        internal static bool InFrame { get; private set; }
 
         // Runs every [RuntimeInitializeOnLoadMethod] of the given assemblies, in Unity's load-type order.
         public static void RunRuntimeInitializeMethods(params Assembly[] assemblies)
@@ -82,6 +84,7 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.BeginFrame(FrameStep);
+            InFrame = true;
             Run(InitializationPhase);
 
             foreach (var b in Behaviours.ToArray())
@@ -109,6 +112,7 @@ namespace UnityEngine
                     target.DestroyNow();
             }
             FramesRun++;
+            InFrame = false;
         }
 
         static void Run(List<Action> phase)

@@ -30,53 +30,72 @@ public class BeginnersTutorialTests
     // The first module's barks as the player's own doings bring them: the crate sits in the starting house's cabinet, the
     // tutorial's customer takes a potion and waits at the unmanned register (its red warning), the clerk hired from the
     // ledger sells it; hovering the next customer lets it go on to the cauldron, whose production panel and schematic
-    // bring it to the wait for the brewed potions (TB_01.12).
+    // start the brewing; the potions bottled and carried to the warehouse are chosen for the cabinet, the next customer
+    // hovered, and the alchemy view opened ends the module (TB_01.16).
     [Fact]
-    public void TheFirstModuleGoesOnByThePlayersOwnActionsFromTheCrateToTheBrewing()
+    public void TheFirstModuleIsCompletedByThePlayersOwnActions()
     {
-        var errors = RandomEventTests.Logged(() =>
+        var tutorial = GameManager.Tutorial;
+        void Shows(string bark, int frames = 300)
+        {
+            StartedGame.FramesUntil(() => Bark == bark && tutorial.mainPanel.gameObject.activeSelf, frames);
+            Assert.DoesNotContain("No translation of", tutorial.mainPanel.descriptionText.text);
+        }
+        var errors = QuestTests.ErrorsLogged(() =>
         {
             StartedGame.NewGame(tutorialAnswer: 0);
-            var tutorial = GameManager.Tutorial;
-            StartedGame.FramesUntil(() => Bark == "TB_01.2" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.2");
             tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.4" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            Shows("TB_01.4", 3000);
             tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.5" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.5");
             var clerk = WorkerTests.Element(1, w => GameManager.UIManager.ledgerPanel.workersPanel.GetMainSkill(w.skills).type == Worker.SkillType.Sales);
             clerk.OnHireWorker();
             GameManager.UIManager.confirmDialog.OnConfirmButton();
             Assert.Equal("TB_01.6", Bark);
             GameManager.UIManager.ledgerPanel.Hide();
-            StartedGame.FramesUntil(() => Bark == "TB_01.7" && tutorial.mainPanel.gameObject.activeSelf, 3000);
+            Shows("TB_01.7", 3000);
             Assert.Equal(1, GlobalStats.GetValue(GlobalStatType.NumPotionsSold));
             tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.8" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.8");
             var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
             var customers = manager.CreateEntityQuery(typeof(Customer.State), typeof(MonoPrefabState));
-            StartedGame.FramesUntil(() => customers.CalculateEntityCount() > 0, 600); // TB_01.8's customer
-            var customer = customers.ToEntityArray(Unity.Collections.Allocator.Temp)[0];
-            var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(customer).SpawnIndex).gameObject;
-            var panel = GameManager.UIManager.ShowEntityPanel(customer, view, view.GetComponent<MonoPrefabPopupTrigger>().hoverPanelPrefab, default); // hovering the customer
-            tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.9" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            void HoverTheCustomerThenNext(string next)
+            {
+                StartedGame.FramesUntil(() => customers.CalculateEntityCount() > 0, 600); // the bark's customer
+                var customer = customers.ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+                var view = GameManager.AssetManager.GetSpawnedObject(manager.GetComponentData<MonoPrefabState>(customer).SpawnIndex).gameObject;
+                var panel = GameManager.UIManager.ShowEntityPanel(customer, view, view.GetComponent<MonoPrefabPopupTrigger>().hoverPanelPrefab, default); // hovering the customer
+                tutorial.mainPanel.OnNextButton();
+                Shows(next);
+                panel.Hide();
+            }
+            HoverTheCustomerThenNext("TB_01.9");
             Assert.Equal("Let us brew more Tonic. Choose it on the cauldron in the production room.", tutorial.mainPanel.descriptionText.text);
-            panel.Hide();
 
             var cauldron = manager.CreateEntityQuery(typeof(Equipment.Cooker)).GetSingletonEntity();
             var tonic = manager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
             var production = ProductionTests.Order(cauldron, tonic); // the cauldron's production panel: Choose potion, the Tonic
-            StartedGame.FramesUntil(() => Bark == "TB_01.10" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.10");
             UnityEngine.Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
             production.Hide();
-            StartedGame.FramesUntil(() => Bark == "TB_01.11" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.11");
             tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.11.1" && tutorial.mainPanel.gameObject.activeSelf, 300);
+            Shows("TB_01.11.1");
             tutorial.mainPanel.OnNextButton();
-            StartedGame.FramesUntil(() => Bark == "TB_01.12" && tutorial.mainPanel.gameObject.activeSelf, 300);
-            tutorial.StopTutorial();
+            Shows("TB_01.12");
+            Shows("TB_01.13", 6000); // brewed, bottled and carried to the warehouse
+            SellingTests.ChoosePotion(SellingTests.Cabinet(), "Tonic").Hide();
+            Shows("TB_01.14");
+            HoverTheCustomerThenNext("TB_01.15");
+            GameManager.UIManager.OnAlchemyButton(); // TB_01.15 asks TM_02D's question
+            StartedGame.FramesUntil(() => tutorial.dialoguePanel.activeSelf, 300);
+            tutorial.OnDialogue(1);
+            Shows("TB_01.16");
+            Assert.True(tutorial.TutorialModuleFinished("TM_01"));
+            tutorial.mainPanel.OnOKButton();
         });
-        Assert.DoesNotContain(errors, e => e.Contains("Exception") || e.Contains("No translation of"));
+        Assert.Empty(errors);
     }
 
     [Fact]

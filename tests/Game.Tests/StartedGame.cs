@@ -72,7 +72,7 @@ public sealed class StartedGame
         FramesUntil(() => banner == null);
         if (tutorialAnswer >= 0)
             GameManager.Tutorial.OnDialogue(tutorialAnswer); // the tutorial's first question
-        Frames(2);
+        Frames(3); // the startup scripts, a frame apart
     }
 }
 

@@ -43,6 +43,7 @@ public class MonsterTests
         StartedGame.Frames(2);
         var ogre = Monsters.ToEntityArray(Allocator.Temp).Single();
         StartedGame.FramesUntil(() => Em.HasComponent<NPC.Idle>(ogre), 300);
+        Assert.Equal(2, StorageTests.InStorage(ward.Id));
 
         // the ogre clicked: its popup's potion picker offers the warding potion in stock; the potion clicked
         var ogreObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(ogre).SpawnIndex).gameObject;
@@ -55,7 +56,6 @@ public class MonsterTests
         var time = UnityEngine.Object.FindObjectOfType<TimePanel>();
         for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
 
-        Assert.Equal(2, StorageTests.InStorage(ward.Id));
         StartedGame.FramesUntil(() => Em.HasComponent<Monster.Banished>(ogre), 300); // fetched, carried over and thrown
         Assert.Equal(1, StorageTests.InStorage(ward.Id)); // the thrown potion left the warehouse
         StartedGame.FramesUntil(() => !Em.Exists(ogre), 400);

@@ -71,7 +71,7 @@ public class WorkerTests
         BankLoanTests.SkipToHour(generation.RemoveWorkersHour);
         StartedGame.Frames(40);
         var left = Offers();
-        Assert.InRange(left, offers - generation.RemoveWorkersMax, offers - generation.RemoveWorkersMin);
+        Assert.InRange(left, offers - generation.RemoveWorkersMax, offers - generation.RemoveWorkersMin + generation.forced.Count); // a forced profession removed is offered again
 
         BankLoanTests.SkipToHour(generation.NewWorkersHour);
         StartedGame.Frames(40);

@@ -62,9 +62,10 @@ public static class HouseScene
         root.GetComponentInChildren<LedgerWorkersPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         root.GetComponentInChildren<AssignWorkerPanel>(true).elementPrefab = Asset<GameObject>("UI/LedgerWorkersListElement");
         Add(root.GetComponentInChildren<UIManager>(true).loadingOverlayCanvas.gameObject, "Overlay", typeof(RectTransform), typeof(Image));
-        root.GetComponentInChildren<LedgerSegmentsPanel>(true).prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
+        var segments = root.GetComponentInChildren<LedgerSegmentsPanel>(true);
+        segments.prestigeSprites.AddRange(new[] { Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank"), Asset<Sprite>("Blank") }); // department sizes 0..4
         foreach (PotionCategory category in Enum.GetValues(typeof(PotionCategory))) // a blank icon a category
-            root.GetComponentInChildren<LedgerSegmentsPanel>(true).segmentSprites.Add(new SegmentSprites { category = category, sprite = Asset<Sprite>("Blank") });
+            segments.segmentSprites.Add(new SegmentSprites { category = category, sprite = Asset<Sprite>("Blank") });
         var productionPage = root.GetComponentInChildren<LedgerProductionPanel>(true);
         productionPage.dividerPrefab = Asset<GameObject>("UI/LedgerProductionDivider");
         productionPage.productionPrefab = productionPage.productionIngredientPrefab = Asset<GameObject>("UI/ProductionListElement"); // a machine's orders, as its production panel lists them

@@ -53,9 +53,7 @@ public class ArtifactTests
         var crystal = em.CreateEntityQuery(typeof(GrowingArtifact)).GetSingletonEntity();
 
         // hovered, its panel's button opens the potion picker; the potion clicked
-        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == crystal).OnHover(true);
-        StartedGame.FramesUntil(() => Object.FindObjectOfType<GrowingArtifactPanel>() != null, 120);
-        Object.FindObjectOfType<GrowingArtifactPanel>().OnClick();
+        StartedGame.Hover<GrowingArtifactPanel>(crystal).OnClick();
         Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
         Assert.True(em.HasComponent<GrowingArtifact.Growing>(crystal));
 
@@ -90,9 +88,7 @@ public class ArtifactTests
         Assert.False(Spirited());
 
         // hovered, its panel's select button opens the potion picker; the potion clicked
-        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == spirit).OnHover(true);
-        StartedGame.FramesUntil(() => Object.FindObjectOfType<MoonlightCitySpiritPanel>() != null, 120);
-        Object.FindObjectOfType<MoonlightCitySpiritPanel>().OnButtonClicked();
+        StartedGame.Hover<MoonlightCitySpiritPanel>(spirit).OnButtonClicked();
         Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Vigor").button.onClick.Invoke();
         Assert.Equal(vigor.Id, em.GetComponentData<MoonlightCitySpirit>(spirit).PotionId);
         Assert.True(Spirited());

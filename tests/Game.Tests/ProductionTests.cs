@@ -80,7 +80,7 @@ public class ProductionTests
                 var panel = Order(cauldron, potions.Single(e => manager.GetComponentData<Potion>(e).Id == potion.Id));
                 Object.FindObjectsOfType<ProductionSchematicPanel>().Single(p => p.IsVisible).OnAcceptButton();
                 panel.Hide();
-                Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == cauldron).OnHover(false); // the mouse leaves the cauldron
+                StartedGame.Trigger(cauldron).OnHover(false); // the mouse leaves the cauldron
                 StartedGame.Frames(2);
             }
         }));

@@ -159,7 +159,7 @@ public class RoomContentTests
     {
         StartedGame.NewGame();
         var pallet = Contents("StoragePallet")[0];
-        var trigger = Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == pallet);
+        var trigger = StartedGame.Trigger(pallet);
 
         trigger.OnClick();
         StartedGame.Frames(2);

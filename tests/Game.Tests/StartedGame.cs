@@ -41,10 +41,14 @@ public sealed class StartedGame
         Frames(2);
     }
 
+    // The popup trigger of a content's object.
+    public static MonoPrefabPopupTrigger Trigger(Unity.Entities.Entity content) =>
+        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == content);
+
     // The player hovers a content's object: its trigger shows the content's panel after the popup delay.
     public static T Hover<T>(Unity.Entities.Entity content) where T : EntityUIPanel
     {
-        Object.FindObjectsOfType<MonoPrefabPopupTrigger>().Single(t => GameManager.AssetManager.GetEntity(t.gameObject) == content).OnHover(true);
+        Trigger(content).OnHover(true);
         FramesUntil(() => Object.FindObjectOfType<T>() != null, 120);
         return Object.FindObjectOfType<T>();
     }

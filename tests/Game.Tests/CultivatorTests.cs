@@ -24,6 +24,17 @@ public class CultivatorTests
         Construction.roomContentBuilder.OnSelectButton();
     }
 
+    // The herb box's panel, shown by hovering it: the ingredient shown clicked lists the seeds at hand; the Mandrake seeds
+    // clicked, and the mouse leaves.
+    static void PlantMandrake(Entity box)
+    {
+        StartedGame.Hover<CultivatorPanel>(box).OnClick();
+        var selection = Object.FindObjectOfType<SelectionPanel>();
+        selection.OnElementSelected(2, null); // what the choose element's click hands on (its autoHide would close the list at once)
+        Assert.Empty(QuestTests.ErrorsLogged(selection.GetComponentsInChildren<CultivatorIngredientListElement>().Single(e => e.ingredientName.text == "Mandrake (1)").OnClick));
+        StartedGame.Trigger(box).OnHover(false);
+    }
+
     [Fact]
     public void AHerbBoxPlantedWithASeedHarvestsIntoTheWarehouse()
     {
@@ -40,14 +51,7 @@ public class CultivatorTests
         var mandrake = Database.GetItem<Database.Ingredient>("Mandrake").Id;
         var time = Object.FindObjectOfType<TimePanel>();
         for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
-        // its panel (as hovering shows it): the ingredient shown clicked lists the seeds at hand; the Mandrake seeds clicked
-        var boxObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(box).SpawnIndex).gameObject;
-        var panel = (CultivatorPanel)GameManager.UIManager.ShowEntityPanel(box, boxObject, new UnityEngine.AddressableAssets.AssetReference("UI/CultivatorPanel"), default);
-        panel.OnClick();
-        var selection = Object.FindObjectOfType<SelectionPanel>();
-        selection.OnElementSelected(2, null); // what the choose element's click hands on (its autoHide would close the list at once)
-        Assert.Empty(QuestTests.ErrorsLogged(selection.GetComponentsInChildren<CultivatorIngredientListElement>().Single(e => e.ingredientName.text == "Mandrake (1)").OnClick));
-        panel.Hide();
+        PlantMandrake(box);
         Assert.Equal(mandrake, Em.GetComponentData<MultiPhaseEquipment>(box).ItemId);
         Assert.Equal(0, Lua.Run("return GetArtifactAmount(\"Seed_Mandrake\")").AsInt); // planted, still owned
         var warehouse = Em.CreateEntityQuery(typeof(Inventory.WarehouseInventory)).ToEntityArray(Allocator.Temp);
@@ -91,19 +95,17 @@ public class CultivatorTests
         StartedGame.Frames(2);
         var quick = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToComponentDataArray<Potion>(Allocator.Temp).Single();
 
-        // the vaporizer's panel (as hovering shows it): its select button opens the potion picker; the potion clicked
-        var vaporizerObject = GameManager.AssetManager.GetSpawnedObject(Em.GetComponentData<MonoPrefabState>(vaporizer).SpawnIndex).gameObject;
-        var panel = (PotionVaporizerPanel)GameManager.UIManager.ShowEntityPanel(vaporizer, vaporizerObject, new UnityEngine.AddressableAssets.AssetReference("UI/PotionVaporizerPanel"), default);
+        // the vaporizer's panel, shown by hovering it: its select button opens the potion picker; the potion clicked
+        var panel = StartedGame.Hover<PotionVaporizerPanel>(vaporizer);
         panel.OnButtonClicked();
         Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == "Quick").button.onClick.Invoke();
-        panel.Hide();
+        StartedGame.Trigger(vaporizer).OnHover(false); // the mouse leaves it
         StartedGame.Frames(2);
         Assert.Equal(quick.Potency * 10f, Em.GetComponentData<PotionVaporizer>(vaporizer).GrowthRateBonus, 3); // 14%
 
         var time = Object.FindObjectOfType<TimePanel>();
         for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
-        var seed = Em.CreateEntityQuery(typeof(SeedArtifact), typeof(EntityPrefab), typeof(Prefab)).ToComponentDataArray<EntityPrefab>(Allocator.Temp)[0].Id;
-        Cultivator.ChangeIngredient(box, Database.GetItem<Database.Ingredient>("Mandrake").Id, seed);
+        PlantMandrake(box);
         StartedGame.FramesUntil(() => Em.GetComponentData<MultiPhaseEquipment>(box).Phase == 1, 400);
         Assert.Equal(3, Em.GetBuffer<Equipment.ProcessingBlock>(box).Length); // growing: 4 blocks less 14%
         time.OnNormalSpeedButton();

@@ -116,6 +116,29 @@ public class AlchemyTests
         Assert.Equal(points - cost, GameManager.Instance.GetGameState().GetTycoonPoints());
     }
 
+    // A second potion on a recipe the player already sells: the launch asks first, in its own words; Yes launches it too.
+    [Fact]
+    public void ASecondPotionOfARecipeAlreadySoldIsLaunchedAfterItsQuestion()
+    {
+        StartedGame.NewGame();
+        StorageTests.Designed("Vigor");
+        var view = GameManager.UIManager.alchemyView;
+        GameManager.UIManager.OnAlchemyButton();
+        StartedGame.Frames(2);
+        Drop(view, "Mandrake");
+        Drop(view, "Toadstool");
+        Drop(view, "Sage");
+        view.OnFinishRecipe();
+        var product = view.productView;
+        product.potionNameInput.text = "Vigor Plus";
+        product.OnFinishButton();
+        Assert.Equal("You already sell a potion of this recipe. Launch another one?", product.confirmDialog.Details);
+        product.confirmDialog.OnConfirmButton();
+        product.confirmDialog.OnConfirmButton(); // the launch's cost
+        StartedGame.Frames(2);
+        Assert.Equal(2, PlayerPotions());
+    }
+
     static int PlayerPotions() => World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).CalculateEntityCount();
 
     [Fact]

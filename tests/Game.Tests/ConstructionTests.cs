@@ -113,6 +113,45 @@ public class ConstructionTests
         Assert.Empty(errors);
     }
 
+    // At 8X a worker builds the content put down where she stands with no error: the laboratory kit she built is taken
+    // away and put down again with its middle on her tile.
+    [Fact]
+    public void AWorkerBuildsTheContentItStandsAtAtEightTimesSpeed()
+    {
+        StartedGame.NewGame();
+        Lua.Run("StartBuild() BuildRoom(\"Grotto\", 6, -1, 12, 6) EndBuild()");
+        StartedGame.Frames(3);
+        var time = Object.FindObjectOfType<TimePanel>();
+        time.OnNormalSpeedButton(); // the Lua build leaves the game paused
+        Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})");
+        RoomContentTests.Pick(Construction.buttonPanel.OnResearchButton, "Laboratory Kit");
+        StartedGame.PointAt(10.2f, 1.2f); // its bottom left at (9, 0): Ann, coming from the stairs, stops short of its middle at x 10
+        Construction.roomContentBuilder.OnSelectButton();
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(3);
+        var kit = Em.CreateEntityQuery(typeof(LaboratoryKit), typeof(RoomContent)).GetSingletonEntity();
+        StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(kit), 900);
+        Construction.StartModify();
+        StartedGame.Frames(2);
+        Construction.roomContentBuilder.OnRemoveButton(kit);
+        Construction.statusPanel.OnOkButton();
+        StartedGame.Frames(5);
+
+        for (int i = 0; i < 3; i++) { time.OnFastForwardButton(); StartedGame.Frames(2); } // 8X
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            RoomContentTests.Pick(Construction.buttonPanel.OnResearchButton, "Laboratory Kit");
+            StartedGame.PointAt(9.2f, 1.2f); // its middle at x 9, on Ann's tile
+            Construction.roomContentBuilder.OnSelectButton();
+            Construction.statusPanel.OnOkButton();
+            StartedGame.Frames(3);
+            kit = Em.CreateEntityQuery(typeof(LaboratoryKit), typeof(RoomContent)).GetSingletonEntity();
+            StartedGame.FramesUntil(() => !Em.HasComponent<UnderConstruction>(kit), 300);
+        });
+        time.OnNormalSpeedButton();
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void AnOverlappingRoomIsRefusedShortCreditsAcceptNothingAndCancelRestoresTheHouse()
     {

@@ -17,7 +17,7 @@ public class WorkerConstructionTask : SystemBase
 
     protected override void OnUpdate()
     {
-        var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
+        var ecb = World.GetOrCreateSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
         var random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
 
         Entities

@@ -33,8 +33,8 @@ public class CustomerTests
         Assert.Equal(townsfolk, Records().First(r => r.Type == CustomerRecord.EventType.Exit).CustomerGroupId);
     }
 
-    // Each spawn draws the next from ClientGroup.CalculateInterval (at least log 2 over the group's rate a game second) and the
-    // customer comes then, or at the minimum interval if that is later: ten spawns, one of them after more than the minimum.
+    // Each spawn draws the next from ClientGroup.CalculateInterval (log 1/0.50001 to log 100000 over the group's rate a game
+    // second) and the customer comes then, or at the minimum interval if that is later: ten spawns, one after more than the minimum.
     [Fact]
     public void CustomersComeAtTheIntervalsTheSpawnFormulaDraws()
     {
@@ -54,7 +54,7 @@ public class CustomerTests
             if (spawns++ > 0)
                 Assert.InRange(group.LastSpawnTime - System.Math.Max(last.NextSpawnTime, last.LastSpawnTime + least), 0, 0.05f);
             var rate = group.NumCustomersCurrent / (24 * GameManager.Config.time.secondsPerGameHour);
-            Assert.InRange(group.NextSpawnTime - group.LastSpawnTime, System.MathF.Log(2) / rate, System.MathF.Log(100000) / rate);
+            Assert.InRange(group.NextSpawnTime - group.LastSpawnTime, System.MathF.Log(1 / 0.50001f) / rate - 0.001f, System.MathF.Log(100000) / rate + 0.001f); // its draws, give or take the float times' rounding
             longer |= spawns > 1 && last.NextSpawnTime > last.LastSpawnTime + least;
             last = group;
             return longer && spawns >= 10;

@@ -44,7 +44,10 @@ public partial class WorkerBanishMoveToMonster : SystemBase
 
 				if (banish.State == WorkerTaskBanishMonster.TaskState.MoveNotNeeded)
 				{
-					// At the monster: throw the potion (tracked by WorkerBanishTrackBottle)
+					// At the monster: throw the potion (tracked by WorkerBanishTrackBottle), turned towards it
+					var animation = GetComponent<AnimationState>(task.Owner);
+					animation.HorizontalFlip = GetComponent<Translation>(banish.Monster).Value.x < ownerPosition.x;
+					SetComponent(task.Owner, animation);
 					actions.Clear();
 					actions.Add(new NPC.Action
 					{

@@ -90,6 +90,8 @@ public class AutoAlchemist
                 break;
         }
 
+        _cauldron.RemoveIngredient(effectIngredients[0]);
+
         if (resultPotency > 0)
         {
             result.Add(effectIngredients[0]);

@@ -78,6 +78,8 @@ public static class Achievements
                 if (numSkillsAtMax == 6)
                     GameManager.Instance.Achievements.UnlockAchievement("ACH_GRANDMASTER_ALL_SKILLS");
             }
+
+            allWorkers.Dispose();
         }
     }
 
@@ -122,12 +124,17 @@ public static class Achievements
                         if (products.Count() >= 10)
                         {
                             GameManager.Instance.Achievements.UnlockAchievement("ACH_NUM_POTIONS_IN_PRODUCTION");
+                            allCookers.Dispose();
+                            products.Dispose();
                             return;
                         }
 
                     }
                 }
             }
+
+            allCookers.Dispose();
+            products.Dispose();
         }
     }
 
@@ -226,6 +233,9 @@ public static class Achievements
                 }
 
                 fullAppealPotions.Dispose();
+                allPlayerPotions.Dispose();
+                shopInventories.Dispose();
+                shopInventoriesData.Dispose();
             }
 
             if (!GameManager.Instance.Achievements.IsAchievementUnlocked("ACH_SUPERIOR_ALL_CATEGORIES"))
@@ -237,6 +247,9 @@ public static class Achievements
 
                 if (topNativeCategories.Count() >= GameConfiguration.TrackedPotionCategories.Length)
                     GameManager.Instance.Achievements.UnlockAchievement("ACH_SUPERIOR_ALL_CATEGORIES");
+
+                superiorPlayerPotionComponents.Dispose();
+                topNativeCategories.Dispose();
             }
         }
     }

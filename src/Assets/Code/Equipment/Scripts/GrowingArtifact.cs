@@ -59,7 +59,7 @@ public partial struct GrowingArtifact : IComponentData
 
         // Cancel work order entries
         DynamicBuffer<WorkOrderEntry> workOrders = em.GetBuffer<WorkOrderEntry>(GameManager.Singletons.GetEntity<WorkOrderList>());
-        foreach (WorkOrderEntry order in workOrders)
+        foreach (WorkOrderEntry order in workOrders.ToNativeArray(Allocator.Temp))
         {
             if (order.Machine == artifactEntity)
             {
@@ -73,7 +73,7 @@ public partial struct GrowingArtifact : IComponentData
         inputInventory.Clear();
 
         // Create delivery orders
-        em.AddComponent<RefreshDeliveries>(artifactEntity);
+        if (potionId != Guid.Empty) em.AddComponent<RefreshDeliveries>(artifactEntity);
     }
 
     public static Entity Instantiate(Entity prefab, Vector3 tilePosition, Entity room)
@@ -215,7 +215,8 @@ public partial struct GrowingArtifact : IComponentData
                     Equipment.ProductionStatus status = GetComponentDataFromEntity<Equipment.ProductionStatus>(true)[entity];
                     status.State = Equipment.ProductionState.Working;
                     ecb.SetComponent(entity, status);
-                }).ScheduleParallel();
+                }).Schedule();
+            World.GetOrCreateSystem<PlanningCommandBufferSystem>().AddJobHandleForProducer(Dependency);
         }
     }
 
@@ -286,7 +287,8 @@ public partial struct GrowingArtifact : IComponentData
                     }
 
                     ecb.RemoveComponent<RefreshDeliveries>(entity);
-                }).Schedule();   
+                }).Schedule();
+            World.GetExistingSystem<PlanningCommandBufferSystem>().AddJobHandleForProducer(Dependency);
         }
         
     }

@@ -376,7 +376,8 @@ public partial class Inventory
 		int numAdded = DoAddItems(ref toInventory, toSlots, removeOne ? unit : existingFrom, stackCount);
 		if (numAdded > 0)
 		{
-			DoRemoveItems(ref fromInventory, fromSlots, existingFrom, removeOne ? 1 : numAdded, checkSerial);
+			DoRemoveItems(ref fromInventory, fromSlots, existingFrom,
+				removeOne ? (numAdded + existingFrom.CrateSize - 1) / existingFrom.CrateSize : numAdded, checkSerial);
 		}
 
 		return numAdded;
@@ -677,16 +678,17 @@ public partial class Inventory
 	// Count how many of the unit is in stock
 	public static int GetStock(DynamicBuffer<InventoryUnit> slots, InventoryUnit unit)
 	{
+		int total = 0;
 		for (var i = 0; i < slots.Length; ++i)
 		{
 			(InventoryUnit u, int stock) = (slots[i], slots[i].StackCount);
 			if (u.Equals(unit))
 			{
-				return stock;
+				total += stock;
 			}
 		}
 
-		return 0;
+		return total;
 	}
 
 	// Total number of units in all slots of the inventory.
@@ -969,7 +971,7 @@ public partial class Inventory
 				return a.isLoadingPallet.CompareTo(b.isLoadingPallet);
 			}
 			
-			return a.numExistingUnits.CompareTo(b.numExistingUnits);
+			return b.numExistingUnits.CompareTo(a.numExistingUnits);
 		}
 	}
 

@@ -370,6 +370,7 @@ public partial class Wholesales
 				ingredientGroups = World.GetExistingSystem<Inventory.InitializeInventorySystem>().IngredientGroupCache,
 			};
 			var ecb = new EntityCommandBuffer(Allocator.Temp);
+			int spent = 0;
 			var wholesaleOrders = orders.AsNativeArray();
 			for (int i = 0; i < wholesaleOrders.Length;)
 			{
@@ -389,7 +390,7 @@ public partial class Wholesales
 				{
 					price += GameManager.Config.economy.wholesaleDeliveryFee;
 				}
-				if (!gameState.HasEnoughCredits(price))
+				if (!gameState.HasEnoughCredits(spent + price))
 				{
 					i++;
 					continue;
@@ -421,6 +422,7 @@ public partial class Wholesales
 					Amount = toDeliver,
 					Credits = -price,
 				});
+				spent += price;
 				if (order.ModifiedAmount > 0)
 				{
 					order.Amount = order.ModifiedAmount;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PixelCrushers;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
@@ -5,6 +6,7 @@ using UnityEngine;
 public class DialogueScriptCleaner : MonoBehaviour
 {
     private string _clearedStartNodeScript;
+    private readonly Dictionary<DialogueEntry, string> _clearedEntryScripts = new Dictionary<DialogueEntry, string>();
 
     public void OnPrepareConversationLine(DialogueEntry entry)
     {
@@ -14,6 +16,10 @@ public class DialogueScriptCleaner : MonoBehaviour
             if (entry.id == 0)
             {
                 _clearedStartNodeScript = entry.userScript;
+            }
+            else if (!string.IsNullOrEmpty(entry.userScript))
+            {
+                _clearedEntryScripts[entry] = entry.userScript;
             }
             entry.userScript = null;
         }
@@ -34,6 +40,11 @@ public class DialogueScriptCleaner : MonoBehaviour
                 }
             }
         }
+        foreach (KeyValuePair<DialogueEntry, string> cleared in _clearedEntryScripts)
+        {
+            cleared.Key.userScript = cleared.Value;
+        }
+        _clearedEntryScripts.Clear();
         _clearedStartNodeScript = null;
     }
 }

@@ -37,6 +37,9 @@ public class EndGameSequence : MonoBehaviour
         Tweener tweener = GameManager.UIManager.targetCamera.MoveToEntity(artifactEntity, 5, 3, 0, 0);
         if (tweener == null)
         {
+            GameManager.UIManager.BlockTimeControl = false;
+            manager.RemoveComponent<AnimationState.KeepTimescale>(artifactEntity);
+            timeSystem.Resume(0);
             yield break;
         }
         GameManager.UIManager.BlockEntityPanels = true;

@@ -796,7 +796,7 @@ public class SpineAnimation
                         obj.skeletonAnimation.AnimationState.TimeScale = speed;
                     }
                 })
-                .Schedule();
+                .Run();
         }
     }
 
@@ -846,6 +846,11 @@ public class SpineAnimation
                     else
                     {
                         var obj = GameManager.AssetManager.GetSpawnedObject(prefabState.SpawnIndex);
+                        if (obj == null)
+                        {
+                            return;
+                        }
+
                         anim = GetWalkAnimationName(task.Owner, obj.skeletonAnimation.Skeleton.Data,
                             move.NormalMoveSpeed);
                     }

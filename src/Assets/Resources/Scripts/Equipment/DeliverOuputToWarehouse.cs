@@ -22,7 +22,7 @@ public class DeliverOutputToWarehouse : SystemBase
     protected override void OnUpdate()
     {
         float time = GetSingleton<GameTime>().Time;
-        var ecb = new EntityCommandBuffer(Allocator.Temp, playbackPolicy: PlaybackPolicy.MultiPlayback);
+        var ecb = new EntityCommandBuffer(Allocator.TempJob, playbackPolicy: PlaybackPolicy.MultiPlayback);
         Entity orderList = GetSingletonEntity<WorkOrderList>();
         DynamicBuffer<WorkOrderEntry> orderBuffer = EntityManager.GetBuffer<WorkOrderEntry>(orderList);
         var inventoryUnitBuffers = GetBufferFromEntity<InventoryUnit>();

@@ -57,5 +57,13 @@ public class StaticDataAsset : ScriptableObject
 {
 	[SerializeField] private StaticDataId _staticDataId;
 
-	public StaticDataId Id => _staticDataId;
+	public StaticDataId Id
+	{
+		get
+		{
+			// Touch Guid on the field itself so an empty id is assigned once and kept.
+			var unused = _staticDataId.Guid;
+			return _staticDataId;
+		}
+	}
 }

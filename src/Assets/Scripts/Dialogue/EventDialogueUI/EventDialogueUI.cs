@@ -300,7 +300,7 @@ public class EventDialogueUI : StandardDialogueUI
 		// Prevent UI being stuck when leaving
 		if (IsReminderDialogue)
         {
-			subtitle.dialogueEntry.userScript = null;
+			subtitle.dialogueEntry = new DialogueEntry(subtitle.dialogueEntry) { userScript = null };
 
 			// Disable responses
 			foreach (var response in responses)

@@ -322,6 +322,7 @@ public class NPCMoveSystem : SystemBase
                         else if (path[0].MoveType == MovementType.ClimbStairs)
                         {
                             moving.MoveState = NPCMovingState.StairsIn;
+                            moving.CurrentTargetPosition = path[0].EndWorldPosition;
                             GameEvent.Create(ecb, new AnimationChange
                             {
                                 Entity = task.Owner,
@@ -349,7 +350,7 @@ public class NPCMoveSystem : SystemBase
                         remaining = moving.CurrentTargetPosition.x - translation.Value.x;
                         var nextRemaining = moving.CurrentTargetPosition.x - (translation.Value.x + moveStep);
 
-                        if ((moving.PathFlags & PathFinderFlags.OnlyEnterRoom) != 0)
+                        if ((moving.PathFlags & PathFinderFlags.OnlyEnterRoom) != 0 && path.Length > 0)
                         {
                             var room = House.RoomAtTilePosition(House.WorldToTile(translation.Value), rooms);
                             if (room != Entity.Null && room == path[path.Length - 1].Room)

@@ -95,7 +95,7 @@ public class SpriteAlphaNoise : MonoBehaviour
             }
             else
             {
-                color.a *= dayCycleModifier;
+                if (_isOn && !applyNoiseWhileOn) color.a = _defaultAlpha * dayCycleModifier;
                 _sprite.color = color;
             }
            

@@ -156,6 +156,7 @@ public partial class NPC
 
 			// The finished tasks are gone before the switch step cancels a worker's current task.
 			displayClass.ecb.Playback(EntityManager);
+			displayClass.ecb.Dispose();
 			displayClass.ecb = new EntityCommandBuffer(Allocator.TempJob);
 
 			using (this._switchTaskMarker.Auto())

@@ -41,6 +41,7 @@ public class TutorialGraphicManager : MonoBehaviour
     public List<TutorialGraphicLimit> graphicLimits = new List<TutorialGraphicLimit>();
     private List<TutorialGraphicRect> graphicRects = new List<TutorialGraphicRect>();
     private Coroutine _graphicRoutine;
+    private Coroutine _contextualGraphicRoutine;
     private List<TutorialGraphicWorker> workerNames = new List<TutorialGraphicWorker>();
     private List<GameObject> _usedCultivators = new List<GameObject>();
 
@@ -112,6 +113,15 @@ public class TutorialGraphicManager : MonoBehaviour
 
     private void LaunchBarkGraphics(TutorialBarkContainer barkContainer)
     {
+        if (barkContainer == GameManager.Tutorial.ContextualBark)
+        {
+            if (_contextualGraphicRoutine != null)
+                this.StopCoroutine(_contextualGraphicRoutine);
+
+            _contextualGraphicRoutine = this.StartCoroutine(ShowBarkGraphic(barkContainer));
+            return;
+        }
+
         if (_graphicRoutine != null)
             this.StopCoroutine(_graphicRoutine);
 
@@ -147,12 +157,17 @@ public class TutorialGraphicManager : MonoBehaviour
 
                                         for (int k = 0; k < item.targetObject.childCount; k++)
                                         {
+                                            bool excluded = false;
                                             for (int l = 0; l < names.Length; l++)
                                             {
-                                                if (item.targetObject.GetChild(k).name.ToLower() != names[l].ToLower() && IsActive(item, item.targetObject.GetChild(k)))
+                                                if (item.targetObject.GetChild(k).name.ToLower() == names[l].ToLower())
                                                 {
-                                                    CreateGraphics(item, graphicContainer, item.targetObject.GetChild(k));
+                                                    excluded = true;
                                                 }
+                                            }
+                                            if (!excluded && IsActive(item, item.targetObject.GetChild(k)))
+                                            {
+                                                CreateGraphics(item, graphicContainer, item.targetObject.GetChild(k));
                                             }
                                         }
                                     }
@@ -644,7 +659,11 @@ public class TutorialGraphicManager : MonoBehaviour
         {
             if (item.targetObject.childCount > 0)
             {
-                return GetTransform(item, GetRandomChild(item).gameObject);
+                GameObject randomChild = GetRandomChild(item);
+                if (randomChild != null)
+                {
+                    return GetTransform(item, randomChild);
+                }
             }
         }
         else if (item.targetMethod == TutorialTarget.SpecialRect)
@@ -679,7 +698,8 @@ public class TutorialGraphicManager : MonoBehaviour
                     {
                         if (graphicRects[i].cameraMove)
                         {
-                            GameManager.UIManager.targetCamera.MoveToPosition(graphicRects[i].rect.position, Camera.main.orthographicSize, 0.5f);
+                            graphicRects[i].cameraMove = false;
+                            GameManager.UIManager.targetCamera.MoveToPosition(graphicRects[i].rect.position + graphicRects[i].cameraOffset, graphicRects[i].cameraZoom > 0 ? graphicRects[i].cameraZoom : Camera.main.orthographicSize, 0.5f);
                         }
                         return graphicRects[i].rect;
                     }
@@ -687,7 +707,8 @@ public class TutorialGraphicManager : MonoBehaviour
                     {
                         if (graphicRects[i].cameraMove)
                         {
-                            GameManager.UIManager.targetCamera.MoveToPosition(graphicRects[i].form.position, Camera.main.orthographicSize, 0.5f);
+                            graphicRects[i].cameraMove = false;
+                            GameManager.UIManager.targetCamera.MoveToPosition(graphicRects[i].form.position + graphicRects[i].cameraOffset, graphicRects[i].cameraZoom > 0 ? graphicRects[i].cameraZoom : Camera.main.orthographicSize, 0.5f);
                         }
                         return graphicRects[i].form;
                     }
@@ -869,11 +890,11 @@ public class TutorialGraphicManager : MonoBehaviour
             return;
         if (forceUpdate)
         {
-            UpdateGraphicRect(id, targetName, rect, cameraMove, cameraOffsetX, cameraOffsetY);
+            UpdateGraphicRect(id, targetName, rect, cameraMove, 0f, cameraOffsetX, cameraOffsetY);
         }
         else if (AllowGraphicRect(id, targetName))
         {
-            graphicRects.Add(new TutorialGraphicRect(id, targetName, rect, cameraMove, cameraOffsetX, cameraOffsetY));
+            graphicRects.Add(new TutorialGraphicRect(id, targetName, rect, cameraMove, 0f, cameraOffsetX, cameraOffsetY));
         }
         UpdateGraphics();
     }

@@ -155,10 +155,10 @@ public class LedgerProductionPanel : MonoBehaviour, ILedgerPanel
                 {
                     newData = Instantiate(elementPrefab, contentLayout);
                     SetupElement(newData, list[i], j, list[i].data.Count);
-                    if (machine.ActiveOrderIndex == j)
+                    if (machine.ActiveOrderIndex == list[i].data[j].originalIndex)
                     {
                         activeOrders.Add(newData);
-                    } else if (machine.NextOrderIndex == j)
+                    } else if (machine.NextOrderIndex == list[i].data[j].originalIndex)
                     {
                         nextOrders.Add(newData);
                     } else

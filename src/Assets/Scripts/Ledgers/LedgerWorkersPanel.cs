@@ -547,14 +547,21 @@ public class LedgerWorkersPanel : MonoBehaviour, ILedgerPanel, ISaveDataOwner
         bool heightUpdate = true;
         int count = workerFilter == -1 ? workers.Count : workers.Count(w => w.skills[workerFilter].value > 0);
 
-        if (recreate || (_listElements.Count != workers.Count && workerFilter == -1))
+        if (recreate || _listElements.Count != count)
         {
+            recreate = true;
+
             for (int i = 0, iMax = _listElements.Count; i < iMax; i++)
             {
                 ObjectPool.FreeObject(_listElements[i].gameObject);
             }
 
             _listElements.Clear();
+            for (int i = 0, iMax = _elementSeparatorList.Count; i < iMax; i++)
+            {
+                Destroy(_elementSeparatorList[i].gameObject);
+            }
+
             _elementSeparatorList.Clear();
 
             for (int i = 0, iMax = workers.Count; i < iMax; i++)

@@ -26,6 +26,7 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; }
+        public Camera pressEventCamera { get; set; }
     }
 
     public partial struct RaycastResult

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 // Clicking a text's entity link (made by Utils.Linkify: <link="index:version">) takes the camera to that entity.
 public class TextEntityLinkHandler : MonoBehaviour, IPointerClickHandler
 {
-    private static readonly Regex EntityLink = new Regex("<link=\"(\\d+):(\\d+)\">");
+    private static readonly Regex EntityLink = new Regex("^(\\d+):(\\d+)$");
 
     public void OnPointerClick(PointerEventData eventData)
     {
@@ -19,7 +19,14 @@ public class TextEntityLinkHandler : MonoBehaviour, IPointerClickHandler
         }
 
         var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
-        foreach (Match match in EntityLink.Matches(text.text))
+        var linkIndex = TMP_TextUtilities.FindIntersectingLink(text, eventData.position, eventData.pressEventCamera);
+        if (linkIndex < 0)
+        {
+            return;
+        }
+
+        var match = EntityLink.Match(text.textInfo.linkInfo[linkIndex].GetLinkID());
+        if (match.Success)
         {
             var entity = new Entity { Index = int.Parse(match.Groups[1].Value), Version = int.Parse(match.Groups[2].Value) };
             if (manager.Exists(entity) && manager.HasComponent<Translation>(entity))

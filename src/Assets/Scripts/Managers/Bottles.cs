@@ -190,7 +190,7 @@ public class BottleLibrary {
             return null;
         }
 
-        return Addressables.LoadAssetAsync<Sprite>(path).Result;
+        return Addressables.LoadAssetAsync<Sprite>(path).WaitForCompletion();
     }
 
     public bool IsUnlocked(string path) {

@@ -111,7 +111,10 @@ public struct MarketingCampaign : IComponentData
                 }
             }
             entityPrefabArray.Dispose();
-            return hasEquipment;
+            if (!hasEquipment)
+            {
+                return false;
+            }
         }
 
         if (action.RequiredGoalId != Guid.Empty)

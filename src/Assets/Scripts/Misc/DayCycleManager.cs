@@ -69,7 +69,10 @@ public class DayCycleManager : MonoBehaviour
 
         if (!_isInitialized)
         {
-            _currentVolumes = defaultVolumes;
+            if (_currentVolumes == null)
+            {
+                _currentVolumes = defaultVolumes;
+            }
             _sunRotation = sun.rotation;
             _moonRotation = moon.rotation;
 
@@ -150,6 +153,11 @@ public class DayCycleManager : MonoBehaviour
     }
     private void ChangeTheme(string value)
     {
+        if (_currentVolumes == null)
+        {
+            _currentVolumes = defaultVolumes;
+        }
+
         _currentVolumes.morningVolume.weight = 0;
         _currentVolumes.dayVolume.weight = 0;
         _currentVolumes.eveningVolume.weight = 0;

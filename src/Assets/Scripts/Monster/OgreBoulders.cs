@@ -56,7 +56,7 @@ public class OgreBoulders : MonoBehaviour
     private void Update()
     {
         var gameTime = GameManager.Singletons.Get<GameTime>();
-        if (_boulders == null || !_boulders.isPlaying)
+        if (_boulders == null || (!_boulders.isPlaying && !_boulders.isPaused))
         {
             _wasPaused = gameTime.IsPaused;
             return;
@@ -80,6 +80,7 @@ public class OgreBoulders : MonoBehaviour
         
         if (gameTime.IsPaused != _wasPaused)
         {
+            _wasPaused = gameTime.IsPaused;
             if (gameTime.IsPaused)
             {
                 _boulders.Pause();

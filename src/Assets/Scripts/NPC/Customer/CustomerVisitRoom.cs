@@ -52,6 +52,12 @@ public class CustomerVisitRoom : SystemBase {
 
                 ecb.RemoveComponent<NPCTask.Cancel>(taskEntity);
 
+                var visitRoom = GetComponent<CustomerTaskVisitRoom>(taskEntity);
+                if ((visitRoom.State == CustomerTaskVisitRoom.VisitState.CheckingDecor || visitRoom.State == CustomerTaskVisitRoom.VisitState.FinishCheckingDecor)
+                    && visitRoom.CurrentTarget != Entity.Null && reservedBuffer.HasComponent(visitRoom.CurrentTarget)) {
+                    NPCInteraction.RemoveReservation(reservedBuffer[visitRoom.CurrentTarget], task.Owner);
+                }
+
                 if (HasComponent<CustomerActionCheckCabinet>(taskEntity)) {
                     var cabinetAction = GetComponent<CustomerActionCheckCabinet>(taskEntity);
                     if (cabinetAction.TargetCabinet != Entity.Null && reservedBuffer.HasComponent(cabinetAction.TargetCabinet)) {

@@ -2,7 +2,7 @@ using Unity.Entities;
 
 [UpdateInGroup(typeof(NPCSystemGroup))]
 [UpdateAfter(typeof(Customer.CustomerActionPlanner))]
-public class CustomerCancelEnterShop : SystemBase
+public partial class CustomerCancelEnterShop : SystemBase
 {
     private EntityQuery _query;
 

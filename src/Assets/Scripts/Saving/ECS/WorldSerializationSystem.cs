@@ -72,8 +72,7 @@ public partial class UpdateQuestsSystem : SystemBase
                         questFailedThisCheck = true;
                     }
                 }
-                pallets.Dispose();
-                return;
+                continue;
             }
 
             var conditions = new QuestConditions();

@@ -753,6 +753,7 @@ public partial class LuaCommands : MonoBehaviour
 				if (!GameManager.Config.workers.ignoredTraits.Contains(workerGen.AllForcedTraits[i]))
 				{
 					traitList.Add(workerGen.AllForcedTraits[i]);
+					Worker.AddTrait(worker, workerGen.AllForcedTraits[i]);
 				}
 			}
 			if (workerGen.OneForcedTrait.Count > 0)

@@ -401,6 +401,8 @@ public partial class LuaCommands : MonoBehaviour
 			}
 		}
 
+		nativeEntities.Dispose();
+		productData.Dispose();
 		productQuery.Dispose();
 		return potionData;
 	}
@@ -574,6 +576,8 @@ public partial class LuaCommands : MonoBehaviour
 				}
 			}
 		}
+		nativeEntities.Dispose();
+		nativeInventories.Dispose();
 		GameManager.Instance.SetGameState(gameState);
 	}
 
@@ -637,6 +641,8 @@ public partial class LuaCommands : MonoBehaviour
 				break;
 			}
         }
+		mixtureEntities.Dispose();
+		mixtures.Dispose();
 		mixtureQuery.Dispose();
 	}
 

@@ -113,9 +113,15 @@ public partial class LuaCommands : MonoBehaviour
 				var newTrigger = triggers[i];
 				newTrigger.StartTime = endTime;
 				entityManager.SetComponentData(entities[i], newTrigger);
+				entities.Dispose();
+				triggers.Dispose();
+				query.Dispose();
 				return LuaNil.Nil;
 			}
 		}
+		entities.Dispose();
+		triggers.Dispose();
+		query.Dispose();
 		var triggerEntity = entityManager.CreateEntity();
 		entityManager.AddComponentData(triggerEntity, new DebugName() { Value = "Delayed Quest: " + questName });
 		entityManager.AddComponentData(triggerEntity, new TimedQuestTrigger() { StartTime = endTime, QuestName = questName });
@@ -137,6 +143,9 @@ public partial class LuaCommands : MonoBehaviour
 				break;
 			}
 		}
+		entities.Dispose();
+		triggers.Dispose();
+		query.Dispose();
 	}
 		
 	private LuaValue AcceptQuest()
@@ -989,6 +998,9 @@ public partial class LuaCommands : MonoBehaviour
 				}
 			}
 		}
+		entities.Dispose();
+		randomEvents.Dispose();
+		query.Dispose();
 		return results;
 	}
 	

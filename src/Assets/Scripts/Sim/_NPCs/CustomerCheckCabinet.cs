@@ -622,6 +622,7 @@ public class CustomerCheckCabinet : SystemBase
                         ecb.RemoveComponent<CustomerActionCheckCabinet>(taskEntity);
                         ecb.AddComponent<NPCTask.Idle>(taskEntity);
                         actions.RemoveAt(0); // assume only one wait task and exit
+                        ecb.SetComponent(task.Owner, customer);
                         return;
                     }
                     users.Add(new NPCInteraction.Reserved

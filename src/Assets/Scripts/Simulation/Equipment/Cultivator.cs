@@ -518,6 +518,7 @@ public struct Cultivator : IComponentData
                         }
                     }
                 }).Schedule();
+            World.GetOrCreateSystem<EquipmentCommandBufferSystem>().AddJobHandleForProducer(Dependency);
 		}
     }
 

@@ -93,7 +93,7 @@ public partial class UpdateMarketSegmentLeaders : SystemBase
             Entity newLeaderEntity = Entity.Null;
             int newLeaderIndex = -1;
 
-            if (segmentData.Length > 0)
+            if (segmentData.Length > 0 && segmentData[0].NumSuperiorPotions > 0)
             {
                 newLeaderEntity = GameState.GetPlayerEntity(segmentData[0].PlayerIndex);
                 newLeaderIndex = segmentData[0].PlayerIndex;

@@ -494,23 +494,22 @@ public class AlchemyView : MonoBehaviour
             for (int i = 0; i < _cauldronIcons.Count; i++)
             {
                 var data = _cauldronIcons[i];
+                bool touching = false;
                 for (int j = 0; j < contactCount; j++)
                 {
                     var contact = _contacts[j];
                     if (data.icon == contact.collider.gameObject)
                     {
+                        touching = true;
                         if (!data.isInContact)
                         {
                             contact.rigidbody.AddForce(dragDirection * 100, ForceMode2D.Impulse);
                             data.isInContact = true;
                         }
                     }
-                    else
-                    {
-                        data.isInContact = false;
-                    }
                 }
 
+                data.isInContact = touching;
                 _cauldronIcons[i] = data;
             }
             

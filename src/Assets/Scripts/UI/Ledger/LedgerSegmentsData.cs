@@ -56,7 +56,7 @@ public class LedgerSegmentsData
                 {
                     aPotions.Add(potions[i]);
                 }
-                else if(potions[i].ownerIndex == b.playerIndex)
+                if(potions[i].ownerIndex == b.playerIndex)
                 {
                     bPotions.Add(potions[i]);
                 }
@@ -102,6 +102,8 @@ public class LedgerSegmentsData
                 }
                 return bPotions.Count.CompareTo(aPotions.Count);
             }
+            if(aPotions.Count == bPotions.Count)
+                return 0;
             if(aPotions.Count == 0)
                 return -1;
             if(bPotions.Count == 0)

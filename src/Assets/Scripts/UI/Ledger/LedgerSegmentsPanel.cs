@@ -251,6 +251,7 @@ public class LedgerSegmentsPanel : MonoBehaviour, ILedgerPanel
                 result.Add(new SegmentSuperior(owner.PlayerIndex, potion.Id));
             }
         }
+        marketList.Dispose();
         return result;
     }
 

@@ -189,9 +189,7 @@ public class LedgerSegmentsStatus : MonoBehaviour, IPointerEnterHandler, IPointe
                         }
                     }
 
-                    if(Random.Range(0.0f, 1.0f) < 0.5f)
-                        return 1;
-                    return -1;
+                    return a.playerIndex.CompareTo(b.playerIndex);
                 }
             }
             else

@@ -97,8 +97,11 @@ public class LedgerProductsPanel : MonoBehaviour, ILedgerPanel
         ChangeManager();
     }
 
-    ~LedgerProductsPanel()
+    void OnDestroy()
     {
+        if (!Initialized || World.DefaultGameObjectInjectionWorld == null || !World.DefaultGameObjectInjectionWorld.IsCreated)
+            return;
+
         _potionQuery.Dispose();
         _cookerQuery.Dispose();
     }

@@ -84,8 +84,11 @@ public class LedgerProductionPanel : MonoBehaviour, ILedgerPanel
         GameManager.Tutorial.SetBarkGraphicState("TB_03B.8", 1, -1, -1);
     }
 
-    ~LedgerProductionPanel()
+    void OnDestroy()
     {
+        if (!Initialized || World.DefaultGameObjectInjectionWorld == null || !World.DefaultGameObjectInjectionWorld.IsCreated)
+            return;
+
         _productionQuery.Dispose();
         _cultivatorQuery.Dispose();
     }

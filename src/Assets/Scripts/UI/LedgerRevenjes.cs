@@ -95,9 +95,13 @@ public class LedgerRevenuesPanel : MonoBehaviour, ILedgerPanel
         UpdateAllLoans();
     }
 
-    ~LedgerRevenuesPanel()
+    private void OnDestroy()
     {
-        _potionQuery.Dispose();
+        var world = World.DefaultGameObjectInjectionWorld;
+        if (Initialized && world != null && world.IsCreated)
+        {
+            _potionQuery.Dispose();
+        }
     }
 
     public void InitializeManager()

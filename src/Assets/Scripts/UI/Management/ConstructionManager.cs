@@ -296,6 +296,8 @@ public class ConstructionManager : MonoBehaviour
     }
 
     IsActive = false;
+    _saveState.Dispose();
+    _saveState = null;
     if (!((EventDialogueUI)DialogueManager.DialogueUI).WasMinimized)
     {
       World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().Resume(0);

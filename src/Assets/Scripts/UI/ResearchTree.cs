@@ -77,6 +77,7 @@ public class ResearchTree : MonoBehaviour, IHideable
         // Get the max skill level for workers.
         var workerQuery = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery;
         var workerEntities = workerQuery.ToEntityArray(Allocator.Temp);
+        _maxWorkerLevel = 0;
         foreach (var entity in workerEntities)
         {
             var skills = entityManager.GetBuffer<Worker.Skill>(entity);

@@ -113,6 +113,7 @@ public class WorkerAssignment : MonoBehaviour
 				if (prefab != null)
 				{
 					ToggleSelection(SelectionTypes.Equipment);
+					hoverEquipment = false;
 					var equipEntity = GameManager.AssetManager.GetEntity(prefab.mainObject);
 					if (equipEntity != Entity.Null)
 					{

@@ -64,13 +64,14 @@ public class WorkerBoostButton : MonoBehaviour
 			return;
 		}
 
-		if (GameManager.Instance.GetGameState().TycoonPoints < GameManager.Config.workers.workerBoostTPCost)
+		var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+		if (GameManager.Instance.GetGameState().TycoonPoints < GameManager.Config.workers.workerBoostTPCost
+			&& !(manager.HasComponent<Worker.State>(Worker) && manager.GetComponentData<Worker.State>(Worker).BoostTimeRemaining > 0.0f))
 		{
 			SetState(BoostState.Unavailable, 0.0f);
 			return;
 		}
 
-		var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
 		if (!manager.HasComponent<Worker.State>(Worker))
 		{
 			SetState(BoostState.Normal, 0.0f);
@@ -79,7 +80,7 @@ public class WorkerBoostButton : MonoBehaviour
 
 		var state = manager.GetComponentData<Worker.State>(Worker);
 		
-		if (state.NumBoostsUsedAfterRest >= GameManager.Config.workers.workerNumBoostsBeforeRest)
+		if (state.NumBoostsUsedAfterRest >= GameManager.Config.workers.workerNumBoostsBeforeRest && state.BoostTimeRemaining <= 0.0f)
 		{
 			SetState(BoostState.Unavailable, 0.0f);
 			return;

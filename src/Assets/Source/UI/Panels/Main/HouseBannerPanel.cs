@@ -158,6 +158,10 @@ public class HouseBannerPanel : MonoBehaviour
     
     public void OnSubmitKey(InputAction.CallbackContext ctx)
     {
+        if (!acceptButton.interactable)
+        {
+            return;
+        }
         OnAcceptButton();
     }
 

@@ -30,6 +30,8 @@ public class SelectionPanel : MonoUIPanel, IHideable
 
     private int _numDestroyed;
 
+    private bool _scrollButtonsBound;
+
     public override void Show()
     {
         if (IsVisible)
@@ -118,8 +120,12 @@ public class SelectionPanel : MonoUIPanel, IHideable
                 elements.Add(new SelectionElement(obj, component, data[i], i));
             }
         }
-        buttonUp?.onClick.AddListener(() => OnScrollRectButton(1));
-        buttonDown?.onClick.AddListener(() => OnScrollRectButton(-1));
+        if (!_scrollButtonsBound)
+        {
+            buttonUp?.onClick.AddListener(() => OnScrollRectButton(1));
+            buttonDown?.onClick.AddListener(() => OnScrollRectButton(-1));
+            _scrollButtonsBound = true;
+        }
 
         autoHide = hideAutomatically;
     }

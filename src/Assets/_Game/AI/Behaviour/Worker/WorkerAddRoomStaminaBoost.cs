@@ -18,7 +18,7 @@ namespace Bubbles.AI.Behaviour.Worker {
 			var ecb = World.GetExistingSystem<PlanningCommandBufferSystem>().CreateCommandBuffer();
 			var traitLookup = GetBufferFromEntity<WorkerTraitEntry>(true);
 			var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
-			var workers = _query.ToEntityArray(Allocator.TempJob);
+			var workers = GetEntityQuery(ComponentType.ReadOnly<global::Worker.State>(), ComponentType.ReadOnly<NPC.State>(), ComponentType.ReadOnly<NPC.Stamina>()).ToEntityArray(Allocator.TempJob);
 			Entities.ForEach((Entity taskEntity, in NPCActionMove moving, in NPCTask task) =>
 				{
 					if (!HasComponent<global::Worker.State>(task.Owner)) {

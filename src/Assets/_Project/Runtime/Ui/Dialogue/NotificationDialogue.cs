@@ -137,7 +137,7 @@ public class NotificationDialogue : MonoBehaviour
 
 			if (actorName != null)
 			{
-				PixelCrushers.DialogueSystem.Actor actor = PixelCrushers.DialogueSystem.DialogueManager.MasterDatabase.GetActor(npcName);
+				PixelCrushers.DialogueSystem.Actor actor = PixelCrushers.DialogueSystem.DialogueManager.MasterDatabase.GetActor(actorName);
 				if (actor != null)
 				{
 					sprite = GameManager.UIManager.IconRegistry.GetVIPLetterBackground(actor.id);

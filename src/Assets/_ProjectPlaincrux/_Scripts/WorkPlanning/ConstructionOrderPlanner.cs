@@ -79,6 +79,8 @@ public class ConstructionOrderPlanner
                 })
                 .Schedule();
 
+            World.GetExistingSystem<PlanningCommandBufferSystem>().AddJobHandleForProducer(Dependency);
+
             Profiler.EndSample();
         }
     }

@@ -236,7 +236,7 @@ public class PotionDemand
                 for (int j = 0; j < potionAttributes.Length; ++j)
                 {
                     PotionAttribute attr = potionAttributes[j];
-                    if (attr.Tag == PotionTag.Demand_High || attr.Tag == PotionTag.Demand_InDemand || attr.Tag == PotionTag.Demand_Low)
+                    if (attr.Tag == PotionTag.Demand_High || attr.Tag == PotionTag.Demand_InDemand || attr.Tag == PotionTag.Demand_Low || attr.Tag == PotionTag.Trend_Hyped)
                     {
                         attr.Tag = removeHyped ? PotionTag.Trend_Hyped : demand[potionDataArray[i].BaseRecipeId];
                         potionAttributes[j] = attr;

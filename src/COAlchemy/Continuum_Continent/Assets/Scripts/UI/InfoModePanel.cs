@@ -36,6 +36,7 @@ public class InfoModePanel : MonoBehaviour
         if(GameManager.HasInstance)
         {
             GameManager.Instance.OnLocaleChanged -= OnLocaleChanged;
+            GameManager.InfoMode.OnInfoModeActive -= OnInfoModeActive;
         }
     }
 

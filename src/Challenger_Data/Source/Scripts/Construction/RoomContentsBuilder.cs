@@ -304,6 +304,16 @@ public class RoomContentsBuilder : MonoBehaviour
                 {
                     // new content that got moved
                     _manager.AddComponent<RoomContent.Added>(entry.Key);
+                    if (!_manager.HasComponent<PrefabInstanceId>(entry.Key))
+                    {
+                        int newInstanceId = EntityPrefabManager.GetNextInstanceId(entry.Value.id);
+                        _manager.AddComponentData(entry.Key, new PrefabInstanceId { Id = newInstanceId });
+                    }
+
+                    // new content needs to be paid for 
+                    Ledger.CreateTransaction(new Ledger.TransactionEvent
+                        { Type = Ledger.TransactionType.Construction, 
+                            SubType = Ledger.TransactionSubType.RoomContent, DatabaseId = entry.Value.id, Credits = -entry.Value.data.Cost});
                 }
                 
                 if (entry.Value.data.InstantBuild)

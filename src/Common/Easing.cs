@@ -11,7 +11,7 @@ public static class Easing
     
     public static float OutCubic(float t, float a, float b)
     {
-        return a + (b - a) * (1.0f - t * t * t);
+        return a + (b - a) * (1.0f - (1.0f - t) * (1.0f - t) * (1.0f - t));
     }
     
     // Quad

@@ -338,6 +338,13 @@ public class NPCDeliverItems : SystemBase
                 i++;
             }
         }          
-        data.inventoryLookup.slots[state.Inventory].Clear();           
+        var remaining = data.inventoryLookup.slots[state.Inventory];
+        for (var j = remaining.Length - 1; j >= 0; j--)
+        {
+            if (remaining[j].StackCount <= 0)
+            {
+                remaining.RemoveAt(j);
+            }
+        }
     }
 }

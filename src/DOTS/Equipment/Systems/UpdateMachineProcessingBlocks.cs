@@ -90,7 +90,8 @@ public class UpdateMachineProcessingBlocks : SystemBase
 	protected override void OnUpdate()
 	{
 		var moodModifiers = World.GetExistingSystem<WorkerUpdateMood>().moodModifiers;
-		var ecb = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>().CreateCommandBuffer();
+		var ecbSystem = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>();
+		var ecb = ecbSystem.CreateCommandBuffer();
 		var traitData = World.GetExistingSystem<Database.DatabaseSystem>().workerTraitLookup;
 		
 		var underConstructionFromEntity = GetComponentDataFromEntity<UnderConstruction>(true);
@@ -288,5 +289,6 @@ public class UpdateMachineProcessingBlocks : SystemBase
 			.WithReadOnly(operatorWorkloadBonusFromEntity)
 			.WithReadOnly(processingFromEntity)
 			.Schedule();
+		ecbSystem.AddJobHandleForProducer(Dependency);
 	}
 }

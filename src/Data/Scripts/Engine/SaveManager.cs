@@ -591,6 +591,7 @@ public class SaveManager : MonoBehaviour {
             return result;
         }
 
+        try {
         using (var stream = new MemoryStream(_backend.ReadDataFromFile(path))) {
             stream.Seek(256, SeekOrigin.Begin);
             using (var gzStream = new GZipStream(stream, CompressionMode.Decompress)) {
@@ -610,6 +611,11 @@ public class SaveManager : MonoBehaviour {
                     }
                 }
             }
+        }
+        } catch (Exception ex) {
+            Debug.LogError(ex);
+            result.Result = Result.SerializeError;
+            return result;
         }
 
         Header = header;

@@ -28,6 +28,7 @@ public class MoveOutputToLoadingPallets : SystemBase
             .WithNone<PlannedForConstruction, UnderConstruction>()
             .ForEach((Entity entity, in Storage.StorageUnit palletStorage, in DynamicBuffer<ConnectedMachine> connections) =>
             {
+                var outputInventory = GetComponent<Inventory.InventoryHolder>(palletStorage.Inventory);
                 foreach (ConnectedMachine connection in connections)
                 {
                     Entity inputInventoryEntity = GetComponent<Equipment.Machine>(connection.Machine).OutputInventory;
@@ -37,7 +38,6 @@ public class MoveOutputToLoadingPallets : SystemBase
                         var slots = GetBuffer<InventoryUnit>(palletStorage.Inventory);
 
                         var inputInventory = GetComponent<Inventory.InventoryHolder>(inputInventoryEntity);
-                        var outputInventory = GetComponent<Inventory.InventoryHolder>(palletStorage.Inventory);
 
                         for(int i = 0; i < inputSlots.Length;)
                         {
@@ -67,5 +67,7 @@ public class MoveOutputToLoadingPallets : SystemBase
                     }
                 }
             }).Schedule();
+
+        World.GetExistingSystem<EquipmentCommandBufferSystem>().AddJobHandleForProducer(Dependency);
     }
 }

@@ -76,12 +76,12 @@ partial class ResetRandomEventDayTriggers
                 {
                     if (trigger.TriggerTimeOfDay >= 0f)
                     {
-                        trigger.TriggerTime = trigger.TriggerTimeOfDay * 60f;
+                        trigger.TriggerTime = gameTime.GetStartOfDay() + GameTime.WorldSecondsToTime(trigger.TriggerTimeOfDay * 60f);
                     }
                     else
                     {
                         float time = gameTime.GetStartOfDay();
-                        time += UnityEngine.Random.Range(0f, 24f * 60f * 60f);
+                        time += GameTime.WorldSecondsToTime(UnityEngine.Random.Range(0f, 24f * 60f * 60f));
                         trigger.TriggerTime = time;
                     }
 

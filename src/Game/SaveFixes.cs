@@ -212,7 +212,7 @@ public static class SaveFixes {
         break;
       }
 
-      if (data.Goals[goals[i].Id.Guid].Status.Status != Database.Goal.Status.Done) {
+      if (!data.Goals.TryGetValue(goals[i].Id.Guid, out var savedGoal) || savedGoal.Status.Status != Database.Goal.Status.Done) {
         break;
       }
     }

@@ -395,7 +395,7 @@ public class ExteriorWallManager : MonoBehaviour
 
         if (filteredCorners.Count == 0) return;
 
-        var index = SeededRandom(gridX, gridY, 0, filteredCorners.Count - 1);
+        var index = SeededRandom(gridX, gridY, 0, filteredCorners.Count);
         var asset = filteredCorners[index];
         var placePos = new Vector3Int(rightCorner ? bounds.xMax : bounds.xMin - asset.Bounds.size.x,
                                       bounds.yMax - asset.Bounds.size.y,

@@ -8,6 +8,14 @@ public class InfoModeDisabler : MonoBehaviour
 		GameManager.InfoMode.OnInfoModeActive += OnInfoModeActive;
 	}
 
+	private void OnDestroy()
+	{
+		if (GameManager.HasInstance)
+		{
+			GameManager.InfoMode.OnInfoModeActive -= OnInfoModeActive;
+		}
+	}
+
 	private void OnInfoModeActive(bool value)
 	{
 		MonoBehaviour[] components = base.gameObject.GetComponents<MonoBehaviour>();

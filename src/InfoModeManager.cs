@@ -119,6 +119,8 @@ public class InfoModeManager : MonoBehaviour
 	{
 		if (infoModeActive)
 		{
+			GameManager.Input.OverrideEsc(value: false);
+			GameManager.Input.Actions.MainView.PauseMenu.performed -= OnInfoModeToggle;
 			InfoModeToggle(value: false);
 		}
 	}
@@ -133,6 +135,11 @@ public class InfoModeManager : MonoBehaviour
 		_infoModeBlocked = value;
 		if (!value)
 		{
+			if (infoModeActive)
+			{
+				GameManager.Input.OverrideEsc(value: false);
+				GameManager.Input.Actions.MainView.PauseMenu.performed -= OnInfoModeToggle;
+			}
 			InfoModeToggle(value: false);
 		}
 	}

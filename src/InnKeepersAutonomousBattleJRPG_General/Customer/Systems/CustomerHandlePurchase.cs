@@ -47,7 +47,7 @@ public class CustomerHandlePurchase : SystemBase
                     }
 
                     ecb.SetComponent(queue[i].PurchaseTask, purchaseAction);
-                    queuePosition -= queueOffset;
+                    queuePosition.x -= queueOffset;
                     queuePosition.x = math.max(queuePosition.x, minWalkX);
                 }
             }).Run();

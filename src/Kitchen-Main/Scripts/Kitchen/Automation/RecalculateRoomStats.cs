@@ -83,9 +83,11 @@ public class RecalculateRoomStats : SystemBase
         var data = GetStatLookupData();
         var roomRatingBonus = Stats.GetGlobalModifier(GlobalModifierType.RoomRating);
 
-        var ecb = World.GetExistingSystem<EndGameSimulationCommandBufferSystem>().CreateCommandBuffer();
+        var ecbSystem = World.GetExistingSystem<EndGameSimulationCommandBufferSystem>();
+        var ecb = ecbSystem.CreateCommandBuffer();
 
-        inputDep = Entities
+        Entities
+             .WithStoreEntityQueryInField(ref _query)
              .WithoutBurst()
              .WithNativeDisableParallelForRestriction(usedContent)
              .WithReadOnly(data)
@@ -170,7 +172,9 @@ public class RecalculateRoomStats : SystemBase
 
                  ecb.RemoveComponent<RoomGraph.State>(roomEntity);
 
-             }).Schedule(inputDep);
+             }).Run();
+
+        ecbSystem.AddJobHandleForProducer(this.Dependency);
 
 
         this.Dependency = usedContent.Dispose(inputDep);

@@ -18,6 +18,7 @@ public class UpdateRoomType : SystemBase
         inputDep = Entities
             .WithAll<RoomContentsChanged>()
             .WithNone<Room.Removed, MarkedForRemoval>()
+            .WithStoreEntityQueryInField(ref _query)
             .ForEach((Entity roomEntity, ref Room room, in DynamicBuffer<RoomContentEntry> contents) => {
                 room.Type = Room.GetRoomType(in contents);
             })

@@ -132,6 +132,7 @@ public class ClearRoomsMarkedForRemoval : SystemBase
                     }
                 }
             }).Schedule();
+        Dependency.Complete();
         ecb.Playback(EntityManager);
         lateEcb.Playback(EntityManager);
     }

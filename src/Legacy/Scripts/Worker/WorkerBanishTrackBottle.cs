@@ -56,7 +56,7 @@ public class WorkerBanishTrackBottle : SystemBase
                 banish.PreviousBottleX = x;
             })
             .WithoutBurst()
-            .ScheduleParallel();
+            .Run();
 
         World.GetExistingSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(this.Dependency);
     }

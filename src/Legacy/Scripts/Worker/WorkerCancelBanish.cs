@@ -14,7 +14,7 @@ public class WorkerCancelBanish : SystemBase
     protected override void OnUpdate()
     {
         var ecb = World.GetExistingSystem<NPCCommandBufferSystem>().CreateCommandBuffer();
-        var data = Inventory.LookupData.Create(this, true);
+        var data = Inventory.LookupData.Create(this, false);
         var warehouseInventories = World.GetExistingSystem<NPCDeliverItems>().warehouseInventoriesQuery.ToEntityArray(Unity.Collections.Allocator.TempJob);
         Entities
             .WithName("WorkerCancelBanish")
@@ -37,9 +37,9 @@ public class WorkerCancelBanish : SystemBase
                         Inventory.MoveItems(data.holders, data.slots, workerInventory, destInventory, sourceInventory, sourceInventory.StackCount);
                 }
             })
-            .WithReadOnly(data)
+            .WithReadOnly(warehouseInventories)
             .WithDisposeOnCompletion(warehouseInventories)
-            .ScheduleParallel();
+            .Schedule();
 
         World.GetExistingSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(this.Dependency);
     }

@@ -139,10 +139,10 @@ public class TutorialPanel : MonoBehaviour
 
     private bool OkButtonExceptions()
     {
-        if (_bark.id != "TB_02A.1") return false;
-        if (_bark.id != "TB_02B.8") return false;
+        if (_bark.id == "TB_02A.1") return true;
+        if (_bark.id == "TB_02B.8") return true;
 
-        return true;
+        return false;
     }
 
     private IEnumerator ResizeDelay()

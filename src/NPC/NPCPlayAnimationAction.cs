@@ -4,7 +4,7 @@ using Unity.Entities;
 
 [UpdateAfter(typeof(NPCTaskNextAction))]
 [UpdateInGroup(typeof(NPCSystemGroup))]
-public class NPCPlayAnimationAction : SystemBase
+public partial class NPCPlayAnimationAction : SystemBase
 {
     private EntityQuery _query;
     private EntityCommandBufferSystem _endSimulationEcbSystem;

@@ -51,7 +51,7 @@ public class HouseSceneManager : MonoBehaviour, ISaveDataOwner
             return;
         
         var theme = (string)themeSetting;
-        var sceneId = _currentSceneId;
+        var sceneId = CurrentSceneId;
         var themeIndex = sceneId.IndexOf('/');
         if (themeIndex != -1)
             sceneId = sceneId.Substring(0, themeIndex);

@@ -136,6 +136,7 @@ public partial class UpdateMultiPhaseTasks : SystemBase
             }
 
             equipment.PreviousBlockIndex = equipment.CurrentBlockIndex;
+            int finishedBlockIndex       = equipment.PreviousBlockIndex;
             equipment.Progress          += deltaTime / secondsPerBlock * multiplier;
             int blockIndex              = (int)math.floor(equipment.Progress);
 
@@ -188,13 +189,13 @@ public partial class UpdateMultiPhaseTasks : SystemBase
                 equipment.CurrentBlockIndex = blockIndex;
             }
 
-            if (blockIndex > equipment.PreviousBlockIndex)
+            if (blockIndex > finishedBlockIndex)
             {
                 GameEvent.Create<Equipment.WorkBlockFinishedEvent>(ecb, new Equipment.WorkBlockFinishedEvent
                 {
                     MachineEntity = entity,
-                    BlockIndex = (blockIndex >= blocks.Length) ? equipment.PreviousBlockIndex | 0x10000 : equipment.PreviousBlockIndex,
-                    IsActiveBlock = blocks[equipment.PreviousBlockIndex].NeedsOperator
+                    BlockIndex = (blockIndex >= blocks.Length) ? finishedBlockIndex | 0x10000 : finishedBlockIndex,
+                    IsActiveBlock = blocks[finishedBlockIndex].NeedsOperator
                 }, false);
             }
         }

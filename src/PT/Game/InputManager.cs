@@ -6,6 +6,8 @@ public class InputManager : MonoBehaviour {
     
     private bool escOverride;
 
+    private readonly System.Action<InputAction.CallbackContext>[] _ledgerSubHandlers = new System.Action<InputAction.CallbackContext>[8];
+
     public InputActions Actions => _inputActions;
     
     public void Initialize() {
@@ -15,17 +17,17 @@ public class InputManager : MonoBehaviour {
         _inputActions.MainView.Ledger.performed += OnLedgerKey;
         _inputActions.Construction.Ledger.performed += OnLedgerKey;
         
-        _inputActions.MainView.LedgerRevenue.performed += ctx => OnLedgerSubKey(ctx, 0);
-        _inputActions.MainView.LedgerWorkers.performed += ctx => OnLedgerSubKey(ctx, 1);
-        _inputActions.MainView.LedgerIngredients.performed += ctx => OnLedgerSubKey(ctx, 2);
-        _inputActions.MainView.LedgerSegments.performed += ctx => OnLedgerSubKey(ctx, 3);
-        _inputActions.MainView.LedgerProducts.performed += ctx => OnLedgerSubKey(ctx, 4);
-        _inputActions.MainView.LedgerGoals.performed += ctx => OnLedgerSubKey(ctx, 5);
-        _inputActions.MainView.LedgerFactions.performed += ctx => OnLedgerSubKey(ctx, 6);
-        _inputActions.MainView.LedgerProduction.performed += ctx => OnLedgerSubKey(ctx, 7);
+        _inputActions.MainView.LedgerRevenue.performed += _ledgerSubHandlers[0] = ctx => OnLedgerSubKey(ctx, 0);
+        _inputActions.MainView.LedgerWorkers.performed += _ledgerSubHandlers[1] = ctx => OnLedgerSubKey(ctx, 1);
+        _inputActions.MainView.LedgerIngredients.performed += _ledgerSubHandlers[2] = ctx => OnLedgerSubKey(ctx, 2);
+        _inputActions.MainView.LedgerSegments.performed += _ledgerSubHandlers[3] = ctx => OnLedgerSubKey(ctx, 3);
+        _inputActions.MainView.LedgerProducts.performed += _ledgerSubHandlers[4] = ctx => OnLedgerSubKey(ctx, 4);
+        _inputActions.MainView.LedgerGoals.performed += _ledgerSubHandlers[5] = ctx => OnLedgerSubKey(ctx, 5);
+        _inputActions.MainView.LedgerFactions.performed += _ledgerSubHandlers[6] = ctx => OnLedgerSubKey(ctx, 6);
+        _inputActions.MainView.LedgerProduction.performed += _ledgerSubHandlers[7] = ctx => OnLedgerSubKey(ctx, 7);
         
-        _inputActions.MainView.ScrollWheel.performed += ctx => OnScrollWheel(ctx);
-        _inputActions.Construction.ScrollWheel.performed += ctx => OnScrollWheel(ctx);
+        _inputActions.MainView.ScrollWheel.performed += OnScrollWheel;
+        _inputActions.Construction.ScrollWheel.performed += OnScrollWheel;
         
         ChangeControls(_inputActions.MainView);
     }
@@ -35,17 +37,17 @@ public class InputManager : MonoBehaviour {
         _inputActions.MainView.Ledger.performed -= OnLedgerKey;
         _inputActions.Construction.Ledger.performed -= OnLedgerKey;
         
-        _inputActions.MainView.LedgerRevenue.performed -= ctx => OnLedgerSubKey(ctx, 0);
-        _inputActions.MainView.LedgerWorkers.performed -= ctx => OnLedgerSubKey(ctx, 1);
-        _inputActions.MainView.LedgerIngredients.performed -= ctx => OnLedgerSubKey(ctx, 2);
-        _inputActions.MainView.LedgerSegments.performed -= ctx => OnLedgerSubKey(ctx, 3);
-        _inputActions.MainView.LedgerProducts.performed -= ctx => OnLedgerSubKey(ctx, 4);
-        _inputActions.MainView.LedgerGoals.performed -= ctx => OnLedgerSubKey(ctx, 5);
-        _inputActions.MainView.LedgerFactions.performed -= ctx => OnLedgerSubKey(ctx, 6);
-        _inputActions.MainView.LedgerProduction.performed -= ctx => OnLedgerSubKey(ctx, 7);
+        _inputActions.MainView.LedgerRevenue.performed -= _ledgerSubHandlers[0];
+        _inputActions.MainView.LedgerWorkers.performed -= _ledgerSubHandlers[1];
+        _inputActions.MainView.LedgerIngredients.performed -= _ledgerSubHandlers[2];
+        _inputActions.MainView.LedgerSegments.performed -= _ledgerSubHandlers[3];
+        _inputActions.MainView.LedgerProducts.performed -= _ledgerSubHandlers[4];
+        _inputActions.MainView.LedgerGoals.performed -= _ledgerSubHandlers[5];
+        _inputActions.MainView.LedgerFactions.performed -= _ledgerSubHandlers[6];
+        _inputActions.MainView.LedgerProduction.performed -= _ledgerSubHandlers[7];
         
-        _inputActions.MainView.ScrollWheel.performed -= ctx => OnScrollWheel(ctx);
-        _inputActions.Construction.ScrollWheel.performed -= ctx => OnScrollWheel(ctx);
+        _inputActions.MainView.ScrollWheel.performed -= OnScrollWheel;
+        _inputActions.Construction.ScrollWheel.performed -= OnScrollWheel;
     }
 
     void OnPauseKey(InputAction.CallbackContext ctx) {

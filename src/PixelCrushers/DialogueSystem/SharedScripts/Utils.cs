@@ -27,6 +27,7 @@ public class Utils
 	{
 		while (text.Contains("{"))
 		{
+			string previous = text;
 			if (!noLocKeys)
 			{
 				text = ExpandLocalizedText(text);
@@ -43,6 +44,10 @@ public class Utils
 				values.TryGetValue(m.Groups[1].Value, out v);
 				return v;
 			});
+			if (text == previous)
+			{
+				break;
+			}
 		}
 
 		return text;
@@ -52,6 +57,7 @@ public class Utils
 	{
 		while (text.Contains("{"))
 		{
+			string previous = text;
 			text = new Regex(@"\{([^: }]*):([^ }]*)\}").Replace(text, delegate (Match m) {
 
 				if (!data.ContainsKey(new LuaString(m.Groups[1].Value)))
@@ -97,6 +103,10 @@ public class Utils
 
 				return m.Groups[1].Value;
 			});
+			if (text == previous)
+			{
+				break;
+			}
 		}
 
 		return text;
@@ -119,7 +129,7 @@ public class Utils
 
 	public static string ExpandTooltips(string text)
 	{
-		Regex regex = new Regex(@"\{(.*?)/Tooltip\}");
+		Regex regex = new Regex(@"\{([^{}]*?)/Tooltip\}");
 		EntityManager entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
 		Dictionary<string, string> values = new Dictionary<string, string>();
 

@@ -794,6 +794,7 @@ public class WorkManager
 			.Run();
 
 			ecb.Playback(EntityManager);
+			ecb.Dispose();
 
 			path.Dispose();
 		}
@@ -851,6 +852,7 @@ public class WorkManager
 			.Run();
 
 			ecb.Playback(EntityManager);
+			ecb.Dispose();
 
 			tasks.Dispose();
 		}
@@ -902,7 +904,8 @@ public class WorkManager
 				{
 					if ((order.DeliveryFromType == NPCTaskDeliver.InventoryType.Warehouse ||
 						 order.DeliveryFromType == NPCTaskDeliver.InventoryType.WarehouseAndOutputs)
-					    && order.Item.Type == InventoryUnitType.Ingredient)
+					    && order.Item.Type == InventoryUnitType.Ingredient
+					    && toInventory != Entity.Null)
 					{
 						var inventoryHolder = data.inventoryLookup.holders[toInventory];
 						GameEvent.Create(ecb, new EquipmentStatusChange()

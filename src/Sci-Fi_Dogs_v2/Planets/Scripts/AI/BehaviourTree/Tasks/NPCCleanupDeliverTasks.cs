@@ -4,7 +4,7 @@ using Unity.Burst.Intrinsics;
 using UnityEngine;
 
 [UpdateInGroup(typeof(PlanningSystemGroup))]
-public class NPCCleanupDeliverTasks : SystemBase
+public partial class NPCCleanupDeliverTasks : SystemBase
 {
     private EntityQuery _query;
 

@@ -31,6 +31,7 @@ public class RoomPopup : MonoUIPanel, IHideable
         AudioManager.PlayAudio("ui_ledger_open", this.gameObject);
 
         _room = new RoomPopupManager.TargetRoom();
+        _room.SetEntity(room);
         UpdateText();
     }
 

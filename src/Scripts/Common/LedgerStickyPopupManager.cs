@@ -120,8 +120,9 @@ public class LedgerStickyPopupManager : MonoBehaviour
             if (popup.SourceObject == null || (!RectTransformUtility.RectangleContainsScreenPoint(popup.SourceObject, screenPos)
                                            && !RectTransformUtility.RectangleContainsScreenPoint(scrollbarMargin, screenPos)))
             {
-                _popup.Hide();
-                _popup = null;
+                popup.Hide();
+                if (_popup == popup)
+                    _popup = null;
             }
         }
     }

@@ -181,6 +181,7 @@ public class Customer
             }).WithReadOnly(monsters).Schedule();
 
             monsters.Dispose(Dependency);
+            World.GetExistingSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(Dependency);
 
             _marker.End();
         }
@@ -447,7 +448,7 @@ public class Customer
                         var potionCategory = customer.PreferredDepartments[j];
                         if (data.HasGuidanceSign(edge.edge.StartRoom, potionCategory, edge.edge.Direction))
                         {
-                            edge.score += i == 0 ? 15 : 5;
+                            edge.score += j == 0 ? 15 : 5;
                             data.unvisitedEdges[i] = edge;
                         }
                     }

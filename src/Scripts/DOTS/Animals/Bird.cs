@@ -97,6 +97,7 @@ public partial class BirdBehaviour : SystemBase
     private RoomGraph _roomGraphSystem;
     private float _landingDuration;
     private float _takeoffDuration;
+    private float _noiseMult;
 
     Unity.Mathematics.Random _random;
 
@@ -107,6 +108,7 @@ public partial class BirdBehaviour : SystemBase
         _roomGraphSystem = World.GetExistingSystem<RoomGraph>();
 
         _random = new Unity.Mathematics.Random((uint)UnityEngine.Random.Range(1, int.MaxValue));
+        _noiseMult = 0.2f + new UnityEngine.Vector2(_random.NextFloat(0.0f, 0.05f), _random.NextFloat(0.0f, 0.1f)).magnitude;
 
         RequireSingletonForUpdate<GameInitialized>();
         RequireForUpdate(_query);
@@ -128,10 +130,10 @@ public partial class BirdBehaviour : SystemBase
         var rooms = _roomGraphSystem.Rooms.GetKeyValueArrays(Allocator.TempJob); // read-only
         var ecb = new EntityCommandBuffer(Allocator.TempJob);
 
-        var noiseMult = 0.2f + new UnityEngine.Vector2(_random.NextFloat(0.0f, 0.05f), _random.NextFloat(0.0f, 0.1f)).magnitude;
+        var noiseMult = _noiseMult;
         var landingDuration = _landingDuration;
 
-        var random = _random;
+        var random = new Unity.Mathematics.Random((uint)_random.NextInt(1, int.MaxValue));
         var minIdle = GameManager.Config.animals.minBirdIdleTime;
         var maxIdle = GameManager.Config.animals.maxBirdIdleTime;
         var preTakeoffDuration = GameManager.Config.animals.birdPreTakeoffDuration;
@@ -142,6 +144,7 @@ public partial class BirdBehaviour : SystemBase
 
         Entities
             .WithName("BirdBehaviour")
+            .WithStoreEntityQueryInField(ref _query)
             .ForEach((Entity entity, ref Bird bird, ref Translation translation,
                 in AnimationState animationState,
                 in AnimationSystemState animationSystemState) =>
@@ -332,7 +335,7 @@ public partial class BirdBehaviour : SystemBase
             .WithReadOnly(rooms)
             .WithDeallocateOnJobCompletion(rooms)
             .WithBurst()
-            .ScheduleParallel();
+            .Schedule();
         CompleteDependency();
 
         ecb.Playback(EntityManager);

@@ -58,6 +58,6 @@ public class HandleMarketingPhase : SystemBase
                 }
                 
                 ecb.RemoveComponent<WorkPhaseReady>(entity);
-            }).Schedule();
+            }).WithoutBurst().Run();
     }
 }

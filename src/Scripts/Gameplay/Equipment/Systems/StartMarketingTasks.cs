@@ -13,7 +13,8 @@ public class StartMarketingTasks : SystemBase
     
     protected override void OnUpdate()
     {
-        var ecb = World.GetOrCreateSystem<EquipmentCommandBufferSystem>().CreateCommandBuffer();
+        var ecbSystem = World.GetOrCreateSystem<EquipmentCommandBufferSystem>();
+        var ecb = ecbSystem.CreateCommandBuffer();
         var phaseBuffer = GetBuffer<WorkPhaseStatus>(GetSingletonEntity<WorkPhaseContainer>());
         float time = GetSingleton<GameTime>().Time;
         Entities
@@ -82,5 +83,6 @@ public class StartMarketingTasks : SystemBase
                 requiredSkill.Skill = action.RequiredSkill;
                 requiredSkill.MinimumLevel = action.SkillLevel;
             }).Schedule();
+        ecbSystem.AddJobHandleForProducer(Dependency);
     }
 }

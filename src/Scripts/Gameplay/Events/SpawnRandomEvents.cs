@@ -56,7 +56,10 @@ public class SpawnRandomEvents : SystemBase
         CheckConditionSpawns(ref data, gameTime.Time, totalFame);
         
         if (!GameManager.Config.quests.debugSpawnEventsHourly && hourTickEvent.Time.Hour != 0)
+        {
+            data.Dispose();
             return;
+        }
 
         var gameState = _SingletonEntityQuery_GameState_123.GetSingleton<GameState>();
         
@@ -120,7 +123,8 @@ public class SpawnRandomEvents : SystemBase
             if (!randomEvent.SpawnsOnConditions || data.activeEventIds.Contains(randomEvent.Id))
                 continue;
 
-            if (allowedEvents != ScenarioConfig.AllowedEvents.All && !randomEvent.IgnoreScenarioLimits)
+            if (allowedEvents != ScenarioConfig.AllowedEvents.All &&
+                allowedEvents != ScenarioConfig.AllowedEvents.NoDisasters && !randomEvent.IgnoreScenarioLimits)
                 continue;
 
             if (allowedEvents == ScenarioConfig.AllowedEvents.NoDisasters &&
@@ -302,7 +306,8 @@ public class SpawnRandomEvents : SystemBase
             if (randomEvent.Weight == 0 || randomEvent.SpawnsOnConditions)
                 continue;
 
-            if (allowedEvents != ScenarioConfig.AllowedEvents.All && !randomEvent.IgnoreScenarioLimits)
+            if (allowedEvents != ScenarioConfig.AllowedEvents.All &&
+                allowedEvents != ScenarioConfig.AllowedEvents.NoDisasters && !randomEvent.IgnoreScenarioLimits)
                 continue;
 
             if (allowedEvents == ScenarioConfig.AllowedEvents.NoDisasters &&

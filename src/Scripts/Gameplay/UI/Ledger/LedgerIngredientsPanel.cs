@@ -601,11 +601,11 @@ public class LedgerIngredientsPanel : MonoBehaviour, ILedgerPanel
         World.DefaultGameObjectInjectionWorld.GetExistingSystem<GameTimeSystem>().PauseGame(true, 0);
         GameManager.UIManager.SetModalDialogMode(true);
         
-        int maximumAmount = 0;
+        int maximumAmount = element.data.amount;
         foreach (var selectedIngredient in _selectedIngredients)
         {
             var data = GetIngredientData(selectedIngredient);
-            if (maximumAmount < data.amount)
+            if (data != null && maximumAmount < data.amount)
             {
                 maximumAmount = data.amount;
             }

@@ -74,6 +74,11 @@ public class AlchemyIngredientList : MonoBehaviour
             }
             else
             {
+                if (showAllToggle.isOn)
+                {
+                    showAvailableToggle.SetIsOnWithoutNotify(true);
+                }
+                showAllToggle.SetIsOnWithoutNotify(false);
                 showAllToggle.gameObject.SetActive(false);
             }
         }

@@ -186,7 +186,7 @@ public class VIPPotionSelectionPanel : MonoUIPanel, IHideable
         int elementsPerView = Mathf.FloorToInt(scrollRect.viewport.rect.size.y / elementHeight);
 
         // If all elements are visible, don't scroll.
-        if (elements.Count < elementsPerView)
+        if (elements.Count <= elementsPerView)
         {
             return;
         }

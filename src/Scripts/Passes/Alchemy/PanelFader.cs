@@ -17,7 +17,7 @@ public class PanelFader : MonoBehaviour
 
     public void Show(bool show, Action callback = null, float overrideDuration = 0.0f)
     {
-        if (_fader != null && _fader.IsActive())
+        if (_fader != null && _fader.IsActive() && (_fadingOut || !show))
         {
             _fader.Kill();
             if (_fadingOut)
@@ -40,7 +40,7 @@ public class PanelFader : MonoBehaviour
                 OnFadeComplete?.Invoke(this, true);
             });
         }
-        else if (gameObject.activeSelf)
+        else if (!show && gameObject.activeSelf)
         {
             OnFadeStart?.Invoke(this, show);
             _fadingOut = true;

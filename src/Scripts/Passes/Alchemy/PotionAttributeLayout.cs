@@ -130,9 +130,10 @@ public class PotionAttributeLayout : MonoBehaviour
                         || (attribute.Tag.ToString() == "Demand_High"))
                 {
                     var effects = new Dictionary<string, string>();
-                    if (appeal > 0)
+                    int signedAppeal = (int)GameManager.Config.GetPotionAppeal(attribute.Tag, recipe.Potency, attribute.Weight);
+                    if (signedAppeal > 0)
                         effects.Add("AppealEffect", Localize.GetText("PotionAttribute/Demand/AppealIncrease", appeal));
-                    else if (appeal < 0)
+                    else if (signedAppeal < 0)
                         effects.Add("AppealEffect", Localize.GetText("PotionAttribute/Demand/AppealDecrease", appeal));
                     else
                         effects.Add("AppealEffect", Localize.GetText("PotionAttribute/Demand/NoEffect", appeal));

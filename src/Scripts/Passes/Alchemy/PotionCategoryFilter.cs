@@ -15,6 +15,7 @@ public class PotionCategoryFilter : MonoBehaviour
     {
         set
         {
+            _activeFilter = value;
             for (int i = 0; i < filters.Length; ++i)
             {
                 toggles[i].SetIsOnWithoutNotify(filters[i] == value);

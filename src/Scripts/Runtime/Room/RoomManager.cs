@@ -568,8 +568,8 @@ public class RoomManager : MonoBehaviour
             return;
         }
 
-        int subRoomCount = Mathf.FloorToInt((float)room.Bounds.size.x / (float)ceilingWidth) + 1;
-        int roomSize = Mathf.CeilToInt((float)room.Bounds.size.x / (float)subRoomCount);
+        int subRoomCount = Mathf.CeilToInt((float)(room.Bounds.size.x - 1) / (float)(ceilingWidth - 1));
+        int roomSize = Mathf.CeilToInt((float)(room.Bounds.size.x - 1) / (float)subRoomCount) + 1;
         int position = room.Bounds.min.x;
         for (int i = 0; i < subRoomCount; i++)
         {
@@ -758,7 +758,17 @@ public class RoomManager : MonoBehaviour
         map.horizontalTilemap.SetTiles(positionArr, tileEmptyArray);
         map.verticalTilemap.SetTiles(positionArr, tileEmptyArray);
 
-        Object.Destroy(_roomRenderData[roomId].backgroundSprite.GetComponent<SpriteRenderer>().sprite);
+        if (renderData.backgroundSprite != null)
+        {
+            Object.Destroy(_roomRenderData[roomId].backgroundSprite.GetComponent<SpriteRenderer>().sprite);
+            Object.Destroy(renderData.backgroundSprite);
+            renderData.backgroundSprite = null;
+        }
+        if (renderData.backdropSprite != null)
+        {
+            Object.Destroy(renderData.backdropSprite);
+            renderData.backdropSprite = null;
+        }
         if (!dontRemoveContainer)
         {
             if (_roomRenderData[roomId].constructionOverlay != null)

@@ -93,7 +93,7 @@ public class NotificationPanel : MonoBehaviour, IPointerEnterHandler, IPointerEx
     {
         foreach (NotificationLine line in _lines.Values)
         {
-            if (line.Notification.UserId == n.UserId)
+            if (line.Notification.Id == n.Id)
             {
                 line.SetNotification(n);
             }

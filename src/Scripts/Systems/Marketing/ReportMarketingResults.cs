@@ -122,7 +122,7 @@ public partial class ReportMarketingResults : SystemBase
                     localizedKey1 = marketingAction.ActionName + "/Name";
                 }
 
-                if (spiritPredictionIndex == -1)
+                if (spiritPredictionIndex != i)
                 {
                     GameManager.QuestManager.KillLetterIconTweens();
                     var handle = UnityEngine.AddressableAssets.Addressables.InstantiateAsync("UI/MarketingReportIcon");
@@ -141,6 +141,7 @@ public partial class ReportMarketingResults : SystemBase
                 campaign.State = MarketingCampaign.CampaignState.ActiveReported;
 
                 SetComponent(entity, campaign);
+                campaigns[i] = campaign;
             }
         }
 

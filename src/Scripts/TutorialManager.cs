@@ -481,9 +481,9 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
             if (_currentModule != null)
             {
                 // Check active
-                StartActiveChecks();
                 Graphics.Show();
                 ActivateTutorial(_currentModule.module.barks[0].id);
+                StartActiveChecks();
 
                 djinniusButton.ToggleButtons(false);
             }
@@ -2002,7 +2002,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
         {
             go = GetEntityGameobject(list[i]);
 
-            if (_currentModule.module.id == "TM_03A")
+            if (IsCurrentModule("TM_03A"))
             {
                 if (go.name.ToLower().Contains("cooker"))
                 {
@@ -2012,7 +2012,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
 
             go = GetEntityGameobject(list[i]);
 
-            if (_currentModule.module.id == "TM_04A")
+            if (IsCurrentModule("TM_04A"))
             {
                 if (go.name.ToLower().Contains("pallet"))
                 {
@@ -2022,7 +2022,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
 
             go = GetEntityGameobject(list[i]);
 
-            if (_currentModule.module.id == "TM_10A")
+            if (IsCurrentModule("TM_10A"))
             {
                 if (go.name.ToLower().Contains("laboratorykit"))
                 {
@@ -2032,7 +2032,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
 
             go = GetEntityGameobject(list[i]);
 
-            if (_currentModule.module.id == "TM_11A")
+            if (IsCurrentModule("TM_11A"))
             {
                 if (go.name.ToLower().Contains("marketing"))
                 {
@@ -2041,7 +2041,7 @@ public class TutorialManager : MonoBehaviour, ISaveDataOwner
             }
         }
 
-        if (_currentModule.module.id == "TM_05A")
+        if (IsCurrentModule("TM_05A"))
         {
             int stateCount = 0;
 

@@ -351,7 +351,7 @@ public class WorkerPromotionPanel : MonoUIPanel
             state.Level++;
         }
 
-        _worker.skills = _skills;
+        _worker.skills = new List<LedgerWorkerStatsSkills>(_skills);
 
         Entity promotionEvent = GameEvent.Create(new Worker.Promoted() { Worker = _worker.entity });
         DynamicBuffer<Worker.Skill> originalSkills = manager.AddBuffer<Worker.Skill>(promotionEvent);

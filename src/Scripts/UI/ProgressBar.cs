@@ -21,7 +21,7 @@ public class ProgressBar : MonoBehaviour
         _blocks = new Image[blocks.Length];
         for (int i = 0; i < _blocks.Length; ++i)
         {
-            GameObject block = Addressables.InstantiateAsync(blockPrefab).Result;
+            GameObject block = Addressables.InstantiateAsync(blockPrefab).WaitForCompletion();
             block.transform.SetParent(transform, false);
 
             // Inactive? Display the undone state.

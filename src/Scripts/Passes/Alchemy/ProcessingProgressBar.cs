@@ -112,7 +112,7 @@ public class ProcessingProgressBar : MonoBehaviour
     ProgressBlock MakeBlock(bool isActive, ProgressBlock.BlockType type)
     {
         var op = Addressables.InstantiateAsync(blockPrefab);
-        var block = op.Result.GetComponent<ProgressBlock>();
+        var block = op.WaitForCompletion().GetComponent<ProgressBlock>();
         block.transform.SetParent(transform, false);
         block.SetBlock(isActive, type);
         return block;

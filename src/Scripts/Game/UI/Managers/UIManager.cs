@@ -745,7 +745,7 @@ public class UIManager : MonoBehaviour
             return null;
         }
 
-        var panelObj = Addressables.InstantiateAsync(prefab, null, false, true).Result;
+        var panelObj = Addressables.InstantiateAsync(prefab, null, false, true).WaitForCompletion();
         panelObj.transform.SetParent(popupCanvas);
         _currentPopup = obj;
 
@@ -849,7 +849,7 @@ public class UIManager : MonoBehaviour
         {
             return null;
         }
-        var panelObj = Addressables.InstantiateAsync(prefab, null, false, true).Result;
+        var panelObj = Addressables.InstantiateAsync(prefab, null, false, true).WaitForCompletion();
         panelObj.transform.SetParent(popupCanvas, false);
 
         // Grabbing the script in the prefab panel template

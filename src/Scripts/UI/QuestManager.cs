@@ -818,13 +818,16 @@ public class QuestManager : MonoBehaviour, ISaveDataOwner
         GameObject deadlineChoice = Instantiate(loanPayment ? loanDeadlineChoicePrefab : deadlineChoicePrefab);
         var dirtyCast = (RectTransform)deadlineChoice.transform;
         dirtyCast.SetParent(GameManager.UIManager.modalDialogCanvas, false);
-        var rt = (RectTransform) reminder.transform;
-        
-        Vector3[] corners = new Vector3[4];
-        rt.GetWorldCorners(corners);
-        var local = (corners[0] + corners[1]) / 2 + new Vector3(-32, 0, 0);
-        Vector2 localScreenPoint = RectTransformUtility.WorldToScreenPoint(null, local);
-        dirtyCast.anchoredPosition = UIHelpers.ScreenPointToReference(localScreenPoint);
+        if (reminder != null)
+        {
+            var rt = (RectTransform) reminder.transform;
+            
+            Vector3[] corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            var local = (corners[0] + corners[1]) / 2 + new Vector3(-32, 0, 0);
+            Vector2 localScreenPoint = RectTransformUtility.WorldToScreenPoint(null, local);
+            dirtyCast.anchoredPosition = UIHelpers.ScreenPointToReference(localScreenPoint);
+        }
         GameManager.UIManager.ShowModalDimmer(true);
         
         if (loanPayment)

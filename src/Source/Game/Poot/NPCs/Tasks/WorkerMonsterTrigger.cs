@@ -53,6 +53,7 @@ public class WorkerMonsterTrigger : SystemBase
                 }
             }
         }).Schedule();
+        ecbs.AddJobHandleForProducer(Dependency);
 
     }
 }

@@ -121,6 +121,8 @@ public class MarketingActionListElement :
       Addressables.ReleaseInstance(_departmentPopup.gameObject);
       _departmentPopup = null;
       GameManager.UIManager.ShowModalDimmer(false);
+      GameManager.SaveManager.EnableSaveLoad = true;
+      _panel.GetComponent<HideOnOutsideClick>().enabled = true;
     }
     if (_popup != null) {
       Addressables.ReleaseInstance(_popup.gameObject);

@@ -246,6 +246,8 @@ public class ScenarioSettingsPanel : MonoBehaviour {
     foreach (Transform t in layout) {
       Addressables.ReleaseInstance(t.gameObject);
     }
+    _elements.Clear();
+    _settings = null;
   }
 
   private void OnSceneToggle(bool isOn, string sceneId) {

@@ -51,12 +51,12 @@ public class BankLoanTests
         Assert.Equal(9 * 110, bank.AllAmount());
         Assert.True(Notified("Ledger/LoanPaidDaily"));
 
-        // With no credits, the Lua command takes the next loan to pay the day's installment (the new loan's counts as paid too).
+        // With no credits, the Lua command takes the next loan to pay the day's installment (the new loan's is paid too).
         Ledger.CreateTransaction(new Ledger.TransactionEvent { Category = Ledger.TransactionCategory.Credits, Credits = -Credits });
         StartedGame.Frames(2);
         Lua.Run("TakeLoanAndPayInstallments()");
         StartedGame.Frames(2);
-        Assert.Equal(1000 - 110, Credits);
+        Assert.Equal(1000 - 110 - 115, Credits);
         Assert.Equal(8 * 110 + 9 * 115, bank.AllAmount());
     }
 

@@ -212,6 +212,7 @@ public class BankModule : MonoBehaviour, ISaveDataOwner
 		{
 			int amount = AvailableLoan();
 			LoanTaken(amount);
+			num += amount;
 			num2 += LoanAmount();
 		}
 		if (num2 >= num)

@@ -45,6 +45,7 @@ public class SettingsSlider : MonoBehaviour, ISettingsControl
 		slider.maxValue = max;
 		slider.wholeNumbers = wholeNumbers;
 		slider.value = val;
+		_sendNotification = true;
 	}
 	
 	public void SetValue(object value, bool sendNotification = true)

@@ -80,7 +80,7 @@ public partial class WorkerAssignments : SystemBase
     private void AllowRoomContent(Entity worker, ref DynamicBuffer<Worker.Assignment> assignmentBuf, Entity target)
     {
         var room = GetComponent<RoomContent>(target).Room;
-        if (!IsAllowed(worker, room))
+        if (FindIndex(assignmentBuf, room) == -1)
         {
             assignmentBuf.Add(new Worker.Assignment { Target = room, IsRoom = true });
         }

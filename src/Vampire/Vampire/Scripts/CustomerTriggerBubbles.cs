@@ -55,7 +55,7 @@ public partial class CustomerTriggerBubbles : SystemBase
         var e = GetSingletonEntity<ProductModifiers>();
         var modifierList = GetBuffer<ProductAttributeModifier>(e);
         
-        var hotBaseRecipes = new NativeHashSet<Guid>(32, Allocator.TempJob);
+        using var hotBaseRecipes = new NativeHashSet<Guid>(32, Allocator.TempJob);
         foreach (var modifier in modifierList)
         {
             if (modifier.Attribute.Tag == PotionTag.Trend_Hot && !modifier.EventName.IsEmpty)
@@ -69,7 +69,7 @@ public partial class CustomerTriggerBubbles : SystemBase
             return false;
         }
         
-        var shopPotionsOutOfStock = new NativeList<Guid>(64, Allocator.TempJob);
+        using var shopPotionsOutOfStock = new NativeList<Guid>(64, Allocator.TempJob);
 
         foreach (var inventory in inventories)
         {
@@ -98,7 +98,7 @@ public partial class CustomerTriggerBubbles : SystemBase
         }
         else
         {
-            var recipes = hotBaseRecipes.ToNativeArray(Allocator.TempJob);
+            using var recipes = hotBaseRecipes.ToNativeArray(Allocator.TempJob);
             baseRecipeId = recipes[Random.Range(0, recipes.Length)];
         }
         

@@ -112,6 +112,8 @@ public class WorkerCustomizationPanel : MonoBehaviour
 
 		GameManager.Input.OverrideEsc(true);
 
+		GameManager.Input.Actions.MainView.PauseMenu.performed -= OnCancelKey;
+		GameManager.Input.Actions.MainView.Submit.performed 	-= OnSubmitKey;
 		GameManager.Input.Actions.MainView.PauseMenu.performed += OnCancelKey;
 		GameManager.Input.Actions.MainView.Submit.performed 	+= OnSubmitKey;
 	}
@@ -241,10 +243,10 @@ public class WorkerCustomizationPanel : MonoBehaviour
 		}
 		_textLength = inputField.text.Length;
 
+		_newName = name;
 		if (_currentWorker.name != name)
 		{
 			_pendingChanges = true;
-			_newName = name;
 		}
 	}
 

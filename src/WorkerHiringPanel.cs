@@ -34,6 +34,9 @@ public class WorkerHiringPanel : MonoUIPanel, IHideable
 
 	private IEnumerator GetWorkerStats()
 	{
+		_workerNames.Clear();
+		_workerTraits.Clear();
+
 		// Get names from external file
 		AsyncOperationHandle<TextAsset> workerNames = Addressables.LoadAssetAsync<TextAsset>("WorkerNames");
 		while (workerNames.Result == null)
@@ -58,6 +61,7 @@ public class WorkerHiringPanel : MonoUIPanel, IHideable
 		RandomizeList(_workerTraits);
 		Addressables.Release(workerTraits);
 
+		_isInitialized = true;
 		CreateWorkerList();
 	}
 
@@ -83,8 +87,6 @@ public class WorkerHiringPanel : MonoUIPanel, IHideable
 	private void Initialize()
     {
 		StartCoroutine(GetWorkerStats());
-
-		_isInitialized = true;
     }
 
 	public override void Show()

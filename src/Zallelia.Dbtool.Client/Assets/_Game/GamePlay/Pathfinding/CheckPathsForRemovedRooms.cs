@@ -84,6 +84,8 @@ public class CheckPathsForRemovedRooms : SystemBase
             })
             .WithDisposeOnCompletion(tasks)
             .Schedule();
+
+        World.GetOrCreateSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(Dependency);
         
         
     }

@@ -72,5 +72,6 @@ public class ClearManualAssignmentsFromRemovedRooms : SystemBase
             .WithDisposeOnCompletion(workerEntities)
             .WithDisposeOnCompletion(assignments)
             .Schedule();
+        World.GetOrCreateSystem<NPCCommandBufferSystem>().AddJobHandleForProducer(Dependency);
     }
 }

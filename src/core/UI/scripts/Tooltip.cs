@@ -189,6 +189,8 @@ public class Tooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 			corners[0] = min;
 			Vector2 max = RectTransformUtility.WorldToScreenPoint(Camera.main, collider.bounds.max);
 			corners[2] = max;
+			corners[1] = new Vector3(min.x, max.y);
+			corners[3] = new Vector3(max.x, min.y);
 		}
 
 		if (canvas == null)

@@ -81,6 +81,42 @@ public class WholesaleTests
         Assert.Equal(5, manager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>())[0].NumDeliveriesRemaining);
     }
 
+    // Two orders made with no credits wait; at six the credits cover either but not both: the first is delivered and paid, the second waits.
+    [Fact]
+    public void WaitingOrdersAreDeliveredOnlyAsFarAsTheCreditsGo()
+    {
+        StartedGame.NewGame();
+        var state = GameManager.Instance.GetGameState();
+        state.ChangeCredits(-state.Credits);
+        GameManager.Instance.SetGameState(state);
+        var panel = OpenAndOrder(0);
+        var dialog = GameManager.UIManager.modalDialogCanvas.GetComponentInChildren<WholesaleOrderDialog>();
+        dialog.OnBarrelsUpdated(2);
+        dialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        OpenAndOrder(1);
+        dialog = GameManager.UIManager.modalDialogCanvas.GetComponentsInChildren<WholesaleOrderDialog>().Last();
+        dialog.OnBarrelsUpdated(2);
+        dialog.OnConfirmButton();
+        StartedGame.Frames(5);
+        panel.Hide();
+
+        var orders = World.DefaultGameObjectInjectionWorld.EntityManager.GetBuffer<WholesaleOrder>(GameManager.Singletons.GetEntity<House>());
+        Assert.Equal(2, orders.Length);
+        var (first, second) = (orders[0], orders[1]);
+        var (firstPrice, secondPrice) = (first.Amount * first.UnitPrice, second.Amount * second.UnitPrice); // batches: no delivery fee
+        state = GameManager.Instance.GetGameState();
+        state.ChangeCredits(System.Math.Max(firstPrice, secondPrice)); // enough for either, not for both
+        GameManager.Instance.SetGameState(state);
+        BankLoanTests.SkipToHour(6);
+        StartedGame.FramesUntil(() => BankLoanTests.Notified("Notification/OrderDelivered"), 60);
+        StartedGame.Frames(5);
+
+        Assert.Equal(2, UnitsInStorage(first.Unit.ItemId));
+        Assert.Equal(0, UnitsInStorage(second.Unit.ItemId));
+        Assert.Equal(System.Math.Max(firstPrice, secondPrice) - firstPrice, GameManager.Instance.GetGameState().Credits);
+    }
+
     static WholesalePanel OpenAndOrder(int element)
     {
         var panel = GameManager.UIManager.wholesalePanel;

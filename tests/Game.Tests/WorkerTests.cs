@@ -56,6 +56,24 @@ public class WorkerTests
         Assert.Contains(Workers(), w => Manager.GetComponentData<NPC.State>(w).Name.ToString() == "Bob");
     }
 
+    // A worker who comes while the ledger lists the workers of one skill (its filter clicked) is listed at its next refresh.
+    [Fact]
+    public void AWorkerWhoComesWhileTheLedgerListsOneSkillIsListedAtItsNextRefresh()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Sue\", \"Worker Ash\", {1, 0, 0, 1, 1, 0})");
+        Element(0, w => w.name == "Sue");
+        GameManager.UIManager.ledgerPanel.workersPanel.OnFilterWorkers(true, Worker.SkillType.Alchemy); // the Alchemy filter's click
+        StartedGame.Frames(10);
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            Lua.Run("AddWorker(\"Ann\", \"Worker Ash\", {2, 0, 0, 1, 1, 0})");
+            StartedGame.Frames(330); // the ledger's refresh, every five seconds
+        });
+        Assert.Empty(errors);
+        Assert.Contains(Object.FindObjectsOfType<LedgerWorkersListElement>(), e => e.CurrentWorker?.name == "Ann" && e.currentPanel.activeSelf);
+    }
+
     static int Offers()
     {
         Element(1, w => true);

@@ -181,6 +181,29 @@ public class SellingTests
         slider.value = slot; // the next game's potions are designed at the slot the others are
     }
 
+    // A trend modifier that hypes the designed potion wears the hype in place of its demand tag; taken away again, the
+    // potion has its demand tag back and nothing more.
+    [Fact]
+    public void AHypedPotionHasItsDemandTagBackOnceTheHypeIsTakenAway()
+    {
+        StartedGame.NewGame();
+        var id = StorageTests.Designed("Vigor").Id;
+        var potion = Em.CreateEntityQuery(typeof(Potion), typeof(PlayerProduct)).ToEntityArray(Allocator.Temp).Single();
+        PotionTag[] Tags() => Em.GetBuffer<PotionAttribute>(potion).AsNativeArray().Select(a => a.Tag).ToArray();
+        var tags = Tags();
+        Assert.Contains(PotionDemand.GetRecipeDemand(Em.GetComponentData<Potion>(potion).BaseRecipeId), tags);
+
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            var hype = PixelCrushers.DialogueSystem.Lua.Run($"return AddPotionTrendModifier(\"{id}\", \"Trend_Hyped\", 1)").asInt;
+            Assert.Contains(PotionTag.Trend_Hyped, Tags());
+            Assert.Equal(tags.Length, Tags().Length);
+            PixelCrushers.DialogueSystem.Lua.Run($"RemovePotionTrendModifier({hype})");
+        });
+        Assert.Equal(tags, Tags());
+        Assert.Empty(errors);
+    }
+
     // A sales booth built in the shop: a customer steps up to it, the sales worker operating it talks to them, they move on.
     [Fact]
     public void ACustomerStepsUpToTheSalesBoothItsSalesWorkerOperates()

@@ -71,6 +71,33 @@ public class ResearchTests
         panel.Hide();
     }
 
+    // The tree shown again after the kit's only alchemist is dismissed offers no item of her level.
+    [Fact]
+    public void TheTreeShownAgainAfterTheOnlyAlchemistIsDismissedOffersNoItemOfHerLevel()
+    {
+        var (lab, box, panel) = LaboratoryTests.OpenTree();
+        Assert.True(box.GetComponent<Button>().interactable);
+        GameManager.UIManager.researchTree.OnCloseButton();
+        panel.Hide();
+
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            var element = WorkerTests.Element(0, w => w.name == "Ann");
+            element.OnDismissWorker();
+            GameManager.UIManager.confirmDialog.OnConfirmButton();
+            GameManager.UIManager.OnLedgerButton();
+            StartedGame.Frames(60);
+            Assert.Empty(World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery.ToEntityArray(Unity.Collections.Allocator.Temp));
+
+            panel = StartedGame.Hover<LaboratoryKitPanel>(lab);
+            box = LaboratoryTests.ShowTree(panel, Database.GetItem<Database.ResearchItem>(IndustrialTech));
+            Assert.False(box.GetComponent<Button>().interactable);
+            GameManager.UIManager.researchTree.OnCloseButton();
+            panel.Hide();
+        });
+        Assert.Empty(errors);
+    }
+
     [Fact]
     public void SetResearchOfAnUnknownItemLogsIt()
     {

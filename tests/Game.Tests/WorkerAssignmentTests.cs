@@ -137,6 +137,23 @@ public class WorkerAssignmentTests
         Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
     }
 
+    // A pasted copy holds each room once: the shop clicked after the paste is denied.
+    [Fact]
+    public void ARoomClickedAfterAPastedCopyIsDenied()
+    {
+        var sue = Show("AddWorker(\"Sue\", \"Special Trailer Witch Rose\", { 1, 0, 1, 1, 1, 0 })", "Sue");
+        var shop = Manager.GetComponentData<RoomContent>(Content("CashRegister")).Room;
+        var details = Object.FindObjectOfType<WorkerAssignmentPanelDetails>();
+        details.OnCopySettings();
+        details.OnSelectNone();
+        StartedGame.Frames(2);
+        details.OnPasteSettings();
+        StartedGame.Frames(2);
+        Click(shop);
+        Assert.False(Assignments.IsAllowed(sue, shop));
+        Object.FindObjectOfType<WorkerAssignmentPanel>().OnAcceptButton();
+    }
+
     [Fact]
     public void AMachinesAssignButtonListsTheSkilledWorkersAndTogglesOne()
     {

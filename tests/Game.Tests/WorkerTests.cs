@@ -156,6 +156,24 @@ public class WorkerTests
         panel.OnCloseButton();
     }
 
+    // A name typed over and then put back as it was is no change: the worker keeps it.
+    [Fact]
+    public void ANameTypedAndPutBackIsKept()
+    {
+        StartedGame.NewGame();
+        Lua.Run("AddWorker(\"Bob\")");
+        var element = Element(0, w => w.name == "Bob");
+        var worker = element.CurrentWorker.entity;
+
+        element.OnCustomizeButton();
+        var panel = Object.FindObjectsOfType<WorkerCustomizationPanel>().Last();
+        panel.OnWorkerNameChanged("Bobby");
+        panel.OnWorkerNameChanged("Bob");
+        panel.OnAcceptButton();
+        StartedGame.Frames(2);
+        Assert.Equal("Bob", Manager.GetComponentData<NPC.State>(worker).Name.ToString());
+    }
+
     // Every uniform (skill and colour) and head the customisation panel offers has its portrait in the ledger.
     [Fact]
     public void EachUniformAndHeadAWorkerIsCustomisedToHasItsPortrait()

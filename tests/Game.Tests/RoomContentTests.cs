@@ -106,6 +106,36 @@ public class RoomContentTests
         Assert.Equal(credits, Credits);
     }
 
+    // A shop cabinet put down and moved before Ok is paid for like one put down where it ends.
+    [Fact]
+    public void ANewCabinetMovedBeforeTheOrderIsConfirmedIsPaidFor()
+    {
+        StartedGame.NewGame();
+        var credits = Credits;
+        var cabinet = Entity.Null;
+
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            Pick(Construction.ShowShopMenu, "Shop Cabinet");
+            StartedGame.PointAt(2.2f, 1.2f); // its bottom left at (1, 0)
+            Construction.roomContentBuilder.OnSelectButton();
+            Construction.buttonPanel.OnEquipmentButton(); // another menu: no second cabinet
+            StartedGame.Frames(2);
+            cabinet = Contents("ShopCabinet").Single(e => Em.GetComponentData<RoomContent>(e).WorldBounds.min.x == 1);
+            Construction.roomContentBuilder.Contents[cabinet].overlay.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left });
+            StartedGame.PointAt(-2.2f, 1.2f); // its bottom left to (-3, 0), left of the starting cabinet
+            Construction.roomContentBuilder.OnSelectButton();
+            Assert.Equal(200, Construction.statusPanel.TotalCost);
+            Construction.statusPanel.OnOkButton();
+            StartedGame.Frames(3);
+        });
+
+        Assert.Empty(errors);
+        Assert.Equal(-3, Em.GetComponentData<RoomContent>(cabinet).WorldBounds.min.x);
+        Assert.True(Em.HasComponent<PrefabInstanceId>(cabinet));
+        Assert.Equal(credits - 200, Credits);
+    }
+
     [Fact]
     public void AContractorsDiscountLowersWhatTheContentMenuCharges()
     {

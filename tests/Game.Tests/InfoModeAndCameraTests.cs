@@ -26,6 +26,33 @@ public class InfoModeAndCameraTests
         infoMode.BlockInfoMode(false);
     }
 
+    // Info mode opened by its key and closed by the cancel key: Esc then opens the pause menu, not info mode again.
+    [Fact]
+    public void AfterInfoModeIsCancelledEscOpensThePauseMenu()
+    {
+        StartedGame.NewGame();
+        var infoMode = GameManager.InfoMode;
+        var keys = GameManager.Input.Actions.MainView;
+
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            keys.InfoModeToggle.Perform();
+            StartedGame.Frames(2);
+            Assert.True(infoMode.InfoModeActive);
+            keys.Cancel.Perform();
+            StartedGame.Frames(2);
+            Assert.False(infoMode.InfoModeActive);
+
+            keys.PauseMenu.Perform();
+            StartedGame.Frames(2);
+        });
+        Assert.Empty(errors);
+        Assert.False(infoMode.InfoModeActive);
+        Assert.True(GameManager.UIManager.menuPanel.IsVisible);
+        GameManager.UIManager.menuPanel.OnResumeButton();
+        StartedGame.Frames(2);
+    }
+
     [Fact]
     public void TheCameraZoomsAndMovesWithinTheScenesBounds()
     {

@@ -151,9 +151,9 @@ public partial class FinishRandomEvents : SystemBase
         void IterateEntities(ref ArchetypeChunk chunk, ref LambdaParameterValueProviders.Runtimes runtimes) {
             int chunkEntityCount = chunk.Count;
             
-            for (int pappi = 0; pappi < chunkEntityCount; ++pappi)
+            for (int entityIndex = 0; entityIndex < chunkEntityCount; ++entityIndex)
             {
-                OriginalLambdaBody(runtimes.runtime_eventEntity.For(pappi), ref runtimes.runtime_randomEvent.For(pappi));
+                OriginalLambdaBody(runtimes.runtime_eventEntity.For(entityIndex), ref runtimes.runtime_randomEvent.For(entityIndex));
             }
         }
 
@@ -238,9 +238,9 @@ public partial class FinishRandomEvents : SystemBase
         void IterateEntities(ref ArchetypeChunk chunk, ref LambdaParameterValueProviders.Runtimes runtimes) {
             int chunkEntityCount = chunk.Count;
             
-            for (int pappi = 0; pappi < chunkEntityCount; ++pappi)
+            for (int entityIndex = 0; entityIndex < chunkEntityCount; ++entityIndex)
             {
-                OriginalLambdaBody(runtimes.runtime_eventEntity.For(pappi), ref runtimes.runtime_randomEvent.For(pappi));
+                OriginalLambdaBody(runtimes.runtime_eventEntity.For(entityIndex), ref runtimes.runtime_randomEvent.For(entityIndex));
             }
         }
 

@@ -283,23 +283,23 @@ public class GameManager : MonoBehaviour
 
         _singletons = new Singletons();
 
-        _uiManager = FindObjectOfType<UIManager>() as UIManager;
+        _uiManager = FindObjectOfType<UIManager>();
 
-        _roomManager = FindObjectOfType<RoomManager>() as RoomManager;
+        _roomManager = FindObjectOfType<RoomManager>();
         _exteriorWallManager = _roomManager.GetComponent<ExteriorWallManager>();
-        _sceneManager = FindObjectOfType<HouseSceneManager>() as HouseSceneManager;
-        _constructionManager = FindObjectOfType<ConstructionManager>() as ConstructionManager;
-        _workerAssignmentManager = FindObjectOfType<WorkerAssignmentManager>() as WorkerAssignmentManager;
+        _sceneManager = FindObjectOfType<HouseSceneManager>();
+        _constructionManager = FindObjectOfType<ConstructionManager>();
+        _workerAssignmentManager = FindObjectOfType<WorkerAssignmentManager>();
         _assetManager = new AssetManager();
-        _questManager = GetComponent<QuestManager>() as QuestManager;
-        _saveManager = GetComponent<SaveManager>() as SaveManager;
-        _research = new Research() as Research;
-        _goals = new Goals() as Goals;
-        _settings = FindObjectOfType<GameSettings>() as GameSettings;
-        _tutorial = FindObjectOfType<TutorialManager>() as TutorialManager;
-		_infoMode = FindObjectOfType<InfoModeManager>() as InfoModeManager;
-        _inputManager = FindObjectOfType<InputManager>() as InputManager;
-        _dayCycleManager = FindObjectOfType<DayCycleManager>() as DayCycleManager;
+        _questManager = GetComponent<QuestManager>();
+        _saveManager = GetComponent<SaveManager>();
+        _research = new Research();
+        _goals = new Goals();
+        _settings = FindObjectOfType<GameSettings>();
+        _tutorial = FindObjectOfType<TutorialManager>();
+		_infoMode = FindObjectOfType<InfoModeManager>();
+        _inputManager = FindObjectOfType<InputManager>();
+        _dayCycleManager = FindObjectOfType<DayCycleManager>();
         _objectSelector = FindObjectOfType<ObjectSelector>();
 
         PlatformManager.OnInitialized += OnPlatformInitialized;

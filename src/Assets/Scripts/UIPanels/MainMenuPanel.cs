@@ -355,7 +355,7 @@ public class MainMenuPanel : MonoBehaviour
 
     public void OnExitButton()
     {
-        Debug.Log((object)"ONEXIT");
+        Debug.Log("ONEXIT");
         if (GameManager.IsGameRunning)
         {
             GameManager.Instance.AutosaveAndExit();

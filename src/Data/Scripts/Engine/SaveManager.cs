@@ -325,7 +325,7 @@ public class SaveManager : MonoBehaviour {
             WorldTime = worldTime,
             HouseName = GameManager.Instance.PlayerHouseName,
             InitialGameVersion = Header != null ? Header.InitialGameVersion : "1.0.6",
-            InitialSaveDataVersion = Header != null ? Header.InitialSaveDataVersion : 14,
+            InitialSaveDataVersion = Header != null ? Header.InitialSaveDataVersion : SaveData.CURRENT_VERSION,
             IsAutosave = autosave,
             Difficulty = GameManager.Difficulty,
             HouseSigil = GameManager.Instance.PlayerHouseSigil,
@@ -361,7 +361,7 @@ public class SaveManager : MonoBehaviour {
             this._filename = filename;
             this._backend = GameManager.SaveManager.Backend;
             this._data = new SaveData {
-                Version = 14,
+                Version = SaveData.CURRENT_VERSION,
                 HouseName = jobData.HouseName,
                 WorldTime = jobData.WorldTime,
                 Difficulty = jobData.Difficulty,
@@ -452,8 +452,8 @@ public class SaveManager : MonoBehaviour {
             using (var stream = new MemoryStream()) {
                 var header = new SaveHeader {
                     Filename = this._filename,
-                    SaveDataVersion = 14,
-                    InitialSaveDataVersion = this._jobData.InitialSaveDataVersion > 0 ? this._jobData.InitialSaveDataVersion : 14,
+                    SaveDataVersion = SaveData.CURRENT_VERSION,
+                    InitialSaveDataVersion = this._jobData.InitialSaveDataVersion > 0 ? this._jobData.InitialSaveDataVersion : SaveData.CURRENT_VERSION,
                     GameVersion = "1.0.6",
                     InitialGameVersion = String.IsNullOrEmpty(this._jobData.InitialGameVersion) ? "1.0.6" : this._jobData.InitialGameVersion,
                     Title = this._jobData.HouseName,
@@ -465,7 +465,7 @@ public class SaveManager : MonoBehaviour {
                     Sigil = this._jobData.HouseSigil,
                     Color = this._jobData.HouseColor
                 };
-                stream.Write(header.ToArray(), 0, 256);
+                stream.Write(header.ToArray(), 0, SaveHeader.HeaderSize);
                 using (var gzipStream = new GZipStream(stream, CompressionMode.Compress)) {
                     using (var cache = OdinSerializer.Utilities.Cache<SerializationContext>.Claim()) {
                         cache.Value.Config.SerializationPolicy = SerializationPolicies.Everything;
@@ -593,7 +593,7 @@ public class SaveManager : MonoBehaviour {
 
         try {
         using (var stream = new MemoryStream(_backend.ReadDataFromFile(path))) {
-            stream.Seek(256, SeekOrigin.Begin);
+            stream.Seek(SaveHeader.HeaderSize, SeekOrigin.Begin);
             using (var gzStream = new GZipStream(stream, CompressionMode.Decompress)) {
                 using (var ms = new MemoryStream()) {
                     gzStream.CopyTo(ms);

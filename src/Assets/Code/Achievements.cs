@@ -48,7 +48,7 @@ public static class Achievements
             var query = World.GetExistingSystem<WorkManager.AssignOrders>().workerQuery;
             var allWorkers = query.ToEntityArray(Allocator.TempJob);
 
-            var hasMaxSkill = new bool[6];
+            var hasMaxSkill = new bool[Worker.NumSkills];
 
             if (allWorkers.Length >= GameManager.Config.achievements.numActiveWorkers)
                 GameManager.Instance.Achievements.UnlockAchievement("ACH_NUM_WORKERS");
@@ -75,7 +75,7 @@ public static class Achievements
                 if (numSkillsAtMax > 0)
                     GameManager.Instance.Achievements.UnlockAchievement("ACH_GRANDMASTER");
 
-                if (numSkillsAtMax == 6)
+                if (numSkillsAtMax == Worker.NumSkills)
                     GameManager.Instance.Achievements.UnlockAchievement("ACH_GRANDMASTER_ALL_SKILLS");
             }
 

@@ -74,9 +74,9 @@ public class MoveNPCsToSafety : SystemBase
                 if (search.safeRoom == Entity.Null)
                     return;
 
-                // Set down on the safe room's floor
+                // Set down on the safe room's floor, off its walls (a wall's column is also the neighbouring room's, maybe the one removed)
                 var bounds = GetComponent<Room>(search.safeRoom).Bounds;
-                translation.Value = new float3(search.random.NextFloat(bounds.xMin + 0.5f, bounds.xMax - 0.5f), bounds.yMin + 1, 0);
+                translation.Value = new float3(search.random.NextFloat(bounds.xMin + 1.5f, bounds.xMax - 1.5f), bounds.yMin + 1, 0);
                 random = search.random;
                 state.CurrentRoom = search.safeRoom;
                 ecb.RemoveComponent<MoveNPCToSafePlace>(npc);

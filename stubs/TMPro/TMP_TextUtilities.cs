@@ -19,7 +19,7 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public TMP_LinkInfo[] linkInfo;
-        public string plainText;
+        internal string plainText;
     }
 
     public abstract partial class TMP_Text

@@ -242,6 +242,25 @@ public class ProductionTests
         Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
     }
 
+    // The ground Mandrake is carried to the pallet that already holds a top half, not to the new empty pallet.
+    [Fact]
+    public void AGroundHerbIsCarriedToThePalletThatHoldsItsKind()
+    {
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            GrinderOrderedAMandrake("MakeIngredients(\"Mandrake\", \"\", 1) MakeIngredients(\"Mandrake\", \"TopHalf\", 1) AddWorker(\"Gus\", \"Worker Ash\", {0, 1, 0, 1, 1, 0}) StartBuild() BuildContent(\"Grinder\", 12, -6) BuildContent(\"StoragePallet\", -2, -6) EndBuild()");
+            var manager = World.DefaultGameObjectInjectionWorld.EntityManager;
+            var top = InventoryUnit.MakeIngredient(Database.GetItem<Database.Ingredient>("Mandrake").Id, new[] { IngredientProcessResult.SplitTop });
+            var warehouse = manager.CreateEntityQuery(typeof(Inventory.WarehouseInventory)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray();
+            int TopHalves(Entity inventory) => manager.GetBuffer<InventoryUnit>(inventory).AsNativeArray().ToArray().Where(u => u.Equals(top)).Sum(u => u.StackCount);
+            var holder = warehouse.Single(i => TopHalves(i) == 1);
+            StartedGame.FramesUntil(() => warehouse.Sum(TopHalves) == 2, 2700); // ground by Gus and carried back
+            Assert.Equal(2, TopHalves(holder));
+            Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        });
+        Assert.Empty(errors);
+    }
+
     // A grinder ordered to split a Mandrake from the warehouse, with Gus to carry and operate, at fast speed until its
     // output holds the result.
     static Entity GrinderOutput(out bool calledOperator)

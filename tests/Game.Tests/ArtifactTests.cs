@@ -68,6 +68,33 @@ public class ArtifactTests
     }
 
     [Fact]
+    public void ACrystalsPotionPutBackToNoneLeavesItNothingToBeDelivered()
+    {
+        StartedGame.NewGame();
+        var em = Unity.Entities.World.DefaultGameObjectInjectionWorld.EntityManager;
+        StorageTests.Designed("Vigor");
+        Lua.Run("MakePotions(\"Vigor\", 3) StartBuild() BuildContent(\"Artifact_Crystal\", 13, -6) EndBuild()");
+        StartedGame.Frames(3);
+        Object.FindObjectOfType<TimePanel>().OnNormalSpeedButton();
+        var crystal = em.CreateEntityQuery(typeof(GrowingArtifact)).GetSingletonEntity();
+        var orderList = em.CreateEntityQuery(typeof(WorkOrderList)).GetSingletonEntity();
+        var input = em.GetBuffer<InventoryUnit>(em.GetComponentData<Equipment.Machine>(crystal).InputInventory);
+        int Deliveries() => em.GetBuffer<WorkOrderEntry>(orderList).AsNativeArray().ToArray().Count(o => o.Machine == crystal);
+        void Choose(string potion)
+        {
+            StartedGame.Hover<GrowingArtifactPanel>(crystal).OnClick();
+            Object.FindObjectOfType<CabinetPotionPicker>().GetComponentsInChildren<CabinetListElement>().Single(e => e.productName.text == potion).button.onClick.Invoke();
+            StartedGame.Frames(3);
+        }
+
+        Choose("Vigor");
+        Assert.True(Deliveries() > 0 && input.Length == 3); // its three input slots to be filled
+        Choose("None"); // its deliveries are cancelled, and none is made for no potion
+        Assert.Equal(0, Deliveries());
+        Assert.Equal(0, input.Length);
+    }
+
+    [Fact]
     public void TheMoonlightCitySpiritGivesThePotionChosenInItsPanelItsAttribute()
     {
         StartedGame.NewGame();

@@ -150,6 +150,33 @@ public class SellingTests
         Assert.DoesNotContain(Deliveries(cabinet), o => o.Item.ItemId == vigor.Id);
     }
 
+    // Bob carries the Vigor to the cabinet while the warehouse fills up; the switch cancels his delivery, and with no room
+    // for the crate anywhere, he keeps it.
+    [Fact]
+    public void ACrateCarriedWhenTheWarehouseHasNoRoomForItIsKept()
+    {
+        StartedGame.NewGame();
+        var vigor = StorageTests.Designed("Vigor");
+        PixelCrushers.DialogueSystem.Lua.Run("LoadPotions(\"TutorialPotions\") MakePotions(\"Vigor\", 1) AddWorker(\"Bob\")"); // Tonic
+        var cabinet = Cabinet();
+        var panel = ChoosePotion(cabinet, "Vigor");
+        var workers = World.DefaultGameObjectInjectionWorld.GetExistingSystem<WorkManager.AssignOrders>().workerQuery;
+        InventoryUnit[] Carried() => workers.ToComponentDataArray<NPC.State>(Allocator.Temp).ToArray()
+            .SelectMany(s => Em.GetBuffer<InventoryUnit>(s.Inventory).AsNativeArray().ToArray()).Where(u => u.StackCount > 0).ToArray();
+        StartedGame.FramesUntil(() => Carried().Any(), 1500);
+        PixelCrushers.DialogueSystem.Lua.Run("MakeIngredients(\"Toadstool\", \"\", 6)"); // the warehouse's six slots, the crate's own too
+
+        var errors = QuestTests.ErrorsLogged(() =>
+        {
+            ChooseAgain(panel, "Tonic");
+            GameManager.UIManager.confirmDialog.OnConfirmButton();
+            StartedGame.Frames(10);
+        });
+        Assert.Empty(errors);
+        Assert.Equal(0, StorageTests.InStorage(vigor.Id));
+        Assert.Equal(vigor.Id, Assert.Single(Carried()).ItemId);
+    }
+
     // The price slider dragged while the potion is designed prices it (its price tag); a sale on it sells it a price point lower.
     [Fact]
     public void ThePriceSliderPricesThePotionAndASaleLowersIt()

@@ -52,6 +52,19 @@ public class GoalsTests
     }
 
     [Fact]
+    public void AnHerbBoxMeetsTheCultivatorHintButNotTheStandardStartsOwnIngredientHint()
+    {
+        StartedGame.NewGame();
+        Lua.Run("UnlockGoal(\"Hint_IngredientCultivation\") AddWorker(\"Gail\", \"Worker Ash\", {0, 0, 0, 1, 1, 1})"); // a gardener builds
+        var hint = Goal("Hint_IngredientCultivation").Id;
+        GameManager.ConstructionManager.StartModify();
+        CultivatorTests.Place(GameManager.ConstructionManager.ShowEquipmentMenu, "Herb Box", 14.2f);
+        GameManager.ConstructionManager.statusPanel.OnOkButton();
+        StartedGame.FramesUntil(() => GameManager.Goals.GetSubgoalStatus(hint, 2, out _) == Database.Goal.Status.Done, 900); // once built
+        Assert.Equal(Database.Goal.Status.Unlocked, GameManager.Goals.GetSubgoalStatus(hint, 3, out _)); // the standard set is mushrooms
+    }
+
+    [Fact]
     public void UnlockingAnUnknownGoalLogsNotFound()
     {
         StartedGame.NewGame();

@@ -84,6 +84,8 @@ public class SellingTests
         Assert.Equal(Potion.GetPrice(Inventory.Database.GetUnit(potion.Id).entity), sale.Credits);
         StartedGame.Frames(2);
         Assert.Equal(credits + sale.Credits, GameManager.Instance.GetGameState().Credits);
+        Assert.Equal(sale.Credits, PixelCrushers.DialogueSystem.Lua.Run("return GetTotalPotionSales()").asInt);
+        Assert.Equal(1, PixelCrushers.DialogueSystem.Lua.Run("return GetTotalPotionUnitSales()").asInt);
 
         var (points, chance) = (0f, GameManager.Config.customers.customerDrinkAnimationChance);
         GameManager.Config.customers.customerDrinkAnimationChance = 1; // the buyer surely drinks on the way out

@@ -308,7 +308,7 @@ public partial class LuaCommands : MonoBehaviour
 	{
 		var ledger = new LedgerReader();
 		ledger.ReadDays(Int32.MaxValue);
-		return new LuaNumber(ledger.GetTotalAmount(Ledger.TransactionType.Sales));
+		return new LuaNumber(ledger.GetTotal(Ledger.TransactionType.Sales));
 	}
 
 	private LuaValue GetNumPotionsInShop(string potionId)

@@ -97,6 +97,9 @@ public class GameTimeSystem : SystemBase
         if (GameManager.SaveManager.PartialLoad)
             return;
 
+        var gameTime = GetSingleton<GameTime>();
+        _currentHour = (int)math.floor(gameTime.Time / GameManager.Config.time.secondsPerGameHour);
+
         if (!_eventAudioQuery.IsEmpty)
         {
             var eventStates = _eventAudioQuery.ToComponentDataArray<ActiveRandomEvent.OverrideAudioState>(Allocator.Temp);
@@ -104,9 +107,6 @@ public class GameTimeSystem : SystemBase
             AudioManager.SetSubMusicState(eventState.OnLoadState.ToString());
             return;
         }
-        
-        var gameTime = GetSingleton<GameTime>();
-        _currentHour = (int)math.floor(gameTime.Time / GameManager.Config.time.secondsPerGameHour);
         
         // Send the current time of day to the audio manager
         AudioManager.SetTimeOfDay(GameTime.GetTimeOfDay(gameTime.GetWorldTime()), true, false);

@@ -765,10 +765,10 @@ public class UpdateGoals : SystemBase
 
                 if (cultivator.IngredientGroupId == herbGroupId)
                 {
-                    hasStartingIngredientCultivator = true;
+                    hasAnyCultivator = true;
                     if (DialogueLua.GetVariable("Scenario_StartingIngredientSet").AsInt == (int)StartingScenario.Ingredients.Herbs || DialogueLua.GetVariable("Scenario_StartingIngredientSet").AsInt == (int)StartingScenario.Ingredients.OceanGhost)
                     {
-                        hasAnyCultivator = true;
+                        hasStartingIngredientCultivator = true;
                     }
                 }
             }

@@ -105,10 +105,10 @@ public class SaveLoadTests
         pause.OnLoadButton();
         StartedGame.Frames(2);
         pause.loadPanel.layoutContent.GetComponentsInChildren<SavePrefab>().First(s => s.title.text.StartsWith("DLC House")).OnClick();
-        StartedGame.Frames(5);
+        var needed = Localize.GetText("UI/DLCRequired") + "\n<style=Bullet>" + Localize.GetText("DLC0/Name") + "</style>\n";
+        StartedGame.FramesUntil(() => GameManager.UIManager.confirmDialog.Details == needed); // the save is read on a worker thread
 
         Assert.Equal("Test House", GameManager.Instance.PlayerHouseName);
-        Assert.Equal(Localize.GetText("UI/DLCRequired") + "\n<style=Bullet>" + Localize.GetText("DLC0/Name") + "</style>\n", GameManager.UIManager.confirmDialog.Details);
         GameManager.UIManager.confirmDialog.OnConfirmButton();
         pause.Hide();
         StartedGame.Frames(2); // the dimmer fades out
@@ -131,9 +131,8 @@ public class SaveLoadTests
         menu.OnLoadButton();
 
         menu.OnContinueButton();
-        StartedGame.Frames(5);
+        StartedGame.FramesUntil(() => GameManager.UIManager.confirmDialog.Details == Localize.GetText("Error/LoadError")); // read on a worker thread
 
-        Assert.Equal(Localize.GetText("Error/LoadError"), GameManager.UIManager.confirmDialog.Details);
         Assert.True(menu.IsVisible);
         GameManager.UIManager.confirmDialog.OnConfirmButton();
         StartedGame.Frames(2);

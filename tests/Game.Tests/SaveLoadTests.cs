@@ -79,6 +79,7 @@ public class SaveLoadTests
     public void NoGameIsSavedWhileSavingIsOffAndASaveNeedingADlcThatIsNotOwnedIsRefused()
     {
         var quickSave = Path.Combine(Application.persistentDataPath, "SavedGame_3.sav");
+        File.Delete(quickSave); // a save panel's new save is named by the count of saves, so an earlier job's can have this name
         StartedGame.NewGame(name: banner =>
         {
             GameManager.UIManager.SaveOrLoadGame(3); // the 3 key while the house is being named
